@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using static DriftCity.Core.Nif.NifFormat;
 
 namespace DriftCity.Core.Nif
 {
