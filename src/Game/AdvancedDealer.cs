@@ -6,7 +6,7 @@ using UnityEngine.UI;
 using DriftCity.UI;
 using DriftCity.Core;
 using DriftCity.Net;
-using DriftCityData = DriftCity.Data.GameData;
+using DriftCityData = DriftCity.DriftCityData;
 
 // The advanced car dealer the shop opens into: the front page, the showroom behind it and
 // the cluster of windows hanging off the buttons.
@@ -958,7 +958,7 @@ namespace DriftCity.Game
                     // The image is drawn only when a texture came back. Without one, a name
                     // caption takes its place.
                     raw.enabled = raw.texture;
-                    if (!raw.texture) OriginalMenus.Caption(name, "name", c.UiName, "Calibri 9 700", Color.white);
+                    if (!raw.texture) OriginalMenus.Caption(name, "name", c.UiName, "Calibri 9 700", Color.white, TextAnchor.MiddleCenter);
                 }
             }
             wish.SetEnabled("ID_AUTOSHOPADV_WISHLIST_BTN_UP", wishScroll > 0);

@@ -189,7 +189,7 @@ namespace DriftCity.Game
         /// <summary>
         /// Where the tutorial car is placed for a step. Null when he isn't on the tutorial car at all.
         /// </summary>
-        public static (Vector2 Point, float Heading, float Bank)? ArrivalSpot(PlayerProfile p, int step)
+        public static (Vector2 pos, float y, float angle)? ArrivalSpot(PlayerProfile p, int step)
         {
             if (!OnTutorialCar(p)) return null;
             if (step == 3 || step == 7)

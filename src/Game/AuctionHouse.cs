@@ -473,7 +473,7 @@ namespace DriftCity.Game
             view.SetText("ID_AUCTIONKEYINFO_RIDESTATE", string.Format("{0:N0} mito", price));
             view.SetText("ID_AUCTIONKEYINFO_REQLEVEL", MissionText.Get("10486", l.Level));
             view.SetText("ID_AUCTIONKEYINFO_ABLETOREGISTER", MissionText.Get("10585"));
-            var (s, bst, acc, bac) = ShopData.Stats(m);
+            var (s, bst, acc, bac) = ShopData.Stats(m, c);
             view.SetText("ID_AUCTIONKEYINFO_SPECINFO",
                 MissionText.Get("10800") + $" {s}  " + MissionText.Get("10802") + $" {bst}");
             view.SetText("ID_AUCTIONKEYINFO_SLOTINFO",

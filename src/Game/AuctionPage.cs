@@ -261,7 +261,7 @@ namespace DriftCity.Game {
             }
             ListWindow.Show("Register a car for auction", rows,
                 $"Registration tax {AuctionMarket.FeePct:0.##}% of the price; unsold cars come back after {7} days.",
-                width: 620, height: 520, searchable: true);
+                width: 620, height: 520);
         }
     }
 

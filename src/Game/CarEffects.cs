@@ -80,14 +80,14 @@ namespace DriftCity.Game
             var flameTex = TextureLibrary.Get("effects/skidflame.dds", "effects");
             if (flameTex)
                 flameTex.wrapMode = TextureWrapMode.Clamp;
-            var skidMat = EffectMaterials.Create(fx, skidTex);
+            var skidMat = EffectMaterials.Create(fx, skidTex, additive: false);
             // Queues above 2500 are drawn after all opaque geometry, so the marks lie over the
             // road.
             skidMat.renderQueue = 2501;
             skidMesh = new QuadBatch(fx, "Skid marks", skidMat);
-            flameMesh = new QuadBatch(fx, "Skid flames", EffectMaterials.Create(fx, flameTex));
+            flameMesh = new QuadBatch(fx, "Skid flames", EffectMaterials.Create(fx, flameTex, additive: true));
             sparkMesh = new QuadBatch(fx, "Sparks", EffectMaterials.Create(fx,
-                TextureLibrary.Get("effects/sparkle.dds", "effects"), additive: true, alwaysOnTop: true));
+                TextureLibrary.Get("effects/sparkle.dds", "effects"), additive: true, glow: true));
             smoke = CreatePuffs(fx, "Tyre smoke", TextureLibrary.Get("effects/tiresmoke.dds", "effects"),
                 additive: false, endScale: 2.4f);
             sandSplash = CreatePuffs(fx, "Sand splash", TextureLibrary.Get("effects/sand.dds", "effects"),

@@ -458,7 +458,7 @@ namespace DriftCity.Game
             // present buttons.
             long price = (Product(e)?.Period ?? default(PeriodPrice)).Price;
             bool timed = e.Part != null && ShopPeriods.IsTimed(P.Car, e.Part.Id);
-            int daysLeft = timed ? ShopPeriods.DaysLeft(P.Car, e.Part.Id) : 0;
+            int daysLeft = timed ? ShopPeriods.DaysLeft(P.Car, e.Part.Id, ItemUse.Now) : 0;
 
             // The sample tile shows the item's icon; paint, neon and tint
             // keep their colour over it.

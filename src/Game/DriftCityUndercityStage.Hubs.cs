@@ -342,7 +342,7 @@ namespace DriftCity.Game
             // UFOs vanish without the explosion.
             if (hub.Kind != HubKind.Ufo) GameEffects.At("undercity\\ob_h_uc_00001a_01_explo", pos);
             // The car effect plays only for the driver.
-            if (who == 0 && car) GameEffects.Attach("undercity\\explo_car_center", car.transform);
+            if (who == 0 && car) GameEffects.Attach("undercity\\explo_car_center", car.transform, Vector3.zero, true);
             AudioLibrary.PlaySfx(who == 0 ? "sfx/SID_HUV_EXPLOSION" : "sfx/SID_HIT_HUV1", who == 0 ? 1f : 0.35f);
             if (hub.Kind == HubKind.Main) Hud.Flash(true, 2.5f);
             else if (who == 0) Hud.Flash(false, 1.2f);

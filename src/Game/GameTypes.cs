@@ -40,12 +40,15 @@ namespace DriftCity.Game {
     public enum GuideKind {
         QuestGet, RequestHouseGo, RequestHouseSelect, QuestIng, ArbeitIng, TimeAttackIng,
         HuvStart, HuvFind, HuvCrash, FuelWarning, MoonPalace, Koinonia, Cras, Oros,
-        GpsLoading, FuelEmpty, BeginnerQuest, BossHp,
+        GpsLoading, FuelEmpty, BeginnerQuest, BossHp, HuvFindBoss,
     }
 
     public enum PartSlot { Aero, Hood, Wing, Wheels, Booster, Neon, Plate, Duct, Roof, Tint, Decal, Horn, Engine }
 
-    public enum QuestEvent { HuvCaught, HuvEscaped, RaceWon, RaceLost, CarBought, CarUpgraded, DistanceKm }
+    // The chase and race names are aliases, not new values: the quest table's goals count HUVs
+    // caught and races, so a won chase must count as HuvCaught and a race finished out of first
+    // place as RaceLost, as OnlineRace reports it.
+    public enum QuestEvent { HuvCaught, HuvEscaped, RaceWon, RaceLost, CarBought, CarUpgraded, DistanceKm, ChaseWon = HuvCaught, ChaseLost = HuvEscaped, RaceFinished = RaceLost }
 
     public enum QuestUnlock { None, Chase, Arbeit, City, City2nd, City3rd, City4th, City5th, Branton, Omd, Roo }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DriftCity.Cars;
 using DriftCity.Core;
 using DriftCity.UI;
 using UnityEngine;

@@ -55,7 +55,7 @@ public static class Harvest
             int grade = MiniJson.I(r.Data, "grade");
             MissionUi.Script(EventUi.Ment(grade >= 3 ? "GHRestaurantAccept1" : grade == 2 ? "GHRestaurantAccept2" : "GHRestaurantAccept3"),
                 "Restaurant Chef",
-                given: () => EventPopup.Show(Receipt, EventUi.T("11899", "Fall Harvest Event : Reward for restaurant supplement"),
+                onClose: () => EventPopup.Show(Receipt, EventUi.T("11899", "Fall Harvest Event : Reward for restaurant supplement"),
                     EventUi.T("11902", "You obtained %d items for Reward for restaurant supplement.", receipts)));
         }, () => MissionUi.Script(EventUi.Ment("GHRestaurantAcceptFail"), "Restaurant Chef"));
     });

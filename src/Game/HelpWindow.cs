@@ -73,7 +73,7 @@ namespace DriftCity.Game
             try
             {
                 if (DriftCityData.Files == null || !DriftCityData.Files.Exists(file)) return map;
-                var t = XltTable.Parse(DriftCityData.Files.Read(file), headerRows: 2);
+                var t = XltTable.Parse(DriftCityData.Files.Read(file), headerRow: 2);
                 foreach (var row in t.Rows)
                 {
                     var key = t.Get(row, "Key", "");

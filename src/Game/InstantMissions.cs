@@ -256,7 +256,7 @@ namespace DriftCity.Game
             rec.InstantsCompleted++;
             rec.Save();
             AudioLibrary.PlaySfx("sfx/SID_INSTANT_FINISH");
-            GameEffects.InstantMission(true, stylish: false);
+            GameEffects.InstantMission(true, sound: false);
             ChatBox.System(MissionText.Get("10123", r.Title));
             PlayerProfile p = PlayerProfile.Current;
             if (p == null) return;
@@ -281,7 +281,7 @@ namespace DriftCity.Game
         void Fail()
         {
             AudioLibrary.PlaySfx("sfx/SID_QUEST_FAIL");
-            GameEffects.InstantMission(false, stylish: false);
+            GameEffects.InstantMission(false, sound: false);
             ChatBox.System(GameTables.Text("10992"));
             Stop();
         }

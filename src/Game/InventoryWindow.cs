@@ -20,6 +20,11 @@ namespace DriftCity.Game
         /// This matches the bag's twenty slot controls, ID_MYINVEN_SLOT_1 to ID_MYINVEN_SLOT_20.
         /// </summary>
         public const int PerPage = 20;
+        /// <summary>
+        /// The bag kind of consumables: drinks and other used-up items are stack items, kept by
+        /// their string id, which is what ItemUse.Drinks is keyed by.
+        /// </summary>
+        public const BagKind Consumption = BagKind.Stack;
 
         static NuiView frame, bag, pageA, pageB, pageC, setBox, restoreBox;
         static Page page = Page.Parts;
@@ -743,7 +748,7 @@ namespace DriftCity.Game
                 s.Entry = () => EntryAt(index);
                 s.LeftClick = e => Select(e);
                 s.RightClick = e => Actions(e);
-                s.DoubleClick = e => ItemUse.Use(e, false, carIndex: carSlot);
+                s.DoubleClick = e => ItemUse.Use(e, false, carSlot: carSlot);
                 s.DroppedOutside = e => AskDiscard(e);   // drag an item off the bag = discard it
                 s.Window = frame.transform.Find("origin") as RectTransform;   // speech bubble opens beside the window
             }
@@ -983,7 +988,7 @@ namespace DriftCity.Game
                 + "\n" + verb).Trim(),
                 b =>
                 {
-                    if (b == "ID_POPUP_YES") ItemUse.Use(e, e.Kind != BagKind.Stack, carIndex: carSlot);
+                    if (b == "ID_POPUP_YES") ItemUse.Use(e, e.Kind != BagKind.Stack, carSlot: carSlot);
                     else if (b == "ID_POPUP_SELL") AskSell(e);
                     else if (b == "ID_POPUP_DELETE") AskDiscard(e);
                 }, buttons.ToArray());

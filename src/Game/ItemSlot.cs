@@ -52,7 +52,7 @@ namespace DriftCity.Game
         /// invisible Image when there is none. It then returns the existing ItemSlot or adds one. A
         /// missing rect gives null.
         /// </summary>
-        public static ItemSlot On(RectTransform rt)
+        public static ItemSlot On(Transform rt)
         {
             if (!rt) return null;
             if (rt.TryGetComponent<Graphic>(out var g)) g.raycastTarget = true;

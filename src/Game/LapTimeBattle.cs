@@ -724,7 +724,7 @@ namespace DriftCity.Game
             // A negative digit hides the placeholder.
             ph.gameObject.SetActive(digit >= 0);
             if (digit < 0) return;
-            var src = Img(v, set + digit), dst = ph.GetComponentInChildren<RawImage>(true);
+            var src = Img(v, set + digit); var dst = ph.GetComponentInChildren<RawImage>(true);
             // Texture, UV rect and color are all copied. The image is disabled when the source has
             // no texture.
             if (src && dst) { dst.texture = src.texture; dst.uvRect = src.uvRect; dst.color = src.color; dst.enabled = src.texture; }

@@ -112,8 +112,8 @@ namespace DriftCity.Game
                     OriginalMenus.Remove(pos.transform, "item");
                     if (l != null)
                     {
-                        GameObject tile = OriginalMenus.ItemTile(pos.transform, Vector2.zero, new Vector2(64, 64),
-                            l.IdName, l.Name, spin: 1);
+                        var tile = OriginalMenus.ItemTile(pos.transform, Vector2.zero, new Vector2(64, 64),
+                            l.IdName, l.Name, count: 1);
                         // The tile takes no raycasts, so the pointer reaches the slot that carries
                         // the tooltip.
                         foreach (var g in tile.GetComponentsInChildren<UnityEngine.UI.Graphic>(true)) g.raycastTarget = false;

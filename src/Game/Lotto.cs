@@ -59,7 +59,7 @@ namespace DriftCity.Game
 
         public static void BuyCard(string cardId, System.Action<bool> done = null)
         {
-            DriftCity.Net.EventNet.Request("lotto.buy", new Stash { { "item", cardId } }, () =>
+            DriftCity.Game.EventNet.Request("lotto.buy", new Stash { { "item", cardId } }, () =>
             {
                 if (EventItems.Type(cardId) != "lotto") return EventReply.Fail("That isn't a scratch card.");
                 var price = CardPrice(cardId);
@@ -86,8 +86,8 @@ namespace DriftCity.Game
             // stored on an earlier day reads as 0 without touching the stored value;
             // ScratchOffline does the reset.
             if (OnlineSession.Active && srv != null) return (MiniJson.I(srv, "lottoCards"), Goals);
-            var st = DriftCity.Net.EventNet.State(P);
-            return ((st.LottoDay == DriftCity.Net.EventNet.Today ? st.LottoCards : 0), OfflineGoals);
+            var st = DriftCity.Game.EventNet.State(P);
+            return ((st.LottoDay == DriftCity.Game.EventNet.Today ? st.LottoCards : 0), OfflineGoals);
         }
 
         /// <summary>EXP bonus percent for the highest of today's scratch milestones that has been reached.</summary>
@@ -170,7 +170,7 @@ namespace DriftCity.Game
             // The card id is copied so the request keeps the one that was current when the button
             // was pressed.
             var c = card;
-            DriftCity.Net.EventNet.Request("lotto.scratch", new Stash { { "item", c } }, () => ScratchOffline(P, c, DriftCity.Net.EventNet.Rng), r =>
+            DriftCity.Game.EventNet.Request("lotto.scratch", new Stash { { "item", c } }, () => ScratchOffline(P, c, DriftCity.Game.EventNet.Rng), r =>
             {
                 // On failure only Cancel comes back, and the callback is cleared so Close cannot
                 // report a second time.
@@ -195,13 +195,13 @@ namespace DriftCity.Game
             var pool = EventItems.Pool(cardId);
             if (!EventItems.Pools.Has(pool)) return EventReply.Fail("This card can't be scratched.");
             // The card is taken before the draw, so if the take fails nothing is granted.
-            if (!DriftCity.Net.EventNet.Take(p, cardId, 1)) return EventReply.Fail("You don't have that card.");
+            if (!DriftCity.Game.EventNet.Take(p, cardId, 1)) return EventReply.Fail("You don't have that card.");
             var prizes = EventItems.Pools.Draw(pool, p.Level, rng);
-            DriftCity.Net.EventNet.Apply(p, prizes);
-            var st = DriftCity.Net.EventNet.State(p);
+            DriftCity.Game.EventNet.Apply(p, prizes);
+            var st = DriftCity.Game.EventNet.State(p);
             // On the first scratch of a new day the counter resets to 0 first, so the count
             // becomes 1.
-            if (st.LottoDay != DriftCity.Net.EventNet.Today) { st.LottoDay = DriftCity.Net.EventNet.Today; st.LottoCards = 0; }
+            if (st.LottoDay != DriftCity.Game.EventNet.Today) { st.LottoDay = DriftCity.Game.EventNet.Today; st.LottoCards = 0; }
             st.LottoCards++;
             return new EventReply { Ok = true, Grants = prizes };
         }
@@ -243,7 +243,7 @@ namespace DriftCity.Game
                 view.SetEnabled("ID_LOTTO_CANCEL", true);
                 EventUi.Sfx("SID_ITEM_DROP_GET2");
                 DriftCity.Net.ChatBox.System(EventUi.T("10977", "Any winning item will be saved in your [F3] inventory."));
-                DriftCity.Net.EventNet.Log(prizes);
+                DriftCity.Game.EventNet.Log(prizes);
             }
         }
 

@@ -107,14 +107,14 @@ namespace DriftCity.Game
             view.SetEnabled("ID_LUCKYBAG_GETPRIZE", false);
             view.SetEnabled("ID_LUCKYBAG_CANCEL", false);
             var item = bagItem;
-            DriftCity.Net.EventNet.Request("event.box", new Stash { { "item", item } }, () => OpenOffline(P, item, DriftCity.Net.EventNet.Rng), r =>
+            DriftCity.Game.EventNet.Request("event.box", new Stash { { "item", item } }, () => OpenOffline(P, item, DriftCity.Game.EventNet.Rng), r =>
             {
                 if (!r.Ok) { DriftCity.UI.UiPopup.Message(r.Error ?? "That didn't work."); if (view) view.SetEnabled("ID_LUCKYBAG_CANCEL", true); onDone?.Invoke(false); onDone = null; return; }
                 // Only the first six grants get slots, but every grant is logged.
                 prizes = r.Grants.Take(6).ToList();
                 if (view) view.GetComponent<EventAnim>().Restart();
                 EventUi.Sfx("SID_ITEM_DROP_GET1");
-                DriftCity.Net.EventNet.Log(r.Grants);
+                DriftCity.Game.EventNet.Log(r.Grants);
                 onDone?.Invoke(true); onDone = null;
             });
         }
@@ -128,9 +128,9 @@ namespace DriftCity.Game
             if (row != null && row.Value > p.Level) return EventReply.Fail(EventUi.T("10297", "Your current level is not high enough."));
             // The bag is taken after the pool and level checks and before the draw, so a rejected
             // open consumes nothing.
-            if (!DriftCity.Net.EventNet.Take(p, item, 1)) return EventReply.Fail("You don't have that item.");
+            if (!DriftCity.Game.EventNet.Take(p, item, 1)) return EventReply.Fail("You don't have that item.");
             var prizes = EventItems.Pools.Draw(pool, p.Level, rng);
-            DriftCity.Net.EventNet.Apply(p, prizes);
+            DriftCity.Game.EventNet.Apply(p, prizes);
             return new EventReply { Ok = true, Grants = prizes };
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using DriftCity.Core;
-using DriftCity.Cars;
 using DriftCity.UI;
 using UnityEngine;
 
@@ -135,7 +134,7 @@ namespace DriftCity.Game {
             }
         }
 
-        public static void Add(string kind, string item, long price, string currency, string other) {
+        public static void Add(string kind, string item, long price, string currency = "mito", string other = "") {
             // History is kept only offline with a loaded profile. Otherwise the call does nothing.
             if (Net.OnlineSession.Active || PlayerProfile.Current == null) return;
             var log = Current;

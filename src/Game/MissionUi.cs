@@ -23,8 +23,8 @@ namespace DriftCity.Game
         /// <summary>
         /// Uses the standard accept button and no quest stepping.
         /// </summary>
-        public static NuiView Script(string ment, string fallbackTitle, bool accept,
-            Action onAccept, Action onClose) =>
+        public static NuiView Script(string ment, string fallbackTitle, bool accept = false,
+            Action onAccept = null, Action onClose = null) =>
             Script(ment, fallbackTitle, accept, onAccept, onClose,
                 "ID_QUESTDIALOG_ACCEPT", null, null);
 
@@ -35,7 +35,7 @@ namespace DriftCity.Game
         /// </summary>
         public static NuiView Script(string ment, string fallbackTitle, bool accept,
             Action onAccept, Action onClose, string acceptButton,
-            Action prevQuest, Action nextQuest)
+            Action prevQuest = null, Action nextQuest = null)
         {
             acceptButton ??= "ID_QUESTDIALOG_ACCEPT";
             UiManager ui = UiManager.Instance;

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using DriftCity.Net;
+using DriftCity.UI;
 
 namespace DriftCity.Game
 {

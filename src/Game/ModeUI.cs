@@ -405,7 +405,7 @@ public static class GuideText {
     static readonly string[] Ids = {
         "QUEST_GET", "REQUESTHOUSE_GO", "REQUESTHOUSE_SELECT", "QUEST_ING", "ARBEIT_ING",
         "TIMEATTACK_ING", "HUV_START", "HUV_FIND", "HUV_CRASH", "FUELWARNING", "MOONPALACE",
-        "KOINONIA", "CRAS", "OROS", "GPSLOADING", "FUELMEMPTY", "BEGINNERQUEST", "BOSSHP",
+        "KOINONIA", "CRAS", "OROS", "GPSLOADING", "FUELMEMPTY", "BEGINNERQUEST", "BOSSHP", "HUV_FIND_BOSS",
     };
     /// <summary>NUI control id of a guide: "ID_GUIDETEXT_…" or "ID_GUIDETEXT_ADV_…".</summary>
     public static string ControlId(GuideKind k, bool adv) => (adv ? "ID_GUIDETEXT_ADV_" : "ID_GUIDETEXT_") + Ids[(int)k];

@@ -162,7 +162,7 @@ namespace DriftCity.Game
             Showing = e.N;
             view.SetText("ID_OBEVENT_TITLE", e.Title);
             view.SetText("ID_OBEVENT_CONTENTS", e.Body);
-            EventUi.Icon(view, "ID_OBEVENT_POS_ITEM", e.Item ?? "lotto_00001", hideText: true);
+            EventUi.Icon(view, "ID_OBEVENT_POS_ITEM", e.Item ?? "lotto_00001");
             // Inactive children are included so that pictures hidden for an earlier entry can be
             // shown again. Names are compared exactly, so a name with no match leaves every
             // picture hidden.

@@ -7,7 +7,7 @@ using DriftCity.Social;
 using DriftCity.UI;
 using UnityEngine;
 using UnityEngine.UI;
-using IconDef = CityMapInfo.Icon;
+using IconDef = DriftCity.Game.CityMapInfo.Icon;
 
 namespace DriftCity.Game
 {
@@ -70,7 +70,7 @@ namespace DriftCity.Game
             // saved and the reward is requested, but no popup appears.
             if (running && PartyRun)
             {
-                SocialNet.Request("patrol.party.quit", null);
+                SocialNet.Request("patrol.party.quit", null, _ => { });
                 PartyWindow.SetPosts(null);
             }
             else if (running) Finish(complete: false, quiet: true);
@@ -272,7 +272,7 @@ namespace DriftCity.Game
         public void GiveUp()
         {
             if (!running) return;
-            if (PartyRun) SocialNet.Request("patrol.party.quit", null);
+            if (PartyRun) SocialNet.Request("patrol.party.quit", null, _ => { });
             else Finish(complete: false);
         }
         public void DebugPost(int i) { if (running && PartyRun && done != null && i >= 0 && i < done.Length && !done[i]) { sentPosts.Add(i); ReportPost(i); } }
@@ -338,7 +338,7 @@ namespace DriftCity.Game
         {
             pendingParty = false;
             var r = InstantRow.All.FirstOrDefault(x => x.Index == MiniJson.I(m, "row"));
-            if (r == null) { SocialNet.Request("patrol.party.quit", null); return; }
+            if (r == null) { SocialNet.Request("patrol.party.quit", null, _ => { }); return; }
             // A running solo patrol is dropped without Finish, so it saves no record and earns no
             // reward.
             if (running) { running = false; Cleanup(); }
@@ -346,7 +346,7 @@ namespace DriftCity.Game
             Cleanup();
             Row = r;
             Posts = r.Posts.Skip(1).Take(r.MaxPosts).Select(MissionPosts.Find).Where(i => i != null).ToList();
-            if (Posts.Count == 0) { Row = null; SocialNet.Request("patrol.party.quit", null); return; }
+            if (Posts.Count == 0) { Row = null; SocialNet.Request("patrol.party.quit", null, _ => { }); return; }
             done = new bool[Posts.Count];
             sentPosts.Clear();
             Visited = 0;

@@ -364,6 +364,9 @@ namespace DriftCity.Game
             public int Target = -1;           // where the current spin is headed
         }
 
+        // Every layout control is built on a RectTransform, so its transform is one.
+        private static RectTransform rectTransform(this Transform t) => (RectTransform)t;
+
         private static void SetReel(int k, int sym)
         {
             // Each reel is built once; later calls only record the symbol.

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DriftCity.Core;
-using DriftCityData;
+using static DriftCity.DriftCityData;
 using UnityEngine;
 
 namespace DriftCity.Game

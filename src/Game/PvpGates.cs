@@ -15,6 +15,12 @@ namespace DriftCity.Game
         public Vector3 Centre => (A + B) * 0.5f;
 
         /// <summary>
+        /// False when the posts coincide in the ground plane, as in a default (never read) gate:
+        /// Side has no perpendicular to measure across then.
+        /// </summary>
+        public bool Valid => new Vector2(B.x - A.x, B.z - A.z).sqrMagnitude > 1e-6f;
+
+        /// <summary>
         /// Signed value across the gate: positive one side, negative the
         /// other, so a crossing shows as a change of sign.
         /// </summary>

@@ -126,7 +126,7 @@ namespace DriftCity.Game
             // arena -1.
             if (lobby && OnlineSession.Active && !PvpWaitRoom.IsOpen)
             {
-                OnlineSession.Instance.Net.Request("race.lobby", new Dictionary<string, object> { ["arena"] = -1 });
+                OnlineSession.Instance.Net.Request("race.lobby", new Dictionary<string, object> { ["arena"] = -1 }, _ => { });
             }
             PvpSocial.CloseAll();
             foreach (var v in new[] { lobby, create, password })

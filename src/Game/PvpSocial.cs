@@ -119,7 +119,7 @@ namespace DriftCity.Game
                 // Only online friends not already seated in the room are offered.
                 foreach (var f in Friends.List.Where(f => f.Online
                     && room.Members.All(m => m.Name != f.Name)))
-                    candidates.Add((f.Name, Mathf.Max(1, f.Level), SocialStore.AiInfo(f.Name).grade));
+                    candidates.Add((f.Name, Mathf.Max(1, f.Level), SocialStore.AiInfo(f.Name).rank));
                 Fill();
             });
         }

@@ -271,7 +271,7 @@ namespace DriftCity.Game
                 var net = OnlineSession.Instance ? OnlineSession.Instance.Net : null;
                 // The local room is closed even when there is no connection to send the leave
                 // request.
-                if (net) { net.Request("race.leave", null); }
+                if (net) { net.Request("race.leave", null, _ => { }); }
                 room = null;
                 CloseViews();
                 PvpLobby.Reopen();

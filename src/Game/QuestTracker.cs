@@ -122,7 +122,7 @@ namespace DriftCity.Game
                         if (pr == null) { ShowBoard(); return; }
                         // Giving up deletes the progress, so the counter starts from zero if
                         // accepted again.
-                        if (done) Complete(q, pr); else { P.ActiveQuests.Remove(pr); P.Save(); ShowBoard(); } }, active: true));
+                        if (done) Complete(q, pr); else { P.ActiveQuests.Remove(pr); P.Save(); ShowBoard(); } }, enabled: true));
             }
             foreach (var q in All)
             {
@@ -131,7 +131,7 @@ namespace DriftCity.Game
                 bool open = CanAccept(q);
                 var qq = q;
                 rows.Add(new ListWindow.Row(q.Title, "Lv " + q.ReqLevel + "   " + q.GoalText + "   reward EXP " + q.RewardExp.ToString("N0") + ", Mito " + q.RewardMito.ToString("N0"),
-                    "Accept", () => { ListWindow.CloseOpen(); ShowScript(qq.StartScript, qq.Title, true, () => Accept(qq)); }, active: open));
+                    "Accept", () => { ListWindow.CloseOpen(); ShowScript(qq.StartScript, qq.Title, true, () => Accept(qq)); }, enabled: open));
                 // Active rows count toward this cap too.
                 if (rows.Count > 40) break;
             }

@@ -88,7 +88,7 @@ namespace DriftCity.Game
         /// <summary>
         /// Loaded once into a static cache; every call returns a new list for the city.
         /// </summary>
-        public static List<RaceTrack> TracksFor(string city)
+        public static List<RaceTrack> TracksFor(string cityName)
         {
             if (tracks == null)
             {
@@ -171,7 +171,7 @@ namespace DriftCity.Game
                 }
                 Debug.Log($"Drift City: {tracks.Count} raceable tracks");
             }
-            return tracks.Where(x => x.City == city).ToList();
+            return tracks.Where(x => x.City == cityName).ToList();
         }
 
         /// <summary>Opens the race lobby unless another mode is running.</summary>
@@ -192,7 +192,9 @@ namespace DriftCity.Game
             var m = new GameObject("Race"); var mission = m.AddComponent<RaceMission>();
             // With IntroSeconds 22 the fly-by lasts 16 s. It never goes negative.
             mission.flyBy = Mathf.Max(0, IntroSeconds - 6);
-            mission.BeginRoom(room.Track, session.Car, session.Traffic, room, done);
+            // A practice room runs as the quick practice race, with the room's callback kept.
+            if (room.Practice) { mission.Begin(room.Track, session.Car, session.Traffic); mission.done = done; }
+            else mission.BeginRoom(room.Track, session.Car, session.Traffic, room, done);
             if (room.IsChannelBattle) GameEffects.ChannelRound();
             return mission;
         }

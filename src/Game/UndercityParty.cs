@@ -102,7 +102,7 @@ namespace DriftCity.Game
                 if (r != null && !MiniJson.B(r, "ok") && MiniJson.S(r, "code", "") == "NeedMito")
                     ChatBox.System("[Undercity] " + UndercityData.Text("UC_Err_NeedMito").AllText.Replace("\n", " "));
             });
-            if (accept) EnsureHost().ShowWaiting();
+            if (accept) EnsureHost().ShowWaiting(true);
         }
 
         /// <summary>Server pushed into this client over the live game socket.</summary>
@@ -114,7 +114,7 @@ namespace DriftCity.Game
                 // The requester sent it and waits for the party to answer.
                 Room = MiniJson.I(m, "room", 0);
                 var waitHost = EnsureHost();
-                waitHost.ShowWaiting();
+                waitHost.ShowWaiting(true);
                 // The server's countdown is used when sent, otherwise 15 seconds.
                 waitHost.Alert(UndercityData.Text("UC_Emer_WaitParty"), MiniJson.I(m, "seconds", 15));
                 ChatBox.System("[Undercity] " + UndercityData.Text("UC_Emer_WaitParty").AllText.Replace("\n", " "));
@@ -188,7 +188,7 @@ namespace DriftCity.Game
             // leave so the party is not held in the room.
             if (session ? UndercityStage.BeginOnline(session, m) == null : true)
             {
-                SocialNet.Request("uc.leave");
+                SocialNet.Request("uc.leave", null, _ => { });
                 Room = 0;
             }
         }

@@ -80,7 +80,7 @@ namespace DriftCity.Game
             P.WishList = list;
             // Online, the whole list goes to the server; offline it is saved locally.
             if (OnlineSession.Active)
-                SocialNet.Request("wish.set", new Dictionary<string, object> { ["items"] = list.Cast<object>().ToList() });
+                SocialNet.Request("wish.set", new Dictionary<string, object> { ["items"] = list.Cast<object>().ToList() }, _ => { });
             else P.Save();
             Refresh();
             Changed?.Invoke();

@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using DriftCity.Core;
-using DriftCity.Input;
 using DriftCity.Net;
 using DriftCity.UI;
-using DriftCity.World;
 using UnityEngine;
 
 namespace DriftCity.Game
@@ -289,7 +287,7 @@ namespace DriftCity.Game
             // Any earlier HUV is removed first so only one exists.
             huv?.Remove(false);
             huv = HuvTarget.Spawn(session ? session.Traffic : null, player,
-                HuvTarget.Pick(false, PlayerProfile.Current?.Level ?? 1));
+                HuvTarget.Pick(false, PlayerProfile.Current?.Level ?? 1), false);
             if (huv != null)
                 huv.PlayerHit += _ => Crash();
         }
@@ -631,7 +629,7 @@ namespace DriftCity.Game
             DriftCar player = GameFlow.Instance ? GameFlow.Instance.PlayerCar
                 : (session ? session.Car : null);
             var t = HuvTarget.Spawn(session ? session.Traffic : null, player,
-                HuvTarget.Pick(false, PlayerProfile.Current?.Level ?? 1, 0));
+                HuvTarget.Pick(false, PlayerProfile.Current?.Level ?? 1, 0), false);
             if (t == null) return null;
             // Non-owners keep the car hidden and remote until snapshots arrive.
             if (!netOwner)

@@ -263,7 +263,7 @@ namespace DriftCity.Game
                 // Progress is capped at the target, so 7 wins of 5 shows "5 / 5". AnyOne licences
                 // join their terms with "or".
                 string text = !l.Obtainable ? "Needs a mode this version doesn't have."
-                    : string.Join(l.AnyOne ? "\nor\n" : "\n", l.Needs.Select(n => $"{StatName(n.stat)}  {Mathf.Min(DriftCity.Game.Licences.Stat(P, n.stat), n.value):N0} / {n.value:N0}"));
+                    : string.Join(l.AnyOne ? "\nor\n" : "\n", l.Needs.Select(n => $"{StatName(n.key)}  {Mathf.Min(DriftCity.Game.Licences.Stat(P, n.key), n.n):N0} / {n.n:N0}"));
                 Text t = OriginalMenus.Caption(terms.transform, "terms", text, "Calibri 12 400", Color.white, TextAnchor.UpperLeft, true);
                 t.rectTransform.offsetMin = new Vector2(8, 4);
                 t.rectTransform.offsetMax = new Vector2(-8, -6);
@@ -314,7 +314,7 @@ namespace DriftCity.Game
         private static void ClaimLicence(Licence l)
         {
             // The needs are sent as plain stat/value dictionaries in the operation payload.
-            var needs = l.Needs.Select(n => (object)new Dictionary<string, object> { ["stat"] = n.stat, ["value"] = n.value }).ToList();
+            var needs = l.Needs.Select(n => (object)new Dictionary<string, object> { ["stat"] = n.key, ["value"] = n.n }).ToList();
             Op("licence.earn", D(("id", l.Id), ("needs", needs), ("any", l.AnyOne)), () =>
             {
                 // The conditions are checked again inside the operation rather than relying on the
@@ -1157,7 +1157,7 @@ namespace DriftCity.Game
 
         /// <summary>Materials and the manufacturing kit in hand.</summary>
         private static bool CanMake(Recipe rc) =>
-            rc.Inputs.All(i => P.Count(i.item) >= i.count) && P.Count(rc.Kit) > 0;
+            rc.Inputs.All(i => P.Count(i.id) >= i.count) && P.Count(rc.Kit) > 0;
 
         private static void RefreshManufacturing()
         {
@@ -1278,7 +1278,7 @@ namespace DriftCity.Game
             v1.SetText("ID_MAKEDETAIL_TXT_NEEDCOUNT", "[ Need ]");
             v1.SetText("ID_MAKEDETAIL_TXT_HAVECOUNT", "[ Have ]");
             // three material columns then the kit then the result
-            List<(string item, int count)> needs = rc.Inputs.Take(3).Select(i => (i.item, i.count)).ToList();
+            List<(string item, int count)> needs = rc.Inputs.Take(3).Select(i => (i.id, i.count)).ToList();
             for (int k = 1; k <= 3; k++)
             {
                 bool filled = k <= needs.Count;
@@ -1378,13 +1378,13 @@ namespace DriftCity.Game
 
         private static void Craft(Recipe rc)
         {
-            List<object> inputs = rc.Inputs.Select(i => (object)new List<object> { i.item, i.count }).ToList();
+            List<object> inputs = rc.Inputs.Select(i => (object)new List<object> { i.id, i.count }).ToList();
             var rcInfo = new Dictionary<string, object> { ["id"] = rc.Id, ["inputs"] = inputs,
                 ["kit"] = rc.Kit, ["result"] = rc.Result, ["count"] = rc.ResultCount, ["chance"] = rc.Chance,
                 ["exp"] = rc.SuccessExp, ["failExp"] = rc.FailExp };
             Op("craft", D(("recipe", rcInfo)), () =>
             {
-                if (!rc.Inputs.All(i => P.Count(i.item) >= i.count) || P.Count(rc.Kit) <= 0)
+                if (!rc.Inputs.All(i => P.Count(i.id) >= i.count) || P.Count(rc.Kit) <= 0)
                 {
                     return Fail("Missing materials.");
                 }

@@ -94,7 +94,7 @@ namespace DriftCity.Game
             {   // a new notice every ten seconds
                 nextNotice = t + 10f;
                 var txt = ItemCatalog.Clean(EventUi.T(
-                    new[] { "11437", "11438", "11439" }[UnityEngine.Random.Range(0, 3)]));
+                    new[] { "11437", "11438", "11439" }[UnityEngine.Random.Range(0, 3)], ""));
                 View.SetText("ID_XMASTREEEVENT_STATIC_NOTICE", EventUi.T("10037", "Notice"));
                 View.SetText("ID_XMASTREEEVENT_STATIC_NOTICE_TEXT", txt);
             }

@@ -208,7 +208,7 @@ namespace DriftCity.Net
             dropdown = false;
             // Private is refused with a system line while the channel is unusable. The mode stays
             // as it was, but the dropdown still closes.
-            if (m == ChatMode.Private && !Services.PrivateChannel.CanUse)
+            if (m == ChatMode.Private && !Game.Services.PrivateChannel.CanUse)
                 Add("system", "", MissionText.Get("10745"));
             else mode = m;
             ShowMode();
@@ -251,7 +251,7 @@ namespace DriftCity.Net
             // A message taken by a mission command or the private channel returns before
             // replyPrefill is cleared, so the reply pre-fill survives it.
             if (PvpMissionBattle.ChatCommand(msg)) return;
-            if (Services.PrivateChannel.TryHandle(msg, mode == ChatMode.Private)) return;
+            if (Game.Services.PrivateChannel.TryHandle(msg, mode == ChatMode.Private)) return;
             replyPrefill = "";
             if (msg.Length > 1 && msg[0] == '*')
             {

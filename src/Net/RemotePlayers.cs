@@ -309,7 +309,7 @@ namespace DriftCity.Net
             this.DriverName = name;
             this.tires = tireVisuals;
             this.rb = this.GetComponent<Rigidbody>();
-            NamePlate.Attach(this.transform, name, danger: false);
+            NamePlate.Attach(this.transform, name, own: false);
         }
 
         // snap, a respawn or a jump of more than SnapDistance moves immediately (no

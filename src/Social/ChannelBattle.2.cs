@@ -724,7 +724,7 @@ namespace DriftCity.Social
                 var local = PvpReplay.Local;
                 if (ix >= local.Count) { done?.Invoke(false); return; }
                 SocialUi.Close(ref replay);
-                if (!PvpReplay.Play(local[ix], () => { }, out string err, loop: true))
+                if (!PvpReplay.Play(local[ix], () => { }, out string err))
                 { UiPopup.Message(err); done?.Invoke(false); return; }
                 LastPlayer = PvpReplay.Current;
                 done?.Invoke(true);
@@ -753,7 +753,7 @@ namespace DriftCity.Social
                     }
                     // If playback fails, the error goes to chat and the result board is shown
                     // instead.
-                    if (PvpReplay.Play(rec, () => { }, out string err, loop: false))
+                    if (PvpReplay.Play(rec, () => { }, out string err))
                     {
                         PvpGhost.SetChannelTicket(MiniJson.I(rep, "channel"));
                         LastPlayer = PvpReplay.Current;

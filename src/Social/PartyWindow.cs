@@ -156,7 +156,7 @@ namespace DriftCity.Social
             var info = SocialStore.AiInfo(who);
             Members.Add(new Member
             {
-                Name = who, Level = info.level, Grade = info.grade, Avatar = info.avatar,
+                Name = who, Level = info.level, Grade = info.rank, Avatar = info.racing,
                 City = CitySession.Current ? CitySession.Current.City : info.city, Channel = 1,
             });
             ChatBox.System(SocialNet.T("10826", "%s has joined the party.", who));

@@ -93,7 +93,7 @@ namespace DriftCity.Social
                 var parts = text.Split(new[] { ' ' }, 3);
                 if (parts.Length == 3)
                 {
-                    Mail.Send(parts[1], parts[2]);
+                    Mail.Send(parts[1], parts[2], _ => { });
                     return true;
                 }
             }

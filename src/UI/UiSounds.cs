@@ -1,5 +1,3 @@
-using DriftCity.Audio;
-
 namespace DriftCity.UI
 {
     /// <summary>Every window in the game asks for its feedback sound through here.</summary>

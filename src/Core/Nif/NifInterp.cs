@@ -135,5 +135,33 @@ namespace DriftCity.Core.Nif {
             // gives about 2.0.
             return cp[idx] / 32767f * halfRange + offset;
         }
+
+        /// <summary>
+        /// Writes the dim components of the curve at t (0..1 over the interpolator's span) into
+        /// result. The curve is an open uniform cubic B-spline through controlPoints points, so
+        /// it starts on the first point and ends on the last; fewer than 4 points lower the
+        /// degree to fit, and no points at all give offset.
+        /// </summary>
+        public static void Sample(short[] cp, uint handle, int controlPoints, int dim, float offset, float halfRange, float t, float[] result) {
+            int n = controlPoints, degree = Math.Min(3, n - 1);
+            if (n <= 0 || degree < 0) { for (int k = 0; k < dim; k++) result[k] = offset; return; }
+            float u = t < 0f ? 0f : t > 1f ? 1f : t;
+            // Clamped knots: degree + 1 zeros, evenly spaced inner knots, degree + 1 ones. The
+            // span holding u runs from degree to n - 1, and u = 1 belongs to the last span.
+            float Knot(int j) => j <= degree ? 0f : j >= n ? 1f : (float)(j - degree) / (n - degree);
+            int s = degree == 0 ? 0 : Math.Min(n - 1, degree + (int)(u * (n - degree)));
+            Span<float> d = stackalloc float[4];
+            for (int k = 0; k < dim; k++) {
+                // de Boor: the degree + 1 points around the span, blended down to one.
+                for (int j = 0; j <= degree; j++) d[j] = Value(cp, handle, j + s - degree, dim, k, offset, halfRange);
+                for (int r = 1; r <= degree; r++)
+                    for (int j = degree; j >= r; j--) {
+                        float a = Knot(j + s - degree), b = Knot(j + 1 + s - r);
+                        float alpha = b - a > 1e-6f ? (u - a) / (b - a) : 0f;
+                        d[j] = (1f - alpha) * d[j - 1] + alpha * d[j];
+                    }
+                result[k] = d[degree];
+            }
+        }
     }
 }

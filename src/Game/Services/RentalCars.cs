@@ -236,10 +236,10 @@ namespace DriftCity.Game.Services
             var p0 = r.Periods.FirstOrDefault(x => x.Days == days);
             var why = p0.Days == 0 ? "This item is not sold for that period."
                 : p.Cars.Count >= 40 ? $"garage full"
-                : p.Mito < p0.Mito ? "not enough Mito" : null;
+                : p.Mito < p0.Price ? "not enough Mito" : null;
             if (why != null) { UiPopup.Message(why); done?.Invoke(false); return; }
             // Mito is taken before the car is added, and both are saved together below.
-            p.Mito -= p0.Mito;
+            p.Mito -= p0.Price;
             p.Cars.Add(new OwnedCar
             {
                 VehicleIndex = r.Vehicle, Grade = r.Grade, RentKind = r.Kind,

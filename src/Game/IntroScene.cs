@@ -2,14 +2,14 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using RalneTro.Core;
-using RalneTro.Core.Nif;
-using RalneTro.UI;
+using DriftCity.Core;
+using DriftCity.Core.Nif;
+using DriftCity.UI;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
-namespace RalneTro.Game
+namespace DriftCity.Game
 {
     /// <summary>
     /// The opening movie: game\intro\newintro.nif played straight through, with the subtitle lines
@@ -106,7 +106,7 @@ namespace RalneTro.Game
             /// </summary>
             public static Session Build(bool overlayText)
             {
-                var fs = RalneTroData.Files;
+                var fs = DriftCityData.Files;
                 if (fs == null || !fs.Exists(NifPath)) return null;
                 var data = fs.Read(NifPath);
                 var s = new Session();
@@ -128,7 +128,7 @@ namespace RalneTro.Game
                 var morphData = ReadMorphData(data);
                 Start = 0f; End = 0f;
                 int i = 0;
-                var roots = nif.RootObjects();
+                var roots = new List<NiAVObject>(nif.RootObjects()).ToArray();
                 for (int k = 0; k < roots.Length; k++)
                 {
                     if (i >= scene.transform.childCount) break;
@@ -276,7 +276,7 @@ namespace RalneTro.Game
                         M10 = cy * sz, M11 = sx * sy * sz + cx * cz, M12 = cx * sy * sz - sx * cz,
                         M20 = -sy, M21 = sx * cy, M22 = cx * cy,
                     };
-                    tc.Target.localRotation = RalneTroData.ToUnity(m);
+                    tc.Target.localRotation = DriftCityData.ToUnity(m);
                 }
             }
 
@@ -358,7 +358,7 @@ namespace RalneTro.Game
                 if (src == null || !src.External || string.IsNullOrEmpty(src.FileName)) return;
                 if (!t.TryGetComponent<MeshRenderer>(out var mr) || !mr.sharedMaterial) return;
                 var path = NifPath.Substring(0, NifPath.LastIndexOf('\\') + 1) + Path.GetFileName(src.FileName.Replace('/', '\\'));
-                if (!RalneTroData.Files.Exists(path)) return;
+                if (!DriftCityData.Files.Exists(path)) return;
                 var cur = mr.sharedMaterial.mainTexture;
                 if (cur != null && string.Equals(cur.name, Path.GetFileName(path), StringComparison.OrdinalIgnoreCase)) return;
                 var tx = TextureLibrary.Get(path, @"game\intro");
@@ -394,7 +394,7 @@ namespace RalneTro.Game
                         {
                             var src = data.Targets[i];
                             var dst = mo.Targets[i] = new Vector3[src.Length];
-                            for (int v = 0; v < src.Length; v++) dst[v] = RalneTroData.ToUnity(src[v]);
+                            for (int v = 0; v < src.Length; v++) dst[v] = DriftCityData.ToUnity(src[v]);
                             if (i >= m.Interpolators.Length) continue;
                             var ip = nif.Get<NiFloatInterpolator>(m.Interpolators[i]);
                             var fd = ip != null ? nif.Get<NiFloatData>(ip.Data) : null;
