@@ -281,15 +281,15 @@ public static class Pvp {
     }
     public static bool LadderCounts(PvpRoom room, int field) => room != null && !room.Practice &&
         room.Arena >= 0 && room.Arena <= 4 && field >= 2 && (room.Arena != 4 || field >= Config("LadderCalcNumX8", 12));
-    // (mito, exp) rewards by place and level; mito scales with the arena's
+    // (exp, mito) rewards by place and level; mito scales with the arena's
     // exp multiplier over two
-    public static (long mito, long exp) Reward(int level, int place, int arena) {
+    public static (long exp, long mito) Reward(int level, int place, int arena) {
         // Level 10 in first place on arena 1 (3X) gives mito 900, scaled to 1350, and exp 6000.
         // Exp is never scaled. The free arena's multiplier of 1 halves mito. Places other than 1
         // and 2, including 0, get the base 60/300.
         var r = (mito: place == 1 ? 400L + 50L * level : place == 2 ? 200L + 25L * level : 60L,
                  exp: place == 1 ? 3000L + 300L * level : place == 2 ? 1200L : 300L);
-        return (arena >= 0 && arena < ArenaExp.Length ? (long)Math.Round(r.mito * ArenaExp[arena] / 2.0) : r.mito, r.exp);
+        return (r.exp, arena >= 0 && arena < ArenaExp.Length ? (long)Math.Round(r.mito * ArenaExp[arena] / 2.0) : r.mito);
     }
     // race result bonus flags: race-bound exp/mito boosters, the golden card
     // exp bonus and the multiplier items' own result flags.

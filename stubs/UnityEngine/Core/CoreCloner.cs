@@ -91,6 +91,8 @@ namespace UnityEngine.StandIn
         static GameObject CloneNode(GameObject src, Transform parent, Dictionary<object, object> map,
             List<KeyValuePair<Component, Component>> pairs)
         {
+            // Taken first: the clone may be going under its own original.
+            var kids = src.m_Transform.m_Children.ToArray();
             var dst = new GameObject(src.m_Name);
             dst.m_ActiveSelf = src.m_ActiveSelf;
             dst.layer = src.layer;
@@ -133,7 +135,7 @@ namespace UnityEngine.StandIn
                 pairs.Add(new KeyValuePair<Component, Component>(c, nc));
             }
 
-            foreach (var child in st.m_Children.ToArray())
+            foreach (var child in kids)
                 if (!child.m_Destroyed && !child.m_GameObject.m_Destroyed)
                     CloneNode(child.m_GameObject, dt, map, pairs);
             return dst;

@@ -109,6 +109,8 @@ namespace UnityEngine.StandIn
             CoreWorld.Clear();
             CoreScheduler.Clear();
             Time.Reset();
+            InputSystem.InputSystem.StandInReset();
+            EventSystems.EventSystem.StandInResetPointer();
             QuitRequested = false;
             s_QuitDone = false;
         }

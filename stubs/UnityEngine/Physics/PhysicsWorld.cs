@@ -203,6 +203,7 @@ namespace UnityEngine
                 if (bodySet.Add(b))
                 {
                     bodies.Add(b);
+                    bodyVersion++;
                     structureDirty = true;
                 }
             }
@@ -414,7 +415,7 @@ namespace UnityEngine
                 }
                 Vector3 lo = s.inverse.Point(o), ld = s.inverse.Vector(d);
                 int tri;
-                if (!s.mesh.Raycast(lo, ld, maxDistance, s.inverse.det < 0f, out t, out tri))
+                if (!s.mesh.Raycast(lo, ld, maxDistance, out t, out tri))
                 {
                     return false;
                 }
@@ -831,14 +832,22 @@ namespace UnityEngine
                 float rest = Mathf.Clamp01(spring.targetPosition) * w.suspensionDistance;
                 Vector3 groundVelocity = hit.collider.m_Body != null && hit.collider.m_Body.s_State != null ? hit.collider.m_Body.s_State.PointVelocity(hit.point) : Vector3.zero;
                 float closing = Vector3.Dot(s.PointVelocity(top) - groundVelocity, down);
-                float load = weight + spring.spring * (compression - rest) + spring.damper * closing;
-                if (compression > w.suspensionDistance)
-                {
-                    // Past the travel the wheel is on its bump stop: a much stiffer spring.
-                    load += spring.spring * 4f * (compression - w.suspensionDistance);
-                }
+                float load = weight + spring.spring * (Math.Min(compression, w.suspensionDistance) - rest) + spring.damper * closing;
                 load = Math.Max(0f, load);
                 Vector3 force = up * load;
+                if (compression > w.suspensionDistance)
+                {
+                    // Past its travel the wheel sits on the bump stop. The stop takes this wheel's
+                    // share of the closing speed and lifts the body by its share of the overshoot,
+                    // without springing it back up.
+                    if (closing > 0f)
+                    {
+                        Vector3 stop = up * (sprung * closing);
+                        b.m_LinearImpulse += stop / b.mass;
+                        b.m_AngularImpulse += Vector3.Cross(top - s.com, stop);
+                    }
+                    s.shift += up * ((compression - w.suspensionDistance) / Math.Max(1, s.wheels.Count));
+                }
 
                 Vector3 normal = hit.normal;
                 Vector3 forward = Vector3.ProjectOnPlane(w.transform.rotation * Quaternion.Euler(0f, w.m_SteerAngle, 0f) * Vector3.forward, normal);
