@@ -1,0 +1,200 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using DriftCity.Game;
+using DriftCity.Game.Services;
+using DriftCity.UI;
+using UnityEngine;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>Jobs whose calls did not fit their declarations: dealer, rental, patrol and lap battle.</summary>
+    public class CallSiteTests : GameTest
+    {
+        private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+
+        private readonly VehicleInfo car = new VehicleInfo
+        {
+            Index = 1, UniqueId = 101, CarName = "Test", UiName = "Test GT", FileName = "car01.nif",
+            Accel = 10, Speed = 10, Crash = 10, Boost = 10,
+        };
+
+        public CallSiteTests()
+        {
+            ClearTables();
+            Write("init\\tirelist.xlt", Xlt("Tire ID\tFile Name\tCarPrototype"));
+            Write("init\\vehicleupgrade.xlt", Xlt("ID\tCar Name\tPrice"));
+            Write("localize\\globaltext.xlt", Xlt("Key\tValue_US"));
+            Write("vehicle\\player\\car01_01.nif", Nif());
+            Write("vehicle\\player\\wheel\\tire_ply0001.nif", Nif());
+            typeof(GameTables).GetProperty("PlayerCars").SetValue(null, new List<VehicleInfo> { car });
+            PlayerProfile.Current = new PlayerProfile { Name = "Tester", Level = 30 };
+        }
+
+        public override void Dispose()
+        {
+            ClearTables();
+            PlayerProfile.Current = null;
+            base.Dispose();
+        }
+
+        /// <summary>Drops the tables that the game caches in statics, read from another install.</summary>
+        private static void ClearTables()
+        {
+            typeof(GameTables).GetProperty("PlayerCars").SetValue(null, null);
+            foreach (var f in new[] { "tireFiles", "globalText", "aiDrivers" }) typeof(GameTables).GetField(f, Any).SetValue(null, null);
+            typeof(ShopData).GetField("grades", Any).SetValue(null, null);
+            typeof(RaceMission).GetField("tracks", Any).SetValue(null, null);
+            typeof(AdvancedDealer).GetField("rows", Any).SetValue(null, null);
+            typeof(CouponBook).GetField("rows", Any).SetValue(null, null);
+            Posts().Remove("cras");
+        }
+
+        private static byte[] Xlt(params string[] rows) =>
+            new byte[] { 0xFF, 0xFE }.Concat(System.Text.Encoding.Unicode.GetBytes("stand-in\r\n\r\n" + string.Join("\r\n", rows) + "\r\n")).ToArray();
+
+        /// <summary>A node holding one triangle: the smallest model the car builder takes.</summary>
+        private static byte[] Nif()
+        {
+            var ms = new System.IO.MemoryStream();
+            var w = new System.IO.BinaryWriter(ms);
+            void Str(string s) { w.Write((uint)s.Length); w.Write(System.Text.Encoding.ASCII.GetBytes(s)); }
+            void AvObject(string name)
+            {
+                Str(name); w.Write(0u); w.Write(-1); w.Write((ushort)0);
+                foreach (var f in new[] { 0f, 0f, 0f, 1f, 0f, 0f, 0f, 1f, 0f, 0f, 0f, 1f, 1f }) w.Write(f);
+                w.Write(0u); w.Write(-1);
+            }
+            w.Write(System.Text.Encoding.ASCII.GetBytes("Gamebryo File Format, Version 20.0.0.4\n"));
+            w.Write(0x14000004u); w.Write((byte)1); w.Write(0u); w.Write(3u);
+            w.Write((ushort)3); Str("NiNode"); Str("NiTriShape"); Str("NiTriShapeData");
+            w.Write((ushort)0); w.Write((ushort)1); w.Write((ushort)2); w.Write(0u);
+            AvObject("Scene Root"); w.Write(1u); w.Write(1); w.Write(0u);
+            AvObject("Shape"); w.Write(2); w.Write(-1); w.Write((byte)0);
+            w.Write(0); w.Write((ushort)3); w.Write((byte)0); w.Write((byte)0); w.Write((byte)1);
+            foreach (var f in new[] { -1f, 0f, -2f, 1f, 0f, -2f, 0f, 1f, 2f }) w.Write(f);
+            w.Write((ushort)0); w.Write((byte)0);
+            w.Write(0f); w.Write(0f); w.Write(0f); w.Write(1f); w.Write((byte)0);
+            w.Write((ushort)0); w.Write(-1);
+            w.Write((ushort)1); w.Write(3u); w.Write((byte)1);
+            w.Write((ushort)0); w.Write((ushort)1); w.Write((ushort)2); w.Write((ushort)0);
+            w.Write(1u); w.Write(0);
+            return ms.ToArray();
+        }
+
+        /// <summary>A game.nui holding the given dialogs, each with the named text controls.</summary>
+        private void Layout(params (int id, string[] controls)[] dialogs)
+        {
+            Write("GameUI\\game.nui", "<?xml version=\"1.0\"?>" + string.Concat(dialogs.Select(d =>
+                $"<DIALOG C=\"{d.id}\" E=\"d{d.id}\">" +
+                string.Concat(d.controls.Select((c, i) => $"<CONTROL B=\"{i + 1}\" E=\"{c}\"><INFO SZ1=\"100,20\" T1=\" \"/></CONTROL>")) +
+                "</DIALOG>")));
+            Mount();
+            UiManager.Ensure();
+        }
+
+        private static string TextOf(NuiView v, string control) => v.Control(control).GetComponentInChildren<Text>(true).text;
+
+        private static Dictionary<string, Dictionary<string, CityMapInfo.Icon>> Posts() =>
+            (Dictionary<string, Dictionary<string, CityMapInfo.Icon>>)typeof(MissionPosts).GetField("byCity", Any).GetValue(null);
+
+        private CitySession Session(string city)
+        {
+            var session = new GameObject("City").AddComponent<CitySession>();
+            session.City = city;
+            session.Car = CarFactory.BuildDrivable(car, 0, Vector3.zero, Quaternion.identity);
+            return session;
+        }
+
+        [Fact]
+        public void CarBoughtAtTheDealerIsLoggedWithItsPriceInMito()
+        {
+            Layout((2640000, new string[0]), (2650000, new string[0]), (2660000, new string[0]), (2670000, new string[0]), (2550000, new string[0]));
+            var p = PlayerProfile.Current;
+            p.Cars.Add(new OwnedCar { VehicleIndex = 9 });
+            p.Mito = 20000;
+            AdvancedDealer.Open();
+            Assert.Same(car, AdvancedDealer.Selection.Info);
+            bool? bought = null;
+
+            AdvancedDealer.Buy(ok => bought = ok);
+
+            Assert.True(bought);
+            // No price row: 1000 + 250 per stat point.
+            Assert.Equal(20000 - 11000, p.Mito);
+            var entry = ShopLog.Current.Entries[0];
+            Assert.Equal(("buy", "Test GT", 11000L, "mito"), (entry.Kind, entry.Item, entry.Price, entry.Currency));
+        }
+
+        [Fact]
+        public void RentingACarPaysThePriceOfTheChosenPeriod()
+        {
+            var p = PlayerProfile.Current;
+            p.Cars.Add(new OwnedCar { VehicleIndex = 9 });
+            p.Mito = 5000;
+            var row = new RentalRow { Id = 3, Vehicle = 1, Kind = 1, Name = "Test GT for a week" };
+            row.Periods.Add((1, 500));
+            row.Periods.Add((7, 3000));
+            bool? rented = null;
+
+            RentalCars.Rent(row, 7, ok => rented = ok);
+
+            Assert.True(rented);
+            Assert.Equal(2000, p.Mito);
+            var c = p.Cars[p.CurrentCar];
+            Assert.Equal((1, 3, true), (c.VehicleIndex, c.RentItem, RentalCars.IsRental(c)));
+            Assert.InRange(c.RentUntil - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), 7 * 86400000L - 60000, 7 * 86400000L);
+        }
+
+        [Fact]
+        public void AcceptedPatrolOfferOpensItsScriptDialog()
+        {
+            Layout((860000, new string[0]), (600000, new[] { "ID_QUESTDIALOG_NAME", "ID_QUESTDIALOG_CONTENT_1ST" }));
+            // The city's patrol posts, as the map icon table would give them.
+            Posts()["cras"] = new Dictionary<string, CityMapInfo.Icon>(StringComparer.OrdinalIgnoreCase)
+            {
+                ["post_3rd_a"] = new CityMapInfo.Icon { Id = "post_3rd_a", Name = "Docks", Position = new Vector3(0, 0, 20) },
+                ["post_3rd_b"] = new CityMapInfo.Icon { Id = "post_3rd_b", Name = "Bridge", Position = new Vector3(200, 0, 0) },
+            };
+            var row = new InstantRow
+            {
+                Index = 4, Type = "patrol", Kind = "solo", Title = "Dock Patrol", Ment = "<text Watch the docks tonight.>",
+                MaxPosts = 1, Posts = { "post_3rd_a", "post_3rd_b" },
+            };
+            var patrol = PatrolMission.Attach(Session("cras"), "cras");
+            var ui = UiManager.Instance;
+
+            Assert.True(patrol.Offer(row));
+            ui.Find(860000).Click("ID_INSTANTMISSION_TABBUTTON");
+
+            Assert.True(patrol.Running);
+            var script = ui.Find(600000);
+            Assert.NotNull(script);
+            Assert.Equal("Dock Patrol", TextOf(script, "ID_QUESTDIALOG_NAME"));
+            Assert.Equal("Watch the docks tonight.", TextOf(script, "ID_QUESTDIALOG_CONTENT_1ST"));
+        }
+
+        [Fact]
+        public void OfflineLapBattleBuildsItsRivalList()
+        {
+            // The city's lap battle course: a CityType 4 row and a path of 30 points 10 m apart.
+            Write("init\\pvptrackinfo.xlt", Xlt("Support\ttype\tcity\ttrack\tname\tLapCount\tId\tCityType\tpos_start\tz0\tpos_end\tz1",
+                "1\t0\tcras\tLoop\tLoop\t3\t1\t4\t-10\t0\t10\t0"));
+            Write("cras\\loop\\aipath.nac", string.Concat(Enumerable.Range(0, 30).Select(i => $"0 {i * 10} 0\n")));
+            Layout((LapTimeBattle.PlayDialog, new[] { "ID_LAPTIMEPLAY_LISTNAME0" }));
+
+            LapTimeBattle.Enter(Session("cras"));
+
+            var battle = LapTimeBattle.Active;
+            Assert.InRange(battle.Drivers, 6, 9);
+            // Simulated rivals post their first lap after the 10 s start delay plus one lap.
+            Engine.Step(60 * 25);
+            Assert.Equal(battle.Drivers - 1, battle.Ranking.Count);
+            Assert.Equal("1st " + battle.Ranking[0].Name, TextOf(battle.PlayView, "ID_LAPTIMEPLAY_LISTNAME0"));
+        }
+    }
+}
