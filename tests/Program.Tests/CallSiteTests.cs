@@ -25,65 +25,19 @@ namespace Program.Tests
 
         public CallSiteTests()
         {
-            ClearTables();
-            Write("init\\tirelist.xlt", Xlt("Tire ID\tFile Name\tCarPrototype"));
-            Write("init\\vehicleupgrade.xlt", Xlt("ID\tCar Name\tPrice"));
-            Write("localize\\globaltext.xlt", Xlt("Key\tValue_US"));
-            Write("vehicle\\player\\car01_01.nif", Nif());
-            Write("vehicle\\player\\wheel\\tire_ply0001.nif", Nif());
+            Write("init\\tirelist.xlt", TestFiles.Xlt("Tire ID\tFile Name\tCarPrototype"));
+            Write("init\\vehicleupgrade.xlt", TestFiles.Xlt("ID\tCar Name\tPrice"));
+            Write("localize\\globaltext.xlt", TestFiles.Xlt("Key\tValue_US"));
+            Write("vehicle\\player\\car01_01.nif", TestFiles.Nif());
+            Write("vehicle\\player\\wheel\\tire_ply0001.nif", TestFiles.Nif());
             typeof(GameTables).GetProperty("PlayerCars").SetValue(null, new List<VehicleInfo> { car });
             PlayerProfile.Current = new PlayerProfile { Name = "Tester", Level = 30 };
         }
 
         public override void Dispose()
         {
-            ClearTables();
             PlayerProfile.Current = null;
             base.Dispose();
-        }
-
-        /// <summary>Drops the tables that the game caches in statics, read from another install.</summary>
-        private static void ClearTables()
-        {
-            typeof(GameTables).GetProperty("PlayerCars").SetValue(null, null);
-            foreach (var f in new[] { "tireFiles", "globalText", "aiDrivers" }) typeof(GameTables).GetField(f, Any).SetValue(null, null);
-            typeof(ShopData).GetField("grades", Any).SetValue(null, null);
-            typeof(RaceMission).GetField("tracks", Any).SetValue(null, null);
-            typeof(AdvancedDealer).GetField("rows", Any).SetValue(null, null);
-            typeof(CouponBook).GetField("rows", Any).SetValue(null, null);
-            Posts().Remove("cras");
-        }
-
-        private static byte[] Xlt(params string[] rows) =>
-            new byte[] { 0xFF, 0xFE }.Concat(System.Text.Encoding.Unicode.GetBytes("stand-in\r\n\r\n" + string.Join("\r\n", rows) + "\r\n")).ToArray();
-
-        /// <summary>A node holding one triangle: the smallest model the car builder takes.</summary>
-        private static byte[] Nif()
-        {
-            var ms = new System.IO.MemoryStream();
-            var w = new System.IO.BinaryWriter(ms);
-            void Str(string s) { w.Write((uint)s.Length); w.Write(System.Text.Encoding.ASCII.GetBytes(s)); }
-            void AvObject(string name)
-            {
-                Str(name); w.Write(0u); w.Write(-1); w.Write((ushort)0);
-                foreach (var f in new[] { 0f, 0f, 0f, 1f, 0f, 0f, 0f, 1f, 0f, 0f, 0f, 1f, 1f }) w.Write(f);
-                w.Write(0u); w.Write(-1);
-            }
-            w.Write(System.Text.Encoding.ASCII.GetBytes("Gamebryo File Format, Version 20.0.0.4\n"));
-            w.Write(0x14000004u); w.Write((byte)1); w.Write(0u); w.Write(3u);
-            w.Write((ushort)3); Str("NiNode"); Str("NiTriShape"); Str("NiTriShapeData");
-            w.Write((ushort)0); w.Write((ushort)1); w.Write((ushort)2); w.Write(0u);
-            AvObject("Scene Root"); w.Write(1u); w.Write(1); w.Write(0u);
-            AvObject("Shape"); w.Write(2); w.Write(-1); w.Write((byte)0);
-            w.Write(0); w.Write((ushort)3); w.Write((byte)0); w.Write((byte)0); w.Write((byte)1);
-            foreach (var f in new[] { -1f, 0f, -2f, 1f, 0f, -2f, 0f, 1f, 2f }) w.Write(f);
-            w.Write((ushort)0); w.Write((byte)0);
-            w.Write(0f); w.Write(0f); w.Write(0f); w.Write(1f); w.Write((byte)0);
-            w.Write((ushort)0); w.Write(-1);
-            w.Write((ushort)1); w.Write(3u); w.Write((byte)1);
-            w.Write((ushort)0); w.Write((ushort)1); w.Write((ushort)2); w.Write((ushort)0);
-            w.Write(1u); w.Write(0);
-            return ms.ToArray();
         }
 
         /// <summary>A game.nui holding the given dialogs, each with the named text controls.</summary>
@@ -182,7 +136,7 @@ namespace Program.Tests
         public void OfflineLapBattleBuildsItsRivalList()
         {
             // The city's lap battle course: a CityType 4 row and a path of 30 points 10 m apart.
-            Write("init\\pvptrackinfo.xlt", Xlt("Support\ttype\tcity\ttrack\tname\tLapCount\tId\tCityType\tpos_start\tz0\tpos_end\tz1",
+            Write("init\\pvptrackinfo.xlt", TestFiles.Xlt("Support\ttype\tcity\ttrack\tname\tLapCount\tId\tCityType\tpos_start\tz0\tpos_end\tz1",
                 "1\t0\tcras\tLoop\tLoop\t3\t1\t4\t-10\t0\t10\t0"));
             Write("cras\\loop\\aipath.nac", string.Concat(Enumerable.Range(0, 30).Select(i => $"0 {i * 10} 0\n")));
             Layout((LapTimeBattle.PlayDialog, new[] { "ID_LAPTIMEPLAY_LISTNAME0" }));

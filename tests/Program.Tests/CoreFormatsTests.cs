@@ -59,7 +59,7 @@ namespace Program.Tests
         [Fact]
         public void NifNodeWithMeshParsesBlocksNamesAndTransforms()
         {
-            var nif = NifFile.Parse(SmallNif());
+            var nif = NifFile.Parse(TestFiles.Nif(new[] { 0f, 0f, 0f, 1f, 0f, 0f, 0f, 4f, 0f }, new ushort[] { 0, 1, 2 }, (0f, 2f, 0f), 1.5f));
 
             Assert.Null(nif.Error);
             Assert.Equal(new[] { "NiNode", "NiTriShape", "NiTriShapeData" }, nif.BlockTypes);
@@ -109,50 +109,5 @@ namespace Program.Tests
             foreach (var t in tris) { w.Write(t.Item1); w.Write(t.Item2); w.Write(t.Item3); w.Write(t.Item4); if (t.Item1 == 1) { w.Write(0f); w.Write(1f); } }
             return ms.ToArray();
         }
-
-        static byte[] SmallNif()
-        {
-            var ms = new MemoryStream();
-            var w = new BinaryWriter(ms);
-            w.Write(Encoding.ASCII.GetBytes("Gamebryo File Format, Version 20.0.0.4\n"));
-            w.Write(0x14000004u); w.Write((byte)1); w.Write(0u);
-            w.Write(3u);
-            string[] types = { "NiNode", "NiTriShape", "NiTriShapeData" };
-            w.Write((ushort)types.Length);
-            foreach (var t in types) Str(w, t);
-            w.Write((ushort)0); w.Write((ushort)1); w.Write((ushort)2);
-            w.Write(0u);
-            // NiNode: the AV object part, one child, no effects.
-            AvObject(w, "Scene Root", 0f, 1f);
-            w.Write(1u); w.Write(1); w.Write(0u);
-            // NiTriShape: data block 2, no skin, no shader.
-            AvObject(w, "Ground", 2f, 1.5f);
-            w.Write(2); w.Write(-1); w.Write((byte)0);
-            // NiTriShapeData: 3 vertices, no normals or colours or UVs, one triangle.
-            w.Write(0); w.Write((ushort)3); w.Write((byte)0); w.Write((byte)0);
-            w.Write((byte)1);
-            foreach (var v in new[] { 0f, 0f, 0f, 1f, 0f, 0f, 0f, 4f, 0f }) w.Write(v);
-            w.Write((ushort)0); w.Write((byte)0);
-            w.Write(0f); w.Write(0f); w.Write(0f); w.Write(1f);
-            w.Write((byte)0);
-            w.Write((ushort)0); w.Write(-1);
-            w.Write((ushort)1); w.Write(3u); w.Write((byte)1);
-            w.Write((ushort)0); w.Write((ushort)1); w.Write((ushort)2);
-            w.Write((ushort)0);
-            // Footer: one root, block 0.
-            w.Write(1u); w.Write(0);
-            return ms.ToArray();
-        }
-
-        static void AvObject(BinaryWriter w, string name, float y, float scale)
-        {
-            Str(w, name); w.Write(0u); w.Write(-1);
-            w.Write((ushort)0);
-            w.Write(0f); w.Write(y); w.Write(0f);
-            foreach (var m in new[] { 1f, 0f, 0f, 0f, 1f, 0f, 0f, 0f, 1f }) w.Write(m);
-            w.Write(scale); w.Write(0u); w.Write(-1);
-        }
-
-        static void Str(BinaryWriter w, string s) { w.Write((uint)s.Length); w.Write(Encoding.ASCII.GetBytes(s)); }
     }
 }

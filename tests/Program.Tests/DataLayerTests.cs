@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Reflection;
 using System.Text;
 using DriftCity;
 using DriftCity.Game;
@@ -40,22 +38,14 @@ namespace Program.Tests
         [Fact]
         public void TableIsReadByAnyCaseAndSlash()
         {
-            string xlt = "licences\r\nmeta\r\nLicenseID\tLicenseIDName\tLicenseName\tSupport\r\n3\tLIC_STREET\tStreet\t1\r\n";
-            Write("INIT\\License.XLT", new byte[] { 0xFF, 0xFE }.Concat(Encoding.Unicode.GetBytes(xlt)).ToArray());
+            Write("INIT\\License.XLT", TestFiles.Xlt("LicenseID\tLicenseIDName\tLicenseName\tSupport", "3\tLIC_STREET\tStreet\t1"));
             Mount();
-            ResetLicences();
-            try
-            {
-                var licence = Assert.Single(Licences.All);
-                Assert.Equal((3, "Street"), (licence.Id, licence.Name));
-                Assert.Equal(File.ReadAllBytes(Path.Combine(Root, "Data", "INIT", "License.XLT")),
-                    DriftCityData.Files.Read("/Init/LICENSE.xlt"));
-                Assert.Throws<FileNotFoundException>(() => DriftCityData.Files.Read("init\\vehiclelist.xlt"));
-            }
-            finally
-            {
-                ResetLicences();
-            }
+
+            var licence = Assert.Single(Licences.All);
+            Assert.Equal((3, "Street"), (licence.Id, licence.Name));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(Root, "Data", "INIT", "License.XLT")),
+                DriftCityData.Files.Read("/Init/LICENSE.xlt"));
+            Assert.Throws<FileNotFoundException>(() => DriftCityData.Files.Read("init\\vehiclelist.xlt"));
         }
 
         [Fact]
@@ -97,7 +87,7 @@ namespace Program.Tests
         [Fact]
         public void CityOfTwoTerrainCellsAndOnePropLoads()
         {
-            byte[] nif = SmallNif();
+            byte[] nif = TestFiles.Nif();
             var terrain = new BinaryWriter(new MemoryStream());
             terrain.Write(2); terrain.Write(1); terrain.Write(100f);
             foreach (int cell in new[] { 0, 1 }) { terrain.Write(cell); terrain.Write(nif.Length); terrain.Write(nif); }
@@ -126,9 +116,6 @@ namespace Program.Tests
             Assert.Equal(Vector3.one * 2f, prop.localScale);
         }
 
-        private static void ResetLicences() =>
-            typeof(Licences).GetField("all", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-
         private static byte[] Bytes(BinaryWriter w) => ((MemoryStream)w.BaseStream).ToArray();
 
         private static byte[] Dds(int width, int height, int mips, int pixelBytes)
@@ -145,46 +132,5 @@ namespace Program.Tests
             w.Write(new byte[pixelBytes]);
             return Bytes(w);
         }
-
-        // A node holding one triangle, as CoreFormatsTests builds it.
-        private static byte[] SmallNif()
-        {
-            var w = new BinaryWriter(new MemoryStream());
-            w.Write(Encoding.ASCII.GetBytes("Gamebryo File Format, Version 20.0.0.4\n"));
-            w.Write(0x14000004u); w.Write((byte)1); w.Write(0u);
-            w.Write(3u);
-            string[] types = { "NiNode", "NiTriShape", "NiTriShapeData" };
-            w.Write((ushort)types.Length);
-            foreach (var t in types) Str(w, t);
-            w.Write((ushort)0); w.Write((ushort)1); w.Write((ushort)2);
-            w.Write(0u);
-            AvObject(w, "Scene Root");
-            w.Write(1u); w.Write(1); w.Write(0u);
-            AvObject(w, "Ground");
-            w.Write(2); w.Write(-1); w.Write((byte)0);
-            w.Write(0); w.Write((ushort)3); w.Write((byte)0); w.Write((byte)0);
-            w.Write((byte)1);
-            foreach (var v in new[] { 0f, 0f, 0f, 1f, 0f, 0f, 0f, 4f, 0f }) w.Write(v);
-            w.Write((ushort)0); w.Write((byte)0);
-            w.Write(0f); w.Write(0f); w.Write(0f); w.Write(1f);
-            w.Write((byte)0);
-            w.Write((ushort)0); w.Write(-1);
-            w.Write((ushort)1); w.Write(3u); w.Write((byte)1);
-            w.Write((ushort)0); w.Write((ushort)1); w.Write((ushort)2);
-            w.Write((ushort)0);
-            w.Write(1u); w.Write(0);
-            return Bytes(w);
-        }
-
-        private static void AvObject(BinaryWriter w, string name)
-        {
-            Str(w, name); w.Write(0u); w.Write(-1);
-            w.Write((ushort)0);
-            w.Write(0f); w.Write(0f); w.Write(0f);
-            foreach (var m in new[] { 1f, 0f, 0f, 0f, 1f, 0f, 0f, 0f, 1f }) w.Write(m);
-            w.Write(1f); w.Write(0u); w.Write(-1);
-        }
-
-        private static void Str(BinaryWriter w, string s) { w.Write((uint)s.Length); w.Write(Encoding.ASCII.GetBytes(s)); }
     }
 }

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Text;
 using DriftCity;
 using DriftCity.Game;
 using DriftCity.UI;
@@ -105,7 +104,8 @@ namespace Program.Tests
         public void NifGroundMeshAnswersTheGroundProbeAtItsHeight()
         {
             // A 20 m square, 1 m up in a shape placed 2 m up (the data is Z-up), so the road is at y = 3.
-            Write("city\\ground.nif", GroundNif(2f, 1f, 10f));
+            Write("city\\ground.nif", TestFiles.Nif(
+                new[] { -10f, -10f, 1f, 10f, -10f, 1f, 10f, 10f, 1f, -10f, 10f, 1f }, new ushort[] { 0, 1, 2, 0, 2, 3 }, (0f, 0f, 2f)));
             Mount();
             new NifSceneBuilder { AddColliders = true, LogErrors = false }.Load("city\\ground.nif");
             Engine.Step();
@@ -164,54 +164,6 @@ namespace Program.Tests
             Assert.Null(ui.Find(1550000));
             Assert.True(done);
             Assert.False(PvpResults.IsOpen);
-        }
-
-        // A NiNode holding one NiTriShape: a square of half-size `half` at height `z`, in a shape
-        // translated `shapeZ` up.
-        private static byte[] GroundNif(float shapeZ, float z, float half)
-        {
-            var ms = new MemoryStream();
-            var w = new BinaryWriter(ms);
-            w.Write(Encoding.ASCII.GetBytes("Gamebryo File Format, Version 20.0.0.4\n"));
-            w.Write(0x14000004u); w.Write((byte)1); w.Write(0u);
-            w.Write(3u);
-            string[] types = { "NiNode", "NiTriShape", "NiTriShapeData" };
-            w.Write((ushort)types.Length);
-            foreach (var t in types) Str(w, t);
-            w.Write((ushort)0); w.Write((ushort)1); w.Write((ushort)2);
-            w.Write(0u);
-            AvObject(w, "Scene Root", 0f);
-            w.Write(1u); w.Write(1); w.Write(0u);
-            AvObject(w, "Ground", shapeZ);
-            w.Write(2); w.Write(-1); w.Write((byte)0);
-            // NiTriShapeData: 4 vertices, no normals, colours or UVs, two triangles counter-clockwise seen from above.
-            w.Write(0); w.Write((ushort)4); w.Write((byte)0); w.Write((byte)0);
-            w.Write((byte)1);
-            foreach (var v in new[] { -half, -half, z, half, -half, z, half, half, z, -half, half, z }) w.Write(v);
-            w.Write((ushort)0); w.Write((byte)0);
-            w.Write(0f); w.Write(0f); w.Write(z); w.Write(half * 1.5f);
-            w.Write((byte)0);
-            w.Write((ushort)0); w.Write(-1);
-            w.Write((ushort)2); w.Write(6u); w.Write((byte)1);
-            foreach (var i in new ushort[] { 0, 1, 2, 0, 2, 3 }) w.Write(i);
-            w.Write((ushort)0);
-            w.Write(1u); w.Write(0);
-            return ms.ToArray();
-        }
-
-        private static void AvObject(BinaryWriter w, string name, float z)
-        {
-            Str(w, name); w.Write(0u); w.Write(-1);
-            w.Write((ushort)0);
-            w.Write(0f); w.Write(0f); w.Write(z);
-            foreach (var m in new[] { 1f, 0f, 0f, 0f, 1f, 0f, 0f, 0f, 1f }) w.Write(m);
-            w.Write(1f); w.Write(0u); w.Write(-1);
-        }
-
-        private static void Str(BinaryWriter w, string s)
-        {
-            w.Write((uint)s.Length);
-            w.Write(Encoding.ASCII.GetBytes(s));
         }
     }
 }

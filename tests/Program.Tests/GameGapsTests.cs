@@ -1,8 +1,5 @@
-using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Text;
 using DriftCity;
 using DriftCity.Game;
 using UnityEngine;
@@ -13,11 +10,8 @@ namespace Program.Tests
 {
     public class GameGapsTests : GameTest
     {
-        public GameGapsTests() => ForgetTables();
-
         public override void Dispose()
         {
-            ForgetTables();
             PlayerProfile.Current = null;
             base.Dispose();
         }
@@ -83,11 +77,11 @@ namespace Program.Tests
         public void FittedSpoilerFromTheCatalogueAddsItsSpeedToTheCarStats()
         {
             WriteCars();
-            Write(@"init\vshopitem.xlt",
-                "shop\nmeta\nUniqueId\tItemName\tMarketName\tCategory\tSupport\tMito Price\tCar\tSpeed\tStock\n" +
-                "500\ti_wing_stock\tStock Wing\tSPOILER\t0\t0\t\t0\t1\n" +
-                "501\ti_wing_gt\tGT Wing\tSPOILER\t1\t3000\t101\t6\t\n" +
-                "502\ti_hood_x\tHood X\tHOOD\t1\t2000\t\t0\t\n");
+            Write(@"init\vshopitem.xlt", TestFiles.Xlt(
+                "UniqueId\tItemName\tMarketName\tCategory\tSupport\tMito Price\tCar\tSpeed\tStock",
+                "500\ti_wing_stock\tStock Wing\tSPOILER\t0\t0\t\t0\t1",
+                "501\ti_wing_gt\tGT Wing\tSPOILER\t1\t3000\t101\t6\t",
+                "502\ti_hood_x\tHood X\tHOOD\t1\t2000\t\t0\t"));
             Mount();
             GameTables.Load();
             var mine = GameTables.Car(1);
@@ -123,10 +117,10 @@ namespace Program.Tests
         public void WonChaseAdvancesTheQuestThatCountsChases()
         {
             // Goals follow the row order: the first quest counts caught HUVs, the second race wins.
-            Write(@"init\motherquest.xlt",
-                "quests\nmeta\nIndex\tMotherQuest_ID\tLevel\tMother Quest Title\tFollows\n" +
-                "1\tmq_01\t1\tFirst Catch\t\n" +
-                "2\tmq_02\t1\tFirst Win\tmq_01\n");
+            Write(@"init\motherquest.xlt", TestFiles.Xlt(
+                "Index\tMotherQuest_ID\tLevel\tMother Quest Title\tFollows",
+                "1\tmq_01\t1\tFirst Catch\t",
+                "2\tmq_02\t1\tFirst Win\tmq_01"));
             Mount();
             var p = new PlayerProfile();
             p.ActiveQuests.Add(new QuestProgress { QuestId = 1 });
@@ -143,89 +137,56 @@ namespace Program.Tests
 
         // ---- support ----------------------------------------------------------
 
-        // The game loads these tables once per run; each test reads its own.
-        static void ForgetTables()
-        {
-            Forget(typeof(PartsCatalog), "byId", "all", "sold");
-            Forget(typeof(ShopData), "grades");
-            Forget(typeof(QuestTracker), "quests");
-            Forget(typeof(GameTables), "<PlayerCars>k__BackingField");
-            GameTables.TrafficModels.Clear();
-            GameTables.Huvs.Clear();
-            GameTables.BossHuvs.Clear();
-        }
-
-        static void Forget(Type type, params string[] fields)
-        {
-            foreach (var f in fields)
-                type.GetField(f, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
-        }
-
         static void Near(Vector3 want, Vector3 got) =>
             Assert.True((want - got).magnitude < 1e-3f, $"expected {want}, got {got}");
 
         // Two player cars, 101 (speed 50) and 102 (speed 40), each with its body file, and no grades.
         void WriteCars()
         {
-            Write(@"init\vehiclelist.xlt",
-                "cars\nmeta\nmore\nIndex\tUnique Id\tDesc\tSupport\tFile Name\tSpeed\tAccel\tReq Level\n" +
-                "1\t101\tPlayerCar\t1\tpc_0001.nif\t50\t30\t1\n" +
-                "2\t102\tPlayerCar\t1\tpc_0002.nif\t40\t30\t1\n");
+            // This table's header row is its fourth line.
+            Write(@"init\vehiclelist.xlt", TestFiles.Xlt("more",
+                "Index\tUnique Id\tDesc\tSupport\tFile Name\tSpeed\tAccel\tReq Level",
+                "1\t101\tPlayerCar\t1\tpc_0001.nif\t50\t30\t1",
+                "2\t102\tPlayerCar\t1\tpc_0002.nif\t40\t30\t1"));
             Write(@"vehicle\player\pc_0001_01.nif", new byte[1]);
             Write(@"vehicle\player\pc_0002_01.nif", new byte[1]);
-            Write(@"init\vehicleupgrade.xlt", "grades\nmeta\nID\tCar Name\tSpeed\n");
+            Write(@"init\vehicleupgrade.xlt", TestFiles.Xlt("ID\tCar Name\tSpeed"));
         }
 
         // A root with four nodes whose transform controllers share one interpolator and its two
         // translation keys; flags: active (8) with cycle hold (4), loop (0), back and forth (2);
         // "Idle" holds, inactive, and sits at x 9.
-        static byte[] MoverNif()
-        {
-            var ms = new MemoryStream();
-            var w = new BinaryWriter(ms);
-            w.Write(Encoding.ASCII.GetBytes("Gamebryo File Format, Version 20.0.0.4\n"));
-            w.Write(0x14000004u); w.Write((byte)1); w.Write(0u);
-            w.Write(11u);
-            string[] types = { "NiNode", "NiTransformController", "NiTransformInterpolator", "NiTransformData" };
-            w.Write((ushort)types.Length);
-            foreach (var t in types) Str(w, t);
-            foreach (var t in new ushort[] { 0, 0, 0, 0, 0, 1, 1, 1, 1, 2, 3 }) w.Write(t);
-            w.Write(0u);
-            Node(w, "Scene Root", -1, 0f, 1, 2, 3, 4);
-            Node(w, "Hold", 5, 0f);
-            Node(w, "Loop", 6, 0f);
-            Node(w, "Swing", 7, 0f);
-            Node(w, "Idle", 8, 9f);
-            ushort[] flags = { 12, 8, 10, 4 };
-            for (int i = 0; i < 4; i++)
-            {
-                w.Write(-1); w.Write(flags[i]);
-                w.Write(1f); w.Write(0f); w.Write(0f); w.Write(1f);
-                w.Write(i + 1); w.Write(9);
-            }
-            foreach (var v in new[] { 0f, 0f, 0f, 1f, 0f, 0f, 0f, 1f }) w.Write(v);
-            w.Write(10);
-            // No rotation keys, two linear translation keys, no scale keys.
-            w.Write(0u);
-            w.Write(2u); w.Write(1u);
-            foreach (var v in new[] { 0f, 0f, 0f, 0f, 1f, 4f, 2f, 6f }) w.Write(v);
-            w.Write(0u);
-            w.Write(1u); w.Write(0);
-            return ms.ToArray();
-        }
+        static byte[] MoverNif() =>
+            TestFiles.Nif(new[] { "NiNode", "NiTransformController", "NiTransformInterpolator", "NiTransformData" },
+                new ushort[] { 0, 0, 0, 0, 0, 1, 1, 1, 1, 2, 3 }, w =>
+                {
+                    Node(w, "Scene Root", -1, 0f, 1, 2, 3, 4);
+                    Node(w, "Hold", 5, 0f);
+                    Node(w, "Loop", 6, 0f);
+                    Node(w, "Swing", 7, 0f);
+                    Node(w, "Idle", 8, 9f);
+                    ushort[] flags = { 12, 8, 10, 4 };
+                    for (int i = 0; i < 4; i++)
+                    {
+                        w.Write(-1); w.Write(flags[i]);
+                        w.Write(1f); w.Write(0f); w.Write(0f); w.Write(1f);
+                        w.Write(i + 1); w.Write(9);
+                    }
+                    foreach (var v in new[] { 0f, 0f, 0f, 1f, 0f, 0f, 0f, 1f }) w.Write(v);
+                    w.Write(10);
+                    // No rotation keys, two linear translation keys, no scale keys.
+                    w.Write(0u);
+                    w.Write(2u); w.Write(1u);
+                    foreach (var v in new[] { 0f, 0f, 0f, 0f, 1f, 4f, 2f, 6f }) w.Write(v);
+                    w.Write(0u);
+                });
 
         static void Node(BinaryWriter w, string name, int controller, float x, params int[] children)
         {
-            Str(w, name); w.Write(0u); w.Write(controller);
-            w.Write((ushort)0);
-            w.Write(x); w.Write(0f); w.Write(0f);
-            foreach (var m in new[] { 1f, 0f, 0f, 0f, 1f, 0f, 0f, 0f, 1f }) w.Write(m);
-            w.Write(1f); w.Write(0u); w.Write(-1);
+            TestFiles.AvObject(w, name, (x, 0f, 0f), 1f, controller);
             w.Write((uint)children.Length);
             foreach (var c in children) w.Write(c);
             w.Write(0u);
         }
-
-        static void Str(BinaryWriter w, string s) { w.Write((uint)s.Length); w.Write(Encoding.ASCII.GetBytes(s)); }
     }
 }

@@ -1,9 +1,13 @@
 using System;
+using System.Collections;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using DriftCity;
+using DriftCity.Game;
 using DriftCity.UI;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -14,7 +18,8 @@ namespace Program.Tests
 {
     /// <summary>
     /// Base of the tests that run game code: a clean engine world, a fresh save folder for
-    /// PlayerPrefs and profiles, and a temporary install to write game files into.
+    /// PlayerPrefs and profiles, no tables cached from another test's install, and a temporary
+    /// install to write game files into.
     /// </summary>
     public abstract class GameTest : IDisposable
     {
@@ -25,6 +30,7 @@ namespace Program.Tests
         protected GameTest()
         {
             Engine.Reset();
+            ClearGameCaches();
             Root = Path.Combine(Path.GetTempPath(), "dc-test-" + Guid.NewGuid().ToString("N"));
             saves = Path.Combine(Root, "saves");
             Directory.CreateDirectory(Path.Combine(Root, "Data"));
@@ -76,7 +82,32 @@ namespace Program.Tests
         public virtual void Dispose()
         {
             Engine.Reset();
+            ClearGameCaches();
             try { Directory.Delete(Root, true); } catch (IOException) { }
+        }
+
+        /// <summary>Drops what the game keeps in statics for the whole process: tables, layout and held keys.</summary>
+        private static void ClearGameCaches()
+        {
+            InputSystem.StandInReset();
+            UiAssets.Clear();
+            Forget(typeof(GameTables), "<PlayerCars>k__BackingField", "globalText", "tireFiles", "tireInfos", "trafficWheels", "aiDrivers");
+            GameTables.TrafficModels.Clear();
+            GameTables.Huvs.Clear();
+            GameTables.BossHuvs.Clear();
+            Forget(typeof(ShopData), "grades");
+            Forget(typeof(PartsCatalog), "byId", "all", "sold");
+            Forget(typeof(QuestTracker), "quests");
+            Forget(typeof(RaceMission), "tracks");
+            Forget(typeof(AdvancedDealer), "rows");
+            Forget(typeof(CouponBook), "rows");
+            Forget(typeof(Licences), "all");
+            ((IDictionary)typeof(MissionPosts).GetField("byCity", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
+        }
+
+        private static void Forget(Type type, params string[] fields)
+        {
+            foreach (var f in fields) type.GetField(f, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         }
     }
 }

@@ -23,12 +23,11 @@ namespace Program.Tests
             // The race HUD and results open these dialogs; the cars' models are blank placeholders.
             Write("GameUI\\game.nui", "<?xml version=\"1.0\"?>" + string.Concat(
                 new[] { 1380000, 1390000, 1400000, 1410000, 1470000 }.Select(id => $"<DIALOG C=\"{id}\" E=\"d{id}\"/>")));
-            ClearTables();
-            Write("init\\tirelist.xlt", Xlt("Tire ID\tFile Name\tCarPrototype"));
-            Write("init\\vehicleupgrade.xlt", Xlt("ID\tCar Name\tPrice"));
-            Write("localize\\globaltext.xlt", Xlt("Key\tValue_US"));
-            Write("vehicle\\player\\car01_01.nif", Nif());
-            Write("vehicle\\player\\wheel\\tire_ply0001.nif", Nif());
+            Write("init\\tirelist.xlt", TestFiles.Xlt("Tire ID\tFile Name\tCarPrototype"));
+            Write("init\\vehicleupgrade.xlt", TestFiles.Xlt("ID\tCar Name\tPrice"));
+            Write("localize\\globaltext.xlt", TestFiles.Xlt("Key\tValue_US"));
+            Write("vehicle\\player\\car01_01.nif", TestFiles.Nif());
+            Write("vehicle\\player\\wheel\\tire_ply0001.nif", TestFiles.Nif());
             Mount();
             typeof(GameTables).GetProperty("PlayerCars").SetValue(null, new List<VehicleInfo> { car });
             UiManager.Ensure();
@@ -40,52 +39,10 @@ namespace Program.Tests
 
         public override void Dispose()
         {
-            ClearTables();
             PlayerProfile.Current = null;
             SeasonEvents.Override = null;
             Multipliers.Now = null;
             base.Dispose();
-        }
-
-        /// <summary>Drops the tables that the game caches in statics, read from another install.</summary>
-        private static void ClearTables()
-        {
-            typeof(GameTables).GetProperty("PlayerCars").SetValue(null, null);
-            foreach (var f in new[] { "tireFiles", "globalText", "aiDrivers" }) typeof(GameTables).GetField(f, Any).SetValue(null, null);
-            typeof(ShopData).GetField("grades", Any).SetValue(null, null);
-            typeof(RaceMission).GetField("tracks", Any).SetValue(null, null);
-        }
-
-        private static byte[] Xlt(params string[] rows) =>
-            new byte[] { 0xFF, 0xFE }.Concat(System.Text.Encoding.Unicode.GetBytes("stand-in\r\n\r\n" + string.Join("\r\n", rows) + "\r\n")).ToArray();
-
-        /// <summary>A node holding one triangle: the smallest model the car builder takes.</summary>
-        private static byte[] Nif()
-        {
-            var ms = new System.IO.MemoryStream();
-            var w = new System.IO.BinaryWriter(ms);
-            void Str(string s) { w.Write((uint)s.Length); w.Write(System.Text.Encoding.ASCII.GetBytes(s)); }
-            void AvObject(string name)
-            {
-                Str(name); w.Write(0u); w.Write(-1); w.Write((ushort)0);
-                foreach (var f in new[] { 0f, 0f, 0f, 1f, 0f, 0f, 0f, 1f, 0f, 0f, 0f, 1f, 1f }) w.Write(f);
-                w.Write(0u); w.Write(-1);
-            }
-            w.Write(System.Text.Encoding.ASCII.GetBytes("Gamebryo File Format, Version 20.0.0.4\n"));
-            w.Write(0x14000004u); w.Write((byte)1); w.Write(0u); w.Write(3u);
-            w.Write((ushort)3); Str("NiNode"); Str("NiTriShape"); Str("NiTriShapeData");
-            w.Write((ushort)0); w.Write((ushort)1); w.Write((ushort)2); w.Write(0u);
-            AvObject("Scene Root"); w.Write(1u); w.Write(1); w.Write(0u);
-            AvObject("Shape"); w.Write(2); w.Write(-1); w.Write((byte)0);
-            w.Write(0); w.Write((ushort)3); w.Write((byte)0); w.Write((byte)0); w.Write((byte)1);
-            foreach (var f in new[] { -1f, 0f, -2f, 1f, 0f, -2f, 0f, 1f, 2f }) w.Write(f);
-            w.Write((ushort)0); w.Write((byte)0);
-            w.Write(0f); w.Write(0f); w.Write(0f); w.Write(1f); w.Write((byte)0);
-            w.Write((ushort)0); w.Write(-1);
-            w.Write((ushort)1); w.Write(3u); w.Write((byte)1);
-            w.Write((ushort)0); w.Write((ushort)1); w.Write((ushort)2); w.Write((ushort)0);
-            w.Write(1u); w.Write(0);
-            return ms.ToArray();
         }
 
         /// <summary>A straight 290 m course of 30 points along +z, one lap.</summary>

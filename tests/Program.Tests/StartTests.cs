@@ -1,11 +1,8 @@
-using System;
 using System.IO;
-using System.Reflection;
 using DriftCity;
 using DriftCity.Game;
 using DriftCity.UI;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -58,32 +55,6 @@ namespace Program.Tests
             var output = new StringWriter();
             ConsoleDevice.Run(new StringReader(string.Join("\n", commands)), output);
             return output.ToString();
-        }
-
-        public StartTests()
-        {
-            ClearGameCaches();
-        }
-
-        public override void Dispose()
-        {
-            base.Dispose();
-            ClearGameCaches();
-        }
-
-        // The tables, the layout and the held keys are kept in statics for the whole process; the
-        // run starts and leaves them empty so that no other test's install shows through.
-        static void ClearGameCaches()
-        {
-            InputSystem.StandInReset();
-            UiAssets.Clear();
-            foreach (var (type, field) in new[]
-            {
-                (typeof(GameTables), "<PlayerCars>k__BackingField"), (typeof(GameTables), "globalText"),
-                (typeof(GameTables), "tireFiles"), (typeof(GameTables), "tireInfos"),
-                (typeof(GameTables), "trafficWheels"), (typeof(ShopData), "grades"),
-            })
-                type.GetField(field, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         }
     }
 }
