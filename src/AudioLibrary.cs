@@ -13,8 +13,8 @@ namespace DriftCity
     /// <remarks>
     /// Sounds live in the install's Data/Sound folder (data paths "sound\..."): effects are WAV
     /// files named without their extension ("sfx/SID_CLICK_YES"), music is MP3 ("bgm/x.mp3").
-    /// WAV samples are read here. MP3 is only walked frame by frame for its rate, channels and
-    /// length: nothing here reads a music clip's samples, so none are decoded.
+    /// WAV samples are read here. Of an MP3, NLayer reads the rate, channels and length: nothing
+    /// here reads a music clip's samples, so none are decoded.
     /// </remarks>
     public static class AudioLibrary
     {
@@ -397,69 +397,26 @@ namespace DriftCity
             return null;
         }
 
-        // Layer III bitrates in kbit/s by header index, for MPEG-1 and for MPEG-2/2.5.
-        private static readonly int[] Mpeg1Kbps = { 0, 32, 40, 48, 56, 64, 80, 96, 112, 128, 160, 192, 224, 256, 320 };
-        private static readonly int[] Mpeg2Kbps = { 0, 8, 16, 24, 32, 40, 48, 56, 64, 80, 96, 112, 128, 144, 160 };
-        private static readonly int[] Mpeg1Rates = { 44100, 48000, 32000 };
-
-        // A streamed clip with the MP3's rate, channels and length, counted over its frames.
+        // A streamed clip with the MP3's rate, channels and length, as NLayer counts them over
+        // its frames.
         private static AudioClip ReadMp3(string name, byte[] d)
         {
-            int p = 0;
-            // An ID3v2 tag in front holds no audio; its size is four 7-bit bytes, plus a footer
-            // when flagged.
-            if (d.Length >= 10 && d[0] == 'I' && d[1] == 'D' && d[2] == '3')
-                p = 10 + (d[6] << 21 | d[7] << 14 | d[8] << 7 | d[9]) + ((d[5] & 0x10) != 0 ? 10 : 0);
-
-            int rate = 0, channels = 0;
-            long samples = 0;
-            while (p + 4 <= d.Length)
+            try
             {
-                int length = Mp3Frame(d, p, out int r, out int ch, out int n);
-                if (length <= 0)
+                using (var mp3 = new NLayer.MpegFile(new MemoryStream(d)))
                 {
-                    // Junk before the first frame is skipped; lost sync after it (an ID3v1 tag,
-                    // say) ends the stream.
+                    // Length counts the decoded float samples of all channels, in bytes.
+                    long samples = mp3.Length / (mp3.Channels * sizeof(float));
                     if (samples > 0)
-                        break;
-                    p++;
-                    continue;
+                        return AudioClip.Create(name, (int)Math.Min(samples, int.MaxValue), mp3.Channels, mp3.SampleRate, true);
                 }
-                if (rate == 0)
-                {
-                    rate = r;
-                    channels = ch;
-                }
-                samples += n;
-                p += length;
             }
-
-            if (samples == 0)
+            catch (Exception)
             {
-                Debug.LogWarning(name + ": no MP3 frames");
-                return null;
+                // Not an MPEG stream at all.
             }
-            return AudioClip.Create(name, (int)Math.Min(samples, int.MaxValue), channels, rate, true);
-        }
-
-        // The byte length of the Layer III frame at p, or 0 when no valid header is there.
-        private static int Mp3Frame(byte[] d, int p, out int rate, out int channels, out int samples)
-        {
-            rate = channels = samples = 0;
-            if (d[p] != 0xFF || (d[p + 1] & 0xE0) != 0xE0)
-                return 0;
-            int version = (d[p + 1] >> 3) & 3;      // 3 MPEG-1, 2 MPEG-2, 0 MPEG-2.5, 1 reserved
-            int layer = (d[p + 1] >> 1) & 3;        // 1 is Layer III
-            int kbpsIndex = d[p + 2] >> 4, rateIndex = (d[p + 2] >> 2) & 3;
-            // Free-format (index 0) frames carry no length in their header, so they end the walk.
-            if (version == 1 || layer != 1 || kbpsIndex == 0 || kbpsIndex == 15 || rateIndex == 3)
-                return 0;
-            bool mpeg1 = version == 3;
-            rate = Mpeg1Rates[rateIndex] >> (mpeg1 ? 0 : version == 2 ? 1 : 2);
-            channels = (d[p + 3] >> 6) == 3 ? 1 : 2;
-            samples = mpeg1 ? 1152 : 576;
-            int kbps = (mpeg1 ? Mpeg1Kbps : Mpeg2Kbps)[kbpsIndex];
-            return samples / 8 * kbps * 1000 / rate + ((d[p + 2] >> 1) & 1);
+            Debug.LogWarning(name + ": no MP3 frames");
+            return null;
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Numerics;
 
@@ -9,8 +8,9 @@ namespace DriftCity.Core
     /// A DDS file as TextureLibrary.FromDds loads it: size, mip count, and the pixels of every mip
     /// level in file order (top row first). DXT1 and DXT5 stay block-compressed, since the engine
     /// takes those as they are; every other supported layout (DXT3, and uncompressed RGB, luminance
-    /// or alpha with any bit masks up to 32 bits) is decoded to RGBA32, 4 bytes a pixel, because
-    /// FromDds loads all other formats raw as RGBA32.
+    /// or alpha with bit masks in 8 to 32 bits) is decoded to RGBA32, 4 bytes a pixel, because
+    /// FromDds loads all other formats raw as RGBA32. Pfim does the decoding; Pfim 0.9.1 refuses
+    /// 24-bit pixels stored R,G,B, so those throw NotSupportedException.
     /// </summary>
     public sealed class DdsImage
     {
@@ -60,61 +60,71 @@ namespace DriftCity.Core
             }
 
             // Only whole levels are kept; a file cut short keeps the levels before the cut.
-            int at = 128;
-            var levels = new List<byte[]>();
-            for (int i = 0; i < mips; i++)
+            int at = 128, pixels = 0;
+            for (; img.MipCount < mips; img.MipCount++)
             {
-                int w = Math.Max(1, img.Width >> i), h = Math.Max(1, img.Height >> i), size = levelSize(w, h);
+                int w = Math.Max(1, img.Width >> img.MipCount), h = Math.Max(1, img.Height >> img.MipCount);
+                int size = levelSize(w, h);
                 if (at + size > d.Length) break;
-                levels.Add(fourCC == "DXT1" || fourCC == "DXT5" ? Copy(d, at, size)
-                    : fourCC == "DXT3" ? DecodeDxt3(d, at, w, h)
-                    : DecodeMasked(d, at, w, h, bits, flags));
                 at += size;
+                pixels += w * h;
             }
-            if (levels.Count == 0) throw new InvalidDataException("DDS image is cut short");
-            img.MipCount = levels.Count;
-            int total = 0;
-            foreach (var l in levels) total += l.Length;
-            img.Data = new byte[total];
-            total = 0;
-            foreach (var l in levels) { Buffer.BlockCopy(l, 0, img.Data, total, l.Length); total += l.Length; }
+            if (img.MipCount == 0) throw new InvalidDataException("DDS image is cut short");
+            if (img.Format != PixelFormat.RGBA32)
+            {
+                img.Data = d.AsSpan(128, at - 128).ToArray();
+                return img;
+            }
+            // Pfim throws plain exceptions, which callers of Load are not promised.
+            try { img.Data = Decode(d, at, pixels, img, flags); }
+            catch (Exception e) { throw new NotSupportedException("DDS: " + e.Message, e); }
             return img;
+        }
+
+        // Pfim gets the file up to the end of the kept levels, with their count written in, since
+        // it reads the count even without the header flag and fails on a file cut short.
+        private static byte[] Decode(byte[] d, int end, int pixels, DdsImage img, uint flags)
+        {
+            byte[] file = d.AsSpan(0, end).ToArray();
+            BitConverter.TryWriteBytes(file.AsSpan(28), img.MipCount);
+            using var dds = Pfim.Dds.Create(file, new Pfim.PfimConfig());
+            // Pfim gives back 24- and 32-bit pixels (DXT3 too) as B,G,R(,A) whatever the file's
+            // masks, and 8- and 16-bit ones as stored, so the file's own masks still cut those out.
+            // DXT3 (the one FourCC format here) always has alpha.
+            bool wide = dds.Format == Pfim.ImageFormat.Rgba32 || dds.Format == Pfim.ImageFormat.Rgb24;
+            bool alpha = (flags & FourCC) != 0 || (flags & (AlphaPixels | AlphaOnly)) != 0 && U32(d, 104) != 0;
+            uint r = wide ? 0xFF0000 : U32(d, 92), g = wide ? 0xFF00 : U32(d, 96), b = wide ? 0xFF : U32(d, 100);
+            uint a = !alpha ? 0 : wide ? 0xFF000000 : U32(d, 104);
+            bool luminance = (flags & Luminance) != 0;
+            int bytes = dds.BitsPerPixel / 8, o = 0;
+            var rgba = new byte[pixels * 4];
+            for (int level = 0; level < img.MipCount; level++)
+            {
+                // Pfim pads rows to 4 bytes (DXT3 to whole blocks) and gives some block levels a
+                // height of 0, so only its offsets and strides are used.
+                var mip = level == 0 ? null : dds.MipMaps[level - 1];
+                int start = mip?.DataOffset ?? 0, stride = mip?.Stride ?? dds.Stride;
+                int w = Math.Max(1, img.Width >> level), h = Math.Max(1, img.Height >> level);
+                for (int y = 0; y < h; y++)
+                    for (int x = 0; x < w; x++, o += 4)
+                    {
+                        uint p = 0;
+                        for (int k = 0; k < bytes; k++) p |= (uint)dds.Data[start + y * stride + x * bytes + k] << (8 * k);
+                        // Masks of 0 give 255, so an alpha-only image shows as white.
+                        rgba[o] = Channel(p, r);
+                        rgba[o + 1] = luminance ? rgba[o] : Channel(p, g);
+                        rgba[o + 2] = luminance ? rgba[o] : Channel(p, b);
+                        rgba[o + 3] = Channel(p, a);
+                    }
+            }
+            return rgba;
         }
 
         private static int Blocks(int w, int h) => Math.Max(1, (w + 3) / 4) * Math.Max(1, (h + 3) / 4);
 
         private static uint U32(byte[] d, int at) => BitConverter.ToUInt32(d, at);
 
-        private static byte[] Copy(byte[] d, int at, int size)
-        {
-            var copy = new byte[size];
-            Buffer.BlockCopy(d, at, copy, 0, size);
-            return copy;
-        }
-
-        // Uncompressed pixels: each channel is cut out by its mask from the pixel as a
-        // little-endian number, and stretched to 8 bits.
-        private static byte[] DecodeMasked(byte[] d, int at, int w, int h, int bits, uint flags)
-        {
-            uint r = U32(d, 92), g = U32(d, 96), b = U32(d, 100), a = U32(d, 104);
-            int stride = bits / 8;
-            bool luminance = (flags & Luminance) != 0;
-            bool alpha = (flags & (AlphaPixels | AlphaOnly)) != 0 && a != 0;
-            var rgba = new byte[w * h * 4];
-            for (int i = 0; i < w * h; i++)
-            {
-                uint p = 0;
-                for (int k = 0; k < stride; k++) p |= (uint)d[at + i * stride + k] << (8 * k);
-                // An alpha-only image has no colour masks and shows as white.
-                byte red = Channel(p, r), green = luminance ? red : Channel(p, g), blue = luminance ? red : Channel(p, b);
-                rgba[i * 4] = red;
-                rgba[i * 4 + 1] = green;
-                rgba[i * 4 + 2] = blue;
-                rgba[i * 4 + 3] = alpha ? Channel(p, a) : (byte)255;
-            }
-            return rgba;
-        }
-
+        // The channel cut out by its mask, stretched to 8 bits.
         private static byte Channel(uint pixel, uint mask)
         {
             if (mask == 0) return 255;
@@ -122,48 +132,6 @@ namespace DriftCity.Core
             uint max = mask >> shift, v = (pixel & mask) >> shift;
             // Rounded, so a 5-bit 31 gives 255 and 16 gives 132.
             return (byte)((v * 255 + max / 2) / max);
-        }
-
-        // DXT3: per 4x4 block, 16 alpha values of 4 bits, then a DXT1 colour block that always
-        // uses its four-colour mode.
-        private static byte[] DecodeDxt3(byte[] d, int at, int w, int h)
-        {
-            var rgba = new byte[w * h * 4];
-            var palette = new byte[16];
-            for (int by = 0; by < (h + 3) / 4; by++)
-                for (int bx = 0; bx < (w + 3) / 4; bx++, at += 16)
-                {
-                    ulong alphas = BitConverter.ToUInt64(d, at);
-                    int c0 = BitConverter.ToUInt16(d, at + 8), c1 = BitConverter.ToUInt16(d, at + 10);
-                    uint indices = U32(d, at + 12);
-                    Expand565(c0, palette, 0);
-                    Expand565(c1, palette, 4);
-                    for (int c = 0; c < 3; c++)
-                    {
-                        palette[8 + c] = (byte)((2 * palette[c] + palette[4 + c]) / 3);
-                        palette[12 + c] = (byte)((palette[c] + 2 * palette[4 + c]) / 3);
-                    }
-                    for (int py = 0; py < 4; py++)
-                        for (int px = 0; px < 4; px++)
-                        {
-                            int x = bx * 4 + px, y = by * 4 + py, n = py * 4 + px;
-                            // Blocks overhang images that are not a multiple of 4.
-                            if (x >= w || y >= h) continue;
-                            int o = (y * w + x) * 4, e = (int)(indices >> (2 * n) & 3) * 4;
-                            rgba[o] = palette[e];
-                            rgba[o + 1] = palette[e + 1];
-                            rgba[o + 2] = palette[e + 2];
-                            rgba[o + 3] = (byte)((alphas >> (4 * n) & 0xF) * 17);
-                        }
-                }
-            return rgba;
-        }
-
-        private static void Expand565(int c, byte[] to, int at)
-        {
-            to[at] = (byte)(((c >> 11) & 31) * 255 / 31);
-            to[at + 1] = (byte)(((c >> 5) & 63) * 255 / 63);
-            to[at + 2] = (byte)((c & 31) * 255 / 31);
         }
     }
 }

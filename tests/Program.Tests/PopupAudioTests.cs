@@ -70,10 +70,10 @@ namespace Program.Tests
         [Fact]
         public void MusicVolumeSavedThroughOptionsIsAppliedAfterLoadingAgain()
         {
-            // One MPEG-1 Layer III frame header (128 kbit/s, 44.1 kHz) padded to its 417 bytes.
-            var frame = new byte[417];
-            frame[0] = 0xFF; frame[1] = 0xFB; frame[2] = 0x90; frame[3] = 0xC0;
-            Write("sound\\bgm\\lot.mp3", frame);
+            // Two MPEG-1 Layer III frames (128 kbit/s, 44.1 kHz) of silence, 417 bytes each.
+            var frames = new byte[834];
+            for (int f = 0; f < frames.Length; f += 417) { frames[f] = 0xFF; frames[f + 1] = 0xFB; frames[f + 2] = 0x90; frames[f + 3] = 0xC0; }
+            Write("sound\\bgm\\lot.mp3", frames);
             Mount();
             GameOptions.PathOverride = Path.Combine(Root, "saves", "goption.ini");
             try
