@@ -693,6 +693,8 @@ namespace DriftCity.Game
             carSlot = Mathf.Clamp(P.CurrentCar, 0, P.Cars.Count - 1);
             bagPage = 0;
             selected = null;
+            // Swept before the window is built: the sweep's refresh would reach pages not open yet.
+            ItemPeriods.Check(true);
             // Come back on the four-frame MyInventory when the assets are in, the classic one not.
             ndlg = !Classic && UiAssets.Layout?.Get(4730000) != null;
             frame = OpenSet(3060000, id => OriginalMenus.OpenScreen(id, () =>
@@ -706,7 +708,6 @@ namespace DriftCity.Game
             if (!frame) return;
             OriginalMenus.OnClose(Cleanup);
             bag = OpenPage(3190000);
-            ItemPeriods.Check(true);
             // Being attached to the frame, the key handler goes away with it.
             frame.gameObject.AddComponent<Keys>();
 
