@@ -1,78 +1,39 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using DriftCity.Game;
 using DriftCity.Game.Services;
 using DriftCity.UI;
 using UnityEngine;
 using UnityEngine.StandIn;
-using UnityEngine.UI;
 using Xunit;
+using static Program.Tests.TestFiles;
 
 namespace Program.Tests
 {
     /// <summary>Jobs whose calls did not fit their declarations: dealer, rental, patrol and lap battle.</summary>
     public class CallSiteTests : GameTest
     {
-        private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-
-        private readonly VehicleInfo car = new VehicleInfo
-        {
-            Index = 1, UniqueId = 101, CarName = "Test", UiName = "Test GT", FileName = "car01.nif",
-            Accel = 10, Speed = 10, Crash = 10, Boost = 10,
-        };
-
         public CallSiteTests()
         {
-            Write("init\\tirelist.xlt", TestFiles.Xlt("Tire ID\tFile Name\tCarPrototype"));
-            Write("init\\vehicleupgrade.xlt", TestFiles.Xlt("ID\tCar Name\tPrice"));
-            Write("localize\\globaltext.xlt", TestFiles.Xlt("Key\tValue_US"));
-            Write("vehicle\\player\\car01_01.nif", TestFiles.Nif());
-            Write("vehicle\\player\\wheel\\tire_ply0001.nif", TestFiles.Nif());
-            typeof(GameTables).GetProperty("PlayerCars").SetValue(null, new List<VehicleInfo> { car });
+            TestCar.Accel = TestCar.Speed = TestCar.Crash = TestCar.Boost = 10;
+            UseCars(TestCar);
+            GlobalText();
             PlayerProfile.Current = new PlayerProfile { Name = "Tester", Level = 30 };
         }
-
-        public override void Dispose()
-        {
-            PlayerProfile.Current = null;
-            base.Dispose();
-        }
-
-        /// <summary>A game.nui holding the given dialogs, each with the named text controls.</summary>
-        private void Layout(params (int id, string[] controls)[] dialogs)
-        {
-            Write("GameUI\\game.nui", "<?xml version=\"1.0\"?>" + string.Concat(dialogs.Select(d =>
-                $"<DIALOG C=\"{d.id}\" E=\"d{d.id}\">" +
-                string.Concat(d.controls.Select((c, i) => $"<CONTROL B=\"{i + 1}\" E=\"{c}\"><INFO SZ1=\"100,20\" T1=\" \"/></CONTROL>")) +
-                "</DIALOG>")));
-            Mount();
-            UiManager.Ensure();
-        }
-
-        private static string TextOf(NuiView v, string control) => v.Control(control).GetComponentInChildren<Text>(true).text;
 
         private static Dictionary<string, Dictionary<string, CityMapInfo.Icon>> Posts() =>
             (Dictionary<string, Dictionary<string, CityMapInfo.Icon>>)typeof(MissionPosts).GetField("byCity", Any).GetValue(null);
 
-        private CitySession Session(string city)
-        {
-            var session = new GameObject("City").AddComponent<CitySession>();
-            session.City = city;
-            session.Car = CarFactory.BuildDrivable(car, 0, Vector3.zero, Quaternion.identity);
-            return session;
-        }
-
         [Fact]
         public void CarBoughtAtTheDealerIsLoggedWithItsPriceInMito()
         {
-            Layout((2640000, new string[0]), (2650000, new string[0]), (2660000, new string[0]), (2670000, new string[0]), (2550000, new string[0]));
+            Layout(Dialog(2640000), Dialog(2650000), Dialog(2660000), Dialog(2670000), Dialog(2550000));
             var p = PlayerProfile.Current;
             p.Cars.Add(new OwnedCar { VehicleIndex = 9 });
             p.Mito = 20000;
             AdvancedDealer.Open();
-            Assert.Same(car, AdvancedDealer.Selection.Info);
+            Assert.Same(TestCar, AdvancedDealer.Selection.Info);
             bool? bought = null;
 
             AdvancedDealer.Buy(ok => bought = ok);
@@ -107,7 +68,7 @@ namespace Program.Tests
         [Fact]
         public void AcceptedPatrolOfferOpensItsScriptDialog()
         {
-            Layout((860000, new string[0]), (600000, new[] { "ID_QUESTDIALOG_NAME", "ID_QUESTDIALOG_CONTENT_1ST" }));
+            Layout(Dialog(860000), Dialog(600000, statics: "ID_QUESTDIALOG_NAME ID_QUESTDIALOG_CONTENT_1ST"));
             // The city's patrol posts, as the map icon table would give them.
             Posts()["cras"] = new Dictionary<string, CityMapInfo.Icon>(StringComparer.OrdinalIgnoreCase)
             {
@@ -139,7 +100,7 @@ namespace Program.Tests
             Write("init\\pvptrackinfo.xlt", TestFiles.Xlt("Support\ttype\tcity\ttrack\tname\tLapCount\tId\tCityType\tpos_start\tz0\tpos_end\tz1",
                 "1\t0\tcras\tLoop\tLoop\t3\t1\t4\t-10\t0\t10\t0"));
             Write("cras\\loop\\aipath.nac", string.Concat(Enumerable.Range(0, 30).Select(i => $"0 {i * 10} 0\n")));
-            Layout((LapTimeBattle.PlayDialog, new[] { "ID_LAPTIMEPLAY_LISTNAME0" }));
+            Layout(Dialog(LapTimeBattle.PlayDialog, statics: "ID_LAPTIMEPLAY_LISTNAME0"));
 
             LapTimeBattle.Enter(Session("cras"));
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using DriftCity;
 using DriftCity.Core;
@@ -10,6 +9,7 @@ using DriftCity.Net;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
+using static Program.Tests.TestFiles;
 
 namespace Program.Tests
 {
@@ -19,8 +19,6 @@ namespace Program.Tests
     /// </summary>
     public class CityJobTests : GameTest
     {
-        private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-
         public override void Dispose()
         {
             Trains.ClockOverride = null;
@@ -28,14 +26,6 @@ namespace Program.Tests
             ServerNotices.ResetClock();
             CityAmbience.CityOverride = null;
             CityAmbience.ListenerOverride = null;
-            EnvTable.ResetCache();
-            AudioLibrary.ClearCache();
-            typeof(OriginalLook).GetField("weathers", Any).SetValue(null, null);
-            typeof(OriginalLook).GetField("weatherIndex", Any).SetValue(null, 0);
-            typeof(EventItems).GetField("pools", Any).SetValue(null, null);
-            typeof(RoadMapQuery).GetField("<Current>k__BackingField", Any).SetValue(null, null);
-            NifSceneBuilder.ClearCaches();
-            TextureLibrary.Clear();
             base.Dispose();
         }
 
@@ -280,23 +270,6 @@ namespace Program.Tests
             return new DateTimeOffset(hour.AddMinutes(minute)).ToUnixTimeMilliseconds();
         }
 
-        /// <summary>The tagged container of .tcs and .chpath files: an 8-byte lead-in, then a type-5 chunk to the end.</summary>
-        private static byte[] Container(byte[] body) => new byte[8].Concat(Chunk(5, body)).ToArray();
-
-        private static byte[] Chunk(uint tag, params byte[][] parts)
-        {
-            var body = parts.SelectMany(p => p).ToArray();
-            return BitConverter.GetBytes(tag).Concat(BitConverter.GetBytes(body.Length + 8)).Concat(body).ToArray();
-        }
-
-        /// <summary>A lane record: a word, its id, a word, its point count, then the points.</summary>
-        private static byte[] Lane(int id, params (float x, float y, float z)[] points) =>
-            Chunk(0x70300, Ints(0, id, 0, points.Length), Floats(points.SelectMany(p => new[] { p.x, p.y, p.z }).ToArray()));
-
-        private static byte[] Ints(params int[] values) => values.SelectMany(BitConverter.GetBytes).ToArray();
-
-        private static byte[] Floats(params float[] values) => values.SelectMany(BitConverter.GetBytes).ToArray();
-
         /// <summary>
         /// A billboard node (mode 1, upright) holding one triangle whose texturing property takes
         /// its base map from the external file sign.tga.
@@ -334,11 +307,5 @@ namespace Program.Tests
                     w.Write((byte)1); Str(w, "sign.tga"); w.Write(-1);
                     w.Write(0u); w.Write(0u); w.Write(0u); w.Write((byte)0); w.Write((byte)0);
                 });
-
-        private static void Str(BinaryWriter w, string s)
-        {
-            w.Write((uint)s.Length);
-            w.Write(Encoding.ASCII.GetBytes(s));
-        }
     }
 }

@@ -11,16 +11,9 @@ namespace Program.Tests
 {
     public class EngineRulesTests : GameTest
     {
-        private readonly int slot = PlayerProfile.Slot;
-        private readonly string saveDir = PlayerProfile.SaveDirOverride;
-        private readonly PlayerProfile current = PlayerProfile.Current;
-
         public override void Dispose()
         {
             PvpResults.Close();
-            PlayerProfile.Slot = slot;
-            PlayerProfile.SaveDirOverride = saveDir;
-            PlayerProfile.Current = current;
             base.Dispose();
         }
 
@@ -87,7 +80,7 @@ namespace Program.Tests
             var view = ui.Open("ID_TEST_OK");
             Engine.Step();
 
-            Assert.True(EventSystem.StandInClick(view.Control("ID_TEST_OK").gameObject));
+            Click(view, "ID_TEST_OK");
             Engine.Step();
 
             Assert.Same(view, got);

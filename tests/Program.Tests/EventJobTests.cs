@@ -1,103 +1,31 @@
-using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Text;
-using System.Text.RegularExpressions;
-using DriftCity;
 using DriftCity.Game;
 using DriftCity.UI;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.StandIn;
-using UnityEngine.UI;
 using Xunit;
+using static Program.Tests.TestFiles;
 
 namespace Program.Tests
 {
     /// <summary>The event jobs offline: undercity, virtual HUV, apprentice course, live events, ladder, ending and guide text.</summary>
     public class EventJobTests : GameTest
     {
-        private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-
-        private readonly VehicleInfo car = new VehicleInfo { Index = 1, UniqueId = 101, CarName = "Test", UiName = "Test GT", FileName = "car01.nif" };
-
         public EventJobTests()
         {
-            Write("init\\tirelist.xlt", TestFiles.Xlt("Tire ID\tFile Name\tCarPrototype"));
-            Write("init\\vehicleupgrade.xlt", TestFiles.Xlt("ID\tCar Name\tPrice"));
-            Write("vehicle\\player\\car01_01.nif", TestFiles.Nif());
-            Write("vehicle\\player\\wheel\\tire_ply0001.nif", TestFiles.Nif());
-            typeof(GameTables).GetProperty("PlayerCars").SetValue(null, new List<VehicleInfo> { car });
+            UseCars(TestCar);
             PlayerProfile.Current = new PlayerProfile { Name = "Tester", Level = 10 };
-            ForgetTables();
         }
 
         public override void Dispose()
         {
-            PlayerProfile.Current = null;
-            SeasonEvents.Override = null;
             UndercityStage.GlobalTimeScale = 1f;
             GuideText.HideAll();
             Ladder.Close();
             Apprentice.ResetCache();
             ApprenticeHost.ResetSession();
-            ForgetTables();
             base.Dispose();
-        }
-
-        /// <summary>A game.nui of the given dialogs, each with its named controls: buttons where the name ends as a button's does, else texts.</summary>
-        private void Layout(params (int id, string[] controls)[] dialogs)
-        {
-            Write("GameUI\\game.nui", "<?xml version=\"1.0\"?>" + string.Concat(dialogs.Select(d =>
-                $"<DIALOG C=\"{d.id}\" E=\"d{d.id}\">" +
-                string.Concat(d.controls.Select((c, i) =>
-                    $"<CONTROL B=\"{i + 1}\" E=\"{c}\"><INFO SZ1=\"100,20\" T1=\" \"/>" +
-                    $"<NATION A=\"{(Button.IsMatch(c) ? 2 : 1)}\" H=\"{10 + 110 * i},10\"/></CONTROL>")) +
-                "</DIALOG>")));
-        }
-
-        private static readonly Regex Button = new Regex("(_OK|_NO|_YES|NEXT|ACCEPT|DENY|DONE|WHATISUC|PAGE\\d|BTN_ICON\\d+)$");
-
-        private static void Click(NuiView view, string control) => EventSystem.StandInClick(view.Control(control).gameObject);
-
-        private void GlobalText(params string[] rows) =>
-            Write("localize\\globaltext.xlt", TestFiles.Xlt(new[] { "Key\tValue_US" }.Concat(rows).ToArray()));
-
-        private static string TextOf(int dialog, string control) =>
-            UiManager.Instance.Find(dialog).Control(control).GetComponentInChildren<Text>(true).text;
-
-        /// <summary>The player in a city as GameFlow.LoadCity leaves it: the flow object (held before its login start) and the session with the car.</summary>
-        private CitySession InCity(string city)
-        {
-            var flow = new GameObject("Game").AddComponent<GameFlow>();
-            flow.enabled = false;
-            flow.City = city;
-            var player = CarFactory.BuildDrivable(car, 0, Vector3.zero, Quaternion.identity);
-            typeof(GameFlow).GetField("car", Any).SetValue(flow, player);
-            var session = new GameObject("City").AddComponent<CitySession>();
-            session.Begin(city, player, null, new GameObject("World").transform);
-            return session;
-        }
-
-        /// <summary>Puts the car at rest on a spot, as a respawn does.</summary>
-        private static void MoveTo(DriftCar player, Vector3 at)
-        {
-            var rb = player.GetComponent<Rigidbody>();
-            rb.linearVelocity = rb.angularVelocity = Vector3.zero;
-            player.transform.position = rb.position = at;
-        }
-
-        /// <summary>The city icons, tables and records the game reads once per process.</summary>
-        private static void ForgetTables()
-        {
-            MissionRecords.Reset();
-            foreach (var (type, field) in new[] { (typeof(CityMapInfo), "iconCache"), (typeof(UndercityData), "layouts") })
-                ((IDictionary)type.GetField(field, Any).GetValue(null)).Clear();
-            foreach (var (type, field) in new[] { (typeof(UndercityData), "huvRows"), (typeof(Crafting), "recipes"), (typeof(EventItems), "items"),
-                (typeof(EventItems), "pools"), (typeof(ItemCatalog), "byId"), (typeof(ItemCatalog), "byName") })
-                type.GetField(field, Any).SetValue(null, null);
         }
 
         /// <summary>
@@ -143,13 +71,11 @@ namespace Program.Tests
         [Fact]
         public void GuideShowsTheMapPromptOnEntryThenTheQuestInProgress()
         {
-            Layout((930000, new[] { "ID_GUIDETEXT_ADV_GPSLOADING", "ID_GUIDETEXT_ADV_QUEST_ING" }));
             GlobalText();
             Write("init\\motherquest.xlt", TestFiles.Xlt("Index\tMotherQuest_ID\tLevel\tMother Quest Title\tFollows", "1\tmq_01\t1\tFirst Catch\t"));
-            Mount();
-            UiManager.Ensure();
+            Layout(Dialog(930000, statics: "ID_GUIDETEXT_ADV_GPSLOADING ID_GUIDETEXT_ADV_QUEST_ING"));
             PlayerProfile.Current.ActiveQuests.Add(new QuestProgress { QuestId = 1 });
-            InCity("cras");
+            BeginCity(flow: true);
 
             GuideTextDriver.Ensure();
             Engine.Step(30);
@@ -166,16 +92,12 @@ namespace Program.Tests
         [Fact]
         public void UndercityRunFromTheEntranceToTheClearedReward()
         {
-            Layout((600000, new[] { "ID_QUESTDIALOG_NAME", "ID_QUESTDIALOG_CONTENT_1ST", "ID_QUESTDIALOG_ACCEPT", "ID_QUESTDIALOG_UCACCEPT" }));
             GlobalText("UC_Enter\t<ucname Tatiana><ucmsg Welcome below.>", "UC_NeedMito\t<ucmsg The fee is %d Mito.>");
             WriteHall();
             // A cleared run drops an item, named from the crafting table.
             Write("init\\alchemy_skillbook.xlt", TestFiles.Xlt("Index\tId"));
-            Mount();
-            UiManager.Ensure();
-            var ground = new GameObject("Ground").AddComponent<BoxCollider>();
-            (ground.size, ground.center) = (new Vector3(5000f, 1f, 5000f), new Vector3(0f, -0.5f, 0f));
-            var player = InCity("cras").Car;
+            Layout(Dialog(600000, "ID_QUESTDIALOG_ACCEPT ID_QUESTDIALOG_UCACCEPT", "ID_QUESTDIALOG_NAME ID_QUESTDIALOG_CONTENT_1ST"));
+            var player = BeginCity(ground: true, flow: true).Car;
             UndercityEntrance.Attach(CitySession.Current, "cras");
             // The stage's fixed waits (loading, start camera, briefings) pass at once.
             UndercityStage.GlobalTimeScale = 0f;
@@ -206,14 +128,12 @@ namespace Program.Tests
         [Fact]
         public void UndercityEntranceExplainsPageByPageAndTurnsAwayADriverShortOfTheFee()
         {
-            Layout((600000, new[] { "ID_QUESTDIALOG_CONTENT_1ST", "ID_QUESTDIALOG_NEXT", "ID_QUESTDIALOG_DONE",
-                "ID_QUESTDIALOG_ACCEPT", "ID_QUESTDIALOG_UCACCEPT", "ID_QUESTDIALOG_WHATISUC" }));
             GlobalText("UC_Enter\t<ucmsg Welcome below.>", "UC_Intro\t<ucmsg Hubs first.><next><ucmsg Then the HUVs.>",
                 "UC_NeedMito\t<ucmsg The fee is %d Mito.>", "UC_Err_NeedMito\t<ucmsg Come back with more Mito.>");
             WriteHall();
-            Mount();
-            UiManager.Ensure();
-            InCity("cras");
+            Layout(Dialog(600000, "ID_QUESTDIALOG_NEXT ID_QUESTDIALOG_DONE ID_QUESTDIALOG_ACCEPT ID_QUESTDIALOG_UCACCEPT ID_QUESTDIALOG_WHATISUC",
+                "ID_QUESTDIALOG_CONTENT_1ST"));
+            BeginCity(flow: true);
             UndercityEntrance.Attach(CitySession.Current, "cras");
             PlayerProfile.Current.Mito = 2000;
             Engine.Step(20);
@@ -237,18 +157,16 @@ namespace Program.Tests
         [Fact]
         public void BoxDeliveredToTheHarvestRestaurantPaysReceiptsByGrade()
         {
-            Layout((600000, new[] { "ID_QUESTDIALOG_CONTENT_1ST", "ID_QUESTDIALOG_ACCEPT", "ID_QUESTDIALOG_DONE" }));
             GlobalText("GHRestaurant\t<text Got a box for me?>", "GHRestaurantAccept1\t<text Superb!>");
             Write("world\\data\\icon_craspeda_client.tdf", Tdf(new[] { "post_3rd_harvest_01", "Restaurant", "0 0 0" }));
             // The chef grades every box 3.
             Write("init\\rewardgroup.xlt", TestFiles.Xlt("GroupId\tReward_Type\tItemId\tReward_Count\tProbability",
                 "restaurant_evaluation\tNormalItem\tgrade\t3\t100"));
-            Mount();
-            UiManager.Ensure();
+            Layout(Dialog(600000, "ID_QUESTDIALOG_ACCEPT ID_QUESTDIALOG_DONE", "ID_QUESTDIALOG_CONTENT_1ST"));
             SeasonEvents.Override = EventSeason.Harvest;
             var p = PlayerProfile.Current;
             p.Give("eventbox_result_02");
-            InCity("cras");
+            BeginCity(flow: true);
             EventObjects.Ensure();
 
             // Stopped at the restaurant, the chef speaks.
@@ -266,18 +184,16 @@ namespace Program.Tests
         [Fact]
         public void ChristmasTreeTakesItsStarOnlyOnceTheOtherNineHang()
         {
-            Layout((XmasTree.Dialog, Enumerable.Range(1, 10)
-                .SelectMany(i => new[] { "ID_XMASTREEEVENT_BTN_ICON" + i, "ID_XMASTREEEVENT_BTN_SOLD_ICON" + i }).ToArray()));
             GlobalText();
             Write("world\\data\\icon_craspeda_client.tdf", Tdf(new[] { "post_3rd_xmas_01", "Tree", "0 0 0" }));
-            Mount();
-            UiManager.Ensure();
+            string Icons(string name) => string.Join(" ", Enumerable.Range(1, 10).Select(i => name + i));
+            Layout(Dialog(XmasTree.Dialog, Icons("ID_XMASTREEEVENT_BTN_ICON"), Icons("ID_XMASTREEEVENT_BTN_SOLD_ICON")));
             SeasonEvents.Override = EventSeason.Christmas;
             var p = PlayerProfile.Current;
             p.Give(XmasTree.GiftBox, 5);
             // Eight of the nine ordinary decorations already hang on the cras tree.
             EventNet.State(p).XmasMask[0] = 0xFF;
-            InCity("cras");
+            BeginCity(flow: true);
             EventObjects.Ensure();
             Engine.Step(5);
             var tree = XmasTree.View;
@@ -297,17 +213,15 @@ namespace Program.Tests
         [Fact]
         public void VirtualHuvMatchFillsItsRosterThenPaysTheResult()
         {
-            Layout((VirtualChase.WaitId, new[] { "ID_VIRTUAL_CHASING_WAIT44_TEXT" }), (VirtualChase.NoticeId, new[] { "ID_VIRTUAL_CHASING_OK" }),
-                (VirtualChase.PlayInfoId, new string[0]), (VirtualChase.HudId, new string[0]),
-                (VirtualChase.ResultId, new[] { "ID_VIRTUAL_CHASING_RESULT_EXP", "ID_VIRTUAL_CHASING_RESULT_MITO" }));
             GlobalText();
             WriteRoad();
             Write("vehicle\\huv\\huv01.nif", TestFiles.Nif());
             Write("vehicle\\huv\\huv01_a_tire.nif", TestFiles.Nif());
-            Mount();
-            UiManager.Ensure();
+            Layout(Dialog(VirtualChase.WaitId, statics: "ID_VIRTUAL_CHASING_WAIT44_TEXT"), Dialog(VirtualChase.NoticeId, "ID_VIRTUAL_CHASING_OK"),
+                Dialog(VirtualChase.PlayInfoId), Dialog(VirtualChase.HudId),
+                Dialog(VirtualChase.ResultId, statics: "ID_VIRTUAL_CHASING_RESULT_EXP ID_VIRTUAL_CHASING_RESULT_MITO"));
             GameTables.Huvs.Add(new VehicleInfo { Index = 1, UniqueId = 9001, CarName = "Huv", UiName = "Runner", FileName = "huv01.nif" });
-            InCity("cras");
+            BeginCity(flow: true);
             var p = PlayerProfile.Current;
 
             // The mode's own entry: no menu or NPC of the game reaches it yet.
@@ -335,17 +249,13 @@ namespace Program.Tests
         [Fact]
         public void NewDriverWhoSkipsTheLessonPicksAnUnlockedRewardCar()
         {
-            Layout((900, new[] { "ID_POPUP_TEXT", "ID_POPUP_YES", "ID_POPUP_NO" }),
-                (4160000, new[] { "ID_CREATECAR_SELECT_SELCARNEXT", "ID_CREATECAR_SELECT_NEXT" }));
             GlobalText("11340\tTake the lesson?");
             // Reward cars are the player cars worth 10000 or more; a skipped course grades 3,
             // which unlocks only cars worth 40000 or more.
             Write("init\\vehiclelist.xlt", TestFiles.Xlt("more", "Index\tUnique Id\tDesc\tSupport\tFile Name\tSellable",
                 "1\t101\tPlayerCar\t1\tcar01.nif\t15000", "2\t102\tPlayerCar\t1\tcar01.nif\t45000"));
-            Mount();
-            UiManager.Ensure();
-            var big = new VehicleInfo { Index = 2, UniqueId = 102, CarName = "Big", UiName = "Big GT", FileName = "car01.nif" };
-            typeof(GameTables).GetProperty("PlayerCars").SetValue(null, new List<VehicleInfo> { car, big });
+            Layout(Dialog(900, "ID_POPUP_YES ID_POPUP_NO", "ID_POPUP_TEXT"), Dialog(4160000, "ID_CREATECAR_SELECT_SELCARNEXT ID_CREATECAR_SELECT_NEXT"));
+            UseCars(TestCar, new VehicleInfo { Index = 2, UniqueId = 102, CarName = "Big", UiName = "Big GT", FileName = "car01.nif" });
             var p = PlayerProfile.Current;
             p.Apprentice = true;
             p.Cars.Add(new OwnedCar { VehicleIndex = 1 });
@@ -370,10 +280,8 @@ namespace Program.Tests
         [Fact]
         public void LadderOpensOfflineOnThePlayersPageAndPagesBack()
         {
-            Layout((3910000, new string[0]),
-                (3930000, new[] { "ID_LADDER_TABSERVER_LB", "ID_LADDER_TABSERVER_PAGE0", "ID_LADDER_TABSERVER_PAGE1", "ID_LADDER_TABSERVER_PAGE2" }));
-            Mount();
-            UiManager.Ensure();
+            Layout(Dialog(3910000),
+                Dialog(3930000, "ID_LADDER_TABSERVER_PAGE0 ID_LADDER_TABSERVER_PAGE1 ID_LADDER_TABSERVER_PAGE2", "ID_LADDER_TABSERVER_LB"));
             var p = PlayerProfile.Current;
             (p.LadderPoints, p.PvpRaces, p.PvpWins) = (0, 5, 2);
 
@@ -382,7 +290,7 @@ namespace Program.Tests
             // Twenty computer drivers all hold 880 points or more, so the player is 21st, on page 3.
             Assert.Equal(new[] { "21", "Tester", "-", "5 (2 W)", "0 pt" }, Ladder.Shown[0]);
             Assert.Equal("", Ladder.Shown[1][1]);
-            Assert.True(EventSystem.StandInClick(Ladder.View.Control("ID_LADDER_TABSERVER_PAGE0").gameObject));
+            Click(Ladder.View, "ID_LADDER_TABSERVER_PAGE0");
             Assert.Equal("1", Ladder.Shown[0][0]);
             Assert.Equal(10, Ladder.Shown.Count(r => r[1] != ""));
         }
@@ -395,7 +303,7 @@ namespace Program.Tests
             UiManager.Ensure();
             SeasonEvents.Override = EventSeason.Christmas;
             var p = PlayerProfile.Current;
-            InCity("cras");
+            BeginCity(flow: true);
             EventObjects.Ensure();
 
             // The first tick sets the day's baseline and gives nothing for earlier chases.
@@ -406,50 +314,6 @@ namespace Program.Tests
 
             Assert.Equal(1, p.Count("i_n_00088"));
             Assert.Equal(1, EventNet.State(p).DayDrops);
-        }
-
-        /// <summary>A .tdf table: a 24-byte header (end, columns, rows), the cell offsets, then the UTF-16 cells.</summary>
-        private static byte[] Tdf(params string[][] rows)
-        {
-            int cols = rows.Max(r => r.Length);
-            var cells = rows.SelectMany(r => Enumerable.Range(0, cols).Select(c => c < r.Length ? r[c] : "")).ToList();
-            int offset = 24 + cells.Count * 4;
-            var data = new MemoryStream();
-            var offsets = new List<int>();
-            foreach (var c in cells)
-            {
-                offsets.Add(offset + (int)data.Length);
-                var b = Encoding.Unicode.GetBytes(c + "\0");
-                data.Write(b, 0, b.Length);
-            }
-            var ms = new MemoryStream();
-            var w = new BinaryWriter(ms);
-            w.Write(0); w.Write(0); w.Write(0);
-            w.Write(offset + (int)data.Length); w.Write(cols); w.Write(rows.Length);
-            foreach (var o in offsets) w.Write(o);
-            w.Write(data.ToArray());
-            while (ms.Length < 32) w.Write((byte)0);
-            return ms.ToArray();
-        }
-
-        /// <summary>A city .tcs holding one lane per point list (x along the map, z across it, on flat ground).</summary>
-        private static byte[] Tcs(params (float x, float z)[][] lanes)
-        {
-            var inner = new MemoryStream();
-            var w = new BinaryWriter(inner);
-            for (int id = 0; id < lanes.Length; id++)
-            {
-                w.Write(0x70300); w.Write(8 + 16 + lanes[id].Length * 12);
-                w.Write(0); w.Write(id); w.Write(0); w.Write(lanes[id].Length);
-                foreach (var (x, z) in lanes[id]) { w.Write(x); w.Write(z); w.Write(0f); }
-            }
-            var file = new MemoryStream();
-            var f = new BinaryWriter(file);
-            f.Write(0L);
-            f.Write(5); f.Write(8 + 8 + (int)inner.Length);
-            f.Write(0x70000); f.Write(8 + (int)inner.Length);
-            f.Write(inner.ToArray());
-            return file.ToArray();
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using DriftCity;
 using DriftCity.Game;
 using DriftCity.UI;
@@ -17,14 +16,10 @@ namespace Program.Tests
     {
         public override void Dispose()
         {
-            PlayerProfile.Current = null;
-            PlayerProfile.Slot = 0;
             CharacterDeletion.Now = () => DateTime.UtcNow;
             base.Dispose();
-            // Options, key bindings and the help chapters live in statics; read them again from
-            // the (now gone) save, and drop the chapters read from this test's install.
+            // Options and key bindings live in statics; read them again from the (now gone) save.
             GameOptions.Load();
-            typeof(HelpWindow).GetField("chapters", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         }
 
         [Fact]
@@ -106,7 +101,7 @@ namespace Program.Tests
         public void CityHudTakesABarHotkeyAndTheMinimapsWorldMapAutoDrivesToTheClickedSpot()
         {
             // One lane from the stand-in city's middle to the middle of the moonpalace map.
-            Write(@"moonpalace\moonpalace.tcs", Lane(Enumerable.Range(0, 8).Select(i => (-6f * i, -100f * i)).ToArray()));
+            Write(@"moonpalace\moonpalace.tcs", TestFiles.Tcs(Enumerable.Range(0, 8).Select(i => (-6f * i, -100f * i)).ToArray()));
             // The bar's menu button takes F1 (J 112); the minimap gets its world map button.
             var flow = StartAtDriverSelect(nui => Insert(nui, 190000, Control(100, "ID_MINIMAP_BUTTON_ENTIREMAP", 2))
                 .Replace("C=\"ID_MAINBUTTON_ADV_QUIT\" H=\"900,740\"", "C=\"ID_MAINBUTTON_ADV_QUIT\" H=\"900,740\" J=\"112\"")
@@ -205,22 +200,6 @@ namespace Program.Tests
         private static string Control(int b, string id, int type) =>
             $"<CONTROL B=\"{b}\" E=\"{id}\"><INFO SZ1=\"200,24\" POS1=\"0,0\" T1=\"\"/>"
             + $"<NATION A=\"{type}\" C=\"{id}\" H=\"{20 + b % 40 * 5},{b * 26 % 700}\"/></CONTROL>";
-
-        /// <summary>A city's .tcs holding one lane through the given (x, y) points at height 0, in data axes.</summary>
-        private static byte[] Lane((float x, float y)[] points)
-        {
-            var ms = new MemoryStream();
-            var w = new BinaryWriter(ms);
-            int lane = 8 + 16 + points.Length * 12, group = 8 + lane;
-            // Eight bytes of file head, then the container (tag 5) sized to the file's end.
-            w.Write(0); w.Write(0);
-            w.Write(5); w.Write(8 + group);
-            w.Write(0x70000); w.Write(group);
-            w.Write(0x70300); w.Write(lane);
-            w.Write(0); w.Write(1); w.Write(0); w.Write(points.Length);
-            foreach (var (x, y) in points) { w.Write(x); w.Write(y); w.Write(0f); }
-            return ms.ToArray();
-        }
 
         /// <summary>
         /// A car body: a "Scene Root" holding a "Body" mesh over a 1.8 x 4.2 m box, 0.2-1.4 m up, and

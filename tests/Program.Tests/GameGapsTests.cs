@@ -10,12 +10,6 @@ namespace Program.Tests
 {
     public class GameGapsTests : GameTest
     {
-        public override void Dispose()
-        {
-            PlayerProfile.Current = null;
-            base.Dispose();
-        }
-
         [Fact]
         public void NifTransformControllerMovesItsNodeByTheCycleOfItsFlags()
         {

@@ -1,14 +1,18 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using DriftCity;
 using DriftCity.Game;
 using DriftCity.UI;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
+using UnityEngine.UI;
 using Xunit;
 
 // The engine stand-in and the game keep their world in static state, so tests run one at a time.
@@ -18,14 +22,21 @@ namespace Program.Tests
 {
     /// <summary>
     /// Base of the tests that run game code: a clean engine world, a fresh save folder for
-    /// PlayerPrefs and profiles, no tables cached from another test's install, and a temporary
-    /// install to write game files into.
+    /// PlayerPrefs and profiles, no tables cached from another test's install, a temporary
+    /// install to write game files into, and the setup the tests share (the test car, the text
+    /// table, the layout, a city session, a race track).
     /// </summary>
     public abstract class GameTest : IDisposable
     {
+        /// <summary>Reaches any member, for the game's private state.</summary>
+        protected const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+
         /// <summary>The install folder; its Data folder is where the game reads from.</summary>
         protected readonly string Root;
         private readonly string saves;
+
+        /// <summary>Player car 1, built from car01.nif once UseCars has written its files.</summary>
+        protected readonly VehicleInfo TestCar = new VehicleInfo { Index = 1, UniqueId = 101, CarName = "Test", UiName = "Test GT", FileName = "car01.nif" };
 
         protected GameTest()
         {
@@ -79,6 +90,102 @@ namespace Program.Tests
             UiAssets.Clear();
         }
 
+        /// <summary>
+        /// Makes `cars` the player cars and writes what CarFactory needs to build car01.nif: blank
+        /// tire and upgrade tables and placeholder body and tire models.
+        /// </summary>
+        protected void UseCars(params VehicleInfo[] cars)
+        {
+            Write("init\\tirelist.xlt", TestFiles.Xlt("Tire ID\tFile Name\tCarPrototype"));
+            Write("init\\vehicleupgrade.xlt", TestFiles.Xlt("ID\tCar Name\tPrice"));
+            Write("vehicle\\player\\car01_01.nif", TestFiles.Nif());
+            Write("vehicle\\player\\wheel\\tire_ply0001.nif", TestFiles.Nif());
+            typeof(GameTables).GetProperty("PlayerCars").SetValue(null, cars.ToList());
+        }
+
+        /// <summary>The text table, of the given "key\tvalue" rows.</summary>
+        protected void GlobalText(params string[] rows) =>
+            Write("localize\\globaltext.xlt", TestFiles.Xlt(rows.Prepend("Key\tValue_US").ToArray()));
+
+        /// <summary>Writes a game.nui of the given dialogs (see TestFiles.Dialog), mounts the install and starts the UI.</summary>
+        protected void Layout(params string[] dialogs)
+        {
+            Write("GameUI\\game.nui", "<?xml version=\"1.0\"?>" + string.Concat(dialogs));
+            Mount();
+            UiManager.Ensure();
+        }
+
+        protected static string TextOf(NuiView view, string control) => view.Control(control).GetComponentInChildren<Text>(true).text;
+
+        protected static string TextOf(int dialog, string control) => TextOf(UiManager.Instance.Find(dialog), control);
+
+        protected static void Click(NuiView view, string control) =>
+            Assert.True(EventSystem.StandInClick(view.Control(control).gameObject), control);
+
+        /// <summary>A city session, not begun, with the test car built at the origin.</summary>
+        protected CitySession Session(string city = null)
+        {
+            var session = new GameObject("City").AddComponent<CitySession>();
+            session.City = city;
+            session.Car = CarFactory.BuildDrivable(TestCar, 0, Vector3.zero, Quaternion.identity);
+            return session;
+        }
+
+        /// <summary>
+        /// The session of cras as GameFlow.LoadCity begins it, with the test car at the origin, on
+        /// flat ground if asked; with `flow`, also the scene's GameFlow, held before its start (no
+        /// login), driving that car.
+        /// </summary>
+        protected CitySession BeginCity(bool ground = false, bool flow = false)
+        {
+            if (ground)
+            {
+                var box = new GameObject("Ground").AddComponent<BoxCollider>();
+                (box.size, box.center) = (new Vector3(20000f, 1f, 20000f), new Vector3(0f, -0.5f, 0f));
+            }
+            var player = CarFactory.BuildDrivable(TestCar, 0, Vector3.zero, Quaternion.identity);
+            var session = new GameObject("City").AddComponent<CitySession>();
+            session.Begin("cras", player, null, new GameObject("World").transform);
+            if (flow)
+            {
+                var game = new GameObject("Game").AddComponent<GameFlow>();
+                game.enabled = false;
+                typeof(GameFlow).GetField("car", Any).SetValue(game, player);
+            }
+            return session;
+        }
+
+        /// <summary>Puts the car at rest on a spot, as a respawn does.</summary>
+        protected static void MoveTo(DriftCar car, Vector3 at)
+        {
+            var rb = car.GetComponent<Rigidbody>();
+            rb.linearVelocity = rb.angularVelocity = Vector3.zero;
+            car.transform.position = rb.position = at;
+        }
+
+        /// <summary>No season or golden time bonus on top of rewards.</summary>
+        protected static void NoBonuses()
+        {
+            SeasonEvents.Override = EventSeason.None;
+            Multipliers.Now = new DateTime(2026, 3, 10, 4, 0, 0);
+        }
+
+        /// <summary>A straight 290 m course of cras, 30 points along +z, one lap; it is made the only track known.</summary>
+        protected static RaceTrack StraightTrack()
+        {
+            var t = new RaceTrack { City = "cras", Track = "straight", Name = "Straight", Id = 7, Laps = 1 };
+            for (int i = 0; i < 30; i++) t.Line.Add(new Vector3(0, 0, i * 10));
+            t.Cum.Add(0);
+            for (int i = 1; i < t.Line.Count; i++) { t.Length += 10; t.Cum.Add(t.Length); }
+            t.Start = t.End = new PvpGate(new Vector3(-10, 0, 0), new Vector3(10, 0, 0));
+            typeof(RaceMission).GetField("tracks", Any).SetValue(null, new List<RaceTrack> { t });
+            return t;
+        }
+
+        /// <summary>Ends the running race at once with the player in `place`.</summary>
+        protected static void ForceFinish(int place) =>
+            typeof(RaceMission).GetMethod("ForceFinish", Any).Invoke(RaceMission.Active, new object[] { place });
+
         public virtual void Dispose()
         {
             Engine.Reset();
@@ -86,28 +193,65 @@ namespace Program.Tests
             try { Directory.Delete(Root, true); } catch (IOException) { }
         }
 
-        /// <summary>Drops what the game keeps in statics for the whole process: tables, layout and held keys.</summary>
+        /// <summary>
+        /// Drops what the game keeps in statics for the whole process: the driver, tables, layout,
+        /// held keys, caches read from an install and the bonus overrides.
+        /// </summary>
         private static void ClearGameCaches()
         {
             InputSystem.StandInReset();
             UiAssets.Clear();
+            PlayerProfile.Current = null;
+            PlayerProfile.Slot = 0;
+            typeof(GameFlow).GetProperty("Instance").SetValue(null, null);
+            SeasonEvents.Override = null;
+            Multipliers.Now = null;
             Forget(typeof(GameTables), "<PlayerCars>k__BackingField", "globalText", "tireFiles", "tireInfos", "trafficWheels", "aiDrivers");
             GameTables.TrafficModels.Clear();
             GameTables.Huvs.Clear();
             GameTables.BossHuvs.Clear();
-            Forget(typeof(ShopData), "grades");
+            Forget(typeof(ShopData), "grades", "paints");
+            Forget(typeof(ShopPeriods), "table", "nextCheck");
+            Forget(typeof(ItemPeriods), "nextCheck");
+            Forget(typeof(AeroSet), "aeroCars");
+            Forget(typeof(CustomShop), "views");
+            Forget(typeof(Crafting), "recipes", "levelExp");
+            AuctionMarket.Offline.Reset();
+            Forget(typeof(QuickSlots), "loadedFor");
+            Array.Clear((float[])typeof(QuickSlots).GetField("coolUntil", Any).GetValue(null));
             Forget(typeof(PartsCatalog), "byId", "all", "sold");
+            Forget(typeof(ItemCatalog), "byId", "byName");
+            Forget(typeof(EventItems), "items", "pools");
+            Forget(typeof(Pvp), "rewardGroups", "content");
             Forget(typeof(QuestTracker), "quests");
             Forget(typeof(RaceMission), "tracks");
             Forget(typeof(AdvancedDealer), "rows");
             Forget(typeof(CouponBook), "rows");
             Forget(typeof(Licences), "all");
-            ((IDictionary)typeof(MissionPosts).GetField("byCity", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
+            Forget(typeof(HelpWindow), "chapters");
+            Forget(typeof(DeliveryService), "jobs");
+            Forget(typeof(InstantRow), "rows");
+            Forget(typeof(ChaseSpawns), "names");
+            Forget(typeof(HuvRoutes), "bossInfo");
+            Forget(typeof(UndercityData), "huvRows");
+            Forget(typeof(OriginalLook), "weathers", "weatherIndex");
+            Forget(typeof(RoadMapQuery), "<Current>k__BackingField");
+            foreach (var (type, field) in new[] { (typeof(MissionPosts), "byCity"), (typeof(CityMapInfo), "iconCache"), (typeof(UndercityData), "layouts"),
+                (typeof(ChaseSpawns), "cache"), (typeof(HuvRoutes), "xiCache"), (typeof(MitaDrink), "cache") })
+                ((IDictionary)type.GetField(field, Any).GetValue(null)).Clear();
+            StepQuests.Reset();
+            Factions.Reset();
+            MissionRecords.Reset();
+            EnvTable.ResetCache();
+            AudioLibrary.ClearCache();
+            NifSceneBuilder.ClearCaches();
+            TextureLibrary.Clear();
         }
 
         private static void Forget(Type type, params string[] fields)
         {
-            foreach (var f in fields) type.GetField(f, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            // A value type field takes its default.
+            foreach (var f in fields) type.GetField(f, Any).SetValue(null, null);
         }
     }
 }

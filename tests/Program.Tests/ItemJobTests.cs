@@ -2,67 +2,34 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using DriftCity.Game;
 using DriftCity.Game.Services;
 using DriftCity.UI;
-using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.StandIn;
-using UnityEngine.UI;
 using Xunit;
+using static Program.Tests.TestFiles;
 
 namespace Program.Tests
 {
     /// <summary>Item jobs offline: gacha, coupon book, custom marks, mileage, driver rename and fuel.</summary>
     public class ItemJobTests : GameTest
     {
-        private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-
-        private readonly VehicleInfo car = new VehicleInfo { Index = 1, UniqueId = 101, CarName = "Test", UiName = "Test GT", FileName = "car01.nif" };
         private readonly System.Random rng = EventNet.Rng;
 
         public ItemJobTests()
         {
-            ForgetItemTables();
-            Write("localize\\globaltext.xlt", TestFiles.Xlt("Key\tValue_US"));
-            typeof(GameTables).GetProperty("PlayerCars").SetValue(null, new List<VehicleInfo> { car });
+            UseCars(TestCar);
+            GlobalText();
             PlayerProfile.Current = new PlayerProfile { Name = "Tester", Level = 10, Cars = { new OwnedCar { VehicleIndex = 1 } } };
         }
 
         public override void Dispose()
         {
-            PlayerProfile.Current = null;
             EventNet.Rng = rng;
             CustomMarks.ResetCache();
             MittronFuel.Reset();
-            ForgetItemTables();
             base.Dispose();
         }
-
-        /// <summary>Tables the item classes cache for the process, which GameTest does not drop.</summary>
-        private static void ForgetItemTables()
-        {
-            typeof(EventItems).GetField("items", Any).SetValue(null, null);
-            typeof(EventItems).GetField("pools", Any).SetValue(null, null);
-            typeof(Pvp).GetField("content", Any).SetValue(null, null);
-        }
-
-        /// <summary>A game.nui of the given dialogs, each with its named controls: buttons, or an edit box for names ending in _EDIT.</summary>
-        private void Layout(params (int id, string[] controls)[] dialogs)
-        {
-            Write("GameUI\\game.nui", "<?xml version=\"1.0\"?>" + string.Concat(dialogs.Select(d =>
-                $"<DIALOG C=\"{d.id}\" E=\"d{d.id}\">" +
-                string.Concat(d.controls.Select((c, i) =>
-                    $"<CONTROL B=\"{i + 1}\" E=\"{c}\"><INFO SZ1=\"100,20\" T1=\" \"/><NATION A=\"{(c.EndsWith("_EDIT") ? 8 : 2)}\" H=\"{10 + 110 * i},10\"/></CONTROL>")) +
-                "</DIALOG>")));
-            Mount();
-            UiManager.Ensure();
-        }
-
-        private static void Click(NuiView view, string control) => Assert.True(EventSystem.StandInClick(view.Control(control).gameObject));
-
-        private static string TextOf(NuiView v, string control) => v.Control(control).GetComponentInChildren<Text>(true).text;
 
         [Fact]
         public void GachaSpinChargesItsPriceAndShowsThePrizeWhenTheCapsuleHasPlayed()
@@ -70,8 +37,7 @@ namespace Program.Tests
             // No pool for this month's car series, so the Car Mito machine draws from the item pool.
             Write("init\\rewardgroup.xlt", TestFiles.Xlt("GroupId\tReward_Type\tItemId\tReward_Period\tReward_Count\tEtc_Value\tEtc_Str\tProbability",
                 "rw_gacha_item_mito_99\tNormalItem\ti_n_00060\t0\t2\t0\t\t100"));
-            Layout((Gacha.ShopDialog, new[] { "ID_GACHA_SHOP_CARMITO", "ID_GACHA_SHOP_MITO" }),
-                (Gacha.PopupDialog, new[] { "ID_GACHA_SHOP_POPUP_ITEMNAME" }));
+            Layout(Dialog(Gacha.ShopDialog, "ID_GACHA_SHOP_CARMITO ID_GACHA_SHOP_MITO"), Dialog(Gacha.PopupDialog, "ID_GACHA_SHOP_POPUP_ITEMNAME"));
             EventNet.Rng = new System.Random(1);
             var p = PlayerProfile.Current;
             p.Mito = 50000;
@@ -95,16 +61,16 @@ namespace Program.Tests
             // Row: index 1, shown, 3 deliveries (category 1), Test GT's coupon, on the grade 2 page.
             Write("init\\coupon.xlt", TestFiles.Xlt("Name\tIndex\tDisplay\tCount\tMinutes\tCarName\tCarId\tCoupon\tGrade\tCategory\tEtc",
                 "gt\t1\t1\t3\t\tTest GT\t101\ti_coupon_gt\t2\t1\t0"));
-            Layout((CouponBook.Dialog, new[] { "ID_COUPONBOOK_V2_BTN01", "ID_COUPONBOOK_CLOSE" }));
+            Layout(Dialog(CouponBook.Dialog, "ID_COUPONBOOK_V2_BTN01 ID_COUPONBOOK_CLOSE"));
             var p = PlayerProfile.Current;
             for (int i = 0; i < 3; i++) CouponBook.Count(CouponBook.Cat.Delivery);
-            Assert.False(CouponBook.CanBuy(p, car));
+            Assert.False(CouponBook.CanBuy(p, TestCar));
 
             CouponBook.Open();
             Click(CouponBook.View, "ID_COUPONBOOK_V2_BTN01");
 
             Assert.Equal(1, p.Count("i_coupon_gt"));
-            Assert.True(CouponBook.CanBuy(p, car));
+            Assert.True(CouponBook.CanBuy(p, TestCar));
             Assert.False(CouponBook.View.Control("ID_COUPONBOOK_V2_BTN01").Interactable);
             bool? again = null;
             CouponBook.Claim(CouponBook.Slot(0, 1), ok => again = ok);
@@ -133,7 +99,7 @@ namespace Program.Tests
         [Fact]
         public void MileageCheckoutBuysThePaintForPointsAndLogsIt()
         {
-            Layout((2630000, new[] { "ID_VSHOP_BUYMILEAGE_BUY", "ID_VSHOP_BUYMILEAGE_TOTAL_HANCOIN" }));
+            Layout(Dialog(2630000, "ID_VSHOP_BUYMILEAGE_BUY ID_VSHOP_BUYMILEAGE_TOTAL_HANCOIN"));
             var p = PlayerProfile.Current;
             p.Mileage = 500;
             var paint = new PaintItem { UniqueId = 7001, Item = "i_paint_red", Name = "Red", Price = 3000 };
@@ -152,7 +118,7 @@ namespace Program.Tests
         [Fact]
         public void RenameKitFromTheBagRenamesTheDriverAfterTheNameCheck()
         {
-            Layout((DriverRename.Dialog, new[] { "ID_NICNAME_EDIT", "ID_NICNAME_NEW_NAMECONFIRM", "ID_NICNAME_ACCEPT" }));
+            Layout(Dialog(DriverRename.Dialog, "ID_NICNAME_NEW_NAMECONFIRM ID_NICNAME_ACCEPT", edits: "ID_NICNAME_EDIT"));
             var p = PlayerProfile.Current;
             p.Give(DriverRename.Kit);
 
@@ -176,7 +142,7 @@ namespace Program.Tests
         [Fact]
         public void StationChargerFillsTheTankForItsLitrePriceAndKeepsTheLevel()
         {
-            Layout((MittronCharger.Dialog, new[] { "ID_CHARGER_FULL", "ID_CHARGER_CHRAGE", "ID_CHARGER_GAUGETEXT" }));
+            Layout(Dialog(MittronCharger.Dialog, "ID_CHARGER_FULL ID_CHARGER_CHRAGE ID_CHARGER_GAUGETEXT"));
             var p = PlayerProfile.Current;
             p.Mito = 10000;
             MittronFuel.Set(37.6f);

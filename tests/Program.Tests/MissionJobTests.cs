@@ -1,35 +1,25 @@
-using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Text;
-using DriftCity;
 using DriftCity.Game;
 using DriftCity.UI;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
+using static Program.Tests.TestFiles;
 
 namespace Program.Tests
 {
     /// <summary>The city missions played offline: chase, deliveries, instant missions, step quests, Mita 500 and Rush Time.</summary>
     public class MissionJobTests : GameTest
     {
-        private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-
-        private readonly VehicleInfo car = new VehicleInfo { Index = 1, UniqueId = 101, CarName = "Test", UiName = "Test", FileName = "car01.nif" };
         private readonly VehicleInfo huv = new VehicleInfo { Index = 1, UniqueId = 9001, CarName = "Huv", UiName = "Runner", FileName = "huv01.nif", Crash = 40 };
 
         public MissionJobTests()
         {
-            Write("init\\tirelist.xlt", TestFiles.Xlt("Tire ID\tFile Name\tCarPrototype"));
-            Write("init\\vehicleupgrade.xlt", TestFiles.Xlt("ID\tCar Name\tPrice"));
-            Write("localize\\globaltext.xlt", TestFiles.Xlt("Key\tValue_US", "Mita500_1\t<text Drink up.>"));
-            Write("vehicle\\player\\car01_01.nif", TestFiles.Nif());
-            Write("vehicle\\player\\wheel\\tire_ply0001.nif", TestFiles.Nif());
+            UseCars(TestCar);
+            GlobalText("Mita500_1\t<text Drink up.>");
             // Rewards name their drops from the recipe book.
             Write("init\\alchemy_skillbook.xlt", TestFiles.Xlt("Index\tId"));
             Write("vehicle\\huv\\huv01.nif", TestFiles.Nif());
@@ -41,84 +31,16 @@ namespace Program.Tests
                 new[] { "post_3rd_b", "Bridge", "100 100 0" }));
             // A one-way ring road of four lanes round a 1 km by 2 km block, 40 m off the station.
             Write("cras\\cras.tcs", Tcs(Lane(40, -40, 40, 1960), Lane(40, 1960, 1040, 1960), Lane(1040, 1960, 1040, -40), Lane(1040, -40, 40, -40)));
-            typeof(GameTables).GetProperty("PlayerCars").SetValue(null, new List<VehicleInfo> { car });
-            SeasonEvents.Override = EventSeason.None;
-            Multipliers.Now = new DateTime(2026, 3, 10, 4, 0, 0);
-            ForgetTables();
+            NoBonuses();
             PlayerProfile.Current = new PlayerProfile { Name = "Tester", Level = 10 };
         }
 
-        public override void Dispose()
+        /// <summary>The station panel and the script window, as the station's buttons reach them, and the given dialogs.</summary>
+        private static string[] Station(params string[] more) => new[]
         {
-            PlayerProfile.Current = null;
-            typeof(GameFlow).GetProperty("Instance").SetValue(null, null);
-            SeasonEvents.Override = null;
-            Multipliers.Now = null;
-            ForgetTables();
-            base.Dispose();
-        }
-
-        /// <summary>The mission tables and city lists the game reads once per process.</summary>
-        private static void ForgetTables()
-        {
-            typeof(DeliveryService).GetField("jobs", Any).SetValue(null, null);
-            typeof(InstantRow).GetField("rows", Any).SetValue(null, null);
-            typeof(Crafting).GetField("recipes", Any).SetValue(null, null);
-            typeof(ChaseSpawns).GetField("names", Any).SetValue(null, null);
-            typeof(HuvRoutes).GetField("bossInfo", Any).SetValue(null, null);
-            StepQuests.Reset();
-            Factions.Reset();
-            MissionRecords.Reset();
-            foreach (var (type, field) in new[] { (typeof(CityMapInfo), "iconCache"), (typeof(ChaseSpawns), "cache"), (typeof(HuvRoutes), "xiCache"), (typeof(MitaDrink), "cache") })
-                ((IDictionary)type.GetField(field, Any).GetValue(null)).Clear();
-        }
-
-        /// <summary>A game.nui holding the given dialogs, each with the named text controls.</summary>
-        private void Layout(params (int id, string[] controls)[] dialogs)
-        {
-            Write("GameUI\\game.nui", "<?xml version=\"1.0\"?>" + string.Concat(dialogs.Select(d =>
-                $"<DIALOG C=\"{d.id}\" E=\"d{d.id}\">" +
-                string.Concat(d.controls.Select((c, i) => $"<CONTROL B=\"{i + 1}\" E=\"{c}\"><INFO SZ1=\"100,20\" T1=\" \"/></CONTROL>")) +
-                "</DIALOG>")));
-            Mount();
-            UiManager.Ensure();
-        }
-
-        /// <summary>The city session as GameFlow.LoadCity begins it, with the player's car at the origin.</summary>
-        private CitySession City()
-        {
-            // Flat ground under the whole map.
-            var ground = new GameObject("Ground").AddComponent<BoxCollider>();
-            ground.size = new Vector3(20000f, 1f, 20000f);
-            ground.center = new Vector3(0f, -0.5f, 0f);
-            var player = CarFactory.BuildDrivable(car, 0, Vector3.zero, Quaternion.identity);
-            var session = new GameObject("City").AddComponent<CitySession>();
-            session.Begin("cras", player, null, new GameObject("World").transform);
-            return session;
-        }
-
-        /// <summary>The scene's GameFlow, held before its start (no login), that drives the given car.</summary>
-        private static void Flow(DriftCar player)
-        {
-            var flow = new GameObject("Game").AddComponent<GameFlow>();
-            flow.enabled = false;
-            typeof(GameFlow).GetField("car", Any).SetValue(flow, player);
-        }
-
-        /// <summary>Puts the car at rest on a spot, as a respawn does.</summary>
-        private static void MoveTo(DriftCar player, Vector3 at)
-        {
-            var rb = player.GetComponent<Rigidbody>();
-            rb.linearVelocity = rb.angularVelocity = Vector3.zero;
-            player.transform.position = rb.position = at;
-        }
-
-        /// <summary>The station panel and the script window, as the station's buttons reach them.</summary>
-        private static readonly (int, string[])[] Station =
-        {
-            (400000, new[] { "ID_ENTRANCE_RQHOUSE_TITLE", "ID_ENTRANCE_RQHOUSE_ARBEIT", "ID_ENTRANCE_RQHOUSE_QUEST", "ID_ENTRANCE_RQHOUSE_INSTANT" }),
-            (600000, new[] { "ID_QUESTDIALOG_NAME", "ID_QUESTDIALOG_CONTENT_1ST" }),
-        };
+            Dialog(400000, "ID_ENTRANCE_RQHOUSE_ARBEIT ID_ENTRANCE_RQHOUSE_QUEST ID_ENTRANCE_RQHOUSE_INSTANT", "ID_ENTRANCE_RQHOUSE_TITLE"),
+            Dialog(600000, statics: "ID_QUESTDIALOG_NAME ID_QUESTDIALOG_CONTENT_1ST"),
+        }.Concat(more).ToArray();
 
         /// <summary>A table row of `width` cells, blank but for the given ones.</summary>
         private static string[] Row(int width, params (int at, string text)[] cells)
@@ -131,8 +53,7 @@ namespace Program.Tests
         /// <summary>The city with its services as GameFlow.LoadCity attaches them, the car on the station.</summary>
         private CitySession AtStation()
         {
-            var session = City();
-            Flow(session.Car);
+            var session = BeginCity(ground: true, flow: true);
             StationPanel.Attach(session, "cras");
             DeliveryService.Attach(session, "cras");
             InstantMissions.Attach(session, "cras");
@@ -141,16 +62,14 @@ namespace Program.Tests
             return session;
         }
 
-        private static string TextOf(NuiView v, string control) => v.Control(control).GetComponentInChildren<UnityEngine.UI.Text>(true).text;
-
         [Fact]
         public void AcceptedChaseOfferPaysForTheStoppedHuv()
         {
             // Three chase points on the ring road: the HUV starts at the nearest one past 1 km.
             Write("cras\\chasespawnlist.text", "3\n1\n40 1200 0\nDocks\n0\n2\n1040 1900 0\nHill\n0\n3\n1040 200 0\nYard\n0\n");
-            Layout((ChaseScreens.OfferId, new string[0]), (ChaseScreens.PlayInfoId, new string[0]), (ChaseScreens.ResultId, new[] { "ID_CHASERESULT_MITO" }));
+            Layout(Dialog(ChaseScreens.OfferId), Dialog(ChaseScreens.PlayInfoId), Dialog(ChaseScreens.ResultId, statics: "ID_CHASERESULT_MITO"));
             GameTables.Huvs.Add(huv);
-            var session = City();
+            var session = BeginCity(ground: true);
             var p = PlayerProfile.Current;
             long mito = p.Mito;
 
@@ -169,7 +88,7 @@ namespace Program.Tests
             Assert.Null(ChaseMission.Active);
             Assert.Equal((1, mito + 6500), (p.HuvCaught, p.Mito));
             Assert.Equal(900, ChaseMission.LastRows[0].Exp);
-            Assert.Equal("6500 Mito", TextOf(UiManager.Instance.Find(ChaseScreens.ResultId), "ID_CHASERESULT_MITO"));
+            Assert.Equal("6500 Mito", TextOf(ChaseScreens.ResultId, "ID_CHASERESULT_MITO"));
         }
 
         [Fact]
@@ -179,15 +98,15 @@ namespace Program.Tests
             Write("world\\data\\arbeitclient.tdf", Tdf(Row(39, (0, "d_1"), (1, "30"), (3, "post_3rd_station1"), (4, "Docks Run"),
                 (6, "<text Take it to the docks.>"), (8, "post_3rd_a"), (9, "post_3rd_b"), (28, "100"), (29, "1000"), (30, "60"),
                 (31, "50"), (32, "500"), (33, "90"), (34, "20"), (35, "200"), (36, "120"))));
-            Layout(Station.Concat(new[] { (DeliveryService.BoardId, new[] { "ID_ARBEIT_DESC" }), (DeliveryService.InfoId, new string[0]),
-                (QsRankList.DialogId, new[] { "ID_QSRANKLIST_TITLE", "ID_QSRANKLIST_MYBESTRANK" }) }).ToArray());
+            Layout(Station(Dialog(DeliveryService.BoardId, statics: "ID_ARBEIT_DESC"), Dialog(DeliveryService.InfoId),
+                Dialog(QsRankList.DialogId, statics: "ID_QSRANKLIST_TITLE ID_QSRANKLIST_MYBESTRANK")));
             var session = AtStation();
             var p = PlayerProfile.Current;
             long mito = p.Mito;
             var ui = UiManager.Instance;
 
             ui.Find(400000).Click("ID_ENTRANCE_RQHOUSE_ARBEIT");
-            Assert.Equal("Take it to the docks.", TextOf(ui.Find(600000), "ID_QUESTDIALOG_CONTENT_1ST"));
+            Assert.Equal("Take it to the docks.", TextOf(600000, "ID_QUESTDIALOG_CONTENT_1ST"));
             ui.Find(600000).Click("ID_QUESTDIALOG_ACCEPT");
             Assert.NotNull(DeliveryService.Active);
             MoveTo(session.Car, new Vector3(0f, 0.5f, 100f));
@@ -206,7 +125,7 @@ namespace Program.Tests
         {
             Write("world\\data\\instant_client.tdf", Tdf(Row(16, (0, "instant"), (1, "1"), (2, "100"), (4, "City"), (5, "Catch One"),
                 (7, "5"), (8, "<text Catch a HUV.>"), (9, "Arrest_HUV"), (10, "1"), (12, "{Level}*10"), (13, "500"))));
-            Layout(Station.Concat(new[] { (InstantMissions.CallId, new string[0]), (InstantMissions.DescId, new[] { "ID_INSTANTMISSION_DESC_TEXT" }) }).ToArray());
+            Layout(Station(Dialog(InstantMissions.CallId), Dialog(InstantMissions.DescId, statics: "ID_INSTANTMISSION_DESC_TEXT")));
             AtStation();
             var p = PlayerProfile.Current;
             long mito = p.Mito;
@@ -216,7 +135,7 @@ namespace Program.Tests
             InputSystem.StandInTap(Key.Tab);
             Engine.Step(1);
             Assert.Equal("Catch One", MissionTracker.Entries.Single().Title);
-            Assert.Equal("Catch One\nCatch a HUV.", TextOf(ui.Find(InstantMissions.DescId), "ID_INSTANTMISSION_DESC_TEXT"));
+            Assert.Equal("Catch One\nCatch a HUV.", TextOf(InstantMissions.DescId, "ID_INSTANTMISSION_DESC_TEXT"));
             p.HuvCaught++;
             Engine.Step(1);
 
@@ -233,25 +152,25 @@ namespace Program.Tests
             Write("world\\data\\questclient.tdf", Tdf(Row(80, (0, "q_00001"), (1, "1"), (2, "main"), (6, "1"), (9, "post_3rd_station1"),
                 (10, "First Steps"), (11, "<text Drive to the docks.>"), (12, "post_3rd_b"), (13, "<text Well done.>"),
                 (14, "Reach the docks"), (19, "post_3rd_a"), (75, "300"), (76, "700"))));
-            Layout(Station.Append((QuestPlayInfo.DialogId, new[] { "ID_QUESTPLAYINFO_CONTENT" })).ToArray());
+            Layout(Station(Dialog(QuestPlayInfo.DialogId, statics: "ID_QUESTPLAYINFO_CONTENT")));
             var session = AtStation();
             var p = PlayerProfile.Current;
             long mito = p.Mito;
             var ui = UiManager.Instance;
 
             ui.Find(400000).Click("ID_ENTRANCE_RQHOUSE_QUEST");
-            Assert.Equal("Drive to the docks.", TextOf(ui.Find(600000), "ID_QUESTDIALOG_CONTENT_1ST"));
+            Assert.Equal("Drive to the docks.", TextOf(600000, "ID_QUESTDIALOG_CONTENT_1ST"));
             ui.Find(600000).Click("ID_QUESTDIALOG_RECV");
             Assert.Equal((1, 0), (p.StepQuest.QuestId, p.StepQuest.Step));
             Engine.Step(20);
-            Assert.Equal("(1/1) Reach the docks", TextOf(ui.Find(QuestPlayInfo.DialogId), "ID_QUESTPLAYINFO_CONTENT"));
+            Assert.Equal("(1/1) Reach the docks", TextOf(QuestPlayInfo.DialogId, "ID_QUESTPLAYINFO_CONTENT"));
             // A step is reported no sooner than 1.2 s after the accept.
             MoveTo(session.Car, new Vector3(0f, 0.5f, 100f));
             Engine.Step(90);
             Assert.Equal((1, 1), (p.StepQuest.Step, p.StepQuest.Counter));
             MoveTo(session.Car, new Vector3(100f, 0.5f, 100f));
             Engine.Step(2);
-            Assert.Equal("Well done.", TextOf(ui.Find(600000), "ID_QUESTDIALOG_CONTENT_1ST"));
+            Assert.Equal("Well done.", TextOf(600000, "ID_QUESTDIALOG_CONTENT_1ST"));
             ui.Find(600000).Click("ID_QUESTDIALOG_REWARD");
 
             Assert.Equal(new[] { 1 }, p.StepQuestsDone);
@@ -263,9 +182,8 @@ namespace Program.Tests
         public void DrivingIntoAMitaSpotBuysTheExpBoost()
         {
             Write("cras\\mitaquest.qpos", Qpos(new Vector3(0f, 0f, 300f)));
-            Layout((600000, new[] { "ID_QUESTDIALOG_NAME", "ID_QUESTDIALOG_CONTENT_1ST" }));
-            var session = City();
-            Flow(session.Car);
+            Layout(Dialog(600000, statics: "ID_QUESTDIALOG_NAME ID_QUESTDIALOG_CONTENT_1ST"));
+            var session = BeginCity(ground: true, flow: true);
             MissionExtras.Attach(session, "cras");
             var p = PlayerProfile.Current;
             long mito = p.Mito;
@@ -277,17 +195,17 @@ namespace Program.Tests
 
             Assert.Equal((mito - MitaDrink.Price, 150, 1), (p.Mito, MitaDrink.Value, MitaDrink.BoughtToday));
             Assert.Equal(1500, MitaDrink.Apply(1000));
-            Assert.Equal("Drink up.", TextOf(UiManager.Instance.Find(600000), "ID_QUESTDIALOG_CONTENT_1ST"));
+            Assert.Equal("Drink up.", TextOf(600000, "ID_QUESTDIALOG_CONTENT_1ST"));
         }
 
         [Fact]
         public void RushTimeBossStoppedByThePlayerPaysTheFinalBlow()
         {
-            Layout((RushTime.InfoId, new string[0]), (RushTime.ResultId, new[] { "ID_RUSHRESULT_TEAM" }));
+            Layout(Dialog(RushTime.InfoId), Dialog(RushTime.ResultId, statics: "ID_RUSHRESULT_TEAM"));
             GameTables.BossHuvs.Add(huv);
             // Drivers join the zone at random.
             UnityEngine.Random.InitState(3);
-            var session = City();
+            var session = BeginCity(ground: true);
             MissionExtras.Attach(session, "cras");
             var rush = RushTime.Instance;
             var p = PlayerProfile.Current;
@@ -304,15 +222,15 @@ namespace Program.Tests
             // Level 10 with one hit: 200 + 40 per level + 10 per hit exp; 2000 + 300 per level + 5000 Mito.
             Assert.Equal(RushTime.Phase.Result, rush.State);
             Assert.Equal((mito + 10000, 1, 3), (p.Mito, p.BossesCaught, p.Count("i_n_00003")));
-            Assert.Equal("Tester ", TextOf(UiManager.Instance.Find(RushTime.ResultId), "ID_RUSHRESULT_TEAM"));
+            Assert.Equal("Tester ", TextOf(RushTime.ResultId, "ID_RUSHRESULT_TEAM"));
         }
 
         [Fact]
         public void ChaseStartedByHotkeyIsLostWithoutRewardWhenTheHuvGetsAway()
         {
-            Layout((ChaseScreens.PlayInfoId, new string[0]));
+            Layout(Dialog(ChaseScreens.PlayInfoId));
             GameTables.Huvs.Add(huv);
-            var session = City();
+            var session = BeginCity(ground: true);
             var p = PlayerProfile.Current;
             long mito = p.Mito;
 
@@ -336,7 +254,7 @@ namespace Program.Tests
                 (8, "post_3rd_a"), (28, "100"), (29, "1000"), (30, "60"), (31, "50"), (32, "500"), (33, "90"),
                 (34, "20"), (35, "200"), (36, "120"), (37, "5"), (38, "50"))));
             Layout();
-            var session = City();
+            var session = BeginCity(ground: true);
             var delivery = DeliveryService.Attach(session, "cras");
             var job = DeliveryService.FindJob("d_1");
             var p = PlayerProfile.Current;
@@ -390,56 +308,11 @@ namespace Program.Tests
             return ms.ToArray();
         }
 
-        /// <summary>A .tdf table: a 24-byte header (end, columns, rows), the cell offsets, then the UTF-16 cells.</summary>
-        private static byte[] Tdf(params string[][] rows)
-        {
-            int cols = rows.Max(r => r.Length);
-            var cells = rows.SelectMany(r => Enumerable.Range(0, cols).Select(c => c < r.Length ? r[c] : "")).ToList();
-            int offset = 24 + cells.Count * 4;
-            var data = new MemoryStream();
-            var offsets = new List<int>();
-            foreach (var c in cells)
-            {
-                offsets.Add(offset + (int)data.Length);
-                var b = Encoding.Unicode.GetBytes(c + "\0");
-                data.Write(b, 0, b.Length);
-            }
-            var ms = new MemoryStream();
-            var w = new BinaryWriter(ms);
-            w.Write(0); w.Write(0); w.Write(0);
-            w.Write(offset + (int)data.Length); w.Write(cols); w.Write(rows.Length);
-            foreach (var o in offsets) w.Write(o);
-            w.Write(data.ToArray());
-            // The reader wants at least 32 bytes.
-            while (ms.Length < 32) w.Write((byte)0);
-            return ms.ToArray();
-        }
-
         /// <summary>Lane points every 50 m from one spot of the map (x, z) to another.</summary>
         private static (float x, float z)[] Lane(float x0, float z0, float x1, float z1)
         {
             int n = (int)(Mathf.Max(Mathf.Abs(x1 - x0), Mathf.Abs(z1 - z0)) / 50f);
             return Enumerable.Range(0, n + 1).Select(i => (x0 + (x1 - x0) * i / n, z0 + (z1 - z0) * i / n)).ToArray();
-        }
-
-        /// <summary>A city .tcs holding one lane per point list (x along the map, z across it, on flat ground).</summary>
-        private static byte[] Tcs(params (float x, float z)[][] lanes)
-        {
-            var inner = new MemoryStream();
-            var w = new BinaryWriter(inner);
-            for (int id = 0; id < lanes.Length; id++)
-            {
-                w.Write(0x70300); w.Write(8 + 16 + lanes[id].Length * 12);
-                w.Write(0); w.Write(id); w.Write(0); w.Write(lanes[id].Length);
-                foreach (var (x, z) in lanes[id]) { w.Write(x); w.Write(z); w.Write(0f); }
-            }
-            var file = new MemoryStream();
-            var f = new BinaryWriter(file);
-            f.Write(0L);
-            f.Write(5); f.Write(8 + 8 + (int)inner.Length);
-            f.Write(0x70000); f.Write(8 + (int)inner.Length);
-            f.Write(inner.ToArray());
-            return file.ToArray();
         }
     }
 }

@@ -4,7 +4,6 @@ using DriftCity;
 using DriftCity.Game;
 using DriftCity.UI;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
@@ -60,7 +59,7 @@ namespace Program.Tests
             var view = UiPopup.Show("Sell it?", id => answer = id);
 
             Assert.False(view.Control("ID_POPUP_OK").gameObject.activeSelf);
-            Assert.True(EventSystem.StandInClick(view.Control("ID_POPUP_NO").gameObject));
+            Click(view, "ID_POPUP_NO");
             Engine.Step();
 
             Assert.Equal("ID_POPUP_NO", answer);
@@ -99,7 +98,6 @@ namespace Program.Tests
             {
                 GameOptions.PathOverride = null;
                 AudioLibrary.StopMusic();
-                AudioLibrary.ClearCache();
                 AudioLibrary.SoundOn = true;
                 AudioLibrary.MusicVolume = 0.3f;
                 AudioLibrary.SfxVolume = 1f;

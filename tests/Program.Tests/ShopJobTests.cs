@@ -1,37 +1,26 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using DriftCity.Game;
 using DriftCity.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
-using UnityEngine.UI;
 using Xunit;
+using static Program.Tests.TestFiles;
 
 namespace Program.Tests
 {
     /// <summary>Shop jobs: custom shop checkout, paint and aero, inventory, quick slots, licences and crafting, auction.</summary>
     public class ShopJobTests : GameTest
     {
-        private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-
-        private readonly VehicleInfo car = new VehicleInfo
-        {
-            Index = 1, UniqueId = 101, CarName = "Test", UiName = "Test GT", FileName = "car01.nif",
-            Accel = 10, Speed = 10, Crash = 10, Boost = 10,
-        };
-
         public ShopJobTests()
         {
-            ForgetShopTables();
-            Write("init\\vehicleupgrade.xlt", TestFiles.Xlt("ID\tCar Name\tPrice"));
+            TestCar.Accel = TestCar.Speed = TestCar.Crash = TestCar.Boost = 10;
+            UseCars(TestCar);
             // Item names are looked up among the manufacturing recipes too.
             Write("init\\alchemy_skillbook.xlt", TestFiles.Xlt("h"));
-            Write("localize\\globaltext.xlt", TestFiles.Xlt("Key\tValue_US"));
-            typeof(GameTables).GetProperty("PlayerCars").SetValue(null, new List<VehicleInfo> { car });
+            GlobalText();
             PlayerProfile.Current = new PlayerProfile { Name = "Tester", Level = 30, Mito = 10000 };
             PlayerProfile.Current.Cars.Add(new OwnedCar { VehicleIndex = 1 });
         }
@@ -39,41 +28,10 @@ namespace Program.Tests
         public override void Dispose()
         {
             CustomShop.Abort();
-            PlayerProfile.Current = null;
-            ForgetShopTables();
             base.Dispose();
         }
 
-        /// <summary>Tables the shop classes cache for the process, which GameTest does not drop.</summary>
-        private static void ForgetShopTables()
-        {
-            typeof(ShopPeriods).GetField("table", Any).SetValue(null, null);
-            typeof(AeroSet).GetField("aeroCars", Any).SetValue(null, null);
-            typeof(CustomShop).GetField("views", Any).SetValue(null, null);
-            typeof(Crafting).GetField("recipes", Any).SetValue(null, null);
-            typeof(Crafting).GetField("levelExp", Any).SetValue(null, null);
-            AuctionMarket.Offline.Reset();
-            typeof(ShopData).GetField("paints", Any).SetValue(null, null);
-            typeof(ShopPeriods).GetField("nextCheck", Any).SetValue(null, 0f);
-            typeof(ItemPeriods).GetField("nextCheck", Any).SetValue(null, 0f);
-        }
-
-        /// <summary>A game.nui holding the given dialogs, each with the named controls (type 2, buttons).</summary>
-        private void Layout(params (int id, string[] controls)[] dialogs)
-        {
-            Write("GameUI\\game.nui", "<?xml version=\"1.0\"?>" + string.Concat(dialogs.Select(d =>
-                $"<DIALOG C=\"{d.id}\" E=\"d{d.id}\">" +
-                string.Concat(d.controls.Select((c, i) => $"<CONTROL B=\"{i + 1}\" E=\"{c}\"><NATION A=\"2\"/><INFO SZ1=\"100,20\" T1=\" \"/></CONTROL>")) +
-                "</DIALOG>")));
-            Mount();
-            UiManager.Ensure();
-        }
-
         private const string Popup = "ID_POPUP_TEXT ID_POPUP_OK ID_POPUP_YES ID_POPUP_NO ID_POPUP_SELL ID_POPUP_DELETE ID_POPUP_CANCEL";
-
-        private static (int, string[]) Dialog(int id, string controls) => (id, controls.Split(' '));
-
-        private static string TextOf(NuiView v, string control) => v.Control(control).GetComponentInChildren<Text>(true).text;
 
         private static NuiView Top() => UiManager.Instance.OpenViews.Last(v => v);
 
@@ -83,13 +41,34 @@ namespace Program.Tests
 
         private const long Day = 86_400_000L;
 
+        /// <summary>
+        /// The workshop dialogs and a driver who has learned recipe sb_1 and holds `dust` mitron
+        /// dust and one kit: 3 dust and the kit make two i_n_00003 `chance` times in 100, for 40
+        /// exp, or 10 on a failure.
+        /// </summary>
+        private PlayerProfile Workshop(string chance, int dust)
+        {
+            // An alchemy_skillbook row read by position: id, level, group, name, one input pair,
+            // the kit, the result and its count, then chance and the two exps.
+            var row = Enumerable.Repeat("", 29).ToArray();
+            (row[1], row[2], row[3], row[4], row[6], row[7], row[12], row[14], row[15]) =
+                ("sb_1", "1", "low", "Enhancer book", "mitrondust_N", "3", "user_create_kit1", "i_n_00003", "2");
+            (row[25], row[26], row[27]) = (chance, "40", "10");
+            Write("init\\alchemy_skillbook.xlt", TestFiles.Xlt("h", string.Join("\t", row)));
+            Write("init\\alchemy_levelmodify.xlt", TestFiles.Xlt("Level\tEXP_MAX", "1\t100", "2\t300"));
+            Layout(Dialog(900, Popup), Dialog(4920000, "ID_MAKELIST_1S_ICON_SLOT ID_MAKELIST_LEVEL"),
+                Dialog(4930000, "ID_MAKEDETAIL_MAKE"), Dialog(4940000, "ID_MAKEDETAIL_CREATE_SUCCESS ID_MAKEDETAIL_CREATE_FAIL"));
+            var p = PlayerProfile.Current;
+            p.SkillBooks.Add("sb_1");
+            p.Give("mitrondust_N", dust);
+            p.Give("user_create_kit1", 1);
+            return p;
+        }
+
         [Fact]
         public void CustomShopRentsATriedPartForThePeriodPickedAtCheckout()
         {
             Write("init\\vshopitem.xlt", TestFiles.Xlt(PartHeader, WingRow));
-            Write("init\\tirelist.xlt", TestFiles.Xlt("Tire ID\tFile Name\tCarPrototype"));
-            Write("vehicle\\player\\car01_01.nif", TestFiles.Nif());
-            Write("vehicle\\player\\wheel\\tire_ply0001.nif", TestFiles.Nif());
             Layout(Dialog(2260000, "ID_VSHOP_QUIT"), Dialog(2340000, "ID_VSHOP_TOP_SMALL_TUNNING"), Dialog(2300000, "ID_VSHOP_CENTER_BUY"),
                 Dialog(2470000, "ID_VSHOP_PRODUCTLIST_FOCUS_LIST1 ID_VSHOP_PRODUCTLIST_PRICE_LIST1"),
                 Dialog(2460000, "ID_VSHOP_BOTTOM_MITO"), Dialog(2610000, "ID_VSHOP_CARPOINT_CAR_TOTAL"), Dialog(2410000, "ID_VSHOP_TAB_TUNNING_SPOILER"),
@@ -186,28 +165,13 @@ namespace Program.Tests
             finally
             {
                 Canvas.willRenderCanvases -= tick;
-                typeof(QuickSlots).GetField("loadedFor", Any).SetValue(null, null);
-                Array.Clear((float[])typeof(QuickSlots).GetField("coolUntil", Any).GetValue(null));
             }
         }
 
         [Fact]
         public void ManufacturingALearnedRecipeTurnsMaterialsAndKitIntoItsResult()
         {
-            // An alchemy_skillbook row read by position: id, level, group, name, one input pair,
-            // the kit, the result and its count, then chance and the two exps.
-            var row = Enumerable.Repeat("", 29).ToArray();
-            (row[1], row[2], row[3], row[4], row[6], row[7], row[12], row[14], row[15]) =
-                ("sb_1", "1", "low", "Enhancer book", "mitrondust_N", "3", "user_create_kit1", "i_n_00003", "2");
-            (row[25], row[26], row[27]) = ("100", "40", "10");
-            Write("init\\alchemy_skillbook.xlt", TestFiles.Xlt("h", string.Join("\t", row)));
-            Write("init\\alchemy_levelmodify.xlt", TestFiles.Xlt("Level\tEXP_MAX", "1\t100", "2\t300"));
-            Layout(Dialog(900, Popup), Dialog(4920000, "ID_MAKELIST_1S_ICON_SLOT ID_MAKELIST_LEVEL"),
-                Dialog(4930000, "ID_MAKEDETAIL_MAKE"), Dialog(4940000, "ID_MAKEDETAIL_CREATE_SUCCESS"));
-            var p = PlayerProfile.Current;
-            p.SkillBooks.Add("sb_1");
-            p.Give("mitrondust_N", 4);
-            p.Give("user_create_kit1", 1);
+            var p = Workshop("100", 4);
 
             WorkshopMenus.Manufacturing();
             Assert.True(EventSystem.StandInClick(GameObject.Find("recipe 0 0")));
@@ -288,17 +252,7 @@ namespace Program.Tests
         [Fact]
         public void FailedManufacturingUsesUpMaterialsAndKitForTheFailureExp()
         {
-            var row = Enumerable.Repeat("", 29).ToArray();
-            (row[1], row[2], row[3], row[4], row[6], row[7], row[12], row[14], row[25], row[26], row[27]) =
-                ("sb_1", "1", "low", "Enhancer book", "mitrondust_N", "3", "user_create_kit1", "i_n_00003", "0", "40", "10");
-            Write("init\\alchemy_skillbook.xlt", TestFiles.Xlt("h", string.Join("\t", row)));
-            Write("init\\alchemy_levelmodify.xlt", TestFiles.Xlt("Level\tEXP_MAX", "1\t100", "2\t300"));
-            Layout(Dialog(900, Popup), Dialog(4920000, "ID_MAKELIST_1S_ICON_SLOT"),
-                Dialog(4930000, "ID_MAKEDETAIL_MAKE"), Dialog(4940000, "ID_MAKEDETAIL_CREATE_SUCCESS ID_MAKEDETAIL_CREATE_FAIL"));
-            var p = PlayerProfile.Current;
-            p.SkillBooks.Add("sb_1");
-            p.Give("mitrondust_N", 3);
-            p.Give("user_create_kit1", 1);
+            var p = Workshop("0", 3);
 
             WorkshopMenus.Manufacturing();
             EventSystem.StandInClick(GameObject.Find("recipe 0 0"));
@@ -363,20 +317,14 @@ namespace Program.Tests
             p.Give("i_d_drk_01", 1);
             p.Give("mitrondust_N", 1);
             var drink = ItemCatalog.Find(p, "s:i_d_drk_01");
-            try
-            {
-                Assert.False(QuickSlots.Assign(0, ItemCatalog.Find(p, "s:mitrondust_N")));
-                Assert.False(QuickSlots.Assign(2, drink));
-                p.Give(QuickSlots.ExtensionItem, 1);
-                Assert.True(QuickSlots.Assign(2, drink));
-                Assert.False(QuickSlots.Assign(3, drink));
 
-                Assert.Equal(new[] { null, null, "s:i_d_drk_01", null }, Enumerable.Range(0, 4).Select(QuickSlots.Get));
-            }
-            finally
-            {
-                typeof(QuickSlots).GetField("loadedFor", Any).SetValue(null, null);
-            }
+            Assert.False(QuickSlots.Assign(0, ItemCatalog.Find(p, "s:mitrondust_N")));
+            Assert.False(QuickSlots.Assign(2, drink));
+            p.Give(QuickSlots.ExtensionItem, 1);
+            Assert.True(QuickSlots.Assign(2, drink));
+            Assert.False(QuickSlots.Assign(3, drink));
+
+            Assert.Equal(new[] { null, null, "s:i_d_drk_01", null }, Enumerable.Range(0, 4).Select(QuickSlots.Get));
         }
     
         [Fact]

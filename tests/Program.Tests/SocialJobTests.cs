@@ -1,8 +1,6 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using DriftCity.Game;
 using DriftCity.Net;
 using DriftCity.Social;
@@ -13,19 +11,16 @@ using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
+using static Program.Tests.TestFiles;
 
 namespace Program.Tests
 {
     /// <summary>The social and PvP jobs on their offline branches, driven as the player reaches them.</summary>
     public class SocialJobTests : GameTest
     {
-        private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-
-        private readonly VehicleInfo car = new VehicleInfo { Index = 1, UniqueId = 101, CarName = "Test", UiName = "Test", FileName = "car01.nif" };
-
         public SocialJobTests()
         {
-            Write("localize\\globaltext.xlt", TestFiles.Xlt("Key\tValue_US"));
+            GlobalText();
             PlayerProfile.Current = new PlayerProfile { Name = "Tester", Level = 30, Mito = 5000 };
         }
 
@@ -42,15 +37,11 @@ namespace Program.Tests
             PvpTourRewardGm.Reset();
             PickEm.Field = null;
             PickEm.Reset();
-            ForgetPvpTables();
-            SeasonEvents.Override = null;
-            Multipliers.Now = null;
             Mail.ResetAll();
             Teams.ResetAll();
             PartyWindow.ResetAll();
             Friends.List.Clear();
             SocialStore.Reset();
-            PlayerProfile.Current = null;
             base.Dispose();
         }
 
@@ -59,7 +50,7 @@ namespace Program.Tests
         [Fact]
         public void MyInfoButtonShowsTheOwnCardWithTheStoredCrew()
         {
-            Ui(Dlg(DriverInfoScreen.OwnDialog, buttons: "ID_USERINFO_CLOSE",
+            Layout(Dialog(DriverInfoScreen.OwnDialog, buttons: "ID_USERINFO_CLOSE",
                 statics: "ID_USERINFO_NAME ID_USERINFO_MITO ID_USERINFO_RACINGTEAM ID_USERINFO_LADDERRECORD"));
             SocialStore.Current.MyCrew = new SocialStore.Crew { Name = "Drifters", Mark = 2 };
             SocialStore.Current.Save();
@@ -67,11 +58,11 @@ namespace Program.Tests
             Menus.MyInfo();
 
             var card = DriverInfoScreen.OwnView;
-            Assert.Equal("Tester", Text(card, "ID_USERINFO_NAME"));
-            Assert.Equal(5000L.ToString("N0"), Text(card, "ID_USERINFO_MITO"));
+            Assert.Equal("Tester", TextOf(card, "ID_USERINFO_NAME"));
+            Assert.Equal(5000L.ToString("N0"), TextOf(card, "ID_USERINFO_MITO"));
             // Offline the crew comes from the driver's social store, with no ladder class yet.
-            Assert.Equal("Drifters", Text(card, "ID_USERINFO_RACINGTEAM"));
-            Assert.Equal("-", Text(card, "ID_USERINFO_LADDERRECORD"));
+            Assert.Equal("Drifters", TextOf(card, "ID_USERINFO_RACINGTEAM"));
+            Assert.Equal("-", TextOf(card, "ID_USERINFO_LADDERRECORD"));
         }
 
         // ---- 48: community panel and notes -------------------------------------------
@@ -79,9 +70,9 @@ namespace Program.Tests
         [Fact]
         public void CommunityOpensOnTheWelcomeNoteAndItsGiftPaysOnce()
         {
-            Ui(Dlg(Community.Frame, buttons: "ID_COMM_BASE_MYTEAM ID_COMM_BASE_MYFRIEND ID_COMM_BASE_NOTE"),
-                Dlg(Mail.ListDlg, buttons: "ID_NOTE_MSGBOX ID_NOTE_SAVE_MSGBOX ID_NOTE_BTN00", statics: "ID_NOTE_SENDER00"),
-                Dlg(Mail.ReadDlg, statics: "ID_NOTE_MSGREAD_CONTENT ID_NOTE_MSGREAD_MY_SLOT01"));
+            Layout(Dialog(Community.Frame, buttons: "ID_COMM_BASE_MYTEAM ID_COMM_BASE_MYFRIEND ID_COMM_BASE_NOTE"),
+                Dialog(Mail.ListDlg, buttons: "ID_NOTE_MSGBOX ID_NOTE_SAVE_MSGBOX ID_NOTE_BTN00", statics: "ID_NOTE_SENDER00"),
+                Dialog(Mail.ReadDlg, statics: "ID_NOTE_MSGREAD_CONTENT ID_NOTE_MSGREAD_MY_SLOT01"));
             var p = PlayerProfile.Current;
 
             Community.Toggle();
@@ -103,9 +94,9 @@ namespace Program.Tests
         [Fact]
         public void InvitingAnAiDriverOfflineFormsAPartyLedByThePlayer()
         {
-            Ui(Dlg(PartyWindow.CreateDlg, buttons: "ID_PARTY_CREATE_BUTTON",
+            Layout(Dialog(PartyWindow.CreateDlg, buttons: "ID_PARTY_CREATE_BUTTON",
                     edits: "ID_PARTY_CREATE_TARGETNAME ID_PARTY_CREATE_PARTYNAME ID_PARTY_CREATE_MESSAGE"),
-                Dlg(PartyWindow.List, statics: "ID_PARTYLIST_MEMBERNAME1 ID_PARTYLIST_MEMBERNAME2"));
+                Dialog(PartyWindow.List, statics: "ID_PARTYLIST_MEMBERNAME1 ID_PARTYLIST_MEMBERNAME2"));
 
             PartyWindow.Invite(" rio ");
             PartyWindow.Dialog.Control("ID_PARTY_CREATE_PARTYNAME").Input.StandInType("Night Run");
@@ -114,7 +105,7 @@ namespace Program.Tests
             Assert.True(PartyWindow.IAmLeader);
             Assert.Equal("Night Run", PartyWindow.Name);
             Assert.Equal(new[] { "Tester", "Rio" }, PartyWindow.Members.Select(m => m.Name));
-            Assert.Equal("Rio", Text(PartyWindow.ListView, "ID_PARTYLIST_MEMBERNAME2"));
+            Assert.Equal("Rio", TextOf(PartyWindow.ListView, "ID_PARTYLIST_MEMBERNAME2"));
             Assert.False(PartyWindow.Dialog);
         }
 
@@ -123,10 +114,10 @@ namespace Program.Tests
         [Fact]
         public void FoundingACrewFromTheCrewCenterChargesTheFeeAndKeepsTheCrew()
         {
-            Ui(Dlg(Teams.CenterDlg, buttons: "ID_TC_MAIN_TEAMMAKEDESTROY"),
-                Dlg(Teams.MakeDlg, buttons: "ID_TC_TEAMMAKE_NAMECHECK ID_TC_TEAMMAKE_MAKE ID_TC_TEAMMAKE_MARK3",
+            Layout(Dialog(Teams.CenterDlg, buttons: "ID_TC_MAIN_TEAMMAKEDESTROY"),
+                Dialog(Teams.MakeDlg, buttons: "ID_TC_TEAMMAKE_NAMECHECK ID_TC_TEAMMAKE_MAKE ID_TC_TEAMMAKE_MARK3",
                     edits: "ID_TC_TEAMMAKE_NAME", checks: "ID_TC_TEAMMAKE_AGREEMENTCHECK"),
-                Dlg(Teams.MadeDlg, statics: "ID_TC_TEAMOK_TEAMNAME"));
+                Dialog(Teams.MadeDlg, statics: "ID_TC_TEAMOK_TEAMNAME"));
 
             Teams.OpenCenter();
             Click(Teams.CenterView, "ID_TC_MAIN_TEAMMAKEDESTROY");
@@ -138,7 +129,7 @@ namespace Program.Tests
             Click(make, "ID_TC_TEAMMAKE_MAKE");
 
             Assert.Equal(5000 - Teams.CreateFee, PlayerProfile.Current.Mito);
-            Assert.Equal("Crew Name : Drifters", Text(Teams.MadeView, "ID_TC_TEAMOK_TEAMNAME"));
+            Assert.Equal("Crew Name : Drifters", TextOf(Teams.MadeView, "ID_TC_TEAMOK_TEAMNAME"));
             Assert.True(Teams.IAmMaster);
             var stored = JsonUtility.FromJson<SocialStore>(File.ReadAllText(SocialStore.PathFor(PlayerProfile.Current))).MyCrew;
             Assert.Equal(("Drifters", 3), (stored.Name, stored.Mark));
@@ -149,7 +140,7 @@ namespace Program.Tests
         [Fact]
         public void OfflineChatLogShowsSystemLinesUntilItsTabIsUnchecked()
         {
-            Ui(Dlg(260000, buttons: "ID_CHAT_ADV_INPUTOPEN", checks: "ID_CHAT_ADV_BUTTON_SYSTEM ID_CHAT_ADV_BUTTON_PARTY",
+            Layout(Dialog(260000, buttons: "ID_CHAT_ADV_INPUTOPEN", checks: "ID_CHAT_ADV_BUTTON_SYSTEM ID_CHAT_ADV_BUTTON_PARTY",
                 statics: "ID_CHAT_ADV_CHATLIST", edits: "ID_CHAT_ADV_INPUT"));
             var chat = ChatBox.Ensure();
             var log = GameObject.Find("Log").GetComponent<Text>();
@@ -175,11 +166,11 @@ namespace Program.Tests
         public void OfflineWagerRoomFromTheLobbyRacesItsAiAndPaysThePotBackToTheRoom()
         {
             var session = RaceSetup(
-                Dlg(1000000, buttons: "ID_PVP_RMLOBBY_CREATEROOM"),
-                Dlg(1020000, buttons: "ID_PVP_CREATEROOM_SELECTSINGLE ID_PVP_CREATEROOM_SELECTTEAM ID_PVP_CREATEROOM_SELECTPRACTICE ID_PVP_CREATEROOM_GRADE_B ID_PVP_CREATEROOM_OK",
+                Dialog(1000000, buttons: "ID_PVP_RMLOBBY_CREATEROOM"),
+                Dialog(1020000, buttons: "ID_PVP_CREATEROOM_SELECTSINGLE ID_PVP_CREATEROOM_SELECTTEAM ID_PVP_CREATEROOM_SELECTPRACTICE ID_PVP_CREATEROOM_GRADE_B ID_PVP_CREATEROOM_OK",
                     edits: "ID_PVP_CREATEROOM_TITLE ID_PVP_CREATEROOM_PASSWORD",
                     checks: "ID_PVP_CREATEROOM_CHK8 ID_PVP_CREATEROOM_CHK16 ID_PVP_CREATEROOM_ALLOWOBSERVE ID_PVP_CREATEROOM_NOGATE"),
-                Dlg(1100000, buttons: "ID_PVP_WAIT16_START"));
+                Dialog(1100000, buttons: "ID_PVP_WAIT16_START"));
             var p = PlayerProfile.Current;
             p.Mito = 20000;
 
@@ -192,7 +183,7 @@ namespace Program.Tests
             Assert.Equal((4, 3), (room.Players, room.Wager));
             Click(PvpWaitRoom.View, "ID_PVP_WAIT16_START");
             Assert.False(PvpWaitRoom.IsOpen);
-            typeof(RaceMission).GetMethod("ForceFinish", Any).Invoke(RaceMission.Active, new object[] { 1 });
+            ForceFinish(1);
 
             // The pot is 4 x 1,000 less 10%; first place takes 3,600 - 1,080 - 360 = 2,160.
             Assert.Equal(20000 + 1160 + Pvp.Reward(30, 1, room.Arena).mito, p.Mito);
@@ -210,8 +201,8 @@ namespace Program.Tests
                 "rw_gtc_rookie_a_0916\tItem\tPass A\ttour_a\t1",
                 "rw_gtc_rookie_b_0916\tItem\tPass B\ttour_b\t1"));
             var session = RaceSetup(
-                Dlg(1010000, buttons: "ID_TOUR_LOBBY_CH_ROOKIE ID_TOUR_LOBBY_SINGLEMODE_00 ID_TOUR_LOBBY_VIEW_PASS_BTN"),
-                Dlg(4510000, buttons: "ID_TOUR_REWARD_GM_RIGHTBTN ID_TOUR_REWARD_GM_APPLY", statics: "ID_TOUR_REWARD_09_ITEM_NAME1"));
+                Dialog(1010000, buttons: "ID_TOUR_LOBBY_CH_ROOKIE ID_TOUR_LOBBY_SINGLEMODE_00 ID_TOUR_LOBBY_VIEW_PASS_BTN"),
+                Dialog(4510000, buttons: "ID_TOUR_REWARD_GM_RIGHTBTN ID_TOUR_REWARD_GM_APPLY", statics: "ID_TOUR_REWARD_09_ITEM_NAME1"));
             var p = PlayerProfile.Current;
             long mitoBefore = p.Mito;
             PvpTourRewardGm.ForceGm = true;
@@ -222,11 +213,11 @@ namespace Program.Tests
             Click(Tournament.View, "ID_TOUR_LOBBY_VIEW_PASS_BTN");
             Click(Tournament.RewardView, "ID_TOUR_REWARD_GM_RIGHTBTN");
             Click(Tournament.RewardView, "ID_TOUR_REWARD_GM_APPLY");
-            Assert.Equal("Pass B", Text(Tournament.RewardView, "ID_TOUR_REWARD_09_ITEM_NAME1"));
+            Assert.Equal("Pass B", TextOf(Tournament.RewardView, "ID_TOUR_REWARD_09_ITEM_NAME1"));
 
             Click(Tournament.View, "ID_TOUR_LOBBY_SINGLEMODE_00");
             // Last of the heat at once: a lap slower than any simulated one, out in the time attack.
-            typeof(RaceMission).GetMethod("ForceFinish", Any).Invoke(RaceMission.Active, new object[] { 4 });
+            ForceFinish(4);
             Engine.Step(60 * 14);
 
             Assert.False(Tournament.Running);
@@ -241,7 +232,7 @@ namespace Program.Tests
         public void PickEmTicketPicksThreeDriversAndGradesThemByTheirFinish()
         {
             const string V = "ID_VIEWING_GACHA_";
-            Ui(Dlg(PickEm.Dialog, buttons: V + "USEITEMPROMPT_YES", statics: V + "USEITEMPROMPT_BG"));
+            Layout(Dialog(PickEm.Dialog, buttons: V + "USEITEMPROMPT_YES", statics: V + "USEITEMPROMPT_BG"));
             var p = PlayerProfile.Current;
             p.Give(PickEm.Ticket);
             var field = new[] { "Rio", "Duke", "Mika", "Jin" }.Select(n => new PvpSpectate.Driver { Name = n, Progress = 0.1f }).ToList();
@@ -268,57 +259,11 @@ namespace Program.Tests
         /// <summary>A driven car in "cras" with one straight track, the race HUD dialogs and no reward bonuses.</summary>
         private CitySession RaceSetup(params string[] dialogs)
         {
-            Write("init\\tirelist.xlt", TestFiles.Xlt("Tire ID\tFile Name\tCarPrototype"));
-            Write("init\\vehicleupgrade.xlt", TestFiles.Xlt("ID\tCar Name\tPrice"));
-            Write("vehicle\\player\\car01_01.nif", TestFiles.Nif());
-            Write("vehicle\\player\\wheel\\tire_ply0001.nif", TestFiles.Nif());
-            Ui(dialogs.Concat(new[] { 1380000, 1390000, 1400000, 1410000, 1470000 }.Select(id => Dlg(id))).ToArray());
-            typeof(GameTables).GetProperty("PlayerCars").SetValue(null, new List<VehicleInfo> { car });
-            ForgetPvpTables();
-            SeasonEvents.Override = EventSeason.None;
-            Multipliers.Now = new DateTime(2026, 3, 10, 4, 0, 0);
-
-            var t = new RaceTrack { City = "cras", Track = "straight", Name = "Straight", Id = 7, Laps = 1 };
-            for (int i = 0; i < 30; i++) t.Line.Add(new Vector3(0, 0, i * 10));
-            t.Cum.Add(0);
-            for (int i = 1; i < t.Line.Count; i++) { t.Length += 10; t.Cum.Add(t.Length); }
-            t.Start = t.End = new PvpGate(new Vector3(-10, 0, 0), new Vector3(10, 0, 0));
-            typeof(RaceMission).GetField("tracks", Any).SetValue(null, new List<RaceTrack> { t });
-
-            var session = new GameObject("City").AddComponent<CitySession>();
-            session.City = "cras";
-            session.Car = CarFactory.BuildDrivable(car, 0, Vector3.zero, Quaternion.identity);
-            return session;
+            UseCars(TestCar);
+            Layout(dialogs.Concat(RaceHud).ToArray());
+            NoBonuses();
+            StraightTrack();
+            return Session("cras");
         }
-
-        /// <summary>The reward groups and content settings the PvP code caches for the whole process.</summary>
-        private static void ForgetPvpTables()
-        {
-            typeof(Pvp).GetField("rewardGroups", Any).SetValue(null, null);
-            typeof(Pvp).GetField("content", Any).SetValue(null, null);
-        }
-
-        private void Ui(params string[] dialogs)
-        {
-            Write("GameUI\\game.nui", "<?xml version=\"1.0\"?>" + string.Concat(dialogs));
-            Mount();
-            UiManager.Ensure();
-        }
-
-        /// <summary>A dialog of the named controls, each a space-separated list by its type.</summary>
-        private static string Dlg(int id, string buttons = "", string statics = "", string edits = "", string checks = "")
-        {
-            int b = 0;
-            string Controls(string names, int type) => string.Concat(names.Split(' ', System.StringSplitOptions.RemoveEmptyEntries).Select(n =>
-                $"<CONTROL B=\"{++b}\" E=\"{n}\"><INFO SZ1=\"80,20\" T1=\"\"/><NATION A=\"{type}\" H=\"10,{b * 24}\"/></CONTROL>"));
-            return $"<DIALOG C=\"{id}\" E=\"d{id}\">" + Controls(buttons, 2) + Controls(statics, 1) + Controls(edits, 8) + Controls(checks, 3) + "</DIALOG>";
-        }
-
-        private static void Click(NuiView view, string id)
-        {
-            Assert.True(EventSystem.StandInClick(view.Control(id).gameObject), id);
-        }
-
-        private static string Text(NuiView view, string id) => view.Control(id).GetComponentInChildren<Text>(true).text;
     }
 }

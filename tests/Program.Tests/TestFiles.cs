@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -73,10 +74,73 @@ namespace Program.Tests
             w.Write(scale); w.Write(0u); w.Write(-1);
         }
 
-        private static void Str(BinaryWriter w, string s)
+        /// <summary>A .nif string: its length, then its ASCII bytes.</summary>
+        public static void Str(BinaryWriter w, string s)
         {
             w.Write((uint)s.Length);
             w.Write(Encoding.ASCII.GetBytes(s));
         }
+
+        /// <summary>
+        /// A game.nui dialog of the named controls, each a space-separated list by its type; the
+        /// controls get numbers and places down the dialog in that order.
+        /// </summary>
+        public static string Dialog(int id, string buttons = "", string statics = "", string edits = "", string checks = "")
+        {
+            int b = 0;
+            string Controls(string names, int type) => string.Concat(names.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(n =>
+                $"<CONTROL B=\"{++b}\" E=\"{n}\"><INFO SZ1=\"80,20\" T1=\"\"/><NATION A=\"{type}\" H=\"10,{b * 24}\"/></CONTROL>"));
+            return $"<DIALOG C=\"{id}\" E=\"d{id}\">" + Controls(buttons, 2) + Controls(statics, 1) + Controls(edits, 8) + Controls(checks, 3) + "</DIALOG>";
+        }
+
+        /// <summary>The dialogs the race HUD and results open.</summary>
+        public static readonly string[] RaceHud = new[] { 1380000, 1390000, 1400000, 1410000, 1470000 }.Select(id => Dialog(id)).ToArray();
+
+        /// <summary>A .tdf table: a 24-byte header (end, columns, rows), the cell offsets, then the UTF-16 cells.</summary>
+        public static byte[] Tdf(params string[][] rows)
+        {
+            int cols = rows.Max(r => r.Length);
+            var cells = rows.SelectMany(r => Enumerable.Range(0, cols).Select(c => c < r.Length ? r[c] : "")).ToList();
+            int offset = 24 + cells.Count * 4;
+            var data = new MemoryStream();
+            var offsets = new List<int>();
+            foreach (var c in cells)
+            {
+                offsets.Add(offset + (int)data.Length);
+                var b = Encoding.Unicode.GetBytes(c + "\0");
+                data.Write(b, 0, b.Length);
+            }
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms);
+            w.Write(0); w.Write(0); w.Write(0);
+            w.Write(offset + (int)data.Length); w.Write(cols); w.Write(rows.Length);
+            foreach (var o in offsets) w.Write(o);
+            w.Write(data.ToArray());
+            // The reader wants at least 32 bytes.
+            while (ms.Length < 32) w.Write((byte)0);
+            return ms.ToArray();
+        }
+
+        /// <summary>A city .tcs holding one lane per point list (x, y of the map in data axes, on flat ground), numbered from 0.</summary>
+        public static byte[] Tcs(params (float x, float y)[][] lanes) =>
+            Container(Chunk(0x70000, lanes.Select((points, id) => Lane(id, points.Select(p => (p.x, p.y, 0f)).ToArray())).ToArray()));
+
+        /// <summary>The tagged container of .tcs and .chpath files: an 8-byte lead-in, then a type-5 chunk to the end.</summary>
+        public static byte[] Container(byte[] body) => new byte[8].Concat(Chunk(5, body)).ToArray();
+
+        /// <summary>A tagged chunk: its tag, its size with this 8-byte head, then the parts.</summary>
+        public static byte[] Chunk(uint tag, params byte[][] parts)
+        {
+            var body = parts.SelectMany(p => p).ToArray();
+            return BitConverter.GetBytes(tag).Concat(BitConverter.GetBytes(body.Length + 8)).Concat(body).ToArray();
+        }
+
+        /// <summary>A lane record: a word, its id, a word, its point count, then the points.</summary>
+        public static byte[] Lane(int id, params (float x, float y, float z)[] points) =>
+            Chunk(0x70300, Ints(0, id, 0, points.Length), Floats(points.SelectMany(p => new[] { p.x, p.y, p.z }).ToArray()));
+
+        public static byte[] Ints(params int[] values) => values.SelectMany(BitConverter.GetBytes).ToArray();
+
+        public static byte[] Floats(params float[] values) => values.SelectMany(BitConverter.GetBytes).ToArray();
     }
 }
