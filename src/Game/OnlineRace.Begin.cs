@@ -47,16 +47,8 @@ namespace DriftCity.Game
                 else if (race.realMatch && x.Id != PlayerIdHint) race.rmSlots[x.Name ?? ""] = x.Slot;
             }
 
-            // Ambient traffic makes way for the course's seeded path traffic, the same on every
-            // client.
-            var traffic = session.Traffic;
-            if (traffic)
-            {
-                race.prevTraffic = traffic.MaxCars; traffic.MaxCars = 0; traffic.TrimTo(0);
-                int seed = PvpPathTraffic.SeedFor(room.Id, room.Track.Track, race.drivers);
-                race.pathTraffic = PvpPathTraffic.Start(traffic, room.Track.City, room.Track.Id,
-                    PvpTraffic.CountFor(CityMapInfo.CityIndex(room.Track.City), room.Track.Id, race.drivers, room.MapFlags, seed), seed);
-            }
+            if (session.Traffic)
+                race.prevTraffic = RaceMission.MakeWayForPathTraffic(session.Traffic, room.Track, room, race.drivers, out race.pathTraffic);
             race.Setup(room.Track, session.Car, MiniJson.I(m, "slot", room.Me?.Slot ?? 0),
                 (float)MiniJson.N(m, "startIn", RaceMission.IntroSeconds * 1000f) / 1000f, ai);
         }

@@ -43,14 +43,7 @@ namespace DriftCity.Game
             }
             BattleQuickSlots.InLowerHalf = InLowerHalf;
 
-            // Ambient traffic makes way for the course's seeded path traffic.
-            if (traffic)
-            {
-                prevTraffic = traffic.MaxCars; traffic.MaxCars = 0; traffic.TrimTo(0);
-                int seed = PvpPathTraffic.SeedFor(room.Id, t.Track, racers.Count);
-                pathTraffic = PvpPathTraffic.Start(traffic, t.City, t.Id,
-                    PvpTraffic.CountFor(CityMapInfo.CityIndex(t.City), t.Id, racers.Count, room.MapFlags, seed), seed);
-            }
+            if (traffic) prevTraffic = MakeWayForPathTraffic(traffic, t, room, racers.Count, out pathTraffic);
 
             BuildGates();
             BuildHud();
@@ -59,6 +52,20 @@ namespace DriftCity.Game
             // countdown.
             if (!spectator && flyBy > 0) rig.BeginReady(t, racers.Count);
             AudioLibrary.PlayMusic(this, "bgm/DriftCity_1stpvp_01.mp3");
+        }
+
+        /// <summary>
+        /// Ambient traffic makes way for the course's seeded path traffic, the same on every
+        /// client. Returns the ambient cap to restore after the race.
+        /// </summary>
+        internal static int MakeWayForPathTraffic(TrafficSystem traffic, RaceTrack t, PvpRoom room, int drivers, out PvpPathTraffic path)
+        {
+            int cap = traffic.MaxCars;
+            traffic.MaxCars = 0; traffic.TrimTo(0);
+            int seed = PvpPathTraffic.SeedFor(room.Id, t.Track, drivers);
+            path = PvpPathTraffic.Start(traffic, t.City, t.Id,
+                PvpTraffic.CountFor(CityMapInfo.CityIndex(t.City), t.Id, drivers, room.MapFlags, seed), seed);
+            return cap;
         }
     }
 }
