@@ -44,6 +44,8 @@ namespace DriftCity.Game.Services
             if (!pending) return;
             // Uses unscaled time so a changed time scale does not stretch the 60-second window.
             if (!ServicesNet.Online || UnityEngine.Time.unscaledTime - pendingSince > 60f) { pending = false; return; }
+            // The prompt waits for the server's feature switches; a server not running the referral drops it.
+            if (!ServerSwitches.Recommend) { if (ServerSwitches.Known) pending = false; return; }
             var gf = GameFlow.Instance;
             // The prompt stays pending while anything else is open or the player is outside the
             // city.

@@ -123,6 +123,7 @@ namespace UnityEngine.StandIn
         /// <summary>One frame, in the order of the stand-in's contract.</summary>
         internal static void RunFrame(float frameTime)
         {
+            MainThreadContext.Install();
             Time.BeginFrame(frameTime);
             Guard(UnityEngine.InputSystem.InputSystem.InternalBeginFrame);
 
@@ -147,6 +148,7 @@ namespace UnityEngine.StandIn
 
             RunStarts();
             RunPhase(s_Update);
+            MainThreadContext.RunPosted();
             CoreScheduler.RunInvokes();
             CoreScheduler.RunCoroutines();
             RunPhase(s_LateUpdate);

@@ -31,6 +31,7 @@ namespace UnityEngine.StandIn
         public static void Boot(Assembly game)
         {
             s_Game = game;
+            MainThreadContext.Install();
             RunInitializers(RuntimeInitializeLoadType.SubsystemRegistration);
             RunInitializers(RuntimeInitializeLoadType.AfterAssembliesLoaded);
             RunInitializers(RuntimeInitializeLoadType.BeforeSplashScreen);
@@ -108,6 +109,7 @@ namespace UnityEngine.StandIn
             CoreScheduler.Clear();
             CoreWorld.Clear();
             CoreScheduler.Clear();
+            MainThreadContext.Clear();
             Time.Reset();
             InputSystem.InputSystem.StandInReset();
             EventSystems.EventSystem.StandInResetPointer();

@@ -5,6 +5,7 @@
 //                      texts, input fields and clickable objects, by object name (NAME#N when
 //                      several objects share a name: the Nth in draw order)
 //   click NAME         clicks the topmost active object of that name (or NAME#N)
+//   rclick NAME        right-clicks where the main camera shows the object of that name in the world
 //   type NAME text     types text into the input field of the object of that name
 //   key KEY            presses a key for one frame (Key names: Enter, Escape, UpArrow, R, ...)
 //   hold KEY / release KEY
@@ -88,6 +89,30 @@ namespace UnityEngine.StandIn
                     else EventSystem.StandInClick(go);
                     break;
                 }
+                case "rclick":
+                {
+                    // The pointer goes to the middle of what the object shows (its renderers, else
+                    // its position) on screen, and the right button is pressed there.
+                    var go = FindTopmost(rest, g => !(g.transform is RectTransform));
+                    var cam = Camera.main;
+                    var at = Vector3.zero;
+                    if (go != null && cam != null)
+                    {
+                        var shown = go.GetComponentsInChildren<Renderer>();
+                        var bounds = shown.Length > 0 ? shown[0].bounds : new Bounds(go.transform.position, Vector3.zero);
+                        foreach (var r in shown) bounds.Encapsulate(r.bounds);
+                        at = cam.WorldToScreenPoint(bounds.center);
+                    }
+                    if (go == null) output.WriteLine("no active object named " + rest + " in the world");
+                    else if (at.z <= 0f) output.WriteLine(rest + " is behind the camera");
+                    else
+                    {
+                        UnityEngine.InputSystem.InputSystem.StandInMouseMove(at);
+                        UnityEngine.InputSystem.InputSystem.StandInTap(Mouse.current?.rightButton);
+                        output.WriteLine($"right-click at {at.x:F0},{at.y:F0}");
+                    }
+                    break;
+                }
                 case "type":
                 {
                     // Names may hold blanks: the longest leading part of the line that names an
@@ -125,7 +150,7 @@ namespace UnityEngine.StandIn
                     break;
                 }
                 default:
-                    output.WriteLine("commands: screen, click NAME, type NAME text, key KEY, hold KEY, release KEY, wait N, quit");
+                    output.WriteLine("commands: screen, click NAME, rclick NAME, type NAME text, key KEY, hold KEY, release KEY, wait N, quit");
                     return true;
             }
             Engine.Step(FramesPerCommand);

@@ -1,0 +1,35 @@
+// Stand-in for the game's lobby server: the console program. Serves on 127.0.0.1 (port 7860, the
+// address of the server list's "This PC" row, unless -port names another) and reads the server's
+// own console from standard input; `help` lists its commands.
+//   dotnet run --project stubs/LobbyServer [-- -port N]
+using System;
+using System.Threading;
+
+namespace LobbyServer
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            int port = 7860;
+            for (int i = 0; i + 1 < args.Length; i++)
+                if (args[i] == "-port" && !int.TryParse(args[i + 1], out port))
+                {
+                    Console.Error.WriteLine("-port takes a number");
+                    return 2;
+                }
+            using var lobby = new Lobby();
+            lobby.Start(port);
+            Console.WriteLine($"Lobby server stand-in on ws://127.0.0.1:{port} (type help for the console's commands)");
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                Console.Write(lobby.Command(line));
+                if (lobby.Stopped) return 0;
+            }
+            // Without a console (input closed) the server keeps serving until it is stopped.
+            Thread.Sleep(Timeout.Infinite);
+            return 0;
+        }
+    }
+}
