@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using System.Threading;
 using DriftCity.Game;
 using DriftCity.Game.Services;
@@ -88,7 +89,7 @@ namespace Program.Tests
             float km = PlayerProfile.Current.DistanceKm;
             Assert.True(km > 0f);
             Play("key Escape", "click ID_QUIT_SERVERSEL");
-            Until(() => !Remote("Alice", bob), "Alice leaving");
+            Until(() => !bob.InChannel("Alice"), "Alice leaving");
 
             // The next start: a wrong password is refused, and the name can't be registered again.
             Restart();
@@ -106,22 +107,197 @@ namespace Program.Tests
             Assert.Equal(km, PlayerProfile.Current.DistanceKm, 3);
         }
 
+        [Fact]
+        public void ChatReachesTheChannelWithABalloonWhispersBothWaysTakesTheCommandsAndAPrivateChannel()
+        {
+            using var bob = BobInTheCity();
+            // Channel chat goes out, and Bob's line comes in over his car.
+            Say("hello Bob");
+            Assert.Equal("hello Bob", (string)bob.Next(m => (string)m["t"] == "chat", "Alice's line")["text"]);
+            bob.Send("state", State(Ahead(12f)));
+            bob.Send("chat", new JsonObject { ["scope"] = "channel", ["text"] = "hi Alice" });
+            Until(() => Log().Contains("<b>Bob</b>: hi Alice"), "Bob's line");
+            Assert.Matches("ID_BALLOON_TEXT#\\d  \"hi Alice\"\n  ID_BALLOON_NAME#\\d  \"Bob\"", ConsoleDevice.ScreenText());
+
+            // Whispers both ways, and who is online.
+            bob.Send("chat", new JsonObject { ["scope"] = "whisper", ["to"] = "Alice", ["text"] = "psst" });
+            Say("/w Bob back at you");
+            Say("/online");
+            Until(() => Log().Contains("Bob whispers: psst") && Log().Contains("To Bob: back at you") && Regex.IsMatch(Log(), "Online: (Alice, Bob|Bob, Alice)"), "the whispers");
+            Assert.Equal("back at you", (string)bob.Next(m => (string)m["scope"] == "whisper" && (string)m["from"] == "Alice", "Alice's whisper")["text"]);
+
+            // Bob's party invite is accepted by command; party chat; leaving by command.
+            bob.Request("party.invite", new JsonObject { ["name"] = "Alice", ["party"] = "Duo", ["message"] = "hop in" });
+            Until(() => UiManager.Instance.Find(PartyWindow.InviteDlg), "the invite");
+            Say("/accept");
+            Until(() => PartyWindow.InParty, "the party");
+            Say("/p to the docks");
+            Assert.Equal("to the docks", (string)bob.Next(m => (string)m["scope"] == "party", "party chat")["text"]);
+            Say("/leave");
+            Until(() => !PartyWindow.InParty, "leaving");
+
+            // A private channel: joined, Bob joins and speaks, the member list; a second join is refused.
+            Until(() => ServerSwitches.Known, "the feature switches");
+            Say("/cjoin club");
+            Until(() => PrivateChannel.Current == "club", "the chat channel");
+            bob.Request("pchan.join", new JsonObject { ["name"] = "club" });
+            bob.Request("pchan.say", new JsonObject { ["text"] = "welcome" });
+            Say("/cwho");
+            Say("/cjoin other");
+            Until(() => Log().Contains("2 member(s) in the chat channel club."), "the members");
+            Assert.Contains("Bob joined the chat channel club.", Log());
+            Assert.Contains("<b>Bob</b>: welcome", Log());
+            Assert.Contains("You are already in a chat channel.", Log());
+        }
+
+        [Fact]
+        public void OtherDriversCarDrivesOnAndItsPlayerMenuOpensTheirCardAndLicence()
+        {
+            using var bob = BobInTheCity(car: 2);
+            Vector3 from = Ahead(10f), to = Ahead(25f);
+            bob.Send("state", State(from));
+            Until(() => Remote("Bob") && Remote("Bob").transform.position == from, "Bob's car");
+            bob.Send("state", State(to));
+            Until(() => Vector3.Distance(Remote("Bob").transform.position, to) < 0.1f, "Bob's car driving on");
+
+            Assert.Contains("ID_COMMAND_USERNAME  \"Bob\"", Play("rclick Remote Bob", "screen"));
+            Play("click ID_COMMAND_USERINFO");
+            Until(() => DriverInfoScreen.OtherView, "Bob's card");
+            string card = ConsoleDevice.ScreenText();
+            Assert.Contains("ID_USERINFO2ND_NAME  \"Bob\"", card);
+            Assert.Contains("ID_USERINFO2ND_CARNAME_POS  \"Box Two\"", card);
+            Assert.Contains("ID_USERINFO2ND_BATTLERECORD_1ST  \"0 races, 0 wins\"", card);
+
+            bob.Send("state", State(to));
+            Play("click ID_USERINFO2ND_CLOSE", "rclick Remote Bob", "click ID_COMMAND_OWNLICENSE");
+            Until(() => LicencePages.Page, "Bob's licence");
+            string licence = ConsoleDevice.ScreenText();
+            Assert.Contains("ID_INVEN_LICENSE_TITLE  \"Bob has no licence mounted.\"", licence);
+            Assert.Contains("ID_LICENSE_ID  \"Bob\"", licence);
+        }
+
+        [Fact]
+        public void ServerNoticesOfEachKindShowTheClockFollowsTheServerAndAKickEndsTheSession()
+        {
+            LogInToCity("alice", "Alice");
+            lobby.Command("notice emergency seconds=30 Server restarts in ten minutes.");
+            lobby.Command("notice scroll Double Mito this weekend!");
+            lobby.Command("notice gm Drive nicely.");
+            lobby.Command("notice chat The docks are open.");
+            lobby.Command("notice level name=Bob level=12");
+            lobby.Command("notice obtain count=2 name=Nitro");
+            lobby.Command("notice event title=Harvest The harvest has begun.");
+            Until(() => EventPopup.View && Log().Contains("Obtained 2 Nitro"), "the notices");
+            string screen = ConsoleDevice.ScreenText();
+            Assert.True(ServerNotices.Instance.EmergencyShown && ServerNotices.Instance.ScrollShown);
+            Assert.Contains("ID_EMERGENCY_NOTICE_TEXT  \"Server restarts in ten minutes.\"", screen);
+            Assert.Contains("ID_SCROLL_NOTICE  \"Double Mito this weekend!\"", screen);
+            Assert.Contains("ID_SEASONEVENT_TITLE  \"Harvest\"", screen);
+            foreach (var line in new[] { "GM", "Drive nicely.", "The docks are open.", "Bob has reached level 12." })
+                Assert.Contains(line, Log());
+
+            lobby.Command("notice system Maintenance at six.");
+            Until(() => UiPopup.IsOpen && ServerNotices.LastPopup == "Maintenance at six.", "the system popup");
+            Play("click ID_POPUP_OK");
+
+            // The server's clock, set 90 minutes ahead of this machine's.
+            lobby.Command("time 90");
+            Until(() => Math.Abs((ServerNotices.UtcNow - DateTime.UtcNow).TotalMinutes - 90) < 1, "the server's clock");
+
+            lobby.Command("kick Alice kicked by admin");
+            Until(() => !OnlineSession.Instance.LoggedIn, "the kick");
+            screen = ConsoleDevice.ScreenText();
+            Assert.Contains("ID_POPUP_TEXT  \"You've been kicked.\"", screen);
+            Assert.DoesNotContain("Lost connection", screen);
+        }
+
+        [Fact]
+        public void PartyInviteFromThePlayerMenuIsAcceptedShownInThePartyWindowAndLeft()
+        {
+            using var bob = BobInTheCity();
+            bob.Send("state", State(Ahead(12f)));
+            Until(() => Remote("Bob"), "Bob's car");
+            Play("rclick Remote Bob", "click ID_COMMAND_PARTYJOIN", "type ID_PARTY_CREATE_PARTYNAME Night Riders", "click ID_PARTY_CREATE_BUTTON");
+            var invite = bob.Next(m => (string)m["t"] == "party.invite", "the invite");
+            Assert.Equal(("Alice", "Night Riders"), ((string)invite["from"], (string)invite["party"]));
+            bob.Request("party.accept", new JsonObject());
+            Until(() => PartyWindow.InParty, "the party");
+            string window = ConsoleDevice.ScreenText();
+            Assert.Contains("ID_PARTY_NAME  \"Night Riders\"", window);
+            Assert.Contains("ID_PARTY_MEMBERCOUNT  \"2\"", window);
+            Assert.Contains("ID_PARTYLIST_MEMBERNAME1  \"Alice\"", window);
+            Assert.Contains("ID_PARTYLIST_MEMBERNAME2  \"Bob\"", window);
+            Assert.Contains("ID_PARTYLIST_MEMBERBAN2  click", window);
+
+            // Bob is in the party already: a second invite is refused.
+            bob.Send("state", State(Ahead(12f)));
+            Play("wait 2", "rclick Remote Bob", "click ID_COMMAND_PARTYJOIN");
+            Assert.Contains("ID_PARTY_DUPLICATE_TEXT  \"Already in a party.\"", ConsoleDevice.ScreenText());
+
+            Play("click ID_PARTY_DUPLICATE_OK", "click ID_PARTYLIST_LEAVE");
+            Until(() => !PartyWindow.InParty && !UiManager.Instance.Find(PartyWindow.Bar), "leaving");
+            bob.Next(m => (string)m["t"] == "party.notice" && (string)m["type"] == "disbanded", "the party's end");
+        }
+
+        [Fact]
+        public void ReferralPromptRefusesTheDriverThemselfTakesAnotherAndTheSwitchesTurnPrivateChatOff()
+        {
+            lobby.Command("feature privateChat off");
+            using (Peer.Driver(port, "bob", "Bob")) { }
+            LogInToCity("alice", "Alice", referral: true);
+            Until(() => MsgBox.IsOpen, "the referral prompt");
+            Assert.Contains("Who recommended the game to you?", ConsoleDevice.ScreenText());
+            Play("type ID_MSGBOX_TYPE1_TEXT Alice", "click ID_MSGBOX_TYPE1_OK");
+            Until(() => UiPopup.IsOpen, "the refusal");
+            Assert.Contains("You can't recommend yourself.", ConsoleDevice.ScreenText());
+            Play("click ID_POPUP_OK");
+            Assert.True(MsgBox.IsOpen);
+            Play("type ID_MSGBOX_TYPE1_TEXT Bob", "click ID_MSGBOX_TYPE1_OK");
+            Until(() => PlayerProfile.Current.RecommendDone && UiPopup.IsOpen, "the referral");
+            Play("click ID_POPUP_OK");
+
+            Say("/cjoin club");
+            Until(() => Log().Contains("Private chat is not available now."), "the switch");
+            Assert.Equal("", PrivateChannel.Current);
+        }
+
         // ---------------------------------------------------------------- playing the game
 
         /// <summary>
         /// The scene examples/Play builds, logged in to the test server as a player does with an
         /// account made beforehand, with its driver, and entered the city's channel.
         /// </summary>
-        private void LogInToCity(string user, string driver)
+        private void LogInToCity(string user, string driver, bool referral = false)
         {
+            // A server not running the referral does not prompt for it.
+            if (!referral) lobby.Command("feature recommend off");
             using (Peer.Driver(port, user, driver)) { }
             StartGame();
             flow.SkipParkingLot = true;
-            Play($"type ID_LOGIN_ID {user}", "type ID_LOGIN_PASS pw", "key Enter", "click row0", "click ID_SELECETSERVER_LIST_NEXT");
+            Play("wait 30", $"type ID_LOGIN_ID {user}", "type ID_LOGIN_PASS pw", "key Enter", "click row0", "click ID_SELECETSERVER_LIST_NEXT");
             Until(() => UiManager.Instance.Find(4140000), "the driver select");
             Play("click ID_SELECT_CHARACTER_ENTER");
             Until(() => flow.InCity && OnlineSession.Instance.Channel != null, "the city's channel");
         }
+
+        /// <summary>Alice in the city, with Bob logged in beside her in the same channel.</summary>
+        private Peer BobInTheCity(int car = 1)
+        {
+            var bob = Peer.Driver(port, "bob", "Bob", car);
+            LogInToCity("alice", "Alice");
+            bob.Request("enter", new JsonObject { ["city"] = "moonpalace" });
+            Until(() => OnlineSession.Instance.Remotes && OnlineSession.Instance.Remotes.Count == 1, "Bob in the channel");
+            return bob;
+        }
+
+        /// <summary>A point on the road ahead of the player's car.</summary>
+        private Vector3 Ahead(float metres) => flow.PlayerCar.transform.position + flow.PlayerCar.transform.forward * metres;
+
+        /// <summary>A line typed into the chat: Enter opens the input, Enter sends it.</summary>
+        private static void Say(string text) => Play("key Enter", "type ID_CHAT_ADV_INPUT " + text, "key Enter");
+
+        /// <summary>What the chat window's log shows.</summary>
+        private static string Log() => ((UnityEngine.UI.Text)typeof(ChatBox).GetField("log", Any).GetValue(ChatBox.Instance)).text;
 
         /// <summary>The program started again: a new session, no driver in memory.</summary>
         private void Restart()
@@ -144,9 +320,6 @@ namespace Program.Tests
         /// <summary>The other driver's car as this game shows it, or null.</summary>
         private static RemoteCar Remote(string name) =>
             OnlineSession.Instance.Remotes ? OnlineSession.Instance.Remotes.All.FirstOrDefault(c => c && c.DriverName == name && c.gameObject.activeSelf) : null;
-
-        /// <summary>Whether the peer sees that driver in its channel (joined and not left since).</summary>
-        private static bool Remote(string name, Peer peer) => peer.InChannel(name);
 
         /// <summary>A car state as the client sends it, standing at a point.</summary>
         private static JsonObject State(Vector3 at) =>
