@@ -60,12 +60,16 @@ namespace LobbyServer
         /// <summary>Closes every connection and stops listening.</summary>
         public void Stop()
         {
+            Task[] writers;
             lock (gate)
             {
                 if (Stopped) return;
                 Stopped = true;
+                writers = sessions.Select(s => s.Writer).Where(w => w != null).ToArray();
                 foreach (var s in sessions.ToList()) Close(s, "server shut down");
             }
+            // The close frames go out before the listener takes the connections down.
+            Task.WaitAll(writers, 2000);
             try { listener.Close(); } catch (ObjectDisposedException) { }
         }
 
@@ -94,8 +98,8 @@ namespace LobbyServer
                 sessions.Add(s);
                 Push(s, new JsonObject { ["t"] = "welcome", ["server"] = "Lobby stand-in", ["protocol"] = 1 });
                 Push(s, Clock());
+                s.Writer = Task.Run(() => WriteLoop(s));
             }
-            var writer = Task.Run(() => WriteLoop(s));
             var buf = new byte[64 * 1024];
             var msg = new MemoryStream();
             try
@@ -114,7 +118,7 @@ namespace LobbyServer
             catch (Exception) { }   // the connection dropped
             lock (gate) Drop(s);
             s.Outbox.Writer.TryComplete();
-            await writer;
+            await s.Writer;
             ws.Dispose();
         }
 
@@ -203,6 +207,7 @@ namespace LobbyServer
             public WebSocket Ws;
             public readonly Channel<string> Outbox = System.Threading.Channels.Channel.CreateUnbounded<string>();
             public string CloseReason;
+            public Task Writer;
             public Account Account;
             public string Channel;          // the city channel, null outside the city
             public JsonObject State;        // the last state sent in the channel
