@@ -66,7 +66,7 @@ namespace LobbyServer
             ?? sessions.FirstOrDefault(s => string.Equals(s.Account?.User, name, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>Another driver's session by name, or the refusal the client shows.</summary>
-        Session Online(Session s, string name)
+        Session OnlineDriver(Session s, string name)
         {
             var other = sessions.FirstOrDefault(o => o.Account?.Driver != null && string.Equals(DriverName(o), name?.Trim(), StringComparison.OrdinalIgnoreCase));
             if (other == null) throw new Refused($"{name} is not online.");
@@ -248,7 +248,7 @@ namespace LobbyServer
             {
                 case "whisper":
                     Session to;
-                    try { to = Online(s, Str(m, "to")); }
+                    try { to = OnlineDriver(s, Str(m, "to")); }
                     catch (Refused e) { SystemLine(s, e.Message); return null; }
                     Push(to, ChatLine("whisper", me, text));
                     var echo = ChatLine("whisper", me, text);
@@ -399,7 +399,7 @@ namespace LobbyServer
         JsonObject Invite(Session s, JsonObject m)
         {
             MyDriver(s);
-            var to = Online(s, Str(m, "name"));
+            var to = OnlineDriver(s, Str(m, "name"));
             if (s.Party != null && s.Party.Members[0] != s) throw new Refused("Only the party leader can invite.");
             if (s.Party != null && s.Party.Members.Count >= PartyMax) throw new Refused("The party is full.");
             if (to.Party != null) throw new Refused($"{DriverName(to)} is already in a party.", new JsonObject { ["canRequest"] = to.Party != s.Party });
@@ -430,7 +430,7 @@ namespace LobbyServer
         JsonObject RequestJoin(Session s, JsonObject m)
         {
             MyDriver(s);
-            var to = Online(s, Str(m, "name"));
+            var to = OnlineDriver(s, Str(m, "name"));
             if (s.Party != null) throw new Refused("You are already in a party.");
             if (to.Party == null) throw new Refused($"{DriverName(to)} is not in a party.");
             var leader = to.Party.Members[0];

@@ -160,6 +160,8 @@ namespace LobbyServer
         /// <summary>One message from a client, to its handler: a request (with a rid) gets the reply or the error.</summary>
         void Handle(Session s, string text)
         {
+            // A session that was kicked or closed is heard no more.
+            if (!sessions.Contains(s)) return;
             JsonObject m;
             try { m = JsonNode.Parse(text) as JsonObject; }
             catch (JsonException) { m = null; }
