@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using DriftCity;
 using DriftCity.Game;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -10,7 +11,8 @@ namespace Play
     /// The engine's part and no more: boots the engine stand-in, builds the scene (a main camera
     /// and the object holding GameFlow), then hands the keyboard and screen to the console device.
     ///   dotnet run --project examples/Play -- -gameRoot stubs/GameData &lt; examples/Play/example.txt
-    /// The game reads -gameRoot itself; without it, GameFlow is pointed at stubs/GameData.
+    /// The game reads -gameRoot itself; without it, GameFlow is pointed at stubs/GameData. With
+    /// -bootstrap the scene holds the development start (OfflineBootstrap) instead of GameFlow.
     /// </summary>
     public static class Program
     {
@@ -28,10 +30,21 @@ namespace Play
 
             Engine.Boot(typeof(GameFlow).Assembly);
             new GameObject("Main Camera", typeof(Camera), typeof(AudioListener)) { tag = "MainCamera" };
-            var flow = new GameObject("Game").AddComponent<GameFlow>();
-            flow.GameRoot = StandInInstall() ?? flow.GameRoot;
+            // -bootstrap: the development start, a track and a car built from NIFs, in place of the game.
+            OfflineBootstrap boot = null;
+            if (Array.Exists(Environment.GetCommandLineArgs(), a => a == "-bootstrap"))
+            {
+                boot = new GameObject("Development Start").AddComponent<OfflineBootstrap>();
+                boot.GameRoot = DriftCityData.ResolveGameRoot(StandInInstall()) ?? boot.GameRoot;
+            }
+            else
+            {
+                var flow = new GameObject("Game").AddComponent<GameFlow>();
+                flow.GameRoot = StandInInstall() ?? flow.GameRoot;
+            }
             Engine.SceneLoaded();
             ConsoleDevice.Run();
+            if (boot) Console.WriteLine($"Development start: the car is at {(boot.Car ? boot.Car.transform.position.ToString() : "none")}");
             if (saves != null) try { Directory.Delete(saves, true); } catch (IOException) { }
         }
 

@@ -1114,7 +1114,7 @@ namespace DriftCity.Game
             // Escape is handled only while driving, in a city or in the parking lot. The first
             // branch that matches takes the key and returns.
             if (!inCity && !InParkingLot) return;
-            bool escape = Keyboard.current != null && Keyboard.current.escapeKey.wasPressedThisFrame;
+            bool escape = KeyBindings.Pressed(BindAction.Esc);
             if (escape && !DriftCity.Net.ChatBox.Typing && !UiPopup.IsOpen
                 && (Ladder.IsOpen || Tournament.IsOpen || PvpLobby.IsOpen)
                 && !PvpWaitRoom.IsOpen)             // the waiting room has its own Back button and its own rule

@@ -25,8 +25,7 @@ namespace Program.Tests
         [Fact]
         public void DriverIsMarkedForDeletionByItsTypedNameCancelledAndDeletedAtTheDeadline()
         {
-            StartAtDriverSelect(nui => Insert(nui, 4140000,
-                Control(100, "ID_SELECT_CHARACTER1_DEL_CANCEL", 2) + Control(101, "ID_SELECT_CHARACTER1_TIME", 1)) + MsgBoxDialog);
+            StartAtDriverSelect(nui => nui);
 
             // The name must match case and all.
             Play("click ID_SELECT_CHARACTER1_DEL_BTN", "type ID_MSGBOX_TYPE1_TEXT tester", "click ID_MSGBOX_TYPE1_DELETE");
