@@ -69,12 +69,12 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void GuideShowsTheMapPromptOnEntryThenTheQuestInProgress()
+        public void GuideShowsTheMapPromptOnEntryThenTheBeginnersQuest()
         {
-            GlobalText();
-            Write("init\\motherquest.xlt", TestFiles.Xlt("Index\tMotherQuest_ID\tLevel\tMother Quest Title\tFollows", "1\tmq_01\t1\tFirst Catch\t"));
-            Layout(Dialog(930000, statics: "ID_GUIDETEXT_ADV_GPSLOADING ID_GUIDETEXT_ADV_QUEST_ING"));
-            PlayerProfile.Current.ActiveQuests.Add(new QuestProgress { QuestId = 1 });
+            CopyStandInInstall();
+            Mount();
+            UiManager.Ensure();
+            PlayerProfile.Current.Level = 1;
             BeginCity(flow: true);
 
             GuideTextDriver.Ensure();
@@ -84,8 +84,9 @@ namespace Program.Tests
             var view = GuideTextDriver.View;
             Assert.Same(view, UiManager.Instance.Find(930000));
             Engine.Step(60 * 4);
-            Assert.Equal(GuideKind.QuestIng, GuideText.Shown);
-            Assert.True(view.Control("ID_GUIDETEXT_ADV_QUEST_ING").gameObject.activeSelf);
+            // A new driver with no quest done is still a rookie.
+            Assert.Equal(GuideKind.BeginnerQuest, GuideText.Shown);
+            Assert.Equal("New driver: take the beginner quest at a station.", TextOf(view, "ID_GUIDETEXT_ADV_BEGINNERQUEST"));
             Assert.False(view.Control("ID_GUIDETEXT_ADV_GPSLOADING").gameObject.activeSelf);
         }
 
