@@ -24,7 +24,7 @@ namespace DriftCity.Game
         public const float LeaveRadius = 25f;
         public static bool Enabled = true;
 
-        public enum Kind { Tree, Restaurant, Distribution, Coupon, PropNpc, Prop }
+        public enum Kind { Tree, Restaurant, Distribution, Coupon, PropNpc, Prop, VirtualHuv }
 
         public sealed class Spot
         {
@@ -115,6 +115,7 @@ namespace DriftCity.Game
                 else if (icon.Id.EndsWith("_harvest_02") && (seasons & EventSeason.Harvest) != 0) { kind = Kind.Distribution; }
                 else if ((icon.Name ?? "").IndexOf("Coupon", System.StringComparison.OrdinalIgnoreCase) >= 0
                          && (icon.Name ?? "").IndexOf("Exit", System.StringComparison.OrdinalIgnoreCase) < 0) { kind = Kind.Coupon; }
+                else if ((icon.Name ?? "").IndexOf("Virtual HUV", System.StringComparison.OrdinalIgnoreCase) >= 0) { kind = Kind.VirtualHuv; }
                 if (!kind.HasValue) { continue; }
                 spots.Add(new Spot { Kind = kind.Value, Post = icon.Id, Name = icon.Name, City = s.City, Position = icon.Position });
             }
@@ -259,6 +260,7 @@ namespace DriftCity.Game
                 case Kind.Coupon: CouponBook.ShowNpc(); break;
                 case Kind.PropNpc: PropEvent.AtNpc(); break;
                 case Kind.Prop: PropEvent.Found(sp.Index); break;
+                case Kind.VirtualHuv: VirtualChase.Offer(); break;
             }
         }
 

@@ -116,6 +116,20 @@ namespace DriftCity.Game
             return o;
         }
 
+        /// <summary>The Virtual HUV post's talk: the script window's VC44 / VC88 buttons sign up
+        /// for the 4-man or the 8-man match, VCDENY walks away.</summary>
+        public static void Offer()
+        {
+            var ui = UiManager.Instance;
+            var w = Active ? null : MissionUi.Script("", "Virtual HUV");
+            if (!w) return;
+            w.SetVisible("ID_QUESTDIALOG_DONE", false);
+            foreach (var id in new[] { "ID_QUESTDIALOG_VC44", "ID_QUESTDIALOG_VC88", "ID_QUESTDIALOG_VCDENY" }) w.SetVisible(id, true);
+            ui.On("ID_QUESTDIALOG_VC44", _ => { MissionUi.CloseScript(); Register(4); });
+            ui.On("ID_QUESTDIALOG_VC88", _ => { MissionUi.CloseScript(); Register(8); });
+            ui.On("ID_QUESTDIALOG_VCDENY", _ => MissionUi.CloseScript());
+        }
+
         void ShowWait()
         {
             var ui = UiManager.Instance;
