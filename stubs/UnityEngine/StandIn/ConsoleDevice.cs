@@ -5,6 +5,9 @@
 //                      texts, input fields and clickable objects, by object name (NAME#N when
 //                      several objects share a name: the Nth in draw order)
 //   click NAME         clicks the topmost active object of that name (or NAME#N)
+//   rclick NAME        clicks it with the right button
+//   hover NAME         moves the pointer onto it (what shows while the mouse rests there)
+//   drag NAME NAME2    drags the first object onto the second and drops it there
 //   type NAME text     types text into the input field of the object of that name
 //   key KEY            presses a key for one frame (Key names: Enter, Escape, UpArrow, R, ...)
 //   hold KEY / release KEY
@@ -82,10 +85,27 @@ namespace UnityEngine.StandIn
                     Engine.Step(frames);
                     return !Engine.HasQuit;
                 case "click":
+                case "rclick":
+                case "hover":
                 {
                     var go = FindTopmost(rest, null);
                     if (go == null) output.WriteLine("no active object named " + rest);
-                    else EventSystem.StandInClick(go);
+                    else if (command == "hover") EventSystem.StandInHover(go);
+                    else EventSystem.StandInClick(go, command == "click" ? PointerEventData.InputButton.Left : PointerEventData.InputButton.Right);
+                    break;
+                }
+                case "drag":
+                {
+                    // As with type, the longest leading part that names an object is the one
+                    // dragged; the rest names where it is dropped.
+                    GameObject from = null, to = null;
+                    for (int cut = rest.Length; cut > 0 && to == null; cut = rest.LastIndexOf(' ', cut - 1))
+                    {
+                        from = FindTopmost(rest.Substring(0, cut).TrimEnd(), null);
+                        to = from != null ? FindTopmost(rest.Substring(cut).Trim(), null) : null;
+                    }
+                    if (to == null) output.WriteLine("no two active objects named in: " + rest);
+                    else EventSystem.StandInDrag(from, to);
                     break;
                 }
                 case "type":
@@ -125,7 +145,7 @@ namespace UnityEngine.StandIn
                     break;
                 }
                 default:
-                    output.WriteLine("commands: screen, click NAME, type NAME text, key KEY, hold KEY, release KEY, wait N, quit");
+                    output.WriteLine("commands: screen, click NAME, rclick NAME, hover NAME, drag NAME NAME2, type NAME text, key KEY, hold KEY, release KEY, wait N, quit");
                     return true;
             }
             Engine.Step(FramesPerCommand);
