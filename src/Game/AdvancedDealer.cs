@@ -60,7 +60,7 @@ namespace DriftCity.Game
                 rows = new Dictionary<int, CarRow>();
                 try
                 {
-                    XltTable info = XltTable.Parse(DriftCityData.Files.Read(@"init\vehiclelist.xlt"), 2);
+                    XltTable info = XltTable.Parse(DriftCityData.Files.Read(@"init\vehiclelist.xlt"), 3);
                     foreach (var r in info.Rows)
                     {
                         // A duplicate Index keeps the first row read. A failed number parse leaves

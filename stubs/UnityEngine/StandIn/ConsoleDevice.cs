@@ -5,6 +5,7 @@
 //                      texts, input fields and clickable objects, by object name (NAME#N when
 //                      several objects share a name: the Nth in draw order)
 //   click NAME         clicks the topmost active object of that name (or NAME#N)
+//   rclick NAME        the same with the right mouse button
 //   type NAME text     types text into the input field of the object of that name
 //   key KEY            presses a key for one frame (Key names: Enter, Escape, UpArrow, R, ...)
 //   hold KEY / release KEY
@@ -82,10 +83,11 @@ namespace UnityEngine.StandIn
                     Engine.Step(frames);
                     return !Engine.HasQuit;
                 case "click":
+                case "rclick":
                 {
                     var go = FindTopmost(rest, null);
                     if (go == null) output.WriteLine("no active object named " + rest);
-                    else EventSystem.StandInClick(go);
+                    else EventSystem.StandInClick(go, command == "click" ? PointerEventData.InputButton.Left : PointerEventData.InputButton.Right);
                     break;
                 }
                 case "type":
@@ -125,7 +127,7 @@ namespace UnityEngine.StandIn
                     break;
                 }
                 default:
-                    output.WriteLine("commands: screen, click NAME, type NAME text, key KEY, hold KEY, release KEY, wait N, quit");
+                    output.WriteLine("commands: screen, click NAME, rclick NAME, type NAME text, key KEY, hold KEY, release KEY, wait N, quit");
                     return true;
             }
             Engine.Step(FramesPerCommand);
