@@ -96,7 +96,7 @@ namespace DriftCity.Game
                     ui.On(Px + "BTN_PERIOD" + n + "_" + Cols[i], _ => { PickPeriod(scroll + row, col); });
                 }
                 // A check per line: only the checked ones are bought.
-                view.SetVisible("ID_VSHOP_BUYWISHLIST_ICON_HANCOIN" + n, false);
+                view.SetVisible(Px + "ICON_HANCOIN" + n, false);
                 // Remove succeeds only for an unchecked line, which becomes checked; otherwise the
                 // line is added as unchecked. Clicks on empty rows past the list do nothing.
                 ui.On(Px + "CB" + n, _ => { int i = scroll + row; if (i < items.Count && !unchecked_.Remove(i)) unchecked_.Add(i); Refresh(); });

@@ -344,10 +344,10 @@ namespace DriftCity.Game
                 // After the first size has been used, any canister bigger than what is still
                 // missing is skipped.
                 if (rest != need && v > rest) continue;
-                // Takes one more than fits whole, so the fill can go past the need. With need 25
+                // Enough to cover what is missing, so the fill can go past the need. With need 25
                 // and five of each, it uses five 2 L (15 left) and then two 10 L, 30 L in all. Add
                 // keeps only what fits.
-                int extra = rest / v + 1;
+                int extra = (rest + v - 1) / v;
                 if (extra <= counts[i]) { used[i] = extra; break; }
                 used[i] = counts[i];
                 rest -= v * counts[i];
@@ -367,8 +367,7 @@ namespace DriftCity.Game
             for (int i = 0; i < used.Length; i++) if (used[i] > 0)
                 { items[MittronFuel.FuelItems[i].id] = used[i]; litres += used[i] * MittronFuel.FuelItems[i].litres; }
             Close();
-            // A full tank spends nothing, even though Plan still picks one canister for a need of
-            // 0. The window is already closed either way.
+            // A full tank spends nothing. The window is already closed either way.
             if (items.Count == 0 || room <= 0) { done?.Invoke(false); return; }
             Progress.Op("fuel.use", new Dictionary<string, object> { ["items"] = items }, () =>
             {
