@@ -39,6 +39,7 @@ namespace DriftCity.Game
                 new ListWindow.Row("Reseller", "Sell cars back to the dealer", "Open", () => CarShop(true)),
                 new ListWindow.Row("Rental cars", "Rent a car for a few days", "Open", () => { ListWindow.CloseOpen(); Services.RentalCars.Open(); }),
                 new ListWindow.Row("Name change kit", "Change your driver name (i_changenick)", "Buy", () => { ListWindow.CloseOpen(); Services.DriverRename.BuyKit(null); }),
+                new ListWindow.Row("Scratch cards", "Instant scratch cards, three prizes each (use them from the inventory)", "Open", ScratchCards),
                 new ListWindow.Row("Auction House", "Buy from other drivers; register items from the inventory's Auction page", "Open",
                     () => { ListWindow.CloseOpen(); AuctionHouse.Open(); }),
                 new ListWindow.Row("Custom shop", "Aero kits, bumpers, hoods, wings, wheels, booster flames, neon", "Open", CustomShop),
@@ -401,6 +402,10 @@ namespace DriftCity.Game
                 img.uvRect = uv;
             }
         }
+
+        /// <summary>The scratch cards on sale (Lotto.Cards), each bought for its price; the list comes back with the Mito left.</summary>
+        public static void ScratchCards() => ListWindow.Show("Scratch cards", Lotto.Cards.Select(c => new ListWindow.Row(EventItems.Name(c),
+            $"{Lotto.CardPrice(c):N0} Mito", "Buy", () => Lotto.BuyCard(c, ok => { if (ok) ScratchCards(); }))).ToList(), $"Mito {P.Mito:N0}");
 
         public static void CustomShop() => DriftCity.Game.CustomShop.Open();
 
