@@ -713,6 +713,8 @@ namespace DriftCity.Game
 
             // Close the whole frame, not the page.
             Ui.On("ID_INVENBASE_CLOSE", _ => OriginalMenus.Close());
+            // The coupon code box sits in the frame, beside the pages.
+            CouponBook.BindCodeEntry(frame);
             foreach (var k in new[] { "PARTSIMG", "VISUALITEMIMG", "LISENCEIMG", "STICKERIMG", "EXCHANGEIMG", "COUPON" })
                 frame.SetVisible("ID_INVENBASE_TABKEY_" + k, false);
             // Tab buttons are bound only where an id exists; the Licence page is reachable from
