@@ -227,6 +227,7 @@ namespace Program.Tests
             Forget(typeof(RaceMission), "tracks");
             Forget(typeof(AdvancedDealer), "rows");
             Forget(typeof(CouponBook), "rows");
+            Forget(typeof(TokenBook), "rows");
             Forget(typeof(Licences), "all");
             Forget(typeof(HelpWindow), "chapters");
             Forget(typeof(DeliveryService), "jobs");
