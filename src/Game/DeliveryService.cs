@@ -519,7 +519,11 @@ namespace DriftCity.Game
                 new Color(1f, 0.8f, 0.1f, 0.35f));
             beacon.MoveTo(Route[0].Position);
             RefreshRoute();
+            Track();
         }
+
+        // The tracker's delivery row: the job and the posts reached, a click shows its window.
+        void Track() => MissionTracker.Set(this, "Delivery", Job.Title, MissionText.Get("10461", Next, Route.Count), () => ShowDetail());
 
         void Update()
         {
@@ -591,6 +595,7 @@ namespace DriftCity.Game
             }
             beacon.MoveTo(Route[Next].Position);
             RefreshRoute();
+            Track();
         }
 
         void Complete()
@@ -782,6 +787,7 @@ namespace DriftCity.Game
             CancelInvoke(nameof(Cleanup));
             running = false;
             if (Active == this) Active = null;
+            MissionTracker.Remove(this);
             var ui = UiManager.Instance;
             if (ui)
             {

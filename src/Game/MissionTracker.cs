@@ -38,9 +38,10 @@ namespace DriftCity.Game
         // The virtual chase is a 달리기 challenge, so it shares that tab.
         public static int TabOf(Entry e)
         {
-            // The index is zero-based, matching the tab loop in RefreshClassic: patrol 1, virtual
-            // chase 3, everything else 0.
+            // The index is zero-based, matching the tab loop in RefreshClassic: patrol 1, delivery
+            // 2, virtual chase 3, everything else 0.
             if (e.Owner is PatrolMission) return 1;
+            if (e.Owner is DeliveryService) return 2;
             if (e.Owner is VirtualChase) return 3;
             return 0;
         }
