@@ -225,7 +225,8 @@ namespace DriftCity.Game
             pageIndex = 0;
             // hide the controls the story pages don't use
             foreach (var f in new[] { "ID_QUESTDIALOG_RECV", "ID_QUESTDIALOG_REWARD",
-                    "ID_QUESTDIALOG_PREVNEXT_PREV", "ID_QUESTDIALOG_PREVNEXT_NEXT", "ID_QUESTDIALOG_WHATISUC" })
+                    "ID_QUESTDIALOG_PREVNEXT_PREV", "ID_QUESTDIALOG_PREVNEXT_NEXT", "ID_QUESTDIALOG_WHATISUC",
+                    "ID_QUESTDIALOG_UCACCEPT", "ID_QUESTDIALOG_VCDENY", "ID_QUESTDIALOG_VC44", "ID_QUESTDIALOG_VC88" })
                 dialog.SetVisible(f, false);
 
             Action render = null;

@@ -174,10 +174,13 @@ namespace DriftCity.Game
             return tracks.Where(x => x.City == cityName).ToList();
         }
 
-        /// <summary>Opens the race lobby unless another mode is running.</summary>
+        /// <summary>Opens the race lobby unless another mode is running or the driver is still a rookie.</summary>
         public static void Offer(CitySession session)
         {
             if (Active || OnlineRace.Active || ChaseMission.Active || LapTimeBattle.Active || session == null) return;
+            // The race lobby is the battle zone, shut to a driver still in the rookie stage.
+            string refusal = QuestUnlocks.BattleZoneRefusal(PlayerProfile.Current);
+            if (refusal != null) { UiPopup.Message(refusal); return; }
             PvpLobby.Open(session);
         }
 
