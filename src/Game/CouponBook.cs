@@ -352,7 +352,7 @@ namespace DriftCity.Game
         {
             if (v == null || UiManager.Instance == null) return;
             UiManager.Instance.On("ID_INVEN_COUPON_INPUT", view =>
-                RedeemCode(view.GetInput("ID_INVEN_COUPON_TEXT")));
+                RedeemCode(view.GetInput("ID_INVEN_COUPON_TEXT"), _ => InventoryWindow.RefreshIfOpen()));
         }
 
         public static void RedeemCode(string code, Action<bool> done = null)

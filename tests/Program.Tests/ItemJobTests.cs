@@ -41,7 +41,7 @@ namespace Program.Tests
             var p = PlayerProfile.Current;
             p.Mito = 50000;
 
-            Gacha.Open(); // BAR
+            Click(Bar(), "ID_MAINBUTTON_ADV_GOTCHA");
             Assert.Equal(new[] { "Lucky Bag", "Gotcha Slot Ticket V1" }, new[] { 0, 1 }.Select(i => TextOf(Gacha.ShopView, $"ID_GACHA_SHOP_ITEM_NAME{i:00}")));
             Click(Gacha.ShopView, "ID_GACHA_SHOP_CARMITO");
             Click(Gacha.ShopView, "ID_GACHA_SHOP_CARMITO");
@@ -174,7 +174,7 @@ namespace Program.Tests
             CouponBook.Count(CouponBook.Cat.DrivingTime, 60f);
             Assert.True(CouponBook.NotifyView);
 
-            CouponBook.Open(); // BAR
+            Click(Bar(), "ID_MAINBUTTON_ADV_COUPON");
             var view = CouponBook.View;
             Assert.Equal(("Roadster S", "10", "1 Minutes"), (TextOf(view, "ID_COUPONBOOK_V2_CARNAME02"), TextOf(view, "ID_COUPONBOOK_CONDITIONNUM02"), TextOf(view, "ID_COUPONBOOK_CURNUM02")));
             Assert.False(view.Control("ID_COUPONBOOK_V2_BTN02").Interactable);
@@ -227,40 +227,106 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void JpegInTheStickersFolderBecomesTheDriversRoofMark()
+        public void PictureChosenOnTheStickersPageBecomesTheDriversMarkAndCanBeRemoved()
         {
+            Install();
             File.WriteAllBytes(Path.Combine(CustomMarks.Folder, "mark.jpg"), Convert.FromBase64String(Jpeg16));
             var p = PlayerProfile.Current;
-            (bool ok, string error) result = default;
 
-            CustomMarks.Import(CustomMarks.FolderImages().Single(), (ok, error) => result = (ok, error));
+            // The inventory (I), its Stickers tab, the folder's one picture.
+            InventoryWindow.Open();
+            Click(InventoryWindow.Frame, "ID_INVENBASE_TAB_STICKERIMG");
+            Assert.True(EventSystem.StandInClick(ConsoleDevice.FindTopmost("mark file 0", null)));
 
-            Assert.Equal((true, (string)null), result);
             Assert.Equal(1, p.CustomMarkVer);
             Assert.InRange(Convert.FromBase64String(p.CustomMark).Length, 1, CustomMarks.MaxPngBytes);
-            // The square picture fills the whole square mark, with no transparent border.
-            var mark = CustomMarks.Own();
-            Assert.Equal(mark.width, mark.height);
-            Assert.Equal(1f, mark.GetPixel(0, 0).a);
+            Assert.Equal("Your mark (on both doors)", Caption("mark head"));
+            Assert.True(EventSystem.StandInClick(ConsoleDevice.FindTopmost("mark clear", null)));
+            Assert.Equal(("", 2), (p.CustomMark, p.CustomMarkVer));
+            Assert.Equal("Custom mark: none", Caption("mark head"));
         }
 
         [Fact]
-        public void MileageCheckoutBuysThePaintForPointsAndLogsIt()
+        public void WidePictureIsFittedIntoTheSquareMarkAndAnUnreadableOneIsRefused()
         {
-            Layout(Dialog(2630000, "ID_VSHOP_BUYMILEAGE_BUY ID_VSHOP_BUYMILEAGE_TOTAL_HANCOIN"));
+            var wide = new UnityEngine.Texture2D(40, 20);
+            wide.SetPixels32(Enumerable.Repeat(new UnityEngine.Color32(255, 0, 0, 255), 40 * 20).ToArray());
+            string b64 = CustomMarks.ConvertBytes(UnityEngine.ImageConversion.EncodeToPNG(wide), out string error);
+
+            Assert.Null(error);
+            var mark = new UnityEngine.Texture2D(2, 2);
+            UnityEngine.ImageConversion.LoadImage(mark, Convert.FromBase64String(b64));
+            // 40 x 20 fills the width of the 128 square and a 64-high band in its middle.
+            Assert.Equal((128, 128), (mark.width, mark.height));
+            Assert.Equal((0f, 1f, 0f), (mark.GetPixel(64, 10).a, mark.GetPixel(64, 64).a, mark.GetPixel(64, 118).a));
+            Assert.Null(CustomMarks.ConvertBytes(new byte[] { 1, 2, 3 }, out error));
+            Assert.Equal("The image could not be read.", error);
+            Assert.Null(CustomMarks.Convert(Path.Combine(CustomMarks.Folder, "none.png"), out error));
+            Assert.Equal("That file does not exist.", error);
+        }
+
+        [Fact]
+        public void MileageEarnedOnAMitoPurchaseBuysAPartAtTheMileageCheckoutAndTheShopLogKeepsBoth()
+        {
+            Install();
+            // The custom shop opens in the city only.
+            var flow = new UnityEngine.GameObject("Game").AddComponent<GameFlow>();
+            typeof(GameFlow).GetField("inCity", Any).SetValue(flow, true);
             var p = PlayerProfile.Current;
-            p.Mileage = 500;
-            var paint = new PaintItem { UniqueId = 7001, Item = "i_paint_red", Name = "Red", Price = 3000 };
+            p.Mito = 50000;
 
-            Checkout.Show(new List<ShopProduct> { new ShopProduct { Paint = paint } }, true);
-            var view = UiManager.Instance.Find(2630000);
-            Assert.Equal("300", TextOf(view, "ID_VSHOP_BUYMILEAGE_TOTAL_HANCOIN"));
-            Click(view, "ID_VSHOP_BUYMILEAGE_BUY");
+            // The aero tab comes first: the Box One's kit for 8,000 Mito earns 80 mileage.
+            CustomShop.Open();
+            var list = UiManager.Instance.Find(2470000);
+            Click(list, "ID_VSHOP_PRODUCTLIST_BTN_BUY_LIST1");
+            Click(UiManager.Instance.Find(2620000), "ID_VSHOP_BUYWISHLIST_BUY");
+            Assert.Equal((42000L, 80L), (p.Mito, p.Mileage));
+            // The Sport Wing's week, 300 Mito, costs 30 mileage.
+            Click(UiManager.Instance.Find(2410000), "ID_VSHOP_TAB_TUNNING_SPOILER");
+            Click(list, "ID_VSHOP_PRODUCTLIST_BTN_MILEAGE_LIST1");
+            var checkout = UiManager.Instance.Find(2630000);
+            Assert.Equal("30", TextOf(checkout, "ID_VSHOP_BUYMILEAGE_TOTAL_HANCOIN"));
+            Click(checkout, "ID_VSHOP_BUYMILEAGE_BUY");
 
-            Assert.Equal(200, p.Mileage);
-            Assert.Equal((1, 7001), (p.ItemCount(7001), p.Cars[0].PaintItem));
-            var entry = ShopLog.Current.Entries.Single();
-            Assert.Equal(("buy", "Red", 300L, "mileage"), (entry.Kind, entry.Item, entry.Price, entry.Currency));
+            Assert.Equal((42000L, 50L), (p.Mito, p.Mileage));
+            Assert.Equal("Fitted (7 D)", TextOf(list, "ID_VSHOP_PRODUCTLIST_PRICE_LIST1"));
+            Assert.Equal(new[] { ("Sport Wing", 30L, "mileage"), ("Box One Aero Kit", 8000L, "mito") },
+                ShopLog.Current.Entries.Select(e => (e.Item, e.Price, e.Currency)));
+        }
+
+        [Fact]
+        public void MileageCheckoutRefusesAPeriodDearerThanTheMileageHeld()
+        {
+            Install();
+            var p = PlayerProfile.Current;
+            p.Mileage = 50;
+            var wing = new ShopProduct { Part = PartsCatalog.Get(81001) };
+
+            Checkout.Show(new List<ShopProduct> { wing }, true);
+            var checkout = UiManager.Instance.Find(2630000);
+            // A month costs 900 Mito, 90 mileage: 40 short.
+            Click(checkout, "ID_VSHOP_BUYMILEAGE_BTN_PERIOD1ST_2ND");
+            Assert.Equal(("90", "40"), (TextOf(checkout, "ID_VSHOP_BUYMILEAGE_MILEAGE_PAY"), TextOf(checkout, "ID_VSHOP_BUYMILEAGE_MILEAGE_MINUS")));
+            Assert.False(checkout.Control("ID_VSHOP_BUYMILEAGE_BUY").Interactable);
+            int? bought = null;
+            Checkout.Buy(n => bought = n);
+
+            Assert.Equal(0, bought);
+            Assert.Equal("You do not have enough mileage.", TextOf(PopupDialog, "ID_POPUP_TEXT"));
+            Assert.Equal(50, p.Mileage);
+            Assert.Empty(p.Car.Parts);
+        }
+
+        [Fact]
+        public void ShopLogKeepsTheNewest200EntriesAndBelongsToItsDriver()
+        {
+            for (int i = 0; i < 201; i++) ShopLog.Add("buy", "Part " + i, i);
+
+            Assert.Equal(200, ShopLog.Current.Entries.Count);
+            Assert.Equal(("Part 200", "Part 1"), (ShopLog.Current.Entries[0].Item, ShopLog.Current.Entries[199].Item));
+            // Another driver in the same save slot starts an empty log.
+            PlayerProfile.Current = new PlayerProfile { Name = "Other" };
+            Assert.Empty(ShopLog.Current.Entries);
         }
 
         [Fact]
@@ -324,6 +390,10 @@ namespace Program.Tests
             hud.Show();
             return hud.MainBar;
         }
+
+        /// <summary>The text of a caption the Stickers page draws into a cell.</summary>
+        private static string Caption(string cell) =>
+            ConsoleDevice.FindTopmost(cell, null).GetComponentInChildren<UnityEngine.UI.Text>(true).text;
 
         // A 16 x 16 baseline JPEG.
         private const string Jpeg16 =
