@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text;
 using DriftCity;
 using DriftCity.Core;
 using DriftCity.Game;
@@ -30,164 +29,218 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void TrafficFillsTheCitysCapWithItsModelOnTheLanesAroundThePlayer()
+        public void MoonPalaceEnteredFromTheLotRunsItsTrafficTrainsPedestriansRoadMapAndMusic()
         {
-            // Two lanes heading north in data axes (y), the second starting where the first ends.
-            Write("moonpalace\\moonpalace.tcs", Container(Chunk(0x70000,
-                Lane(1, (0, 100, 0), (0, 200, 0)), Lane(2, (0, 200, 0), (0, 300, 0)))));
-            Write("init\\trafficflowcontrol.xlt", TestFiles.Xlt("Value\t도시\t2", "1\tbus\t-\t3\t-\t-\t-\tbus.nif"));
-            Write("vehicle\\traffic\\bus.nif", TestFiles.Nif());
-            Mount();
-            var player = new GameObject("Player").transform;
+            EnterMoonPalace();
+            Play("wait 60");
 
-            var traffic = new GameObject("Traffic").AddComponent<TrafficSystem>();
-            traffic.Init("moonpalace", player);
-            Engine.Step(5);
-
-            Assert.Equal(new[] { 1 }, traffic.Network.Lanes[0].Next);
-            Assert.Equal(2, traffic.Cars.Count);
+            var traffic = CitySession.Current.Traffic;
+            Assert.Equal(24, traffic.Network.Lanes.Count);
+            // The city's numvehicles, of its two models weighted 3 to 1.
+            Assert.Equal(12, traffic.Cars.Count);
+            Assert.Equal(new[] { "traffic_sedan.nif", "traffic_sedan.nif", "traffic_sedan.nif", "traffic_van.nif" },
+                Enumerable.Range(0, traffic.TemplateCount).Select(i => Model(traffic.TemplateAt(i))));
             foreach (var car in traffic.Cars)
             {
-                Assert.InRange(car.transform.position.z, 95f, 210f);
-                Assert.InRange(Math.Abs(car.transform.position.x), 0f, 0.5f);
-                Assert.True(Vector3.Dot(car.transform.forward, Vector3.forward) > 0.99f);
+                Assert.True(traffic.Sample(car.Lane, car.Along, out var onLane, out var heading));
+                Assert.True(Vector3.Distance(onLane, car.transform.position) < 1f);
+                Assert.True(Vector3.Dot(heading, car.transform.forward) > 0.9f);
             }
+            var trains = CitySession.Current.GetComponentInChildren<Trains>();
+            Assert.Equal(3, trains.All.Count);
+            Assert.Equal(18, CitySession.Current.GetComponentsInChildren<Pedestrian>(true).Length);
+            Assert.Equal(12, RoadMapQuery.Current.Roads.Roads.Count);
+            Assert.StartsWith("bgm/DriftCity_1stcity_0", AudioLibrary.CurrentMusic.name);
+            Assert.True(AudioLibrary.MusicPlaying);
         }
 
         [Fact]
-        public void LoadedCityShowsOnlyTheTerrainCellsWithinTheViewRangeOfTheCamera()
+        public void CarDriftedThroughTheWestJunctionScoresAComboUntilItLeavesTheRoadAndRPutsItBackAtTheStart()
         {
-            // Two 100 m cells, the second 1000 m east: ten cells away, past the default range of 5.
-            var terrain = new MemoryStream();
-            var w = new BinaryWriter(terrain);
-            w.Write(2); w.Write(1); w.Write(100f);
-            foreach (var (id, x) in new[] { (0, 0f), (1, 1000f) })
-            {
-                byte[] nif = TestFiles.Nif(at: (x, 0f, 0f));
-                w.Write(id); w.Write(nif.Length); w.Write(nif);
-            }
-            Write("cras\\terrain0.lf", terrain.ToArray());
-            Write("cras\\blockobj0.lbf", new byte[0]);
-            Mount();
-            var cam = new GameObject("Main Camera", typeof(Camera)) { tag = "MainCamera" };
+            var car = EnterMoonPalace().PlayerCar;
+            Vector3 start = car.transform.position;
 
-            var city = new CityLoader("cras");
-            var load = city.Load(null, null);
-            while (load.MoveNext()) { }
-            Engine.Step();
+            // West along the middle street, then a drift to the right into the west avenue.
+            string drift = Play("hold UpArrow", "wait 250", "release UpArrow", "wait 60", "hold LeftShift", "hold RightArrow",
+                "wait 25", "release RightArrow", "release LeftShift", "wait 40", "screen");
+            Assert.Contains("ID_SPEEDCOMBO_DRIFT  \"Drift\"", drift);
+            Assert.Equal(1, DriftCombo.Current.Count);
+            Assert.True(GameObject.Find("Player Car effects").transform.Find("Skid marks").GetComponent<MeshFilter>().sharedMesh.vertexCount > 0);
+            // The drift's line carries the car over the avenue's western edge.
+            Play("wait 60");
+            Assert.True(car.GetComponent<CarRoadState>().OffRoad);
+            Assert.Equal(0, DriftCombo.Current.Count);
 
-            var cells = city.Root.transform.Find("Terrain").GetComponentsInChildren<Renderer>();
-            Assert.Equal(new[] { false, true }, cells.Select(r => r.forceRenderingOff));
-            cam.transform.position = new Vector3(1000f, 0f, 0f);
-            Engine.Step();
-            Assert.Equal(new[] { true, false }, cells.Select(r => r.forceRenderingOff));
+            Play("key R", "wait 60");
+            Assert.True(Vector3.Distance(start, car.transform.position) < 0.5f);
+            Assert.True(car.SpeedKmh < 1f);
+        }
+
+        [Fact]
+        public void CarOnTheWrongSideOfTheRoadAbove100KmhScoresTwoReverseTricksEveryTwoSeconds()
+        {
+            var car = EnterMoonPalace().PlayerCar;
+            // No oncoming traffic: a head-on hit would break the combo.
+            var traffic = CitySession.Current.Traffic;
+            traffic.MaxCars = 0;
+            traffic.TrimTo(0);
+            // The north lane of the middle street, facing east: the wrong side for that way.
+            car.SetSpawn(new Vector3(-30f, 1f, -698f), Quaternion.Euler(0f, 90f, 0f));
+            Play("key R", "wait 60");
+
+            // Above 100 km/h from about 3 s, the first pair comes 2 s later.
+            string reverse = Play("hold UpArrow", "wait 320", "screen");
+            Assert.True(car.GetComponent<CarRoadState>().WrongWay);
+            Assert.Equal(2, DriftCombo.Current.Count);
+            Assert.Contains("ID_SPEEDCOMBO_REVERSE  \"Reverse\"", reverse);
+        }
+
+        [Fact]
+        public void EngineSampleOfEachCarComesFromCarIniAndCrossfadesFromIdleToMidWithTheRevs()
+        {
+            var car = EnterMoonPalace().PlayerCar;
+            var engine = car.GetComponent<EngineAudio>();
+            Assert.Equal(1, engine.EngineNumber);
+            Assert.Equal(2, EngineAudio.LookupEngine(102));
+            Assert.Equal(1, EngineAudio.LookupEngine(999));
+            var sources = car.GetComponentsInChildren<AudioSource>().Where(a => a.clip && a.clip.name.StartsWith("engine/")).ToList();
+            AudioSource idle = sources.Single(a => a.clip.name == "engine/idle1"), mid = sources.Single(a => a.clip.name == "engine/mid1");
+
+            Play("wait 30");
+            Assert.True(idle.volume > 0.5f && mid.volume < 0.1f);
+            Play("hold UpArrow", "wait 200");
+            Assert.True(mid.volume > idle.volume);
+            Assert.True(mid.pitch > 1f);
+        }
+
+        [Fact]
+        public void TrafficCarAtTheEndOfItsLaneTurnsOntoALinkedLaneNeverBackTheWayItCame()
+        {
+            EnterMoonPalace();
+            var traffic = CitySession.Current.Traffic;
+            // Lane 1 runs east into the centre junction; lane 0 leaves it westwards.
+            var lane = traffic.Network.Lanes[1];
+            Assert.Equal(new[] { 6, 17, 18 }, lane.Next.OrderBy(n => n));
+
+            var car = traffic.SpawnModel(@"vehicle\traffic\traffic_van.nif", 1, lane.Length - 5f, 50f);
+            car.Speed = 10f;
+            Play("wait 60");
+
+            Assert.Contains(car.Lane, lane.Next);
+            Assert.Equal(car.Lane == 6 ? Vector3.right : car.Lane == 17 ? Vector3.back : Vector3.forward,
+                Flat(car.transform.forward));
+        }
+
+        [Fact]
+        public void CityStreamingHidesTheTerrainCellsOutsideTheVisibleRangeAroundTheCamera()
+        {
+            var flow = EnterMoonPalace();
+            GameOptions.VisibleRange = 2;
+            // The south-west corner of the ground, cell (0, 0).
+            MoveTo(flow.PlayerCar, new Vector3(-100f, 1f, -920f));
+            Play("wait 30");
+
+            var cells = UnityEngine.Object.FindAnyObjectByType<CityStreaming>().transform.Find("Terrain")
+                .GetComponentsInChildren<Renderer>(true);
+            Assert.Equal(64, cells.Length);
+            Assert.Equal(9, cells.Count(r => !r.forceRenderingOff));
+            Assert.All(cells.Where(r => !r.forceRenderingOff), r => Assert.True(r.bounds.max.x <= 60f && r.bounds.max.z <= -760f));
         }
 
         [Fact]
         public void TrainsHaltAtTheirSignalStopAndPullAwayOnTheSharedClock()
         {
-            // One line, 100 s long over 1000 m east, with one stop signal at 50 s.
-            Write("cras\\path\\trainpath.chpath", Container(Chunk(0x20000,
-                Chunk(0x22000, Ints(2), Floats(0, 0, 0, 0), Floats(100, 1000, 0, 0)))));
-            Write("cras\\path\\trainpath.signal", "trafficSignal\n1 // version\n1\n1\n0 0 50\n");
+            CopyStandInInstall();
             Mount();
-            Trains.ViewOption = 10;
             var player = new GameObject("Player").transform;
-            player.position = new Vector3(500f, 0f, 0f);
+            player.position = new Vector3(120f, 0f, -700f);
 
-            var trains = Trains.Attach("cras", player, null);
-            // Train 0 brakes from 39.2 s and stands from 60.8 s to 68.8 s.
-            Trains.ClockOverride = 65f;
+            var trains = Trains.Attach("moonpalace", player, null);
+            // Train 0 brakes from 4.3 s and stands at the east station from 25.9 s to 33.9 s.
+            Trains.ClockOverride = 30f;
             Engine.Step(2);
 
             var first = trains.All[0];
-            Assert.Equal(3, trains.All.Count);
             Assert.True(first.Stopped);
-            Assert.Equal(50f, first.Position, 3);
-            Assert.Equal(new Vector3(500f, 0f, 0f), first.Cars[0].position);
+            Assert.Equal(15.12f, first.Position, 2);
+            Assert.True(Vector3.Distance(new Vector3(330f, 12f, -700f), first.Cars[0].position) < 0.1f);
             Assert.False(trains.All[1].Stopped);
 
-            Trains.ClockOverride = 75f;
+            Trains.ClockOverride = 40f;
             Engine.Step(2);
             Assert.False(first.Stopped);
-            Assert.InRange(first.Position, 50.5f, 51.5f);
+            Assert.InRange(first.Cars[0].position.z, -680f, -670f);
         }
 
         [Fact]
         public void PedestrianOfThePasserbyFileWalksItsRouteThenStandsOnTheSharedClock()
         {
-            // One route of one segment (0 to 2 units, 55.6 m) along a key line 100 m east.
-            Write("cras\\path\\passerby.dat", Container(Chunk(0x10000,
-                Chunk(0x12000, Ints(0, 2), Floats(0, 0, 0, 0), new byte[52], Floats(2, 100, 0, 0), new byte[52]),
-                Chunk(0x32000, Ints(0, 0, 0, 0, 0)),
-                Chunk(0x42000, Ints(0, 1, 0, 0)),
-                Chunk(0x82000, Ints(1), Floats(55.6f), Ints(1), Floats(0, 2), Ints(0)))));
-            Write("init\\vehiclelist.xlt", TestFiles.Xlt("more", "Index\tUnique Id\tDesc\tFile Name", "1\t25002\tNPC\tMan.nif"));
-            // The kit's body: a bare skeleton root.
-            Write("vehicle\\npc\\man_parts00.nif", TestFiles.Nif(new[] { "NiNode" }, new ushort[] { 0 }, w =>
-            {
-                TestFiles.AvObject(w, "Bip01", default);
-                w.Write(0u); w.Write(0u);
-            }));
+            CopyStandInInstall();
             Mount();
 
-            var passerby = Passerby.Attach(null, "cras");
+            var passerby = Passerby.Attach(null, "moonpalace");
+            // Agent 0 walks the south side of the south-west block eastwards from x -32: 20 s at
+            // 1.45 m/s, then it stands 5 s.
             var walker = passerby.GetComponentInChildren<Pedestrian>(true);
-            // Agent 0 walks 20 s at 1.45 m/s, then stands 5 s.
             Trains.ClockOverride = 10f;
             Engine.Step();
-            Assert.Equal(26.1f, walker.transform.position.x, 1);
+            Assert.Equal(-17.5f, walker.transform.position.x, 1);
 
             Trains.ClockOverride = 22f;
             Engine.Step();
-            Assert.Equal(52.2f, walker.transform.position.x, 1);
+            Assert.Equal(-3f, walker.transform.position.x, 1);
             Trains.ClockOverride = 24f;
             Engine.Step();
-            Assert.Equal(52.2f, walker.transform.position.x, 1);
+            Assert.Equal(-3f, walker.transform.position.x, 1);
+            Assert.Equal(-852f, walker.transform.position.z, 1);
         }
 
         [Fact]
         public void WeatherClockRainsInItsScheduledMinutesAndDriesUpWhenTheHourMovesOn()
         {
-            Write("init\\weather.ini", "[WeatherInfo]\nweathercnt=2\n[1]\nname=cloud\n[2]\nname=heavy_rain\nrainefx=true\nrainrate=100\n");
+            CopyStandInInstall();
             Mount();
             // The schedule rains in minutes 48 to 53 of every hour.
             ServerNotices.SetClock(At(50));
             var world = new GameObject("World");
             var lot = new GameObject("Lot");
+            var sky = OriginalLook.BuildSky();
 
-            WeatherClock.Attach(world, null);
+            WeatherClock.Attach(world, sky);
             WeatherClock.Attach(lot, null, true);
 
             Assert.Equal("heavy_rain", OriginalLook.Current.Name);
             Assert.True(world.transform.Find("Rain").gameObject.activeSelf);
             Assert.Null(lot.transform.Find("Rain"));
+            Assert.Equal(new[] { "skydom_rain" }, sky.GetComponentsInChildren<Renderer>().Select(r => r.name));
 
             ServerNotices.SetClock(At(10));
             Engine.Step(150);
             Assert.Equal("cloud", OriginalLook.Current.Name);
             Assert.False(world.transform.Find("Rain").gameObject.activeSelf);
+            Assert.Equal(new[] { "skydom_fine_cloud" }, sky.GetComponentsInChildren<Renderer>().Select(r => r.name));
         }
 
         [Fact]
-        public void CityAmbiencePlaysAPointSoundInsideItsRadiusAndFadesItOutsideIt()
+        public void CityAmbiencePlaysAPointSoundInsideItsRadiusAndAnAreaSoundInsideItsPolygonAndFadesThemOut()
         {
-            // A point sound (type 1) of cras (city 3) at x 100 on the ground, heard within 20 m.
-            Write("init\\env.xlt", TestFiles.Xlt("Group\tSID\tName\tFile\tCity\tX\tY\tZ\tRadMin\tRadMax\tType\tMisc\tInterval\tNote",
-                "7\tSID_FOUNTAIN\tfountain\tfountain.wav\t3\t100\t0\t0\t5\t20\t1\t0\t0\t-"));
-            Write("sound\\env\\fountain.wav", Wav());
+            CopyStandInInstall();
             Mount();
-            CityAmbience.CityOverride = "cras";
-            CityAmbience.ListenerOverride = new Vector3(100f, 0f, 10f);
+            // The plaza fountain at (200, -620), heard within 30 m, inside the plaza's square.
+            CityAmbience.CityOverride = "moonpalace";
+            CityAmbience.ListenerOverride = new Vector3(200f, 1f, -600f);
 
             var ambience = CityAmbience.Ensure();
-            Engine.Step();
-            Assert.Equal(new[] { "fountain.wav" }, ambience.PlayingFiles);
+            Engine.Step(120);
+            Assert.Equal(new[] { "fountain.wav", "plaza.wav" }, ambience.PlayingFiles);
 
-            CityAmbience.ListenerOverride = new Vector3(130f, 0f, 0f);
+            // North of the plaza: the point fades out within a second, the area within three.
+            CityAmbience.ListenerOverride = new Vector3(200f, 1f, -540f);
             Engine.Step(30);
-            Assert.Equal(new[] { "fountain.wav" }, ambience.PlayingFiles);
+            Assert.Equal(new[] { "fountain.wav", "plaza.wav" }, ambience.PlayingFiles);
             Engine.Step(40);
+            Assert.Equal(new[] { "plaza.wav" }, ambience.PlayingFiles);
+            Engine.Step(120);
             Assert.Empty(ambience.PlayingFiles);
         }
 
@@ -232,35 +285,54 @@ namespace Program.Tests
         [Fact]
         public void RoadNetworkTellsTheRightSideTheWrongWayAndOffRoad()
         {
-            // One road 100 m north with a lane each way, 3.5 m lanes and a 5 m margin.
-            var fields = new byte[92];
-            BitConverter.GetBytes(5f).CopyTo(fields, 32);
-            BitConverter.GetBytes(3.5f).CopyTo(fields, 60);
-            Ints(1, 1, 0, 0, 0, 2).CopyTo(fields, 68);
-            Write("cras\\cras.tcs", Container(Chunk(0x1000,
-                Chunk(0x3100, Ints(0, 0), fields, Floats(0, 0, 0, 0, 0), Floats(0, 100, 0, 0, 0)))));
+            CopyStandInInstall();
             Mount();
 
-            var roads = RoadMapQuery.Load("cras");
+            // The middle street runs along z -700 with a 4 m lane each way; off road from 6 m.
+            var roads = RoadMapQuery.Load("moonpalace");
 
-            Assert.True(roads.OnRoad(new Vector3(2f, 0f, 50f), Vector3.forward));
-            Assert.False(roads.WrongWay(new Vector3(2f, 0f, 50f), Vector3.forward));
-            Assert.True(roads.WrongWay(new Vector3(-2f, 0f, 50f), Vector3.forward));
-            Assert.False(roads.WrongWay(new Vector3(-2f, 0f, 50f), Vector3.back));
-            Assert.False(roads.OnRoad(new Vector3(7f, 0f, 50f), Vector3.forward));
-            Assert.False(roads.OnRoad(new Vector3(30f, 0f, 50f), Vector3.forward));
+            Assert.True(roads.OnRoad(new Vector3(60f, 0f, -698f), Vector3.left));
+            Assert.False(roads.WrongWay(new Vector3(60f, 0f, -698f), Vector3.left));
+            Assert.True(roads.WrongWay(new Vector3(60f, 0f, -702f), Vector3.left));
+            Assert.False(roads.WrongWay(new Vector3(60f, 0f, -702f), Vector3.right));
+            Assert.False(roads.OnRoad(new Vector3(60f, 0f, -707f), Vector3.right));
+            Assert.False(roads.OnRoad(new Vector3(60f, 0f, -650f), Vector3.right));
+            // Inside the centre junction the way is not judged.
+            Assert.False(roads.WrongWay(new Vector3(118f, 0f, -704f), Vector3.left));
         }
 
-        /// <summary>A 16-bit mono PCM WAV of a tenth of a second of silence at 8 kHz.</summary>
-        private static byte[] Wav()
+        /// <summary>
+        /// From the login screen to Moon Palace as a new driver goes: offline, a new driver with
+        /// the first starter car, then C in the parking lot and the first gate.
+        /// </summary>
+        private GameFlow EnterMoonPalace()
         {
-            var ms = new MemoryStream();
-            var w = new BinaryWriter(ms);
-            w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + 1600); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-            w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
-            w.Write(Encoding.ASCII.GetBytes("data")); w.Write(1600); w.Write(new byte[1600]);
-            return ms.ToArray();
+            CopyStandInInstall();
+            Engine.Boot(typeof(GameFlow).Assembly);
+            new GameObject("Main Camera", typeof(Camera), typeof(AudioListener)) { tag = "MainCamera" };
+            new GameObject("Game").AddComponent<GameFlow>().GameRoot = Root;
+            Engine.SceneLoaded();
+            Play("key Enter", "click row1", "click ID_SELECETSERVER_LIST_NEXT", "click ID_CREATE_CHARACTER_ENTER", "wait 30",
+                "key Escape", "type ID_CREATECHARACTER_NEW_NAMEINPUT Tester", "click ID_CHARCREATESELECT_BG_NEXT",
+                "click ID_CREATECAR_NEW_NEXT", "wait 60", "key C");
+            // Traffic picks lanes and models at random; a fixed seed gives every test the same streets.
+            UnityEngine.Random.InitState(1);
+            Play("click Button Travel#1", "wait 60");
+            Assert.True(GameFlow.Instance.InCity);
+            return GameFlow.Instance;
         }
+
+        private static string Play(params string[] commands)
+        {
+            var output = new StringWriter();
+            ConsoleDevice.Run(new StringReader(string.Join("\n", commands)), output);
+            return output.ToString();
+        }
+
+        /// <summary>The traffic model a template was built from, by its file name.</summary>
+        private static string Model(GameObject template) => template.name.Substring(template.name.LastIndexOf('\\') + 1);
+
+        private static Vector3 Flat(Vector3 v) => new Vector3(Mathf.Round(v.x), 0f, Mathf.Round(v.z));
 
         /// <summary>Unix milliseconds of the coming hour at the given minute and 30 seconds.</summary>
         private static double At(int minute)

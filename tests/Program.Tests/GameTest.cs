@@ -214,6 +214,7 @@ namespace Program.Tests
             Forget(typeof(ShopPeriods), "table", "nextCheck");
             Forget(typeof(ItemPeriods), "nextCheck");
             Forget(typeof(AeroSet), "aeroCars");
+            Forget(typeof(EngineAudio), "engineByCar");
             Forget(typeof(CustomShop), "views");
             Forget(typeof(Crafting), "recipes", "levelExp");
             AuctionMarket.Offline.Reset();
