@@ -278,7 +278,7 @@ namespace DriftCity.Game
                         if (car != null && !p.Cars.Exists(c => c.VehicleIndex == car.Index) && p.Cars.Count < 40)
                             p.Cars.Add(new OwnedCar { VehicleIndex = car.Index, Color = 0,
                                 Grade = Mathf.Max(0, g.Etc - 1) }); // etc N is grade N-1
-                        else p.Give(g.ItemId, Mathf.Max(1, g.Count));
+                        else ItemPeriods.GiveTimed(p, g.ItemId, Mathf.Max(1, g.Count), g.Days * 24);
                         break;
                 }
         }
