@@ -216,6 +216,11 @@ namespace Program.Tests
             Forget(typeof(AeroSet), "aeroCars");
             Forget(typeof(CustomShop), "views");
             Forget(typeof(Crafting), "recipes", "levelExp");
+            // Item names that an install's recipes taught go with that install.
+            var names = (Dictionary<string, string>)typeof(Crafting).GetField("names", Any).GetValue(null);
+            foreach (var learned in names.Keys.Except(BuiltInItemNames).ToList()) names.Remove(learned);
+            Forget(typeof(CarParts), "rows");
+            Forget(typeof(AssistTable), "rows");
             AuctionMarket.Offline.Reset();
             Forget(typeof(QuickSlots), "loadedFor");
             Array.Clear((float[])typeof(QuickSlots).GetField("coolUntil", Any).GetValue(null));
@@ -247,6 +252,10 @@ namespace Program.Tests
             NifSceneBuilder.ClearCaches();
             TextureLibrary.Clear();
         }
+
+        /// <summary>The item names Crafting knows before any recipe is read.</summary>
+        private static readonly string[] BuiltInItemNames =
+            ((Dictionary<string, string>)typeof(Crafting).GetField("names", Any).GetValue(null)).Keys.ToArray();
 
         private static void Forget(Type type, params string[] fields)
         {

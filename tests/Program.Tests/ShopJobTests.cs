@@ -42,9 +42,9 @@ namespace Program.Tests
         private const long Day = 86_400_000L;
 
         /// <summary>
-        /// The workshop dialogs and a driver who has learned recipe sb_1 and holds `dust` mitron
-        /// dust and one kit: 3 dust and the kit make two i_n_00003 `chance` times in 100, for 40
-        /// exp, or 10 on a failure.
+        /// The stand-in install with one recipe of its own, for chances the install's recipes don't
+        /// have, and a driver who has learned it (sb_1) and holds `dust` mitron dust and one kit:
+        /// 3 dust and the kit make two i_n_00003 `chance` times in 100, for 40 exp, or 10 on a failure.
         /// </summary>
         private PlayerProfile Workshop(string chance, int dust)
         {
@@ -54,15 +54,21 @@ namespace Program.Tests
             (row[1], row[2], row[3], row[4], row[6], row[7], row[12], row[14], row[15]) =
                 ("sb_1", "1", "low", "Enhancer book", "mitrondust_N", "3", "user_create_kit1", "i_n_00003", "2");
             (row[25], row[26], row[27]) = (chance, "40", "10");
+            Install();
             Write("init\\alchemy_skillbook.xlt", TestFiles.Xlt("h", string.Join("\t", row)));
-            Write("init\\alchemy_levelmodify.xlt", TestFiles.Xlt("Level\tEXP_MAX", "1\t100", "2\t300"));
-            Layout(Dialog(900, Popup), Dialog(4920000, "ID_MAKELIST_1S_ICON_SLOT ID_MAKELIST_LEVEL"),
-                Dialog(4930000, "ID_MAKEDETAIL_MAKE"), Dialog(4940000, "ID_MAKEDETAIL_CREATE_SUCCESS ID_MAKEDETAIL_CREATE_FAIL"));
             var p = PlayerProfile.Current;
             p.SkillBooks.Add("sb_1");
             p.Give("mitrondust_N", dust);
             p.Give("user_create_kit1", 1);
             return p;
+        }
+
+        /// <summary>Mounts this test's copy of the stand-in install and starts the UI.</summary>
+        private void Install()
+        {
+            CopyStandInInstall();
+            Mount();
+            UiManager.Ensure();
         }
 
         [Fact]
@@ -121,8 +127,7 @@ namespace Program.Tests
         [Fact]
         public void PartSoldFromTheInventoryBagPaysItsGradePrice()
         {
-            Layout(Dialog(900, Popup), Dialog(3060000, "ID_INVENBASE_CLOSE"), Dialog(3190000, "ID_MYINVEN_SLOT_1 ID_MYINVEN_MITO"),
-                Dialog(3130000, "ID_INVEN_PARTS_X"), Dialog(3150000, "ID_INVEN_CARINFO_PREVCAR"), Dialog(3160000, "ID_INVEN_POINTDETAIL_SIMPLEVIEW"));
+            Install();
             var p = PlayerProfile.Current;
             p.PerfParts.Add(new PerfPart { Uid = 1, Type = 0, Grade = 1, Item = "p_engine_b" });
 
@@ -140,7 +145,7 @@ namespace Program.Tests
         [Fact]
         public void DigitKeyFiresTheDrinkOnItsQuickSlotOncePerCooldown()
         {
-            Layout(Dialog(320000, "ID_HUD_X"), Dialog(360000, "ID_ITEMQUICKSLOT_1 ID_ITEMQUICKSLOT_2"), Dialog(390000, "ID_ITEMQUICKSLOT_COVER_1"));
+            Install();
             UiManager.Instance.Open(320000);
             // The city session that is up while driving, and the quick slot service the engine starts.
             typeof(CitySession).GetProperty("Current").SetValue(null, new GameObject("City").AddComponent<CitySession>());
@@ -171,13 +176,18 @@ namespace Program.Tests
         [Fact]
         public void ManufacturingALearnedRecipeTurnsMaterialsAndKitIntoItsResult()
         {
-            var p = Workshop("100", 4);
+            Install();
+            var p = PlayerProfile.Current;
+            p.SkillBooks.Add("sb_roof");
+            p.Give("mitrondust_N", 2);
+            p.Give("user_create_kit1", 1);
 
             WorkshopMenus.Manufacturing();
-            Assert.True(EventSystem.StandInClick(GameObject.Find("recipe 0 0")));
+            // Level 1's row, by name: Auto Quick, Battle booster, Drink brewing, Option part, Roof box.
+            Assert.True(EventSystem.StandInClick(GameObject.Find("recipe 0 4")));
             UiManager.Instance.Find(4930000).Click("ID_MAKEDETAIL_MAKE");
 
-            Assert.Equal((1, 0, 2), (p.Count("mitrondust_N"), p.Count("user_create_kit1"), p.Count("i_n_00003")));
+            Assert.Equal((1, 0, 1), (p.Count("mitrondust_N"), p.Count("user_create_kit1"), p.Count("i_n_roof_jackbox")));
             Assert.Equal(40, p.CraftExp);
             Assert.True(UiManager.Instance.Find(4940000).Control("ID_MAKEDETAIL_CREATE_SUCCESS").gameObject.activeSelf);
         }
@@ -185,8 +195,7 @@ namespace Program.Tests
         [Fact]
         public void OfflineAuctionHouseSellsASimulatedListingToThePlayer()
         {
-            Write("init\\vshopitem.xlt", TestFiles.Xlt(PartHeader));
-            Layout(Dialog(900, Popup), Dialog(1300000, "ID_AUCTION_ITEMLIST ID_AUCTION_BUTTON_BUY"));
+            Install();
             UnityEngine.Random.InitState(7);
             var p = PlayerProfile.Current;
             p.Mito = 5_000_000;
@@ -231,8 +240,7 @@ namespace Program.Tests
         [Fact]
         public void OpeningTheInventorySweepsExpiredItemsAndFreesTheirCarSlots()
         {
-            Layout(Dialog(3060000, "ID_INVENBASE_CLOSE"), Dialog(3190000, "ID_MYINVEN_SLOT_1"), Dialog(3130000, "ID_INVEN_PARTS_X"),
-                Dialog(3150000, "ID_INVEN_CARINFO_PREVCAR"), Dialog(3160000, "ID_INVEN_POINTDETAIL_SIMPLEVIEW"));
+            Install();
             var p = PlayerProfile.Current;
             long past = ItemUse.Now - 1000;
             p.PerfParts.Add(new PerfPart { Uid = 1, Type = 0, Grade = 0, Until = past });
@@ -270,8 +278,7 @@ namespace Program.Tests
         [Fact]
         public void OfflineListingPaysItsFeeAndCancellingGivesBackOnlyTheGoods()
         {
-            Write("init\\vshopitem.xlt", TestFiles.Xlt(PartHeader));
-            Mount();
+            Install();
             var p = PlayerProfile.Current;
             p.Give("mitrondust_N", 5);
             string error = "";
@@ -294,7 +301,7 @@ namespace Program.Tests
         [Fact]
         public void DiscardKeepsPaidTimedItemsAndDropsOnlyTheCountAsked()
         {
-            Mount();
+            Install();
             var p = PlayerProfile.Current;
             p.Items.Add(new StackItem { Id = "i_d_drk_01", Count = 1, Until = ItemUse.Now + Day });
             p.Items.Add(new StackItem { Id = "mitrondust_N", Count = 3 });
@@ -312,7 +319,7 @@ namespace Program.Tests
         [Fact]
         public void QuickSlotsTakeOnlyQuickItemsAndOnlyTheSlotsUnlocked()
         {
-            Mount();
+            Install();
             var p = PlayerProfile.Current;
             p.Give("i_d_drk_01", 1);
             p.Give("mitrondust_N", 1);
