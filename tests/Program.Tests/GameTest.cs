@@ -217,6 +217,11 @@ namespace Program.Tests
             Forget(typeof(EngineAudio), "engineByCar");
             Forget(typeof(CustomShop), "views");
             Forget(typeof(Crafting), "recipes", "levelExp");
+            // Item names that an install's recipes taught go with that install.
+            var names = (Dictionary<string, string>)typeof(Crafting).GetField("names", Any).GetValue(null);
+            foreach (var learned in names.Keys.Except(BuiltInItemNames).ToList()) names.Remove(learned);
+            Forget(typeof(CarParts), "rows");
+            Forget(typeof(AssistTable), "rows");
             AuctionMarket.Offline.Reset();
             Forget(typeof(QuickSlots), "loadedFor");
             Array.Clear((float[])typeof(QuickSlots).GetField("coolUntil", Any).GetValue(null));
@@ -228,6 +233,7 @@ namespace Program.Tests
             Forget(typeof(RaceMission), "tracks");
             Forget(typeof(AdvancedDealer), "rows");
             Forget(typeof(CouponBook), "rows");
+            Forget(typeof(TokenBook), "rows");
             Forget(typeof(Licences), "all");
             Forget(typeof(HelpWindow), "chapters");
             Forget(typeof(DeliveryService), "jobs");
@@ -248,6 +254,10 @@ namespace Program.Tests
             NifSceneBuilder.ClearCaches();
             TextureLibrary.Clear();
         }
+
+        /// <summary>The item names Crafting knows before any recipe is read.</summary>
+        private static readonly string[] BuiltInItemNames =
+            ((Dictionary<string, string>)typeof(Crafting).GetField("names", Any).GetValue(null)).Keys.ToArray();
 
         private static void Forget(Type type, params string[] fields)
         {
