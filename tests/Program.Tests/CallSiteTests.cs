@@ -28,41 +28,33 @@ namespace Program.Tests
         [Fact]
         public void CarBoughtAtTheDealerIsLoggedWithItsPriceInMito()
         {
-            Layout(Dialog(2640000), Dialog(2650000), Dialog(2660000), Dialog(2670000), Dialog(2550000));
+            EnterLot(new PlayerProfile { Name = "Tester", Cars = { new OwnedCar { VehicleIndex = 1 } } });
+
+            // P lists the shops, the dealer first; the strip's second car is Box Two.
+            Commands("key P", "click Button Open#1", "click ID_AUTOSHOPADVMENU_BTN01", "click ID_AUTOSHOPADVMITO_BUY_BTN", "click ID_POPUP_YES");
+
             var p = PlayerProfile.Current;
-            p.Cars.Add(new OwnedCar { VehicleIndex = 9 });
-            p.Mito = 20000;
-            AdvancedDealer.Open();
-            Assert.Same(TestCar, AdvancedDealer.Selection.Info);
-            bool? bought = null;
-
-            AdvancedDealer.Buy(ok => bought = ok);
-
-            Assert.True(bought);
-            // No price row: 1000 + 250 per stat point.
-            Assert.Equal(20000 - 11000, p.Mito);
-            var entry = ShopLog.Current.Entries[0];
-            Assert.Equal(("buy", "Test GT", 11000L, "mito"), (entry.Kind, entry.Item, entry.Price, entry.Currency));
+            Assert.Equal(new[] { 1, 2 }, p.Cars.Select(c => c.VehicleIndex));
+            // Its showroom grade's price.
+            Assert.Equal(50000 - 10000, p.Mito);
+            var entry = ShopLog.Current.Entries.Single();
+            Assert.Equal(("buy", "Box Two", 10000L, "mito"), (entry.Kind, entry.Item, entry.Price, entry.Currency));
         }
 
         [Fact]
         public void RentingACarPaysThePriceOfTheChosenPeriod()
         {
+            EnterLot(new PlayerProfile { Name = "Tester", Cars = { new OwnedCar { VehicleIndex = 1 } } });
+
+            // The shop list's rental row, its speed type cars, the Box Three for 30 days.
+            string list = Commands("key P", "click Button Open#3", "click Button Open#1", "screen", "click Button Rent#2", "click ID_POPUP_YES");
+
+            Assert.Contains("\"Box Three Rental  (30 D)\"  \"30 days  -  15,000 Mito\"", list);
             var p = PlayerProfile.Current;
-            p.Cars.Add(new OwnedCar { VehicleIndex = 9 });
-            p.Mito = 5000;
-            var row = new RentalRow { Id = 3, Vehicle = 1, Kind = 1, Name = "Test GT for a week" };
-            row.Periods.Add((1, 500));
-            row.Periods.Add((7, 3000));
-            bool? rented = null;
-
-            RentalCars.Rent(row, 7, ok => rented = ok);
-
-            Assert.True(rented);
-            Assert.Equal(2000, p.Mito);
+            Assert.Equal(50000 - 15000, p.Mito);
             var c = p.Cars[p.CurrentCar];
-            Assert.Equal((1, 3, true), (c.VehicleIndex, c.RentItem, RentalCars.IsRental(c)));
-            Assert.InRange(c.RentUntil - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), 7 * 86400000L - 60000, 7 * 86400000L);
+            Assert.Equal((3, 81301, true), (c.VehicleIndex, c.RentItem, RentalCars.IsRental(c)));
+            Assert.InRange(c.RentUntil - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), 30 * 86400000L - 60000, 30 * 86400000L);
         }
 
         [Fact]

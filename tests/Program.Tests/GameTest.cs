@@ -73,6 +73,50 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>
+        /// The scene examples/Play builds, on a copy of the stand-in install, with `driver` saved in
+        /// slot 0, played from the login into that driver's parking lot.
+        /// </summary>
+        protected GameFlow EnterLot(PlayerProfile driver)
+        {
+            CopyStandInInstall();
+            // The install's own car list, not one a test set.
+            typeof(GameTables).GetProperty("PlayerCars").SetValue(null, null);
+            driver.Created ??= "2026.01.02";
+            driver.Save();
+            PlayerProfile.Current = null;
+            Engine.Boot(typeof(GameFlow).Assembly);
+            new GameObject("Main Camera", typeof(Camera), typeof(AudioListener)) { tag = "MainCamera" };
+            var flow = new GameObject("Game").AddComponent<GameFlow>();
+            flow.GameRoot = Root;
+            Engine.SceneLoaded();
+            Commands("key Enter", "click row1", "click ID_SELECETSERVER_LIST_NEXT", "click ID_SELECT_CHARACTER_ENTER", "wait 60");
+            return flow;
+        }
+
+        /// <summary>As EnterLot, then through the lot's gate into Moon Palace.</summary>
+        protected GameFlow EnterCity(PlayerProfile driver)
+        {
+            var flow = EnterLot(driver);
+            Commands("key C", "click Button Travel#1", "wait 60");
+            Assert.True(flow.InCity);
+            return flow;
+        }
+
+        /// <summary>From Moon Palace's spawn up the road to its station, 60 m ahead, stopping there.</summary>
+        protected static readonly string[] ToStation =
+            { "hold UpArrow", "wait 150", "release UpArrow", "hold DownArrow", "wait 90", "release DownArrow", "wait 60" };
+
+        /// <summary>Console device commands, as a command file plays them; what they printed.</summary>
+        protected static string Commands(params string[] commands)
+        {
+            var output = new StringWriter();
+            ConsoleDevice.Run(new StringReader(string.Join("\n", commands)), output);
+            string text = output.ToString();
+            Assert.DoesNotContain("no active", text);
+            return text;
+        }
+
         /// <summary>Writes a file under Data, by a client-style path ("init\\a.xlt").</summary>
         protected void Write(string dataPath, byte[] bytes)
         {
@@ -226,6 +270,8 @@ namespace Program.Tests
             Forget(typeof(QuestTracker), "quests");
             Forget(typeof(RaceMission), "tracks");
             Forget(typeof(AdvancedDealer), "rows");
+            Forget(typeof(SetParts), "rows");
+            Forget(typeof(DriftCity.Game.Services.RentalCars), "catalog");
             Forget(typeof(CouponBook), "rows");
             Forget(typeof(Licences), "all");
             Forget(typeof(HelpWindow), "chapters");

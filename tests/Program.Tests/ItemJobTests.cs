@@ -118,7 +118,9 @@ namespace Program.Tests
         [Fact]
         public void RenameKitFromTheBagRenamesTheDriverAfterTheNameCheck()
         {
-            Layout(Dialog(DriverRename.Dialog, "ID_NICNAME_NEW_NAMECONFIRM ID_NICNAME_ACCEPT", edits: "ID_NICNAME_EDIT"));
+            CopyStandInInstall();
+            Mount();
+            UiManager.Ensure();
             var p = PlayerProfile.Current;
             p.Give(DriverRename.Kit);
 
@@ -142,20 +144,20 @@ namespace Program.Tests
         [Fact]
         public void StationChargerFillsTheTankForItsLitrePriceAndKeepsTheLevel()
         {
-            Layout(Dialog(MittronCharger.Dialog, "ID_CHARGER_FULL ID_CHARGER_CHRAGE ID_CHARGER_GAUGETEXT"));
+            EnterCity(new PlayerProfile { Name = "Tester", Cars = { new OwnedCar { VehicleIndex = 1 } } });
             var p = PlayerProfile.Current;
-            p.Mito = 10000;
             MittronFuel.Set(37.6f);
 
-            var view = MittronCharger.Open();
-            Click(view, "ID_CHARGER_FULL");
-            Assert.Equal("37L (+62L) / 100L", TextOf(view, "ID_CHARGER_GAUGETEXT"));
-            Click(view, "ID_CHARGER_CHRAGE");
+            // Moon Palace's station panel opens as the car stops by it; its charger fills the tank.
+            Commands(ToStation);
+            Commands("click ID_ENTRANCE_RQHOUSE_MITRON", "click ID_CHARGER_FULL");
+            Assert.Equal("37L (+62L) / 100L", TextOf(MittronCharger.View, "ID_CHARGER_GAUGETEXT"));
+            Commands("click ID_CHARGER_CHRAGE");
 
-            Assert.Equal(10000 - 620, p.Mito);
-            // The level is kept in the tank file beside the save.
+            Assert.Equal(50000 - 620, p.Mito);
+            // The level is kept in the tank file beside the save; the drive there burnt a little.
             MittronFuel.Reset();
-            Assert.Equal(99.6f, MittronFuel.Litres, 3);
+            Assert.InRange(MittronFuel.Litres, 99.5f, 99.6f);
         }
 
         // A 16 x 16 baseline JPEG.

@@ -28,6 +28,7 @@ namespace Program.Tests
         public override void Dispose()
         {
             CustomShop.Abort();
+            MittronFuel.Reset();
             base.Dispose();
         }
 
@@ -36,8 +37,6 @@ namespace Program.Tests
         private static NuiView Top() => UiManager.Instance.OpenViews.Last(v => v);
 
         private const string PartHeader = "UniqueId\tItemName\tMarketName\tCategory\tSupport\tMito Price\tPeriod 7D\tMito Price7D\tPeriod 30D\tMito Price30D";
-
-        private const string WingRow = "500\tSpoiler_A\tSport Wing\tSPOILER\t1\t1000\t7\t300\t30\t900";
 
         private const long Day = 86_400_000L;
 
@@ -68,30 +67,20 @@ namespace Program.Tests
         [Fact]
         public void CustomShopRentsATriedPartForThePeriodPickedAtCheckout()
         {
-            Write("init\\vshopitem.xlt", TestFiles.Xlt(PartHeader, WingRow));
-            Layout(Dialog(2260000, "ID_VSHOP_QUIT"), Dialog(2340000, "ID_VSHOP_TOP_SMALL_TUNNING"), Dialog(2300000, "ID_VSHOP_CENTER_BUY"),
-                Dialog(2470000, "ID_VSHOP_PRODUCTLIST_FOCUS_LIST1 ID_VSHOP_PRODUCTLIST_PRICE_LIST1"),
-                Dialog(2460000, "ID_VSHOP_BOTTOM_MITO"), Dialog(2610000, "ID_VSHOP_CARPOINT_CAR_TOTAL"), Dialog(2410000, "ID_VSHOP_TAB_TUNNING_SPOILER"),
-                Dialog(2620000, "ID_VSHOP_BUYWISHLIST_BTN_PERIOD1ST_1ST ID_VSHOP_BUYWISHLIST_BTN_PERIOD1ST_2ND "
-                    + "ID_VSHOP_BUYWISHLIST_BUY ID_VSHOP_BUYWISHLIST_TOTAL_MITO"));
-            // The shop opens in the city only.
-            var flow = new GameObject("Game").AddComponent<GameFlow>();
-            typeof(GameFlow).GetField("inCity", Any).SetValue(flow, true);
+            var flow = EnterCity(new PlayerProfile { Name = "Tester", Cars = { new OwnedCar { VehicleIndex = 1 } } });
             var p = PlayerProfile.Current;
 
-            CustomShop.Open();
+            // The shop list's custom shop row, its spoilers; row 0 is the bare wing slot, a click on
+            // the part tries it on.
+            Commands("key P", "click Button Open#5", "click ID_VSHOP_TAB_TUNNING_SPOILER", "click ID_VSHOP_PRODUCTLIST_FOCUS_LIST1");
             var list = UiManager.Instance.Find(2470000);
-            // Row 0 is the bare wing slot; a click on the part tries it on.
-            list.Click("ID_VSHOP_PRODUCTLIST_FOCUS_LIST1");
             Assert.Equal("Trying on", TextOf(list, "ID_VSHOP_PRODUCTLIST_PRICE_LIST1"));
-            UiManager.Instance.Find(2300000).Click("ID_VSHOP_CENTER_BUY");
-            var checkout = UiManager.Instance.Find(2620000);
-            checkout.Click("ID_VSHOP_BUYWISHLIST_BTN_PERIOD1ST_2ND");
-            Assert.Equal("900 Mito", TextOf(checkout, "ID_VSHOP_BUYWISHLIST_TOTAL_MITO"));
-            checkout.Click("ID_VSHOP_BUYWISHLIST_BUY");
+            Commands("click ID_VSHOP_CENTER_BUY", "click ID_VSHOP_BUYWISHLIST_BTN_PERIOD1ST_2ND");
+            Assert.Equal("900 Mito", TextOf(2620000, "ID_VSHOP_BUYWISHLIST_TOTAL_MITO"));
+            Commands("click ID_VSHOP_BUYWISHLIST_BUY");
 
-            Assert.Equal(10000 - 900, p.Mito);
-            Assert.Equal((500, 30), (p.Car.Wing, ShopPeriods.DaysLeft(p.Car, 500, ItemUse.Now)));
+            Assert.Equal(50000 - 900, p.Mito);
+            Assert.Equal((81001, 30), (p.Car.Wing, ShopPeriods.DaysLeft(p.Car, 81001, ItemUse.Now)));
             Assert.Equal("Sport Wing (30 D)", ShopLog.Current.Entries.Last().Item);
             Assert.Equal("Fitted (30 D)", TextOf(list, "ID_VSHOP_PRODUCTLIST_PRICE_LIST1"));
             Assert.True(flow.PlayerCar);
@@ -100,19 +89,19 @@ namespace Program.Tests
         [Fact]
         public void FittedAeroKitOffersTheAeroSetWhichSpendsItsWholeBudget()
         {
-            // vehiclelist.xlt has its header on the fourth line.
-            Write("init\\vehiclelist.xlt", TestFiles.Xlt("", "Index\tAeroSet", "1\t1"));
-            Layout(Dialog(900, Popup), Dialog(AeroSet.Dialog, "ID_AEROSET_OPTION1_UP ID_AEROSET_OPTION2_UP ID_AEROSET_FREE_POINT ID_AEROSET_OK"));
+            // The Box One takes the set (vehiclelist.xlt's AeroSet); its aero kit is in the garage.
+            EnterCity(new PlayerProfile { Name = "Tester", Cars = { new OwnedCar { VehicleIndex = 1, Parts = { 81003 } } } });
             var owned = PlayerProfile.Current.Car;
-            owned.Aero = 7;
 
-            AeroSet.Offer(owned);
+            // The custom shop opens on its aero kits: a click on the owned kit fits it.
+            Commands("key P", "click Button Open#5", "click ID_VSHOP_PRODUCTLIST_FOCUS_LIST1");
             var view = AeroSet.View;
             for (int i = 0; i < 3; i++) { view.Click("ID_AEROSET_OPTION1_UP"); view.Click("ID_AEROSET_OPTION2_UP"); }
             Assert.Equal("0", TextOf(view, "ID_AEROSET_FREE_POINT"));
             view.Click("ID_AEROSET_OK");
             Top().Click("ID_POPUP_YES");
 
+            Assert.Equal(81003, owned.Aero);
             Assert.Equal(new[] { 3, 3, 0, 0 }, owned.AeroPoints);
             Assert.Equal((3, 3, 0, 0), AeroSet.Bonus(owned));
             Assert.False(AeroSet.View);
@@ -209,22 +198,22 @@ namespace Program.Tests
         [Fact]
         public void RentedPartRenewsFromItsDeadlineAndLeavesTheCarWhenItLapses()
         {
-            Write("init\\vshopitem.xlt", TestFiles.Xlt(PartHeader, WingRow, "501\tSpoiler_B\tRace Wing\tSPOILER\t1\t1000\t7\t300\t30\t900"));
+            CopyStandInInstall();
             Mount();
             var p = PlayerProfile.Current;
             var owned = p.Car;
 
-            ShopPeriods.Buy(0, PartsCatalog.Get(500), 7, null);
-            ShopPeriods.Buy(0, PartsCatalog.Get(500), 7, null);
+            ShopPeriods.Buy(0, PartsCatalog.Get(81001), 7, null);
+            ShopPeriods.Buy(0, PartsCatalog.Get(81001), 7, null);
             Assert.Equal(10000 - 600, p.Mito);
-            Assert.Equal(14, ShopPeriods.DaysLeft(owned, 500, ItemUse.Now));
+            Assert.Equal(14, ShopPeriods.DaysLeft(owned, 81001, ItemUse.Now));
 
             // A second rental whose deadline has passed, fitted in the wing slot.
-            ShopPeriods.Grant(owned, PartsCatalog.Get(501), 7, ItemUse.Now - 8 * Day);
+            ShopPeriods.Grant(owned, PartsCatalog.Get(81002), 7, ItemUse.Now - 8 * Day);
             ShopPeriods.Check(true);
 
-            Assert.Equal(new[] { 500 }, owned.Parts);
-            Assert.Equal(new[] { 500 }, owned.TimedParts);
+            Assert.Equal(new[] { 81001 }, owned.Parts);
+            Assert.Equal(new[] { 81001 }, owned.TimedParts);
             Assert.Equal(-1, owned.Wing);
         }
 
@@ -347,6 +336,229 @@ namespace Program.Tests
 
             Assert.False(drunk);
             Assert.Equal((250, 1), (MitaDrink.Value, p.Count("i_n_buff")));
+        }
+        private static PlayerProfile Driver(params int[] cars) =>
+            new PlayerProfile { Name = "Tester", Cars = cars.Select(c => new OwnedCar { VehicleIndex = c }).ToList() };
+
+        private static string[] Strip() => AdvancedDealer.Entries.Select(e => e.Info.UiName).ToArray();
+
+        [Fact]
+        public void DealerTagsAndRewardTabFollowTheVehicleListUnderItsHeaderRow()
+        {
+            EnterLot(Driver(1));
+
+            // vehicledisplay.xlt marks the Box Three new; vehiclelist.xlt makes the Box Four a reward car.
+            Commands("key P", "click Button Open#1");
+            Assert.Equal(new[] { "Box One", "Box Two", "Box Three" }, Strip());
+            Commands("click ID_AUTOSHOPADVMENU_NEW");
+            Assert.Equal(new[] { "Box Three" }, Strip());
+            Commands("click ID_AUTOSHOPADVMENU_REWARD");
+            Assert.Equal(new[] { "Box Four" }, Strip());
+        }
+
+        [Fact]
+        public void RewardCarWishedOnItsTabIsFoundFromTheWishListButItsLevelRefusesTheSale()
+        {
+            EnterLot(Driver(1));
+            var p = PlayerProfile.Current;
+
+            // A right click on a car wish-lists it; the list's entry brings it back from another tab.
+            Commands("key P", "click Button Open#1", "click ID_AUTOSHOPADVMENU_REWARD", "rclick ID_AUTOSHOPADVMENU_BTN00",
+                "click ID_AUTOSHOPADVMENU_BUY", "click ID_AUTOSHOPADV_WISHLIST_LIST0");
+            Assert.Equal(new[] { 4 }, p.WishCars);
+            Assert.Equal((AdvancedDealer.Tab.Reward, "Box Four"), (AdvancedDealer.CurrentTab, AdvancedDealer.Selection.Info.UiName));
+            string refused = Commands("click ID_AUTOSHOPADVMITO_BUY_BTN", "screen");
+
+            Assert.Contains("ID_POPUP_TEXT  \"Your level is too low for this car.\"", refused);
+            Assert.Single(p.Cars);
+            Assert.Equal(50000, p.Mito);
+        }
+
+        [Fact]
+        public void BuyingHistoryListsTheDealerPurchaseAndNoGiftsOffline()
+        {
+            EnterLot(Driver(1));
+
+            Commands("key P", "click Button Open#1", "click ID_AUTOSHOPADVMENU_BTN01", "click ID_AUTOSHOPADVMITO_BUY_BTN", "click ID_POPUP_YES",
+                "key Enter", "click ID_AUTOSHOPADVMITO_HISTORY_BTN");
+            string bought = Commands("screen"), sent = Commands("click ID_VSHOP_BUYHISTORY_TAB_SENDGIFT", "screen"),
+                received = Commands("click ID_VSHOP_BUYHISTORY_TAB_RECVGIFT", "screen");
+
+            Assert.Matches("ID_VSHOP_BUYHISTORY_LB  \"[-0-9 :]+\"  \"Box Two\"  \"10,000 Mito\"", bought);
+            // Offline the shop log holds purchases only: no gift rows and no gift to accept.
+            Assert.DoesNotContain("ID_VSHOP_BUYHISTORY_LB  \"", sent);
+            Assert.DoesNotContain("ID_VSHOP_BUYHISTORY_LB  \"", received);
+            Assert.DoesNotContain("TABRECVGIFT_GET", received);
+        }
+
+        [Fact]
+        public void PartDearerThanTheMitoHeldIsTriedOnButNotCheckedOut()
+        {
+            EnterCity(Driver(1));
+
+            string refused = Commands("key P", "click Button Open#5", "click ID_VSHOP_TAB_TUNNING_BOOSTER", "click ID_VSHOP_PRODUCTLIST_FOCUS_LIST1",
+                "click ID_VSHOP_CENTER_BUY", "screen");
+
+            Assert.Contains("ID_VSHOP_PRODUCTLIST_PRICE_LIST1  \"Trying on\"", refused);
+            Assert.Contains("ID_POPUP_TEXT  \"You need 70,000 more Mito.\"", refused);
+            Assert.False(Checkout.IsOpen);
+            Assert.Equal(-1, PlayerProfile.Current.Car.Booster);
+        }
+
+        [Fact]
+        public void WishListCheckoutBuysOnlyTheLinesLeftChecked()
+        {
+            EnterCity(Driver(1));
+            var p = PlayerProfile.Current;
+
+            // Both wings go on the wish list by a right click; its entry opens the checkout of both.
+            Commands("key P", "click Button Open#5", "click ID_VSHOP_TAB_TUNNING_SPOILER", "rclick ID_VSHOP_PRODUCTLIST_FOCUS_LIST1",
+                "rclick ID_VSHOP_PRODUCTLIST_FOCUS_LIST2", "click ID_VSHOP_WISHLIST_LIST0");
+            Assert.Equal("1,000 Mito", TextOf(2620000, "ID_VSHOP_BUYWISHLIST_TOTAL_MITO"));
+            Commands("click ID_VSHOP_BUYWISHLIST_CB2ND");
+            Assert.Equal("300 Mito", TextOf(2620000, "ID_VSHOP_BUYWISHLIST_TOTAL_MITO"));
+            Commands("click ID_VSHOP_BUYWISHLIST_BUY");
+
+            Assert.Equal(new[] { 81001 }, p.Car.Parts);
+            Assert.Equal(50000 - 300, p.Mito);
+            Assert.Equal(new[] { 81001, 81002 }, p.WishList);
+        }
+
+        [Fact]
+        public void MileageCheckoutShowsItsOwnPriceAndNoCashIcon()
+        {
+            var driver = Driver(1);
+            driver.Mileage = 100;
+            EnterCity(driver);
+
+            Commands("key P", "click Button Open#5", "click ID_VSHOP_TAB_TUNNING_SPOILER", "click ID_VSHOP_PRODUCTLIST_BTN_MILEAGE_LIST1");
+            var view = UiManager.Instance.Find(2630000);
+
+            Assert.Equal("30", TextOf(view, "ID_VSHOP_BUYMILEAGE_TXT_MILEAGE1ST"));
+            Assert.False(view.Control("ID_VSHOP_BUYMILEAGE_ICON_HANCOIN1ST").gameObject.activeSelf);
+            Assert.False(view.Control("ID_VSHOP_BUYMILEAGE_ICON_HANCOIN2ND").gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void SetPartsUsedFromTheBagGiveTheSetBonusUntilAMemberRunsOut()
+        {
+            CopyStandInInstall();
+            Mount();
+            var p = PlayerProfile.Current;
+            foreach (var id in new[] { "i_set_bx_s", "i_set_bx_a", "i_set_bx_c" })
+            {
+                p.Give(id, 1);
+                ItemUse.Use(new BagEntry { Kind = BagKind.Stack, Id = id });
+            }
+            // Three of four: each part's points, no set bonus.
+            Assert.Equal(new[] { 6, 6, 6, 0 }, PerfRules.Fitted(p, p.Car));
+            p.Give("i_set_bx_b", 1);
+            ItemUse.Use(new BagEntry { Kind = BagKind.Stack, Id = "i_set_bx_b" });
+
+            // The speed part's row carries the bonus: speed +5, boost +3.
+            Assert.Equal(new[] { 11, 6, 6, 9 }, PerfRules.Fitted(p, p.Car));
+            p.PerfParts[0].Until = ItemUse.Now - 1;
+            Assert.Equal(new[] { 6, 6, 6, 6 }, PerfRules.Fitted(p, p.Car));
+        }
+
+        [Fact]
+        public void GarageSwitchesTheDrivenCarToTheOtherOneOnTheTurntable()
+        {
+            EnterLot(Driver(1, 2));
+            var p = PlayerProfile.Current;
+
+            // G opens the garage on the car driven; the next car gets on, then the whole floor turns.
+            string garage = Commands("key G", "click ID_GARAGE_CARLIST_NEXT", "click ID_GARAGE_CARLIST_GETON", "screen",
+                "click ID_GARAGE_CARLIST_VIEWENTIRE");
+
+            Assert.Equal(1, p.CurrentCar);
+            Assert.Contains("ID_GARAGE_GETON_PANEL_IMG  \"Box Two\"", garage);
+            Assert.Equal(2, GameObject.Find("Garage Turntable").transform.childCount);
+        }
+
+        [Fact]
+        public void TuningStopsAtAGradeAboveTheDriversLevel()
+        {
+            EnterLot(Driver(1));
+            var car = PlayerProfile.Current.Car;
+
+            // The first press turns to the tuning page, the second asks to tune.
+            Commands("key G", "click ID_GARAGE_CARLIST_TUNNING", "click ID_GARAGE_CARLIST_TUNNING", "click ID_POPUP_YES");
+            Assert.Equal((1, 50000 - 2000), (car.Grade, PlayerProfile.Current.Mito));
+            string refused = Commands("click ID_GARAGE_CARLIST_TUNNING", "screen");
+
+            Assert.Contains("ID_POPUP_TEXT  \"You need level 4.\"", refused);
+            Assert.Equal(1, car.Grade);
+        }
+
+        [Fact]
+        public void PaintShopRepaintsTheCarForThePaintsPrice()
+        {
+            EnterLot(Driver(1));
+
+            string list = Commands("key P", "click Button Open#10", "click Button Buy#2", "screen");
+
+            Assert.Equal((81102, 50000 - 4000), (PlayerProfile.Current.Car.PaintItem, PlayerProfile.Current.Mito));
+            Assert.Contains("\"Wine Red   (current)\"", list);
+        }
+
+        [Fact]
+        public void NameChangeKitFromTheShopListIsRefusedBelowItsPrice()
+        {
+            EnterLot(Driver(1));
+
+            string refused = Commands("key P", "click Button Buy", "screen");
+
+            Assert.Contains("ID_POPUP_TEXT  \"not enough Mito\"", refused);
+            Assert.Equal((0, 50000L), (PlayerProfile.Current.Count(DriftCity.Game.Services.DriverRename.Kit), PlayerProfile.Current.Mito));
+        }
+
+        [Fact]
+        public void MileageRentalIsRefusedAtTheStationCharger()
+        {
+            EnterLot(Driver(1));
+            // The accel type rentals: the Box Four until its Mittron runs out.
+            Commands("key P", "click Button Open#3", "click Button Open#2", "click Button Rent#1", "click ID_POPUP_YES", "key Enter",
+                "key C", "click Button Travel#1", "wait 60");
+            Commands(ToStation);
+
+            string refused = Commands("click ID_ENTRANCE_RQHOUSE_MITRON", "screen");
+
+            Assert.Equal(2, PlayerProfile.Current.Car.RentKind);
+            Assert.Contains("ID_POPUP_TEXT  \"A mileage rental can't be refuelled.\"", refused);
+            Assert.False(MittronCharger.IsOpen);
+        }
+
+        [Fact]
+        public void DrivingInTheCityDrainsTheTankByTheDistance()
+        {
+            var flow = EnterCity(Driver(1));
+            Vector3 from = flow.PlayerCar.transform.position;
+
+            Commands("hold UpArrow", "wait 120", "release UpArrow", "wait 30");
+
+            Vector3 to = flow.PlayerCar.transform.position;
+            float metres = new Vector2(to.x - from.x, to.z - from.z).magnitude;
+            Assert.True(metres > 10f);
+            // 5 km to the litre.
+            Assert.Equal(100f - metres / 5000f, MittronFuel.Litres, 3);
+        }
+
+        [Fact]
+        public void CanisterFillAtAnExactMultipleTakesNoSpareCanister()
+        {
+            var p = PlayerProfile.Current;
+            MittronFuel.Set(80f);
+            p.Give("i_n_00004", 5);
+            p.Give("i_n_00005", 5);
+            bool? filled = null;
+
+            // 20 L missing: five 2 L canisters, then one 10 L one.
+            PvpCharger.Use(ok => filled = ok);
+
+            Assert.True(filled);
+            Assert.Equal((0, 4), (p.Count("i_n_00004"), p.Count("i_n_00005")));
+            Assert.Equal(100f, MittronFuel.Litres);
         }
     }
 }
