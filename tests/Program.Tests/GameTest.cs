@@ -273,6 +273,7 @@ namespace Program.Tests
             Forget(typeof(SetParts), "rows");
             Forget(typeof(DriftCity.Game.Services.RentalCars), "catalog");
             Forget(typeof(CouponBook), "rows");
+            Forget(typeof(TokenBook), "rows");
             Forget(typeof(Licences), "all");
             Forget(typeof(HelpWindow), "chapters");
             Forget(typeof(DeliveryService), "jobs");
