@@ -103,9 +103,9 @@ namespace Program.Tests
             return flow;
         }
 
-        /// <summary>From Moon Palace's spawn up the road to its station, 60 m ahead, stopping there.</summary>
+        /// <summary>From Moon Palace's spawn along the road to its station, 74 m ahead, stopping there.</summary>
         protected static readonly string[] ToStation =
-            { "hold UpArrow", "wait 150", "release UpArrow", "hold DownArrow", "wait 90", "release DownArrow", "wait 60" };
+            { "hold UpArrow", "wait 170", "release UpArrow", "hold DownArrow", "wait 90", "release DownArrow", "wait 60" };
 
         /// <summary>Console device commands, as a command file plays them; what they printed.</summary>
         protected static string Commands(params string[] commands)

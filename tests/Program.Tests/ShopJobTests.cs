@@ -72,7 +72,7 @@ namespace Program.Tests
 
             // The shop list's custom shop row, its spoilers; row 0 is the bare wing slot, a click on
             // the part tries it on.
-            Commands("key P", "click Button Open#5", "click ID_VSHOP_TAB_TUNNING_SPOILER", "click ID_VSHOP_PRODUCTLIST_FOCUS_LIST1");
+            Commands("key P", "click Button Open#6", "click ID_VSHOP_TAB_TUNNING_SPOILER", "click ID_VSHOP_PRODUCTLIST_FOCUS_LIST1");
             var list = UiManager.Instance.Find(2470000);
             Assert.Equal("Trying on", TextOf(list, "ID_VSHOP_PRODUCTLIST_PRICE_LIST1"));
             Commands("click ID_VSHOP_CENTER_BUY", "click ID_VSHOP_BUYWISHLIST_BTN_PERIOD1ST_2ND");
@@ -94,7 +94,7 @@ namespace Program.Tests
             var owned = PlayerProfile.Current.Car;
 
             // The custom shop opens on its aero kits: a click on the owned kit fits it.
-            Commands("key P", "click Button Open#5", "click ID_VSHOP_PRODUCTLIST_FOCUS_LIST1");
+            Commands("key P", "click Button Open#6", "click ID_VSHOP_PRODUCTLIST_FOCUS_LIST1");
             var view = AeroSet.View;
             for (int i = 0; i < 3; i++) { view.Click("ID_AEROSET_OPTION1_UP"); view.Click("ID_AEROSET_OPTION2_UP"); }
             Assert.Equal("0", TextOf(view, "ID_AEROSET_FREE_POINT"));
@@ -396,7 +396,7 @@ namespace Program.Tests
         {
             EnterCity(Driver(1));
 
-            string refused = Commands("key P", "click Button Open#5", "click ID_VSHOP_TAB_TUNNING_BOOSTER", "click ID_VSHOP_PRODUCTLIST_FOCUS_LIST1",
+            string refused = Commands("key P", "click Button Open#6", "click ID_VSHOP_TAB_TUNNING_BOOSTER", "click ID_VSHOP_PRODUCTLIST_FOCUS_LIST1",
                 "click ID_VSHOP_CENTER_BUY", "screen");
 
             Assert.Contains("ID_VSHOP_PRODUCTLIST_PRICE_LIST1  \"Trying on\"", refused);
@@ -412,7 +412,7 @@ namespace Program.Tests
             var p = PlayerProfile.Current;
 
             // Both wings go on the wish list by a right click; its entry opens the checkout of both.
-            Commands("key P", "click Button Open#5", "click ID_VSHOP_TAB_TUNNING_SPOILER", "rclick ID_VSHOP_PRODUCTLIST_FOCUS_LIST1",
+            Commands("key P", "click Button Open#6", "click ID_VSHOP_TAB_TUNNING_SPOILER", "rclick ID_VSHOP_PRODUCTLIST_FOCUS_LIST1",
                 "rclick ID_VSHOP_PRODUCTLIST_FOCUS_LIST2", "click ID_VSHOP_WISHLIST_LIST0");
             Assert.Equal("1,000 Mito", TextOf(2620000, "ID_VSHOP_BUYWISHLIST_TOTAL_MITO"));
             Commands("click ID_VSHOP_BUYWISHLIST_CB2ND");
@@ -431,7 +431,7 @@ namespace Program.Tests
             driver.Mileage = 100;
             EnterCity(driver);
 
-            Commands("key P", "click Button Open#5", "click ID_VSHOP_TAB_TUNNING_SPOILER", "click ID_VSHOP_PRODUCTLIST_BTN_MILEAGE_LIST1");
+            Commands("key P", "click Button Open#6", "click ID_VSHOP_TAB_TUNNING_SPOILER", "click ID_VSHOP_PRODUCTLIST_BTN_MILEAGE_LIST1");
             var view = UiManager.Instance.Find(2630000);
 
             Assert.Equal("30", TextOf(view, "ID_VSHOP_BUYMILEAGE_TXT_MILEAGE1ST"));
@@ -496,7 +496,7 @@ namespace Program.Tests
         {
             EnterLot(Driver(1));
 
-            string list = Commands("key P", "click Button Open#10", "click Button Buy#2", "screen");
+            string list = Commands("key P", "click Button Open#11", "click Button Buy#2", "screen");
 
             Assert.Equal((81102, 50000 - 4000), (PlayerProfile.Current.Car.PaintItem, PlayerProfile.Current.Mito));
             Assert.Contains("\"Wine Red   (current)\"", list);
