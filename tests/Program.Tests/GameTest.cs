@@ -73,6 +73,50 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>
+        /// The scene examples/Play builds, on a copy of the stand-in install, with `driver` saved in
+        /// slot 0, played from the login into that driver's parking lot.
+        /// </summary>
+        protected GameFlow EnterLot(PlayerProfile driver)
+        {
+            CopyStandInInstall();
+            // The install's own car list, not one a test set.
+            typeof(GameTables).GetProperty("PlayerCars").SetValue(null, null);
+            driver.Created ??= "2026.01.02";
+            driver.Save();
+            PlayerProfile.Current = null;
+            Engine.Boot(typeof(GameFlow).Assembly);
+            new GameObject("Main Camera", typeof(Camera), typeof(AudioListener)) { tag = "MainCamera" };
+            var flow = new GameObject("Game").AddComponent<GameFlow>();
+            flow.GameRoot = Root;
+            Engine.SceneLoaded();
+            Commands("key Enter", "click row1", "click ID_SELECETSERVER_LIST_NEXT", "click ID_SELECT_CHARACTER_ENTER", "wait 60");
+            return flow;
+        }
+
+        /// <summary>As EnterLot, then through the lot's gate into Moon Palace.</summary>
+        protected GameFlow EnterCity(PlayerProfile driver)
+        {
+            var flow = EnterLot(driver);
+            Commands("key C", "click Button Travel#1", "wait 60");
+            Assert.True(flow.InCity);
+            return flow;
+        }
+
+        /// <summary>From Moon Palace's spawn along the road to its station, 74 m ahead, stopping there.</summary>
+        protected static readonly string[] ToStation =
+            { "hold UpArrow", "wait 170", "release UpArrow", "hold DownArrow", "wait 90", "release DownArrow", "wait 60" };
+
+        /// <summary>Console device commands, as a command file plays them; what they printed.</summary>
+        protected static string Commands(params string[] commands)
+        {
+            var output = new StringWriter();
+            ConsoleDevice.Run(new StringReader(string.Join("\n", commands)), output);
+            string text = output.ToString();
+            Assert.DoesNotContain("no active", text);
+            return text;
+        }
+
         /// <summary>Writes a file under Data, by a client-style path ("init\\a.xlt").</summary>
         protected void Write(string dataPath, byte[] bytes)
         {
@@ -214,8 +258,14 @@ namespace Program.Tests
             Forget(typeof(ShopPeriods), "table", "nextCheck");
             Forget(typeof(ItemPeriods), "nextCheck");
             Forget(typeof(AeroSet), "aeroCars");
+            Forget(typeof(EngineAudio), "engineByCar");
             Forget(typeof(CustomShop), "views");
             Forget(typeof(Crafting), "recipes", "levelExp");
+            // Item names that an install's recipes taught go with that install.
+            var names = (Dictionary<string, string>)typeof(Crafting).GetField("names", Any).GetValue(null);
+            foreach (var learned in names.Keys.Except(BuiltInItemNames).ToList()) names.Remove(learned);
+            Forget(typeof(CarParts), "rows");
+            Forget(typeof(AssistTable), "rows");
             AuctionMarket.Offline.Reset();
             Forget(typeof(QuickSlots), "loadedFor");
             Array.Clear((float[])typeof(QuickSlots).GetField("coolUntil", Any).GetValue(null));
@@ -226,6 +276,8 @@ namespace Program.Tests
             Forget(typeof(QuestTracker), "quests");
             Forget(typeof(RaceMission), "tracks");
             Forget(typeof(AdvancedDealer), "rows");
+            Forget(typeof(SetParts), "rows");
+            Forget(typeof(DriftCity.Game.Services.RentalCars), "catalog");
             Forget(typeof(CouponBook), "rows");
             Forget(typeof(TokenBook), "rows");
             Forget(typeof(Licences), "all");
@@ -248,6 +300,10 @@ namespace Program.Tests
             NifSceneBuilder.ClearCaches();
             TextureLibrary.Clear();
         }
+
+        /// <summary>The item names Crafting knows before any recipe is read.</summary>
+        private static readonly string[] BuiltInItemNames =
+            ((Dictionary<string, string>)typeof(Crafting).GetField("names", Any).GetValue(null)).Keys.ToArray();
 
         private static void Forget(Type type, params string[] fields)
         {
