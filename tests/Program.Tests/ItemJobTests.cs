@@ -75,6 +75,24 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void GotchaInventoryRingsItsTwoOpenPagesAndShelvesTheSeriesPrizesHeld()
+        {
+            Install();
+            PlayerProfile.Current.Give("i_n_gtune_02", 2);
+            Gacha.Open();
+            Click(Gacha.ShopView, "ID_GACHA_SHOP_GACHAINVENNEW");
+            Assert.Equal(0, GachaInven.Page);
+
+            // With the parts machines closed, left of MAIN is TUNNING.
+            Click(GachaInven.BaseView, "ID_GACHAINVEN_BASE_LEFT");
+
+            Assert.Equal(1, GachaInven.Page);
+            var page = GachaInven.PageView;
+            Assert.Equal(("0 D", "0"), (TextOf(page, "ID_GACHAINVEN_TUNNING_ITEMPERIOD_COIN0"), TextOf(page, "ID_GACHAINVEN_TUNNING_ITEMCOUNT_COIN0")));
+            Assert.Equal(("30 D", "2"), (TextOf(page, "ID_GACHAINVEN_TUNNING_ITEMPERIOD_COIN1"), TextOf(page, "ID_GACHAINVEN_TUNNING_ITEMCOUNT_COIN1")));
+        }
+
+        [Fact]
         public void LuckyBagGivesEveryPrizeOfItsPoolOnceTheDriverHasItsLevel()
         {
             Install();
