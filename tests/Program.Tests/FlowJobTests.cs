@@ -5,13 +5,16 @@ using DriftCity;
 using DriftCity.Game;
 using DriftCity.UI;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
 
 namespace Program.Tests
 {
-    /// <summary>The flow jobs: driver deletion, the Esc menu with options and help, the city HUD and map, the development start.</summary>
+    /// <summary>
+    /// The flow jobs, each started from the stand-in install as a player starts it: driver slots and
+    /// deletion, the first driver's intro, the parking lot, the Esc menu with options, keys and help,
+    /// the HUD with its bars and maps, the development start.
+    /// </summary>
     public class FlowJobTests : GameTest
     {
         public override void Dispose()
@@ -23,9 +26,21 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void EitherOfTwoDriversIsSelectedAndEntered()
+        {
+            StartAtDriverSelect(Driver("Tester"), Driver("Second"));
+
+            string select = Play("click ID_SELECT_CHARACTER2_COVER", "screen", "click ID_SELECT_CHARACTER_ENTER", "wait 60");
+            Assert.Contains("ID_SELECT_CHARACTER1_NAME_SMALL  \"Tester\"", select);
+            Assert.Contains("ID_SELECT_CHARACTER2_NAME  \"Second\"", select);
+            Assert.Equal(("Second", 1), (PlayerProfile.Current.Name, PlayerProfile.Slot));
+            Assert.True(GameFlow.Instance.InParkingLot);
+        }
+
+        [Fact]
         public void DriverIsMarkedForDeletionByItsTypedNameCancelledAndDeletedAtTheDeadline()
         {
-            StartAtDriverSelect(nui => nui);
+            StartAtDriverSelect(Driver("Tester"));
 
             // The name must match case and all.
             Play("click ID_SELECT_CHARACTER1_DEL_BTN", "type ID_MSGBOX_TYPE1_TEXT tester", "click ID_MSGBOX_TYPE1_DELETE");
@@ -47,44 +62,106 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void EscMenuOpensOptionsWhereAReboundKeyIsSavedThenHelp()
+        public void FirstDriverSeesTheIntroThenIsCreatedWithTheChosenCarAndPaint()
         {
-            StartAtDriverSelect(nui => nui
-                + Dialog(4250000, Control(1, "ID_OPTIONBASE_TAB_INPUT", 2) + Control(2, "ID_OPTIONBASE_APPLY", 2))
-                + Dialog(4270000, "")
-                + Dialog(4290000, Control(1, "ID_OPTION_GAME_COMBO", 2))
-                + Dialog(3000000, Control(1, "ID_OPTION_CONTROLLER_KEY_ITEM2", 2) + Control(2, "ID_OPTION_CONTROLLER_TEXT_ITEM2", 1)
-                    + Control(3, "ID_OPTION_CONTROLLER_APPLY", 2))
-                + Dialog(HelpWindow.Dialog, Control(1, "ID_HELPADV_CHAPTER", 1)));
+            StartAtDriverSelect();
+
+            string intro = Play("click ID_CREATE_CHARACTER_ENTER", "wait 1010", "screen", "wait 220", "screen", "key Escape",
+                "click ID_CHARCREATESELECT_BG_NEXT", "screen", "key Enter", "type ID_CREATECHARACTER_NEW_NAMEINPUT Tester",
+                "click ID_CHARCREATESELECT_BG_NEXT", "click ID_CREATECAR_NEW_SELCARNEXT", "click ID_CREATECAR_NEW_COLORCHECK2",
+                "click ID_CREATECAR_NEW_NEXT", "wait 60");
+            Assert.Contains("Intro_01  \"Stand-in intro: Esc, Space or Enter skips it.\"", intro);
+            Assert.Contains("Intro_02  \"Stand-in intro, second line: the city is waiting for you.\"", intro);
+            Assert.Contains("ID_POPUP_TEXT  \"Driver names are 2-16 letters, digits, _ or -.\"", intro);
+            var made = PlayerProfile.Current;
+            Assert.Equal(("Tester", 2, 1, true), (made.Name, made.Cars[0].VehicleIndex, made.Cars[0].Color, made.Apprentice));
+            Assert.True(GameFlow.Instance.InParkingLot);
+        }
+
+        [Fact]
+        public void IntroPlaysOnlyBeforeTheVeryFirstDriver()
+        {
+            StartAtDriverSelect(Driver("Tester"));
+
+            string create = Play("click ID_SELECT_CHARACTER2_CREATE_LICENSE", "screen");
+            Assert.Contains("[Dialog 140000 CREATECHARACTER_NEW]", create);
+            Assert.DoesNotContain("Intro_01", create);
+        }
+
+        [Fact]
+        public void HoldingTheAcceleratorFromTheArrivalTakesAVeteranDownToB1()
+        {
+            StartAtDriverSelect(Driver("Veteran", 31));
+            UnityEngine.Random.InitState(0);
+            Play("click ID_SELECT_CHARACTER_ENTER", "wait 60");
+            var lot = ParkingLotStage.Current;
+            Assert.Equal(0, lot.Floor);
+
+            Play("hold UpArrow", "wait 640", "release UpArrow");
+            Assert.Equal(1, lot.Floor);
+            Assert.Equal(580000, lot.MapDialog);
+            Assert.Contains("[Dialog 580000", Play("key M", "screen"));
+        }
+
+        [Fact]
+        public void LotZonesRefuseTheLowLevelAndTheApprenticeAndTheExitOpensTheGates()
+        {
+            StartAtDriverSelect(Driver("Rookie", 5), Apprentice("Learner"));
+            var flow = GameFlow.Instance;
+            Play("click ID_SELECT_CHARACTER_ENTER", "wait 60");
+            var lot = ParkingLotStage.Current;
+
+            // B1 takes level 31 and up: the car is put back where it came from.
+            string refused = DriveInto(lot, ParkingLotStage.Area.B1);
+            Assert.Contains("Entry is limited to Level 31 or higher users.", refused);
+            Assert.Equal((0, ParkingLotStage.Area.None), (lot.Floor, lot.CurrentArea));
+
+            // The exit opens the gate select; a city not open yet is refused and the gates stay.
+            string gates = DriveInto(lot, ParkingLotStage.Area.Exit) + Play("click ID_SELGATE_MAIN_BTN2ND", "screen");
+            Assert.Contains("ID_SELGATE_MAIN_BTN1ST  click  \"Gate 1 - Moon Palace\"", gates);
+            Assert.Contains("ID_SELGATE_MAIN_STATUS1ST  \"Few\"", gates);
+            Assert.Contains("This city is not open to you yet.", gates);
+            Play("click ID_POPUP_OK", "click ID_SELGATE_MAIN_BTN1ST", "wait 60");
+            Assert.True(flow.InCity);
+            Assert.Equal("moonpalace", flow.City);
+
+            // An apprentice on the tutorial car is turned away from every zone but the battle zone.
+            Play("key Escape", "click ID_QUIT_CHARSEL", "click ID_SELECT_CHARACTER2_COVER", "click ID_SELECT_CHARACTER_ENTER", "wait 60");
+            Assert.Contains("Finish the driving lesson first.", DriveInto(ParkingLotStage.Current, ParkingLotStage.Area.Garage));
+        }
+
+        [Fact]
+        public void EscMenuOpensOptionsWhereTheReboundEscKeyOpensItThenHelp()
+        {
+            StartAtDriverSelect(Driver("Tester"));
             Play("click ID_SELECT_CHARACTER_ENTER", "wait 60", "key Escape");
             Assert.True(UiManager.Instance.Find(4040000));
 
             // The input tab's device list opens the key editor; the next key pressed is bound.
             string editor = Play("click ID_QUIT_OPTION", "click ID_OPTIONBASE_TAB_INPUT", "click ID_OPTION_GAME_COMBO",
-                "click row 0", "click ID_OPTION_CONTROLLER_KEY_ITEM2", "key Digit9", "screen",
+                "click row 0", "click ID_OPTION_CONTROLLER_KEY_ESC", "key F11", "screen",
                 "click ID_OPTION_CONTROLLER_APPLY", "click ID_OPTIONBASE_APPLY");
-            Assert.Contains("ID_OPTION_CONTROLLER_TEXT_ITEM2  \"Digit9\"", editor);
-            Assert.Equal(Key.Digit9, KeyBindings.KeyFor(BindAction.Item2));
-            Assert.Contains("KeyItem2=Digit9", File.ReadAllText(GameOptions.FilePath));
+            Assert.Contains("ID_OPTION_CONTROLLER_TEXT_ESC  \"F11\"", editor);
+            Assert.Contains("KeyESC=F11", File.ReadAllText(GameOptions.FilePath));
             Assert.False(OriginalMenus.IsOpen);
+            Play("key Escape");
+            Assert.Null(UiManager.Instance.Find(4040000));
 
-            Play("key Escape", "click ID_QUIT_HELP");
+            string help = Play("key F11", "click ID_QUIT_HELP", "screen", "click ID_HELPADV_NEXT", "screen");
             Assert.True(HelpWindow.IsOpen);
-            Assert.Equal(0, HelpWindow.Current);
+            Assert.Contains("ID_HELPADV_CHAPTER  \"Driving\"", help);
+            Assert.Contains("Shift drifts and Ctrl fires the booster", help);
+            Assert.Contains("ID_HELPADV_CHAPTER  \"Changing cars\"", help);
         }
 
         [Fact]
         public void ClassicOptionsCancelPutsBackWhatChangedSinceTheyOpened()
         {
-            Write(@"GameUI\game.nui", Dialog(OriginalMenus.ClassicOptionDialog, Control(1, "ID_OPTION_TABBTN_AUDIO", 2)
-                + Control(2, "ID_OPTION_CHK_MUTE_OFF", 2) + Control(3, "ID_OPTION_CHK_MUTE", 2) + Control(4, "ID_OPTION_CANCEL", 2)));
-            Mount();
-            UiManager.Ensure();
-            GameOptions.LoadAndApply();
+            StartAtDriverSelect(Driver("Tester"));
+            Play("click ID_SELECT_CHARACTER_ENTER", "wait 60");
             GameOptions.MainUIType = 0;
 
-            Menus.Options();
-            Play("click ID_OPTION_TABBTN_AUDIO", "click ID_OPTION_CHK_MUTE");
+            Play("key Escape", "click ID_QUIT_OPTION", "click ID_OPTION_TABBTN_AUDIO", "click ID_OPTION_CHK_MUTE");
             Assert.False(GameOptions.SoundEnable);
             Play("click ID_OPTION_CANCEL");
 
@@ -97,23 +174,42 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void CityHudTakesABarHotkeyAndTheMinimapsWorldMapAutoDrivesToTheClickedSpot()
+        public void BarHotkeysClickTheirButtonsAndTheOptionSwapsToTheBasicBarWithItsNotebook()
+        {
+            StartAtDriverSelect(Driver("Tester"));
+            string hud = Play("click ID_SELECT_CHARACTER_ENTER", "wait 60", "screen", "key F4", "screen");
+            Assert.Contains("ID_MAINBUTTON_ADV_SHOP  click  \"Shop (F4)\"", hud);
+            Assert.Contains("[List: Shops]", hud);
+
+            string basic = Play("key Escape", "key Escape", "click ID_QUIT_OPTION", "click ID_OPTIONBASE_TAB_VIDEO",
+                "click ID_OPTION_VIDEO_MAINUI", "click row 0", "click ID_OPTIONBASE_APPLY", "wait 40",
+                "click ID_MAINBUTTON_NOTEBOOK", "screen");
+            Assert.Contains("[Dialog 3020000 MAINBUTTON]", basic);
+            Assert.DoesNotContain("[Dialog 3010000", basic);
+            Assert.Contains("ID_NOTEBOOK_COUPONBOOK  click", basic);
+            Assert.True(Notebook.IsOpen);
+        }
+
+        [Fact]
+        public void BarHotkeysWaitWhileAMenuIsOpen()
+        {
+            StartAtDriverSelect(Driver("Tester"));
+            Play("click ID_SELECT_CHARACTER_ENTER", "wait 60", "key Escape");
+
+            Assert.DoesNotContain("[List: Shops]", Play("key F4", "screen"));
+        }
+
+        [Fact]
+        public void CityTravelThenTheMinimapsWorldMapAutoDrivesToTheClickedSpot()
         {
             // One lane from the stand-in city's middle to the middle of the moonpalace map.
             Write(@"moonpalace\moonpalace.tcs", TestFiles.Tcs(Enumerable.Range(0, 8).Select(i => (-6f * i, -100f * i)).ToArray()));
-            // The bar's menu button takes F1 (J 112); the minimap gets its world map button.
-            var flow = StartAtDriverSelect(nui => Insert(nui, 190000, Control(100, "ID_MINIMAP_BUTTON_ENTIREMAP", 2))
-                .Replace("C=\"ID_MAINBUTTON_ADV_QUIT\" H=\"900,740\"", "C=\"ID_MAINBUTTON_ADV_QUIT\" H=\"900,740\" J=\"112\"")
-                + Dialog(480000, "<CONTROL B=\"1\" E=\"ID_VIEWMAP_MP_MAPREGION\"><INFO SZ1=\"400,200\" POS1=\"0,0\"/>"
-                    + "<NATION A=\"1\" C=\"ID_VIEWMAP_MP_MAPREGION\" H=\"100,100\"/></CONTROL>"), "moonpalace");
-            flow.SkipParkingLot = true;
+            StartAtDriverSelect(Driver("Tester"));
+            var flow = GameFlow.Instance;
+            Play("click ID_SELECT_CHARACTER_ENTER", "wait 60", "key C", "click Button Travel#1", "wait 60");
+            Assert.Equal((true, "moonpalace"), (flow.InCity, flow.City));
 
-            string hud = Play("click ID_SELECT_CHARACTER_ENTER", "wait 60", "screen", "key F1");
-            Assert.True(flow.InCity);
-            Assert.Contains("ID_MAINBUTTON_ADV_LEVNUM  \"Lv 1\"", hud);
-            Assert.True(UiManager.Instance.Find(4040000));
-
-            Play("click ID_QUIT_CLOSE", "click ID_MINIMAP_BUTTON_ENTIREMAP", "click ID_VIEWMAP_MP_MAPREGION", "click ID_POPUP_YES");
+            Play("click ID_MINIMAP_BUTTON_ENTIREMAP", "click ID_VIEWMAP_MP_MAPREGION", "click ID_POPUP_YES");
             var drive = AutoDrive.Active;
             Assert.NotNull(drive);
             Assert.False(UiManager.Instance.Find(480000));
@@ -124,20 +220,12 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void DevelopmentStartBuildsTheTrackAndADrivableCarFromNifs()
+        public void DevelopmentStartBuildsTheTrackAndADrivableCarFromTheInstallsNifs()
         {
-            // A 100 m square of ground.
-            Write(@"track\ground.nif", TestFiles.Nif(new[] { -50f, -50f, 0f, 50f, -50f, 0f, 50f, 50f, 0f, -50f, 50f, 0f },
-                new ushort[] { 0, 1, 2, 0, 2, 3 }));
-            Write(@"vehicle\player\body.nif", CarBody());
-            Write(@"vehicle\player\wheel\tire.nif", TestFiles.Nif());
+            CopyStandInInstall();
             var cam = new GameObject("Main Camera", typeof(Camera)) { tag = "MainCamera" };
             var boot = new GameObject("Start").AddComponent<OfflineBootstrap>();
             boot.GameRoot = Root;
-            boot.TrackFiles = new[] { @"track\ground.nif" };
-            boot.StartMarkerFile = null;
-            boot.CarBody = @"vehicle\player\body.nif";
-            boot.Tire = @"vehicle\player\wheel\tire.nif";
 
             Engine.Step();
             var car = boot.Car;
@@ -145,97 +233,48 @@ namespace Program.Tests
             Assert.Equal(4, car.Wheels.Count(w => w));
             Assert.Equal(4, car.WheelVisuals.Count(w => w));
             Assert.Same(car.transform, cam.GetComponent<ChaseCamera>().Target);
-            Assert.Equal(1f, car.transform.position.y, 3);
-            Engine.Step(120);
-            // Settled upright on its springs: the hubs' mounts 0.45 m up ride 0.445 m over the ground.
-            Assert.InRange(car.transform.position.y, -0.05f, 0.05f);
+            // Dropped 1 m over the ground under the start marker.
+            Assert.Equal((0f, 1f, -60f), (car.transform.position.x, car.transform.position.y, car.transform.position.z));
+            Play("wait 60", "hold UpArrow", "wait 120", "release UpArrow");
+            Assert.True(car.transform.position.z > -50f);
             Assert.True(Vector3.Dot(car.transform.up, Vector3.up) > 0.99f);
         }
 
         // ---- support ----------------------------------------------------------
 
-        // The message box of MsgBox.Prompt: info, the text field and its confirm and cancel buttons.
-        private static readonly string MsgBoxDialog = Dialog(MsgBox.Dialog,
-            Control(1, "ID_MSGBOX_TYPE1_INFO", 1) + Control(2, "ID_MSGBOX_TYPE1_TEXT", 8) + Control(3, "ID_MSGBOX_TYPE1_OK", 2)
-            + Control(4, "ID_MSGBOX_TYPE1_DELETE", 2) + Control(5, "ID_MSGBOX_TYPE1_CANCEL", 2));
+        private static PlayerProfile Driver(string name, int level = 1) =>
+            new PlayerProfile { Name = name, Level = level, Created = "2026.01.02", Cars = { new OwnedCar { VehicleIndex = 1 } } };
+
+        // A new driver, still on the tutorial car.
+        private static PlayerProfile Apprentice(string name)
+        {
+            var p = Driver(name);
+            p.Apprentice = true;
+            return p;
+        }
 
         /// <summary>
-        /// The scene examples/Play builds, on a copy of the stand-in install whose layout `edit`
-        /// changes, with a saved driver "Tester" in slot 0, played up to the driver select.
+        /// The scene examples/Play builds on a copy of the stand-in install, with the given drivers
+        /// saved in slots 1, 2, ..., played up to the driver select.
         /// </summary>
-        private GameFlow StartAtDriverSelect(Func<string, string> edit, string city = null)
+        private void StartAtDriverSelect(params PlayerProfile[] drivers)
         {
-            CopyStandInInstall();
-            string nui = Path.Combine(Root, "Data", "GameUI", "game.nui");
-            File.WriteAllText(nui, edit(File.ReadAllText(nui)));
-            new PlayerProfile { Name = "Tester", Created = "2026.01.02", City = city, Cars = { new OwnedCar { VehicleIndex = 1 } } }.Save();
-
-            Engine.Boot(typeof(GameFlow).Assembly);
-            new GameObject("Main Camera", typeof(Camera), typeof(AudioListener)) { tag = "MainCamera" };
-            var flow = new GameObject("Game").AddComponent<GameFlow>();
-            flow.GameRoot = Root;
-            Engine.SceneLoaded();
+            for (int i = 0; i < drivers.Length; i++)
+            {
+                PlayerProfile.Slot = i;
+                drivers[i].Save();
+            }
+            PlayerProfile.Slot = 0;
+            StartGame();
             Play("key Enter", "click row1", "click ID_SELECETSERVER_LIST_NEXT");
             Assert.True(UiManager.Instance.Find(4140000));
-            return flow;
         }
 
-        private static string Play(params string[] commands)
+        // Puts the car down inside the zone of the lot's current level, as driving into it does.
+        private static string DriveInto(ParkingLotStage lot, ParkingLotStage.Area area)
         {
-            var output = new StringWriter();
-            ConsoleDevice.Run(new StringReader(string.Join("\n", commands)), output);
-            string text = output.ToString();
-            Assert.DoesNotContain("no active", text);
-            return text;
-        }
-
-        private static string Dialog(int id, string controls) => $"<DIALOG C=\"{id}\" E=\"d{id}\">{controls}</DIALOG>\n";
-
-        // Adds controls to a dialog the stand-in layout already has.
-        private static string Insert(string nui, int dialog, string controls) =>
-            nui.Insert(nui.IndexOf('>', nui.IndexOf($"<DIALOG C=\"{dialog}\"")) + 1, controls);
-
-        // A control of a type (1 static, 2 button, 8 edit), placed down the screen by its number.
-        private static string Control(int b, string id, int type) =>
-            $"<CONTROL B=\"{b}\" E=\"{id}\"><INFO SZ1=\"200,24\" POS1=\"0,0\" T1=\"\"/>"
-            + $"<NATION A=\"{type}\" C=\"{id}\" H=\"{20 + b % 40 * 5},{b * 26 % 700}\"/></CONTROL>";
-
-        /// <summary>
-        /// A car body: a "Scene Root" holding a "Body" mesh over a 1.8 x 4.2 m box, 0.2-1.4 m up, and
-        /// a "wheels" node whose children "1"-"4" sit at the hubs, 0.3 m up (data axes, z up).
-        /// </summary>
-        private static byte[] CarBody() =>
-            TestFiles.Nif(new[] { "NiNode", "NiTriShape", "NiTriShapeData" }, new ushort[] { 0, 1, 0, 0, 0, 0, 0, 2 }, w =>
-            {
-                Node(w, "Scene Root", default, 1, 2);
-                TestFiles.AvObject(w, "Body", default);
-                w.Write(7); w.Write(-1); w.Write((byte)0);
-                Node(w, "wheels", default, 3, 4, 5, 6);
-                Node(w, "1", (-0.8f, 1.3f, 0.3f));
-                Node(w, "2", (0.8f, 1.3f, 0.3f));
-                Node(w, "3", (-0.8f, -1.3f, 0.3f));
-                Node(w, "4", (0.8f, -1.3f, 0.3f));
-                // The mesh data: eight corners, two triangles, no normals, colours or UVs.
-                w.Write(0); w.Write((ushort)8); w.Write((byte)0); w.Write((byte)0);
-                w.Write((byte)1);
-                foreach (var z in new[] { 0.2f, 1.4f })
-                    foreach (var (x, y) in new[] { (-0.9f, -2.1f), (0.9f, -2.1f), (0.9f, 2.1f), (-0.9f, 2.1f) })
-                    { w.Write(x); w.Write(y); w.Write(z); }
-                w.Write((ushort)0); w.Write((byte)0);
-                w.Write(0f); w.Write(0f); w.Write(0.8f); w.Write(2.5f);
-                w.Write((byte)0);
-                w.Write((ushort)0); w.Write(-1);
-                w.Write((ushort)2); w.Write(6u); w.Write((byte)1);
-                foreach (var i in new ushort[] { 0, 1, 2, 4, 5, 6 }) w.Write(i);
-                w.Write((ushort)0);
-            });
-
-        private static void Node(BinaryWriter w, string name, (float, float, float) at, params int[] children)
-        {
-            TestFiles.AvObject(w, name, at);
-            w.Write((uint)children.Length);
-            foreach (var c in children) w.Write(c);
-            w.Write(0u);
+            MoveTo(lot.Car, lot.PointIn(area).Value + Vector3.up);
+            return Play("wait 10", "screen");
         }
     }
 }

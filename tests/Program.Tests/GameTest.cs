@@ -186,8 +186,40 @@ namespace Program.Tests
         protected static void ForceFinish(int place) =>
             typeof(RaceMission).GetMethod("ForceFinish", Any).Invoke(RaceMission.Active, new object[] { place });
 
+        /// <summary>
+        /// The scene examples/Play builds (a main camera and GameFlow) on a copy of the stand-in
+        /// install, its server list pointed at this machine by servers.txt beside the program.
+        /// </summary>
+        protected GameFlow StartGame()
+        {
+            CopyStandInInstall();
+            Environment.SetEnvironmentVariable("UNITY_DATA_PATH", Path.Combine(Root, "Data"));
+            File.WriteAllText(Path.Combine(Root, "servers.txt"), "Lobby|ws://localhost:7860\n");
+            return Boot(Root);
+        }
+
+        /// <summary>The scene examples/Play builds, GameFlow configured to look for the install in `gameRoot`.</summary>
+        protected static GameFlow Boot(string gameRoot)
+        {
+            Engine.Boot(typeof(GameFlow).Assembly);
+            new GameObject("Main Camera", typeof(Camera), typeof(AudioListener)) { tag = "MainCamera" };
+            var flow = new GameObject("Game").AddComponent<GameFlow>();
+            flow.GameRoot = gameRoot;
+            Engine.SceneLoaded();
+            return flow;
+        }
+
+        /// <summary>Console-device commands, as a player types them; what they printed.</summary>
+        protected static string Play(params string[] commands)
+        {
+            var output = new StringWriter();
+            ConsoleDevice.Run(new StringReader(string.Join("\n", commands)), output);
+            return output.ToString().Replace("\r", "");
+        }
+
         public virtual void Dispose()
         {
+            Environment.SetEnvironmentVariable("UNITY_DATA_PATH", null);
             Engine.Reset();
             ClearGameCaches();
             try { Directory.Delete(Root, true); } catch (IOException) { }
