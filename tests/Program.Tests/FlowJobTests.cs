@@ -89,7 +89,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void HoldingTheAcceleratorFromTheArrivalTakesAVeteranDownToB1()
+        public void HoldingTheAcceleratorFromTheArrivalTakesAVeteranDownToB1AndUpAgain()
         {
             StartAtDriverSelect(Driver("Veteran", 31));
             UnityEngine.Random.InitState(0);
@@ -97,10 +97,12 @@ namespace Program.Tests
             var lot = ParkingLotStage.Current;
             Assert.Equal(0, lot.Floor);
 
-            Play("hold UpArrow", "wait 640", "release UpArrow");
+            Play("hold UpArrow", "wait 560");
             Assert.Equal(1, lot.Floor);
-            Assert.Equal(580000, lot.MapDialog);
-            Assert.Contains("[Dialog 580000", Play("key M", "screen"));
+            Assert.Contains("[Dialog 580000", Play("key M", "screen", "key M"));
+            // On B1 the way up lies further along the same line.
+            Play("wait 120", "release UpArrow");
+            Assert.Equal((0, 570000), (lot.Floor, lot.MapDialog));
         }
 
         [Fact]
