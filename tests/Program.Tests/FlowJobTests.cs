@@ -204,8 +204,6 @@ namespace Program.Tests
         [Fact]
         public void CityTravelThenTheMinimapsWorldMapAutoDrivesToTheClickedSpot()
         {
-            // One lane from the stand-in city's middle to the middle of the moonpalace map.
-            Write(@"moonpalace\moonpalace.tcs", TestFiles.Tcs(Enumerable.Range(0, 8).Select(i => (-6f * i, -100f * i)).ToArray()));
             StartAtDriverSelect(Driver("Tester"));
             var flow = GameFlow.Instance;
             Play("click ID_SELECT_CHARACTER_ENTER", "wait 60", "key C", "click Button Travel#1", "wait 60");
