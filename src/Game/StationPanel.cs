@@ -24,9 +24,10 @@ namespace DriftCity.Game
         bool instantOn;
         public static StationPanel Attach(CitySession session, string city)
         {
-            // The panel lives on the session's object. Stations are the city's stations plus any
+            // The panel lives on the session's object, which outlives the session: a panel left by
+            // an earlier visit is reused. Stations are the city's stations plus any
             // Factions post icon not already among them, so none is listed twice.
-            var panel = session.gameObject.AddComponent<StationPanel>();
+            if (!session.TryGetComponent(out StationPanel panel)) panel = session.gameObject.AddComponent<StationPanel>();
             panel.Session = session;
             panel.stations = CityMapInfo.Stations(city);
             panel.stations.AddRange(CityMapInfo.Icons(city).FindAll(i =>

@@ -220,6 +220,17 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void BackInTheCityFromTheLotTheStationsHaveOnePanel()
+        {
+            StartAtDriverSelect(Driver("Tester"));
+            Play("click ID_SELECT_CHARACTER_ENTER", "wait 60", "key C", "click Button Travel#1", "wait 60",
+                "key C", "click Button Go", "wait 60", "key C", "click Button Travel#1", "wait 60");
+
+            Assert.True(GameFlow.Instance.InCity);
+            Assert.Single(UnityEngine.Object.FindObjectsByType<StationPanel>(FindObjectsSortMode.None));
+        }
+
+        [Fact]
         public void DevelopmentStartBuildsTheTrackAndADrivableCarFromTheInstallsNifs()
         {
             CopyStandInInstall();
