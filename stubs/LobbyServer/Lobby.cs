@@ -46,11 +46,12 @@ namespace LobbyServer
         public int Port { get; private set; }
         public bool Stopped { get; private set; }
 
-        /// <summary>Serves HTTP and WebSocket on 127.0.0.1 at the port.</summary>
+        /// <summary>Serves HTTP and WebSocket on this machine (127.0.0.1 or localhost) at the port.</summary>
         public void Start(int port)
         {
             Port = port;
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Prefixes.Add($"http://localhost:{port}/");
             listener.Start();
             _ = Task.Run(AcceptLoop);
         }

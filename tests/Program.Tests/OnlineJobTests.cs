@@ -40,17 +40,12 @@ namespace Program.Tests
             port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             lobby.Start(port);
-            CopyStandInInstall();
-            // The server list reads servers.txt beside the game's data folder.
-            File.WriteAllText(Path.Combine(Root, "servers.txt"), $"Test server|ws://127.0.0.1:{port}\n");
-            Environment.SetEnvironmentVariable("UNITY_DATA_PATH", Path.Combine(Root, "Data"));
         }
 
         public override void Dispose()
         {
             base.Dispose();
             lobby.Dispose();
-            Environment.SetEnvironmentVariable("UNITY_DATA_PATH", null);
             // What the online screens keep in statics, so that no other test meets this session's.
             PartyWindow.ResetAll();
             PrivateChannel.Reset();
@@ -62,7 +57,7 @@ namespace Program.Tests
         [Fact]
         public void SessionRegistersOnTheServerListsRowCreatesADriverEntersAndKeepsItsProfileAcrossALogin()
         {
-            StartGame();
+            StartOnline();
             // No account yet: the login offers to register one.
             Play("wait 30", "type ID_LOGIN_ID alice", "type ID_LOGIN_PASS pw", "key Enter", "click row0", "click ID_SELECETSERVER_LIST_NEXT");
             Until(() => UiPopup.IsOpen, "the offer to register");
@@ -257,7 +252,7 @@ namespace Program.Tests
             Play("click ID_POPUP_OK");
 
             Say("/cjoin club");
-            Until(() => Log().Contains("Private chat is not available now."), "the switch");
+            Until(() => Log().Contains("This service is closed now."), "the switch");
             Assert.Equal("", PrivateChannel.Current);
         }
 
@@ -272,7 +267,7 @@ namespace Program.Tests
             // A server not running the referral does not prompt for it.
             if (!referral) lobby.Command("feature recommend off");
             using (Peer.Driver(port, user, driver)) { }
-            StartGame();
+            StartOnline();
             flow.SkipParkingLot = true;
             Play("wait 30", $"type ID_LOGIN_ID {user}", "type ID_LOGIN_PASS pw", "key Enter", "click row0", "click ID_SELECETSERVER_LIST_NEXT");
             Until(() => UiManager.Instance.Find(4140000), "the driver select");
@@ -304,17 +299,14 @@ namespace Program.Tests
         {
             Engine.Reset();
             PlayerProfile.Current = null;
-            StartGame();
+            flow = Boot(Root);
         }
 
-        private void StartGame()
+        /// <summary>The scene examples/Play builds, its server list's row pointed at the test's server.</summary>
+        private void StartOnline()
         {
-            Engine.Boot(typeof(GameFlow).Assembly);
-            new GameObject("Main Camera", typeof(Camera), typeof(AudioListener)) { tag = "MainCamera" };
-            flow = new GameObject("Game").AddComponent<GameFlow>();
-            flow.GameRoot = Root;
-            Engine.SceneLoaded();
-            ConsoleDevice.Run(new StringReader(""), TextWriter.Null);
+            flow = StartGame();
+            File.WriteAllText(Path.Combine(Root, "servers.txt"), $"Test server|ws://127.0.0.1:{port}\n");
         }
 
         /// <summary>The other driver's car as this game shows it, or null.</summary>
@@ -335,15 +327,6 @@ namespace Program.Tests
                 Thread.Sleep(5);
                 Engine.Step(1);
             }
-        }
-
-        private static string Play(params string[] commands)
-        {
-            var output = new StringWriter();
-            ConsoleDevice.Run(new StringReader(string.Join("\n", commands)), output);
-            string text = output.ToString();
-            Assert.False(text.Contains("no active"), text + ConsoleDevice.ScreenText());
-            return text;
         }
 
         // ---------------------------------------------------------------- the other driver

@@ -5,7 +5,10 @@
 //                      texts, input fields and clickable objects, by object name (NAME#N when
 //                      several objects share a name: the Nth in draw order)
 //   click NAME         clicks the topmost active object of that name (or NAME#N)
-//   rclick NAME        right-clicks where the main camera shows the object of that name in the world
+//   rclick NAME        clicks it with the right button (an object of the world: where the main
+//                      camera shows it, with the mouse)
+//   hover NAME         moves the pointer onto it (what shows while the mouse rests there)
+//   drag NAME NAME2    drags the first object onto the second and drops it there
 //   type NAME text     types text into the input field of the object of that name
 //   key KEY            presses a key for one frame (Key names: Enter, Escape, UpArrow, R, ...)
 //   hold KEY / release KEY
@@ -83,34 +86,28 @@ namespace UnityEngine.StandIn
                     Engine.Step(frames);
                     return !Engine.HasQuit;
                 case "click":
+                case "rclick":
+                case "hover":
                 {
                     var go = FindTopmost(rest, null);
                     if (go == null) output.WriteLine("no active object named " + rest);
-                    else EventSystem.StandInClick(go);
+                    else if (command == "hover") EventSystem.StandInHover(go);
+                    else if (command == "rclick" && !(go.transform is RectTransform)) RightClickInWorld(go, rest, output);
+                    else EventSystem.StandInClick(go, command == "click" ? PointerEventData.InputButton.Left : PointerEventData.InputButton.Right);
                     break;
                 }
-                case "rclick":
+                case "drag":
                 {
-                    // The pointer goes to the middle of what the object shows (its renderers, else
-                    // its position) on screen, and the right button is pressed there.
-                    var go = FindTopmost(rest, g => !(g.transform is RectTransform));
-                    var cam = Camera.main;
-                    var at = Vector3.zero;
-                    if (go != null && cam != null)
+                    // As with type, the longest leading part that names an object is the one
+                    // dragged; the rest names where it is dropped.
+                    GameObject from = null, to = null;
+                    for (int cut = rest.Length; cut > 0 && to == null; cut = rest.LastIndexOf(' ', cut - 1))
                     {
-                        var shown = go.GetComponentsInChildren<Renderer>();
-                        var bounds = shown.Length > 0 ? shown[0].bounds : new Bounds(go.transform.position, Vector3.zero);
-                        foreach (var r in shown) bounds.Encapsulate(r.bounds);
-                        at = cam.WorldToScreenPoint(bounds.center);
+                        from = FindTopmost(rest.Substring(0, cut).TrimEnd(), null);
+                        to = from != null ? FindTopmost(rest.Substring(cut).Trim(), null) : null;
                     }
-                    if (go == null) output.WriteLine("no active object named " + rest + " in the world");
-                    else if (at.z <= 0f) output.WriteLine(rest + " is behind the camera");
-                    else
-                    {
-                        UnityEngine.InputSystem.InputSystem.StandInMouseMove(at);
-                        UnityEngine.InputSystem.InputSystem.StandInTap(Mouse.current?.rightButton);
-                        output.WriteLine($"right-click at {at.x:F0},{at.y:F0}");
-                    }
+                    if (to == null) output.WriteLine("no two active objects named in: " + rest);
+                    else EventSystem.StandInDrag(from, to);
                     break;
                 }
                 case "type":
@@ -150,11 +147,30 @@ namespace UnityEngine.StandIn
                     break;
                 }
                 default:
-                    output.WriteLine("commands: screen, click NAME, rclick NAME, type NAME text, key KEY, hold KEY, release KEY, wait N, quit");
+                    output.WriteLine("commands: screen, click NAME, rclick NAME, hover NAME, drag NAME NAME2, type NAME text, key KEY, hold KEY, release KEY, wait N, quit");
                     return true;
             }
             Engine.Step(FramesPerCommand);
             return !Engine.HasQuit;
+        }
+
+        // The pointer goes to the middle of what a world object shows (its renderers, else its
+        // position) on screen, and the mouse's right button is pressed there.
+        private static void RightClickInWorld(GameObject go, string name, TextWriter output)
+        {
+            var cam = Camera.main;
+            var shown = go.GetComponentsInChildren<Renderer>();
+            var bounds = shown.Length > 0 ? shown[0].bounds : new Bounds(go.transform.position, Vector3.zero);
+            foreach (var r in shown) bounds.Encapsulate(r.bounds);
+            var at = cam != null ? cam.WorldToScreenPoint(bounds.center) : Vector3.zero;
+            if (at.z <= 0f)
+            {
+                output.WriteLine(name + " is not in front of the camera");
+                return;
+            }
+            UnityEngine.InputSystem.InputSystem.StandInMouseMove(at);
+            UnityEngine.InputSystem.InputSystem.StandInTap(Mouse.current?.rightButton);
+            output.WriteLine($"right-click at {at.x:F0},{at.y:F0}");
         }
 
         // A few names as players write them, beside the Key enum's own.
