@@ -229,7 +229,8 @@ namespace DriftCity.Game
             bool menus = UiPopup.IsOpen || MissionUi.ScriptOpen || XmasTree.View || CouponBook.View
                 || TokenBook.View || EventPopup.View || ObEvent.View || CouponStamp.View
                 || HarvestScreens.ThanksView;
-            foreach (Spot sp in spots)
+            // A copy: handing the props in repicks them, which rebuilds the list.
+            foreach (Spot sp in spots.ToList())
             {
                 float d = MissionPosts.Flat(pos, sp.Position);
                 // A latched spot waits for the car to leave. Leaving a coupon spot also drops its
