@@ -1,15 +1,18 @@
 using System.Collections.Generic;
 using System.Linq;
+using DriftCity;
 using DriftCity.Game;
 using DriftCity.UI;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
-using static Program.Tests.TestFiles;
 
 namespace Program.Tests
 {
-    /// <summary>The event jobs offline: undercity, virtual HUV, apprentice course, live events, ladder, ending and guide text.</summary>
+    /// <summary>
+    /// The event jobs offline on the stand-in install, in Moon Palace: undercity, virtual HUV,
+    /// apprentice course, live events, ladder, ending and guide text.
+    /// </summary>
     public class EventJobTests : GameTest
     {
         public EventJobTests()
@@ -21,6 +24,8 @@ namespace Program.Tests
         public override void Dispose()
         {
             UndercityStage.GlobalTimeScale = 1f;
+            ApprenticeCourse.CountdownSeconds = 6f;
+            EventNet.Rng = new System.Random();
             GuideText.HideAll();
             Ladder.Close();
             Apprentice.ResetCache();
@@ -28,44 +33,47 @@ namespace Program.Tests
             base.Dispose();
         }
 
-        /// <summary>
-        /// The smallest undercity hall of cras (posts 791 on): the entrance at the origin, four
-        /// starts, the main hub, five barriers and one red tower, along +x.
-        /// </summary>
-        private void WriteHall()
+        private const int Script = 600000;
+
+        /// <summary>The install mounted and Moon Palace begun as GameFlow.LoadCity begins it, on flat ground.</summary>
+        private DriftCar InMoonPalace()
         {
-            var posts = new List<string[]> { new[] { "post_3rd_00791", "Undercity", "0 0 0" }, new[] { "post_3rd_00800", "Main", "1000 0 0" } };
-            posts.AddRange(Enumerable.Range(792, 4).Select(n => new[] { $"post_3rd_00{n}", "Start", $"{(n - 790) * 100} 0 0" }));
-            posts.AddRange(Enumerable.Range(802, 5).Select(n => new[] { $"post_3rd_00{n}", "Barrier", $"{1100 + (n - 802) * 100} 0 0" }));
-            posts.Add(new[] { "post_3rd_00817", "Red", "800 0 0" });
-            Write("world\\data\\icon_craspeda_client.tdf", Tdf(posts.ToArray()));
+            UseStandInInstall();
+            return BeginCity(ground: true, flow: true, city: "moonpalace").Car;
         }
 
-        /// <summary>A road of cras: two lanes, one each way, 2 km along +z.</summary>
-        private void WriteRoad() =>
-            Write("cras\\cras.tcs", Tcs(
-                Enumerable.Range(0, 41).Select(i => (3f, i * 50f)).ToArray(),
-                Enumerable.Range(0, 41).Select(i => (-3f, 2000f - i * 50f)).ToArray()));
+        /// <summary>Stops the car on a post of the city, for a frame or more to notice it.</summary>
+        private static void StopAt(DriftCar car, string post, int frames = 5)
+        {
+            MoveTo(car, MissionPosts.Find(post).Position + Vector3.up * 0.5f);
+            Engine.Step(frames);
+        }
 
         [Fact]
-        public void EndingTagInAQuestScriptRunsTheCreditsToTheirEnd()
+        public void TheStorysLastStepRollsTheCreditsToTheirEnd()
         {
-            GlobalText("10670\tThe ROO team");
-            Write("game\\credits\\credits.dat", "stand-in\nThanks for playing\t1\t0\n");
-            Mount();
+            var car = InMoonPalace();
+            MissionExtras.Attach(CitySession.Current, "moonpalace");
+            var p = PlayerProfile.Current;
 
-            StepQuestRunner.PlayScript("<ending roo>", "Finale");
+            // The finale's giver offers it over two pages.
+            StopAt(car, "post_1st_01167", 30);
+            Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_NEXT");
+            Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_RECV");
+            Assert.Equal(167, p.StepQuest.QuestId);
+            StopAt(car, "post_1st_01168", 90);
+            Assert.Equal("That was the last run. Thanks for driving.", TextOf(Script, "ID_QUESTDIALOG_CONTENT_1ST"));
+            Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_DONE");
 
+            // An OMD driver gets the OMD team; the roll is the install's credits.dat.
             var credits = EndingCredits.Current;
-            Assert.True(credits.Roo);
-            Assert.Equal("The ROO team", credits.TeamLines[0].Text);
-            Assert.Equal("Thanks for playing", credits.RollLines.Single().Text);
-            // The fade and the 32 s of team captions pass before the driver's card.
-            Engine.Step(60 * 35);
-            Assert.Equal(2, credits.Phase);
-            Engine.Step(60 * 95);
+            Assert.False(credits.Roo);
+            Assert.Equal("Team OMD", credits.TeamLines[0].Text);
+            Assert.Equal(new[] { "Drift City", "Cast", "The driver", "You", "Thanks for playing" }, credits.RollLines.Select(l => l.Text));
+            // Fade, captions, the driver's card, the staff, the roll and the picture: 140 s.
+            Engine.Step(60 * 140);
             Assert.Null(EndingCredits.Current);
-            Assert.True(credits == null);
+            Assert.True(p.StepQuest.Counter > 0);
         }
 
         [Fact]
@@ -93,140 +101,78 @@ namespace Program.Tests
         [Fact]
         public void UndercityRunFromTheEntranceToTheClearedReward()
         {
-            GlobalText("UC_Enter\t<ucname Tatiana><ucmsg Welcome below.>", "UC_NeedMito\t<ucmsg The fee is %d Mito.>");
-            WriteHall();
-            // A cleared run drops an item, named from the crafting table.
-            Write("init\\alchemy_skillbook.xlt", TestFiles.Xlt("Index\tId"));
-            Layout(Dialog(600000, "ID_QUESTDIALOG_ACCEPT ID_QUESTDIALOG_UCACCEPT", "ID_QUESTDIALOG_NAME ID_QUESTDIALOG_CONTENT_1ST"));
-            var player = BeginCity(ground: true, flow: true).Car;
-            UndercityEntrance.Attach(CitySession.Current, "cras");
+            var player = InMoonPalace();
+            UndercityEntrance.Attach(CitySession.Current, "moonpalace");
             // The stage's fixed waits (loading, start camera, briefings) pass at once.
             UndercityStage.GlobalTimeScale = 0f;
+            var p = PlayerProfile.Current;
+            // A cleared run drops an item; a fixed draw drops the enhancer.
+            UnityEngine.Random.InitState(1);
 
-            Engine.Step(20);
-            Assert.Equal("Welcome below.", TextOf(600000, "ID_QUESTDIALOG_CONTENT_1ST"));
-            Click(UiManager.Instance.Find(600000), "ID_QUESTDIALOG_UCACCEPT");
-            Assert.Equal("The fee is 2100 Mito.", TextOf(600000, "ID_QUESTDIALOG_CONTENT_1ST"));
-            Click(UiManager.Instance.Find(600000), "ID_QUESTDIALOG_ACCEPT");
+            StopAt(player, "post_1st_00784", 20);
+            Assert.Equal("Welcome, Tester. Below this gate lies the Undercity.\nWill you go down?", TextOf(Script, "ID_QUESTDIALOG_CONTENT_1ST"));
+            Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_UCACCEPT");
+            Assert.Equal("The way down costs 600 Mito. Pay it?", TextOf(Script, "ID_QUESTDIALOG_CONTENT_1ST"));
+            Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_ACCEPT");
 
-            // The three bot partners take the red tower, then the five barriers.
+            // The three bot partners take the towers; the driver breaks the barriers and the main hub.
             var stage = UndercityStage.Active;
-            Engine.Step(60 * 12);
-            Assert.Equal((UndercityStage.State.MainHub, 1), (stage.Phase, stage.Party.Sum(m => m.Score.Jumps)));
-            Engine.Step(60 * 41);
-            Assert.Equal(5, stage.Party.Sum(m => m.Score.Barriers));
-            MoveTo(player, new Vector3(1000f, 1f, 0f));
-            Engine.Step(60 * 2);
+            for (int i = 0; i < 300 && stage.Phase != UndercityStage.State.MainHub; i++) Engine.Step(60);
+            Assert.Equal(UndercityStage.State.MainHub, stage.Phase);
+            Assert.Equal(stage.HubTotal, stage.Party.Sum(m => m.Score.Hubs + m.Score.Jumps));
+            for (int b = 795; b <= 809; b++) StopAt(player, "post_1st_00" + b, 2);
+            StopAt(player, "post_1st_00793", 2);
+            Assert.Equal((15, 1), (stage.Score.Barriers, stage.Score.MainHub));
 
-            // No HUV waves are listed, so the main hub clears the run: 1500 + 5000 + 300 per
-            // level, less the 2100 fee. The car is back at the entrance.
+            // The first wave is the install's two Runners.
+            for (int i = 0; i < 10 && stage.Phase != UndercityStage.State.HuvWave; i++) Engine.Step(30);
+            Assert.Equal(new[] { "Runner", "Runner" }, stage.Huvs.Select(h => h.Info.UiName));
+            for (int i = 0; i < 400 && UndercityStage.Active; i++) Engine.Step(60);
+
+            // Level 10: 100 a barrier, 1500 the main hub, 5000 + 300 a level for the clear, less
+            // the 600 fee.
             Assert.True(stage.Cleared);
-            Assert.Equal(50000 + 7400, PlayerProfile.Current.Mito);
+            Assert.Equal(50000 + 15 * 100 + 1500 + 5000 + 3000 - 600, p.Mito);
             Assert.Null(UndercityStage.Active);
-            Assert.True(MissionPosts.Flat(player.transform.position, Vector3.zero) < 1f);
+            Assert.True(MissionPosts.Flat(player.transform.position, MissionPosts.Find("post_1st_00784").Position) < 1f);
         }
 
         [Fact]
         public void UndercityEntranceExplainsPageByPageAndTurnsAwayADriverShortOfTheFee()
         {
-            GlobalText("UC_Enter\t<ucmsg Welcome below.>", "UC_Intro\t<ucmsg Hubs first.><next><ucmsg Then the HUVs.>",
-                "UC_NeedMito\t<ucmsg The fee is %d Mito.>", "UC_Err_NeedMito\t<ucmsg Come back with more Mito.>");
-            WriteHall();
-            Layout(Dialog(600000, "ID_QUESTDIALOG_NEXT ID_QUESTDIALOG_DONE ID_QUESTDIALOG_ACCEPT ID_QUESTDIALOG_UCACCEPT ID_QUESTDIALOG_WHATISUC",
-                "ID_QUESTDIALOG_CONTENT_1ST"));
-            BeginCity(flow: true);
-            UndercityEntrance.Attach(CitySession.Current, "cras");
-            PlayerProfile.Current.Mito = 2000;
-            Engine.Step(20);
+            var player = InMoonPalace();
+            UndercityEntrance.Attach(CitySession.Current, "moonpalace");
+            PlayerProfile.Current.Mito = 500;
+            StopAt(player, "post_1st_00784", 20);
 
-            Click(UiManager.Instance.Find(600000), "ID_QUESTDIALOG_WHATISUC");
-            Assert.Equal("Hubs first.", TextOf(600000, "ID_QUESTDIALOG_CONTENT_1ST"));
-            Click(UiManager.Instance.Find(600000), "ID_QUESTDIALOG_NEXT");
-            Assert.Equal("Then the HUVs.", TextOf(600000, "ID_QUESTDIALOG_CONTENT_1ST"));
-            Click(UiManager.Instance.Find(600000), "ID_QUESTDIALOG_DONE");
-            Assert.Equal("Welcome below.", TextOf(600000, "ID_QUESTDIALOG_CONTENT_1ST"));
+            Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_WHATISUC");
+            Assert.Equal("First the hub field: touch the white towers, jump onto the red ones.", TextOf(Script, "ID_QUESTDIALOG_CONTENT_1ST"));
+            Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_NEXT");
+            Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_NEXT");
+            Assert.Equal("Last, stop the HUV waves and their boss before time runs out.", TextOf(Script, "ID_QUESTDIALOG_CONTENT_1ST"));
+            Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_DONE");
+            Assert.Equal("Welcome, Tester. Below this gate lies the Undercity.\nWill you go down?", TextOf(Script, "ID_QUESTDIALOG_CONTENT_1ST"));
 
-            // Cras asks 2100 Mito.
-            Click(UiManager.Instance.Find(600000), "ID_QUESTDIALOG_UCACCEPT");
-            Click(UiManager.Instance.Find(600000), "ID_QUESTDIALOG_ACCEPT");
-            Assert.Equal("Come back with more Mito.", TextOf(600000, "ID_QUESTDIALOG_CONTENT_1ST"));
+            // Moon Palace asks 600 Mito.
+            Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_UCACCEPT");
+            Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_ACCEPT");
+            Assert.Equal("You don't have the Mito for the fee. Come back with more.", TextOf(Script, "ID_QUESTDIALOG_CONTENT_1ST"));
             Engine.Step(10);
             Assert.Null(UndercityStage.Active);
-            Assert.Equal(2000, PlayerProfile.Current.Mito);
+            Assert.Equal(500, PlayerProfile.Current.Mito);
         }
 
         [Fact]
-        public void BoxDeliveredToTheHarvestRestaurantPaysReceiptsByGrade()
+        public void VirtualHuvPostSignsUpForAMatchThatPaysItsResult()
         {
-            GlobalText("GHRestaurant\t<text Got a box for me?>", "GHRestaurantAccept1\t<text Superb!>");
-            Write("world\\data\\icon_craspeda_client.tdf", Tdf(new[] { "post_3rd_harvest_01", "Restaurant", "0 0 0" }));
-            // The chef grades every box 3.
-            Write("init\\rewardgroup.xlt", TestFiles.Xlt("GroupId\tReward_Type\tItemId\tReward_Count\tProbability",
-                "restaurant_evaluation\tNormalItem\tgrade\t3\t100"));
-            Layout(Dialog(600000, "ID_QUESTDIALOG_ACCEPT ID_QUESTDIALOG_DONE", "ID_QUESTDIALOG_CONTENT_1ST"));
-            SeasonEvents.Override = EventSeason.Harvest;
-            var p = PlayerProfile.Current;
-            p.Give("eventbox_result_02");
-            BeginCity(flow: true);
+            var car = InMoonPalace();
             EventObjects.Ensure();
-
-            // Stopped at the restaurant, the chef speaks.
-            Engine.Step(5);
-            Assert.Equal("Got a box for me?", TextOf(600000, "ID_QUESTDIALOG_CONTENT_1ST"));
-            Click(UiManager.Instance.Find(600000), "ID_QUESTDIALOG_ACCEPT");
-
-            // A box without a value row counts one step: three receipts.
-            Assert.Equal(0, p.Count("eventbox_result_02"));
-            Assert.Equal(3, p.Count(Harvest.Receipt));
-            Assert.Equal(3, EventNet.State(p).HarvestReceipts);
-            Assert.Equal("Superb!", TextOf(600000, "ID_QUESTDIALOG_CONTENT_1ST"));
-        }
-
-        [Fact]
-        public void ChristmasTreeTakesItsStarOnlyOnceTheOtherNineHang()
-        {
-            GlobalText();
-            Write("world\\data\\icon_craspeda_client.tdf", Tdf(new[] { "post_3rd_xmas_01", "Tree", "0 0 0" }));
-            string Icons(string name) => string.Join(" ", Enumerable.Range(1, 10).Select(i => name + i));
-            Layout(Dialog(XmasTree.Dialog, Icons("ID_XMASTREEEVENT_BTN_ICON"), Icons("ID_XMASTREEEVENT_BTN_SOLD_ICON")));
-            SeasonEvents.Override = EventSeason.Christmas;
-            var p = PlayerProfile.Current;
-            p.Give(XmasTree.GiftBox, 5);
-            // Eight of the nine ordinary decorations already hang on the cras tree.
-            EventNet.State(p).XmasMask[0] = 0xFF;
-            BeginCity(flow: true);
-            EventObjects.Ensure();
-            Engine.Step(5);
-            var tree = XmasTree.View;
-
-            Assert.False(tree.Control("ID_XMASTREEEVENT_BTN_ICON10").gameObject.activeSelf);
-            Click(tree, "ID_XMASTREEEVENT_BTN_ICON9");
-            Engine.Step(60);
-            Assert.True(tree.Control("ID_XMASTREEEVENT_BTN_SOLD_ICON9").gameObject.activeSelf);
-            Click(tree, "ID_XMASTREEEVENT_BTN_ICON10");
-
-            Assert.Equal(0x3FF, EventNet.State(p).XmasMask[0]);
-            Assert.Equal((3, 2), (p.Count(XmasTree.GiftBox), p.Count(XmasTree.Ticket)));
-            // One finished city gives the Christmas bonus of 30 %.
-            Assert.Equal(30, SeasonEvents.XmasBonusPct);
-        }
-
-        [Fact]
-        public void VirtualHuvMatchFillsItsRosterThenPaysTheResult()
-        {
-            GlobalText();
-            WriteRoad();
-            Write("vehicle\\huv\\huv01.nif", TestFiles.Nif());
-            Write("vehicle\\huv\\huv01_a_tire.nif", TestFiles.Nif());
-            Layout(Dialog(VirtualChase.WaitId, statics: "ID_VIRTUAL_CHASING_WAIT44_TEXT"), Dialog(VirtualChase.NoticeId, "ID_VIRTUAL_CHASING_OK"),
-                Dialog(VirtualChase.PlayInfoId), Dialog(VirtualChase.HudId),
-                Dialog(VirtualChase.ResultId, statics: "ID_VIRTUAL_CHASING_RESULT_EXP ID_VIRTUAL_CHASING_RESULT_MITO"));
-            GameTables.Huvs.Add(new VehicleInfo { Index = 1, UniqueId = 9001, CarName = "Huv", UiName = "Runner", FileName = "huv01.nif" });
-            BeginCity(flow: true);
             var p = PlayerProfile.Current;
 
-            // The mode's own entry: no menu or NPC of the game reaches it yet.
-            var match = VirtualChase.Register(4);
+            StopAt(car, "post_1st_vhuv");
+            Assert.Equal("Virtual HUV", TextOf(Script, "ID_QUESTDIALOG_NAME"));
+            Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_VC44");
+            var match = VirtualChase.Active;
             Assert.Equal("1", TextOf(VirtualChase.WaitId, "ID_VIRTUAL_CHASING_WAIT44_TEXT"));
             // Seven simulated drivers sign up over 12 s, then the full roster's notice waits for OK.
             Engine.Step(60 * 12 + 1);
@@ -234,7 +180,8 @@ namespace Program.Tests
             Assert.Equal(VirtualChase.Phase.Running, match.State);
             Assert.Null(UiManager.Instance.Find(VirtualChase.WaitId));
 
-            // A second bump inside the cooldown doesn't score.
+            // The HUV is one of the install's; a second bump inside the cooldown doesn't score.
+            Assert.Contains(match.Huv.Info.UiName, new[] { "Runner", "Dodger" });
             match.Huv.SimulateHit(10f);
             match.Huv.SimulateHit(10f);
             Assert.Equal(1, match.PlayerCrashes);
@@ -248,25 +195,40 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void VirtualHuvSignUpIsRefusedWhileWaitingInTheRushTimeZone()
+        {
+            var car = InMoonPalace();
+            EventObjects.Ensure();
+            var rush = RushTime.Attach(CitySession.Current, "moonpalace");
+            rush.Announce();
+
+            // Every Rush zone of Moon Palace takes in the Virtual HUV post.
+            StopAt(car, "post_1st_vhuv");
+            Assert.True(RushTime.Participating);
+            Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_VC88");
+
+            Assert.Null(VirtualChase.Active);
+            Assert.Equal("You can't sign up while you wait in the Rush Time zone.", TextOf(20000, "ID_POPUP_TEXT"));
+        }
+
+        [Fact]
         public void NewDriverWhoSkipsTheLessonPicksAnUnlockedRewardCar()
         {
-            GlobalText("11340\tTake the lesson?");
-            // Reward cars are the player cars worth 10000 or more; a skipped course grades 3,
-            // which unlocks only cars worth 40000 or more.
-            Write("init\\vehiclelist.xlt", TestFiles.Xlt("more", "Index\tUnique Id\tDesc\tSupport\tFile Name\tSellable",
-                "1\t101\tPlayerCar\t1\tcar01.nif\t15000", "2\t102\tPlayerCar\t1\tcar01.nif\t45000"));
-            Layout(Dialog(900, "ID_POPUP_YES ID_POPUP_NO", "ID_POPUP_TEXT"), Dialog(4160000, "ID_CREATECAR_SELECT_SELCARNEXT ID_CREATECAR_SELECT_NEXT"));
-            UseCars(TestCar, new VehicleInfo { Index = 2, UniqueId = 102, CarName = "Big", UiName = "Big GT", FileName = "car01.nif" });
+            InMoonPalace();
             var p = PlayerProfile.Current;
             p.Apprentice = true;
             p.Cars.Add(new OwnedCar { VehicleIndex = 1 });
 
-            // The lobby's tutorial button.
-            ApprenticeCourse.TutorialButton();
-            Assert.Equal("Take the lesson?", TextOf(900, "ID_POPUP_TEXT"));
-            Click(UiManager.Instance.Find(900), "ID_POPUP_NO");
+            // The battle zone: the instructor speaks, then asks.
+            ApprenticeCourse.BattleZone(true);
+            Assert.Equal("This is where the course starts.", TextOf(Script, "ID_QUESTDIALOG_CONTENT_1ST"));
+            Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_DONE");
+            Assert.Equal("Welcome, new driver! Take the driving lesson first?", TextOf(20000, "ID_POPUP_TEXT"));
+            Click(UiManager.Instance.Find(20000), "ID_POPUP_NO");
 
+            // A skipped course grades 3: the School GT (15000) is locked, the School Pro (45000) isn't.
             var pick = ApprenticeRewardPick.View;
+            Assert.Equal("School GT", ApprenticeRewardPick.Selected.UiName);
             Assert.True(ApprenticeRewardPick.Locked);
             Click(pick, "ID_CREATECAR_SELECT_NEXT");
             Assert.True(ApprenticeRewardPick.IsOpen);
@@ -275,18 +237,134 @@ namespace Program.Tests
 
             Assert.False(ApprenticeRewardPick.IsOpen);
             Assert.False(p.Apprentice);
-            Assert.Equal((2, 1, 2), (p.Cars.Count, p.CurrentCar, p.Cars[1].VehicleIndex));
+            Assert.Equal((2, 1, 22), (p.Cars.Count, p.CurrentCar, p.Cars[1].VehicleIndex));
         }
 
         [Fact]
-        public void LadderOpensOfflineOnThePlayersPageAndPagesBack()
+        public void LessonSendsADriverWhoDidNotDriftBackToTheLine()
         {
-            Layout(Dialog(3910000),
-                Dialog(3930000, "ID_LADDER_TABSERVER_PAGE0 ID_LADDER_TABSERVER_PAGE1 ID_LADDER_TABSERVER_PAGE2", "ID_LADDER_TABSERVER_LB"));
+            var car = InMoonPalace();
+            var game = GameFlow.Instance;
+            (game.City, ApprenticeCourse.CountdownSeconds) = ("moonpalace", 0f);
+            typeof(GameFlow).GetField("inCity", Any).SetValue(game, true);
+            PlayerProfile.Current.Apprentice = true;
+
+            ApprenticeCourse.Begin(true);
+            Engine.Step(2);
+            var course = ApprenticeCourse.Active;
+            Assert.Equal("Drift through gate 1 within 12 seconds, then through gate 2 within 22.", TextOf(Script, "ID_QUESTDIALOG_CONTENT_1ST"));
+            Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_DONE");
+            Engine.Step(5);
+
+            // Gate 1 of the school's course crossed without a drift: back to the line at 14 s.
+            MoveTo(car, new Vector3(280f, 0.5f, -770f));
+            Engine.Step(2);
+            Assert.Equal("No drift at that gate. Back to the line!", TextOf(Script, "ID_QUESTDIALOG_CONTENT_1ST"));
+            Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_DONE");
+            Engine.Step(60 * 15);
+            Assert.Equal((2, 0), (course.Step, course.Gates.Count));
+            // The line is at z -840; the car waits 8 m behind it.
+            Assert.InRange(car.transform.position.z, -850f, -846f);
+
+            // With a drift the gate counts and the lesson goes on.
+            Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_DONE");
+            Engine.Step(5);
+            course.SimulateDrift(0.8f);
+            MoveTo(car, new Vector3(280f, 0.5f, -770f));
+            Engine.Step(2);
+            Assert.Equal((2, 1), (course.Step, course.Gates.Count));
+        }
+
+        [Fact]
+        public void BoxDeliveredToTheHarvestRestaurantPaysReceiptsByGrade()
+        {
+            var car = InMoonPalace();
+            SeasonEvents.Override = EventSeason.Harvest;
+            EventNet.Rng = new System.Random(5);
+            var p = PlayerProfile.Current;
+            p.Give("eventbox_result_02");
+            EventObjects.Ensure();
+
+            // Stopped at the restaurant, the chef speaks.
+            StopAt(car, "post_1st_harvest_01");
+            Assert.Equal("Got a harvest box for me? I pay in receipts.", TextOf(Script, "ID_QUESTDIALOG_CONTENT_1ST"));
+            Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_ACCEPT");
+
+            // A medium box counts two steps: the chef's grade (1 to 3) times two receipts.
+            int receipts = p.Count(Harvest.Receipt);
+            Assert.Equal(0, p.Count("eventbox_result_02"));
+            Assert.Contains(receipts, new[] { 2, 4, 6 });
+            Assert.Equal(receipts, EventNet.State(p).HarvestReceipts);
+            string line = receipts == 6 ? "Superb! The best box this season." : receipts == 4 ? "Good box, thank you." : "It will do.";
+            Assert.Equal(line, TextOf(Script, "ID_QUESTDIALOG_CONTENT_1ST"));
+        }
+
+        [Fact]
+        public void ChristmasTreeTakesItsStarOnlyOnceTheOtherNineHang()
+        {
+            var car = InMoonPalace();
+            SeasonEvents.Override = EventSeason.Christmas;
+            var p = PlayerProfile.Current;
+            p.Give(XmasTree.GiftBox, 5);
+            // Eight of the nine ordinary decorations already hang on the Moon Palace tree.
+            EventNet.State(p).XmasMask[XmasTree.CityIndex("moonpalace")] = 0xFF;
+            EventObjects.Ensure();
+            StopAt(car, "post_1st_xmas_01");
+            var tree = XmasTree.View;
+
+            Assert.False(tree.Control("ID_XMASTREEEVENT_BTN_ICON10").gameObject.activeSelf);
+            Click(tree, "ID_XMASTREEEVENT_BTN_ICON9");
+            Engine.Step(60);
+            Assert.True(tree.Control("ID_XMASTREEEVENT_BTN_SOLD_ICON9").gameObject.activeSelf);
+            Click(tree, "ID_XMASTREEEVENT_BTN_ICON10");
+
+            Assert.Equal(0x3FF, EventNet.State(p).XmasMask[XmasTree.CityIndex("moonpalace")]);
+            Assert.Equal((3, 2), (p.Count(XmasTree.GiftBox), p.Count(XmasTree.Ticket)));
+            // One finished city gives the Christmas bonus of 30 %.
+            Assert.Equal(30, SeasonEvents.XmasBonusPct);
+        }
+
+        [Fact]
+        public void PropsHandedInPayTheRaffleTicketAndHideANewSet()
+        {
+            var car = InMoonPalace();
+            SeasonEvents.Override = EventSeason.Indy4;
+            var p = PlayerProfile.Current;
+            long mito = p.Mito;
+            EventObjects.Ensure();
+
+            // Every hiding place of Moon Palace is one post, so its stop finds all three props.
+            StopAt(car, "post_1st_00666");
+            Assert.Equal(PropEvent.Props.Length, PropEvent.Props.Count(x => p.Count(x) == 1));
+            Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_DONE");
+            Assert.Equal("Indiana Jones 4 Event", TextOf(ObEvent.Dialog, "ID_OBEVENT_TITLE"));
+            Click(ObEvent.View, "ID_OBEVENT_OK");
+
+            // Handing them in repicks the hiding places while the spots are walked.
+            var thrown = new List<string>();
+            System.Action<string, string> watch = (kind, text) => { if (kind == "Exception") thrown.Add(text); };
+            Engine.Logged += watch;
+            StopAt(car, "post_1st_00658");
+            Engine.Logged -= watch;
+            Assert.Empty(thrown);
+            Assert.Equal("All three! Here is your raffle ticket and 5,000 Mito.", TextOf(Script, "ID_QUESTDIALOG_CONTENT_1ST"));
+            Assert.Equal((1, mito + 5000), (p.Count("i_n_00054"), p.Mito));
+            Assert.Equal(3, EventObjects.Instance.Spots.Count(s => s.Kind == EventObjects.Kind.Prop));
+            Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_DONE");
+            Assert.Equal(35, ObEvent.Showing);
+        }
+
+        [Fact]
+        public void LadderButtonOpensOfflineOnThePlayersPageAndPagesBack()
+        {
+            var car = InMoonPalace();
             var p = PlayerProfile.Current;
             (p.LadderPoints, p.PvpRaces, p.PvpWins) = (0, 5, 2);
+            var hud = GameFlow.Instance.gameObject.AddComponent<Hud>();
+            hud.Car = car;
+            hud.Show();
 
-            Ladder.Open();
+            Click(hud.MainBar, "ID_MAINBUTTON_ADV_LADDER");
 
             // Twenty computer drivers all hold 880 points or more, so the player is 21st, on page 3.
             Assert.Equal(new[] { "21", "Tester", "-", "5 (2 W)", "0 pt" }, Ladder.Shown[0]);
@@ -299,12 +377,9 @@ namespace Program.Tests
         [Fact]
         public void ChaseCaughtDuringChristmasDropsAnOrnament()
         {
-            GlobalText();
-            Mount();
-            UiManager.Ensure();
+            InMoonPalace();
             SeasonEvents.Override = EventSeason.Christmas;
             var p = PlayerProfile.Current;
-            BeginCity(flow: true);
             EventObjects.Ensure();
 
             // The first tick sets the day's baseline and gives nothing for earlier chases.

@@ -73,6 +73,19 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>
+        /// The stand-in install copied and mounted as the start mounts it, the UI up and the
+        /// vehicle table read as the start reads it (its player cars, HUVs and boss HUVs).
+        /// </summary>
+        protected void UseStandInInstall()
+        {
+            CopyStandInInstall();
+            Mount();
+            UiManager.Ensure();
+            typeof(GameTables).GetProperty("PlayerCars").SetValue(null, null);
+            GameTables.Load();
+        }
+
         /// <summary>Writes a file under Data, by a client-style path ("init\\a.xlt").</summary>
         protected void Write(string dataPath, byte[] bytes)
         {
@@ -132,11 +145,11 @@ namespace Program.Tests
         }
 
         /// <summary>
-        /// The session of cras as GameFlow.LoadCity begins it, with the test car at the origin, on
+        /// The session of a city (cras unless named) as GameFlow.LoadCity begins it, with the test car at the origin, on
         /// flat ground if asked; with `flow`, also the scene's GameFlow, held before its start (no
         /// login), driving that car.
         /// </summary>
-        protected CitySession BeginCity(bool ground = false, bool flow = false)
+        protected CitySession BeginCity(bool ground = false, bool flow = false, string city = "cras")
         {
             if (ground)
             {
@@ -145,7 +158,7 @@ namespace Program.Tests
             }
             var player = CarFactory.BuildDrivable(TestCar, 0, Vector3.zero, Quaternion.identity);
             var session = new GameObject("City").AddComponent<CitySession>();
-            session.Begin("cras", player, null, new GameObject("World").transform);
+            session.Begin(city, player, null, new GameObject("World").transform);
             if (flow)
             {
                 var game = new GameObject("Game").AddComponent<GameFlow>();

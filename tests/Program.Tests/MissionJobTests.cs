@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using DriftCity.Game;
 using DriftCity.UI;
@@ -179,34 +178,32 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void DrivingIntoAMitaSpotBuysTheExpBoost()
+        public void DrivingIntoAMitaStandBuysTheExpBoost()
         {
-            Write("cras\\mitaquest.qpos", Qpos(new Vector3(0f, 0f, 300f)));
-            Layout(Dialog(600000, statics: "ID_QUESTDIALOG_NAME ID_QUESTDIALOG_CONTENT_1ST"));
-            var session = BeginCity(ground: true, flow: true);
-            MissionExtras.Attach(session, "cras");
+            UseStandInInstall();
+            var session = BeginCity(ground: true, flow: true, city: "moonpalace");
+            MissionExtras.Attach(session, "moonpalace");
             var p = PlayerProfile.Current;
             long mito = p.Mito;
             Engine.Step(15);
             Assert.Equal(MitaDrink.SpotCount, MitaSpots.Instance.Live.Count);
 
-            MoveTo(session.Car, new Vector3(0f, 0.5f, 300f));
+            MoveTo(session.Car, MitaSpots.Instance.Live[0].Position + Vector3.up * 0.5f);
             Engine.Step(15);
 
             Assert.Equal((mito - MitaDrink.Price, 150, 1), (p.Mito, MitaDrink.Value, MitaDrink.BoughtToday));
             Assert.Equal(1500, MitaDrink.Apply(1000));
-            Assert.Equal("Drink up.", TextOf(600000, "ID_QUESTDIALOG_CONTENT_1ST"));
+            Assert.Equal("First bottle of the day: your EXP runs at 150% for 30 minutes. Drink up!", TextOf(600000, "ID_QUESTDIALOG_CONTENT_1ST"));
         }
 
         [Fact]
         public void RushTimeBossStoppedByThePlayerPaysTheFinalBlow()
         {
-            Layout(Dialog(RushTime.InfoId), Dialog(RushTime.ResultId, statics: "ID_RUSHRESULT_TEAM"));
-            GameTables.BossHuvs.Add(huv);
+            UseStandInInstall();
             // Drivers join the zone at random.
             UnityEngine.Random.InitState(3);
-            var session = BeginCity(ground: true);
-            MissionExtras.Attach(session, "cras");
+            var session = BeginCity(ground: true, city: "moonpalace");
+            MissionExtras.Attach(session, "moonpalace");
             var rush = RushTime.Instance;
             var p = PlayerProfile.Current;
             long mito = p.Mito;
@@ -217,6 +214,7 @@ namespace Program.Tests
             MoveTo(session.Car, rush.Zone + Vector3.up * 0.5f);
             Engine.Step(60 * 120);
             Assert.True(RushTime.Joined);
+            Assert.Equal("Big Boss", rush.Boss.Info.UiName);
             rush.Boss.SimulateHit(rush.MaxHealth);
 
             // Level 10 with one hit: 200 + 40 per level + 10 per hit exp; 2000 + 300 per level + 5000 Mito.
@@ -279,7 +277,7 @@ namespace Program.Tests
         [Fact]
         public void MitaBottlesRiseTo250AndStopAtTheStrongestBoost()
         {
-            Layout();
+            UseStandInInstall();
             var p = PlayerProfile.Current;
             var bought = new List<bool>();
             p.Mito = MitaDrink.Price - 1;
@@ -295,17 +293,6 @@ namespace Program.Tests
             Assert.Equal(new[] { false, true, true, true, false }, bought);
             Assert.Equal(new[] { 150, 200, 250, 250 }, values);
             Assert.Equal((10000 - 3 * MitaDrink.Price, 3), (p.Mito, MitaDrink.BoughtToday));
-        }
-
-        /// <summary>A .qpos of stand positions: a 17-byte header, the count, then x, z, y of each.</summary>
-        private static byte[] Qpos(params Vector3[] spots)
-        {
-            var ms = new MemoryStream();
-            var w = new BinaryWriter(ms);
-            w.Write(new byte[17]);
-            w.Write(spots.Length);
-            foreach (var v in spots) { w.Write(v.x); w.Write(v.z); w.Write(v.y); }
-            return ms.ToArray();
         }
 
         /// <summary>Lane points every 50 m from one spot of the map (x, z) to another.</summary>
