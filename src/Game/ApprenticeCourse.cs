@@ -310,6 +310,7 @@ namespace DriftCity.Game
                     car.BoostGauge = 0.97f; Show(5);
                     break;
                 case 2:  // GATE 3
+                    if (Step == 3) break;
                     // Row 7 if the gauge was not spent before GATE 3, row 6 if it was.
                     Show(car.BoostGauge < 0.97f ? 6 : 7);
                     break;

@@ -256,11 +256,18 @@ namespace Program.Tests
             Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_DONE");
             Engine.Step(5);
 
-            // Gate 1 of the school's course crossed without a drift: back to the line at 14 s.
+            // Gate 1 of the school's course crossed without a drift: back to the line at 14 s,
+            // even for a driver who goes on through gates 2 and 3 meanwhile.
             MoveTo(car, new Vector3(280f, 0.5f, -770f));
             Engine.Step(2);
             Assert.Equal("No drift at that gate. Back to the line!", TextOf(Script, "ID_QUESTDIALOG_CONTENT_1ST"));
             Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_DONE");
+            foreach (float z in new[] { -710f, -610f })
+            {
+                MoveTo(car, new Vector3(280f, 0.5f, z));
+                Engine.Step(2);
+            }
+            Assert.Equal(3, course.Step);
             Engine.Step(60 * 15);
             Assert.Equal((2, 0), (course.Step, course.Gates.Count));
             // The line is at z -840; the car waits 8 m behind it.
