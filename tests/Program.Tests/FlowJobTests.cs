@@ -220,6 +220,43 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void DriverOfLevel14TravelsToKoinoniaDrivesThereAndTravelsBack()
+        {
+            StartAtDriverSelect(Driver("Tester", 14));
+            var flow = GameFlow.Instance;
+            Play("click ID_SELECT_CHARACTER_ENTER", "wait 60", "key C", "click Button Travel#2", "wait 60");
+            Assert.Equal((true, "koinonia", "koinonia"), (flow.InCity, flow.City, PlayerProfile.Current.City));
+
+            Vector3 start = flow.PlayerCar.transform.position;
+            Play("hold UpArrow", "wait 120", "release UpArrow");
+            Assert.True(Vector3.Distance(flow.PlayerCar.transform.position, start) > 20f);
+            Assert.True(Mathf.Abs(flow.PlayerCar.transform.position.y - start.y) < 1.5f);
+
+            Play("key C", "click Button Travel#1", "wait 60");
+            Assert.Equal((true, "moonpalace"), (flow.InCity, flow.City));
+        }
+
+        [Fact]
+        public void CarAudioComesUpWithTheHudSkipsToTheNextTrackAndTheBasicBarsButtonReopensIt()
+        {
+            StartAtDriverSelect(Driver("Tester"));
+            Play("click ID_SELECT_CHARACTER_ENTER", "wait 60", "key C", "click Button Travel#1", "wait 60");
+            // The city plays one of Moon Palace's three tracks, which music.txt chains 1 -> 2 -> 3 -> 1.
+            int track = CarAudio.Instance.Title[12] - '0';
+
+            string next = Play("click ID_CARAUDIO_NEXT", "screen");
+            Assert.Contains($"ID_CARAUDIO_TITLE_TEXT  \"Moon Palace {track % 3 + 1} (stand-in silence)\"", next);
+            string mine = Play("click ID_CARAUDIO_AUDIOCHANNEL", "click ID_CARAUDIO_CH_MYMP3", "screen");
+            Assert.Contains("ID_CARAUDIO_TITLE  \"There are no MP3 files in the BGM folder.\"", mine);
+
+            Play("click ID_CARAUDIO_CLOSE", "key Escape", "click ID_QUIT_OPTION", "click ID_OPTIONBASE_TAB_VIDEO",
+                "click ID_OPTION_VIDEO_MAINUI", "click row 0", "click ID_OPTIONBASE_APPLY", "wait 40");
+            Assert.False(CarAudio.Visible);
+            Play("click ID_MAINBUTTON_CARAUDIO_OPEN");
+            Assert.True(CarAudio.Visible);
+        }
+
+        [Fact]
         public void BackInTheCityFromTheLotTheStationsHaveOnePanel()
         {
             StartAtDriverSelect(Driver("Tester"));

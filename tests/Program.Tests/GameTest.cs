@@ -309,6 +309,7 @@ namespace Program.Tests
             Forget(typeof(RaceMission), "tracks");
             Forget(typeof(AdvancedDealer), "rows");
             Forget(typeof(SetParts), "rows");
+            Forget(typeof(CarAudio), "songs");
             Forget(typeof(DriftCity.Game.Services.RentalCars), "catalog");
             Forget(typeof(CouponBook), "rows");
             Forget(typeof(TokenBook), "rows");
