@@ -310,6 +310,7 @@ namespace Program.Tests
             Forget(typeof(AdvancedDealer), "rows");
             Forget(typeof(SetParts), "rows");
             Forget(typeof(CarAudio), "songs");
+            Forget(typeof(GachaInven), "pageIndex");
             Forget(typeof(DriftCity.Game.Services.RentalCars), "catalog");
             Forget(typeof(CouponBook), "rows");
             Forget(typeof(TokenBook), "rows");

@@ -75,7 +75,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void GotchaInventoryRingsItsTwoOpenPagesAndShelvesTheSeriesPrizesHeld()
+        public void GotchaInventoryRingsItsFourOpenPagesAndShelvesTheSeriesPrizesHeld()
         {
             Install();
             PlayerProfile.Current.Give("i_n_gtune_02", 2);
@@ -83,13 +83,48 @@ namespace Program.Tests
             Click(Gacha.ShopView, "ID_GACHA_SHOP_GACHAINVENNEW");
             Assert.Equal(0, GachaInven.Page);
 
-            // With the parts machines closed, left of MAIN is TUNNING.
+            // With the parts machines open (globalcontent's PartsGotchaClose 0), left of MAIN is BADGE, right of it TUNNING.
             Click(GachaInven.BaseView, "ID_GACHAINVEN_BASE_LEFT");
+            Assert.Equal(3, GachaInven.Page);
+            Click(GachaInven.BaseView, "ID_GACHAINVEN_BASE_RIGHT");
+            Click(GachaInven.BaseView, "ID_GACHAINVEN_BASE_RIGHT");
 
             Assert.Equal(1, GachaInven.Page);
             var page = GachaInven.PageView;
             Assert.Equal(("0 D", "0"), (TextOf(page, "ID_GACHAINVEN_TUNNING_ITEMPERIOD_COIN0"), TextOf(page, "ID_GACHAINVEN_TUNNING_ITEMCOUNT_COIN0")));
             Assert.Equal(("30 D", "2"), (TextOf(page, "ID_GACHAINVEN_TUNNING_ITEMPERIOD_COIN1"), TextOf(page, "ID_GACHAINVEN_TUNNING_ITEMCOUNT_COIN1")));
+        }
+
+        [Fact]
+        public void PartsMachineSpinsASetPartOrABadgeThatTheGotchaInventoryShelvesAndBuysBack()
+        {
+            Install();
+            EventNet.Rng = new System.Random(4);
+            var p = PlayerProfile.Current;
+            p.Mito = 50000;
+            Gacha.Open();
+
+            // Left of Car Coin the type arrows ring round to the fourth machine, Parts Mito.
+            Click(Gacha.ShopView, "ID_GACHA_SHOP_TYPESEL_LEFT");
+            Click(Gacha.ShopView, "ID_GACHA_SHOP_TYPESEL_LEFT");
+            Assert.Equal("(04 / 04)", TextOf(Gacha.ShopView, "ID_GACHA_SHOP_TYPECOUNT"));
+            Assert.Equal(new[] { "Box Set Crash Part", "Box Set Boost Part", "Driver Badge: Chaser", "Driver Badge: Racer" },
+                Enumerable.Range(0, 4).Select(i => TextOf(Gacha.ShopView, $"ID_GACHA_SHOP_ITEM_NAME{i:00}")));
+            Click(Gacha.ShopView, "ID_GACHA_SHOP_PARTSMITO");
+            Assert.Equal((30000, "i_n_dcbadge_04"), (p.Mito, Gacha.LastWon.Single().ItemId));
+            Engine.Step(60 * 4);
+
+            Click(Gacha.ShopView, "ID_GACHA_SHOP_GACHAINVENNEW");
+            Click(GachaInven.BaseView, "ID_GACHAINVEN_BASE_RIGHT");
+            Click(GachaInven.BaseView, "ID_GACHAINVEN_BASE_RIGHT");
+            Assert.Equal(("6", "0"), (TextOf(GachaInven.PageView, "ID_GACHAINVEN_SETPARTS_ITEMABILITY_MITO1"), TextOf(GachaInven.PageView, "ID_GACHAINVEN_SETPARTS_ITEMCOUNT_MITO1")));
+            Click(GachaInven.BaseView, "ID_GACHAINVEN_BASE_RIGHT");
+            var badges = GachaInven.PageView;
+            Assert.Equal(("2,000", "1"), (TextOf(badges, "ID_GACHAINVEN_BADGE_ITEMSELL_MITO1"), TextOf(badges, "ID_GACHAINVEN_BADGE_ITEMSELL_COUNT1")));
+            Click(badges, "ID_GACHAINVEN_BADGE_ITEMSELLBTN_MITO1");
+            Click(UiManager.Instance.Find(PopupDialog), "ID_POPUP_YES");
+
+            Assert.Equal((32000, 0), (p.Mito, p.Count("i_n_dcbadge_04")));
         }
 
         [Fact]
@@ -141,7 +176,7 @@ namespace Program.Tests
         public void ScratchCardBoughtFromTheShopListRevealsThreePrizesAndCountsTowardTheDay()
         {
             Install();
-            EventNet.Rng = new System.Random(3);
+            EventNet.Rng = new System.Random(4);
             var p = PlayerProfile.Current;
             p.Mito = 15000;
 
@@ -345,6 +380,25 @@ namespace Program.Tests
             // Another driver in the same save slot starts an empty log.
             PlayerProfile.Current = new PlayerProfile { Name = "Other" };
             Assert.Empty(ShopLog.Current.Entries);
+        }
+
+        [Fact]
+        public void ProgramsCouponCodesGiveTheDrinksTheRenameKitAndABoxSetBagWhosePartsTheCarWearsAsASet()
+        {
+            Install();
+            var play = Path.Combine(StandInInstall, "..", "..", "examples", "Play", "events.cfg");
+            File.Copy(play, Path.Combine(UnityEngine.Application.persistentDataPath, "events.cfg"));
+            var p = PlayerProfile.Current;
+
+            foreach (var code in new[] { "mitadrink", "buffdrink", "renamekit", "boxset" }) CouponBook.RedeemCode(code);
+            Assert.Equal(new[] { 1, 1, 1 }, new[] { "i_n_halloween", "i_n_buff", DriverRename.Kit }.Select(p.Count));
+            ItemUse.Use(new BagEntry { Kind = BagKind.Stack, Id = "i_n_luckybag_03" });
+            Click(LuckyBag.View, "ID_LUCKYBAG_GETPRIZE");
+            foreach (var id in new[] { "i_set_bx_s", "i_set_bx_a", "i_set_bx_c", "i_set_bx_b" })
+                ItemUse.Use(new BagEntry { Kind = BagKind.Stack, Id = id });
+
+            // Each part's 6 points, and the set's bonus (speed +5, boost +3) once all four are on.
+            Assert.Equal(new[] { 11, 6, 6, 9 }, PerfRules.Fitted(p, p.Car));
         }
 
         [Fact]
