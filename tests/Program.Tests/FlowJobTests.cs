@@ -241,11 +241,14 @@ namespace Program.Tests
         {
             StartAtDriverSelect(Driver("Tester"));
             Play("click ID_SELECT_CHARACTER_ENTER", "wait 60", "key C", "click Button Travel#1", "wait 60");
-            // The city plays one of Moon Palace's three tracks, which music.txt chains 1 -> 2 -> 3 -> 1.
-            int track = CarAudio.Instance.Title[12] - '0';
+            // The city plays one of Moon Palace's tracks; Next plays the one after it in the game's list (music.txt).
+            var audio = CarAudio.Instance;
+            Assert.StartsWith("Moon Palace ", audio.Title);
+            int track = audio.Track;
 
             string next = Play("click ID_CARAUDIO_NEXT", "screen");
-            Assert.Contains($"ID_CARAUDIO_TITLE_TEXT  \"Moon Palace {track % 3 + 1} (stand-in silence)\"", next);
+            Assert.Equal((track + 1) % audio.Playlist.Count, audio.Track);
+            Assert.Contains($"ID_CARAUDIO_TITLE_TEXT  \"{CarAudio.SongTitle(audio.Playlist[audio.Track])}\"", next);
             string mine = Play("click ID_CARAUDIO_AUDIOCHANNEL", "click ID_CARAUDIO_CH_MYMP3", "screen");
             Assert.Contains("ID_CARAUDIO_TITLE  \"There are no MP3 files in the BGM folder.\"", mine);
 
