@@ -322,13 +322,6 @@ namespace Program.Tests
             return GameFlow.Instance;
         }
 
-        private static string Play(params string[] commands)
-        {
-            var output = new StringWriter();
-            ConsoleDevice.Run(new StringReader(string.Join("\n", commands)), output);
-            return output.ToString();
-        }
-
         /// <summary>The traffic model a template was built from, by its file name.</summary>
         private static string Model(GameObject template) => template.name.Substring(template.name.LastIndexOf('\\') + 1);
 
