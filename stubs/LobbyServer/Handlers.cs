@@ -43,6 +43,44 @@ namespace LobbyServer
             handlers["features"] = (s, m) => new JsonObject { ["features"] = new JsonObject(features.Select(f => KeyValuePair.Create(f.Key, (JsonNode)f.Value))) };
             handlers["recommend.state"] = (s, m) => new JsonObject { ["ask"] = !Bool(MyDriver(s), "RecommendDone") };
             handlers["recommend.send"] = Recommend;
+            // Friends, Mail (Social.cs): the friend list and the notes.
+            handlers["friend.list"] = FriendList;
+            handlers["friend.add"] = AddFriend;
+            handlers["friend.answer"] = AnswerFriend;
+            handlers["friend.remove"] = RemoveFriend;
+            handlers["friend.block"] = BlockFriend;
+            handlers["friend.unblock"] = UnblockFriend;
+            handlers["note.list"] = NoteList;
+            handlers["note.send"] = SendNote;
+            handlers["note.read"] = ReadNote;
+            handlers["note.save"] = SaveNotes;
+            handlers["note.delete"] = DeleteNotes;
+            // TradeWindow (Social.cs): the player trade.
+            handlers["trade.request"] = RequestTrade;
+            handlers["trade.accept"] = AcceptTrade;
+            handlers["trade.decline"] = DeclineTrade;
+            handlers["trade.offer"] = OfferTrade;
+            handlers["trade.lock"] = LockTrade;
+            handlers["trade.confirm"] = ConfirmTrade;
+            handlers["trade.cancel"] = CancelTrade;
+            // AutoFinder (Social.cs): the answer to the console's quiz.
+            handlers["autofinder.answer"] = AnswerQuiz;
+            // PvpLobby, PvpWaitRoom, PvpSpectate, PvpChat, OnlineRace, PvpRewardPick (Race.cs): the online race.
+            handlers["race.rm"] = (s, m) => new JsonObject { ["open"] = false };
+            handlers["race.list"] = RaceList;
+            handlers["race.lobby"] = (s, m) => { RaceList(s, m); return null; };
+            handlers["race.host"] = Host;
+            handlers["race.join"] = Join;
+            handlers["race.quick"] = QuickJoin;
+            handlers["race.observe"] = Observe;
+            handlers["race.ready"] = Ready;
+            handlers["race.chat"] = RaceChat;
+            handlers["race.settings"] = Settings;
+            handlers["race.startRace"] = StartRace;
+            handlers["race.progress"] = Progress;
+            handlers["race.gate"] = Gate;
+            handlers["race.pick"] = Pick;
+            handlers["race.leave"] = LeaveRace;
         }
 
         /// <summary>The features this server runs (ServerSwitches reads each by name; console: feature).</summary>
@@ -93,6 +131,7 @@ namespace LobbyServer
             if (!sessions.Contains(s)) sessions.Add(s);
             s.Account = a;
             a.Session = s;
+            FriendOnline(a, true);
             var reply = new JsonObject { ["user"] = a.User };
             if (a.Driver != null) reply["driver"] = a.Driver.DeepClone();
             return reply;

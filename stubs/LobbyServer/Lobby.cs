@@ -218,6 +218,9 @@ namespace LobbyServer
             public Session InvitedBy;       // the pending party invite
             public string InviteParty;
             public PrivateChannel PChan;
+            public int RaceLobby = -1;      // the race lobby's arena tab while it is open
+            public Room Room;               // the race room driven or watched
+            public Trade Trade;             // the trade asked, offered or open
         }
 
         /// <summary>An account and the one driver the server keeps for it.</summary>
@@ -226,6 +229,8 @@ namespace LobbyServer
             public string User, Pass;
             public JsonObject Driver;
             public Session Session;         // logged in on, or null
+            public readonly Dictionary<string, string> Friends = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            public readonly List<Note> Notes = new List<Note>();
         }
 
         static void Push(Session s, JsonObject m) => s.Outbox.Writer.TryWrite(m.ToJsonString());
@@ -251,8 +256,10 @@ namespace LobbyServer
             LeaveChannel(s);
             LeaveParty(s, false);
             LeavePrivate(s);
+            LeaveRoom(s);
+            if (s.Trade != null) EndTrade(s.Trade, new JsonObject { ["reason"] = "cancelled", ["by"] = DriverName(s) });
             s.InvitedBy = null;
-            if (s.Account != null && s.Account.Session == s) s.Account.Session = null;
+            if (s.Account != null && s.Account.Session == s) { s.Account.Session = null; FriendOnline(s.Account, false); }
             sessions.Remove(s);
         }
 
@@ -300,6 +307,14 @@ namespace LobbyServer
                         if (words.Length < 3 || !features.ContainsKey(words[1])) return "feature NAME on|off, NAME one of: " + string.Join(", ", features.Select(f => f.Key)) + "\n";
                         features[words[1]] = words[2] == "on";
                         return $"{words[1]} {(words[2] == "on" ? "on" : "off")} for the next features asked\n";
+                    case "quiz":
+                        return Ask(words.Skip(1));
+                    case "driver":
+                        var account = words.Length > 1 ? DriverAccount(words[1]) : null;
+                        if (account == null) return "driver NAME [Field=value ...]: no driver of that name\n";
+                        foreach (var (key, value) in Fields(words.Skip(2), out _)) account.Driver[key] = value?.DeepClone();
+                        if (words.Length > 2) PushDriver(account);
+                        return account.Driver.ToJsonString() + "\n";
                     case "players":
                         return string.Concat(sessions.Select(s => $"{s.Id}  {s.Account?.User ?? "-"}  {DriverName(s) ?? "-"}  {s.Channel ?? "-"}"
                             + (s.Party != null ? "  party " + s.Party.Name : "") + (s.PChan != null ? "  chat " + s.PChan.Name : "") + "\n"))
@@ -314,6 +329,10 @@ namespace LobbyServer
                             + "  kick NAME [reason]                  kicks a driver (or account) with the reason\n"
                             + "  time [MINUTES]                      sets the server clock that far from this machine's and sends it\n"
                             + "  feature NAME on|off                 a feature switch for the next features asked\n"
+                            + "  quiz [seconds=N] [to=NAME] QUESTION | RIGHT | WRONG | WRONG | WRONG\n"
+                            + "                                      an auto finder quiz (the right answer first; the game shuffles them);\n"
+                            + "                                      quiz alone lists who answered what\n"
+                            + "  driver NAME [Field=value ...]       shows a driver's sheet, or sets its fields (a value may be JSON) and sends it\n"
                             + "  players                             who is connected and where\n"
                             + "  quit                                closes every connection and stops\n";
                 }
@@ -330,11 +349,19 @@ namespace LobbyServer
                 int eq = list[i].IndexOf('=');
                 if (eq <= 0) break;
                 string key = list[i].Substring(0, eq), value = list[i].Substring(eq + 1);
-                fields[key] = double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? JsonValue.Create(d)
+                fields[key] = value.StartsWith("[") || value.StartsWith("{") ? Json(value)
+                    : double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? JsonValue.Create(d)
                     : value == "true" || value == "false" ? JsonValue.Create(value == "true") : JsonValue.Create(value);
             }
             text = string.Join(" ", list.Skip(i));
             return fields;
+        }
+
+        /// <summary>A console value written as JSON, or the words as they are when they aren't.</summary>
+        static JsonNode Json(string value)
+        {
+            try { return JsonNode.Parse(value); }
+            catch (JsonException) { return JsonValue.Create(value); }
         }
 
         // ---------------------------------------------------------------- reading messages

@@ -256,6 +256,69 @@ namespace Program.Tests
             Assert.Equal("", PrivateChannel.Current);
         }
 
+        [Fact]
+        public void AutoFinderQuizFromTheServersConsoleTakesTheClickedAnswerAndTellsRightFromWrong()
+        {
+            using var bob = BobInTheCity();
+            lobby.Command("quiz Which city has the Moon Palace? | Moon Palace | Koinonia | Cras | Oros");
+            Assert.Equal("Which city has the Moon Palace?", (string)bob.Next(m => (string)m["t"] == "autofinder.ask", "the quiz")["question"]);
+            Until(() => AutoFinder.View, "the quiz");
+            // The answers stand shuffled: the button of the first answer sent is the right one.
+            string[] buttons = { "1ST", "2ND", "3RD", "4TH" };
+            int right = AutoFinder.Order.ToList().IndexOf(0);
+            Assert.Contains($"ID_AUTOFINDER_ANSWER{buttons[right]}  \"{right + 1}. Moon Palace\"", ConsoleDevice.ScreenText());
+            Play("click ID_AUTOFINDER_BTN" + buttons[right]);
+            Until(() => Log().Contains("Right answer!"), "the right answer");
+
+            lobby.Command("quiz How many laps has the Moon Ring? | Three | One | Two | Four");
+            Until(() => AutoFinder.View, "the second quiz");
+            Play("click ID_AUTOFINDER_BTN" + buttons[AutoFinder.Order.ToList().IndexOf(2)]);
+            Until(() => Log().Contains("Wrong answer."), "the wrong answer");
+            Assert.False(AutoFinder.View);
+        }
+
+        [Fact]
+        public void TradeFromThePlayerMenuMovesBothOffersBetweenTheStoredDriversAndEscapeCancelsTheNext()
+        {
+            using var bob = BobInTheCity();
+            lobby.Command("driver Alice Items=[{\"Id\":\"i_n_00004\",\"Count\":5}]");
+            lobby.Command("driver Bob Items=[{\"Id\":\"i_n_00005\",\"Count\":3}]");
+            bob.Send("state", State(Ahead(12f)));
+            Until(() => PlayerProfile.Current.Count("i_n_00004") == 5 && Remote("Bob"), "Alice's canisters and Bob's car");
+            Play("rclick Remote Bob", "click ID_COMMAND_TRADE");
+            int id = (int)bob.Next(m => (string)m["t"] == "trade.invite", "the request")["id"];
+            bob.Request("trade.accept", new JsonObject { ["id"] = id });
+            Until(() => TradeWindow.IsOpen, "the trade");
+
+            // Two of the five canisters and 1,000 Mito against one large canister and 500 Mito.
+            Play("click ID_TRADE_INVEN_SLOT1", "type ID_TRADE_COUNT_EDITBOX 2", "click ID_TRADE_COUNT_OK",
+                "click ID_TRADE_MY_MONEY_1", "type ID_TRADE_COUNT_EDITBOX 1000", "click ID_TRADE_COUNT_OK");
+            bob.Request("trade.offer", new JsonObject { ["items"] = new JsonArray(new JsonObject { ["kind"] = "stack", ["id"] = "i_n_00005", ["count"] = 1 }), ["mito"] = 500 });
+            bob.Request("trade.lock", new JsonObject { ["lock"] = true });
+            Play("click ID_TRADE_MY_LOCK");
+            Until(() => TradeWindow.State is { } st && MiniJson.B(MiniJson.O(st, "me"), "locked") && MiniJson.N(MiniJson.O(st, "me"), "mito") == 1000, "both locked");
+            string deal = ConsoleDevice.ScreenText();
+            Assert.Contains("ID_TRADE_MY_SLOT1  click  \"i_n_00004\"  \"x2\"", deal);
+            Assert.Contains("ID_TRADE_OPP_SLOT1  click  \"i_n_00005\"", deal);
+            Assert.Contains("ID_TRADE_MY_MONEY_TEXT_2  \"500\"", deal);
+            Play("click ID_TRADE_MY_TRADE");
+            bob.Request("trade.confirm", new JsonObject());
+            Until(() => TradeWindow.LastResult == "done" && PlayerProfile.Current.Mito == 49500, "the trade done");
+            Assert.Equal((3, 1), (PlayerProfile.Current.Count("i_n_00004"), PlayerProfile.Current.Count("i_n_00005")));
+            var bobs = (JsonObject)bob.Got("driver")["driver"];
+            Assert.Equal(50500, (int)bobs["Mito"]);
+            Assert.Contains("{\"Id\":\"i_n_00004\",\"Count\":2}", bobs["Items"].ToJsonString());
+
+            // Bob asks again; Alice takes it and leaves with Esc.
+            bob.Request("trade.request", new JsonObject { ["name"] = "Alice" });
+            Until(() => UiPopup.IsOpen, "Bob's request");
+            Play("click ID_POPUP_ACCEPT");
+            Until(() => TradeWindow.IsOpen, "the second trade");
+            Play("key Escape");
+            Assert.Equal("cancelled", (string)bob.Next(m => (string)m["t"] == "trade.closed", "the cancel")["reason"]);
+            Assert.False(TradeWindow.IsOpen);
+        }
+
         // ---------------------------------------------------------------- playing the game
 
         /// <summary>
