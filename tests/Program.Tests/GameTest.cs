@@ -176,11 +176,11 @@ namespace Program.Tests
         }
 
         /// <summary>
-        /// The session of cras as GameFlow.LoadCity begins it, with the test car at the origin, on
-        /// flat ground if asked; with `flow`, also the scene's GameFlow, held before its start (no
-        /// login), driving that car.
+        /// The session of a city (cras unless named) as GameFlow.LoadCity begins it, with the test
+        /// car at the origin, on flat ground if asked; with `flow`, also the scene's GameFlow, held
+        /// before its start (no login), driving that car.
         /// </summary>
-        protected CitySession BeginCity(bool ground = false, bool flow = false)
+        protected CitySession BeginCity(bool ground = false, bool flow = false, string city = "cras")
         {
             if (ground)
             {
@@ -189,7 +189,7 @@ namespace Program.Tests
             }
             var player = CarFactory.BuildDrivable(TestCar, 0, Vector3.zero, Quaternion.identity);
             var session = new GameObject("City").AddComponent<CitySession>();
-            session.Begin("cras", player, null, new GameObject("World").transform);
+            session.Begin(city, player, null, new GameObject("World").transform);
             if (flow)
             {
                 var game = new GameObject("Game").AddComponent<GameFlow>();
@@ -307,6 +307,7 @@ namespace Program.Tests
             Forget(typeof(Pvp), "rewardGroups", "content");
             Forget(typeof(QuestTracker), "quests");
             Forget(typeof(RaceMission), "tracks");
+            Forget(typeof(PvpWaitRoom), "readyDebounce");
             Forget(typeof(AdvancedDealer), "rows");
             Forget(typeof(SetParts), "rows");
             Forget(typeof(DriftCity.Game.Services.RentalCars), "catalog");

@@ -11,7 +11,7 @@ using static Program.Tests.TestFiles;
 
 namespace Program.Tests
 {
-    /// <summary>The city missions played offline: chase, deliveries, instant missions, step quests, Mita 500 and Rush Time.</summary>
+    /// <summary>The city missions played offline: chase, deliveries, instant missions, patrols, step quests, the quest board, Mita 500 and Rush Time.</summary>
     public class MissionJobTests : GameTest
     {
         private readonly VehicleInfo huv = new VehicleInfo { Index = 1, UniqueId = 9001, CarName = "Huv", UiName = "Runner", FileName = "huv01.nif", Crash = 40 };
@@ -24,65 +24,48 @@ namespace Program.Tests
             Write("init\\alchemy_skillbook.xlt", TestFiles.Xlt("Index\tId"));
             Write("vehicle\\huv\\huv01.nif", TestFiles.Nif());
             Write("vehicle\\huv\\huv01_a_tire.nif", TestFiles.Nif());
-            // A station at the origin and two posts of cras, 100 m apart.
-            Write("world\\data\\icon_craspeda_client.tdf", Tdf(
-                new[] { "post_3rd_station1", "Station 1", "0 0 0" },
-                new[] { "post_3rd_a", "Docks", "0 100 0" },
-                new[] { "post_3rd_b", "Bridge", "100 100 0" }));
             // A one-way ring road of four lanes round a 1 km by 2 km block, 40 m off the station.
             Write("cras\\cras.tcs", Tcs(Lane(40, -40, 40, 1960), Lane(40, 1960, 1040, 1960), Lane(1040, 1960, 1040, -40), Lane(1040, -40, 40, -40)));
             NoBonuses();
             PlayerProfile.Current = new PlayerProfile { Name = "Tester", Level = 10 };
         }
 
-        /// <summary>The station panel and the script window, as the station's buttons reach them, and the given dialogs.</summary>
-        private static string[] Station(params string[] more) => new[]
+        /// <summary>The start into Moon Palace on the stand-in install, as a driver of this level, with no bonus on top of rewards.</summary>
+        private GameFlow Enter(int level)
         {
-            Dialog(400000, "ID_ENTRANCE_RQHOUSE_ARBEIT ID_ENTRANCE_RQHOUSE_QUEST ID_ENTRANCE_RQHOUSE_INSTANT", "ID_ENTRANCE_RQHOUSE_TITLE"),
-            Dialog(600000, statics: "ID_QUESTDIALOG_NAME ID_QUESTDIALOG_CONTENT_1ST"),
-        }.Concat(more).ToArray();
-
-        /// <summary>A table row of `width` cells, blank but for the given ones.</summary>
-        private static string[] Row(int width, params (int at, string text)[] cells)
-        {
-            var row = Enumerable.Repeat("", width).ToArray();
-            foreach (var (at, text) in cells) row[at] = text;
-            return row;
+            var flow = EnterCity(new PlayerProfile { Name = "Tester", Level = level, Cars = { new OwnedCar { VehicleIndex = 1 } } });
+            NoBonuses();
+            return flow;
         }
 
-        /// <summary>The city with its services as GameFlow.LoadCity attaches them, the car on the station.</summary>
-        private CitySession AtStation()
+        /// <summary>Moon Palace's spots (game x, z) where the missions' posts stand.</summary>
+        private static Vector3 At(float x, float z) => new Vector3(x, 0.5f, z);
+
+        private static readonly Vector3 Station2 = At(196f, -700f);
+
+        /// <summary>Puts the car at rest on a spot and lets the game see it there.</summary>
+        private static void Reach(GameFlow flow, Vector3 at, int frames = 30)
         {
-            var session = BeginCity(ground: true, flow: true);
-            StationPanel.Attach(session, "cras");
-            DeliveryService.Attach(session, "cras");
-            InstantMissions.Attach(session, "cras");
-            MissionExtras.Attach(session, "cras");
-            Engine.Step(30);
-            return session;
+            MoveTo(flow.PlayerCar, at);
+            Engine.Step(frames);
         }
 
         [Fact]
-        public void AcceptedChaseOfferPaysForTheStoppedHuv()
+        public void ChaseCallTakenWithTabPaysForTheStoppedHuv()
         {
-            // Three chase points on the ring road: the HUV starts at the nearest one past 1 km.
-            Write("cras\\chasespawnlist.text", "3\n1\n40 1200 0\nDocks\n0\n2\n1040 1900 0\nHill\n0\n3\n1040 200 0\nYard\n0\n");
-            Layout(Dialog(ChaseScreens.OfferId), Dialog(ChaseScreens.PlayInfoId), Dialog(ChaseScreens.ResultId, statics: "ID_CHASERESULT_MITO"));
-            GameTables.Huvs.Add(huv);
-            var session = BeginCity(ground: true);
+            // Past level 6 the HUV calls come by themselves, the first 25 s into the city.
+            Enter(10);
             var p = PlayerProfile.Current;
             long mito = p.Mito;
-
-            // The city offers the first chase 25 s after it begins.
-            Engine.Step(60 * 26);
-            UiManager.Instance.Find(ChaseScreens.OfferId).Click("ID_CHASING_TABBUTTON");
+            Engine.Step(60 * 25);
+            Assert.True(UiManager.Instance.Find(ChaseScreens.OfferId));
+            Commands("key Tab");
 
             var chase = ChaseMission.Active;
             Assert.NotNull(chase);
-            Assert.Equal((1, 140f), (chase.HuvsLeft, chase.MaxHealth));
-            Assert.Equal(3, chase.SpawnPoint.Id);
-            Assert.True(chase.Target.Car.transform.position.magnitude > 1000f);
-            chase.Target.SimulateHit(140f);
+            Assert.Equal(1, chase.HuvsLeft);
+            Assert.Contains(chase.Target.Info.UniqueId, new[] { 11001, 11002 });
+            chase.Target.SimulateHit(chase.MaxHealth);
 
             // Level 10: 300 + 60 per level exp and 2500 + 400 per level Mito.
             Assert.Null(ChaseMission.Active);
@@ -92,90 +75,210 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void DeliveryFromTheStationBoardPaysItsMedalAndRanksTheRun()
+        public void ChaseStartedByHotkeyIsLostWithoutRewardWhenItsClockRunsOut()
         {
-            // One job from the station: the docks, then the bridge; gold under 60 s pays 100 exp and 1000 Mito.
-            Write("world\\data\\arbeitclient.tdf", Tdf(Row(39, (0, "d_1"), (1, "30"), (3, "post_3rd_station1"), (4, "Docks Run"),
-                (6, "<text Take it to the docks.>"), (8, "post_3rd_a"), (9, "post_3rd_b"), (28, "100"), (29, "1000"), (30, "60"),
-                (31, "50"), (32, "500"), (33, "90"), (34, "20"), (35, "200"), (36, "120"))));
-            Layout(Station(Dialog(DeliveryService.BoardId, statics: "ID_ARBEIT_DESC"), Dialog(DeliveryService.InfoId),
-                Dialog(QsRankList.DialogId, statics: "ID_QSRANKLIST_TITLE ID_QSRANKLIST_MYBESTRANK")));
-            var session = AtStation();
+            Enter(1);
             var p = PlayerProfile.Current;
             long mito = p.Mito;
-            var ui = UiManager.Instance;
 
-            ui.Find(400000).Click("ID_ENTRANCE_RQHOUSE_ARBEIT");
-            Assert.Equal("Take it to the docks.", TextOf(600000, "ID_QUESTDIALOG_CONTENT_1ST"));
-            ui.Find(600000).Click("ID_QUESTDIALOG_ACCEPT");
-            Assert.NotNull(DeliveryService.Active);
-            MoveTo(session.Car, new Vector3(0f, 0.5f, 100f));
-            Engine.Step(2);
-            MoveTo(session.Car, new Vector3(100f, 0.5f, 100f));
-            Engine.Step(2);
+            Commands("key H");
+            var chase = ChaseMission.Active;
+            Assert.NotNull(chase);
+            Assert.True(UiManager.Instance.Find(ChaseScreens.PlayInfoId));
+            // The car stands still; Moon Palace is too small to lose it by distance, so the 150 s run out.
+            Engine.Step(60 * 152);
 
-            Assert.Equal(mito + 1000, p.Mito);
-            Assert.Equal((1, 1), (MissionRecords.Current.For("d_1").Medal, MissionRecords.Current.For("d_1").Completed));
-            var rank = ui.Find(QsRankList.DialogId);
-            Assert.Equal(("Docks Run", "1"), (TextOf(rank, "ID_QSRANKLIST_TITLE"), TextOf(rank, "ID_QSRANKLIST_MYBESTRANK")));
+            Assert.Null(ChaseMission.Active);
+            Assert.Equal(7, chase.Mode);
+            Assert.Equal((0, mito), (p.HuvCaught, p.Mito));
+            Assert.False(UiManager.Instance.Find(ChaseScreens.PlayInfoId));
         }
 
         [Fact]
-        public void InstantMissionFromTheStationPaysOnceItsHuvIsCaught()
+        public void BossChaseBringsOutTheConvoyEscortsOnceFortyPercentIsGone()
         {
-            Write("world\\data\\instant_client.tdf", Tdf(Row(16, (0, "instant"), (1, "1"), (2, "100"), (4, "City"), (5, "Catch One"),
-                (7, "5"), (8, "<text Catch a HUV.>"), (9, "Arrest_HUV"), (10, "1"), (12, "{Level}*10"), (13, "500"))));
-            Layout(Station(Dialog(InstantMissions.CallId), Dialog(InstantMissions.DescId, statics: "ID_INSTANTMISSION_DESC_TEXT")));
-            AtStation();
+            Enter(10);
+            // B picks one of the bosses; the big boss, which has no convoy, is kept out of this one.
+            GameTables.BossHuvs.RemoveAll(h => h.UniqueId == 11009);
             var p = PlayerProfile.Current;
             long mito = p.Mito;
-            var ui = UiManager.Instance;
 
-            ui.Find(400000).Click("ID_ENTRANCE_RQHOUSE_INSTANT");
-            InputSystem.StandInTap(Key.Tab);
-            Engine.Step(1);
-            Assert.Equal("Catch One", MissionTracker.Entries.Single().Title);
-            Assert.Equal("Catch One\nCatch a HUV.", TextOf(InstantMissions.DescId, "ID_INSTANTMISSION_DESC_TEXT"));
+            Commands("key B");
+            var chase = ChaseMission.Active;
+            var boss = chase.Target;
+            Assert.Equal((true, 11004, 300f), (chase.Boss, boss.Info.UniqueId, chase.MaxHealth));
+            Assert.Empty(boss.Convoy.Escorts);
+            boss.SimulateHit(110f);
+            Engine.Step(60 * 6);
+            Assert.False(boss.Convoy.Split);
+            // Its bosshuvinfo row splits it at 40% gone, after its 5 s countdown.
+            boss.SimulateHit(20f);
+            Engine.Step(60 * 6);
+            Assert.True(boss.Convoy.Split);
+            Assert.Equal(new[] { "Convoy Escort Left", "Convoy Escort Right" }, boss.Convoy.Escorts.Select(e => e.name));
+
+            boss.SimulateHit(170f);
+            Assert.Null(ChaseMission.Active);
+            // Level 10: 12000 + 400 per level Mito for a boss.
+            Assert.Equal((1, mito + 16000), (p.BossesCaught, p.Mito));
+        }
+
+        [Fact]
+        public void DeliveryFromTheStationBoardPaysItsMedalRanksTheRunAndShowsInTheDeliveryTab()
+        {
+            var flow = Enter(10);
+            var p = PlayerProfile.Current;
+            long mito = p.Mito;
+            Reach(flow, Station2);
+            Commands("click ID_ENTRANCE_RQHOUSE_ARBEIT");
+            Assert.Equal("Pick up the flowers at the Flower Shop and take them to the Chapel.\nBe quick: they wilt.",
+                TextOf(600000, "ID_QUESTDIALOG_CONTENT_1ST"));
+            Commands("click ID_QUESTDIALOG_ACCEPT");
+            Assert.Equal("Flower Run", DeliveryService.Active.Job.Title);
+            MissionTracker.Classic = true;
+            try
+            {
+                // The classic tracker keeps deliveries on its third tab.
+                MissionTracker.Refresh();
+                Assert.Equal(2, MissionTracker.Tab);
+                Assert.Equal(("Flower Run", "0/2"), (TextOf(MissionTracker.ClassicId, "ID_INSTANTMISSION_INMISSION_CONTENT1ST"),
+                    TextOf(MissionTracker.ClassicId, "ID_INSTANTMISSION_INMISSION_CONTENT2ND")));
+            }
+            finally { MissionTracker.Classic = null; }
+
+            Reach(flow, At(40f, -540f), 2);
+            Assert.Equal("1/2", MissionTracker.Entries.Single().Progress);
+            Reach(flow, At(-40f, -620f), 2);
+
+            // Gold: under 60 s pays 600 exp and 1200 Mito.
+            Assert.Equal(mito + 1200, p.Mito);
+            Assert.Equal((1, 1), (MissionRecords.Current.For("d_01001").Medal, MissionRecords.Current.For("d_01001").Completed));
+            var rank = UiManager.Instance.Find(QsRankList.DialogId);
+            Assert.Equal(("Flower Run", "1"), (TextOf(rank, "ID_QSRANKLIST_TITLE"), TextOf(rank, "ID_QSRANKLIST_MYBESTRANK")));
+        }
+
+        [Fact]
+        public void SlowDeliveryPaysTheNoMedalRowAndOnePastTwiceBronzeFails()
+        {
+            var flow = Enter(10);
+            var delivery = DeliveryService.Instance;
+            var job = DeliveryService.FindJob("d_01001");
+            var p = PlayerProfile.Current;
+            long mito = p.Mito;
+
+            // Slower than bronze (100 s) but within twice it: the no-medal row pays.
+            delivery.Begin(job);
+            delivery.Elapsed = 101f;
+            Reach(flow, At(40f, -540f), 2);
+            Reach(flow, At(-40f, -620f), 2);
+            Assert.Equal(mito + 100, p.Mito);
+            Assert.Equal((0, 1), (MissionRecords.Current.For("d_01001").Medal, MissionRecords.Current.For("d_01001").Completed));
+
+            Reach(flow, Station2, 2);
+            delivery.Begin(job);
+            delivery.Elapsed = 200.5f;
+            Engine.Step(2);
+            Assert.Null(DeliveryService.Active);
+            Assert.Equal((2, 1), (MissionRecords.Current.For("d_01001").Runs, MissionRecords.Current.For("d_01001").Completed));
+            Assert.Equal(mito + 100, p.Mito);
+        }
+
+        [Fact]
+        public void InstantMissionCallPaysOnceItsHuvIsCaught()
+        {
+            Enter(1);
+            var p = PlayerProfile.Current;
+            long mito = p.Mito;
+
+            // The first call comes 90 s into the city; at level 1 it is the HUV sweep.
+            Engine.Step(60 * 90);
+            Commands("key Tab");
+            Assert.Equal("HUV Sweep", MissionTracker.Entries.Single().Title);
+            Assert.Equal("HUV Sweep\nStop a HUV within five minutes.", TextOf(InstantMissions.DescId, "ID_INSTANTMISSION_DESC_TEXT"));
             p.HuvCaught++;
             Engine.Step(1);
 
             Assert.Null(InstantMissions.Instance.Current);
             Assert.Empty(MissionTracker.Entries);
-            Assert.Equal((100L, mito + 500), (p.Exp, p.Mito));
+            // Level 1: {Level}*100+200 exp and {Level}*300+1000 Mito.
+            Assert.Equal((300L, mito + 1300), (p.Exp, p.Mito));
             Assert.Equal(1, MissionRecords.Current.InstantsCompleted);
         }
 
         [Fact]
-        public void StepQuestTakenAtTheStationIsClaimedAtItsEndPost()
+        public void PatrolCalledAtItsPostPaysEachPostAndTheRound()
         {
-            // One arrive step at the docks, then the reward at the bridge.
-            Write("world\\data\\questclient.tdf", Tdf(Row(80, (0, "q_00001"), (1, "1"), (2, "main"), (6, "1"), (9, "post_3rd_station1"),
-                (10, "First Steps"), (11, "<text Drive to the docks.>"), (12, "post_3rd_b"), (13, "<text Well done.>"),
-                (14, "Reach the docks"), (19, "post_3rd_a"), (75, "300"), (76, "700"))));
-            Layout(Station(Dialog(QuestPlayInfo.DialogId, statics: "ID_QUESTPLAYINFO_CONTENT")));
-            var session = AtStation();
+            var flow = Enter(1);
             var p = PlayerProfile.Current;
             long mito = p.Mito;
-            var ui = UiManager.Instance;
 
-            ui.Find(400000).Click("ID_ENTRANCE_RQHOUSE_QUEST");
-            Assert.Equal("Drive to the docks.", TextOf(600000, "ID_QUESTDIALOG_CONTENT_1ST"));
-            ui.Find(600000).Click("ID_QUESTDIALOG_RECV");
+            // Near the Watch Post its patrol calls; Tab takes it.
+            Reach(flow, At(120f, -645f), 40);
+            Commands("key Tab", "click ID_QUESTDIALOG_DONE");
+            Assert.Equal("Night Watch", PatrolMission.Active.Row.Title);
+            Reach(flow, At(120f, -540f), 2);
+            Assert.Equal("1/2", MissionTracker.Entries.Single().Progress);
+            Reach(flow, At(280f, -700f), 2);
+
+            // 100 exp and 200 Mito a post, 300 exp for the round.
+            Assert.Null(PatrolMission.Active);
+            Assert.Equal((500L, mito + 400), (p.Exp, p.Mito));
+            Assert.Equal(1, MissionRecords.Current.PatrolsCompleted);
+        }
+
+        [Fact]
+        public void BeginnerQuestTakenAtTheStationIsClaimedThereAndOpensTheJobBoard()
+        {
+            var flow = Enter(1);
+            var p = PlayerProfile.Current;
+            long mito = p.Mito;
+            Reach(flow, Station2);
+            Assert.False(QuestUnlocks.Of(p).Arbeit);
+            Commands("click ID_ENTRANCE_RQHOUSE_BEGINNERQUEST", "click ID_QUESTDIALOG_NEXT", "click ID_QUESTDIALOG_RECV");
             Assert.Equal((1, 0), (p.StepQuest.QuestId, p.StepQuest.Step));
-            Engine.Step(20);
-            Assert.Equal("(1/1) Reach the docks", TextOf(QuestPlayInfo.DialogId, "ID_QUESTPLAYINFO_CONTENT"));
+
             // A step is reported no sooner than 1.2 s after the accept.
-            MoveTo(session.Car, new Vector3(0f, 0.5f, 100f));
-            Engine.Step(90);
-            Assert.Equal((1, 1), (p.StepQuest.Step, p.StepQuest.Counter));
-            MoveTo(session.Car, new Vector3(100f, 0.5f, 100f));
-            Engine.Step(2);
-            Assert.Equal("Well done.", TextOf(600000, "ID_QUESTDIALOG_CONTENT_1ST"));
-            ui.Find(600000).Click("ID_QUESTDIALOG_REWARD");
+            Engine.Step(80);
+            Assert.Equal("(1/2) Reach Fountain Square", TextOf(QuestPlayInfo.DialogId, "ID_QUESTPLAYINFO_CONTENT"));
+            Reach(flow, At(-40f, -700f), 80);
+            Reach(flow, At(-40f, -790f), 10);
+            Assert.Equal(1, p.StepQuest.Counter);
+            Commands("click ID_QUESTDIALOG_DONE");
+            Reach(flow, Station2);
+            Assert.Equal("Well driven. The job board is open to you now.", TextOf(600000, "ID_QUESTDIALOG_CONTENT_1ST"));
+            Commands("click ID_QUESTDIALOG_REWARD");
 
             Assert.Equal(new[] { 1 }, p.StepQuestsDone);
-            Assert.Equal(0, p.StepQuest.QuestId);
-            Assert.Equal((300L, mito + 700), (p.Exp, p.Mito));
+            Assert.Equal((2, 500L, mito + 3000), (p.Level, p.Exp, p.Mito));
+            Assert.True(QuestUnlocks.Of(p).Arbeit);
+        }
+
+        [Fact]
+        public void QuestBoardQuestCountsCaughtHuvsAndPaysWhenClaimed()
+        {
+            Enter(1);
+            var p = PlayerProfile.Current;
+            long mito = p.Mito;
+            Commands("key Q", "click Button Accept#1");
+            // The board's story window shows only its own answers.
+            var story = UiManager.Instance.Find(600000);
+            Assert.False(story.Control("ID_QUESTDIALOG_VC44").gameObject.activeSelf);
+            Commands("click ID_QUESTDIALOG_ACCEPT", "key Enter");
+            Assert.Equal(1, p.ActiveQuests.Single().QuestId);
+
+            for (int i = 0; i < 2; i++)
+            {
+                Commands("key H");
+                ChaseMission.Active.Target.SimulateHit(300f);
+                Commands("key Enter");
+            }
+            Assert.Equal(2, p.ActiveQuests.Single().Counter);
+            Commands("key Q", "click Button Complete", "click ID_QUESTDIALOG_DONE");
+
+            Assert.Equal(new[] { 1 }, p.CompletedQuests);
+            Assert.Empty(p.ActiveQuests);
+            // Two level-1 chases at 2900 Mito, then the quest's 5000 + 900 per level.
+            Assert.Equal(mito + 2 * 2900 + 5900, p.Mito);
         }
 
         [Fact]
@@ -223,57 +326,6 @@ namespace Program.Tests
             Assert.Equal(RushTime.Phase.Result, rush.State);
             Assert.Equal((mito + 10000, 1, 3), (p.Mito, p.BossesCaught, p.Count("i_n_00003")));
             Assert.Equal("Tester ", TextOf(RushTime.ResultId, "ID_RUSHRESULT_TEAM"));
-        }
-
-        [Fact]
-        public void ChaseStartedByHotkeyIsLostWithoutRewardWhenTheHuvGetsAway()
-        {
-            Layout(Dialog(ChaseScreens.PlayInfoId));
-            GameTables.Huvs.Add(huv);
-            var session = BeginCity(ground: true);
-            var p = PlayerProfile.Current;
-            long mito = p.Mito;
-
-            InputSystem.StandInTap(Key.H);
-            Engine.Step(1);
-            var chase = ChaseMission.Active;
-            Assert.NotNull(chase);
-            // The car stands still: the HUV drives off and is lost once 650 m away for 12 s.
-            Engine.Step(60 * 90);
-
-            Assert.Null(ChaseMission.Active);
-            Assert.Equal(7, chase.Mode);
-            Assert.True(chase.TimeLeft > 0f);
-            Assert.Equal((0, mito), (p.HuvCaught, p.Mito));
-        }
-
-        [Fact]
-        public void SlowDeliveryPaysTheNoMedalRowAndOnePastTwiceBronzeFails()
-        {
-            Write("world\\data\\arbeitclient.tdf", Tdf(Row(39, (0, "d_1"), (1, "30"), (3, "post_3rd_station1"), (4, "Docks Run"),
-                (8, "post_3rd_a"), (28, "100"), (29, "1000"), (30, "60"), (31, "50"), (32, "500"), (33, "90"),
-                (34, "20"), (35, "200"), (36, "120"), (37, "5"), (38, "50"))));
-            Layout();
-            var session = BeginCity(ground: true);
-            var delivery = DeliveryService.Attach(session, "cras");
-            var job = DeliveryService.FindJob("d_1");
-            var p = PlayerProfile.Current;
-            long mito = p.Mito;
-
-            delivery.Begin(job);
-            delivery.Elapsed = 121f;
-            MoveTo(session.Car, new Vector3(0f, 0.5f, 100f));
-            Engine.Step(2);
-            Assert.Equal(mito + 50, p.Mito);
-            Assert.Equal((0, 1), (MissionRecords.Current.For("d_1").Medal, MissionRecords.Current.For("d_1").Completed));
-
-            MoveTo(session.Car, Vector3.up * 0.5f);
-            delivery.Begin(job);
-            delivery.Elapsed = 240.5f;
-            Engine.Step(2);
-            Assert.Null(DeliveryService.Active);
-            Assert.Equal((2, 1), (MissionRecords.Current.For("d_1").Runs, MissionRecords.Current.For("d_1").Completed));
-            Assert.Equal(mito + 50, p.Mito);
         }
 
         [Fact]

@@ -1,39 +1,51 @@
+using System.Linq;
 using DriftCity.Game;
 using DriftCity.Net;
+using DriftCity.UI;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
 namespace Program.Tests
 {
-    /// <summary>The two race starts: a practice race against AI, and an online race from the lobby's messages.</summary>
+    /// <summary>The races from Moon Palace's race lobby: a practice race, an offline room, the lap time battle, and an online race from the lobby's messages.</summary>
     public class RaceTests : GameTest
     {
-        public RaceTests()
+        /// <summary>The start into Moon Palace on the stand-in install, as a driver of this level, with no bonus on top of rewards.</summary>
+        private GameFlow Enter(int level)
         {
-            UseCars(TestCar);
-            GlobalText();
-            Layout(TestFiles.RaceHud);
+            var flow = EnterCity(new PlayerProfile { Name = "Tester", Level = level, Cars = { new OwnedCar { VehicleIndex = 1 } } });
             NoBonuses();
-            PlayerProfile.Current = new PlayerProfile { Name = "Tester", Level = 30 };
+            return flow;
+        }
+
+        [Fact]
+        public void RookieIsTurnedAwayFromTheRaceLobby()
+        {
+            Enter(1);
+            Commands("key T");
+
+            Assert.False(PvpLobby.IsOpen);
+            Assert.Equal("Finish the beginner quest at a station before you enter the battle zone.", TextOf(20000, "ID_POPUP_TEXT"));
         }
 
         [Fact]
         public void PracticeRaceRunsFromCountdownToResultsAndPaysThePlace()
         {
-            var session = Session();
-            var room = new PvpRoom { Practice = true, Track = StraightTrack() };
-            PvpRaceResult result = null;
+            var flow = Enter(30);
             var p = PlayerProfile.Current;
             long mitoBefore = p.Mito;
 
-            var race = RaceMission.StartRoom(room, session, r => result = r);
-            Assert.Same(race, RaceMission.Active);
+            Commands("key T", "click ID_PVP_RMLOBBY_CREATEROOM", "click ID_PVP_CREATEROOM_SELECTPRACTICE", "click ID_PVP_CREATEROOM_OK");
+            Assert.Equal("Palace Loop   2 lap(s), 0.6 km", TextOf(PvpWaitRoom.View, "ID_PVP_WAIT16_MAP_NAME"));
+            Commands("click ID_PVP_WAIT16_START");
+            var race = RaceMission.Active;
+            Assert.Equal("Palace Loop", race.Track.Name);
             // A practice race has no fly-by and a 4 s countdown; the cars are held until it ends.
             Engine.Step(200);
-            Assert.True(session.Car.ExternalControl);
+            Assert.True(flow.PlayerCar.ExternalControl);
             Engine.Step(60);
-            Assert.False(session.Car.ExternalControl);
+            Assert.False(flow.PlayerCar.ExternalControl);
 
             ForceFinish(2);
 
@@ -41,19 +53,74 @@ namespace Program.Tests
             Assert.Equal(reward.exp, p.Exp);
             Assert.Equal(mitoBefore + reward.mito, p.Mito);
             Assert.Equal(1, p.RacesEntered);
-            // The results sheet closes 13 s after it opens and hands the result back to the room.
+            Engine.Step(60 * 4);
+            Assert.Equal("Tester", TextOf(1470000, "ID_PVP_RESULT16_SINGLE_MYNAME02"));
+            // The results sheet closes 13 s after it opens and the room comes back.
             Engine.Step(60 * 14);
-            Assert.NotNull(result);
-            Assert.Equal(2, result.Mine.Place);
-            Assert.Equal(4, result.Entries.Count);
+            Assert.True(PvpWaitRoom.IsOpen);
+        }
+
+        [Fact]
+        public void ListedRoomStartsOnceItsComputerHostSeesYouReadyAndPaysTheWin()
+        {
+            Enter(30);
+            var p = PlayerProfile.Current;
+            long mitoBefore = p.Mito;
+            int ladder = p.LadderPoints;
+
+            // Offline the lobby lists rooms the way the server would; the first single room without a wager is joined.
+            Commands("key T");
+            int row = PvpLobby.Rooms.ToList().FindIndex(r => !r.Team && r.Waiting && r.Wager == 0);
+            var room = PvpLobby.Rooms[row];
+            Commands("click ID_PVP_RMLOBBY_TITLE_" + "ABCDEFGHIJ"[row]);
+            Assert.Same(room, PvpWaitRoom.Room);
+            Assert.False(room.IAmHost);
+            Commands("click ID_PVP_WAIT16_READY");
+            // The computer host starts 3 s after everyone is ready.
+            Engine.Step(60 * 4);
+            var race = RaceMission.Active;
+            Assert.Same(room, race.Room);
+            Assert.False(room.Practice);
+
+            ForceFinish(1);
+
+            var reward = Pvp.Reward(30, 1, room.Arena);
+            Assert.Equal(mitoBefore + reward.mito, p.Mito);
+            Assert.Equal((1, 1), (p.PvpRaces, p.PvpWins));
+            Assert.Equal(ladder + Pvp.LadderDelta(1, room.Members.Count), p.LadderPoints);
+        }
+
+        [Fact]
+        public void LapTimeBattleLapPaysAndTheRoundEndsWithTheTopThree()
+        {
+            Enter(10);
+            var p = PlayerProfile.Current;
+            long mitoBefore = p.Mito;
+
+            Commands("key T", "click ID_PVP_RMLOBBY_LAPTIMEBATTLE");
+            var battle = LapTimeBattle.Active;
+            Assert.Equal(("Moon Ring", 3), (battle.Track.Name, battle.Laps));
+            typeof(LapTimeBattle).GetMethod("ForceLap", Any).Invoke(battle, null);
+
+            // Offline each lap pays 10 + level exp and 50 Mito.
+            Assert.Equal((20L, mitoBefore + 50), (p.Exp, p.Mito));
+            Assert.Single(battle.MyLaps);
+            typeof(LapTimeBattle).GetMethod("ForceRoundEnd", Any).Invoke(battle, null);
+            Engine.Step(70);
+            Assert.Equal("Tester", TextOf(battle.ResultView, "ID_LAPTIMERET_NAME4TH"));
+            Assert.True(battle.ResultView.Control("ID_LAPTIMERET_NAME1ST").gameObject.activeSelf);
         }
 
         [Fact]
         public void OnlineRaceStartPutsTheRoomOnTheGridAndGoStartsDriving()
         {
-            var session = Session();
-            typeof(CitySession).GetProperty("Current").SetValue(null, session);
-            StraightTrack();
+            CopyStandInInstall();
+            typeof(GameTables).GetProperty("PlayerCars").SetValue(null, null);
+            Mount();
+            GameTables.Load();
+            UiManager.Ensure();
+            PlayerProfile.Current = new PlayerProfile { Name = "Tester", Level = 30 };
+            var session = BeginCity(ground: true, city: "moonpalace");
             var net = OnlineSession.Ensure();
             typeof(OnlineRace).GetMethod("Listen", Any).Invoke(null, null);
             void Receive(string json)
@@ -65,18 +132,19 @@ namespace Program.Tests
             try
             {
                 Receive("{\"t\":\"race.start\",\"you\":5,\"slot\":0,\"startIn\":8000,\"round\":0,\"room\":{\"id\":12," +
-                    "\"title\":\"Room\",\"arena\":5,\"track\":{\"key\":\"cras/straight\",\"name\":\"Straight\",\"laps\":1}," +
+                    "\"title\":\"Room\",\"arena\":5,\"track\":{\"key\":\"moonpalace/mp_palace\",\"name\":\"Palace Loop\",\"laps\":1}," +
                     "\"racers\":[{\"id\":5,\"name\":\"Tester\",\"slot\":0},{\"id\":-1,\"name\":\"Bot\",\"ai\":true,\"slot\":1,\"car\":1}]}}");
 
                 var race = OnlineRace.Active;
                 Assert.NotNull(race);
                 Assert.False(race.Spectator);
                 Assert.True(session.Car.ExternalControl);
-                // Grid row one, 8 m behind the start: even slots left of the line, odd ones right.
+                // Grid row one, 8 m behind the start line of the Palace Loop (eastwards on the north
+                // street): even slots left of the line, odd ones right.
                 var me = session.Car.transform.position;
-                Assert.Equal((-2.6f, -8f), (me.x, me.z));
+                Assert.Equal((12f, -539.4f), (me.x, me.z));
                 var bot = GameObject.Find("AI Bot").GetComponent<AiDriver>();
-                Assert.Equal((2.6f, -8f), (bot.transform.position.x, bot.transform.position.z));
+                Assert.Equal((12f, -544.6f), (bot.transform.position.x, bot.transform.position.z));
                 Assert.True(bot.Hold);
 
                 Receive("{\"t\":\"race.go\"}");
