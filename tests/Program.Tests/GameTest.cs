@@ -74,6 +74,19 @@ namespace Program.Tests
         }
 
         /// <summary>
+        /// The stand-in install copied and mounted as the start mounts it, the UI up and the
+        /// vehicle table read as the start reads it (its player cars, HUVs and boss HUVs).
+        /// </summary>
+        protected void UseStandInInstall()
+        {
+            CopyStandInInstall();
+            Mount();
+            UiManager.Ensure();
+            typeof(GameTables).GetProperty("PlayerCars").SetValue(null, null);
+            GameTables.Load();
+        }
+
+        /// <summary>
         /// The scene examples/Play builds, on a copy of the stand-in install, with `driver` saved in
         /// slot 0, played from the login into that driver's parking lot.
         /// </summary>
@@ -176,9 +189,9 @@ namespace Program.Tests
         }
 
         /// <summary>
-        /// The session of a city (cras unless named) as GameFlow.LoadCity begins it, with the test
-        /// car at the origin, on flat ground if asked; with `flow`, also the scene's GameFlow, held
-        /// before its start (no login), driving that car.
+        /// The session of a city (cras unless named) as GameFlow.LoadCity begins it, with the test car at the origin, on
+        /// flat ground if asked; with `flow`, also the scene's GameFlow, held before its start (no
+        /// login), driving that car.
         /// </summary>
         protected CitySession BeginCity(bool ground = false, bool flow = false, string city = "cras")
         {
@@ -310,6 +323,8 @@ namespace Program.Tests
             Forget(typeof(PvpWaitRoom), "readyDebounce");
             Forget(typeof(AdvancedDealer), "rows");
             Forget(typeof(SetParts), "rows");
+            Forget(typeof(CarAudio), "songs");
+            Forget(typeof(GachaInven), "pageIndex");
             Forget(typeof(DriftCity.Game.Services.RentalCars), "catalog");
             Forget(typeof(CouponBook), "rows");
             Forget(typeof(TokenBook), "rows");

@@ -5,7 +5,8 @@
 //                      texts, input fields and clickable objects, by object name (NAME#N when
 //                      several objects share a name: the Nth in draw order)
 //   click NAME         clicks the topmost active object of that name (or NAME#N)
-//   rclick NAME        clicks it with the right button
+//   rclick NAME        clicks it with the right button (an object of the world: where the main
+//                      camera shows it, with the mouse)
 //   hover NAME         moves the pointer onto it (what shows while the mouse rests there)
 //   drag NAME NAME2    drags the first object onto the second and drops it there
 //   type NAME text     types text into the input field of the object of that name
@@ -91,6 +92,7 @@ namespace UnityEngine.StandIn
                     var go = FindTopmost(rest, null);
                     if (go == null) output.WriteLine("no active object named " + rest);
                     else if (command == "hover") EventSystem.StandInHover(go);
+                    else if (command == "rclick" && !(go.transform is RectTransform)) RightClickInWorld(go, rest, output);
                     else EventSystem.StandInClick(go, command == "click" ? PointerEventData.InputButton.Left : PointerEventData.InputButton.Right);
                     break;
                 }
@@ -150,6 +152,25 @@ namespace UnityEngine.StandIn
             }
             Engine.Step(FramesPerCommand);
             return !Engine.HasQuit;
+        }
+
+        // The pointer goes to the middle of what a world object shows (its renderers, else its
+        // position) on screen, and the mouse's right button is pressed there.
+        private static void RightClickInWorld(GameObject go, string name, TextWriter output)
+        {
+            var cam = Camera.main;
+            var shown = go.GetComponentsInChildren<Renderer>();
+            var bounds = shown.Length > 0 ? shown[0].bounds : new Bounds(go.transform.position, Vector3.zero);
+            foreach (var r in shown) bounds.Encapsulate(r.bounds);
+            var at = cam != null ? cam.WorldToScreenPoint(bounds.center) : Vector3.zero;
+            if (at.z <= 0f)
+            {
+                output.WriteLine(name + " is not in front of the camera");
+                return;
+            }
+            UnityEngine.InputSystem.InputSystem.StandInMouseMove(at);
+            UnityEngine.InputSystem.InputSystem.StandInTap(Mouse.current?.rightButton);
+            output.WriteLine($"right-click at {at.x:F0},{at.y:F0}");
         }
 
         // A few names as players write them, beside the Key enum's own.
