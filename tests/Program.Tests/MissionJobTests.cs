@@ -40,7 +40,7 @@ namespace Program.Tests
         /// <summary>Moon Palace's spots (game x, z) where the missions' posts stand.</summary>
         private static Vector3 At(float x, float z) => new Vector3(x, 0.5f, z);
 
-        private static readonly Vector3 Station2 = At(196f, -700f);
+        private static readonly Vector3 Station2 = At(-40f, -564f);
 
         /// <summary>Puts the car at rest on a spot and lets the game see it there.</summary>
         private static void Reach(GameFlow flow, Vector3 at, int frames = 30)
