@@ -789,7 +789,7 @@ namespace DriftCity.Social
         {
             var ui = UiManager.Instance; if (!ui) return;
             Hook(ui);
-            if (!ladderFrame) ladderFrame = ui.Open(LadderFrame);
+            if (!ladderFrame) ladderFrame = ui.Find(LadderFrame) ?? ui.Open(LadderFrame);
             SocialUi.Close(ref ladder);
             ladder = ui.Open(LadderTeamDlg);
             if (!ladder) return;
@@ -830,7 +830,8 @@ namespace DriftCity.Social
                 // offline, only the player's own crew is listed
                 var mine = Teams.Mine;
                 var rows = new List<Dictionary<string, object>>();
-                if (mine != null) rows.Add(new Dictionary<string, object> { ["rank"] = 1.0, ["ladderClass"] = "S", ["name"] = mine.Name, ["points"] = (double)mine.Points, ["captures"] = (double)mine.Captures });
+                if (mine != null) rows.Add(new Dictionary<string, object> { ["rank"] = 1.0, ["ladderClass"] = "S", ["name"] = mine.Name, ["points"] = (double)mine.Points, ["captures"] = (double)mine.Captures,
+                    ["grade"] = mine.Grade, ["members"] = (double)mine.Members.Count });
                 Fill(rows);
                 return;
             }

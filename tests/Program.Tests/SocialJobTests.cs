@@ -65,28 +65,79 @@ namespace Program.Tests
             Assert.Equal("-", TextOf(card, "ID_USERINFO_LADDERRECORD"));
         }
 
-        // ---- 48: community panel and notes -------------------------------------------
+        // ---- 48: community panel, friends and notes -------------------------------------
 
         [Fact]
-        public void CommunityOpensOnTheWelcomeNoteAndItsGiftPaysOnce()
+        public void CommunityButtonOpensOnTheWelcomeNoteWhoseGiftPaysOnce()
         {
-            Layout(Dialog(Community.Frame, buttons: "ID_COMM_BASE_MYTEAM ID_COMM_BASE_MYFRIEND ID_COMM_BASE_NOTE"),
-                Dialog(Mail.ListDlg, buttons: "ID_NOTE_MSGBOX ID_NOTE_SAVE_MSGBOX ID_NOTE_BTN00", statics: "ID_NOTE_SENDER00"),
-                Dialog(Mail.ReadDlg, statics: "ID_NOTE_MSGREAD_CONTENT ID_NOTE_MSGREAD_MY_SLOT01"));
-            var p = PlayerProfile.Current;
+            EnterLot(Driver(30));
 
-            Community.Toggle();
+            string notes = Play("click ID_MAINBUTTON_ADV_COMM", "screen", "click ID_NOTE_BTN00", "click click", "click click");
+
             // A fresh driver's only note is unread, so the panel opens on the notes.
-            Assert.Equal(Community.Tab.Note, Community.Current);
-            Assert.Equal(new[] { "Drift City" }, Mail.SendersShown);
-            Click(Mail.ListView, "ID_NOTE_BTN00");
-            var gift = Mail.ReadView.Control("ID_NOTE_MSGREAD_MY_SLOT01").transform.Find("click").gameObject;
-            EventSystem.StandInClick(gift);
-            EventSystem.StandInClick(gift);
-
-            Assert.Equal(6000, p.Mito);
+            Assert.Contains("ID_NOTE_SENDER00  \"Drift City\"", notes);
+            var p = PlayerProfile.Current;
+            Assert.Equal(5000 + 1000, p.Mito);
             var saved = JsonUtility.FromJson<SocialStore>(File.ReadAllText(SocialStore.PathFor(p))).Notes.Single();
             Assert.Equal(("R", 0L), (saved.Status, saved.Mito));
+        }
+
+        [Fact]
+        public void OfflineFriendsTakeTheRosterSpellingAndAnUnblockedDriverLeavesBothLists()
+        {
+            Install();
+
+            Friends.Add("rio");
+            Friends.Add("Bob");
+            Assert.Equal("Bob does not exist.", Answer());
+            Assert.Equal("Rio", Friends.List.Single().Name);
+
+            // Blocking a friend moves the record to the block list; unblocking deletes it.
+            Friends.Block("Rio");
+            Assert.Equal((0, "Rio"), (Friends.List.Count, Friends.Blocked.Single().Name));
+            Friends.Unblock("Rio");
+            Assert.Empty(Friends.List.Concat(Friends.Blocked));
+            Assert.Empty(SocialStore.Current.Friends);
+        }
+
+        [Fact]
+        public void OfflineNotesWithoutMitoExpireAndASaveThatWouldOverfillTheBoxIsRefusedWhole()
+        {
+            Install();
+            var store = SocialStore.Current;
+            long day = 86_400_000L, now = SocialUi.NowMs;
+            store.Notes.Add(new SocialStore.Note { Id = 2, Sender = "Rio", Status = "R", SentAt = now - 3 * day, ReadAt = now - 2 * day });
+            store.Notes.Add(new SocialStore.Note { Id = 3, Sender = "Mika", SentAt = now - 31 * day });
+            store.Notes.Add(new SocialStore.Note { Id = 4, Sender = "Jin", SentAt = now - 31 * day, Mito = 50 });
+            for (int i = 0; i < 9; i++) store.Notes.Add(new SocialStore.Note { Id = 10 + i, Sender = "Kai", Status = "K", SentAt = now - 40 * day });
+            store.NextNote = 20;
+
+            Community.Open(Community.Tab.Note);
+            // Read a day ago and unread for 30 days are gone; the note with Mito and the saved ones stay.
+            Assert.Equal(new[] { "Drift City", "Jin" }, Mail.SendersShown);
+            Click(Mail.ListView, "ID_NOTE_CB00ST");
+            Click(Mail.ListView, "ID_NOTE_CB01ST");
+            Click(Mail.ListView, "ID_NOTE_SAVE");
+
+            Assert.Equal("The saved note box is full.", Answer());
+            Assert.Equal((2, 9), (Mail.Inbox.Count, Mail.Saved.Count));
+        }
+
+        [Fact]
+        public void NoteSendingChecksItsInputInOrderAndOfflineStopsShortOfTheServer()
+        {
+            Install();
+            string Send(string to, string content)
+            {
+                Mail.Send(to, content, null);
+                return Answer();
+            }
+
+            Assert.Equal("Please enter the receiver.", Send(" , ;", "hi"));
+            Assert.Equal("rio is entered twice.", Send("Rio, rio", "hi"));
+            Assert.Equal("You cannot send a note to yourself.", Send("Rio, tester", "hi"));
+            Assert.Equal("Notes reach other drivers only on the online server.", Send("Rio, Mika", "See you"));
+            Assert.Equal(5000, PlayerProfile.Current.Mito);
         }
 
         // ---- 49: party with an AI driver -----------------------------------------------
@@ -109,30 +160,115 @@ namespace Program.Tests
             Assert.False(PartyWindow.Dialog);
         }
 
-        // ---- 50: founding a crew ----------------------------------------------------
+        // ---- 50: crews, crew center, marks and channel battles ------------------------
 
         [Fact]
-        public void FoundingACrewFromTheCrewCenterChargesTheFeeAndKeepsTheCrew()
+        public void FoundingACrewAtTheCrewCenterZoneChargesTheFeeAndKeepsTheCrew()
         {
-            Layout(Dialog(Teams.CenterDlg, buttons: "ID_TC_MAIN_TEAMMAKEDESTROY"),
-                Dialog(Teams.MakeDlg, buttons: "ID_TC_TEAMMAKE_NAMECHECK ID_TC_TEAMMAKE_MAKE ID_TC_TEAMMAKE_MARK3",
-                    edits: "ID_TC_TEAMMAKE_NAME", checks: "ID_TC_TEAMMAKE_AGREEMENTCHECK"),
-                Dialog(Teams.MadeDlg, statics: "ID_TC_TEAMOK_TEAMNAME"));
+            var lot = EnterLot(Driver(20));
+            MoveTo(lot.Car, lot.PointIn(ParkingLotStage.Area.TeamCenter).Value + Vector3.up);
 
-            Teams.OpenCenter();
-            Click(Teams.CenterView, "ID_TC_MAIN_TEAMMAKEDESTROY");
-            var make = Teams.MakeView;
-            make.Control("ID_TC_TEAMMAKE_NAME").Input.StandInType("Drifters");
-            Click(make, "ID_TC_TEAMMAKE_NAMECHECK");
-            Click(make, "ID_TC_TEAMMAKE_AGREEMENTCHECK");
-            Click(make, "ID_TC_TEAMMAKE_MARK3");
-            Click(make, "ID_TC_TEAMMAKE_MAKE");
+            string made = Play("wait 10", "click ID_TC_MAIN_TEAMMAKEDESTROY", "type ID_TC_TEAMMAKE_NAME Drifters",
+                "click ID_TC_TEAMMAKE_NAMECHECK", "click ID_POPUP_OK", "click ID_TC_TEAMMAKE_AGREEMENTCHECK",
+                "click ID_TC_TEAMMAKE_MARK3", "click ID_TC_TEAMMAKE_MAKE", "screen");
 
+            Assert.Contains("ID_TC_TEAMOK_TEAMNAME  \"Crew Name : Drifters\"", made);
             Assert.Equal(5000 - Teams.CreateFee, PlayerProfile.Current.Mito);
-            Assert.Equal("Crew Name : Drifters", TextOf(Teams.MadeView, "ID_TC_TEAMOK_TEAMNAME"));
             Assert.True(Teams.IAmMaster);
             var stored = JsonUtility.FromJson<SocialStore>(File.ReadAllText(SocialStore.PathFor(PlayerProfile.Current))).MyCrew;
             Assert.Equal(("Drifters", 3), (stored.Name, stored.Mark));
+        }
+
+        [Fact]
+        public void FoundingOfflineRefusesALowLevelThenTooLittleMitoThenABadName()
+        {
+            Install();
+            var p = PlayerProfile.Current;
+            string Create(string name)
+            {
+                Teams.Create(name, 1, null);
+                return Answer();
+            }
+
+            p.Level = Teams.CreateLevel - 1;
+            Assert.Equal("To start a new Crew, the Crew Master's level should be level 20 or higher.", Create("Drifters"));
+            (p.Level, p.Mito) = (Teams.CreateLevel, Teams.CreateFee - 1);
+            Assert.Equal("To start a new Crew, a fee of 2500 Mito is required.", Create("Drifters"));
+            p.Mito = 5000;
+            Assert.Equal("Use 4 to 12 characters.", Create("Abc"));
+            Assert.Equal("Use letters, digits, - or _ only.", Create("Drift Kings"));
+            Assert.Equal((5000, false), (p.Mito, Teams.HasCrew));
+        }
+
+        [Fact]
+        public void CrewDeletionWaitsSevenDaysAndTheFirstLoadAfterItDeletesTheCrew()
+        {
+            Install();
+            Teams.Create("Drifters", 2, null);
+            var crew = SocialStore.Current.MyCrew;
+
+            Teams.Disband(false);
+            Assert.Equal("C", crew.State);
+            Assert.InRange(crew.CloseAt - SocialUi.NowMs, 7 * 86_400_000L - 60_000L, 7 * 86_400_000L);
+            Teams.Disband(true);
+            Assert.Equal(("A", 0L), (crew.State, crew.CloseAt));
+
+            Teams.Disband(false);
+            crew.CloseAt = SocialUi.NowMs - 1;
+            Teams.Load();
+            Assert.False(Teams.HasCrew);
+            Assert.Null(SocialStore.Current.MyCrew);
+        }
+
+        [Fact]
+        public void ChannelEntryWantsACrewTheChannelsLimitsAndACityAndWarnsOfAStake()
+        {
+            Install();
+            ChannelBattle.Load();
+
+            ChannelBattle.AskEnter(2);
+            Assert.Equal("You don't have a Crew", Answer());
+            Teams.Create("Drifters", 2, null);
+            PlayerProfile.Current.Level = 61;
+            ChannelBattle.AskEnter(10);
+            Assert.Equal("Semi 1 is open to drivers up to level 60 with a V6 or lower car.", Answer());
+            // Channel 1 carries a stake: the warning comes first, then the lot has no channel to race in.
+            ChannelBattle.AskEnter(0);
+            Assert.StartsWith("Challenging for Major Channel.\nIf you fail", Answer("ID_POPUP_YES"));
+            Assert.Equal("Channel Battles start in a city.", Answer());
+        }
+
+        [Fact]
+        public void CrewLadderTabListsTheOwnCrewInTheLadderFrameWithItsMembersAndRank()
+        {
+            Install();
+            Teams.Create("Drifters", 2, null);
+
+            Ladder.Open();
+            Click(UiManager.Instance.Find(3910000), "ID_LADDER_RANKTAB_TABBTN5TH");
+            Click(ChannelBattle.LadderView, "ID_LADDER_TABTEAM_DETAIL");
+
+            Assert.Single(UiManager.Instance.OpenViews, v => v && v.Dialog.Id == 3910000);
+            Assert.Equal("Drifters Crew\nCrew Ladder: S   Crew Ladder Rank: 1\nCrew Rank: C   1 members\n0 points, 0 wins / 0 losses, 0 captures",
+                Answer());
+        }
+
+        [Fact]
+        public void CrewMarkUploadFitsAPictureTo32PixelsAndRefusesOneItCannotRead()
+        {
+            Install();
+            Teams.Create("Drifters", 2, null);
+            var big = new Texture2D(64, 48);
+
+            CrewMarkUpload.UploadBytes(new byte[] { 1, 2, 3 });
+            Assert.Equal("The picture can't be read (PNG, JPG or BMP).", Answer());
+            bool ok = false;
+            CrewMarkUpload.UploadBytes(big.EncodeToPNG(), done => ok = done);
+
+            var mark = new Texture2D(2, 2);
+            Assert.True(ok && mark.LoadImage(File.ReadAllBytes(Path.Combine(CrewMarkUpload.SaveFolder, "crewmark_Drifters.png"))));
+            Assert.Equal((32, 32), (mark.width, mark.height));
+            Assert.Equal(32, CrewMarkUpload.For("Drifters").width);
         }
 
         // ---- 45: chat log -----------------------------------------------------------
@@ -255,6 +391,35 @@ namespace Program.Tests
         }
 
         // ---- support ----------------------------------------------------------------
+
+        /// <summary>The stand-in install, mounted, with the UI up.</summary>
+        private void Install()
+        {
+            CopyStandInInstall();
+            Mount();
+            UiManager.Ensure();
+        }
+
+        private static PlayerProfile Driver(int level) =>
+            new PlayerProfile { Name = "Tester", Level = level, Mito = 5000, Created = "2026.01.02", Cars = { new OwnedCar { VehicleIndex = 1 } } };
+
+        /// <summary>The driver saved, the game started from its login and the driver entered into the parking lot.</summary>
+        private ParkingLotStage EnterLot(PlayerProfile driver)
+        {
+            driver.Save();
+            StartGame();
+            Play("key Enter", "click row1", "click ID_SELECETSERVER_LIST_NEXT", "click ID_SELECT_CHARACTER_ENTER", "wait 60");
+            return ParkingLotStage.Current;
+        }
+
+        /// <summary>The text of the message box on top, which then takes `button`.</summary>
+        private static string Answer(string button = "ID_POPUP_OK")
+        {
+            var popup = UiManager.Instance.OpenViews.Last(v => v && v.Control("ID_POPUP_TEXT"));
+            string text = TextOf(popup, "ID_POPUP_TEXT");
+            popup.Click(button);
+            return text;
+        }
 
         /// <summary>A driven car in "cras" with one straight track, the race HUD dialogs and no reward bonuses.</summary>
         private CitySession RaceSetup(params string[] dialogs)
