@@ -312,6 +312,8 @@ namespace DriftCity.Social
             // Name" and grade 0 as "V1". An empty crew shows as "-".
             lb?.SetRows(rows.Select(r => ($"V{Mathf.Max(1, r.Grade),-3} {r.Name}", (string.IsNullOrEmpty(r.Crew) ? "-" : r.Crew) + "   " + r.Location)).ToList(),
                         -1);
+            // The list box highlights its first row after a fill; that row is the one selected.
+            selected = rows.Count > 0 ? 0 : -1;
         }
 
         static List<Mail.Note> Notes => savedBox ? Mail.Saved : Mail.Inbox;

@@ -43,6 +43,8 @@ namespace Program.Tests
             Friends.List.Clear();
             SocialStore.Reset();
             base.Dispose();
+            // Options live in statics; read them again from the (now gone) save.
+            GameOptions.Load();
         }
 
         // ---- 46: own driver card ----------------------------------------------------
@@ -158,6 +160,39 @@ namespace Program.Tests
             Assert.Equal(new[] { "Tester", "Rio" }, PartyWindow.Members.Select(m => m.Name));
             Assert.Equal("Rio", TextOf(PartyWindow.ListView, "ID_PARTYLIST_MEMBERNAME2"));
             Assert.False(PartyWindow.Dialog);
+        }
+
+        [Fact]
+        public void MessengerFriendListActsOnTheRowItHighlightsAfterAFill()
+        {
+            Install();
+            Friends.Add("Mika");
+            Friends.Add("Rio");
+
+            Click(BasicBar(), "ID_MAINBUTTON_FRIEND");
+            // The list box highlights its first row; with no other click that row is the one acted on.
+            Click(BasicBarSocial.ListView, "ID_MYFRIEND_LIST_FRIEND_REMOVE");
+
+            Assert.Equal("Remove Mika from the friend list?", Answer("ID_POPUP_YES"));
+            Assert.Equal("Rio", Friends.List.Single().Name);
+        }
+
+        [Fact]
+        public void MessengerInboxOpensTheTickedNoteAndSavesItIntoTheSavedBox()
+        {
+            Install();
+            Click(BasicBar(), "ID_MAINBUTTON_MESSAGE");
+            var box = BasicBarSocial.BoxView;
+
+            Click(box, "ID_MYFRIEND_MSGBOX_DELETE");
+            Assert.Equal("No note selected.", Answer());
+            Click(box, "ID_MYFRIEND_MSGBOX_CB1ST");
+            Click(box, "ID_MYFRIEND_MSGBOX");
+            Assert.StartsWith("Drift City  ", TextOf(BasicBarSocial.ReadView, "ID_MYFRIEND_MSGREAD_CONTENT"));
+            Click(box, "ID_MYFRIEND_MSGBOX_SAVE");
+
+            Assert.Equal(("K", 1), (SocialStore.Current.Notes.Single().Status, Mail.Saved.Count));
+            Assert.Empty(Mail.Inbox);
         }
 
         // ---- 50: crews, crew center, marks and channel battles ------------------------
@@ -398,6 +433,15 @@ namespace Program.Tests
             CopyStandInInstall();
             Mount();
             UiManager.Ensure();
+        }
+
+        /// <summary>The HUD's basic main bar, the one the Interface option's other choice shows.</summary>
+        private static NuiView BasicBar()
+        {
+            GameOptions.MainUIType = 0;
+            var hud = new GameObject("Hud").AddComponent<Hud>();
+            hud.Show();
+            return hud.MainBar;
         }
 
         private static PlayerProfile Driver(int level) =>
