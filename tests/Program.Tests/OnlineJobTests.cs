@@ -1,0 +1,433 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using System.Threading;
+using DriftCity.Game;
+using DriftCity.Game.Services;
+using DriftCity.Net;
+using DriftCity.Social;
+using DriftCity.UI;
+using LobbyServer;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// The online jobs, against the lobby server stand-in running in the test process on a free
+    /// port. The game reaches it through its server list (a servers.txt row, as a player names a
+    /// server) and is played from the console; a second connection opened by the test plays the
+    /// other driver.
+    /// </summary>
+    public class OnlineJobTests : GameTest
+    {
+        private readonly Lobby lobby = new Lobby();
+        private readonly int port;
+        private GameFlow flow;
+
+        public OnlineJobTests()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            lobby.Start(port);
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            lobby.Dispose();
+            // What the online screens keep in statics, so that no other test meets this session's.
+            PartyWindow.ResetAll();
+            PrivateChannel.Reset();
+            Recommend.Reset();
+            ServerSwitches.Invalidate();
+            ServerNotices.ResetClock();
+        }
+
+        [Fact]
+        public void SessionRegistersOnTheServerListsRowCreatesADriverEntersAndKeepsItsProfileAcrossALogin()
+        {
+            StartOnline();
+            // No account yet: the login offers to register one.
+            Play("wait 30", "type ID_LOGIN_ID alice", "type ID_LOGIN_PASS pw", "key Enter", "click row0", "click ID_SELECETSERVER_LIST_NEXT");
+            Until(() => UiPopup.IsOpen, "the offer to register");
+            Assert.Contains("Create a new account with this name?", ConsoleDevice.ScreenText());
+            Play("click ID_POPUP_YES");
+            Until(() => UiManager.Instance.Find(4140000), "the driver select");
+            Play("click ID_CREATE_CHARACTER_ENTER", "wait 30", "key Escape", "type ID_CREATECHARACTER_NEW_NAMEINPUT Alice",
+                "click ID_CHARCREATESELECT_BG_NEXT", "click ID_CREATECAR_NEW_SELCARNEXT", "click ID_CREATECAR_NEW_NEXT");
+            Until(() => flow.InParkingLot, "the parking lot");
+            Assert.True(PlayerProfile.Current.OnlineDriver);
+            Assert.Equal(("Alice", 2), (PlayerProfile.Current.Name, PlayerProfile.Current.Car.VehicleIndex));
+
+            // In the city's channel the other driver is there, with the state it sent.
+            using var bob = Peer.Driver(port, "bob", "Bob");
+            bob.Request("enter", new JsonObject { ["city"] = "moonpalace" });
+            bob.Send("state", State(new Vector3(5f, 0.5f, 12f)));
+            Play("key C", "click Button Travel#1");
+            Until(() => OnlineSession.Instance.Channel == "moonpalace-1" && Remote("Bob") && OnlineSession.Instance.PingMs > 0f, "the channel, Bob and a ping");
+            Assert.Equal(new Vector3(5f, 0.5f, 12f), Remote("Bob").transform.position);
+            Until(() => bob.Got("s") != null, "Alice's state at Bob");
+
+            // Driving adds distance (R stops the car); logging out hands the profile back.
+            Play("hold UpArrow", "wait 120", "release UpArrow", "key R");
+            float km = PlayerProfile.Current.DistanceKm;
+            Assert.True(km > 0f);
+            Play("key Escape", "click ID_QUIT_SERVERSEL");
+            Until(() => !bob.InChannel("Alice"), "Alice leaving");
+
+            // The next start: a wrong password is refused, and the name can't be registered again.
+            Restart();
+            Play("wait 30", "type ID_LOGIN_ID alice", "type ID_LOGIN_PASS wrong", "key Enter", "click row0", "click ID_SELECETSERVER_LIST_NEXT");
+            Until(() => UiPopup.IsOpen, "the refusal");
+            Play("click ID_POPUP_YES");
+            Until(() => ConsoleDevice.ScreenText().Contains("The account name alice is taken."), "the taken name");
+
+            // With the right one the driver comes back as the server kept it.
+            Restart();
+            Play("wait 30", "type ID_LOGIN_ID alice", "type ID_LOGIN_PASS pw", "key Enter", "click row0", "click ID_SELECETSERVER_LIST_NEXT");
+            Until(() => UiManager.Instance.Find(4140000), "the driver select");
+            Assert.Contains("ID_SELECT_CHARACTER1_NAME  \"Alice\"", ConsoleDevice.ScreenText());
+            Assert.Equal("moonpalace", PlayerProfile.Current.City);
+            Assert.Equal(km, PlayerProfile.Current.DistanceKm, 3);
+        }
+
+        [Fact]
+        public void ChatReachesTheChannelWithABalloonWhispersBothWaysTakesTheCommandsAndAPrivateChannel()
+        {
+            using var bob = BobInTheCity();
+            // Channel chat goes out, and Bob's line comes in over his car.
+            Say("hello Bob");
+            Assert.Equal("hello Bob", (string)bob.Next(m => (string)m["t"] == "chat", "Alice's line")["text"]);
+            bob.Send("state", State(Ahead(12f)));
+            bob.Send("chat", new JsonObject { ["scope"] = "channel", ["text"] = "hi Alice" });
+            Until(() => Log().Contains("<b>Bob</b>: hi Alice"), "Bob's line");
+            Assert.Matches("ID_BALLOON_TEXT#\\d  \"hi Alice\"\n  ID_BALLOON_NAME#\\d  \"Bob\"", ConsoleDevice.ScreenText());
+
+            // Whispers both ways, and who is online.
+            bob.Send("chat", new JsonObject { ["scope"] = "whisper", ["to"] = "Alice", ["text"] = "psst" });
+            Say("/w Bob back at you");
+            Say("/online");
+            Until(() => Log().Contains("Bob whispers: psst") && Log().Contains("To Bob: back at you") && Regex.IsMatch(Log(), "Online: (Alice, Bob|Bob, Alice)"), "the whispers");
+            Assert.Equal("back at you", (string)bob.Next(m => (string)m["scope"] == "whisper" && (string)m["from"] == "Alice", "Alice's whisper")["text"]);
+
+            // Bob's party invite is accepted by command; party chat; leaving by command.
+            bob.Request("party.invite", new JsonObject { ["name"] = "Alice", ["party"] = "Duo", ["message"] = "hop in" });
+            Until(() => UiManager.Instance.Find(PartyWindow.InviteDlg), "the invite");
+            Say("/accept");
+            Until(() => PartyWindow.InParty, "the party");
+            Say("/p to the docks");
+            Assert.Equal("to the docks", (string)bob.Next(m => (string)m["scope"] == "party", "party chat")["text"]);
+            Say("/leave");
+            Until(() => !PartyWindow.InParty, "leaving");
+
+            // A private channel: joined, Bob joins and speaks, the member list; a second join is refused.
+            Until(() => ServerSwitches.Known, "the feature switches");
+            Say("/cjoin club");
+            Until(() => PrivateChannel.Current == "club", "the chat channel");
+            bob.Request("pchan.join", new JsonObject { ["name"] = "club" });
+            bob.Request("pchan.say", new JsonObject { ["text"] = "welcome" });
+            Say("/cwho");
+            Say("/cjoin other");
+            Until(() => Log().Contains("2 member(s) in the chat channel club."), "the members");
+            Assert.Contains("Bob joined the chat channel club.", Log());
+            Assert.Contains("<b>Bob</b>: welcome", Log());
+            Assert.Contains("You are already in a chat channel.", Log());
+        }
+
+        [Fact]
+        public void OtherDriversCarDrivesOnAndItsPlayerMenuOpensTheirCardAndLicence()
+        {
+            using var bob = BobInTheCity(car: 2);
+            Vector3 from = Ahead(10f), to = Ahead(25f);
+            bob.Send("state", State(from));
+            Until(() => Remote("Bob") && Remote("Bob").transform.position == from, "Bob's car");
+            bob.Send("state", State(to));
+            Until(() => Vector3.Distance(Remote("Bob").transform.position, to) < 0.1f, "Bob's car driving on");
+
+            Assert.Contains("ID_COMMAND_USERNAME  \"Bob\"", Play("rclick Remote Bob", "screen"));
+            Play("click ID_COMMAND_USERINFO");
+            Until(() => DriverInfoScreen.OtherView, "Bob's card");
+            string card = ConsoleDevice.ScreenText();
+            Assert.Contains("ID_USERINFO2ND_NAME  \"Bob\"", card);
+            Assert.Contains("ID_USERINFO2ND_CARNAME_POS  \"Box Two\"", card);
+            Assert.Contains("ID_USERINFO2ND_BATTLERECORD_1ST  \"0 races, 0 wins\"", card);
+
+            bob.Send("state", State(to));
+            Play("click ID_USERINFO2ND_CLOSE", "rclick Remote Bob", "click ID_COMMAND_OWNLICENSE");
+            Until(() => LicencePages.Page, "Bob's licence");
+            string licence = ConsoleDevice.ScreenText();
+            Assert.Contains("ID_INVEN_LICENSE_TITLE  \"Bob has no licence mounted.\"", licence);
+            Assert.Contains("ID_LICENSE_ID  \"Bob\"", licence);
+        }
+
+        [Fact]
+        public void ServerNoticesOfEachKindShowTheClockFollowsTheServerAndAKickEndsTheSession()
+        {
+            LogInToCity("alice", "Alice");
+            lobby.Command("notice emergency seconds=30 Server restarts in ten minutes.");
+            lobby.Command("notice scroll Double Mito this weekend!");
+            lobby.Command("notice gm Drive nicely.");
+            lobby.Command("notice chat The docks are open.");
+            lobby.Command("notice level name=Bob level=12");
+            lobby.Command("notice obtain count=2 name=Nitro");
+            lobby.Command("notice event title=Harvest The harvest has begun.");
+            Until(() => EventPopup.View && Log().Contains("Obtained 2 Nitro"), "the notices");
+            string screen = ConsoleDevice.ScreenText();
+            Assert.True(ServerNotices.Instance.EmergencyShown && ServerNotices.Instance.ScrollShown);
+            Assert.Contains("ID_EMERGENCY_NOTICE_TEXT  \"Server restarts in ten minutes.\"", screen);
+            Assert.Contains("ID_SCROLL_NOTICE  \"Double Mito this weekend!\"", screen);
+            Assert.Contains("ID_SEASONEVENT_TITLE  \"Harvest\"", screen);
+            foreach (var line in new[] { "GM", "Drive nicely.", "The docks are open.", "Bob has reached level 12." })
+                Assert.Contains(line, Log());
+
+            lobby.Command("notice system Maintenance at six.");
+            Until(() => UiPopup.IsOpen && ServerNotices.LastPopup == "Maintenance at six.", "the system popup");
+            Play("click ID_POPUP_OK");
+
+            // The server's clock, set 90 minutes ahead of this machine's.
+            lobby.Command("time 90");
+            Until(() => Math.Abs((ServerNotices.UtcNow - DateTime.UtcNow).TotalMinutes - 90) < 1, "the server's clock");
+
+            lobby.Command("kick Alice kicked by admin");
+            Until(() => !OnlineSession.Instance.LoggedIn, "the kick");
+            screen = ConsoleDevice.ScreenText();
+            Assert.Contains("ID_POPUP_TEXT  \"You've been kicked.\"", screen);
+            Assert.DoesNotContain("Lost connection", screen);
+        }
+
+        [Fact]
+        public void PartyInviteFromThePlayerMenuIsAcceptedShownInThePartyWindowAndLeft()
+        {
+            using var bob = BobInTheCity();
+            bob.Send("state", State(Ahead(12f)));
+            Until(() => Remote("Bob"), "Bob's car");
+            Play("rclick Remote Bob", "click ID_COMMAND_PARTYJOIN", "type ID_PARTY_CREATE_PARTYNAME Night Riders", "click ID_PARTY_CREATE_BUTTON");
+            var invite = bob.Next(m => (string)m["t"] == "party.invite", "the invite");
+            Assert.Equal(("Alice", "Night Riders"), ((string)invite["from"], (string)invite["party"]));
+            bob.Request("party.accept", new JsonObject());
+            Until(() => PartyWindow.InParty, "the party");
+            string window = ConsoleDevice.ScreenText();
+            Assert.Contains("ID_PARTY_NAME  \"Night Riders\"", window);
+            Assert.Contains("ID_PARTY_MEMBERCOUNT  \"2\"", window);
+            Assert.Contains("ID_PARTYLIST_MEMBERNAME1  \"Alice\"", window);
+            Assert.Contains("ID_PARTYLIST_MEMBERNAME2  \"Bob\"", window);
+            Assert.Contains("ID_PARTYLIST_MEMBERBAN2  click", window);
+
+            // Bob is in the party already: a second invite is refused.
+            bob.Send("state", State(Ahead(12f)));
+            Play("wait 2", "rclick Remote Bob", "click ID_COMMAND_PARTYJOIN");
+            Assert.Contains("ID_PARTY_DUPLICATE_TEXT  \"Already in a party.\"", ConsoleDevice.ScreenText());
+
+            Play("click ID_PARTY_DUPLICATE_OK", "click ID_PARTYLIST_LEAVE");
+            Until(() => !PartyWindow.InParty && !UiManager.Instance.Find(PartyWindow.Bar), "leaving");
+            bob.Next(m => (string)m["t"] == "party.notice" && (string)m["type"] == "disbanded", "the party's end");
+        }
+
+        [Fact]
+        public void ReferralPromptRefusesTheDriverThemselfTakesAnotherAndTheSwitchesTurnPrivateChatOff()
+        {
+            lobby.Command("feature privateChat off");
+            using (Peer.Driver(port, "bob", "Bob")) { }
+            LogInToCity("alice", "Alice", referral: true);
+            Until(() => MsgBox.IsOpen, "the referral prompt");
+            Assert.Contains("Who recommended the game to you?", ConsoleDevice.ScreenText());
+            Play("type ID_MSGBOX_TYPE1_TEXT Alice", "click ID_MSGBOX_TYPE1_OK");
+            Until(() => UiPopup.IsOpen, "the refusal");
+            Assert.Contains("You can't recommend yourself.", ConsoleDevice.ScreenText());
+            Play("click ID_POPUP_OK");
+            Assert.True(MsgBox.IsOpen);
+            Play("type ID_MSGBOX_TYPE1_TEXT Bob", "click ID_MSGBOX_TYPE1_OK");
+            Until(() => PlayerProfile.Current.RecommendDone && UiPopup.IsOpen, "the referral");
+            Play("click ID_POPUP_OK");
+
+            Say("/cjoin club");
+            Until(() => Log().Contains("This service is closed now."), "the switch");
+            Assert.Equal("", PrivateChannel.Current);
+        }
+
+        // ---------------------------------------------------------------- playing the game
+
+        /// <summary>
+        /// The scene examples/Play builds, logged in to the test server as a player does with an
+        /// account made beforehand, with its driver, and entered the city's channel.
+        /// </summary>
+        private void LogInToCity(string user, string driver, bool referral = false)
+        {
+            // A server not running the referral does not prompt for it.
+            if (!referral) lobby.Command("feature recommend off");
+            using (Peer.Driver(port, user, driver)) { }
+            StartOnline();
+            flow.SkipParkingLot = true;
+            Play("wait 30", $"type ID_LOGIN_ID {user}", "type ID_LOGIN_PASS pw", "key Enter", "click row0", "click ID_SELECETSERVER_LIST_NEXT");
+            Until(() => UiManager.Instance.Find(4140000), "the driver select");
+            Play("click ID_SELECT_CHARACTER_ENTER");
+            Until(() => flow.InCity && OnlineSession.Instance.Channel != null, "the city's channel");
+        }
+
+        /// <summary>Alice in the city, with Bob logged in beside her in the same channel.</summary>
+        private Peer BobInTheCity(int car = 1)
+        {
+            var bob = Peer.Driver(port, "bob", "Bob", car);
+            LogInToCity("alice", "Alice");
+            bob.Request("enter", new JsonObject { ["city"] = "moonpalace" });
+            Until(() => OnlineSession.Instance.Remotes && OnlineSession.Instance.Remotes.Count == 1, "Bob in the channel");
+            return bob;
+        }
+
+        /// <summary>A point on the road ahead of the player's car.</summary>
+        private Vector3 Ahead(float metres) => flow.PlayerCar.transform.position + flow.PlayerCar.transform.forward * metres;
+
+        /// <summary>A line typed into the chat: Enter opens the input, Enter sends it.</summary>
+        private static void Say(string text) => Play("key Enter", "type ID_CHAT_ADV_INPUT " + text, "key Enter");
+
+        /// <summary>What the chat window's log shows.</summary>
+        private static string Log() => ((UnityEngine.UI.Text)typeof(ChatBox).GetField("log", Any).GetValue(ChatBox.Instance)).text;
+
+        /// <summary>The program started again: a new session, no driver in memory.</summary>
+        private void Restart()
+        {
+            Engine.Reset();
+            PlayerProfile.Current = null;
+            flow = Boot(Root);
+        }
+
+        /// <summary>The scene examples/Play builds, its server list's row pointed at the test's server.</summary>
+        private void StartOnline()
+        {
+            flow = StartGame();
+            File.WriteAllText(Path.Combine(Root, "servers.txt"), $"Test server|ws://127.0.0.1:{port}\n");
+        }
+
+        /// <summary>The other driver's car as this game shows it, or null.</summary>
+        private static RemoteCar Remote(string name) =>
+            OnlineSession.Instance.Remotes ? OnlineSession.Instance.Remotes.All.FirstOrDefault(c => c && c.DriverName == name && c.gameObject.activeSelf) : null;
+
+        /// <summary>A car state as the client sends it, standing at a point.</summary>
+        private static JsonObject State(Vector3 at) =>
+            new JsonObject { ["p"] = new JsonArray(at.x, at.y, at.z), ["r"] = 0, ["v"] = new JsonArray(0, 0, 0), ["s"] = 0, ["b"] = false };
+
+        /// <summary>Runs frames, giving the network real time, until the condition holds (10 s at most).</summary>
+        private static void Until(Func<bool> condition, string what)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < deadline, "timed out waiting for " + what + "\n" + ConsoleDevice.ScreenText());
+                Thread.Sleep(5);
+                Engine.Step(1);
+            }
+        }
+
+        // ---------------------------------------------------------------- the other driver
+
+        /// <summary>A second connection to the server, speaking the client's protocol, with a timeout on every wait.</summary>
+        private sealed class Peer : IDisposable
+        {
+            private readonly ClientWebSocket ws = new ClientWebSocket();
+            private readonly BlockingCollection<JsonObject> inbox = new BlockingCollection<JsonObject>();
+            private readonly ConcurrentQueue<JsonObject> seen = new ConcurrentQueue<JsonObject>();
+            private int rid;
+
+            public Peer(int port)
+            {
+                Assert.True(ws.ConnectAsync(new Uri($"ws://127.0.0.1:{port}"), CancellationToken.None).Wait(5000), "connect");
+                new Thread(Receive) { IsBackground = true }.Start();
+            }
+
+            /// <summary>An account with its driver, logged in.</summary>
+            public static Peer Driver(int port, string user, string driver, int car = 1)
+            {
+                var p = new Peer(port);
+                p.Request("register", new JsonObject { ["protocol"] = 1, ["user"] = user, ["pass"] = "pw" });
+                p.Request("driver.create", new JsonObject { ["name"] = driver, ["car"] = car, ["color"] = 0, ["avatar"] = 2 });
+                // Last played in Moon Palace, the city of the stand-in install.
+                p.Request("profile.update", new JsonObject { ["update"] = new JsonObject { ["City"] = "moonpalace" } });
+                return p;
+            }
+
+            private void Receive()
+            {
+                var buf = new byte[1 << 16];
+                var msg = new MemoryStream();
+                try
+                {
+                    while (ws.State == WebSocketState.Open)
+                    {
+                        var r = ws.ReceiveAsync(new ArraySegment<byte>(buf), CancellationToken.None).Result;
+                        if (r.MessageType == WebSocketMessageType.Close) break;
+                        msg.Write(buf, 0, r.Count);
+                        if (!r.EndOfMessage) continue;
+                        var m = (JsonObject)JsonNode.Parse(Encoding.UTF8.GetString(msg.ToArray()));
+                        msg.SetLength(0);
+                        seen.Enqueue(m);
+                        inbox.Add(m);
+                    }
+                }
+                catch (Exception) { }
+                inbox.CompleteAdding();
+            }
+
+            public void Send(string type, JsonObject body)
+            {
+                body["t"] = type;
+                Assert.True(ws.SendAsync(Encoding.UTF8.GetBytes(body.ToJsonString()), WebSocketMessageType.Text, true, CancellationToken.None).Wait(5000), "send");
+            }
+
+            /// <summary>Sends a request and returns its reply; an error reply fails the test.</summary>
+            public JsonObject Request(string type, JsonObject body)
+            {
+                body["rid"] = ++rid;
+                int id = rid;
+                Send(type, body);
+                var reply = Next(m => (string)m["t"] is "reply" or "error" && (int)m["rid"] == id, type);
+                Assert.True((string)reply["t"] == "reply", type + ": " + reply.ToJsonString());
+                return reply;
+            }
+
+            /// <summary>Whether the named driver joined the peer's channel and has not left it.</summary>
+            public bool InChannel(string name)
+            {
+                int id = -1;
+                foreach (var m in seen)
+                {
+                    if ((string)m["t"] == "player.joined" && (string)m["player"]["name"] == name) id = (int)m["player"]["id"];
+                    if ((string)m["t"] == "player.left" && (int)m["id"] == id) id = -1;
+                }
+                return id >= 0;
+            }
+
+            /// <summary>Whether a message of that type came (at any time), and the last one.</summary>
+            public JsonObject Got(string type) => seen.LastOrDefault(m => (string)m["t"] == type);
+
+            /// <summary>The next message that matches, within 5 s.</summary>
+            public JsonObject Next(Func<JsonObject, bool> match, string what)
+            {
+                var deadline = DateTime.UtcNow.AddSeconds(5);
+                while (true)
+                {
+                    var left = deadline - DateTime.UtcNow;
+                    JsonObject m = null;
+                    Assert.True(left > TimeSpan.Zero && inbox.TryTake(out m, left), "no answer to " + what);
+                    if (match(m)) return m;
+                }
+            }
+
+            public void Dispose()
+            {
+                try { ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None).Wait(2000); } catch (Exception) { }
+                ws.Dispose();
+            }
+        }
+    }
+}
