@@ -142,24 +142,45 @@ namespace Program.Tests
             Assert.Equal(5000, PlayerProfile.Current.Mito);
         }
 
-        // ---- 49: party with an AI driver -----------------------------------------------
+        // ---- 49: party, party window and the messenger ----------------------------------
 
         [Fact]
-        public void InvitingAnAiDriverOfflineFormsAPartyLedByThePlayer()
+        public void InvitingAnAiDriverFromTheMessengerFormsAPartyLedByThePlayer()
         {
-            Layout(Dialog(PartyWindow.CreateDlg, buttons: "ID_PARTY_CREATE_BUTTON",
-                    edits: "ID_PARTY_CREATE_TARGETNAME ID_PARTY_CREATE_PARTYNAME ID_PARTY_CREATE_MESSAGE"),
-                Dialog(PartyWindow.List, statics: "ID_PARTYLIST_MEMBERNAME1 ID_PARTYLIST_MEMBERNAME2"));
+            EnterLot(Driver(30));
+            Play("key Escape", "click ID_QUIT_OPTION", "click ID_OPTIONBASE_TAB_VIDEO", "click ID_OPTION_VIDEO_MAINUI", "click row 0",
+                "click ID_OPTIONBASE_APPLY", "wait 40");
 
-            PartyWindow.Invite(" rio ");
-            PartyWindow.Dialog.Control("ID_PARTY_CREATE_PARTYNAME").Input.StandInType("Night Run");
-            Click(PartyWindow.Dialog, "ID_PARTY_CREATE_BUTTON");
+            string party = Play("click ID_MAINBUTTON_FRIEND", "click ID_MYFRIEND_LIST_TAB_BTN_USERLIST", "click row1",
+                "click ID_MYFRIEND_LIST_PARTY", "type ID_PARTY_CREATE_PARTYNAME Night Run", "click ID_PARTY_CREATE_BUTTON", "screen");
 
             Assert.True(PartyWindow.IAmLeader);
             Assert.Equal("Night Run", PartyWindow.Name);
-            Assert.Equal(new[] { "Tester", "Rio" }, PartyWindow.Members.Select(m => m.Name));
-            Assert.Equal("Rio", TextOf(PartyWindow.ListView, "ID_PARTYLIST_MEMBERNAME2"));
-            Assert.False(PartyWindow.Dialog);
+            Assert.Equal(new[] { "Tester", "Duke" }, PartyWindow.Members.Select(m => m.Name));
+            Assert.Contains("ID_PARTYLIST_MEMBERNAME2  \"Duke\"", party);
+        }
+
+        [Fact]
+        public void OfflinePartyTurnsAwayAStrangerAndAFifthMemberAndBreaksUpWhenTheLastGuestIsKicked()
+        {
+            Install();
+            void Invite(string who)
+            {
+                PartyWindow.Invite(who);
+                Click(PartyWindow.Dialog, "ID_PARTY_CREATE_BUTTON");
+            }
+
+            Invite("Bob");
+            Assert.Equal("Bob is not online.", TextOf(PartyWindow.Dialog, "ID_PARTY_DUPLICATE_TEXT"));
+            foreach (var who in new[] { "Rio", "Mika", "Jin" }) Invite(who);
+            PartyWindow.Invite("Kai");
+            Assert.Equal("The party is full.", TextOf(PartyWindow.Dialog, "ID_PARTY_DUPLICATE_TEXT"));
+
+            foreach (var row in new[] { "ID_PARTYLIST_MEMBERBAN4", "ID_PARTYLIST_MEMBERBAN3", "ID_PARTYLIST_MEMBERBAN2" })
+                Click(PartyWindow.ListView, row);
+            Assert.False(PartyWindow.InParty);
+            Assert.Empty(PartyWindow.Members);
+            Assert.False(PartyWindow.BarView);
         }
 
         [Fact]
