@@ -165,6 +165,8 @@ namespace DriftCity.Game
             mainBar = ui.Open(barType == 0 ? BasicBar : AdvBar);
             SetupBar(ui);
             UpdateProfile();
+            // The mission tracker has a classic and an advanced window too.
+            MissionTracker.Refresh();
         }
 
         public void Hide()

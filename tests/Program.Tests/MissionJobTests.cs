@@ -134,16 +134,13 @@ namespace Program.Tests
                 TextOf(600000, "ID_QUESTDIALOG_CONTENT_1ST"));
             Commands("click ID_QUESTDIALOG_ACCEPT");
             Assert.Equal("Flower Run", DeliveryService.Active.Job.Title);
-            MissionTracker.Classic = true;
-            try
-            {
-                // The classic tracker keeps deliveries on its third tab.
-                MissionTracker.Refresh();
-                Assert.Equal(2, MissionTracker.Tab);
-                Assert.Equal(("Flower Run", "0/2"), (TextOf(MissionTracker.ClassicId, "ID_INSTANTMISSION_INMISSION_CONTENT1ST"),
-                    TextOf(MissionTracker.ClassicId, "ID_INSTANTMISSION_INMISSION_CONTENT2ND")));
-            }
-            finally { MissionTracker.Classic = null; }
+            // The Interface option's basic choice swaps the tracker to the classic window, which
+            // keeps deliveries on its third tab.
+            Commands("key Escape", "click ID_QUIT_OPTION", "click ID_OPTIONBASE_TAB_VIDEO", "click ID_OPTION_VIDEO_MAINUI",
+                "click row 0", "click ID_OPTIONBASE_APPLY", "wait 40");
+            Assert.Equal(2, MissionTracker.Tab);
+            Assert.Equal(("Flower Run", "0/2"), (TextOf(MissionTracker.ClassicId, "ID_INSTANTMISSION_INMISSION_CONTENT1ST"),
+                TextOf(MissionTracker.ClassicId, "ID_INSTANTMISSION_INMISSION_CONTENT2ND")));
 
             Reach(flow, At(40f, -540f), 2);
             Assert.Equal("1/2", MissionTracker.Entries.Single().Progress);
