@@ -320,6 +320,7 @@ namespace Program.Tests
             Forget(typeof(Pvp), "rewardGroups", "content");
             Forget(typeof(QuestTracker), "quests");
             Forget(typeof(RaceMission), "tracks");
+            Forget(typeof(PvpWaitRoom), "readyDebounce");
             Forget(typeof(AdvancedDealer), "rows");
             Forget(typeof(SetParts), "rows");
             Forget(typeof(CarAudio), "songs");
