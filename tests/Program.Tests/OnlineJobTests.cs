@@ -52,6 +52,7 @@ namespace Program.Tests
             Recommend.Reset();
             ServerSwitches.Invalidate();
             ServerNotices.ResetClock();
+            Mail.ResetAll();
         }
 
         [Fact]
@@ -317,6 +318,41 @@ namespace Program.Tests
             Play("key Escape");
             Assert.Equal("cancelled", (string)bob.Next(m => (string)m["t"] == "trade.closed", "the cancel")["reason"]);
             Assert.False(TradeWindow.IsOpen);
+        }
+
+        [Fact]
+        public void FriendRequestIsAnsweredOnlineNotesGoBothWaysAndARemovedFriendIsBlocked()
+        {
+            using var bob = BobInTheCity();
+            Play("key F1", "click ID_COMM_BASE_MYFRIEND", "click ID_MYFRIEND_MANAGER_ADD_FRIEND", "type ID_MSGBOX_TYPE1_TEXT Bob", "click ID_MSGBOX_TYPE1_OK");
+            Assert.Equal("Alice", (string)bob.Next(m => (string)m["t"] == "friend.request", "the request")["from"]);
+            Until(() => Friends.List.Any(f => f.Status == "C"), "the request waiting");
+            bob.Request("friend.answer", new JsonObject { ["name"] = "Alice", ["accept"] = true });
+            // Bob's answer reloads the list: a friend now, online, and where.
+            Until(() => Friends.List.Any(f => f.Name == "Bob" && f.Status == "F"), "Bob's answer");
+            Until(() => ConsoleDevice.ScreenText().Contains("ID_MYFRIEND_MANAGER_LOCATE00  \"Channel 1 - moonpalace\""), "Bob online");
+
+            // A note to Bob from the friends page costs its postage; Bob's note to Alice is read, saved and deleted.
+            Play("click ID_MYFRIEND_MANAGER_BTN00", "click ID_MYFRIEND_MANAGER_SENDNOTE", "type ID_MYFRIEND_MSGSEND_EDIT_CONTENT See you at nine", "click ID_MYFRIEND_MSGSEND_BTN_SEND");
+            Assert.Equal("See you at nine", (string)bob.Next(m => (string)m["t"] == "note.new", "Alice's note")["note"]["content"]);
+            Until(() => PlayerProfile.Current.Mito == 49950, "the postage");
+            bob.Request("note.send", new JsonObject { ["to"] = new JsonArray("Alice"), ["content"] = "Nine it is" });
+            Play("click ID_COMM_BASE_NOTE");
+            Until(() => Mail.Inbox.Any(n => n.Sender == "Bob"), "Bob's note");
+            Play("click ID_NOTE_BTN00");
+            Until(() => Mail.ReadView, "the note read");
+            Assert.Contains("ID_NOTE_MSGREAD_CONTENT  \"[Bob]  Nine it is\"", ConsoleDevice.ScreenText());
+            Play("click ID_NOTE_CB00ST", "click ID_NOTE_SAVE");
+            Until(() => Mail.Saved.Count == 1 && Mail.Inbox.Count == 0, "the note saved");
+            Play("click ID_NOTE_SAVE_MSGBOX", "click ID_NOTE_CB00ST", "click ID_NOTE_DELETE");
+            Until(() => Mail.Saved.Count == 0, "the note deleted");
+
+            // Removed, Bob hears of it; then blocked.
+            Play("click ID_COMM_BASE_MYFRIEND", "click ID_MYFRIEND_MANAGER_BTN00", "click ID_MYFRIEND_MANAGER_REMOVE_FRIEND", "click ID_POPUP_YES");
+            Assert.Equal("Alice", (string)bob.Next(m => (string)m["t"] == "friend.removed", "the removal")["from"]);
+            Until(() => Friends.List.Count == 0, "Bob removed");
+            Play("click ID_MYFRIEND_MANAGER_DENY_FRIEND", "type ID_MSGBOX_TYPE1_TEXT Bob", "click ID_MSGBOX_TYPE1_OK");
+            Until(() => Friends.Blocked.Any(f => f.Name == "Bob"), "Bob blocked");
         }
 
         // ---------------------------------------------------------------- playing the game
