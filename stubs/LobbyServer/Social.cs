@@ -298,7 +298,9 @@ namespace LobbyServer
         JsonObject DeclineTrade(Session s, JsonObject m)
         {
             var t = TradeInvite(s, m);
-            EndTrade(t, new JsonObject { ["reason"] = "declined", ["by"] = DriverName(s) });
+            // Only the asker hears of it.
+            Push(t.From, new JsonObject { ["t"] = "trade.closed", ["id"] = t.Id, ["reason"] = "declined", ["by"] = DriverName(s) });
+            t.From.Trade = t.To.Trade = null;
             return null;
         }
 
