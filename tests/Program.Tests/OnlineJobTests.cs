@@ -53,6 +53,7 @@ namespace Program.Tests
             ServerSwitches.Invalidate();
             ServerNotices.ResetClock();
             Mail.ResetAll();
+            OnlineRace.Reset();
         }
 
         [Fact]
@@ -353,6 +354,60 @@ namespace Program.Tests
             Until(() => Friends.List.Count == 0, "Bob removed");
             Play("click ID_MYFRIEND_MANAGER_DENY_FRIEND", "type ID_MSGBOX_TYPE1_TEXT Bob", "click ID_MSGBOX_TYPE1_OK");
             Until(() => Friends.Blocked.Any(f => f.Name == "Bob"), "Bob blocked");
+        }
+
+        [Fact]
+        public void OnlineRaceRoomFromTheListIsJoinedChattedReadiedRacedToItsResultsAndRewardAndWatched()
+        {
+            using var bob = BobInTheCity();
+            using var carol = Peer.Driver(port, "carol", "Carol");
+            carol.Request("enter", new JsonObject { ["city"] = "moonpalace" });
+            // Past the rookie stage that keeps the battle zone shut (the server's sheet).
+            lobby.Command("driver Alice Level=6 Apprentice=false");
+            Until(() => PlayerProfile.Current.Level == 6, "Alice's level");
+            Play("key T");
+            Until(() => PvpLobby.IsOpen, "the race lobby");
+
+            // Bob's room comes into Alice's list; Carol sits down to watch it.
+            bob.Request("race.host", new JsonObject
+            {
+                ["track"] = new JsonObject { ["key"] = "moonpalace/mp_palace", ["name"] = "Palace Loop", ["laps"] = 2 },
+                ["room"] = new JsonObject { ["title"] = "Night Run", ["max"] = 8, ["spectate"] = true, ["noGate"] = true, ["arena"] = PvpLobby.Arena },
+            });
+            int id = (int)bob.Got("race.room")["room"]["id"];
+            Until(() => PvpLobby.Rooms.Count == 1, "Bob's room in the list");
+            Assert.Contains("ID_PVP_RMLOBBY_TITLE_A  click  \"Night Run\"", ConsoleDevice.ScreenText());
+            carol.Request("race.observe", new JsonObject { ["id"] = id });
+            Play("click ID_PVP_RMLOBBY_TITLE_A");
+            Until(() => PvpWaitRoom.IsOpen && PvpWaitRoom.Room.Players == 2, "Alice in the room");
+
+            // Chat both ways, then Alice's ready starts Bob's race.
+            bob.Request("race.chat", new JsonObject { ["text"] = "hi Alice" });
+            Until(() => PvpChat.History.Contains("[Bob]: hi Alice"), "Bob's line");
+            Play("type ID_PVP_WAIT16_CHAT ready when you are", "key Enter");
+            Assert.Equal("ready when you are", (string)bob.Next(m => (string)m["t"] == "race.chat" && (string)m["from"] == "Alice", "Alice's line")["text"]);
+            Play("click ID_PVP_WAIT16_READY");
+            bob.Next(m => (string)m["t"] == "race.room" && m["room"]["racers"].AsArray().Any(r => (string)r["name"] == "Alice" && (bool)r["ready"]), "Alice ready");
+            bob.Request("race.startRace", new JsonObject());
+            Until(() => OnlineRace.Active && !OnlineRace.Active.Spectator, "Alice on the grid");
+            Assert.True((bool)carol.Next(m => (string)m["t"] == "race.start", "Carol's start")["spectator"]);
+
+            // Past the countdown Alice goes round first, Bob second: the server's results and pay.
+            Play("wait 720");
+            typeof(OnlineRace).GetMethod("ForceFinish", Any).Invoke(OnlineRace.Active, null);
+            Play("wait 60");
+            bob.Request("race.progress", new JsonObject { ["lap"] = 2, ["idx"] = 0, ["n"] = 64, ["finished"] = true });
+            Until(() => PvpRewardPick.IsOpen || PvpResults.IsOpen, "the results");
+            if (PvpRewardPick.IsOpen)
+            {
+                Play("click ID_PVP_REWARD_SLOT01");
+                Until(() => PvpRewardPick.MyPick == 0 && PvpRewardPick.Shown[0].Shown, "Alice's card");
+            }
+            Until(() => PvpResults.IsOpen && PlayerProfile.Current.PvpWins == 1, "the results and the driver sheet");
+            var mine = PvpResults.Current.Mine;
+            Assert.Equal((1, 3000L + 300 * 6, 400L + 50 * 6), (mine.Place, (long)mine.Exp, (long)mine.Mito));
+            Assert.Equal(2, PvpResults.Current.Entries.Count);
+            Assert.Equal("Alice", (string)carol.Next(m => (string)m["t"] == "race.results", "Carol's results")["results"][0]["name"]);
         }
 
         // ---------------------------------------------------------------- playing the game
