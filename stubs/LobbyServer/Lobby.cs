@@ -3,8 +3,9 @@
 // readers: JSON text frames over a WebSocket, requests {t, rid, ...} answered by
 // {t:"reply", rid, ok, ...} or {t:"error", rid, for, error}, and pushes {t, ...}. A plain HTTP GET on
 // the same address answers the status that GameFlow.ProbeServer reads. Both run on the in-box
-// HttpListener. The message handlers are in Handlers.cs; this file holds the transport, the
-// sessions, the dispatch and the server's console.
+// HttpListener. The message handlers are in Handlers.cs (Social.cs and Race.cs for the friends,
+// notes, trade, quiz and race); this file holds the transport, the sessions, the dispatch and the
+// server's console.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
