@@ -111,6 +111,7 @@ namespace UnityEngine.StandIn
             CoreScheduler.Clear();
             MainThreadContext.Clear();
             Time.Reset();
+            Random.InitState(0);
             InputSystem.InputSystem.StandInReset();
             EventSystems.EventSystem.StandInResetPointer();
             QuitRequested = false;
