@@ -182,6 +182,7 @@ namespace Program.Tests
             string hud = Play("click ID_SELECT_CHARACTER_ENTER", "wait 60", "screen", "key F4", "screen");
             Assert.Contains("ID_MAINBUTTON_ADV_SHOP  click  \"Shop (F4)\"", hud);
             Assert.Contains("[List: Shops]", hud);
+            Assert.Contains("ID_USERINFO_NAME  \"Tester\"", Play("key Escape", "key F2", "screen"));
 
             string basic = Play("key Escape", "key Escape", "click ID_QUIT_OPTION", "click ID_OPTIONBASE_TAB_VIDEO",
                 "click ID_OPTION_VIDEO_MAINUI", "click row 0", "click ID_OPTIONBASE_APPLY", "wait 40",

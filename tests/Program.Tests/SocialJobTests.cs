@@ -52,8 +52,7 @@ namespace Program.Tests
         [Fact]
         public void MyInfoButtonShowsTheOwnCardWithTheStoredCrew()
         {
-            Layout(Dialog(DriverInfoScreen.OwnDialog, buttons: "ID_USERINFO_CLOSE",
-                statics: "ID_USERINFO_NAME ID_USERINFO_MITO ID_USERINFO_RACINGTEAM ID_USERINFO_LADDERRECORD"));
+            UseStandInInstall();
             SocialStore.Current.MyCrew = new SocialStore.Crew { Name = "Drifters", Mark = 2 };
             SocialStore.Current.Save();
 
