@@ -946,6 +946,9 @@ namespace DriftCity.Game
             PvpChat.Reset();
             if (PvpLobby.IsOpen) PvpLobby.Close();
             if (LapTimeBattle.Active) LapTimeBattle.Reset();
+            // The championship and the GM's reward pick belong to the account signed out.
+            Tournament.Reset();
+            PvpTourRewardGm.Reset();
             // Unsubscribes only if Listen subscribed, so Reset is safe to call repeatedly.
             if (listening && S) S.RaceMessage -= OnRaceMessage;
             listening = false;

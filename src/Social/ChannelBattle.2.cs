@@ -655,6 +655,9 @@ namespace DriftCity.Social
                 replayRows.Clear();
                 // a page of eight battles recorded on this machine
                 var local = PvpReplay.Local;
+                // With no crew round of this session, the last race recorded (this session's, else
+                // the one saved on this machine) is offered, so the last race can be watched again.
+                if (local.Count == 0 && (PvpReplay.Last ?? PvpReplay.LoadSaved()) is { } last) local.Add(last);
                 // Eight per page: page 2 covers indexes 16-23.
                 for (int i = replayPage * 8; i < local.Count && i < replayPage * 8 + 8; i++)
                 {
