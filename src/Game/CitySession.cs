@@ -82,7 +82,8 @@ namespace DriftCity.Game
                 if (Pressed(KeyCode.H) && !GameFlow.MissionActive) ChaseMission.StartFromCall(this, boss: false);
                 if (Pressed(KeyCode.B) && !GameFlow.MissionActive) ChaseMission.StartFromCall(this, boss: true);
                 if (Pressed(KeyCode.I)) Menus.Inventory();
-                if (Pressed(KeyCode.G)) Menus.Garage();
+                // While a race is watched, G joins its ghost battle (PvpGhost.Draw) instead.
+                if (Pressed(KeyCode.G) && !PvpSpectate.Watching) Menus.Garage();
                 if (Pressed(KeyCode.P)) Menus.Shop();
                 if (Pressed(KeyCode.Q)) Menus.Quests();
                 if (Pressed(KeyCode.T)) RaceMission.Offer(this);

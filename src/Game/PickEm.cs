@@ -63,7 +63,7 @@ namespace DriftCity.Game
         private static bool Watching => Field != null || PvpSpectate.Watching;
 
         private static float Lead(List<PvpSpectate.Driver> order)
-            => order.Count == 0 ? 0f : order.Max(d => d.Done ? 1f : d.Progress);
+            => order.Count == 0 ? 0f : order.Max(d => d.Done ? 1f : d.Fraction);
 
         private static void Tick(float dt)
         {
