@@ -324,6 +324,22 @@ namespace Program.Tests
             foreach (var (type, field) in new[] { (typeof(MissionPosts), "byCity"), (typeof(CityMapInfo), "iconCache"), (typeof(UndercityData), "layouts"),
                 (typeof(ChaseSpawns), "cache"), (typeof(HuvRoutes), "xiCache"), (typeof(MitaDrink), "cache") })
                 ((IDictionary)type.GetField(field, Any).GetValue(null)).Clear();
+            // The race lobby's rooms, arena and start debounce, the championship, Pick'em, replays and
+            // the PvP traffic counts last the whole run.
+            ((IDictionary)typeof(PvpLobby).GetField("offlineRooms", Any).GetValue(null)).Clear();
+            typeof(PvpLobby).GetField("offlineCity", Any).SetValue(null, null);
+            typeof(PvpLobby).GetField("arena", Any).SetValue(null, -1);
+            typeof(PvpWaitRoom).GetField("readyDebounce", Any).SetValue(null, 0f);
+            Tournament.Reset();
+            PvpTourRewardGm.ForceGm = false;
+            PvpTourRewardGm.Reset();
+            PickEm.Field = null;
+            PickEm.Reset();
+            PvpReplay.Local.Clear();
+            typeof(PvpReplay).GetProperty("Last").SetValue(null, null);
+            PvpCharger.Declined = false;
+            PvpMissionBattle.Mode = 0;
+            PvpTraffic.Table = null;
             StepQuests.Reset();
             Factions.Reset();
             MissionRecords.Reset();

@@ -27,16 +27,7 @@ namespace Program.Tests
         public override void Dispose()
         {
             PvpLobby.CloseAll();
-            // The lobby keeps its offline rooms, arena and start debounce for the whole run.
-            ((IDictionary<int, List<PvpRoom>>)typeof(PvpLobby).GetField("offlineRooms", Any).GetValue(null)).Clear();
-            typeof(PvpLobby).GetField("arena", Any).SetValue(null, -1);
-            typeof(PvpWaitRoom).GetField("readyDebounce", Any).SetValue(null, 0f);
             Community.Close();
-            Tournament.Reset();
-            PvpTourRewardGm.ForceGm = false;
-            PvpTourRewardGm.Reset();
-            PickEm.Field = null;
-            PickEm.Reset();
             Mail.ResetAll();
             Teams.ResetAll();
             PartyWindow.ResetAll();
