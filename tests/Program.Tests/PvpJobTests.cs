@@ -1,0 +1,143 @@
+using System.Linq;
+using DriftCity.Game;
+using DriftCity.UI;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>The PvP jobs offline (41-43) on the stand-in install, from T in Moon Palace: the lobby, its rooms and races.</summary>
+    public class PvpJobTests : GameTest
+    {
+        /// <summary>A driver past the rookie stage (the battle zone's gate), with the install's first car.</summary>
+        private static PlayerProfile Driver() =>
+            new PlayerProfile { Name = "Tester", Level = 10, Mito = 50000, Cars = { new OwnedCar { VehicleIndex = 1 } } };
+
+        /// <summary>Into Moon Palace and its race lobby (T), with the lobby's rooms drawn from a fixed seed.</summary>
+        private PlayerProfile Lobby(int seed = 7)
+        {
+            EnterCity(Driver());
+            Random.InitState(seed);
+            Commands("key T");
+            Assert.True(PvpLobby.IsOpen);
+            return PlayerProfile.Current;
+        }
+
+        /// <summary>The lobby's row letter of the first waiting room with at least `members` drivers.</summary>
+        private static string RowOf(int members)
+        {
+            int i = PvpLobby.Rooms.ToList().FindIndex(r => r.Waiting && r.Players >= members);
+            Assert.True(i >= 0 && i < 10);
+            return "ABCDEFGHIJ"[i].ToString();
+        }
+
+        // ---- 41: lobby, room, race, results and reward pick ----------------------------------
+
+        [Fact]
+        public void TInTheCityOpensTheLobbyAndARoomRacesItsAiToTheResultsAndTheRewardPick()
+        {
+            var p = Lobby();
+            // Every room races one of the city's two race tracks.
+            Assert.NotEmpty(PvpLobby.Rooms);
+            Assert.All(PvpLobby.Rooms, r => Assert.Contains(r.Track.Name, new[] { "Palace Loop", "Harbour Loop" }));
+
+            Commands("click ID_PVP_RMLOBBY_CREATEROOM", "click ID_PVP_CREATEROOM_OK");
+            var room = PvpWaitRoom.Room;
+            Assert.Equal(3, room.Members.Count(m => m.Ai));
+            long mito = p.Mito;
+            Commands("click ID_PVP_WAIT16_START");
+            ForceFinish(2);
+
+            // Second of four pays the 2X arena's place 2; then a card of the reward pick.
+            Assert.True(PvpRewardPick.IsOpen);
+            Commands("click ID_PVP_REWARD_SLOT01");
+            var card = PvpRewardPick.Shown[0];
+            Assert.Equal("Tester", card.Picker);
+            Assert.Equal(mito + Pvp.Reward(10, 2, room.Arena).mito + (card.Type == 3 ? card.Amount : 0), p.Mito);
+            Commands("wait 1200");
+            Assert.Equal(2, PvpResults.Current.Mine.Place);
+            Commands("wait 900");
+            Assert.Same(room, PvpWaitRoom.Room);
+            Assert.True(PvpWaitRoom.IsOpen);
+        }
+
+        [Fact]
+        public void RoomsRefuseARacingRoomAndAWrongPasswordAndLetTheRightOneIn()
+        {
+            Lobby();
+            // The lobby's last room of a full batch is already racing.
+            var racing = PvpLobby.Rooms.ToList().FindIndex(r => !r.Waiting);
+            Commands($"click ID_PVP_RMLOBBY_TITLE_{"ABCDEFGHIJ"[racing]}");
+            Assert.Equal("That room is full or already racing.", TextOf(20000, "ID_POPUP_TEXT"));
+            Commands("key Enter");
+
+            // A locked room left to its computer drivers goes back on the list behind its password.
+            Commands("click ID_PVP_RMLOBBY_CREATEROOM", "type ID_PVP_CREATEROOM_PASSWORD moon", "click ID_PVP_CREATEROOM_OK", "click ID_PVP_WAIT16_QUIT");
+            var row = "ABCDEFGHIJ"[PvpLobby.Rooms.ToList().FindIndex(r => r.HasPassword)];
+            Commands($"click ID_PVP_RMLOBBY_TITLE_{row}", "type ID_PVP_PASSWORD_EDIT sun", "click ID_PVP_PASSWORD_OK");
+            Assert.Equal("The password is wrong.", TextOf(1650000, "ID_PVP_PASSWORD_INVALID"));
+            Commands("type ID_PVP_PASSWORD_EDIT moon", "click ID_PVP_PASSWORD_OK");
+            Assert.True(PvpWaitRoom.Room.HasPassword);
+            Assert.Equal(4, PvpWaitRoom.Room.Players);
+        }
+
+        [Fact]
+        public void ALowTankInTheWaitRoomOffersTheCanistersAndUseFillsItFromTheSmallestUp()
+        {
+            var p = Lobby();
+            MittronFuel.Set(10f);
+            p.Give("i_n_00004", 3);
+            p.Give("i_n_00005", 10);
+
+            Commands("click ID_PVP_RMLOBBY_CREATEROOM", "click ID_PVP_CREATEROOM_OK");
+            Assert.True(PvpCharger.IsOpen);
+            Assert.Equal("Canister L (10 L): 10", TextOf(PvpCharger.View, "ID_CHARGERPVP_COUNT_L"));
+            Commands("click ID_CHARGERPVP_USE");
+
+            // 90 L missing: the three 2 L cans, then nine 10 L cans (84 L still missing after the small ones).
+            Assert.Equal((0, 1), (p.Count("i_n_00004"), p.Count("i_n_00005")));
+            Assert.Equal(100f, MittronFuel.Litres);
+            Assert.False(PvpCharger.IsOpen);
+        }
+
+        [Fact]
+        public void AWatchedRaceOffersTheGhostBattleWithAPassAndGJoinsItWithoutTheGarage()
+        {
+            var p = Lobby();
+            p.Give(PvpGhost.PassItem);
+            Commands($"click ID_PVP_RMLOBBY_OBSERVE_{RowOf(2)}");
+            Assert.True(PvpWaitRoom.Room.Spectating);
+            // The room's computer host starts it 6 s after the player sat down to watch; the fly-by and countdown follow.
+            Commands("wait 1800");
+            Assert.True(PvpSpectate.Watching);
+            Assert.NotNull(PvpGhost.JoinView);
+
+            Commands("key G");
+            Assert.True(PvpGhost.Active);
+            Assert.False(GameFlow.Instance.PlayerCar.ExternalControl);
+            Assert.Null(UiManager.Instance.Find(1670000));
+            Commands("click ID_PVP_GHOSTEXIT");
+            Assert.False(PvpGhost.Active);
+        }
+
+        // ---- 43: pick'em ---------------------------------------------------------------------------
+
+        [Fact]
+        public void PicksStayOpenAfterTheStartUntilTheLeaderIsHalfWayRound()
+        {
+            var p = Lobby();
+            p.Give(PickEm.Ticket);
+            Commands($"click ID_PVP_RMLOBBY_OBSERVE_{RowOf(4)}", "wait 700", "click ID_VIEWING_GACHA_USEITEMPROMPT_YES");
+            var first = PickEm.Picks.ToList();
+            // Racing a few seconds, the leader a fraction of the way round: a pick is still taken back and another made.
+            Commands("wait 1200");
+            Assert.True(RaceMission.Active.Recorder);
+            // Rows follow the running order, so each click reads it in the same frame.
+            int Row(System.Func<string, bool> which) => PvpSpectate.Order.FindIndex(d => which(d.Name)) + 1;
+            Click(PickEm.View, $"ID_VIEWING_GACHA_SYMBOL_IDSELECTCHECK{Row(n => n == first[0]):00}");
+            Click(PickEm.View, $"ID_VIEWING_GACHA_SYMBOL_IDSELECTCHECK{Row(n => !first.Contains(n)):00}");
+            Assert.Equal(3, PickEm.Picks.Count);
+            Assert.DoesNotContain(first[0], PickEm.Picks);
+        }
+    }
+}
