@@ -196,15 +196,18 @@ namespace DriftCity.Game
             // With IntroSeconds 22 the fly-by lasts 16 s. It never goes negative.
             mission.flyBy = Mathf.Max(0, IntroSeconds - 6);
             // A practice room runs as the quick practice race, with the room's callback kept.
-            if (room.Practice) { mission.Begin(room.Track, session.Car, session.Traffic); mission.done = done; }
+            if (room.Practice) { mission.Begin(room.Track, session.Car, session.Traffic, room); mission.done = done; }
             else mission.BeginRoom(room.Track, session.Car, session.Traffic, room, done);
             if (room.IsChannelBattle) GameEffects.ChannelRound();
             return mission;
         }
 
         /// <summary>Practice race against AI opponents with a short countdown.</summary>
-        private void Begin(RaceTrack t, DriftCar playerCar, TrafficSystem traffic)
+        private void Begin(RaceTrack t, DriftCar playerCar, TrafficSystem traffic, PvpRoom given = null)
         {
+            // A practice room that seats the player (a championship heat, a lobby practice room)
+            // races its own drivers.
+            if (given?.Me != null) { flyBy = 0; countdownLength = 4; BeginRoom(t, playerCar, traffic, given, null); return; }
             var room = new PvpRoom { Title = "Race", Max = 8, Arena = 5, Track = t, Practice = true };
             room.ResetSlots();
             var p = PlayerProfile.Current;

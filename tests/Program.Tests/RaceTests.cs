@@ -1,3 +1,4 @@
+using System.Linq;
 using DriftCity.Game;
 using DriftCity.Net;
 using UnityEngine;
@@ -21,31 +22,34 @@ namespace Program.Tests
         [Fact]
         public void PracticeRaceRunsFromCountdownToResultsAndPaysThePlace()
         {
-            var session = Session();
-            var room = new PvpRoom { Practice = true, Track = StraightTrack() };
-            PvpRaceResult result = null;
+            // A practice room of the race lobby (T in Moon Palace), its three computer drivers on the grid with the player.
+            EnterCity(new PlayerProfile { Name = "Tester", Level = 30, Cars = { new OwnedCar { VehicleIndex = 1 } } });
             var p = PlayerProfile.Current;
-            long mitoBefore = p.Mito;
+            Commands("key T", "click ID_PVP_RMLOBBY_CREATEROOM", "click ID_PVP_CREATEROOM_SELECTPRACTICE", "click ID_PVP_CREATEROOM_OK");
+            var room = PvpWaitRoom.Room;
+            Assert.True(room.Practice);
+            long mitoBefore = p.Mito, expBefore = p.Exp;
+            var car = GameFlow.Instance.PlayerCar;
 
-            var race = RaceMission.StartRoom(room, session, r => result = r);
-            Assert.Same(race, RaceMission.Active);
+            Commands("click ID_PVP_WAIT16_START");
+            Assert.True(RaceMission.Active);
             // A practice race has no fly-by and a 4 s countdown; the cars are held until it ends.
             Engine.Step(200);
-            Assert.True(session.Car.ExternalControl);
+            Assert.True(car.ExternalControl);
             Engine.Step(60);
-            Assert.False(session.Car.ExternalControl);
+            Assert.False(car.ExternalControl);
 
             ForceFinish(2);
 
-            var reward = Pvp.Reward(30, 2, 5);
-            Assert.Equal(reward.exp, p.Exp);
+            var reward = Pvp.Reward(30, 2, room.Arena);
+            Assert.Equal(expBefore + reward.exp, p.Exp);
             Assert.Equal(mitoBefore + reward.mito, p.Mito);
             Assert.Equal(1, p.RacesEntered);
-            // The results sheet closes 13 s after it opens and hands the result back to the room.
+            // The results sheet closes 13 s after it opens and hands the room back, its drivers the ones that raced.
             Engine.Step(60 * 14);
-            Assert.NotNull(result);
-            Assert.Equal(2, result.Mine.Place);
-            Assert.Equal(4, result.Entries.Count);
+            Assert.Same(room, PvpWaitRoom.Room);
+            Assert.Equal(room.Members.Select(m => m.Name).OrderBy(n => n), PvpResults.Current.Entries.Select(e => e.Name).OrderBy(n => n));
+            Assert.Equal(2, PvpResults.Current.Mine.Place);
         }
 
         [Fact]

@@ -153,34 +153,45 @@ namespace Program.Tests
 
         // ---- 41: PvP room offline ---------------------------------------------------------
 
+        /// <summary>A driver past the rookie stage in Moon Palace, the race lobby open (T) on rooms drawn from a fixed seed.</summary>
+        private PlayerProfile RaceLobby(long mito = 20000)
+        {
+            EnterCity(new PlayerProfile { Name = "Tester", Level = 30, Mito = mito, Cars = { new OwnedCar { VehicleIndex = 1 } } });
+            Random.InitState(7);
+            Commands("key T");
+            return PlayerProfile.Current;
+        }
+
         [Fact]
         public void OfflineWagerRoomFromTheLobbyRacesItsAiAndPaysThePotBackToTheRoom()
         {
-            var session = RaceSetup(
-                Dialog(1000000, buttons: "ID_PVP_RMLOBBY_CREATEROOM"),
-                Dialog(1020000, buttons: "ID_PVP_CREATEROOM_SELECTSINGLE ID_PVP_CREATEROOM_SELECTTEAM ID_PVP_CREATEROOM_SELECTPRACTICE ID_PVP_CREATEROOM_GRADE_B ID_PVP_CREATEROOM_OK",
-                    edits: "ID_PVP_CREATEROOM_TITLE ID_PVP_CREATEROOM_PASSWORD",
-                    checks: "ID_PVP_CREATEROOM_CHK8 ID_PVP_CREATEROOM_CHK16 ID_PVP_CREATEROOM_ALLOWOBSERVE ID_PVP_CREATEROOM_NOGATE"),
-                Dialog(1100000, buttons: "ID_PVP_WAIT16_START"));
-            var p = PlayerProfile.Current;
-            p.Mito = 20000;
-
-            PvpLobby.Open(session);
-            Click(PvpLobby.View, "ID_PVP_RMLOBBY_CREATEROOM");
-            Click(PvpLobby.CreateView, "ID_PVP_CREATEROOM_GRADE_B");
-            Click(PvpLobby.CreateView, "ID_PVP_CREATEROOM_OK");
+            var p = RaceLobby();
+            Commands("click ID_PVP_RMLOBBY_CREATEROOM", "click ID_PVP_CREATEROOM_GRADE_B", "click ID_PVP_CREATEROOM_OK");
             var room = PvpWaitRoom.Room;
             // A wager room is filled with three computer drivers; grade B stakes 1,000 Mito each.
             Assert.Equal((4, 3), (room.Players, room.Wager));
-            Click(PvpWaitRoom.View, "ID_PVP_WAIT16_START");
+            Assert.Equal("Wager grade B: 1000 Mito from each driver", TextOf(PvpWaitRoom.View, "ID_PVP_WAIT16_BATTINGTEXT"));
+            Commands("click ID_PVP_WAIT16_START");
             Assert.False(PvpWaitRoom.IsOpen);
             ForceFinish(1);
 
             // The pot is 4 x 1,000 less 10%; first place takes 3,600 - 1,080 - 360 = 2,160.
             Assert.Equal(20000 + 1160 + Pvp.Reward(30, 1, room.Arena).mito, p.Mito);
-            Engine.Step(60 * 14);
+            Commands("wait 300");
+            Assert.Equal("1160 Mito", TextOf(PvpWager.SingleDialog, "ID_PVP_RESULT_SINGLEBB_MITO01"));
+            Commands("wait 600");
             Assert.True(PvpWaitRoom.IsOpen);
             Assert.Same(room, PvpWaitRoom.Room);
+        }
+
+        [Fact]
+        public void AWagerRoomBeyondTheDriversMitoIsRefused()
+        {
+            RaceLobby(mito: 40000);
+            // Grade A stakes 5,000 each, and opening the room needs ten times that.
+            Commands("click ID_PVP_RMLOBBY_CREATEROOM", "click ID_PVP_CREATEROOM_GRADE_A", "click ID_PVP_CREATEROOM_OK");
+            Assert.Equal("You need 50000 Mito to open a wager room.", TextOf(20000, "ID_POPUP_TEXT"));
+            Assert.False(PvpWaitRoom.IsOpen);
         }
 
         // ---- 42: championship and its GM reward set ------------------------------------
@@ -188,33 +199,31 @@ namespace Program.Tests
         [Fact]
         public void ChampionshipEliminationPaysTheRewardSetTheGmPicked()
         {
-            Write("init\\rewardgroup.xlt", TestFiles.Xlt("GroupId\tReward_Type\tReward_Description\tItemId\tReward_Count",
-                "rw_gtc_rookie_a_0916\tItem\tPass A\ttour_a\t1",
-                "rw_gtc_rookie_b_0916\tItem\tPass B\ttour_b\t1"));
-            var session = RaceSetup(
-                Dialog(1010000, buttons: "ID_TOUR_LOBBY_CH_ROOKIE ID_TOUR_LOBBY_SINGLEMODE_00 ID_TOUR_LOBBY_VIEW_PASS_BTN"),
-                Dialog(4510000, buttons: "ID_TOUR_REWARD_GM_RIGHTBTN ID_TOUR_REWARD_GM_APPLY", statics: "ID_TOUR_REWARD_09_ITEM_NAME1"));
-            var p = PlayerProfile.Current;
+            var p = RaceLobby();
             long mitoBefore = p.Mito;
             PvpTourRewardGm.ForceGm = true;
 
-            Tournament.Open(session);
-            Click(Tournament.View, "ID_TOUR_LOBBY_CH_ROOKIE");
+            Commands("click ID_PVP_RMLOBBY_CS_ENTER", "click ID_TOUR_LOBBY_CH_ROOKIE");
             Assert.Equal(16, Tournament.Field.Count);
-            Click(Tournament.View, "ID_TOUR_LOBBY_VIEW_PASS_BTN");
-            Click(Tournament.RewardView, "ID_TOUR_REWARD_GM_RIGHTBTN");
-            Click(Tournament.RewardView, "ID_TOUR_REWARD_GM_APPLY");
-            Assert.Equal("Pass B", TextOf(Tournament.RewardView, "ID_TOUR_REWARD_09_ITEM_NAME1"));
+            // The GM turns the Rookie class's prizes from set A to set B.
+            Commands("click ID_TOUR_LOBBY_VIEW_PASS_BTN", "click ID_TOUR_REWARD_ROOKIE_TAB", "click ID_TOUR_REWARD_GM_RIGHTBTN", "click ID_TOUR_REWARD_GM_APPLY");
+            Assert.Equal("EXP Drink x1", TextOf(Tournament.RewardView, "ID_TOUR_REWARD_05_ITEM_NAME1"));
+            Commands("click ID_TOUR_REWARD_CLOSE");
 
-            Click(Tournament.View, "ID_TOUR_LOBBY_SINGLEMODE_00");
-            // Last of the heat at once: a lap slower than any simulated one, out in the time attack.
+            // A winning time attack goes through; last of the quarter-final heat is out.
+            Commands("click ID_TOUR_LOBBY_SINGLEMODE_00");
+            ForceFinish(1);
+            Commands("wait 840");
+            Assert.Equal(Tournament.Stage.QuarterFinals, Tournament.Current);
+            Commands("click ID_TOUR_LOBBY_SINGLEMODE_00");
             ForceFinish(4);
-            Engine.Step(60 * 14);
+            Commands("wait 840");
 
-            Assert.False(Tournament.Running);
-            Assert.Equal((0, 1), (p.Count("tour_a"), p.Count("tour_b")));
-            Assert.Equal(mitoBefore + Pvp.Reward(30, 4, 5).mito + 1000, p.Mito);
-            Assert.True(Tournament.IsOpen);
+            // Out in the quarter-finals is ranks 5-8: set B's prizes, and EXP 500 and Mito 3,000 for the class.
+            Assert.True(!Tournament.Running, Tournament.Current + " " + TextOf(Tournament.View, "ID_TOUR_LOBBY_T3_HELP_TXT") + " " + (bool)RaceMission.Active);
+            Assert.Equal((1, 1, 1, 0), (p.Count("i_d_drk_01"), p.Count("i_d_drk_02"), p.Count("i_n_00004"), p.Count(PickEm.Ticket)));
+            Assert.Equal(mitoBefore + Pvp.Reward(30, 1, 5).mito + Pvp.Reward(30, 4, 5).mito + 3000, p.Mito);
+            Assert.Equal("Eliminated in the quarter-finals.  Reward: EXP 500, Mito 3,000.", TextOf(Tournament.View, "ID_TOUR_LOBBY_T3_HELP_TXT"));
         }
 
         // ---- 43: pick'em while watching ------------------------------------------------
@@ -223,38 +232,25 @@ namespace Program.Tests
         public void PickEmTicketPicksThreeDriversAndGradesThemByTheirFinish()
         {
             const string V = "ID_VIEWING_GACHA_";
-            Layout(Dialog(PickEm.Dialog, buttons: V + "USEITEMPROMPT_YES", statics: V + "USEITEMPROMPT_BG"));
-            var p = PlayerProfile.Current;
+            var p = RaceLobby();
             p.Give(PickEm.Ticket);
-            var field = new[] { "Rio", "Duke", "Mika", "Jin" }.Select(n => new PvpSpectate.Driver { Name = n, Progress = 0.1f }).ToList();
-            PickEm.Field = () => field;
-            PickEm.Ensure();
-
-            Engine.Step(2);
+            int row = PvpLobby.Rooms.ToList().FindIndex(r => r.Waiting && r.Players >= 4);
+            // Watching a room of four or more: its computer host starts it, and the ticket is offered before the start.
+            Commands($"click ID_PVP_RMLOBBY_OBSERVE_{"ABCDEFGHIJ"[row]}", "wait 700");
             Assert.True(PickEm.PromptShown);
-            Click(PickEm.View, V + "USEITEMPROMPT_YES");
+            Commands($"click {V}USEITEMPROMPT_YES");
             Assert.Equal(0, p.Count(PickEm.Ticket));
-            Assert.Equal(new[] { "Rio", "Duke", "Mika" }, PickEm.Picks);
+            var order = PvpSpectate.Order.Select(d => d.Name).ToList();
+            Assert.Equal(order.Take(3), PickEm.Picks);
 
-            // The picks finish on the gold, silver and bronze places, the other driver on the bomb.
-            var places = PickEm.Symbols.Select((sym, i) => (sym, place: i + 1)).ToDictionary(x => x.sym, x => x.place);
-            field = field.Select((d, i) => new PvpSpectate.Driver { Name = d.Name, Done = true, Progress = 1f, Place = places[(i + 1) % 4] }).ToList();
-            Engine.Step(2);
-
-            Assert.Equal(7, PickEm.LastGrade);
-            Assert.Equal(1, p.Count("gacha_observe_v7"));
+            // Every driver over the line in the running order of the room's grid.
+            ForceFinish(1);
+            Commands("wait 2");
+            var places = PvpSpectate.Order.ToDictionary(d => d.Name, d => d.Place);
+            int grade = PickEm.Grade(PickEm.Symbols.ToArray(), PickEm.Picks.ToList(), n => places[n]);
+            Assert.Equal(grade, PickEm.LastGrade);
+            Assert.Equal(1, p.Count("gacha_observe_v" + grade));
         }
 
-        // ---- support ----------------------------------------------------------------
-
-        /// <summary>A driven car in "cras" with one straight track, the race HUD dialogs and no reward bonuses.</summary>
-        private CitySession RaceSetup(params string[] dialogs)
-        {
-            UseCars(TestCar);
-            Layout(dialogs.Concat(RaceHud).ToArray());
-            NoBonuses();
-            StraightTrack();
-            return Session("cras");
-        }
     }
 }
