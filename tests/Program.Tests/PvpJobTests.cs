@@ -139,5 +139,56 @@ namespace Program.Tests
             Assert.Equal(3, PickEm.Picks.Count);
             Assert.DoesNotContain(first[0], PickEm.Picks);
         }
+
+        [Fact]
+        public void ARoomsTrafficSettingPutsItsSeededPathTrafficOnTheTrackInPlaceOfTheCitys()
+        {
+            Lobby();
+            var traffic = CitySession.Current.Traffic;
+            int cap = traffic.MaxCars;
+            Commands("click ID_PVP_RMLOBBY_CREATEROOM", "click ID_PVP_CREATEROOM_OK", "click ID_PVP_WAIT16_TRAFFIC_NORMAL", "click ID_PVP_WAIT16_START");
+
+            // Normal traffic on the Moon Palace course: its count from pvptrafficnum.dat, on the course's two lanes.
+            var path = PvpPathTraffic.Active;
+            Assert.Equal((6, 2), (path.Slots.Count, path.Paths.Count));
+            Assert.Equal(0, traffic.MaxCars);
+            ForceFinish(1);
+            Commands("wait 180");
+            Assert.Null(PvpPathTraffic.Active);
+            Assert.Equal(cap, traffic.MaxCars);
+        }
+
+        [Fact]
+        public void AGateOfARoomsRaceDrawsAnEffectAndAPracticeRoomsGateNone()
+        {
+            Lobby();
+            int given = PvpGateEffects.Given;
+            // A practice room's race counts the gate and gives nothing.
+            Commands("click ID_PVP_RMLOBBY_CREATEROOM", "click ID_PVP_CREATEROOM_SELECTPRACTICE", "click ID_PVP_CREATEROOM_OK",
+                "click ID_PVP_WAIT16_START", "wait 300");
+            DriveThroughFirstGate(RaceMission.Active);
+            Assert.Equal((1, given), (RaceMission.Active.Gates.Count, PvpGateEffects.Given));
+            ForceFinish(1);
+            Commands("wait 900", "click ID_PVP_WAIT16_QUIT");
+
+            Commands("click ID_PVP_RMLOBBY_CREATEROOM", "click ID_PVP_CREATEROOM_OK", "click ID_PVP_WAIT16_START", "wait 1350");
+            DriveThroughFirstGate(RaceMission.Active);
+            Assert.Equal((1, given + 1), (RaceMission.Active.Gates.Count, PvpGateEffects.Given));
+        }
+
+        /// <summary>The player's car put 6 m before the track's first gate and then 6 m past it, along the racing line.</summary>
+        private static void DriveThroughFirstGate(RaceMission race)
+        {
+            var gate = race.Track.Gates[0];
+            var line = race.Track.Line;
+            int i = Enumerable.Range(0, line.Count).OrderBy(k => (line[k] - gate.Centre).sqrMagnitude).First();
+            var dir = (line[(i + 1) % line.Count] - line[i]).normalized;
+            var at = new Vector3(gate.Centre.x, line[i].y + 0.8f, gate.Centre.z);
+            var car = GameFlow.Instance.PlayerCar;
+            MoveTo(car, at - dir * 6f);
+            Commands("wait 2");
+            MoveTo(car, at + dir * 6f);
+            Commands("wait 2");
+        }
     }
 }
