@@ -30,6 +30,7 @@ namespace DriftCity.Game
         private static float promptT = -1f;
         private static int[] symbols = new int[0];                      // [1..n] by place
         private static readonly List<string> picks = new List<string>();
+        private static List<PvpSpectate.Driver> last = new List<PvpSpectate.Driver>();
         private static int lastMultiplier = 1;
         private static float popT = 1f;
         private static readonly GameObject[] reels = new GameObject[3];
@@ -67,9 +68,10 @@ namespace DriftCity.Game
 
         private static void Tick(float dt)
         {
-            // Leaving the race closes the view and drops the round.
-            if (!Watching) { if (view || active) Reset(); return; }
-            var order = Order();
+            // Leaving the race closes the view and drops the round. A race over with drivers still
+            // out on the course (its ten-count ran out) is graded first, on its last order.
+            if (!Watching) { if (active && !finished && last.Any(d => d.Done)) Finish(last); if (view || active) Reset(); return; }
+            var order = last = Order();
             if (!view) Open();
             // Open does nothing without a UiManager or dialog, and it is tried again next frame.
             if (!view) return;

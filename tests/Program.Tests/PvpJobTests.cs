@@ -190,5 +190,19 @@ namespace Program.Tests
             MoveTo(car, at + dir * 6f);
             Commands("wait 2");
         }
+
+        [Fact]
+        public void ARaceEndingWithADriverStillOutGradesThePicksOnItsLastOrder()
+        {
+            var p = Lobby();
+            p.Give(PickEm.Ticket);
+            Commands($"click ID_PVP_RMLOBBY_OBSERVE_{RowOf(4)}", "wait 700", "click ID_VIEWING_GACHA_USEITEMPROMPT_YES", "wait 1400");
+            // One driver never comes home: the first finisher's ten-count ends the race without him.
+            Object.FindObjectsByType<AiDriver>(FindObjectsSortMode.None).First().Hold = true;
+            for (int frames = 0; frames < 8000 && PvpSpectate.Watching; frames += 60) Commands("wait 60");
+            Assert.False(PvpSpectate.Watching);
+            Assert.InRange(PickEm.LastGrade, 1, 10);
+            Assert.Equal(1, p.Count("gacha_observe_v" + PickEm.LastGrade));
+        }
     }
 }
