@@ -147,7 +147,7 @@ namespace DriftCity.Game
             FillCommon(other, "ID_USERINFO2ND_", c);
             other.SetText("ID_USERINFO2ND_MITO", "***,***,***");                 // other drivers' funds are not shown
             other.SetEnabled("ID_USERINFO2ND_JOIN_RANCINGTEAM", c.Crew.Length > 0);
-            other.SetEnabled("ID_USERINFO2ND_BUY_GOODS", false);
+            other.SetEnabled("ID_USERINFO2ND_BUY_GOODS", ServerSwitches.PersonalShop);
             ShowCar(c);
             // A card that closes through anything other than our own button still releases its
             // carpreview, as long as it is still the current card or no card is left.
