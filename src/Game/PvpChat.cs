@@ -228,6 +228,9 @@ namespace DriftCity.Game
             // Send is public, so the input field's limit alone does not bound it: 75 characters
             // come out as 70.
             if (text.Length > MaxLength) text = text.Substring(0, MaxLength);
+            // The race's chat commands are taken here as the city chat takes them; offline this is
+            // the only chat that can be typed.
+            if (PvpMissionBattle.ChatCommand(text)) return;
 
             var me = PlayerProfile.Current?.Name ?? "Driver";
 

@@ -204,5 +204,27 @@ namespace Program.Tests
             Assert.InRange(PickEm.LastGrade, 1, 10);
             Assert.Equal(1, p.Count("gacha_observe_v" + PickEm.LastGrade));
         }
+
+        [Fact]
+        public void MissionBattleTypedInTheLobbyChatLaysPickupsAndRocksThatTheCarCollectsAndHits()
+        {
+            Lobby();
+            Commands("type ID_PVP_RMLOBBY_CHAT_INPUT /missionbattle 1", "key Enter", "click ID_PVP_RMLOBBY_CREATEROOM", "click ID_PVP_CREATEROOM_OK");
+            Assert.Equal(PvpMissionBattle.On, PvpWaitRoom.Room.Mission);
+            Commands("click ID_PVP_WAIT16_START", "wait 1350");
+
+            // Every fourth object is a rock; the rest are pickups, 90 m apart from 150 m on.
+            var run = PvpMissionBattle.Run;
+            var pickup = run.Objects.First(o => o.Kind != PvpMissionBattle.Rock);
+            var rock = run.Objects.First(o => o.Kind == PvpMissionBattle.Rock);
+            var car = GameFlow.Instance.PlayerCar;
+            MoveTo(car, pickup.Pos + Vector3.up);
+            Commands("wait 2");
+            MoveTo(car, rock.Pos + Vector3.up);
+            Commands("wait 2");
+            Assert.Equal((1, 1), (PvpMissionBattle.Collected, PvpMissionBattle.Hits));
+            Assert.False(pickup.Go.activeSelf);
+            Assert.True(rock.Down);
+        }
     }
 }
