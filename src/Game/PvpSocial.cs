@@ -131,6 +131,11 @@ namespace DriftCity.Game
             // Each row is "name  (Lv n)" with the grade in the second column. The current
             // selection index is passed back in.
             inviteList.SetRows(candidates.Select(c => ($"{c.name}  (Lv {c.level})", c.grade.ToString())).ToList(), inviteSel);
+            // SetRows highlights the first row when nothing is picked, and a click on the row already
+            // highlighted raises no Selected: the first friend could not be invited. Nothing picked
+            // shows no highlight.
+            if (inviteSel < 0)
+                inviteList.Select(-1, notify: false);
         }
 
         /// <summary>Invite the picked candidate (confirm popup first).</summary>
@@ -274,7 +279,11 @@ namespace DriftCity.Game
                 if (t.name.StartsWith("row"))
                     t.gameObject.SetActive(listOpen && t.GetSiblingIndex() < findRows.Count + 8);
             if (listOpen)
+            {
                 findList.SetRows(findRows.Select(r => (r.Item1, r.Item2)).ToList(), -1);
+                // As in the invite list: with no row highlighted the first name can be picked.
+                findList.Select(-1, notify: false);
+            }
         }
 
         /// <summary>1st = Friends, 2nd = Racing Team.</summary>

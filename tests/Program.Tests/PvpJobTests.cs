@@ -1,5 +1,6 @@
 using System.Linq;
 using DriftCity.Game;
+using DriftCity.Social;
 using DriftCity.UI;
 using UnityEngine;
 using Xunit;
@@ -118,6 +119,32 @@ namespace Program.Tests
             Assert.Null(UiManager.Instance.Find(1670000));
             Commands("click ID_PVP_GHOSTEXIT");
             Assert.False(PvpGhost.Active);
+        }
+
+        [Fact]
+        public void AFriendsCardFollowsThemIntoTheirRoomAndAFriendInvitedThereJoinsIt()
+        {
+            Lobby();
+            // A driver seated in a listed room whom the offline roster knows, and one of the roster in no room.
+            var room = PvpLobby.Rooms.First(r => r.Waiting && r.Members.Any(m => SocialStore.AiName(m.Name) != null));
+            string seated = room.Members.First(m => SocialStore.AiName(m.Name) != null).Name;
+            string free = SocialStore.AiDrivers.First(n => PvpLobby.Rooms.All(r => r.Members.All(m => m.Name != n)));
+            // Esc out of the lobby to make them friends (F1), back with T: the lobby keeps its rooms.
+            Commands("key Escape", "key F1", "click ID_COMM_BASE_MYFRIEND");
+            foreach (var name in new[] { seated, free })
+                Commands("click ID_MYFRIEND_MANAGER_ADD_FRIEND", $"type ID_MSGBOX_TYPE1_TEXT {name}", "click ID_MSGBOX_TYPE1_OK");
+            Commands("click ID_COMM_BASE_CLOSE", "key T");
+
+            Commands("click ID_PVP_RMLOBBY_FINDFRIENDS", $"type ID_PVP_FINDFRIEND_EDITBOX {free}", "click ID_PVP_FINDFRIEND_FIND", "click ID_PVP_USERINFO_ACCEPTING");
+            Assert.Equal("This driver is not in a race room.", TextOf(20000, "ID_POPUP_TEXT"));
+            Commands("key Enter", "click ID_PVP_RMLOBBY_FINDFRIENDS", $"type ID_PVP_FINDFRIEND_EDITBOX {seated}", "click ID_PVP_FINDFRIEND_FIND", "click ID_PVP_USERINFO_ACCEPTING");
+            Assert.Same(room, PvpWaitRoom.Room);
+
+            // The friend asked in from the wait room sits down 2 s after the Yes.
+            int seats = room.Members.Count;
+            Commands("click ID_PVP_WAIT16_INVITE", "click row0", "click ID_FRIENDINVITE_INVITE", "click ID_POPUP_YES", "wait 130");
+            Assert.Equal(seats + 1, room.Members.Count);
+            Assert.Equal(free, room.Members.Last().Name);
         }
 
         // ---- 43: pick'em ---------------------------------------------------------------------------
