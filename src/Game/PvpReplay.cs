@@ -119,6 +119,13 @@ namespace DriftCity.Game
         /// <summary>In-memory gallery: last recordings of crew rounds played this session.</summary>
         public static readonly List<ReplayRecording> Local = new List<ReplayRecording>();
         public static ReplayRecording Last { get; private set; }
+
+        /// <summary>
+        /// What the crew center's replay gallery offers offline: this session's crew rounds, or with none the
+        /// last race recorded (this session's, else the one saved on this machine), so it can be watched again.
+        /// </summary>
+        public static IReadOnlyList<ReplayRecording> Gallery =>
+            Local.Count > 0 ? Local : (Last ?? LoadSaved()) is { } last ? new[] { last } : Array.Empty<ReplayRecording>();
         public static ReplayPlayer Current { get; private set; }
         public static bool Playing => Current != null;
 

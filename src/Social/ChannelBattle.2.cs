@@ -654,10 +654,8 @@ namespace DriftCity.Social
             {
                 replayRows.Clear();
                 // a page of eight battles recorded on this machine
-                var local = PvpReplay.Local;
-                // With no crew round of this session, the last race recorded (this session's, else
-                // the one saved on this machine) is offered, so the last race can be watched again.
-                if (local.Count == 0 && (PvpReplay.Last ?? PvpReplay.LoadSaved()) is { } last) local.Add(last);
+                // with no crew round of this session, the last race recorded
+                var local = PvpReplay.Gallery;
                 // Eight per page: page 2 covers indexes 16-23.
                 for (int i = replayPage * 8; i < local.Count && i < replayPage * 8 + 8; i++)
                 {
@@ -724,7 +722,7 @@ namespace DriftCity.Social
             {
                 // Reverses the local id: -6 gives index 5.
                 int ix = -1 - id;
-                var local = PvpReplay.Local;
+                var local = PvpReplay.Gallery;
                 if (ix >= local.Count) { done?.Invoke(false); return; }
                 SocialUi.Close(ref replay);
                 if (!PvpReplay.Play(local[ix], () => { }, out string err))

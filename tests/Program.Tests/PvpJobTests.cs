@@ -147,6 +147,35 @@ namespace Program.Tests
             Assert.Equal(free, room.Members.Last().Name);
         }
 
+        [Fact]
+        public void TheCrewCentersReplaysOfferTheLastRaceAndAfterARestartTheOneSavedOnThisMachine()
+        {
+            Lobby();
+            Commands("click ID_PVP_RMLOBBY_CREATEROOM", "click ID_PVP_CREATEROOM_SELECTPRACTICE", "click ID_PVP_CREATEROOM_OK");
+            string title = PvpWaitRoom.Room.Title;
+            string[] race = { "click ID_PVP_WAIT16_START", "wait 260" };
+            string[] gallery = { "click ID_PVP_WAIT16_QUIT", "click ID_PVP_RMLOBBY_CLOSE", "key F1", "click ID_COMM_BASE_MYTEAM", "click ID_POPUP_YES", "click ID_TC_MAIN_VIEWING" };
+            string[] back = { "click ID_TC_REPLAY_CLOSE", "key Escape", "key Escape", "key T", "click ID_PVP_RMLOBBY_CREATEROOM", "click ID_PVP_CREATEROOM_SELECTPRACTICE", "click ID_PVP_CREATEROOM_OK" };
+            Commands(race);
+            ForceFinish(1);
+            Commands("wait 1100");
+            Commands(gallery);
+            Assert.Equal(title + " Match 1 R1", TextOf(3410000, "ID_TC_REPLAY_MATCHNAME01"));
+
+            // A second race is the one offered next; in the next session (nothing in memory) it comes from the saved file.
+            Commands(back);
+            Commands(race);
+            ForceFinish(3);
+            Commands("wait 1100");
+            var second = PvpReplay.Last;
+            typeof(PvpReplay).GetProperty("Last").SetValue(null, null);
+            Commands(gallery);
+            Commands("click ID_TC_REPLAY_SEL01", "click ID_POPUP_YES");
+            Assert.True(PvpReplay.Playing);
+            Assert.Equal(3, PvpReplay.Current.Recording.Cars.Single(c => c.Name == "Tester").Place);
+            Assert.Equal(second.Duration, PvpReplay.Current.Recording.Duration);
+        }
+
         // ---- 43: pick'em ---------------------------------------------------------------------------
 
         [Fact]
