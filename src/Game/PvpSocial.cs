@@ -360,13 +360,15 @@ namespace DriftCity.Game
                 return;
             }
             var a = SocialStore.AiInfo(name);
-            var room = PvpLobby.Rooms.FirstOrDefault(x => x.Members.Any(m => m.Name == name));
+            // The list's spelling: a name typed in another case finds the same room.
+            var room = PvpLobby.Rooms.FirstOrDefault(x => x.Members.Any(m => m.Name == row.Item1));
             // Offline card stats are derived from the AI level. Races = level*7 % 90 + 10 and wins
             // = level*3 % 30, so level 5 gives 45 races and 15 wins, and level 20 gives 60 races
             // and 0 wins.
             ShowInfo(new Dictionary<string, object>
             {
-                ["name"] = row.Item1, ["level"] = (double)a.level, ["exp"] = 0d,
+                // A driver seated in a listed room shows the level the room's seat shows.
+                ["name"] = row.Item1, ["level"] = (double)(room?.Members.First(m => m.Name == row.Item1).Level ?? a.level), ["exp"] = 0d,
                 ["races"] = (double)(a.level * 7 % 90 + 10), ["wins"] = (double)(a.level * 3 % 30),
                 ["location"] = row.Item2,
                 ["room"] = room == null ? null : new Dictionary<string, object> { ["id"] = (double)room.Id, ["title"] = room.Title },

@@ -137,7 +137,10 @@ namespace Program.Tests
 
             Commands("click ID_PVP_RMLOBBY_FINDFRIENDS", $"type ID_PVP_FINDFRIEND_EDITBOX {free}", "click ID_PVP_FINDFRIEND_FIND", "click ID_PVP_USERINFO_ACCEPTING");
             Assert.Equal("This driver is not in a race room.", TextOf(20000, "ID_POPUP_TEXT"));
-            Commands("key Enter", "click ID_PVP_RMLOBBY_FINDFRIENDS", $"type ID_PVP_FINDFRIEND_EDITBOX {seated}", "click ID_PVP_FINDFRIEND_FIND", "click ID_PVP_USERINFO_ACCEPTING");
+            // A name typed in small letters finds the friend; the card shows the level of their seat.
+            Commands("key Enter", "click ID_PVP_RMLOBBY_FINDFRIENDS", $"type ID_PVP_FINDFRIEND_EDITBOX {seated.ToLowerInvariant()}", "click ID_PVP_FINDFRIEND_FIND");
+            Assert.Equal($"Lv {room.Members.First(m => m.Name == seated).Level}", TextOf(1090000, "ID_PVP_USERINFO_LEVEL"));
+            Commands("click ID_PVP_USERINFO_ACCEPTING");
             Assert.Same(room, PvpWaitRoom.Room);
 
             // The friend asked in from the wait room sits down 2 s after the Yes.
