@@ -159,10 +159,7 @@ namespace Program.Tests
                 Assert.Equal("s:i_n_00060", BattleQuickSlots.Get(0));
                 InventoryWindow.Close();
 
-                // The race HUD is the race's own dialog, which the install does not hold yet.
-                Write("GameUI\\game.nui", System.IO.File.ReadAllText(System.IO.Path.Combine(Root, "Data", "GameUI", "game.nui"))
-                    + TestFiles.RaceHud[0]);
-                Mount();
+                // The race HUD (the install's dialog) that a race opens.
                 UiManager.Instance.Open(1380000);
                 Engine.Step(2);
                 Press(Key.Digit1);

@@ -282,14 +282,12 @@ namespace Program.Tests
         [Fact]
         public void PictureChosenOnTheStickersPageBecomesTheDriversMarkAndCanBeRemoved()
         {
-            Install();
+            EnterLot(new PlayerProfile { Name = "Tester", Cars = { new OwnedCar { VehicleIndex = 1 } } });
             File.WriteAllBytes(Path.Combine(CustomMarks.Folder, "mark.jpg"), Convert.FromBase64String(Jpeg16));
             var p = PlayerProfile.Current;
 
             // The inventory (I), its Stickers tab, the folder's one picture.
-            InventoryWindow.Open();
-            Click(InventoryWindow.Frame, "ID_INVENBASE_TAB_STICKERIMG");
-            Assert.True(EventSystem.StandInClick(ConsoleDevice.FindTopmost("mark file 0", null)));
+            Commands("key I", "click ID_NDLGINVEN_TAB_STICKERIMG", "click mark file 0");
 
             Assert.Equal(1, p.CustomMarkVer);
             Assert.InRange(Convert.FromBase64String(p.CustomMark).Length, 1, CustomMarks.MaxPngBytes);
@@ -321,15 +319,12 @@ namespace Program.Tests
         [Fact]
         public void MileageEarnedOnAMitoPurchaseBuysAPartAtTheMileageCheckoutAndTheShopLogKeepsBoth()
         {
-            Install();
-            // The custom shop opens in the city only.
-            var flow = new UnityEngine.GameObject("Game").AddComponent<GameFlow>();
-            typeof(GameFlow).GetField("inCity", Any).SetValue(flow, true);
+            // The custom shop opens in the city only, from the shop list.
+            EnterCity(new PlayerProfile { Name = "Tester", Mito = 50000, Cars = { new OwnedCar { VehicleIndex = 1 } } });
             var p = PlayerProfile.Current;
-            p.Mito = 50000;
 
             // The aero tab comes first: the Box One's kit for 8,000 Mito earns 80 mileage.
-            CustomShop.Open();
+            Commands("key P", "click Button Open#6");
             var list = UiManager.Instance.Find(2470000);
             Click(list, "ID_VSHOP_PRODUCTLIST_BTN_BUY_LIST1");
             Click(UiManager.Instance.Find(2620000), "ID_VSHOP_BUYWISHLIST_BUY");

@@ -184,12 +184,12 @@ namespace Program.Tests
         [Fact]
         public void OfflineAuctionHouseSellsASimulatedListingToThePlayer()
         {
-            Install();
+            EnterLot(new PlayerProfile { Name = "Tester", Mito = 5_000_000, Cars = { new OwnedCar { VehicleIndex = 1 } } });
             UnityEngine.Random.InitState(7);
             var p = PlayerProfile.Current;
-            p.Mito = 5_000_000;
 
-            AuctionHouse.Open();
+            // The shop list's Auction House row.
+            Commands("key P", "click Button Open#5");
             Assert.Equal(13, AuctionHouse.Shown.Count);
             var listing = AuctionHouse.Shown[0];
             Assert.True(EventSystem.StandInClick(GameObject.Find("row0")));
