@@ -332,9 +332,8 @@ namespace Program.Tests
         [Fact]
         public void OfflineChatLogShowsSystemLinesUntilItsTabIsUnchecked()
         {
-            Layout(Dialog(260000, buttons: "ID_CHAT_ADV_INPUTOPEN", checks: "ID_CHAT_ADV_BUTTON_SYSTEM ID_CHAT_ADV_BUTTON_PARTY",
-                statics: "ID_CHAT_ADV_CHATLIST", edits: "ID_CHAT_ADV_INPUT"));
-            var chat = ChatBox.Ensure();
+            EnterLot(Driver(30));
+            var chat = ChatBox.Instance;
             var log = GameObject.Find("Log").GetComponent<Text>();
 
             ChatBox.System("Crew <b>saved</b>");
@@ -342,8 +341,7 @@ namespace Program.Tests
             Assert.Contains("Welcome to Drift City.", log.text);
             Assert.Contains("Crew ‹b›saved‹/b›", log.text);
 
-            var view = GameObject.Find("Chat Window").GetComponent<NuiView>();
-            Click(view, "ID_CHAT_ADV_BUTTON_SYSTEM");
+            Play("click ID_CHAT_ADV_BUTTON_SYSTEM");
             Assert.DoesNotContain("Crew", log.text);
             Assert.Contains("<b>Rio</b>: hi", log.text);
             // Without the server there is nobody to send to, so Enter leaves the input shut.
