@@ -6,25 +6,14 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
-using static Program.Tests.TestFiles;
 
 namespace Program.Tests
 {
     /// <summary>The city missions played offline: chase, deliveries, instant missions, patrols, step quests, the quest board, Mita 500 and Rush Time.</summary>
     public class MissionJobTests : GameTest
     {
-        private readonly VehicleInfo huv = new VehicleInfo { Index = 1, UniqueId = 9001, CarName = "Huv", UiName = "Runner", FileName = "huv01.nif", Crash = 40 };
-
         public MissionJobTests()
         {
-            UseCars(TestCar);
-            GlobalText("Mita500_1\t<text Drink up.>");
-            // Rewards name their drops from the recipe book.
-            Write("init\\alchemy_skillbook.xlt", TestFiles.Xlt("Index\tId"));
-            Write("vehicle\\huv\\huv01.nif", TestFiles.Nif());
-            Write("vehicle\\huv\\huv01_a_tire.nif", TestFiles.Nif());
-            // A one-way ring road of four lanes round a 1 km by 2 km block, 40 m off the station.
-            Write("cras\\cras.tcs", Tcs(Lane(40, -40, 40, 1960), Lane(40, 1960, 1040, 1960), Lane(1040, 1960, 1040, -40), Lane(1040, -40, 40, -40)));
             NoBonuses();
             PlayerProfile.Current = new PlayerProfile { Name = "Tester", Level = 10 };
         }
@@ -342,13 +331,6 @@ namespace Program.Tests
             Assert.Equal(new[] { false, true, true, true, false }, bought);
             Assert.Equal(new[] { 150, 200, 250, 250 }, values);
             Assert.Equal((10000 - 3 * MitaDrink.Price, 3), (p.Mito, MitaDrink.BoughtToday));
-        }
-
-        /// <summary>Lane points every 50 m from one spot of the map (x, z) to another.</summary>
-        private static (float x, float z)[] Lane(float x0, float z0, float x1, float z1)
-        {
-            int n = (int)(Mathf.Max(Mathf.Abs(x1 - x0), Mathf.Abs(z1 - z0)) / 50f);
-            return Enumerable.Range(0, n + 1).Select(i => (x0 + (x1 - x0) * i / n, z0 + (z1 - z0) * i / n)).ToArray();
         }
     }
 }

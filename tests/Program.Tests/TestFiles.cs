@@ -120,27 +120,5 @@ namespace Program.Tests
             while (ms.Length < 32) w.Write((byte)0);
             return ms.ToArray();
         }
-
-        /// <summary>A city .tcs holding one lane per point list (x, y of the map in data axes, on flat ground), numbered from 0.</summary>
-        public static byte[] Tcs(params (float x, float y)[][] lanes) =>
-            Container(Chunk(0x70000, lanes.Select((points, id) => Lane(id, points.Select(p => (p.x, p.y, 0f)).ToArray())).ToArray()));
-
-        /// <summary>The tagged container of .tcs and .chpath files: an 8-byte lead-in, then a type-5 chunk to the end.</summary>
-        public static byte[] Container(byte[] body) => new byte[8].Concat(Chunk(5, body)).ToArray();
-
-        /// <summary>A tagged chunk: its tag, its size with this 8-byte head, then the parts.</summary>
-        public static byte[] Chunk(uint tag, params byte[][] parts)
-        {
-            var body = parts.SelectMany(p => p).ToArray();
-            return BitConverter.GetBytes(tag).Concat(BitConverter.GetBytes(body.Length + 8)).Concat(body).ToArray();
-        }
-
-        /// <summary>A lane record: a word, its id, a word, its point count, then the points.</summary>
-        public static byte[] Lane(int id, params (float x, float y, float z)[] points) =>
-            Chunk(0x70300, Ints(0, id, 0, points.Length), Floats(points.SelectMany(p => new[] { p.x, p.y, p.z }).ToArray()));
-
-        public static byte[] Ints(params int[] values) => values.SelectMany(BitConverter.GetBytes).ToArray();
-
-        public static byte[] Floats(params float[] values) => values.SelectMany(BitConverter.GetBytes).ToArray();
     }
 }
