@@ -131,6 +131,11 @@ namespace DriftCity.Game
             // Each row is "name  (Lv n)" with the grade in the second column. The current
             // selection index is passed back in.
             inviteList.SetRows(candidates.Select(c => ($"{c.name}  (Lv {c.level})", c.grade.ToString())).ToList(), inviteSel);
+            // SetRows highlights the first row when nothing is picked, and a click on the row already
+            // highlighted raises no Selected: the first friend could not be invited. Nothing picked
+            // shows no highlight.
+            if (inviteSel < 0)
+                inviteList.Select(-1, notify: false);
         }
 
         /// <summary>Invite the picked candidate (confirm popup first).</summary>
@@ -274,7 +279,11 @@ namespace DriftCity.Game
                 if (t.name.StartsWith("row"))
                     t.gameObject.SetActive(listOpen && t.GetSiblingIndex() < findRows.Count + 8);
             if (listOpen)
+            {
                 findList.SetRows(findRows.Select(r => (r.Item1, r.Item2)).ToList(), -1);
+                // As in the invite list: with no row highlighted the first name can be picked.
+                findList.Select(-1, notify: false);
+            }
         }
 
         /// <summary>1st = Friends, 2nd = Racing Team.</summary>
@@ -351,13 +360,15 @@ namespace DriftCity.Game
                 return;
             }
             var a = SocialStore.AiInfo(name);
-            var room = PvpLobby.Rooms.FirstOrDefault(x => x.Members.Any(m => m.Name == name));
+            // The list's spelling: a name typed in another case finds the same room.
+            var room = PvpLobby.Rooms.FirstOrDefault(x => x.Members.Any(m => m.Name == row.Item1));
             // Offline card stats are derived from the AI level. Races = level*7 % 90 + 10 and wins
             // = level*3 % 30, so level 5 gives 45 races and 15 wins, and level 20 gives 60 races
             // and 0 wins.
             ShowInfo(new Dictionary<string, object>
             {
-                ["name"] = row.Item1, ["level"] = (double)a.level, ["exp"] = 0d,
+                // A driver seated in a listed room shows the level the room's seat shows.
+                ["name"] = row.Item1, ["level"] = (double)(room?.Members.First(m => m.Name == row.Item1).Level ?? a.level), ["exp"] = 0d,
                 ["races"] = (double)(a.level * 7 % 90 + 10), ["wins"] = (double)(a.level * 3 % 30),
                 ["location"] = row.Item2,
                 ["room"] = room == null ? null : new Dictionary<string, object> { ["id"] = (double)room.Id, ["title"] = room.Title },

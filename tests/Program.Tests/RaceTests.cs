@@ -34,13 +34,15 @@ namespace Program.Tests
         {
             var flow = Enter(30);
             var p = PlayerProfile.Current;
-            long mitoBefore = p.Mito;
-
+            // A practice room of the race lobby (T in Moon Palace), its three computer drivers on the grid with the player.
             Commands("key T", "click ID_PVP_RMLOBBY_CREATEROOM", "click ID_PVP_CREATEROOM_SELECTPRACTICE", "click ID_PVP_CREATEROOM_OK");
+            var room = PvpWaitRoom.Room;
+            Assert.True(room.Practice);
             Assert.Equal("Palace Loop   2 lap(s), 0.6 km", TextOf(PvpWaitRoom.View, "ID_PVP_WAIT16_MAP_NAME"));
+            long mitoBefore = p.Mito, expBefore = p.Exp;
+
             Commands("click ID_PVP_WAIT16_START");
-            var race = RaceMission.Active;
-            Assert.Equal("Palace Loop", race.Track.Name);
+            Assert.Equal("Palace Loop", RaceMission.Active.Track.Name);
             // A practice race has no fly-by and a 4 s countdown; the cars are held until it ends.
             Engine.Step(200);
             Assert.True(flow.PlayerCar.ExternalControl);
@@ -49,15 +51,17 @@ namespace Program.Tests
 
             ForceFinish(2);
 
-            var reward = Pvp.Reward(30, 2, 5);
-            Assert.Equal(reward.exp, p.Exp);
+            // A practice room pays the place at its lobby arena.
+            var reward = Pvp.Reward(30, 2, room.Arena);
+            Assert.Equal(expBefore + reward.exp, p.Exp);
             Assert.Equal(mitoBefore + reward.mito, p.Mito);
             Assert.Equal(1, p.RacesEntered);
             Engine.Step(60 * 4);
             Assert.Equal("Tester", TextOf(1470000, "ID_PVP_RESULT16_SINGLE_MYNAME02"));
-            // The results sheet closes 13 s after it opens and the room comes back.
+            // The results sheet closes 13 s after it opens and hands the room back, its drivers the ones that raced.
             Engine.Step(60 * 14);
-            Assert.True(PvpWaitRoom.IsOpen);
+            Assert.Same(room, PvpWaitRoom.Room);
+            Assert.Equal(room.Members.Select(m => m.Name).OrderBy(n => n), PvpResults.Current.Entries.Select(e => e.Name).OrderBy(n => n));
         }
 
         [Fact]
