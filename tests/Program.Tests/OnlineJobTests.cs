@@ -397,16 +397,19 @@ namespace Program.Tests
             typeof(OnlineRace).GetMethod("ForceFinish", Any).Invoke(OnlineRace.Active, null);
             Play("wait 60");
             bob.Request("race.progress", new JsonObject { ["lap"] = 2, ["idx"] = 0, ["n"] = 64, ["finished"] = true });
-            Until(() => PvpRewardPick.IsOpen || PvpResults.IsOpen, "the results");
-            if (PvpRewardPick.IsOpen)
-            {
-                Play("click ID_PVP_REWARD_SLOT01");
-                Until(() => PvpRewardPick.MyPick == 0 && PvpRewardPick.Shown[0].Shown, "Alice's card");
-            }
+            // The reward pick first: Alice's card and Bob's turn all the cards over, then the results.
+            Until(() => PvpRewardPick.IsOpen, "the reward pick");
+            Play("click ID_PVP_REWARD_SLOT01");
+            Until(() => PvpRewardPick.MyPick == 0 && PvpRewardPick.Shown[0].Shown, "Alice's card");
+            bob.Request("race.pick", new JsonObject { ["slot"] = 1 });
             Until(() => PvpResults.IsOpen && PlayerProfile.Current.PvpWins == 1, "the results and the driver sheet");
             var mine = PvpResults.Current.Mine;
             Assert.Equal((1, 3000L + 300 * 6, 400L + 50 * 6), (mine.Place, (long)mine.Exp, (long)mine.Mito));
             Assert.Equal(2, PvpResults.Current.Entries.Count);
+            // The card went into the stored driver too.
+            var card = PvpRewardPick.Shown[0];
+            Until(() => PlayerProfile.Current.Mito == 50000 + 700 + (card.Type == 3 ? card.Amount : 0)
+                && (card.Type != 1 || PlayerProfile.Current.Count(card.Item) == card.Amount), "the card in the sheet");
             Assert.Equal("Alice", (string)carol.Next(m => (string)m["t"] == "race.results", "Carol's results")["results"][0]["name"]);
         }
 
