@@ -318,7 +318,8 @@ namespace LobbyServer
                         return account.Driver.ToJsonString() + "\n";
                     case "players":
                         return string.Concat(sessions.Select(s => $"{s.Id}  {s.Account?.User ?? "-"}  {DriverName(s) ?? "-"}  {s.Channel ?? "-"}"
-                            + (s.Party != null ? "  party " + s.Party.Name : "") + (s.PChan != null ? "  chat " + s.PChan.Name : "") + "\n"))
+                            + (s.Party != null ? "  party " + s.Party.Name : "") + (s.PChan != null ? "  chat " + s.PChan.Name : "")
+                            + (s.Room != null ? $"  race {s.Room.Title} ({s.Room.State})" + (s.Room.Racers.FirstOrDefault(x => x.S == s) is Racer r ? $" lap {r.Lap} gates {r.Gates}" : " watching") : "") + "\n"))
                             + $"{sessions.Count} connection(s)\n";
                     case "quit":
                         Stop();

@@ -15,7 +15,7 @@ namespace LobbyServer
     public sealed partial class Lobby
     {
         /// <summary>The countdown from race.start to race.go, and how long the others have once the first is over the line.</summary>
-        const int StartMs = 10000, EndMs = 30000, PickMs = 20000;
+        const int StartMs = 10000, EndMs = 30000, PickMs = 60000;
 
         sealed class Room
         {
