@@ -104,7 +104,7 @@ namespace DriftCity.Game
         {
             Progress.Reward("combo", new Dictionary<string, object> { ["count"] = count },
                 () => new Progress.Result { Ok = true },
-                r => { if (r.Ok && r.Drop != null) Notice($"{count} combo!  Found: {Crafting.Name(r.Drop)}"); });
+                r => { if (r.Ok && r.Drop != null) Notice($"{count} combo!  Found: {EventItems.Name(r.Drop)}"); });
         }
         Text notice;
         float noticeUntil;

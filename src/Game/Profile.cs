@@ -454,7 +454,7 @@ namespace DriftCity.Game
         {
             if (!r.Ok) return;
             if (r.Exp > 0 || r.Mito > 0) Net.ChatBox.System($"Exp. {r.Exp:N0}  Mito. {r.Mito:N0}");
-            if (!string.IsNullOrEmpty(r.Drop)) { Net.ChatBox.System("Obtained " + Game.Crafting.Name(r.Drop) + "."); GameEffects.GetItem(); }
+            if (!string.IsNullOrEmpty(r.Drop)) { Net.ChatBox.System("Obtained " + Game.EventItems.Name(r.Drop) + "."); GameEffects.GetItem(); }
             if (r.LevelUps > 0) { Net.ChatBox.System("Congratulations! You have leveled up!"); GameEffects.LevelUp(); }
         }
 

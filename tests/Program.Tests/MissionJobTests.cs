@@ -53,6 +53,8 @@ namespace Program.Tests
             Assert.NotNull(chase);
             Assert.Equal(1, chase.HuvsLeft);
             Assert.Contains(chase.Target.Info.UniqueId, new[] { 11001, 11002 });
+            // Seeded so that the caught HUV drops one of the chase's items.
+            UnityEngine.Random.InitState(1);
             chase.Target.SimulateHit(chase.MaxHealth);
 
             // Level 10: 300 + 60 per level exp and 2500 + 400 per level Mito.
@@ -60,6 +62,9 @@ namespace Program.Tests
             Assert.Equal((1, mito + 6500), (p.HuvCaught, p.Mito));
             Assert.Equal(900, ChaseMission.LastRows[0].Exp);
             Assert.Equal("6500 Mito", TextOf(ChaseScreens.ResultId, "ID_CHASERESULT_MITO"));
+            // The drop is named in the chat as the bag names it.
+            Assert.Equal("i_n_00031", p.Items.Single().Id);
+            Assert.Contains("Obtained Circuit Chip.", Commands("screen"));
         }
 
         [Fact]
