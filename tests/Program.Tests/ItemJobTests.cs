@@ -147,9 +147,9 @@ namespace Program.Tests
             Click(LuckyBag.View, "ID_LUCKYBAG_GETPRIZE");
             Assert.Equal((0, 3, 1, mito + 2000), (p.Count("i_n_luckybag_01"), p.Count("i_n_00049"), p.Count("lotto_scratchies_Natura"), p.Mito));
             // One prize comes out a second.
-            Engine.Step(60 * 4);
-            Assert.Equal(new[] { "Obtained 3 Mission Token", "Obtained 1 Natura Scratch Card", "2,000 Mito", "" },
-                Enumerable.Range(1, 4).Select(i => TextOf(LuckyBag.View, "ID_LUCKYBAG_ITEMTEXT_" + i)));
+            Engine.Step(60 * 5);
+            Assert.Equal(new[] { "Obtained 3 Mission Token", "Obtained 1 Natura Scratch Card", "2,000 Mito", "Obtained 1 Gotcha Tune-up: Speed", "" },
+                Enumerable.Range(1, 5).Select(i => TextOf(LuckyBag.View, "ID_LUCKYBAG_ITEMTEXT_" + i)));
         }
 
         [Fact]
