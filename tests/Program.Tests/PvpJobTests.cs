@@ -258,8 +258,15 @@ namespace Program.Tests
             Commands($"click ID_PVP_RMLOBBY_OBSERVE_{RowOf(4)}", "wait 700", "click ID_VIEWING_GACHA_USEITEMPROMPT_YES", "wait 1400");
             // One driver never comes home: the first finisher's ten-count ends the race without him.
             Object.FindObjectsByType<AiDriver>(FindObjectsSortMode.None).First().Hold = true;
-            for (int frames = 0; frames < 8000 && PvpSpectate.Watching; frames += 60) Commands("wait 60");
+            Vector3? goal = null;
+            for (int frames = 0; frames < 8000 && PvpSpectate.Watching; frames += 60)
+            {
+                Commands("wait 60");
+                if (Object.FindAnyObjectByType<PvpCameraRig>()?.Current == PvpCameraRig.Mode.GoalIn) goal ??= Camera.main.transform.position;
+            }
             Assert.False(PvpSpectate.Watching);
+            // A finisher cut the watcher's camera to the track's goal camera (init\camera_gi.dat).
+            Assert.Contains(goal, new Vector3?[] { new Vector3(36, 6, -556), new Vector3(166, 6, -716) });
             Assert.InRange(PickEm.LastGrade, 1, 10);
             Assert.Equal(1, p.Count("gacha_observe_v" + PickEm.LastGrade));
         }
