@@ -300,8 +300,8 @@ namespace Program.Tests
             Play("click ID_TRADE_MY_LOCK");
             Until(() => TradeWindow.State is { } st && MiniJson.B(MiniJson.O(st, "me"), "locked") && MiniJson.N(MiniJson.O(st, "me"), "mito") == 1000, "both locked");
             string deal = ConsoleDevice.ScreenText();
-            Assert.Contains("ID_TRADE_MY_SLOT1  click  \"i_n_00004\"  \"x2\"", deal);
-            Assert.Contains("ID_TRADE_OPP_SLOT1  click  \"i_n_00005\"", deal);
+            Assert.Contains("ID_TRADE_MY_SLOT1  click  \"Mittron Canister S\"  \"x2\"", deal);
+            Assert.Contains("ID_TRADE_OPP_SLOT1  click  \"Mittron Canister L\"", deal);
             Assert.Contains("ID_TRADE_MY_MONEY_TEXT_2  \"500\"", deal);
             Play("click ID_TRADE_MY_TRADE");
             bob.Request("trade.confirm", new JsonObject());
