@@ -21,8 +21,6 @@ namespace Program.Tests
         {
             CharacterDeletion.Now = () => DateTime.UtcNow;
             base.Dispose();
-            // Options and key bindings live in statics; read them again from the (now gone) save.
-            GameOptions.Load();
         }
 
         [Fact]

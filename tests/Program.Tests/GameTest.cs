@@ -48,6 +48,8 @@ namespace Program.Tests
             Directory.CreateDirectory(saves);
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", saves);
             PlayerPrefs.StandInReload();
+            // Options and key bindings live in statics: each test starts from the defaults of its empty save.
+            GameOptions.Load();
         }
 
         /// <summary>The repository's stand-in install (stubs/GameData), found above the test binaries.</summary>

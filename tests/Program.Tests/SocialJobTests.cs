@@ -34,8 +34,6 @@ namespace Program.Tests
             Friends.List.Clear();
             SocialStore.Reset();
             base.Dispose();
-            // Options live in statics; read them again from the (now gone) save.
-            GameOptions.Load();
         }
 
         // ---- 46: own driver card ----------------------------------------------------
