@@ -356,6 +356,8 @@ namespace Program.Tests
             PvpReplay.Local.Clear();
             typeof(PvpReplay).GetProperty("Last").SetValue(null, null);
             PvpCharger.Declined = false;
+            // A guide flash (a fuel warning) would outlast its test: the next one restarts the clock.
+            GuideText.HideAll();
             PvpMissionBattle.Mode = 0;
             PvpTraffic.Table = null;
             StepQuests.Reset();
