@@ -26,7 +26,6 @@ namespace Program.Tests
             UndercityStage.GlobalTimeScale = 1f;
             ApprenticeCourse.CountdownSeconds = 6f;
             EventNet.Rng = new System.Random();
-            GuideText.HideAll();
             Ladder.Close();
             Apprentice.ResetCache();
             ApprenticeHost.ResetSession();
