@@ -406,7 +406,9 @@ namespace DriftCity.Game
         {
             CurrentArea = Area.None;
             Bounce();
-            UiPopup.Message(message);
+            // A held accelerator drives the bounced car straight back in on the next frames: one
+            // refusal on screen at a time, not one more for every frame the key stays down.
+            if (!UiPopup.IsOpen) UiPopup.Message(message);
         }
 
         void Stop()
