@@ -245,24 +245,24 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void BillboardSignTurnsUprightFromTheCameraAndWearsItsTexture()
+        public void BillboardSignsOnMoonPalaceRoofsTurnUprightFromTheCameraAndWearTheirTextures()
         {
-            Write("city\\obj\\sign.nif", SignNif());
-            // A 1x1 true-colour TGA, top-left origin, of one red pixel (BGRA).
-            Write("city\\obj\\sign.tga", new byte[] { 0, 0, 2, 0, 0, 0, 0, 0, 0, 0, 0, 0, 1, 0, 1, 0, 32, 0x28, 0, 0, 255, 255 });
-            Mount();
-            var cam = new GameObject("Main Camera", typeof(Camera)) { tag = "MainCamera" };
-            cam.transform.position = new Vector3(10f, 5f, 0f);
+            EnterMoonPalace();
+            Play("wait 1");
 
-            var sign = new NifSceneBuilder().Load("city\\obj\\sign.nif");
-            Engine.Step();
-
-            var board = sign.transform.Find("Sign");
-            Assert.True(Vector3.Distance(new Vector3(-1f, 0f, 0f), board.forward) < 1e-4f);
-            var material = board.Find("Face").GetComponent<MeshRenderer>().sharedMaterial;
-            var texture = (Texture2D)material.mainTexture;
-            Assert.Same(TextureLibrary.Get("sign.tga", "city\\obj"), texture);
-            Assert.Equal(Color.red, texture.GetPixel(0, 0));
+            var cam = Camera.main.transform.position;
+            foreach (var (name, texture) in new[] { ("Sign A", "sign_a.tga"), ("Sign B", "sign_b.tga") })
+            {
+                // Mode 1: the board turns about the up axis only, its forward pointing away from the camera.
+                var board = GameObject.Find(name).transform;
+                var away = board.position - cam;
+                away.y = 0f;
+                Assert.True(Vector3.Distance(away.normalized, board.forward) < 1e-3f);
+                // The base map of its texturing property: the install's blank TGA beside the city's blocks.
+                var worn = (Texture2D)board.Find("Face").GetComponent<MeshRenderer>().sharedMaterial.mainTexture;
+                Assert.Same(TextureLibrary.Get(texture, "moonpalace\\obj"), worn);
+                Assert.Equal(Color.white, worn.GetPixel(0, 0));
+            }
         }
 
         [Fact]
@@ -334,43 +334,5 @@ namespace Program.Tests
             var hour = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 30, DateTimeKind.Utc).AddHours(1);
             return new DateTimeOffset(hour.AddMinutes(minute)).ToUnixTimeMilliseconds();
         }
-
-        /// <summary>
-        /// A billboard node (mode 1, upright) holding one triangle whose texturing property takes
-        /// its base map from the external file sign.tga.
-        /// </summary>
-        private static byte[] SignNif() =>
-            TestFiles.Nif(new[] { "NiBillboardNode", "NiTriShape", "NiTriShapeData", "NiTexturingProperty", "NiSourceTexture" },
-                new ushort[] { 0, 1, 2, 3, 4 }, w =>
-                {
-                    TestFiles.AvObject(w, "Sign", default);
-                    w.Write(1u); w.Write(1); w.Write(0u);
-                    w.Write((ushort)1); // billboard mode
-                    // NiTriShape: the AV part with property block 3, then data block 2, no skin, no shader.
-                    Str(w, "Face"); w.Write(0u); w.Write(-1); w.Write((ushort)0);
-                    foreach (var f in new[] { 0f, 0f, 0f, 1f, 0f, 0f, 0f, 1f, 0f, 0f, 0f, 1f, 1f }) w.Write(f);
-                    w.Write(1u); w.Write(3); w.Write(-1);
-                    w.Write(2); w.Write(-1); w.Write((byte)0);
-                    // NiTriShapeData as TestFiles.Nif writes it: three vertices, one triangle.
-                    w.Write(0); w.Write((ushort)3); w.Write((byte)0); w.Write((byte)0); w.Write((byte)1);
-                    foreach (var f in new[] { -1f, 0f, -1f, 1f, 0f, -1f, 0f, 0f, 1f }) w.Write(f);
-                    w.Write((ushort)0); w.Write((byte)0);
-                    w.Write(0f); w.Write(0f); w.Write(0f); w.Write(2f);
-                    w.Write((byte)0); w.Write((ushort)0); w.Write(-1);
-                    w.Write((ushort)1); w.Write(3u); w.Write((byte)1);
-                    foreach (ushort i in new ushort[] { 0, 1, 2 }) w.Write(i);
-                    w.Write((ushort)0);
-                    // NiTexturingProperty: apply mode, six slots, a base map from block 4 (wrap,
-                    // filter, UV set 0, no transform), no other maps.
-                    Str(w, ""); w.Write(0u); w.Write(-1);
-                    w.Write(2u); w.Write(6u);
-                    w.Write((byte)1); w.Write(4); w.Write(3u); w.Write(2u); w.Write(0u); w.Write((byte)0);
-                    w.Write(new byte[5]);
-                    w.Write(0u);
-                    // NiSourceTexture: external sign.tga.
-                    Str(w, ""); w.Write(0u); w.Write(-1);
-                    w.Write((byte)1); Str(w, "sign.tga"); w.Write(-1);
-                    w.Write(0u); w.Write(0u); w.Write(0u); w.Write((byte)0); w.Write((byte)0);
-                });
     }
 }
