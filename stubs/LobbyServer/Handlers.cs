@@ -35,6 +35,7 @@ namespace LobbyServer
             // PartyWindow, OnlineSession: the party.
             handlers["party.invite"] = Invite;
             handlers["party.accept"] = Accept;
+            handlers["party.decline"] = Decline;
             handlers["party.request"] = RequestJoin;
             handlers["party.answer"] = Answer;
             handlers["party.leave"] = (s, m) => { LeaveParty(s, false); return null; };
@@ -462,6 +463,16 @@ namespace LobbyServer
                 from.Party = p;
             }
             Join(p, s);
+            return null;
+        }
+
+        // PartyWindow.AnswerInvite's Refuse: the inviter hears it as party.declined.
+        JsonObject Decline(Session s, JsonObject m)
+        {
+            var from = s.InvitedBy;
+            if (from == null || !sessions.Contains(from)) throw new Refused("There is no party invite to refuse.");
+            s.InvitedBy = null;
+            Push(from, new JsonObject { ["t"] = "party.declined", ["from"] = DriverName(s), ["message"] = $"{DriverName(s)} has refused your Party invitation." });
             return null;
         }
 

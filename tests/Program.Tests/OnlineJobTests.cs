@@ -212,6 +212,11 @@ namespace Program.Tests
         public void PartyInviteFromThePlayerMenuIsAcceptedShownInThePartyWindowAndLeft()
         {
             using var bob = BobInTheCity();
+            // Bob's own invite is refused from its dialog, and he hears of it.
+            bob.Request("party.invite", new JsonObject { ["name"] = "Alice", ["party"] = "Duo" });
+            Until(() => UiManager.Instance.Find(PartyWindow.InviteDlg), "Bob's invite");
+            Play("click ID_PARTY_INVITE_RECV_CANCEL");
+            Assert.Equal("Alice has refused your Party invitation.", (string)bob.Next(m => (string)m["t"] == "party.declined", "the refusal")["message"]);
             bob.Send("state", State(Ahead(12f)));
             Until(() => Remote("Bob"), "Bob's car");
             Play("rclick Remote Bob", "click ID_COMMAND_PARTYJOIN", "type ID_PARTY_CREATE_PARTYNAME Night Riders", "click ID_PARTY_CREATE_BUTTON");
