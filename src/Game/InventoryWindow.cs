@@ -1501,8 +1501,9 @@ namespace DriftCity.Game
             var import = OriginalMenus.Cell(anchor, "mark import", new Vector2(10, 398), new Vector2(160, 16));
             OriginalMenus.Caption(import, "text", "[ Import image file... ]", "Calibri 12 700",
                 new Color(0.55f, 0.85f, 1f), TextAnchor.MiddleLeft);
+            // A path is longer than the prompt's default 16 characters (meant for names).
             OriginalMenus.Clickable(import, () => MsgBox.Prompt("Image file (PNG / JPG, up to 4 MB):",
-                ImportMark, System.IO.Path.Combine(CustomMarks.Folder, "mark.png")));
+                ImportMark, System.IO.Path.Combine(CustomMarks.Folder, "mark.png"), MsgBox.Confirm.Ok, 260));
 
             var clear = OriginalMenus.Cell(anchor, "mark clear", new Vector2(190, 398), new Vector2(150, 16));
             OriginalMenus.Caption(clear, "text", owned ? "[ Remove mark ]" : "", "Calibri 12 700",
