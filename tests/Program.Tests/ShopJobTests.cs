@@ -354,13 +354,14 @@ namespace Program.Tests
         {
             EnterLot(Driver(1));
 
-            // vehicledisplay.xlt marks the Box Three new; vehiclelist.xlt makes the Box Four a reward car.
+            // vehicledisplay.xlt marks the Box Three new; vehiclelist.xlt makes the Box Four a reward car,
+            // and coupon.xlt the Hatch GT and the Roadster S coupon cars.
             Commands("key P", "click Button Open#1");
             Assert.Equal(new[] { "Box One", "Box Two", "Box Three" }, Strip());
             Commands("click ID_AUTOSHOPADVMENU_NEW");
             Assert.Equal(new[] { "Box Three" }, Strip());
             Commands("click ID_AUTOSHOPADVMENU_REWARD");
-            Assert.Equal(new[] { "Box Four" }, Strip());
+            Assert.Equal(new[] { "Hatch GT", "Roadster S", "Box Four" }, Strip());
         }
 
         [Fact]
@@ -370,7 +371,7 @@ namespace Program.Tests
             var p = PlayerProfile.Current;
 
             // A right click on a car wish-lists it; the list's entry brings it back from another tab.
-            Commands("key P", "click Button Open#1", "click ID_AUTOSHOPADVMENU_REWARD", "rclick ID_AUTOSHOPADVMENU_BTN00",
+            Commands("key P", "click Button Open#1", "click ID_AUTOSHOPADVMENU_REWARD", "rclick ID_AUTOSHOPADVMENU_BTN02",
                 "click ID_AUTOSHOPADVMENU_BUY", "click ID_AUTOSHOPADV_WISHLIST_LIST0");
             Assert.Equal(new[] { 4 }, p.WishCars);
             Assert.Equal((AdvancedDealer.Tab.Reward, "Box Four"), (AdvancedDealer.CurrentTab, AdvancedDealer.Selection.Info.UiName));
