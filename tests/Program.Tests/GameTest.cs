@@ -297,6 +297,9 @@ namespace Program.Tests
             typeof(GameFlow).GetProperty("Instance").SetValue(null, null);
             SeasonEvents.Override = null;
             Multipliers.Now = null;
+            // Golden Time follows the wall clock (20:00-22:00 by default): off, so a result doesn't
+            // depend on the hour the tests run at.
+            Multipliers.GoldenOverride = false;
             Forget(typeof(GameTables), "<PlayerCars>k__BackingField", "globalText", "tireFiles", "tireInfos", "trafficWheels", "aiDrivers");
             GameTables.TrafficModels.Clear();
             GameTables.Huvs.Clear();
