@@ -77,8 +77,10 @@ namespace Program.Tests
             bob.Request("enter", new JsonObject { ["city"] = "moonpalace" });
             bob.Send("state", State(new Vector3(5f, 0.5f, 12f)));
             Play("key C", "click Button Travel#1");
-            Until(() => OnlineSession.Instance.Channel == "moonpalace-1" && Remote("Bob") && OnlineSession.Instance.PingMs > 0f, "the channel, Bob and a ping");
+            // Bob goes on sending, as a client does, so that his car doesn't go stale while Alice waits.
+            Until(() => { bob.Send("state", State(new Vector3(5f, 0.5f, 12f))); return OnlineSession.Instance.Channel == "moonpalace-1" && Remote("Bob"); }, "the channel and Bob");
             Assert.Equal(new Vector3(5f, 0.5f, 12f), Remote("Bob").transform.position);
+            Until(() => OnlineSession.Instance.PingMs > 0f, "a ping");
             Until(() => bob.Got("s") != null, "Alice's state at Bob");
 
             // Driving adds distance (R stops the car); logging out hands the profile back.
@@ -290,8 +292,7 @@ namespace Program.Tests
             using var bob = BobInTheCity();
             lobby.Command("driver Alice Items=[{\"Id\":\"i_n_00004\",\"Count\":5}]");
             lobby.Command("driver Bob Items=[{\"Id\":\"i_n_00005\",\"Count\":3}]");
-            bob.Send("state", State(Ahead(12f)));
-            Until(() => PlayerProfile.Current.Count("i_n_00004") == 5 && Remote("Bob"), "Alice's canisters and Bob's car");
+            Until(() => { bob.Send("state", State(Ahead(12f))); return PlayerProfile.Current.Count("i_n_00004") == 5 && Remote("Bob"); }, "Alice's canisters and Bob's car");
             Play("rclick Remote Bob", "click ID_COMMAND_TRADE");
             int id = (int)bob.Next(m => (string)m["t"] == "trade.invite", "the request")["id"];
             bob.Request("trade.accept", new JsonObject { ["id"] = id });
