@@ -137,12 +137,15 @@ namespace Program.Tests
             Play("click ID_SELECT_CHARACTER_ENTER", "wait 60", "key Escape");
             Assert.True(UiManager.Instance.Find(4040000));
 
-            // The input tab's device list opens the key editor; the next key pressed is bound.
+            // The input tab's device list opens the key editor; the next key pressed is bound. The
+            // music slider clicked in its middle sets the music volume to half.
             string editor = Play("click ID_QUIT_OPTION", "click ID_OPTIONBASE_TAB_INPUT", "click ID_OPTION_GAME_COMBO",
                 "click row 0", "click ID_OPTION_CONTROLLER_KEY_ESC", "key F11", "screen",
-                "click ID_OPTION_CONTROLLER_APPLY", "click ID_OPTIONBASE_APPLY");
+                "click ID_OPTION_CONTROLLER_APPLY", "click ID_OPTIONBASE_TAB_AUDIO", "click ID_OPTION_AUDIO_SLIDER_BGM",
+                "click ID_OPTIONBASE_APPLY");
             Assert.Contains("ID_OPTION_CONTROLLER_TEXT_ESC  \"F11\"", editor);
             Assert.Contains("KeyESC=F11", File.ReadAllText(GameOptions.FilePath));
+            Assert.Contains("MusicVol=0.500", File.ReadAllText(GameOptions.FilePath));
             Assert.False(OriginalMenus.IsOpen);
             Play("key Escape");
             Assert.Null(UiManager.Instance.Find(4040000));

@@ -262,17 +262,27 @@ namespace UnityEngine.EventSystems
         }
 
         /// <summary>
-        /// Clicks go as the pointer would: the pointer moves onto it (enter), then down, up and
-        /// click go to the first object up from go that handles each event. The object need not
-        /// be topmost. Returns false when go is missing or inactive.
+        /// Clicks go as the pointer would: the pointer moves onto the middle of it (enter), then
+        /// down, up and click go to the first object up from the part of go met there that handles
+        /// each event. The object need not be topmost. Returns false when go is missing or inactive.
         /// </summary>
         public static bool StandInClick(GameObject go, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
         {
             if (!go || !go.activeInHierarchy) return false;
-            StandInPointer.MoveTo(StandInScreenPoint(go), go, true);
+            var at = StandInScreenPoint(go);
+            go = PartAt(go, at);
+            StandInPointer.MoveTo(at, go, true);
             StandInPointer.Press(button, go);
             StandInPointer.Release(button, go);
             return true;
+        }
+
+        // The pointer at a point of go meets the topmost graphic there: when that is go or a part
+        // of it (a slider's hit area over its control), the events start from that part.
+        private static GameObject PartAt(GameObject go, Vector2 screen)
+        {
+            var hits = StandInHitTest(screen);
+            return hits.Count > 0 && hits[0].gameObject.transform.IsChildOf(go.transform) ? hits[0].gameObject : go;
         }
 
         /// <summary>Clicks whatever is topmost at a screen point. Returns the object hit, or null.</summary>
@@ -317,6 +327,7 @@ namespace UnityEngine.EventSystems
         {
             if (!from || !from.activeInHierarchy) return;
             var start = StandInScreenPoint(from);
+            from = PartAt(from, start);
             StandInPointer.MoveTo(start, from, true);
             StandInPointer.Press(PointerEventData.InputButton.Left, from);
             steps = Math.Max(1, steps);
