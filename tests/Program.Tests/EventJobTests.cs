@@ -69,8 +69,10 @@ namespace Program.Tests
             Assert.False(credits.Roo);
             Assert.Equal("Team OMD", credits.TeamLines[0].Text);
             Assert.Equal(new[] { "Drift City", "Cast", "The driver", "You", "Thanks for playing" }, credits.RollLines.Select(l => l.Text));
-            // Fade, captions, the driver's card, the staff, the roll and the picture: 140 s.
-            Engine.Step(60 * 140);
+            // Fade, captions, the driver's card, the staff, the roll and the picture: 140 s. The
+            // roll's rows show on screen as they pass, 125 s in.
+            Assert.Contains("label  \"Thanks for playing\"", Play("wait 7500", "screen"));
+            Engine.Step(60 * 15);
             Assert.Null(EndingCredits.Current);
             Assert.True(p.StepQuest.Counter > 0);
         }

@@ -33,10 +33,14 @@ namespace Program.Tests
             Environment.SetEnvironmentVariable("UNITY_DATA_PATH", Path.Combine(Root, "program", "Data"));
             Boot(Path.Combine(Root, "nothing"));
 
-            Assert.Contains("(no open UI)", Play("screen"));
-            var message = UnityEngine.Object.FindAnyObjectByType<MissingInstallMessage>();
-            Assert.Contains("-gameRoot", message.Text);
+            string screen = Play("screen");
+            Assert.StartsWith("> screen\n[Missing Install]\n  label  \"Drift City game data not found.", screen);
+            Assert.Contains("-gameRoot", screen);
+            Assert.EndsWith("  Quit  click\n", screen);
             Assert.Null(UiManager.Instance.Find(10000));
+            // Its Quit button ends the run.
+            Play("click Quit");
+            Assert.True(UnityEngine.StandIn.Engine.HasQuit);
         }
 
         [Fact]

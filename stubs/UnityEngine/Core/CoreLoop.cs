@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine: the frame loop and the script life cycle (Awake, OnEnable,
-// Start, FixedUpdate, Update, LateUpdate, OnDisable). Exceptions thrown by scripts are logged and
-// the loop goes on, as the engine does.
+// Start, FixedUpdate, Update, LateUpdate, OnGUI, OnDisable). Exceptions thrown by scripts are
+// logged and the loop goes on, as the engine does.
 using System;
 using System.Collections;
 using System.Linq;
@@ -98,13 +98,17 @@ namespace UnityEngine.StandIn
             {
                 if (mb.m_Destroyed || !mb.m_Started || !mb.m_Live) continue;
                 var m = pick(CoreMessages.For(mb.GetType()));
-                if (m != null) Call(mb, m);
+                if (m == null) continue;
+                // What GUI draws is kept under the object whose script draws it.
+                GUI.s_Owner = mb.m_GameObject;
+                Call(mb, m);
             }
         }
 
         static readonly Func<CoreMessages, MethodInfo> s_FixedUpdate = m => m.FixedUpdate;
         static readonly Func<CoreMessages, MethodInfo> s_Update = m => m.Update;
         static readonly Func<CoreMessages, MethodInfo> s_LateUpdate = m => m.LateUpdate;
+        static readonly Func<CoreMessages, MethodInfo> s_OnGUI = m => m.OnGUI;
 
         // The other parts' hooks call game code too (collision messages, willRenderCanvases); a
         // throw there is logged like any script's, and the frame goes on.
@@ -153,6 +157,10 @@ namespace UnityEngine.StandIn
             CoreScheduler.RunCoroutines();
             RunPhase(s_LateUpdate);
             Guard(Canvas.InternalWillRender);
+            // The immediate-mode GUI comes after the frame is rendered, once (its repaint).
+            GUI.StandInBeginPass();
+            RunPhase(s_OnGUI);
+            GUI.s_Owner = null;
             CoreWorld.ProcessDestroys();
         }
 

@@ -12,7 +12,7 @@ namespace UnityEngine.StandIn
             BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
         public MethodInfo Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnDisable, OnDestroy,
-            OnApplicationQuit;
+            OnApplicationQuit, OnGUI;
 
         public int Order;
 
@@ -33,6 +33,7 @@ namespace UnityEngine.StandIn
                 OnDisable = Find(t, "OnDisable"),
                 OnDestroy = Find(t, "OnDestroy"),
                 OnApplicationQuit = Find(t, "OnApplicationQuit"),
+                OnGUI = Find(t, "OnGUI"),
             };
             var order = (DefaultExecutionOrder)Attribute.GetCustomAttribute(t, typeof(DefaultExecutionOrder), true);
             m.Order = order?.order ?? 0;

@@ -1,6 +1,10 @@
 // Stand-in for the Unity engine: the immediate-mode GUI (GUI, GUIStyle, GUIStyleState, GUISkin,
-// ScaleMode). Nothing is drawn and no clicks arrive: drawing calls do nothing and Button
-// returns false; colour, matrix and styles are kept as state.
+// ScaleMode). Nothing is drawn: the frame loop calls OnGUI once a frame (the repaint), labels and
+// buttons are kept with their place on screen for the console device, and a Button returns true
+// when the mouse's left button, pressed over it, is let go over it. Colour, matrix and styles are
+// kept as state.
+using System.Collections.Generic;
+using UnityEngine.InputSystem;
 
 namespace UnityEngine
 {
@@ -74,9 +78,57 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text, GUIStyle style)
         {
+            // The text shows in the style's colour tinted by GUI.color.
+            Record(position, text, false, color.a * (style != null ? style.normal.textColor.a : 1f));
         }
 
-        /// <summary>No pointer reaches the immediate-mode GUI, so it is never clicked.</summary>
-        public static bool Button(Rect position, string text) => false;
+        public static bool Button(Rect position, string text)
+        {
+            var at = Record(position, text, true, color.a);
+            if (!s_Released || !at.Contains(s_PressedAt) || !at.Contains(s_Pointer)) return false;
+            // The click is used by this button and reaches no other.
+            s_Released = false;
+            return true;
+        }
+
+        // ---- stand-in state (not part of the engine's interface) --------------------------------
+
+        /// <summary>A label or button drawn in the last GUI pass, by the object whose script drew it.</summary>
+        internal sealed class StandInDrawn
+        {
+            public GameObject Owner;
+            public string Text;
+            public bool Button;
+            public Rect Screen;          // pixels, origin top-left, as GUI measures
+        }
+
+        internal static readonly List<StandInDrawn> s_Drawn = new List<StandInDrawn>();
+        internal static GameObject s_Owner;
+        static Vector2 s_Pointer, s_PressedAt;
+        static bool s_Released;
+
+        /// <summary>Starts a frame's GUI pass: forgets what was drawn and reads the mouse.</summary>
+        internal static void StandInBeginPass()
+        {
+            s_Drawn.Clear();
+            var mouse = Mouse.current;
+            s_Released = false;
+            if (mouse == null) return;
+            var p = mouse.position.ReadValue();
+            s_Pointer = new Vector2(p.x, Screen.height - p.y);
+            if (mouse.leftButton.wasPressedThisFrame) s_PressedAt = s_Pointer;
+            s_Released = mouse.leftButton.wasReleasedThisFrame;
+        }
+
+        // Keeps what is drawn where the screen shows it (through GUI.matrix); unseen text is not kept.
+        static Rect Record(Rect position, string text, bool button, float alpha)
+        {
+            var a = matrix.MultiplyPoint3x4(new Vector3(position.xMin, position.yMin, 0f));
+            var b = matrix.MultiplyPoint3x4(new Vector3(position.xMax, position.yMax, 0f));
+            var at = Rect.MinMaxRect(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y));
+            if (s_Owner && alpha > 0f && !string.IsNullOrWhiteSpace(text))
+                s_Drawn.Add(new StandInDrawn { Owner = s_Owner, Text = text, Button = button, Screen = at });
+            return at;
+        }
     }
 }

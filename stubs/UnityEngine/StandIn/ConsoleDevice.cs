@@ -3,8 +3,10 @@
 // game reacts. Debug lines reach standard output through Debug itself.
 //   screen             the open UI: per top-level object of each active canvas, its visible
 //                      texts, input fields and clickable objects, by object name (NAME#N when
-//                      several objects share a name: the Nth in draw order)
-//   click NAME         clicks the topmost active object of that name (or NAME#N)
+//                      several objects share a name: the Nth in draw order), then what OnGUI
+//                      drew (labels, and buttons by their text)
+//   click NAME         clicks the topmost active object of that name (or NAME#N), or the GUI
+//                      button of that text with the mouse
 //   rclick NAME        clicks it with the right button (an object of the world: where the main
 //                      camera shows it, with the mouse)
 //   hover NAME         moves the pointer onto it (what shows while the mouse rests there)
@@ -89,6 +91,8 @@ namespace UnityEngine.StandIn
                 case "rclick":
                 case "hover":
                 {
+                    // The immediate-mode GUI is drawn over every canvas.
+                    if (command == "click" && ClickGuiButton(rest)) break;
                     var go = FindTopmost(rest, null);
                     if (go == null) output.WriteLine("no active object named " + rest);
                     else if (command == "hover") EventSystem.StandInHover(go);
@@ -171,6 +175,16 @@ namespace UnityEngine.StandIn
             UnityEngine.InputSystem.InputSystem.StandInMouseMove(at);
             UnityEngine.InputSystem.InputSystem.StandInTap(Mouse.current?.rightButton);
             output.WriteLine($"right-click at {at.x:F0},{at.y:F0}");
+        }
+
+        // The last drawn GUI button of that text is clicked where it is drawn, with the mouse.
+        private static bool ClickGuiButton(string text)
+        {
+            var button = GUI.s_Drawn.LastOrDefault(d => d.Button && d.Owner && d.Text == text);
+            if (button == null) return false;
+            UnityEngine.InputSystem.InputSystem.StandInMouseMove(new Vector2(button.Screen.center.x, Screen.height - button.Screen.center.y));
+            UnityEngine.InputSystem.InputSystem.StandInTap(Mouse.current?.leftButton);
+            return true;
         }
 
         // A few names as players write them, beside the Key enum's own.
@@ -293,6 +307,19 @@ namespace UnityEngine.StandIn
                         foreach (var t in e.Texts) sb.Append("  \"").Append(t.Replace("\n", "\\n")).Append('"');
                         sb.Append('\n');
                     }
+                }
+            }
+            // What OnGUI drew, over the canvases: a block per object whose script drew it. A text
+            // drawn again at once (an outline's copies) is listed once.
+            foreach (var owner in GUI.s_Drawn.Where(d => d.Owner).GroupBy(d => d.Owner))
+            {
+                sb.Append('[').Append(owner.Key.name).Append("]\n");
+                GUI.StandInDrawn last = null;
+                foreach (var d in owner)
+                {
+                    if (last == null || last.Text != d.Text || last.Button != d.Button)
+                        sb.Append(d.Button ? "  " + d.Text + "  click\n" : "  label  \"" + d.Text.Replace("\n", "\\n") + "\"\n");
+                    last = d;
                 }
             }
             if (sb.Length == 0) sb.Append("(no open UI)\n");
