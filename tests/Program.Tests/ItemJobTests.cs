@@ -163,7 +163,8 @@ namespace Program.Tests
             ItemUse.Use(new BagEntry { Kind = BagKind.Stack, Id = TokenBook.MissionToken });
             var view = TokenBook.View;
             Assert.Equal(("3", "Dew Scratch Card 1"), (TextOf(view, "ID_TOKENBOOK_TOKENCOUNT"), TextOf(view, "ID_TOKENBOOK_ITEMNAME01")));
-            Assert.False(view.Control("ID_TOKENBOOK_BUTTON02").Interactable);
+            // The exchange the tokens don't cover shows as disabled.
+            Assert.Contains("ID_TOKENBOOK_BUTTON02  disabled", Play("screen"));
             Click(view, "ID_TOKENBOOK_BUTTON01");
             Click(UiManager.Instance.Find(PopupDialog), "ID_POPUP_YES");
 

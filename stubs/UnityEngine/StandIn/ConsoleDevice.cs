@@ -3,8 +3,9 @@
 // game reacts. Debug lines reach standard output through Debug itself.
 //   screen             the open UI: per top-level object of each active canvas, its visible
 //                      texts, input fields and clickable objects, by object name (NAME#N when
-//                      several objects share a name: the Nth in draw order), then what OnGUI
-//                      drew (labels, and buttons by their text)
+//                      several objects share a name: the Nth in draw order; "disabled" in place
+//                      of "click" when it takes no clicks now), then what OnGUI drew (labels, and
+//                      buttons by their text)
 //   click NAME         clicks the topmost active object of that name (or NAME#N), or the GUI
 //                      button of that text with the mouse
 //   rclick NAME        clicks it with the right button (an object of the world: where the main
@@ -268,6 +269,7 @@ namespace UnityEngine.StandIn
         private sealed class Entry
         {
             public string Name;
+            public GameObject Object;
             public bool Clickable;
             public string Input;
             public readonly List<string> Texts = new List<string>();
@@ -303,7 +305,7 @@ namespace UnityEngine.StandIn
                     {
                         sb.Append("  ").Append(e.Name);
                         if (e.Input != null) sb.Append("  input \"").Append(e.Input).Append('"');
-                        else if (e.Clickable) sb.Append("  click");
+                        else if (e.Clickable) sb.Append(Disabled(e.Object) ? "  disabled" : "  click");
                         foreach (var t in e.Texts) sb.Append("  \"").Append(t.Replace("\n", "\\n")).Append('"');
                         sb.Append('\n');
                     }
@@ -356,7 +358,7 @@ namespace UnityEngine.StandIn
         {
             if (!byObject.TryGetValue(go, out var e))
             {
-                e = new Entry { Name = numbers.TryGetValue(go, out string numbered) ? numbered : go.name };
+                e = new Entry { Name = numbers.TryGetValue(go, out string numbered) ? numbered : go.name, Object = go };
                 byObject[go] = e;
                 entries.Add(e);
             }
@@ -392,6 +394,26 @@ namespace UnityEngine.StandIn
         {
             bool handler = Behaviours(go).Any(b => b is IPointerClickHandler && b.isActiveAndEnabled);
             return handler && TakesRaycasts(go.transform, true);
+        }
+
+        // Takes no clicks now, as its look tells a player: a CanvasGroup above it that is not
+        // interactable or lets the pointer through, a selectable that isn't interactable, or a
+        // click handler whose own public Interactable flag (as the game's controls keep one) is off.
+        private static bool Disabled(GameObject go)
+        {
+            for (var t = go.transform; t != null; t = t.parent)
+            {
+                var g = t.GetComponent<CanvasGroup>();
+                if (g == null || !g.enabled) continue;
+                if (!g.interactable || !g.blocksRaycasts) return true;
+                if (g.ignoreParentGroups) break;
+            }
+            foreach (var b in Behaviours(go).Where(b => b is IPointerClickHandler && b.isActiveAndEnabled))
+            {
+                if (b is Selectable s ? !s.IsInteractable()
+                    : b.GetType().GetProperty("Interactable")?.GetValue(b) is bool on && !on) return true;
+            }
+            return false;
         }
 
         private static bool TakesRaycasts(Transform t, bool self)
