@@ -82,6 +82,18 @@ namespace LobbyServer
             handlers["race.gate"] = Gate;
             handlers["race.pick"] = Pick;
             handlers["race.leave"] = LeaveRace;
+            // Gifts, ShopHistory, PersonalShop, HarvestScreens' valentine gift, CustomMarks, the
+            // driving lesson's reward (Sheets.cs): sheets changed by the install's tables.
+            handlers["gift.send"] = SendGift;
+            handlers["shop.history"] = ShopHistory;
+            handlers["gift.list"] = GiftList;
+            handlers["gift.accept"] = AcceptGift;
+            handlers["pshop.list"] = PersonalShop;
+            handlers["valen.check"] = CheckValenName;
+            handlers["valen.gift"] = SendValenGift;
+            handlers["mark.set"] = SetMark;
+            handlers["mark.get"] = GetMark;
+            handlers["reward"] = Reward;
         }
 
         /// <summary>The features this server runs (ServerSwitches reads each by name; console: feature).</summary>

@@ -370,6 +370,8 @@ namespace Program.Tests
             AudioLibrary.ClearCache();
             NifSceneBuilder.ClearCaches();
             TextureLibrary.Clear();
+            // The server notices' texts (localize\globaltext_server.xlt) go with the install they were read from.
+            Forget(typeof(DriftCity.Net.ServerNotices), "serverText");
         }
 
         /// <summary>The item names Crafting knows before any recipe is read.</summary>

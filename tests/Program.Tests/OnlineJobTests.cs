@@ -40,6 +40,8 @@ namespace Program.Tests
             port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             lobby.Start(port);
+            // The server reads its prices, parts and cars from the test's copy of the install.
+            lobby.GameRoot = Root;
         }
 
         public override void Dispose()
@@ -54,6 +56,9 @@ namespace Program.Tests
             ServerNotices.ResetClock();
             Mail.ResetAll();
             OnlineRace.Reset();
+            CustomMarks.ResetCache();
+            Apprentice.ResetCache();
+            ApprenticeHost.ResetSession();
         }
 
         [Fact]
@@ -150,12 +155,13 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void OtherDriversCarDrivesOnAndItsPlayerMenuOpensTheirCardAndLicence()
+        public void OtherDriversCarDrivesOnAndItsPlayerMenuOpensTheirCardTheirGoodsAndLicence()
         {
             using var bob = BobInTheCity(car: 2);
+            lobby.Command("driver Bob Cars=[{\"VehicleIndex\":2,\"Wing\":81001,\"Aero\":81003}]");
             Vector3 from = Ahead(10f), to = Ahead(25f);
             bob.Send("state", State(from));
-            Until(() => Remote("Bob") && Remote("Bob").transform.position == from, "Bob's car");
+            Until(() => Remote("Bob") && Remote("Bob").transform.position == from && ServerSwitches.PersonalShop, "Bob's car and the personal shop's switch");
             bob.Send("state", State(to));
             Until(() => Vector3.Distance(Remote("Bob").transform.position, to) < 0.1f, "Bob's car driving on");
 
@@ -166,6 +172,14 @@ namespace Program.Tests
             Assert.Contains("ID_USERINFO2ND_NAME  \"Bob\"", card);
             Assert.Contains("ID_USERINFO2ND_CARNAME_POS  \"Box Two\"", card);
             Assert.Contains("ID_USERINFO2ND_BATTLERECORD_1ST  \"0 races, 0 wins\"", card);
+
+            // His personal shop: the parts his car wears, for Alice's Box One at the custom shop's prices.
+            Play("click ID_USERINFO2ND_BUY_GOODS");
+            Until(() => PersonalShop.Last.Count == 2, "Bob's goods");
+            string goods = ConsoleDevice.ScreenText();
+            Assert.Contains("\"Box One Aero Kit  (Unlimited)\"  \"8,000 Mito\"", goods);
+            Assert.Contains("\"Sport Wing  (7 D)\"  \"300 Mito\"  \"Sport Wing  (30 D)\"  \"900 Mito\"  \"Sport Wing  (Unlimited)\"  \"3,000 Mito\"", goods);
+            Play("click Button X");
 
             bob.Send("state", State(to));
             Play("click ID_USERINFO2ND_CLOSE", "rclick Remote Bob", "click ID_COMMAND_OWNLICENSE");
@@ -184,6 +198,7 @@ namespace Program.Tests
             lobby.Command("notice gm Drive nicely.");
             lobby.Command("notice chat The docks are open.");
             lobby.Command("notice level name=Bob level=12");
+            lobby.Command("notice chat key=10054 args=[\"Carol\",20]");
             lobby.Command("notice obtain count=2 name=Nitro");
             lobby.Command("notice event title=Harvest The harvest has begun.");
             Until(() => EventPopup.View && Log().Contains("Obtained 2 Nitro"), "the notices");
@@ -192,7 +207,7 @@ namespace Program.Tests
             Assert.Contains("ID_EMERGENCY_NOTICE_TEXT  \"Server restarts in ten minutes.\"", screen);
             Assert.Contains("ID_SCROLL_NOTICE  \"Double Mito this weekend!\"", screen);
             Assert.Contains("ID_SEASONEVENT_TITLE  \"Harvest\"", screen);
-            foreach (var line in new[] { "GM", "Drive nicely.", "The docks are open.", "Bob has reached level 12." })
+            foreach (var line in new[] { "GM", "Drive nicely.", "The docks are open.", "Bob has reached level 12.", "Carol has reached level 20." })
                 Assert.Contains(line, Log());
 
             lobby.Command("notice system Maintenance at six.");
@@ -417,6 +432,87 @@ namespace Program.Tests
             Until(() => PlayerProfile.Current.Mito == 50000 + 700 + (card.Type == 3 ? card.Amount : 0)
                 && (card.Type != 1 || PlayerProfile.Current.Count(card.Item) == card.Amount), "the card in the sheet");
             Assert.Equal("Alice", (string)carol.Next(m => (string)m["t"] == "race.results", "Carol's results")["results"][0]["name"]);
+        }
+
+        [Fact]
+        public void GiftFromTheCustomShopIsChargedAtTheTablesPriceAndBobsGiftIsAcceptedFromTheHistory()
+        {
+            using var bob = BobInTheCity();
+            lobby.Command("driver Alice Level=5 Apprentice=false");
+            Until(() => PlayerProfile.Current.Level == 5, "Alice's level");
+            // Bob's Race Wing for Alice, for good: three times its table price of 2,500.
+            var sent = bob.Request("gift.send", new JsonObject { ["to"] = "Alice", ["item"] = new JsonObject { ["kind"] = "vpart", ["item"] = 81002, ["days"] = 0 } });
+            Assert.Equal(7500, (int)sent["price"]);
+
+            // The custom shop's Sport Wing as a gift: a driver who doesn't exist is refused, Bob isn't.
+            Play("key P", "click Button Open#6", "click ID_VSHOP_TAB_TUNNING_SPOILER", "click ID_VSHOP_PRODUCTLIST_BTN_PRESENT_LIST1",
+                "type ID_VSHOP_SENDGIFT_EDIT_USERNAME Nobody", "click ID_VSHOP_SENDGIFT_BTN_GIFT");
+            Until(() => UiPopup.IsOpen, "the refusal");
+            Assert.Contains("ID_POPUP_TEXT  \"Nobody does not exist.\"", ConsoleDevice.ScreenText());
+            Play("click ID_POPUP_OK", "type ID_VSHOP_SENDGIFT_EDIT_USERNAME Bob", "click ID_VSHOP_SENDGIFT_BTN_GIFT");
+            Until(() => PlayerProfile.Current.Mito == 50000 - 3000, "the price");
+            Assert.Equal("Sport Wing", (string)bob.Request("gift.list", new JsonObject())["pending"][0]["itemName"]);
+
+            // Bob's gift, from the buying history's received tab, goes onto Alice's car.
+            Play("click ID_VSHOP_BOTTOM_BUYLIST");
+            Until(() => ShopHistory.Received.Count == 1, "Bob's gift");
+            Play("click ID_VSHOP_BUYHISTORY_TAB_RECVGIFT", "click ID_VSHOP_BUYHISTORY_TABRECVGIFT_GET00", "click ID_VSHOP_RECVGIFT_ACCEPT");
+            Until(() => PlayerProfile.Current.Car.Wing == 81002, "the Race Wing on Alice's car");
+            Assert.Contains(81002, PlayerProfile.Current.Car.Parts);
+        }
+
+        [Fact]
+        public void ValentineBasketFromTheBagGoesToTheNameTheServerFindsWithTheMessageAsANote()
+        {
+            using var bob = BobInTheCity();
+            lobby.Command("driver Alice Items=[{\"Id\":\"g_choco_basket\",\"Count\":2}]");
+            Until(() => PlayerProfile.Current.Count("g_choco_basket") == 2, "Alice's baskets");
+            Play("key I", "rclick ID_NDLGINVEN_MYINVEN_SLOT_1", "click ID_POPUP_YES", "click ID_VALEN_SEND",
+                "type ID_EVENT_GIFT_EDIT_RECIEVER Nobody", "click ID_EVENT_GIFT_SEARCHBUTTON");
+            Until(() => Log().Contains("Incorrect character name."), "the unknown name");
+            Play("type ID_EVENT_GIFT_EDIT_RECIEVER bob", "click ID_EVENT_GIFT_SEARCHBUTTON");
+            Until(() => Log().Contains("Correct character name."), "Bob's name");
+            Play("type ID_EVENT_GIFT_EDIT_CONTENT Happy Easter!", "click ID_EVENT_GIFTBUTTON");
+            Until(() => PlayerProfile.Current.Count("g_choco_basket") == 1, "the basket sent");
+            Assert.Contains("The message has been sent to Bob.", Log());
+            Assert.Equal("Happy Easter! (a gift: Egg Basket)", (string)bob.Next(m => (string)m["t"] == "note.new", "Bob's note")["note"]["content"]);
+            Assert.Contains("{\"Id\":\"g_choco_basket\",\"Count\":1}", bob.Next(m => (string)m["t"] == "driver", "Bob's sheet")["driver"]["Items"].ToJsonString());
+        }
+
+        [Fact]
+        public void MarkPickedOnTheStickersPageReachesBobAndBobsMarkIsFetchedForHisCar()
+        {
+            using var bob = BobInTheCity();
+            File.WriteAllBytes(Path.Combine(CustomMarks.Folder, "mark.png"), new Texture2D(8, 8).EncodeToPNG());
+            Play("key I", "click ID_NDLGINVEN_TAB_STICKERIMG", "click mark file 0");
+            Until(() => PlayerProfile.Current.CustomMarkVer == 1, "Alice's mark on the server");
+            Assert.Equal(PlayerProfile.Current.CustomMark, (string)bob.Request("mark.get", new JsonObject { ["name"] = "Alice" })["png"]);
+
+            // Bob's mark comes to Alice's game with his car.
+            bob.Request("mark.set", new JsonObject { ["png"] = PlayerProfile.Current.CustomMark });
+            Until(() => { bob.Send("state", State(Ahead(12f))); return CustomMarks.Resolve(CustomMarks.Key("Bob")); }, "Bob's mark on his car");
+        }
+
+        [Fact]
+        public void NewDriverOnlineSkipsTheLessonAndTheServerGivesTheRewardCarTheGradeAllows()
+        {
+            lobby.Command("feature recommend off");
+            using (Peer.Driver(port, "carol", "Carol")) { }
+            StartOnline();
+            Play("wait 30", "type ID_LOGIN_ID carol", "type ID_LOGIN_PASS pw", "key Enter", "click row0", "click ID_SELECETSERVER_LIST_NEXT");
+            Until(() => UiManager.Instance.Find(4140000), "the driver select");
+            Play("click ID_SELECT_CHARACTER_ENTER");
+            Until(() => ConsoleDevice.ScreenText().Contains("Welcome to the driving school, Carol."), "the instructor");
+            var lot = ParkingLotStage.Current;
+            MoveTo(lot.Car, lot.PointIn(ParkingLotStage.Area.Battle).Value + Vector3.up);
+            Play("click ID_QUESTDIALOG_NEXT", "wait 10", "click ID_QUESTDIALOG_DONE", "click ID_POPUP_NO");
+
+            // A skipped lesson grades C--: the School GT is locked, the School Pro is taken.
+            Assert.Contains("You can take this car with a lap grade of A+.", ConsoleDevice.ScreenText());
+            Play("click ID_CREATECAR_SELECT_SELCARNEXT", "click ID_CREATECAR_SELECT_NEXT");
+            Until(() => !PlayerProfile.Current.Apprentice, "the reward car");
+            Assert.Equal((2, 1, 22), (PlayerProfile.Current.Cars.Count, PlayerProfile.Current.CurrentCar, PlayerProfile.Current.Car.VehicleIndex));
+            Assert.Contains("\"Apprentice\":false", lobby.Command("driver Carol"));
         }
 
         // ---------------------------------------------------------------- playing the game
