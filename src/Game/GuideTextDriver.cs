@@ -35,6 +35,8 @@ namespace DriftCity.Game
         /// <summary>Window after a city (re)load during which the map-loading prompt is up.</summary>
         float gpsUntil;
         float gpsFrom;
+        /// <summary>The city's name has come up since this city was entered.</summary>
+        bool named;
 
         /// <summary>The kind the guide is showing right now (for tests and the designer).</summary>
         public static GuideKind? Shown => instance ? instance.shown : null;
@@ -145,6 +147,7 @@ namespace DriftCity.Game
                 city = flow.City;
                 gpsUntil = Time.unscaledTime + 4f;
                 gpsFrom = Time.unscaledTime;
+                named = false;
             }
             if (Time.unscaledTime < gpsUntil)
             {
@@ -156,13 +159,23 @@ namespace DriftCity.Game
                 if (m && m.Map != null && m.Disc && Time.unscaledTime > gpsFrom + 1.5f) gpsUntil = 0;
                 else on.Add(GuideKind.GpsLoading);
             }
+            else if (!named)
+            {
+                // Once the map-loading prompt is over, the city's name comes up.
+                named = true;
+                var name = GuideText.CityKind(city);
+                if (name != null) GuideText.Flash(name.Value, 3f);
+            }
 
             if (p != null)
             {
-                int n = p.ActiveQuests.Count;
+                // The running step quest (the beginner quest among them) counts with the board's
+                // quests: finished, it waits to be reported at its station.
+                bool step = StepQuests.Running(p) != null;
+                int n = p.ActiveQuests.Count + (step ? 1 : 0);
                 questCount = n;
 
-                bool ready = false;
+                bool ready = step && p.StepQuest.Counter > 0;
                 foreach (var prog in p.ActiveQuests)
                 {
                     var def = QuestTracker.All.FirstOrDefault(q => q.Id == prog.QuestId);
@@ -189,7 +202,8 @@ namespace DriftCity.Game
             // Time attack or race run.
             if (LapTimeBattle.Active || RaceMission.Active) on.Add(GuideKind.TimeAttackIng);
 
-            if (ui && ui.Find(860000)) on.Add(GuideKind.HuvStart);
+            // The chase's own offer (860000 is the instant and patrol missions' call).
+            if (ChaseScreens.OfferView) on.Add(GuideKind.HuvStart);
 
             // A new chase mission resets the HUV beats.
             var ch = ChaseMission.Active;
@@ -228,6 +242,10 @@ namespace DriftCity.Game
                     GuideText.Flash(boss ? GuideKind.HuvFindBoss : GuideKind.HuvFind, 4f);
                 }
             }
+            // A boss's HP bar (the Rush's boss, a boss chase) is titled; a found HUV is to be
+            // crashed into until it stops.
+            if (RushTime.Joined || (ch && ch.Boss)) on.Add(GuideKind.BossHp);
+            else if (ch && huvSeen) on.Add(GuideKind.HuvCrash);
 
         }
 

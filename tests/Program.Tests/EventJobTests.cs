@@ -91,6 +91,10 @@ namespace Program.Tests
             var view = GuideTextDriver.View;
             Assert.Same(view, UiManager.Instance.Find(930000));
             Engine.Step(60 * 4);
+            // The map prompt over, the city's name comes up for 3 s.
+            Assert.Equal("Cras", TextOf(view, "ID_GUIDETEXT_ADV_CRAS"));
+            Assert.Equal(GuideKind.Cras, GuideText.Shown);
+            Engine.Step(60 * 3);
             // A new driver with no quest done is still a rookie.
             Assert.Equal(GuideKind.BeginnerQuest, GuideText.Shown);
             Assert.Equal("New driver: take the beginner quest at a station.", TextOf(view, "ID_GUIDETEXT_ADV_BEGINNERQUEST"));

@@ -47,6 +47,7 @@ namespace Program.Tests
             long mito = p.Mito;
             Engine.Step(60 * 25);
             Assert.True(UiManager.Instance.Find(ChaseScreens.OfferId));
+            Assert.Equal(GuideKind.HuvStart, GuideText.Shown);
             Commands("key Tab");
 
             var chase = ChaseMission.Active;
@@ -108,6 +109,7 @@ namespace Program.Tests
             boss.SimulateHit(20f);
             Engine.Step(60 * 6);
             Assert.True(boss.Convoy.Split);
+            Assert.Equal(GuideKind.BossHp, GuideText.Shown);
             Assert.Equal(new[] { "Convoy Escort Left", "Convoy Escort Right" }, boss.Convoy.Escorts.Select(e => e.name));
 
             boss.SimulateHit(170f);
@@ -182,6 +184,8 @@ namespace Program.Tests
 
             // The first call comes 90 s into the city; at level 1 it is the HUV sweep.
             Engine.Step(60 * 90);
+            // The call is no HUV chase's.
+            Assert.Equal(GuideKind.BeginnerQuest, GuideText.Shown);
             Commands("key Tab");
             Assert.Equal("HUV Sweep", MissionTracker.Entries.Single().Title);
             Assert.Equal("HUV Sweep\nStop a HUV within five minutes.", TextOf(InstantMissions.DescId, "ID_INSTANTMISSION_DESC_TEXT"));
@@ -230,9 +234,13 @@ namespace Program.Tests
             // A step is reported no sooner than 1.2 s after the accept.
             Engine.Step(80);
             Assert.Equal("(1/2) Reach Fountain Square", TextOf(QuestPlayInfo.DialogId, "ID_QUESTPLAYINFO_CONTENT"));
-            Reach(flow, At(-40f, -700f), 80);
-            Reach(flow, At(-40f, -790f), 10);
+            // Away from the station, once the city's name is gone, the guide tells of the quest,
+            // then of its report.
+            Reach(flow, At(-40f, -700f), 60 * 4);
+            Assert.Equal(GuideKind.QuestIng, GuideText.Shown);
+            Reach(flow, At(-40f, -790f), 30);
             Assert.Equal(1, p.StepQuest.Counter);
+            Assert.Equal(GuideKind.RequestHouseGo, GuideText.Shown);
             Commands("click ID_QUESTDIALOG_DONE");
             Reach(flow, Station2);
             Assert.Equal("Well driven. The job board is open to you now.", TextOf(600000, "ID_QUESTDIALOG_CONTENT_1ST"));
