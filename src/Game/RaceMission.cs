@@ -442,9 +442,11 @@ namespace DriftCity.Game
                         if (r.Lap >= track.Laps) Finished(r);
                         else LapEffect(r.Lap + 1, track.Laps);
                     }
+                    // Half marks the middle passed here too, so RunLap knows the car has left the grid.
+                    if (near > len * 0.4f && near < len * 0.6f) r.Half = true;
                     // Progress is lap times points plus index: 200 points, lap 1, index 50 gives
                     // 250.
-                    r.Index = near; r.Progress = r.Lap * len + r.Index;
+                    r.Index = near; r.Progress = RunLap(r, len) * len + r.Index;
                 }
                 else
                 {
@@ -463,7 +465,7 @@ namespace DriftCity.Game
                     }
                     else if (r.Index < len * 0.2f && near > len * 0.8f && r.Lap > 0)
                     { r.Lap--; r.Half = true; }
-                    r.Index = near; r.Progress = r.Lap * len + r.Index;
+                    r.Index = near; r.Progress = RunLap(r, len) * len + r.Index;
                 }
             }
             WrongWay();
@@ -560,9 +562,17 @@ namespace DriftCity.Game
 
         /// <summary>
         /// A finisher's key, 1e9 minus its finish time, is always above any runner's Progress, so
-        /// finishers lead and an earlier finish ranks higher.
+        /// finishers lead and an earlier finish ranks higher. The key is a double: a float's step
+        /// at 1e9 is 64, which made finishes within a minute tie.
         /// </summary>
-        private List<Racer> Order() => racers.OrderByDescending(r => r.Done ? 1e9f - r.FinishTime : r.Progress).ToList();
+        private List<Racer> Order() => racers.OrderByDescending(r => r.Done ? 1e9 - r.FinishTime : r.Progress).ToList();
+
+        /// <summary>
+        /// The lap the progress counts from. The grid stands behind the start line, on the line's
+        /// last points, so a car that hasn't crossed it yet (lap 0, short of the middle, in the
+        /// last 20%) has the whole race still ahead: lap -1, not a lap nearly run.
+        /// </summary>
+        private static int RunLap(Racer r, int len) => r.Lap == 0 && !r.Half && r.Index > len * 0.8f ? -1 : r.Lap;
 
         private void UpdateHud()
         {
@@ -610,7 +620,7 @@ namespace DriftCity.Game
         /// 1, Cum 300 gives 700.
         /// </summary>
         private float Remaining(Racer r) => track.Cum.Count == track.Line.Count
-            ? Mathf.Max(0, track.Laps * track.Length - (r.Lap * track.Length + track.Cum[Mathf.Clamp(r.Index, 0, track.Cum.Count - 1)]))
+            ? Mathf.Max(0, track.Laps * track.Length - (RunLap(r, track.Line.Count) * track.Length + track.Cum[Mathf.Clamp(r.Index, 0, track.Cum.Count - 1)]))
             : 0;
 
         /// <summary>Ends the race at once for inspection - the player takes

@@ -48,6 +48,10 @@ namespace Program.Tests
             Assert.True(flow.PlayerCar.ExternalControl);
             Engine.Step(60);
             Assert.False(flow.PlayerCar.ExternalControl);
+            // Standing on the grid, behind the start line, the player has the whole race ahead: at
+            // 0%, behind the two who crossed it.
+            Engine.Step(120);
+            Assert.Equal("Tester(0%)", TextOf(1380000, "ID_PVP_RANK_ID_ON3"));
 
             ForceFinish(2);
 
