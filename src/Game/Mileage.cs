@@ -145,6 +145,21 @@ namespace DriftCity.Game {
             // Only the 200 newest entries are kept, because each new entry is inserted at the
             // front.
             if (log.Entries.Count > 200) log.Entries.RemoveRange(200, log.Entries.Count - 200);
+            Save(log);
+        }
+
+        /// <summary>
+        /// A renamed driver keeps the slot's log: read under the old name (call it before the
+        /// profile takes the new one), it is written under the new name, so Current doesn't take
+        /// the driver for another and the next Add doesn't overwrite the rows.
+        /// </summary>
+        public static void Rename(string name) {
+            var log = Current;
+            log.Driver = name;
+            Save(log);
+        }
+
+        static void Save(ShopLog log) {
             try { File.WriteAllText(currentPath, JsonUtility.ToJson(log)); }
             catch (Exception e) { Debug.LogWarning("shop log save: " + e.Message); }
         }

@@ -27,6 +27,15 @@ namespace DriftCity.Game
             return plate;
         }
 
+        /// <summary>The car's plate takes a new name (a driver rename), its board sized to it.</summary>
+        public static void Rename(Component car, string driver)
+        {
+            var plate = car ? car.GetComponent<NamePlate>() : null;
+            if (!plate) return;
+            if (plate.view) Destroy(plate.view.gameObject);
+            plate.Build(driver);
+        }
+
         private void Build(string driver)
         {
             var dialog = UiAssets.Layout.Get(1940000);

@@ -399,11 +399,10 @@ namespace Program.Tests
         [Fact]
         public void RenameKitFromTheBagRenamesTheDriverAfterTheNameCheck()
         {
-            CopyStandInInstall();
-            Mount();
-            UiManager.Ensure();
+            EnterLot(new PlayerProfile { Name = "Tester", Cars = { new OwnedCar { VehicleIndex = 1 } } });
             var p = PlayerProfile.Current;
             p.Give(DriverRename.Kit);
+            ShopLog.Add("buy", "Sport Wing (30 D)", 900);
 
             ItemUse.Use(new BagEntry { Kind = BagKind.Stack, Id = DriverRename.Kit });
             var view = DriverRename.View;
@@ -420,6 +419,9 @@ namespace Program.Tests
             Assert.Equal(0, p.Count(DriverRename.Kit));
             Assert.Equal(DriverRename.LockDays, DriverRename.LockedDays);
             Assert.False(DriverRename.IsOpen);
+            // The plate over the car takes the new name, and the buying history stays the driver's.
+            Assert.Contains("ID_NAME_NAME  \"Drifter_2\"", Commands("wait 1", "screen"));
+            Assert.Equal("Sport Wing (30 D)", ShopLog.Current.Entries.Single().Item);
         }
 
         [Fact]

@@ -178,6 +178,7 @@ namespace DriftCity.Game.Services
                             Close();
                             UiPopup.Message(MissionText.Get("10955", MiniJson.S(r, "name", name)));
                             GameFlow.Instance?.RefreshHud();
+                            NamePlate.Rename(GameFlow.Instance ? GameFlow.Instance.PlayerCar : null, MiniJson.S(r, "name", name));
                         }
                         else UiPopup.Message(r != null && MiniJson.S(r, "key", null) == null && MiniJson.S(r, "error", null) == null
                             ? MissionText.Get("10960") : ServicesNet.Text(r, "The server refused that."));
@@ -191,6 +192,7 @@ namespace DriftCity.Game.Services
             if (p == null || !HasKit || LockedDays > 0) { UiPopup.Message(MissionText.Get("10960")); done?.Invoke(false); return; }
             // Removes one kit from the stack.
             p.Give(Kit, -1);              // kit item consumed
+            ShopLog.Rename(name);
             p.Name = name;
             // Unix milliseconds, the same unit LockedDays counts in.
             p.NameChangedAt = Now;        // starts the cooldown
@@ -198,6 +200,7 @@ namespace DriftCity.Game.Services
             Close();
             UiPopup.Message(MissionText.Get("10955", name));
             GameFlow.Instance?.RefreshHud();
+            NamePlate.Rename(GameFlow.Instance ? GameFlow.Instance.PlayerCar : null, name);
             done?.Invoke(true);
         }
 
