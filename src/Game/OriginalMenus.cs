@@ -1679,7 +1679,7 @@ namespace DriftCity.Game
         }
 
         /// <summary>A car's stats split into the car's own, the parts' bonus and the
-        /// player's fitted points.</summary>
+        /// player's fitted points (its aero set's among them).</summary>
         internal static (int[] car, int[] parts, int[] user) Breakdown(OwnedCar owned)
         {
             var info = GameTables.Car(owned.VehicleIndex);
@@ -1688,6 +1688,9 @@ namespace DriftCity.Game
             // Fitted points count only for cars in the player's own list; any other car gets
             // zeros.
             int[] user = P.Cars.Contains(owned) ? PerfRules.Fitted(P, owned) : new int[4];
+            // The aero set's points are the player's tuning too: they join the player's column,
+            // as ShopData.Stats counts them into the car's totals.
+            var aero = AeroSet.Bonus(owned);
             // Car stats come from the owned grade when the table has it, otherwise from the base
             // car.
             return (new[]
@@ -1695,7 +1698,8 @@ namespace DriftCity.Game
                     grade != null ? grade.Speed : info.Speed, grade != null ? grade.Accel : info.Accel,
                     grade != null ? grade.Crash : info.Crash, grade != null ? grade.Boost : info.Boost
                 },
-                new[] { bonus.Item1, bonus.Item2, bonus.Item3, bonus.Item4 }, user);
+                new[] { bonus.Item1, bonus.Item2, bonus.Item3, bonus.Item4 },
+                new[] { user[0] + aero.aeroS, user[1] + aero.camber, user[2] + aero.aeroP, user[3] + aero.ab });
         }
 
         internal static (int, int, int, int) FillStats(DriftCity.UI.NuiView v, string prefix, OwnedCar owned, string parts = "PARTS")

@@ -111,6 +111,9 @@ namespace Program.Tests
             Assert.Equal(new[] { 3, 3, 0, 0 }, owned.AeroPoints);
             Assert.Equal((3, 3, 0, 0), AeroSet.Bonus(owned));
             Assert.False(AeroSet.View);
+            // The shop's car points take them into the player's column and the totals.
+            Commands("click ID_VSHOP_TAB_TUNNING_SPOILER");
+            Assert.Equal(("48", "3"), (TextOf(2610000, "ID_VSHOP_CARPOINT_SPD_TOTAL"), TextOf(2610000, "ID_VSHOP_CARPOINT_SPD_USER")));
         }
 
         [Fact]
