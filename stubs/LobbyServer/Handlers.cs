@@ -82,6 +82,14 @@ namespace LobbyServer
             handlers["race.gate"] = Gate;
             handlers["race.pick"] = Pick;
             handlers["race.leave"] = LeaveRace;
+            // ChaseMission, MissionNet, PatrolMission (Missions.cs): the party's HUV chase and patrol.
+            handlers["chase.party.start"] = StartPartyChase;
+            handlers["chase.party.hit"] = HitPartyChase;
+            handlers["chase.party.huv"] = ShareChase;
+            handlers["chase.party.quit"] = QuitPartyChase;
+            handlers["patrol.party.start"] = StartPartyPatrol;
+            handlers["patrol.party.post"] = PartyPatrolPost;
+            handlers["patrol.party.quit"] = QuitPartyPatrol;
         }
 
         /// <summary>The features this server runs (ServerSwitches reads each by name; console: feature).</summary>

@@ -1,7 +1,8 @@
 // Stand-in for the game's lobby server: the console program. Serves on 127.0.0.1 (port 7860, the
-// address of the server list's "This PC" row, unless -port names another) and reads the server's
-// own console from standard input; `help` lists its commands.
-//   dotnet run --project stubs/LobbyServer [-- -port N]
+// address of the server list's "This PC" row, unless -port names another), reads its tables from
+// the game install that -gameRoot names (stubs/GameData by default) and reads the server's own
+// console from standard input; `help` lists its commands.
+//   dotnet run --project stubs/LobbyServer [-- -port N] [-gameRoot DIR]
 using System;
 using System.Threading;
 
@@ -12,13 +13,16 @@ namespace LobbyServer
         public static int Main(string[] args)
         {
             int port = 7860;
+            string gameRoot = null;
             for (int i = 0; i + 1 < args.Length; i++)
                 if (args[i] == "-port" && !int.TryParse(args[i + 1], out port))
                 {
                     Console.Error.WriteLine("-port takes a number");
                     return 2;
                 }
+                else if (args[i] == "-gameRoot") gameRoot = args[i + 1];
             using var lobby = new Lobby();
+            if (gameRoot != null) lobby.GameRoot = gameRoot;
             lobby.Start(port);
             Console.WriteLine($"Lobby server stand-in on ws://127.0.0.1:{port} (type help for the console's commands)");
             string line;
