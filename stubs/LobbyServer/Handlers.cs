@@ -86,10 +86,10 @@ namespace LobbyServer
             handlers["chase.party.start"] = StartPartyChase;
             handlers["chase.party.hit"] = HitPartyChase;
             handlers["chase.party.huv"] = ShareChase;
-            handlers["chase.party.quit"] = QuitPartyChase;
+            handlers["chase.party.quit"] = (s, m) => { MyChase(s); LeaveChase(s); return null; };
             handlers["patrol.party.start"] = StartPartyPatrol;
             handlers["patrol.party.post"] = PartyPatrolPost;
-            handlers["patrol.party.quit"] = QuitPartyPatrol;
+            handlers["patrol.party.quit"] = (s, m) => { MyPatrol(s); LeavePatrol(s); return null; };
         }
 
         /// <summary>The features this server runs (ServerSwitches reads each by name; console: feature).</summary>

@@ -134,13 +134,6 @@ namespace LobbyServer
             return null;
         }
 
-        JsonObject QuitPartyChase(Session s, JsonObject m)
-        {
-            MyChase(s);
-            LeaveChase(s);
-            return null;
-        }
-
         /// <summary>Out of the chase (quit or gone); the owner's HUVs pass to the next member.</summary>
         void LeaveChase(Session s)
         {
@@ -252,13 +245,6 @@ namespace LobbyServer
                 ["counts"] = new JsonArray(run.Members.Select(o => (JsonNode)new JsonObject { ["name"] = DriverName(o), ["posts"] = run.Counts.GetValueOrDefault(o) }).ToArray()),
             });
             if (run.Done.All(x => x)) EndPatrol(run, run.Members.ToList(), true, "complete");
-            return null;
-        }
-
-        JsonObject QuitPartyPatrol(Session s, JsonObject m)
-        {
-            MyPatrol(s);
-            LeavePatrol(s);
             return null;
         }
 
