@@ -94,6 +94,14 @@ namespace LobbyServer
             handlers["mark.set"] = SetMark;
             handlers["mark.get"] = GetMark;
             handlers["reward"] = Reward;
+            // ChaseMission, MissionNet, PatrolMission (Missions.cs): the party's HUV chase and patrol.
+            handlers["chase.party.start"] = StartPartyChase;
+            handlers["chase.party.hit"] = HitPartyChase;
+            handlers["chase.party.huv"] = ShareChase;
+            handlers["chase.party.quit"] = (s, m) => { MyChase(s); LeaveChase(s); return null; };
+            handlers["patrol.party.start"] = StartPartyPatrol;
+            handlers["patrol.party.post"] = PartyPatrolPost;
+            handlers["patrol.party.quit"] = (s, m) => { MyPatrol(s); LeavePatrol(s); return null; };
         }
 
         /// <summary>The features this server runs (ServerSwitches reads each by name; console: feature).</summary>
