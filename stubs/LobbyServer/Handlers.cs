@@ -82,6 +82,14 @@ namespace LobbyServer
             handlers["race.gate"] = Gate;
             handlers["race.pick"] = Pick;
             handlers["race.leave"] = LeaveRace;
+            // UndercityParty, UndercityStage (Undercity.cs): the Undercity party run.
+            handlers["uc.request"] = RequestUndercity;
+            handlers["uc.answer"] = AnswerUndercity;
+            handlers["uc.phase"] = PhaseUndercity;
+            handlers["uc.wave"] = WaveUndercity;
+            handlers["uc.event"] = EventUndercity;
+            handlers["uc.huvpos"] = HuvPositions;
+            handlers["uc.leave"] = LeaveUndercity;
         }
 
         /// <summary>The features this server runs (ServerSwitches reads each by name; console: feature).</summary>

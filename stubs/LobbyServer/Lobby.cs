@@ -258,6 +258,7 @@ namespace LobbyServer
             LeaveParty(s, false);
             LeavePrivate(s);
             LeaveRoom(s);
+            LeaveUndercity(s);
             if (s.Trade != null) EndTrade(s.Trade, new JsonObject { ["reason"] = "cancelled", ["by"] = DriverName(s) });
             s.InvitedBy = null;
             if (s.Account != null && s.Account.Session == s) { s.Account.Session = null; FriendOnline(s.Account, false); }

@@ -27,7 +27,7 @@ namespace Program.Tests
     /// server) and is played from the console; a second connection opened by the test plays the
     /// other driver.
     /// </summary>
-    public class OnlineJobTests : GameTest
+    public partial class OnlineJobTests : GameTest
     {
         private readonly Lobby lobby = new Lobby();
         private readonly int port;
