@@ -26,7 +26,7 @@ namespace LobbyServer
         sealed class UcRoom
         {
             public int Id, Fee, Attempt, Wave, HubsPlaced = 10, Step;
-            public string City, Phase = "invite";
+            public string Phase = "invite";
             public readonly List<UcSlot> Slots = new List<UcSlot>();
             /// <summary>The tower and red tower slots the leader's accept named, and those down (hubs, or this attempt's barriers and UFOs).</summary>
             public readonly HashSet<int> Hubs = new HashSet<int>(), Down = new HashSet<int>();
@@ -102,14 +102,13 @@ namespace LobbyServer
             var d = MyDriver(s);
             string city = Str(m, "city")?.Trim() ?? "";
             var p = s.Party ?? throw new Refused("Form a party to go below together.", new JsonObject { ["code"] = "PlayTogether" });
-            if (p.Members.Count > PartyMax) throw new Refused("A party of four at most goes below.", new JsonObject { ["code"] = "MaxPlayerCnt" });
             if (p.Members.Any(o => !string.Equals(ChannelCity(o), city, StringComparison.OrdinalIgnoreCase)))
                 throw new Refused("Your whole party must be in this city.", new JsonObject { ["code"] = "SameCity" });
             int fee = UndercityData.FeeFor(city);
             if (Mito(d) < fee) throw new Refused("You don't have the Mito for the fee.", new JsonObject { ["code"] = "NeedMito" });
             if (p.Members.Any(o => UcRoomOf(o) != null)) throw new Refused("Your party is already signed up for the Undercity.");
             // The asker takes the first slot: the run's leader, who accepts for everyone.
-            var r = new UcRoom { Id = nextUcRoom++, City = city, Fee = fee };
+            var r = new UcRoom { Id = nextUcRoom++, Fee = fee };
             foreach (var o in p.Members.OrderBy(o => o != s))
                 r.Slots.Add(new UcSlot { S = o, Name = DriverName(o), Level = Int(o.Account.Driver, "Level", 1), Accepted = o == s });
             ucRooms.Add(r);
@@ -204,10 +203,12 @@ namespace LobbyServer
 
         /// <summary>
         /// The next wave: waves 1 to 4 share the HUV clock, cut by how long the last wave took;
-        /// the boss gets its own clock, longer for each red tower the party jumped.
+        /// the boss gets its own clock, longer for each red tower the party jumped; past the boss
+        /// the run is cleared.
         /// </summary>
         void UcNextWave(UcRoom r)
         {
+            if (r.Wave == UndercityData.BossStage) { UcEnd(r, true); return; }
             r.Health = null;
             double took = (DateTime.UtcNow - r.WaveStarted).TotalSeconds;
             r.WaveStarted = DateTime.UtcNow;
@@ -218,9 +219,7 @@ namespace LobbyServer
                 double cut = UndercityData.WaveTimeCut((float)took);
                 UcPhase(r, "wave", Math.Max(1, UcClock(r) - cut), -cut);
             }
-            else if (r.Wave == UndercityData.BossStage)
-                UcPhase(r, "boss", UndercityData.BossSeconds + UndercityData.BossSecondsPerJump * r.Slots.Sum(x => x.Score.Jumps));
-            else UcEnd(r, true);
+            else UcPhase(r, "boss", UndercityData.BossSeconds + UndercityData.BossSecondsPerJump * r.Slots.Sum(x => x.Score.Jumps));
         }
 
         // UndercityStage.Report / ReportHit: the server decides each touch and hit and tells every
