@@ -102,6 +102,14 @@ namespace LobbyServer
             handlers["patrol.party.start"] = StartPartyPatrol;
             handlers["patrol.party.post"] = PartyPatrolPost;
             handlers["patrol.party.quit"] = (s, m) => { MyPatrol(s); LeavePatrol(s); return null; };
+            // UndercityParty, UndercityStage (Undercity.cs): the Undercity party run.
+            handlers["uc.request"] = RequestUndercity;
+            handlers["uc.answer"] = AnswerUndercity;
+            handlers["uc.phase"] = PhaseUndercity;
+            handlers["uc.wave"] = WaveUndercity;
+            handlers["uc.event"] = EventUndercity;
+            handlers["uc.huvpos"] = HuvPositions;
+            handlers["uc.leave"] = LeaveUndercity;
         }
 
         /// <summary>The features this server runs (ServerSwitches reads each by name; console: feature).</summary>
