@@ -89,6 +89,7 @@ namespace LobbyServer
             handlers["gift.list"] = GiftList;
             handlers["gift.accept"] = AcceptGift;
             handlers["pshop.list"] = PersonalShop;
+            handlers["shop.buyPeriod"] = BuyPeriod;
             handlers["valen.check"] = CheckValenName;
             handlers["valen.gift"] = SendValenGift;
             handlers["mark.set"] = SetMark;

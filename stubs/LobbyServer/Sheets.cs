@@ -224,8 +224,7 @@ namespace LobbyServer
             else
             {
                 var part = Part(Int(item, "item")) ?? throw new Refused("That part is not on sale.");
-                var periods = Periods(part);
-                var pick = periods.Any(p => p.Days == Int(item, "days")) ? periods.First(p => p.Days == Int(item, "days")) : periods[0];
+                var pick = PickPeriod(part, Int(item, "days"));
                 (gift.ItemId, gift.Days, gift.Price) = (CellInt(part, "UniqueId"), pick.Days, pick.Price);
                 gift.Name = Cell(part, "MarketName") + (pick.Days > 0 ? $" ({pick.Days} D)" : "");
             }
@@ -237,14 +236,47 @@ namespace LobbyServer
             return new JsonObject { ["to"] = Str(to.Driver, "Name"), ["price"] = gift.Price, ["driver"] = d.DeepClone() };
         }
 
-        // The stand-in sells nothing itself (the shops' purchases run on the client), so only the
-        // gifts sent are rows here.
+        /// <summary>ShopPeriods.Pick: the button of that period, or the first one when the period isn't sold.</summary>
+        static (int Days, long Price) PickPeriod(Dictionary<string, string> part, int days)
+        {
+            var periods = Periods(part);
+            return periods.Any(p => p.Days == days) ? periods.First(p => p.Days == days) : periods[0];
+        }
+
+        /// <summary>What each account bought through shop.buyPeriod, for its buying history.</summary>
+        readonly List<(Account By, string Item, long Price, long At)> bought = new List<(Account, string, long, long)>();
+
+        // ShopPeriods.Buy (Progress.Op, as from another driver's personal shop): the part at the
+        // table's price for the period, onto the garage's car of that slot, by ShopPeriods.Buy's
+        // offline rules (only a part owned for good refuses; a rental is extended).
+        JsonObject BuyPeriod(Session s, JsonObject m)
+        {
+            var d = MyDriver(s);
+            int slot = Int(m, "slot", -1);
+            var car = d["Cars"] is JsonArray cars && slot >= 0 && slot < cars.Count ? cars[slot] as JsonObject : null;
+            if (car == null) throw new Refused("no such car");
+            var part = Part(Int(m, "item")) ?? throw new Refused("That part is not on sale.");
+            var pick = PickPeriod(part, Int(m, "days"));
+            int id = CellInt(part, "UniqueId");
+            if (OwnsOutright(car, id)) throw new Refused("already owned");
+            if (Mito(d) < pick.Price) throw new Refused("not enough Mito");
+            d["Mito"] = Mito(d) - pick.Price;
+            if (pick.Days == 0) car["Spent"] = (long)Num(car, "Spent") + pick.Price;
+            Grant(car, id, SlotOf(part), pick.Days);
+            bought.Add((s.Account, Cell(part, "MarketName") + (pick.Days > 0 ? $" ({pick.Days} D)" : ""), pick.Price, NowMs));
+            ShowLook(s);
+            return new JsonObject { ["mito"] = pick.Price, ["driver"] = d.DeepClone() };
+        }
+
+        // The parts bought through shop.buyPeriod and the gifts sent are the rows here (the other
+        // shops' purchases run on the client).
         JsonObject ShopHistory(Session s, JsonObject m)
         {
             MyDriver(s);
             return new JsonObject
             {
-                ["bought"] = new JsonArray(),
+                ["bought"] = new JsonArray(bought.Where(b => b.By == s.Account).Select(b => (JsonNode)new JsonObject
+                    { ["item"] = b.Item, ["price"] = b.Price, ["currency"] = "mito", ["at"] = b.At }).ToArray()),
                 ["sent"] = new JsonArray(gifts.Where(g => g.From == s.Account).Select(g => (JsonNode)new JsonObject
                     { ["item"] = g.Name, ["price"] = g.Price, ["currency"] = "mito", ["other"] = Str(g.To.Driver, "Name"), ["at"] = g.SentAt }).ToArray()),
             };

@@ -179,7 +179,13 @@ namespace Program.Tests
             string goods = ConsoleDevice.ScreenText();
             Assert.Contains("\"Box One Aero Kit  (Unlimited)\"  \"8,000 Mito\"", goods);
             Assert.Contains("\"Sport Wing  (7 D)\"  \"300 Mito\"  \"Sport Wing  (30 D)\"  \"900 Mito\"  \"Sport Wing  (Unlimited)\"  \"3,000 Mito\"", goods);
-            Play("click Button X");
+            // Bought for good (the last row's button): the server charges the table's price and fits it.
+            long mito = PlayerProfile.Current.Mito;
+            Play("click Button Buy");
+            Until(() => PlayerProfile.Current.Mito == mito - 3000, "the wing bought");
+            Assert.Equal(81001, PlayerProfile.Current.Cars[0].Wing);
+            Assert.Contains("Sport Wing: bought for your car.", ConsoleDevice.ScreenText());
+            Play("click ID_POPUP_OK");
 
             bob.Send("state", State(to));
             Play("click ID_USERINFO2ND_CLOSE", "rclick Remote Bob", "click ID_COMMAND_OWNLICENSE");
