@@ -4,8 +4,10 @@
 // {t:"reply", rid, ok, ...} or {t:"error", rid, for, error}, and pushes {t, ...}. A plain HTTP GET on
 // the same address answers the status that GameFlow.ProbeServer reads. Both run on the in-box
 // HttpListener. The message handlers are in Handlers.cs (Social.cs and Race.cs for the friends,
-// notes, trade, quiz and race); this file holds the transport, the sessions, the dispatch and the
-// server's console.
+// notes, trade, quiz and race; Sheets.cs for what the install's tables price: gifts, shop
+// purchases, personal shops, the valentine basket, roof marks, the driving lesson's reward;
+// Missions.cs and Undercity.cs for the party's chase, patrol and Undercity run); this file holds
+// the transport, the sessions, the dispatch and the server's console.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
