@@ -66,7 +66,7 @@ namespace LobbyServer
             handlers["trade.cancel"] = CancelTrade;
             // AutoFinder (Social.cs): the answer to the console's quiz.
             handlers["autofinder.answer"] = AnswerQuiz;
-            // PvpLobby, PvpWaitRoom, PvpSpectate, PvpChat, OnlineRace, PvpRewardPick (Race.cs): the online race.
+            // PvpLobby, PvpWaitRoom, PvpSpectate, PvpChat, OnlineRace, PvpRewardPick, PvpSocial (Race.cs): the online race.
             handlers["race.rm"] = (s, m) => new JsonObject { ["open"] = false };
             handlers["race.list"] = RaceList;
             handlers["race.lobby"] = (s, m) => { RaceList(s, m); return null; };
@@ -77,6 +77,12 @@ namespace LobbyServer
             handlers["race.ready"] = Ready;
             handlers["race.chat"] = RaceChat;
             handlers["race.settings"] = Settings;
+            handlers["race.kick"] = KickRacer;
+            handlers["race.slot"] = SlotOp;
+            handlers["race.team"] = TeamSeat;
+            handlers["race.invitees"] = InviteList;
+            handlers["race.invite"] = InviteToRoom;
+            handlers["race.find"] = FindDriver;
             handlers["race.startRace"] = StartRace;
             handlers["race.progress"] = Progress;
             handlers["race.gate"] = Gate;

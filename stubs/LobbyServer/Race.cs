@@ -2,7 +2,8 @@
 // senders and readers: PvpLobby (the room list, host, join, quick join), PvpWaitRoom (the room
 // snapshot FromServer reads, ready, settings, start, leave), PvpSpectate (watching), PvpChat,
 // OnlineRace and OnlineRace.Begin's header comment (race.start, go, progress, gates, standings,
-// finished, end time, results) and PvpRewardPick (the reward pick). Registered in Handlers.cs.
+// finished, end time, results), PvpRewardPick (the reward pick) and PvpSocial (invites, the
+// Pilot Data card). Registered in Handlers.cs.
 // Rooms belong to the city channel they were hosted in, whose drivers see each other's cars.
 using System;
 using System.Collections.Generic;
@@ -29,6 +30,7 @@ namespace LobbyServer
             public DateTime GoAt;
             public readonly List<Racer> Racers = new List<Racer>();
             public readonly List<Session> Observers = new List<Session>();
+            public readonly HashSet<int> Closed = new HashSet<int>();   // grid slots the host closed
             // The reward pick of the last race: the cards, who may pick and who has.
             public JsonObject[] Cards;
             public readonly HashSet<Session> Pickers = new HashSet<Session>();
@@ -56,6 +58,9 @@ namespace LobbyServer
             ["id"] = r.Id, ["host"] = r.Host.Id, ["state"] = r.State, ["title"] = r.Title, ["team"] = r.Team, ["max"] = r.Max,
             ["locked"] = r.Password.Length > 0, ["spectate"] = r.Spectate, ["noGate"] = r.NoGate, ["arena"] = r.Arena, ["mapFlags"] = r.MapFlags,
             ["observers"] = r.Observers.Count, ["observerNames"] = Names(r.Observers), ["track"] = r.Track?.DeepClone(),
+            // FromServer's slot map: a racer's id, 0 empty, -1 closed or past the room's size.
+            ["slots"] = new JsonArray(Enumerable.Range(0, 16).Select(i => (JsonNode)(r.Racers.FirstOrDefault(x => !x.Left && x.Slot == i)?.S.Id
+                ?? (i < r.Max && !r.Closed.Contains(i) ? 0 : -1))).ToArray()),
             ["racers"] = new JsonArray(r.Racers.Where(x => !x.Left).Select(x => (JsonNode)new JsonObject
             {
                 ["id"] = x.S.Id, ["name"] = DriverName(x.S), ["level"] = Int(x.S.Account.Driver, "Level", 1),
@@ -86,12 +91,14 @@ namespace LobbyServer
 
         Racer RacerOf(Session s) => RoomOf(s).Racers.FirstOrDefault(x => x.S == s && !x.Left) ?? throw new Refused("You are watching this race.");
 
+        /// <summary>Whether a grid slot of the room is open and nobody's.</summary>
+        static bool Empty(Room r, int i) => i >= 0 && i < r.Max && !r.Closed.Contains(i) && !r.Racers.Any(x => !x.Left && x.Slot == i);
+
         /// <summary>The lowest free grid slot; a team room fills the smaller team (slot parity) first.</summary>
         static int FreeSlot(Room r)
         {
-            var taken = r.Racers.Where(x => !x.Left).Select(x => x.Slot).ToHashSet();
             int team = r.Team && r.Racers.Count(x => !x.Left && x.Slot % 2 == 0) > r.Racers.Count(x => !x.Left && x.Slot % 2 == 1) ? 1 : 0;
-            var free = Enumerable.Range(0, r.Max).Where(i => !taken.Contains(i)).ToList();
+            var free = Enumerable.Range(0, r.Max).Where(i => Empty(r, i)).ToList();
             return free.Where(i => !r.Team || i % 2 == team).DefaultIfEmpty(free.Count > 0 ? free[0] : -1).First();
         }
 
@@ -224,6 +231,105 @@ namespace LobbyServer
             RoomUpdate(r);
             RoomsUpdate(r.Channel);
             return null;
+        }
+
+        // PvpWaitRoom.Kick: the host sends a racer out; the racer's room closes (race.room null) and
+        // says why (race.kicked, the reason PvpWaitRoom.OnKicked words).
+        JsonObject KickRacer(Session s, JsonObject m)
+        {
+            var r = HostedRoom(s);
+            var who = r.Racers.FirstOrDefault(x => x.S != s && x.S.Id == Int(m, "id"))?.S ?? throw new Refused("That driver is not in the room.");
+            LeaveRoom(who);
+            Push(who, new JsonObject { ["t"] = "race.room", ["room"] = null });
+            Push(who, new JsonObject { ["t"] = "race.kicked", ["reason"] = "kicked by the host" });
+            return null;
+        }
+
+        // PvpWaitRoom's seats: a racer who isn't ready moves to an empty one, the host closes an
+        // empty one or opens a closed one. Computer drivers are not run here: no client reports
+        // their race, so the server would have to drive them.
+        JsonObject SlotOp(Session s, JsonObject m)
+        {
+            int slot = Int(m, "slot", -1);
+            switch (Str(m, "op"))
+            {
+                case "move":
+                    var me = RacerOf(s);
+                    if (me.Ready) throw new Refused("A ready driver keeps the seat.");
+                    if (!Empty(s.Room, slot)) throw new Refused("That seat is taken.");
+                    me.Slot = slot;
+                    break;
+                case "close":
+                    if (!Empty(HostedRoom(s), slot)) throw new Refused("That seat is taken.");
+                    s.Room.Closed.Add(slot);
+                    break;
+                case "open":
+                    HostedRoom(s).Closed.Remove(slot);
+                    break;
+                default:
+                    throw new Refused("Computer drivers are not run on this server.");
+            }
+            RoomUpdate(s.Room);
+            return null;
+        }
+
+        // PvpWaitRoom.TeamSelect: the first empty seat of that side (even slots team A, odd B).
+        JsonObject TeamSeat(Session s, JsonObject m)
+        {
+            var me = RacerOf(s);
+            int team = Int(m, "team");
+            int slot = Enumerable.Range(0, s.Room.Max).Where(i => i % 2 == team && Empty(s.Room, i)).DefaultIfEmpty(-1).First();
+            if (slot < 0) throw new Refused("That team is full.");
+            me.Slot = slot;
+            RoomUpdate(s.Room);
+            return null;
+        }
+
+        /// <summary>
+        /// Whom a racer may invite (PvpSocial.OpenInvite): friends online in the room's channel,
+        /// where race.join finds rooms, and in no room, as PvpSocial.OnInvited ignores invites there.
+        /// </summary>
+        IEnumerable<Session> Invitees(Session s)
+        {
+            RacerOf(s);
+            return s.Account.Friends.Where(f => f.Value == "F").Select(f => DriverAccount(f.Key)?.Session)
+                .Where(o => o != null && o.Channel == s.Room.Channel && o.Room == null);
+        }
+
+        JsonObject InviteList(Session s, JsonObject m) => new JsonObject
+        {
+            ["players"] = new JsonArray(Invitees(s).Select(o => (JsonNode)new JsonObject
+            {
+                ["name"] = DriverName(o), ["level"] = Int(o.Account.Driver, "Level", 1), ["grade"] = Int(CurrentCar(o.Account.Driver), "Grade") + 1,
+            }).ToArray()),
+        };
+
+        // PvpSocial.Invite: the invite reaches the friend (race.invite, which OnInvited answers with
+        // race.join); a name off the invite list gets the code the client words ("No friend selected.").
+        JsonObject InviteToRoom(Session s, JsonObject m)
+        {
+            string name = Str(m, "name")?.Trim();
+            var to = Invitees(s).FirstOrDefault(o => string.Equals(DriverName(o), name, StringComparison.OrdinalIgnoreCase))
+                ?? throw new Refused($"{name} can't be invited.", new JsonObject { ["code"] = 10467 });
+            Push(to, new JsonObject { ["t"] = "race.invite", ["from"] = DriverName(s), ["id"] = s.Room.Id });
+            return null;
+        }
+
+        // PvpSocial.Find: the Pilot Data card of a driver online, with the room they are in (its
+        // Accepting joins it); anyone else gets the code the client words ("That driver can't be found.").
+        JsonObject FindDriver(Session s, JsonObject m)
+        {
+            MyDriver(s);
+            string name = Str(m, "name")?.Trim();
+            var o = DriverAccount(name)?.Session ?? throw new Refused($"{name} is not online.", new JsonObject { ["code"] = 10219 });
+            var d = o.Account.Driver;
+            var card = new JsonObject
+            {
+                ["name"] = DriverName(o), ["level"] = Int(d, "Level", 1), ["exp"] = Num(d, "Exp"),
+                ["races"] = Int(d, "PvpRaces"), ["wins"] = Int(d, "PvpWins"), ["location"] = Location(o),
+            };
+            if (o.Room != null) card["room"] = new JsonObject { ["id"] = o.Room.Id, ["title"] = o.Room.Title };
+            return card;
         }
 
         // The host starts once every other driver is ready: each racer gets race.start with its
