@@ -59,6 +59,8 @@ namespace Program.Tests
         {
             var car = EnterMoonPalace().PlayerCar;
             Vector3 start = car.transform.position;
+            // The Box One's ratings are levelmodifier.dat's rows: speed 45, accel 40.
+            Assert.Equal((250f, 200f), (car.TopSpeedKmh, car.EngineTorque));
 
             // West along the middle street, then a drift to the right into the west avenue.
             string drift = Play("hold UpArrow", "wait 250", "release UpArrow", "wait 60", "hold LeftShift", "hold RightArrow",

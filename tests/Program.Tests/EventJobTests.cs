@@ -346,13 +346,19 @@ namespace Program.Tests
             var p = PlayerProfile.Current;
             long mito = p.Mito;
             EventObjects.Ensure();
+            Engine.Step(1);
 
-            // Every hiding place of Moon Palace is one post, so its stop finds all three props.
-            StopAt(car, "post_1st_00666");
+            // The hiding places stand apart: each stop finds one prop, with its line and its ob event.
+            var lines = new[] { "You found my fedora, Tester!", "My whip! Keep looking.", "The crystal skull! Bring me all three." };
+            foreach (var spot in EventObjects.Instance.Spots.Where(s => s.Kind == EventObjects.Kind.Prop).ToList())
+            {
+                StopAt(car, spot.Post);
+                Assert.Equal(lines[spot.Index], TextOf(Script, "ID_QUESTDIALOG_CONTENT_1ST"));
+                Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_DONE");
+                Assert.Equal((32 + spot.Index, "Indiana Jones 4 Event"), (ObEvent.Showing, TextOf(ObEvent.Dialog, "ID_OBEVENT_TITLE")));
+                Click(ObEvent.View, "ID_OBEVENT_OK");
+            }
             Assert.Equal(PropEvent.Props.Length, PropEvent.Props.Count(x => p.Count(x) == 1));
-            Click(UiManager.Instance.Find(Script), "ID_QUESTDIALOG_DONE");
-            Assert.Equal("Indiana Jones 4 Event", TextOf(ObEvent.Dialog, "ID_OBEVENT_TITLE"));
-            Click(ObEvent.View, "ID_OBEVENT_OK");
 
             // Handing them in repicks the hiding places while the spots are walked.
             var thrown = new List<string>();

@@ -64,12 +64,15 @@ namespace Program.Tests
         {
             StartAtDriverSelect();
 
-            string intro = Play("click ID_CREATE_CHARACTER_ENTER", "wait 1010", "screen", "wait 220", "screen", "key Escape",
+            string intro = Play("click ID_CREATE_CHARACTER_ENTER", "wait 1010", "screen", "wait 220", "screen", "wait 120", "screen", "key Escape",
                 "click ID_CHARCREATESELECT_BG_NEXT", "screen", "key Enter", "type ID_CREATECHARACTER_NEW_NAMEINPUT Tester",
-                "click ID_CHARCREATESELECT_BG_NEXT", "click ID_CREATECAR_NEW_SELCARNEXT", "click ID_CREATECAR_NEW_COLORCHECK2",
+                "click ID_CHARCREATESELECT_BG_NEXT", "click ID_CREATECAR_NEW_SELCARNEXT", "screen", "click ID_CREATECAR_NEW_COLORCHECK2",
                 "click ID_CREATECAR_NEW_NEXT", "wait 60");
             Assert.Contains("Intro_01  \"Stand-in intro: Esc, Space or Enter skips it.\"", intro);
             Assert.Contains("Intro_02  \"Stand-in intro, second line: the city is waiting for you.\"", intro);
+            Assert.Contains("Intro_03  \"Stand-in intro, third line: your first car is waiting too.\"", intro);
+            // The starters are the cars open at level 1: past the Box Two the list wraps to the Box One.
+            Assert.Contains("ID_CREATECAR_NEW_NAMEPOSNEXT  \"Box One\"", intro);
             Assert.Contains("ID_POPUP_TEXT  \"Driver names are 2-16 letters, digits, _ or -.\"", intro);
             var made = PlayerProfile.Current;
             Assert.Equal(("Tester", 2, 1, true), (made.Name, made.Cars[0].VehicleIndex, made.Cars[0].Color, made.Apprentice));
