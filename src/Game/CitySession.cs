@@ -35,8 +35,10 @@ namespace DriftCity.Game
             Traffic = go.AddComponent<TrafficSystem>();
             Traffic.Init(city, car.transform);
 
-            Trains.Attach(this, city);
-            Passerby.Attach(this, city);
+            // Their hosts go under the world, which leaving the city destroys: the session is only
+            // a component of GameFlow's object, which outlives the city.
+            Trains.Attach(this, city)?.transform.SetParent(world, false);
+            Passerby.Attach(this, city)?.transform.SetParent(world, false);
 
             RoadMapQuery.Load(city);
             // The first offer comes 25 s after the session begins; later offers wait

@@ -46,12 +46,19 @@ namespace Program.Tests
                 Assert.True(Vector3.Distance(onLane, car.transform.position) < 1f);
                 Assert.True(Vector3.Dot(heading, car.transform.forward) > 0.9f);
             }
-            var trains = CitySession.Current.GetComponentInChildren<Trains>();
+            var trains = UnityEngine.Object.FindAnyObjectByType<Trains>();
             Assert.Equal(3, trains.All.Count);
-            Assert.Equal(18, CitySession.Current.GetComponentsInChildren<Pedestrian>(true).Length);
+            Assert.Equal(18, UnityEngine.Object.FindObjectsByType<Pedestrian>(FindObjectsInactive.Include, FindObjectsSortMode.None).Length);
             Assert.Equal(12, RoadMapQuery.Current.Roads.Roads.Count);
             Assert.StartsWith("bgm/DriftCity_1stcity_0", AudioLibrary.CurrentMusic.name);
             Assert.True(AudioLibrary.MusicPlaying);
+
+            // Back in the lot, the city's trains and passers-by are gone with it.
+            GameFlow.Instance.ReturnToParkingLot();
+            Play("wait 60");
+            Assert.True(GameFlow.Instance.InParkingLot);
+            Assert.Null(UnityEngine.Object.FindAnyObjectByType<Trains>());
+            Assert.Null(UnityEngine.Object.FindAnyObjectByType<Passerby>());
         }
 
         [Fact]
