@@ -175,7 +175,9 @@ namespace DriftCity.Game
                 {
                     if (!r.Ok)
                     {
-                        UiPopup.Message(r.Error ?? "The salesman has nothing for you.", null);
+                        // A car that stays at the stand meets a new spot there on the next 0.2 s
+                        // checks: one refusal on screen at a time, not one more for every check.
+                        if (!UiPopup.IsOpen) UiPopup.Message(r.Error ?? "The salesman has nothing for you.", null);
                         done?.Invoke(false);
                         return;
                     }

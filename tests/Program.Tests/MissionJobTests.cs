@@ -283,10 +283,14 @@ namespace Program.Tests
         public void DrivingIntoAMitaStandBuysTheExpBoost()
         {
             UseStandInInstall();
+            // Stands within 200 m of the car are picked at random, some twice: this seed puts the
+            // car's stand back while it stays there.
+            UnityEngine.Random.InitState(7);
             var session = BeginCity(ground: true, flow: true, city: "moonpalace");
             MissionExtras.Attach(session, "moonpalace");
             var p = PlayerProfile.Current;
             long mito = p.Mito;
+            MoveTo(session.Car, new Vector3(150f, 0.5f, -650f));
             Engine.Step(15);
             Assert.Equal(MitaDrink.SpotCount, MitaSpots.Instance.Live.Count);
 
@@ -296,6 +300,11 @@ namespace Program.Tests
             Assert.Equal((mito - MitaDrink.Price, 150, 1), (p.Mito, MitaDrink.Value, MitaDrink.BoughtToday));
             Assert.Equal(1500, MitaDrink.Apply(1000));
             Assert.Equal("First bottle of the day: your EXP runs at 150% for 30 minutes. Drink up!", TextOf(600000, "ID_QUESTDIALOG_CONTENT_1ST"));
+
+            // Broke, the car stays at the stand for 3 s: one refusal on screen, not one per check.
+            p.Mito = 0;
+            Engine.Step(180);
+            Assert.Single(UiManager.Instance.OpenViews, v => v && v.Control("ID_POPUP_TEXT"));
         }
 
         [Fact]
