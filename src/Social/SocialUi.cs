@@ -363,7 +363,7 @@ public static class CrewMarkUpload
         if (raw == null)
         {
             UiPopup.Message(
-            "Put a 32x32 picture named crewmark.png (or .bmp / .jpg) in\n" + SaveFolder
+            "Put a 32x32 picture named crewmark.png (or .bmp / .jpg) in\n" + DriftCity.Game.CustomMarks.Folder
             );
             if (done != null)
             {

@@ -306,8 +306,12 @@ namespace Program.Tests
 
             CrewMarkUpload.UploadBytes(new byte[] { 1, 2, 3 });
             Assert.Equal("The picture can't be read (PNG, JPG or BMP).", Answer());
+            // The game's import (set at load) reads the folder the prompt names.
+            CrewMarkUpload.ImportHook = CustomMarks.PickFileBytes;
+            CrewMarkUpload.Upload();
+            File.WriteAllBytes(Path.Combine(Answer().Split('\n')[1], "crewmark.png"), big.EncodeToPNG());
             bool ok = false;
-            CrewMarkUpload.UploadBytes(big.EncodeToPNG(), done => ok = done);
+            CrewMarkUpload.Upload(done => ok = done);
 
             var mark = new Texture2D(2, 2);
             Assert.True(ok && mark.LoadImage(File.ReadAllBytes(Path.Combine(CrewMarkUpload.SaveFolder, "crewmark_Drifters.png"))));
