@@ -611,9 +611,10 @@ namespace DriftCity.Game
         {
             if (online)
             {
-                // Online, a second driver is refused when the account already has one.
+                // Online, a second driver is refused when the account already has one, and the
+                // choice goes back to slot 0, the account's driver, which Start then plays.
                 if (System.Array.Exists(slots, s => s != null))
-                { UiPopup.Message("This server keeps one driver per account."); return; }
+                { selectedSlot = 0; UiPopup.Message("This server keeps one driver per account."); return; }
             }
             else if (slots[selectedSlot] != null)
             {

@@ -501,7 +501,10 @@ namespace Program.Tests
             StartOnline();
             Play("wait 30", "type ID_LOGIN_ID carol", "type ID_LOGIN_PASS pw", "key Enter", "click row0", "click ID_SELECETSERVER_LIST_NEXT");
             Until(() => UiManager.Instance.Find(4140000), "the driver select");
-            Play("click ID_SELECT_CHARACTER_ENTER");
+            // A second slot is refused, and Start then plays the account's one driver.
+            Play("click ID_SELECT_CHARACTER2_CREATE_LICENSE");
+            Assert.Contains("This server keeps one driver per account.", ConsoleDevice.ScreenText());
+            Play("click ID_POPUP_OK", "click ID_SELECT_CHARACTER_ENTER");
             Until(() => ConsoleDevice.ScreenText().Contains("Welcome to the driving school, Carol."), "the instructor");
             var lot = ParkingLotStage.Current;
             MoveTo(lot.Car, lot.PointIn(ParkingLotStage.Area.Battle).Value + Vector3.up);
