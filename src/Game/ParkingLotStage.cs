@@ -482,6 +482,8 @@ namespace DriftCity.Game
             if (gateTabs) gateTabs.SetVisible("ID_SELGATE_TAB_TABKEY", false);
             gatePage = 0;
             FillGates();
+            // Online, the server's list of drivers says how full each city is; offline nobody is.
+            Services.ServicesNet.Request("online", null, r => { players = DriftCity.Net.MiniJson.L(r, "players"); FillGates(); });
 
             for (int i = 0; i < GateRows; i++)
             {
@@ -553,9 +555,13 @@ namespace DriftCity.Game
             label.text = text;
         }
 
+        /// <summary>The drivers of the server's online list, asked when the gates open; null offline.</summary>
+        static List<object> players;
+
+        /// <summary>Drivers in the city's channels ("moonpalace-1", ...).</summary>
         static int Population(string city)
         {
-            return 0;
+            return players?.FindAll(p => DriftCity.Net.MiniJson.S(p as Dictionary<string, object>, "channel", "").StartsWith(city + "-")).Count ?? 0;
         }
 
         void ChooseGate(int row)

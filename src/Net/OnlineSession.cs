@@ -131,6 +131,8 @@ namespace DriftCity.Net
                     if (gen != loginGen) return;
                     if (!MiniJson.B(r, "ok")) { done?.Invoke(false, MiniJson.S(r, "error", "login failed"), false); return; }
                     LoggedIn = true;
+                    // What one account may refuse is no good to another logging in on the same client.
+                    DriftCity.Game.Services.ServerSwitches.Invalidate();
                     Username = MiniJson.S(r, "user", user);
                     var driver = MiniJson.O(r, "driver");
                     if (driver != null) ApplyDriver(driver);
@@ -520,6 +522,7 @@ namespace DriftCity.Net
             joinedChannel = null;
             Party = null;
             Remotes?.Clear();
+            DriftCity.Game.Services.PrivateChannel.Reset();   // the server drops the chat channel with the session
         }
 
         public void Logout()

@@ -59,6 +59,8 @@ namespace DriftCity.Social
             // target.
             target = name;
             view.SetText("ID_COMMAND_USERNAME", name);
+            // The name at the head of the menu tells where that driver is.
+            SocialUi.Clickable(view, "ID_COMMAND_USERNAME", () => { Close(); Info(name); });
         }
 
         public static void Close() => SocialUi.Close(ref view);

@@ -40,6 +40,9 @@ namespace LobbyServer
             handlers["party.answer"] = Answer;
             handlers["party.leave"] = (s, m) => { LeaveParty(s, false); return null; };
             handlers["party.kick"] = KickFromParty;
+            handlers["party.combo"] = PartyCombo;
+            // OriginalMenus.GameTab, SetDenyParty: asked without refuseParty, set with it.
+            handlers["social.options"] = (s, m) => { if (m.ContainsKey("refuseParty")) Me(s).RefuseParty = Bool(m, "refuseParty"); return new JsonObject { ["refuseParty"] = Me(s).RefuseParty }; };
             // ServerSwitches, Recommend: feature switches and the referral.
             handlers["features"] = (s, m) => new JsonObject { ["features"] = new JsonObject(features.Select(f => KeyValuePair.Create(f.Key, (JsonNode)f.Value))) };
             handlers["recommend.state"] = (s, m) => new JsonObject { ["ask"] = !Bool(MyDriver(s), "RecommendDone") };
@@ -51,11 +54,13 @@ namespace LobbyServer
             handlers["friend.remove"] = RemoveFriend;
             handlers["friend.block"] = BlockFriend;
             handlers["friend.unblock"] = UnblockFriend;
+            handlers["friend.locate"] = LocateFriend;
             handlers["note.list"] = NoteList;
             handlers["note.send"] = SendNote;
             handlers["note.read"] = ReadNote;
             handlers["note.save"] = SaveNotes;
             handlers["note.delete"] = DeleteNotes;
+            handlers["note.take"] = TakeNote;
             // TradeWindow (Social.cs): the player trade.
             handlers["trade.request"] = RequestTrade;
             handlers["trade.accept"] = AcceptTrade;
@@ -318,7 +323,8 @@ namespace LobbyServer
                     Session to;
                     try { to = OnlineDriver(s, Str(m, "to")); }
                     catch (Refused e) { SystemLine(s, e.Message); return null; }
-                    Push(to, ChatLine("whisper", me, text));
+                    // A driver who blocked the whisperer hears nothing of it.
+                    if (StatusOf(to.Account, s.Account) != "B") Push(to, ChatLine("whisper", me, text));
                     var echo = ChatLine("whisper", me, text);
                     echo["to"] = DriverName(to);
                     Push(s, echo);
@@ -471,6 +477,7 @@ namespace LobbyServer
             if (s.Party != null && s.Party.Members[0] != s) throw new Refused("Only the party leader can invite.");
             if (s.Party != null && s.Party.Members.Count >= PartyMax) throw new Refused("The party is full.");
             if (to.Party != null) throw new Refused($"{DriverName(to)} is already in a party.", new JsonObject { ["canRequest"] = to.Party != s.Party });
+            if (to.Account.RefuseParty) throw new Refused($"{DriverName(to)} refuses party invitations.");
             to.InvitedBy = s;
             to.InviteParty = s.Party?.Name ?? (Str(m, "party")?.Trim() is { Length: > 0 } n ? n : "Party");
             Push(to, new JsonObject { ["t"] = "party.invite", ["from"] = DriverName(s), ["party"] = to.InviteParty, ["message"] = Str(m, "message") ?? "" });
@@ -532,6 +539,19 @@ namespace LobbyServer
             }
             if (who.Party != null) throw new Refused($"{name} is already in a party.");
             Join(p, who);
+            return null;
+        }
+
+        // PartyWindow.TickCombo: a member's combo count goes to the party as party.combo: the count,
+        // the members' counts summed (PartyWindow's bar) and the rise since the member's last count
+        // (MissionNet adds it to the others' combos). The client sends each count of a combo once,
+        // so a count not above the last is a new combo.
+        JsonObject PartyCombo(Session s, JsonObject m)
+        {
+            var p = s.Party ?? throw new Refused("You are not in a party.");
+            int count = Int(m, "count"), rise = count - (count > s.Combo ? s.Combo : 0);
+            s.Combo = count;
+            Push(p.Members, new JsonObject { ["t"] = "party.combo", ["name"] = DriverName(s), ["combo"] = count, ["total"] = p.Members.Sum(o => o.Combo), ["rise"] = rise });
             return null;
         }
 

@@ -222,6 +222,7 @@ namespace LobbyServer
             public int RaceLobby = -1;      // the race lobby's arena tab while it is open
             public Room Room;               // the race room driven or watched
             public Trade Trade;             // the trade asked, offered or open
+            public int Combo;               // the last combo count sent to the party
         }
 
         /// <summary>An account and the one driver the server keeps for it.</summary>
@@ -230,6 +231,7 @@ namespace LobbyServer
             public string User, Pass;
             public JsonObject Driver;
             public Session Session;         // logged in on, or null
+            public bool RefuseParty;        // party invites refused (social.options)
             public readonly Dictionary<string, string> Friends = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             public readonly List<Note> Notes = new List<Note>();
         }
@@ -313,6 +315,8 @@ namespace LobbyServer
                         return $"{words[1]} {(words[2] == "on" ? "on" : "off")} for the next features asked\n";
                     case "quiz":
                         return Ask(words.Skip(1));
+                    case "note":
+                        return SystemNote(words.Skip(1));
                     case "driver":
                         var account = words.Length > 1 ? DriverAccount(words[1]) : null;
                         if (account == null) return "driver NAME [Field=value ...]: no driver of that name\n";
@@ -337,6 +341,8 @@ namespace LobbyServer
                             + "  quiz [seconds=N] [to=NAME] QUESTION | RIGHT | WRONG | WRONG | WRONG\n"
                             + "                                      an auto finder quiz (the right answer first; the game shuffles them);\n"
                             + "                                      quiz alone lists who answered what\n"
+                            + "  note NAME [mito=N] [item=ID] TEXT   a note of the server's to a driver with Mito or an item (ID: an ItemName of\n"
+                            + "                                      init\\vshopitem.xlt) attached\n"
                             + "  driver NAME [Field=value ...]       shows a driver's sheet, or sets its fields (a value may be JSON) and sends it\n"
                             + "  players                             who is connected and where\n"
                             + "  quit                                closes every connection and stops\n";

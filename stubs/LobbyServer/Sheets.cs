@@ -181,10 +181,11 @@ namespace LobbyServer
             if (s.Channel != null) Push(Others(s), new JsonObject { ["t"] = "player.look", ["player"] = Info(s) });
         }
 
-        /// <summary>A note to a driver telling what came to them (Mail's note.new).</summary>
-        int Tell(Account to, string from, string content)
+        /// <summary>A note to a driver telling what came to them (Mail's note.new), with what the given note carries.</summary>
+        int Tell(Account to, string from, string content, Note note = null)
         {
-            var note = new Note { Id = nextNote++, Sender = from, Content = content, SentAt = NowMs };
+            note ??= new Note();
+            (note.Id, note.Sender, note.Content, note.SentAt) = (nextNote++, from, content, NowMs);
             to.Notes.Add(note);
             if (to.Session != null) Push(to.Session, new JsonObject { ["t"] = "note.new", ["note"] = note.Json() });
             return note.Id;

@@ -131,6 +131,16 @@ namespace LobbyServer
             return null;
         }
 
+        // PlayerMenu.Info: the driver's name and level, and where they are while online.
+        JsonObject LocateFriend(Session s, JsonObject m)
+        {
+            MyDriver(s);
+            var other = DriverAccount(Str(m, "name")) ?? throw new Refused($"{Str(m, "name")} does not exist.");
+            var reply = new JsonObject { ["name"] = Str(other.Driver, "Name"), ["level"] = Int(other.Driver, "Level", 1) };
+            if (other.Session != null) reply["location"] = new JsonObject { ["text"] = Location(other.Session) };
+            return reply;
+        }
+
         /// <summary>Tells the driver's friends that they came or went (friend.online).</summary>
         void FriendOnline(Account a, bool online)
         {
@@ -142,16 +152,18 @@ namespace LobbyServer
 
         // ---------------------------------------------------------------- notes
 
-        // Mail: a note is the row Mail.FromJson reads; status N unread, R read, K saved.
+        // Mail: a note is the row Mail.FromJson reads; status N unread, R read, K saved; type 0 a
+        // driver's note, 1 the server's; an attached item is a stack of init\vshopitem.xlt's ItemName.
         sealed class Note
         {
-            public int Id;
-            public string Sender, Status = "N", Content;
-            public long SentAt, ReadAt;
+            public int Id, Type;
+            public string Sender, Status = "N", Content, Item, ItemName;
+            public long SentAt, ReadAt, Mito;
             public JsonObject Json() => new JsonObject
             {
-                ["id"] = Id, ["type"] = 0, ["sender"] = Sender, ["status"] = Status, ["content"] = Content,
-                ["mito"] = 0, ["sentAt"] = SentAt, ["readAt"] = ReadAt,
+                ["id"] = Id, ["type"] = Type, ["sender"] = Sender, ["status"] = Status, ["content"] = Content,
+                ["mito"] = Mito, ["sentAt"] = SentAt, ["readAt"] = ReadAt,
+                ["item"] = Item == null ? null : new JsonObject { ["id"] = Item }, ["itemName"] = ItemName,
             };
         }
 
@@ -221,6 +233,30 @@ namespace LobbyServer
             var notes = MyNotes(s, m);
             Me(s).Notes.RemoveAll(notes.Contains);
             return null;
+        }
+
+        // Mail.Take: the note's Mito and item go onto the sheet, once; the reply's driver shows them.
+        JsonObject TakeNote(Session s, JsonObject m)
+        {
+            var d = MyDriver(s);
+            var n = MyNotes(s, m)[0];
+            d["Mito"] = Mito(d) + n.Mito;
+            if (n.Item != null) Give(d, "Items", "Id", n.Item, 1);
+            var reply = new JsonObject { ["mito"] = n.Mito, ["itemName"] = n.ItemName, ["driver"] = d.DeepClone() };
+            (n.Mito, n.Item) = (0, null);
+            return reply;
+        }
+
+        /// <summary>Console: the server's note to a driver, with Mito or an item of init\vshopitem.xlt attached.</summary>
+        string SystemNote(IEnumerable<string> words)
+        {
+            var to = DriverAccount(words.FirstOrDefault());
+            var fields = Fields(words.Skip(1), out string content);
+            var item = Table(@"init\vshopitem.xlt").FirstOrDefault(r => Cell(r, "ItemName") == Str(fields, "item"));
+            if (to == null || content.Length == 0 || fields.ContainsKey("item") && item == null)
+                return "note NAME [mito=N] [item=ID] TEXT: a driver, an ItemName of init\\vshopitem.xlt and the note's text\n";
+            int id = Tell(to, "System", content, new Note { Type = 1, Mito = (long)Num(fields, "mito"), Item = Str(fields, "item"), ItemName = Cell(item, "MarketName") });
+            return $"note {id} sent to {Str(to.Driver, "Name")}\n";
         }
 
         // ---------------------------------------------------------------- the player trade
