@@ -105,6 +105,7 @@ namespace LobbyServer
             handlers["valen.gift"] = SendValenGift;
             handlers["mark.set"] = SetMark;
             handlers["mark.get"] = GetMark;
+            handlers["mark.clear"] = ClearMark;
             handlers["reward"] = Reward;
             // ChaseMission, MissionNet, PatrolMission (Missions.cs): the party's HUV chase and patrol.
             handlers["chase.party.start"] = StartPartyChase;

@@ -390,6 +390,16 @@ namespace LobbyServer
             return new JsonObject { ["driver"] = d.DeepClone() };
         }
 
+        // CustomMarks.Clear: the sheet's mark goes, and the channel is shown the plain roof.
+        JsonObject ClearMark(Session s, JsonObject m)
+        {
+            var d = MyDriver(s);
+            d["CustomMark"] = "";
+            d["CustomMarkVer"] = Int(d, "CustomMarkVer") + 1;
+            ShowLook(s);
+            return new JsonObject { ["driver"] = d.DeepClone() };
+        }
+
         // CustomMarks.Get: the named driver's mark; a driver without one is an error (no mark shown).
         JsonObject GetMark(Session s, JsonObject m)
         {

@@ -497,6 +497,10 @@ namespace Program.Tests
             // Bob's mark comes to Alice's game with his car.
             bob.Request("mark.set", new JsonObject { ["png"] = PlayerProfile.Current.CustomMark });
             Until(() => { bob.Send("state", State(Ahead(12f))); return CustomMarks.Resolve(CustomMarks.Key("Bob")); }, "Bob's mark on his car");
+
+            // Alice removes hers from the same page: the server's sheet keeps none.
+            Play("click mark clear");
+            Until(() => PlayerProfile.Current.CustomMarkVer == 2 && PlayerProfile.Current.CustomMark == "", "Alice's mark removed on the server");
         }
 
         [Fact]
