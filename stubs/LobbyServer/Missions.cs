@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.Json.Nodes;
+using DriftCity.Game;
 
 namespace LobbyServer
 {
@@ -40,8 +41,8 @@ namespace LobbyServer
         // member (chase.party.end, with the member's driver).
         sealed class Chase
         {
-            public int Id;
-            public bool Boss;
+            public int Id, BossId;
+            public bool Boss, Split;
             public Session Owner;
             public readonly List<Session> Members = new List<Session>();
             public double[] Hp, Max;
@@ -60,7 +61,7 @@ namespace LobbyServer
             bool boss = Bool(m, "boss");
             var plan = ChasePlan(Int(d, "Level", 1), members.Count, boss, Int(m, "huv"), Num(m, "hp"));
             var units = plan["units"].AsArray();
-            var c = new Chase { Id = nextChase++, Boss = boss, Owner = s, Hp = units.Select(u => Num(u.AsObject(), "hp")).ToArray() };
+            var c = new Chase { Id = nextChase++, Boss = boss, BossId = boss ? Int(m, "bossId") : 0, Owner = s, Hp = units.Select(u => Num(u.AsObject(), "hp")).ToArray() };
             c.Max = c.Hp.ToArray();
             c.Members.AddRange(members);
             foreach (var o in members) chases[o] = c;
@@ -117,7 +118,42 @@ namespace LobbyServer
             c.Hp[unit] = Math.Max(0, c.Hp[unit] - Math.Max(0, Num(m, "damage")));
             Push(c.Members, new JsonObject { ["t"] = "chase.party.hp", ["id"] = c.Id, ["unit"] = unit, ["hp"] = c.Hp[unit], ["max"] = c.Max[unit] });
             if (c.Hp.All(h => h <= 0)) EndChase(c, true);
+            else if (unit == 0 && c.Boss && !c.Split && ChaseRules.SplitDue(c.BossId, (float)(1 - c.Hp[0] / c.Max[0]))) SplitChase(c);
             return null;
+        }
+
+        /// <summary>
+        /// ChaseMission.OnSplit: a boss that splits (ChaseRules.KeptOf) starts to once its lead has
+        /// lost the share SplitDue names; after its out time its units come out (each the lead's max
+        /// scaled as LilOut scales it) and its escorts peel off, and a boss with a finish time is
+        /// then stopped by the finish. A lead stopped before the out time cancels the split.
+        /// </summary>
+        void SplitChase(Chase c)
+        {
+            var kept = ChaseRules.KeptOf(c.BossId);
+            c.Split = true;
+            Push(c.Members, new JsonObject { ["t"] = "chase.party.split", ["id"] = c.Id, ["stage"] = "start" });
+            Later((int)(kept.OutSeconds * 1000), () =>
+            {
+                if (c.Members.Count == 0 || c.Hp[0] <= 0) return;
+                var units = new JsonArray();
+                for (int i = 0; i < kept.Units.Length; i++)
+                {
+                    double hp = Math.Round(c.Max[0] * kept.UnitDurability[i] / kept.Durability * 10) / 10;
+                    units.Add(new JsonObject { ["huv"] = kept.Units[i], ["unit"] = c.Hp.Length, ["hp"] = hp });
+                    (c.Hp, c.Max) = (c.Hp.Append(hp).ToArray(), c.Max.Append(hp).ToArray());
+                }
+                Push(c.Members, new JsonObject { ["t"] = "chase.party.split", ["id"] = c.Id, ["stage"] = "out", ["units"] = units,
+                    ["escorts"] = new JsonArray(kept.Escorts.Select(e => (JsonNode)e).ToArray()) });
+                if (kept.FinishSeconds > 0) Later((int)(kept.FinishSeconds * 1000), () =>
+                {
+                    if (c.Members.Count == 0) return;
+                    Push(c.Members, new JsonObject { ["t"] = "chase.party.split", ["id"] = c.Id, ["stage"] = "finish" });
+                    c.Hp[0] = 0;
+                    Push(c.Members, new JsonObject { ["t"] = "chase.party.hp", ["id"] = c.Id, ["unit"] = 0, ["hp"] = 0, ["max"] = c.Max[0] });
+                    if (c.Hp.All(h => h <= 0)) EndChase(c, true);
+                });
+            });
         }
 
         // The owner's car states, sent without a reply, to the others. The owner drives what the

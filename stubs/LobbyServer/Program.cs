@@ -25,6 +25,8 @@ namespace LobbyServer
             }
             using var lobby = new Lobby();
             if (gameRoot != null) lobby.GameRoot = gameRoot;
+            // The game's own rules that the stand-in runs (ChaseRules' splits) read the same install.
+            DriftCity.DriftCityData.Mount(lobby.GameRoot);
             lobby.Start(port);
             Console.WriteLine($"Lobby server stand-in on ws://127.0.0.1:{port} (type help for the console's commands)");
             string line;

@@ -35,6 +35,27 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void PartyBossChaseOfTheConvoyBossPeelsItsEscortsOffOnceTheServerSeesItsShareLost()
+        {
+            // Bob leads the party and calls the convoy boss (ChaseMission.StartFromCall's request).
+            using var bob = BobInTheCity();
+            bob.Request("party.invite", new JsonObject { ["name"] = "Alice", ["party"] = "Duo" });
+            Until(() => UiManager.Instance.Find(PartyWindow.InviteDlg), "the invite");
+            Say("/accept");
+            Until(() => PartyWindow.InParty, "the party");
+            int convoy = GameTables.BossHuvs.FindIndex(h => h.UniqueId == 11004);
+            bob.Request("chase.party.start", new JsonObject { ["boss"] = true, ["huv"] = convoy, ["hp"] = 300, ["bossId"] = 11004 });
+            Until(() => ChaseMission.Active && ChaseMission.Active.Target?.Convoy, "the convoy at Alice");
+
+            // A third of its 300 keeps the escorts on; 40% gone has the server split it.
+            bob.Request("chase.party.hit", new JsonObject { ["unit"] = 0, ["damage"] = 100 });
+            Assert.Null(bob.Got("chase.party.split"));
+            bob.Request("chase.party.hit", new JsonObject { ["unit"] = 0, ["damage"] = 20 });
+            Until(() => ChaseMission.Active.Target.Convoy.Split, "the escorts peeled off");
+            Assert.Equal("out", (string)bob.Got("chase.party.split")["stage"]);
+        }
+
+        [Fact]
         public void PartyPatrolOfferedToTheLeaderCountsEachMembersPostsAndPaysByTheRow()
         {
             using var bob = PartyWithBob();
