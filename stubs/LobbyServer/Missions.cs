@@ -115,11 +115,19 @@ namespace LobbyServer
             int unit = Int(m, "unit");
             if (unit < 0 || unit >= c.Hp.Length) throw new Refused("There is no such HUV.");
             if (c.Hp[unit] <= 0) return null;
-            c.Hp[unit] = Math.Max(0, c.Hp[unit] - Math.Max(0, Num(m, "damage")));
-            Push(c.Members, new JsonObject { ["t"] = "chase.party.hp", ["id"] = c.Id, ["unit"] = unit, ["hp"] = c.Hp[unit], ["max"] = c.Max[unit] });
-            if (c.Hp.All(h => h <= 0)) EndChase(c, true);
-            else if (unit == 0 && c.Boss && !c.Split && ChaseRules.SplitDue(c.BossId, (float)(1 - c.Hp[0] / c.Max[0]))) SplitChase(c);
+            if (!SetHp(c, unit, Math.Max(0, c.Hp[unit] - Math.Max(0, Num(m, "damage"))))
+                && unit == 0 && c.Boss && !c.Split && ChaseRules.SplitDue(c.BossId, (float)(1 - c.Hp[0] / c.Max[0]))) SplitChase(c);
             return null;
+        }
+
+        /// <summary>A unit's hp, told to the members (chase.party.hp); the last one down wins the chase, and true is returned.</summary>
+        bool SetHp(Chase c, int unit, double hp)
+        {
+            c.Hp[unit] = hp;
+            Push(c.Members, new JsonObject { ["t"] = "chase.party.hp", ["id"] = c.Id, ["unit"] = unit, ["hp"] = hp, ["max"] = c.Max[unit] });
+            if (c.Hp.Any(h => h > 0)) return false;
+            EndChase(c, true);
+            return true;
         }
 
         /// <summary>
@@ -149,9 +157,7 @@ namespace LobbyServer
                 {
                     if (c.Members.Count == 0) return;
                     Push(c.Members, new JsonObject { ["t"] = "chase.party.split", ["id"] = c.Id, ["stage"] = "finish" });
-                    c.Hp[0] = 0;
-                    Push(c.Members, new JsonObject { ["t"] = "chase.party.hp", ["id"] = c.Id, ["unit"] = 0, ["hp"] = 0, ["max"] = c.Max[0] });
-                    if (c.Hp.All(h => h <= 0)) EndChase(c, true);
+                    SetHp(c, 0, 0);
                 });
             });
         }
@@ -162,7 +168,7 @@ namespace LobbyServer
         JsonObject ShareChase(Session s, JsonObject m)
         {
             if (!chases.TryGetValue(s, out var c) || c.Owner != s || !(m["cars"] is JsonArray cars)) return null;
-            if (cars.Count > 0 && cars.Count < c.Hp.Length) c.Hp = c.Hp.Take(cars.Count).ToArray();
+            if (cars.Count > 0 && cars.Count < c.Hp.Length) (c.Hp, c.Max) = (c.Hp.Take(cars.Count).ToArray(), c.Max.Take(cars.Count).ToArray());
             Push(c.Members.Where(o => o != s), new JsonObject { ["t"] = "chase.party.huv", ["id"] = c.Id, ["cars"] = cars.DeepClone() });
             return null;
         }

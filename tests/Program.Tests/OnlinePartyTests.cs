@@ -38,11 +38,7 @@ namespace Program.Tests
         public void PartyBossChaseOfTheConvoyBossPeelsItsEscortsOffOnceTheServerSeesItsShareLost()
         {
             // Bob leads the party and calls the convoy boss (ChaseMission.StartFromCall's request).
-            using var bob = BobInTheCity();
-            bob.Request("party.invite", new JsonObject { ["name"] = "Alice", ["party"] = "Duo" });
-            Until(() => UiManager.Instance.Find(PartyWindow.InviteDlg), "the invite");
-            Say("/accept");
-            Until(() => PartyWindow.InParty, "the party");
+            using var bob = BobLeadsAParty();
             int convoy = GameTables.BossHuvs.FindIndex(h => h.UniqueId == 11004);
             bob.Request("chase.party.start", new JsonObject { ["boss"] = true, ["huv"] = convoy, ["hp"] = 300, ["bossId"] = 11004 });
             Until(() => ChaseMission.Active && ChaseMission.Active.Target?.Convoy, "the convoy at Alice");
@@ -88,6 +84,17 @@ namespace Program.Tests
             bob.Next(m => (string)m["t"] == "party.invite", "the invite");
             bob.Request("party.accept", new JsonObject());
             Until(() => PartyWindow.InParty && PartyWindow.IAmLeader, "the party");
+            return bob;
+        }
+
+        /// <summary>Alice in the city with Bob, whose party invite she takes (/accept): he leads.</summary>
+        private Peer BobLeadsAParty()
+        {
+            var bob = BobInTheCity();
+            bob.Request("party.invite", new JsonObject { ["name"] = "Alice", ["party"] = "Duo" });
+            Until(() => UiManager.Instance.Find(PartyWindow.InviteDlg), "Bob's invite");
+            Say("/accept");
+            Until(() => PartyWindow.Members.Count == 2, "the party");
             return bob;
         }
     }

@@ -1,8 +1,6 @@
 using System.Linq;
 using System.Text.Json.Nodes;
 using DriftCity.Game;
-using DriftCity.Social;
-using DriftCity.UI;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -15,11 +13,7 @@ namespace Program.Tests
         [Fact]
         public void UndercityPartyRunIsSignedUpAtTheEntranceSharedWithBobAndPaidByTheServer()
         {
-            using var bob = BobInTheCity();
-            bob.Request("party.invite", new JsonObject { ["name"] = "Alice", ["party"] = "Duo" });
-            Until(() => UiManager.Instance.Find(PartyWindow.InviteDlg), "Bob's invite");
-            Say("/accept");
-            Until(() => PartyWindow.Members.Count == 2, "the party");
+            using var bob = BobLeadsAParty();
             // The stage's fixed waits pass at once; the server's phases keep their own time.
             UndercityStage.GlobalTimeScale = 0f;
             try
