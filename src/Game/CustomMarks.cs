@@ -370,8 +370,9 @@ namespace DriftCity.Game
 
             {
 
-                // The local cache is dropped only after the server confirms the clear.
-                if (r.Ok) { Forget(P.Name); Refresh(); }
+                // The local cache and the disk copy that Own reads back are dropped only after the
+                // server confirms the clear.
+                if (r.Ok) { Forget(P.Name); try { File.Delete(OwnFile(P.Name)); } catch (Exception) { } Refresh(); }
 
                 done?.Invoke(r.Ok);
 

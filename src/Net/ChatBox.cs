@@ -193,8 +193,9 @@ namespace DriftCity.Net
                 _ => "#ffffff",
             };
             // Name and text are escaped so typed angle brackets cannot open rich-text tags. Only
-            // the color and bold wrappers added here are real tags.
-            string name = string.IsNullOrEmpty(from) ? "" : $"<b>{Escape(from)}</b>: ";
+            // the color and bold wrappers added here are real tags; a notice's sender (the GM)
+            // takes ServerNotices.GmColor.
+            string name = string.IsNullOrEmpty(from) ? "" : scope == "notice" ? $"<b><color={ServerNotices.GmColor}>{Escape(from)}</color></b>: " : $"<b>{Escape(from)}</b>: ";
             // A null scope is stored as "", which the Normal tab lists.
             lines.Add((scope ?? "", $"<color={color}>{name}{Escape(text)}</color>"));
             // Once the history passes 80, the oldest entry is dropped.

@@ -133,6 +133,8 @@ namespace DriftCity.Net
                     LoggedIn = true;
                     // What one account may refuse is no good to another logging in on the same client.
                     DriftCity.Game.Services.ServerSwitches.Invalidate();
+                    // Asked now, so the first switch read after the login has the server's answer.
+                    DriftCity.Game.Services.ServerSwitches.Refresh();
                     Username = MiniJson.S(r, "user", user);
                     var driver = MiniJson.O(r, "driver");
                     if (driver != null) ApplyDriver(driver);

@@ -137,7 +137,7 @@ namespace DriftCity.Net
                     Chat("system", "", text);
                     break;
                 case "gm":
-                    Chat("notice", "<color=" + GmColor + ">GM</color>", text);
+                    Chat("notice", "GM", text);
                     break;
                 case "level":
                     // Fill uses the English format when the table has no text for the key.

@@ -161,7 +161,7 @@ namespace Program.Tests
             lobby.Command("driver Bob Cars=[{\"VehicleIndex\":2,\"Wing\":81001,\"Aero\":81003}]");
             Vector3 from = Ahead(10f), to = Ahead(25f);
             bob.Send("state", State(from));
-            Until(() => Remote("Bob") && Remote("Bob").transform.position == from && ServerSwitches.PersonalShop, "Bob's car and the personal shop's switch");
+            Until(() => Remote("Bob") && Remote("Bob").transform.position == from, "Bob's car");
             bob.Send("state", State(to));
             Until(() => Vector3.Distance(Remote("Bob").transform.position, to) < 0.1f, "Bob's car driving on");
 
@@ -213,8 +213,13 @@ namespace Program.Tests
             Assert.Contains("ID_EMERGENCY_NOTICE_TEXT  \"Server restarts in ten minutes.\"", screen);
             Assert.Contains("ID_SCROLL_NOTICE  \"Double Mito this weekend!\"", screen);
             Assert.Contains("ID_SEASONEVENT_TITLE  \"Harvest\"", screen);
-            foreach (var line in new[] { "GM", "Drive nicely.", "The docks are open.", "Bob has reached level 12.", "Carol has reached level 20." })
+            foreach (var line in new[] { $"<b><color={ServerNotices.GmColor}>GM</color></b>: Drive nicely.", "The docks are open.", "Bob has reached level 12.", "Carol has reached level 20." })
                 Assert.Contains(line, Log());
+            // A driver's name is no markup.
+            using var eve = Peer.Driver(port, "eve", "<i>Eve");
+            eve.Request("enter", new JsonObject { ["city"] = "moonpalace" });
+            eve.Send("chat", new JsonObject { ["scope"] = "channel", ["text"] = "hi" });
+            Until(() => Log().Contains("<b>‹i›Eve</b>: hi"), "Eve's line");
 
             lobby.Command("notice system Maintenance at six.");
             Until(() => UiPopup.IsOpen && ServerNotices.LastPopup == "Maintenance at six.", "the system popup");
@@ -501,6 +506,9 @@ namespace Program.Tests
             // Alice removes hers from the same page: the server's sheet keeps none.
             Play("click mark clear");
             Until(() => PlayerProfile.Current.CustomMarkVer == 2 && PlayerProfile.Current.CustomMark == "", "Alice's mark removed on the server");
+            // Her own page and car have none either: the copy on disk that Own reads back is gone.
+            Assert.Contains("\"Custom mark: none\"", ConsoleDevice.ScreenText());
+            Assert.Null(CustomMarks.Own());
         }
 
         [Fact]

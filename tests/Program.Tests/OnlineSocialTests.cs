@@ -79,15 +79,14 @@ namespace Program.Tests
         public void SecondLoginLeavesNoChatChannelAndAsksTheSwitchesAgain()
         {
             LogInToCity("alice", "Alice");
-            Until(() => ServerSwitches.PrivateChat, "the switches");
+            // The switches are asked at the login, so the first /cjoin joins.
             Say("/cjoin club");
             Until(() => PrivateChannel.Current == "club", "the chat channel");
             lobby.Command("feature privateChat off");
             Play("key Escape", "click ID_QUIT_SERVERSEL", "wait 30", "click row0", "click ID_SELECETSERVER_LIST_NEXT");
             Until(() => OnlineSession.Instance.LoggedIn, "the second login");
             Assert.Equal("", PrivateChannel.Current);
-            // Reading a switch asks the server (both are read), until its answer is known.
-            Until(() => ServerSwitches.PrivateChat | ServerSwitches.Known, "the switches");
+            Until(() => ServerSwitches.Known, "the switches");
             Assert.False(ServerSwitches.PrivateChat);
         }
 
