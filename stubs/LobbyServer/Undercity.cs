@@ -316,10 +316,7 @@ namespace LobbyServer
             if (cleared)
             {
                 drop = dice.NextDouble() < 0.35 ? "i_n_00003" : Crafting.ChaseDrops[dice.Next(Crafting.ChaseDrops.Length)];
-                if (!(d["Items"] is JsonArray items)) d["Items"] = items = new JsonArray();
-                var have = items.OfType<JsonObject>().FirstOrDefault(i => Str(i, "Id") == drop);
-                if (have == null) items.Add(have = new JsonObject { ["Id"] = drop, ["Count"] = 0 });
-                have["Count"] = Int(have, "Count") + 1;
+                Give(d, "Items", "Id", drop, 1);
             }
             var s = x.Score;
             return x.Row = new JsonObject
