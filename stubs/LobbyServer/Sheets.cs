@@ -212,7 +212,7 @@ namespace LobbyServer
         {
             var d = MyDriver(s);
             string name = Str(m, "to")?.Trim() ?? "";
-            var to = DriverAccount(name) ?? throw new Refused($"{name} does not exist.");
+            var to = KnownDriver(name);
             if (to == s.Account) throw new Refused("You cannot send a gift to yourself.");
             var item = m["item"] as JsonObject;
             var gift = new Gift { From = s.Account, To = to, Content = Str(m, "comment")?.Trim() ?? "", SentAt = NowMs, Paint = Str(item, "kind") == "shop" };
@@ -326,7 +326,7 @@ namespace LobbyServer
         {
             var mine = CurrentCar(MyDriver(s));
             string name = Str(m, "name")?.Trim() ?? "";
-            var other = DriverAccount(name) ?? throw new Refused($"{name} does not exist.");
+            var other = KnownDriver(name);
             var worn = CurrentCar(other.Driver);
             var goods = new JsonArray();
             foreach (var slot in PartSlots.Select(p => p.Slot).Distinct())
@@ -352,7 +352,7 @@ namespace LobbyServer
         JsonObject CheckValenName(Session s, JsonObject m)
         {
             MyDriver(s);
-            var to = DriverAccount(Str(m, "name")) ?? throw new Refused($"{Str(m, "name")} does not exist.");
+            var to = KnownDriver(Str(m, "name"));
             return new JsonObject { ["name"] = Str(to.Driver, "Name") };
         }
 
@@ -360,7 +360,7 @@ namespace LobbyServer
         {
             var d = MyDriver(s);
             string item = Str(m, "item") ?? "";
-            var to = DriverAccount(Str(m, "to")) ?? throw new Refused($"{Str(m, "to")} does not exist.");
+            var to = KnownDriver(Str(m, "to"));
             if (to == s.Account) throw new Refused("You cannot send a gift to yourself.");
             if (!((d["Items"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(e => Str(e, "Id") == item) is JsonObject held) || Int(held, "Count") <= 0)
                 throw new Refused("You no longer have that basket.");
@@ -405,7 +405,7 @@ namespace LobbyServer
         {
             Me(s);
             string name = Str(m, "name")?.Trim() ?? "";
-            var a = DriverAccount(name) ?? throw new Refused($"{name} does not exist.");
+            var a = KnownDriver(name);
             string png = Str(a.Driver, "CustomMark") ?? "";
             if (png.Length == 0) throw new Refused($"{name} has no mark.");
             return new JsonObject { ["png"] = png };

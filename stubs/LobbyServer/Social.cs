@@ -19,6 +19,9 @@ namespace LobbyServer
         Account DriverAccount(string name) =>
             accounts.Values.FirstOrDefault(o => o.Driver != null && string.Equals(Str(o.Driver, "Name"), name?.Trim(), StringComparison.OrdinalIgnoreCase));
 
+        /// <summary>The driver's account by name; a name no driver has is refused.</summary>
+        Account KnownDriver(string name) => DriverAccount(name) ?? throw new Refused($"{name} does not exist.");
+
         /// <summary>The driver sheet pushed to its session (OnlineSession "driver" -> ApplyDriver).</summary>
         static void PushDriver(Account a)
         {
@@ -55,7 +58,7 @@ namespace LobbyServer
         Account OtherDriver(Session s, string name)
         {
             MyDriver(s);
-            var other = DriverAccount(name) ?? throw new Refused($"{name} does not exist.");
+            var other = KnownDriver(name);
             if (other == s.Account) throw new Refused("You can't add yourself.");
             return other;
         }
@@ -135,7 +138,7 @@ namespace LobbyServer
         JsonObject LocateFriend(Session s, JsonObject m)
         {
             MyDriver(s);
-            var other = DriverAccount(Str(m, "name")) ?? throw new Refused($"{Str(m, "name")} does not exist.");
+            var other = KnownDriver(Str(m, "name"));
             var reply = new JsonObject { ["name"] = Str(other.Driver, "Name"), ["level"] = Int(other.Driver, "Level", 1) };
             if (other.Session != null) reply["location"] = new JsonObject { ["text"] = Location(other.Session) };
             return reply;
@@ -191,7 +194,7 @@ namespace LobbyServer
             if (content.Length == 0) throw new Refused("Please enter the content of the note.");
             var to = (m["to"] as JsonArray ?? new JsonArray()).Select(n => (string)n).ToList();
             if (to.Count == 0) throw new Refused("Please enter the receiver.");
-            var receivers = to.Select(n => DriverAccount(n) ?? throw new Refused($"{n} does not exist.")).ToList();
+            var receivers = to.Select(KnownDriver).ToList();
             if (receivers.Contains(s.Account)) throw new Refused("You cannot send a note to yourself.");
             long cost = NotePostage * receivers.Count;
             if (Mito(d) < cost) throw new Refused("You do not have enough Mito.");
