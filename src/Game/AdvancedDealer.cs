@@ -975,11 +975,11 @@ namespace DriftCity.Game
             if (tab == Tab.Sell) tab = Tab.Buy;
             filter = FilterAll;
             Rebuild();
-            // Not on the buy tab: look in the reward tab.
+            // Not on this tab: look in the other sale tab.
             int j = entries.FindIndex(e => e.Info.Index == list[at].Index);
-            // A car missing from the buy tab is looked for on the reward tab, since the two tabs
+            // A car missing from one sale tab is looked for on the other, since the two tabs
             // split the shop cars between them.
-            if (j < 0) { tab = Tab.Reward; Rebuild(); j = entries.FindIndex(e => e.Info.Index == list[at].Index); }
+            if (j < 0) { tab = tab == Tab.Reward ? Tab.Buy : Tab.Reward; Rebuild(); j = entries.FindIndex(e => e.Info.Index == list[at].Index); }
             if (j >= 0) { selected = j; Refresh(); }
         }
 

@@ -383,6 +383,11 @@ namespace Program.Tests
             Assert.Contains("ID_POPUP_TEXT  \"Your level is too low for this car.\"", refused);
             Assert.Single(p.Cars);
             Assert.Equal(50000, p.Mito);
+
+            // The other way round: from the reward tab, a wished buy-tab car is found on the buy tab.
+            Commands("key Enter", "click ID_AUTOSHOPADVMENU_BUY", "rclick ID_AUTOSHOPADVMENU_BTN01", "click ID_AUTOSHOPADVMENU_REWARD",
+                "click ID_AUTOSHOPADV_WISHLIST_LIST1");
+            Assert.Equal((AdvancedDealer.Tab.Buy, "Box Two"), (AdvancedDealer.CurrentTab, AdvancedDealer.Selection?.Info.UiName));
         }
 
         [Fact]
