@@ -205,7 +205,7 @@ public sealed class ArcadeLook : MonoBehaviour
     /// Global toon shader settings.
     public static void ApplyGlobals()
     {
-        Shader.SetGlobalFloat("_DCToon", 0f);
+        Shader.SetGlobalFloat("_DCToon", Enabled ? 1f : 0f);
         Shader.SetGlobalFloat("_DCToonShade", 0.64f);
         Shader.SetGlobalFloat("_DCToonRim", 0.65f);
         Shader.SetGlobalColor("_DCToonShadeTint", new Color(0.74f, 0.8f, 1f));
