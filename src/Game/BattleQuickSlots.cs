@@ -261,7 +261,7 @@ namespace DriftCity.Game
                 bool openPvp = ui && P != null && ui.Find(1380000) != null;
                 if (car0 && (openPvp != lastPvp || car0 != lastCar))
                 {
-                    if (openPvp != lastPvp) car0.PvpMode = openPvp;
+                    car0.PvpMode = openPvp;
                     lastPvp = openPvp; lastCar = car0;
                 }
 
