@@ -467,8 +467,8 @@ namespace DriftCity.Game
                 {
                     var c = point[i] + normal[i] * GroundLift;
                     float half = tyreWidth[i] * .5f * (mode == 2 ? 2f : 1f);
-                    // Only a new unmerged segment of a normal mark spawns a flame.
-                    if (AddSkidPoint(i, c, half, !laying[i], mode == 2, out var back) && mode != 2)
+                    // Only a new unmerged segment of a normal boost mark spawns a flame.
+                    if (AddSkidPoint(i, c, half, !laying[i], mode == 2, out var back) && mode == 1)
                         AddFlame(c, back);
                     laying[i] = true;
                 }
