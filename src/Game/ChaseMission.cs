@@ -830,9 +830,10 @@ namespace DriftCity.Game
                 {
                     CitySession s = CitySession.Current;
                     if (!s || !s.Car) break;
-                    // A solo chase gives way to the party one. A party chase already running is
+                    // A solo chase gives way to the party one at once, so neither Begin nor the
+                    // solo chase's late server answer finds it. A party chase already running is
                     // kept, and Begin returns it.
-                    if (Active && !Active.Party) Destroy(Active.gameObject);
+                    if (Active && !Active.Party) DestroyImmediate(Active.gameObject);
                     if (DeliveryService.Active) DeliveryService.Active.Abandon();
                     // The owner drives the chase; everyone else follows the
                     // owner's HUVs and calls their hits in.

@@ -39,6 +39,9 @@ namespace Program.Tests
         {
             // Bob leads the party and calls the convoy boss (ChaseMission.StartFromCall's request).
             using var bob = BobLeadsAParty();
+            // Alice's own chase gives way to the party's.
+            CitySession.Current.StartChase(false);
+            Assert.False(ChaseMission.Active.Party);
             int convoy = GameTables.BossHuvs.FindIndex(h => h.UniqueId == 11004);
             bob.Request("chase.party.start", new JsonObject { ["boss"] = true, ["huv"] = convoy, ["hp"] = 300, ["bossId"] = 11004 });
             Until(() => ChaseMission.Active && ChaseMission.Active.Target?.Convoy, "the convoy at Alice");
