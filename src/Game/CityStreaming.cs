@@ -113,6 +113,9 @@ namespace DriftCity.Game
         /// </summary>
         public void Collect(GameObject root)
         {
+            foreach (var old in cells.Values)
+                if (!old.On)
+                    foreach (var r in old.Renderers) if (r) r.forceRenderingOff = false;
             cells.Clear();
             RendererCount = 0;
             foreach (var r in root.GetComponentsInChildren<Renderer>(false))
