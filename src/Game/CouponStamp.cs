@@ -23,15 +23,13 @@ namespace DriftCity.Game
         public static bool Preferred => string.Equals(SeasonEvents.ConfigValue("couponbook"), "stamp", System.StringComparison.OrdinalIgnoreCase);
 
         /// <summary>
-        /// Tries a displayed row whose Index equals the column first, then the col-th displayed row
-        /// of the category in Index order. With displayed Indexes 3, 7 and 9 and col 1, no Index is
-        /// 1, so the second row (Index 7) is used. Null when the category has no more than col
-        /// displayed rows.
+        /// Uses the col-th displayed row of the category in Index order. With displayed Indexes
+        /// 3, 7 and 9 and col 1, the second row (Index 7) is used. Null when the category has no
+        /// more than col displayed rows.
         /// </summary>
         public static CouponRow Cell(int cat, int col)
         {
-            var row = CouponBook.Rows.FirstOrDefault(r => r.Category == cat && r.Index == col && r.Display);
-            return row ?? CouponBook.Rows.Where(r => r.Category == cat && r.Display).OrderBy(r => r.Index).Skip(col).FirstOrDefault();
+            return CouponBook.Rows.Where(r => r.Category == cat && r.Display).OrderBy(r => r.Index).Skip(col).FirstOrDefault();
         }
 
         private static NuiView view;
