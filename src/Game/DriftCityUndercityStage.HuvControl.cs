@@ -122,9 +122,12 @@ namespace DriftCity.Game
             h.Health = 0f;
             // Counts kills for the wave bar. SpawnWave resets it.
             waveKilled++;
-            var score = who == 0 ? Score : partners[who - 1].Score;
-            if (h.Boss) score.Boss++; else score.Huvs++;
-            if (who == 0) Score = score; else partners[who - 1].Score = score;
+            if (who == 0 || who - 1 < partners.Count)
+            {
+                var score = who == 0 ? Score : partners[who - 1].Score;
+                if (h.Boss) score.Boss++; else score.Huvs++;
+                if (who == 0) Score = score; else partners[who - 1].Score = score;
+            }
             GameEffects.HuvExplosion(h.Car.transform);
             if (h.Boss && DriftCityData.Files.Exists("effects\\undercity\\huv_boss06_capsule_explo.nif"))
                 GameEffects.At("undercity\\huv_boss06_capsule_explo", h.Car.transform.position);
