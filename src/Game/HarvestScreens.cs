@@ -530,13 +530,13 @@ namespace DriftCity.Game {
             EventNet.Request("event.box", new Dictionary<string, object> { ["item"] = b },
                 () => LuckyBag.OpenOffline(P, b, EventNet.Rng), r => {
                     // On failure both buttons come back so the player can retry.
-                    if (!r.Ok) { DriftCity.UI.UiPopup.Message(r.Error, null); valen.SetEnabled("ID_VALEN_EAT", true); valen.SetEnabled("ID_VALEN_SEND", true); return; }
-                    foreach (var c in valen.Controls)
+                    if (!r.Ok) { DriftCity.UI.UiPopup.Message(r.Error, null); if (valen) { valen.SetEnabled("ID_VALEN_EAT", true); valen.SetEnabled("ID_VALEN_SEND", true); } return; }
+                    if (valen) foreach (var c in valen.Controls)
                         if (c.Data.IdName != null && c.Data.IdName.Contains("CHOCOLET")) c.gameObject.SetActive(false);
                     // The sum of all EXP grants. Zero still shows the popup, since only -1 means
                     // none pending.
                     eatenExp = r.Grants.Where(g => g.Kind == GrantKind.Exp).Sum(g => g.Count);
-                    valenAt = valen.GetComponent<EventAnim>().T;
+                    valenAt = valen ? valen.GetComponent<EventAnim>().T : 0f;
                     EventNet.Log(r.Grants);
                     var d = valenDone;
                     valenDone = null;
