@@ -172,7 +172,7 @@ namespace DriftCity.Game
             }
             play = ui ? ui.Open(PlayDialog) : null;
             HideAll(play, "ID_LAPTIMEPLAY_EXIT");
-            var rect = NuiView.NewRect("lap text", ui.Root);
+            var rect = NuiView.NewRect("lap text", ui ? ui.Root : null);
             rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0.5f, 0.5f);
             rect.sizeDelta = new Vector2(1024f, 200f);
             big = rect.gameObject.AddComponent<Text>();
