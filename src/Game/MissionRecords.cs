@@ -66,11 +66,11 @@ namespace DriftCity.Game
                 currentPath = path; current = null;
                 try
                 {
-                    // A missing or unreadable file gives empty records. A read error is only
-                    // logged.
+                    // A missing or unreadable file gives empty records. After a read error the
+                    // path stays unresolved, so Save leaves the file alone and the next read retries.
                     if (File.Exists(path)) current = JsonUtility.FromJson<MissionRecords>(File.ReadAllText(path));
                 }
-                catch (Exception e) { Debug.LogWarning("mission records: " + e.Message); }
+                catch (Exception e) { Debug.LogWarning("mission records: " + e.Message); currentPath = null; }
                 if (current == null) current = new MissionRecords();
                 if (current.Jobs == null) current.Jobs = new List<Job>();
                 // Jobs without an id and null Best lists are cleaned here so For and AddTime can
