@@ -144,14 +144,24 @@ namespace DriftCity.Game
             foreach (var r in car.GetComponentsInChildren<Renderer>())
             {
                 if (r is ParticleSystemRenderer || !r.enabled) continue;
-                var c = car.InverseTransformPoint(r.bounds.center);
-                float bottom = c.y - r.bounds.extents.y;
-                zMin = Mathf.Min(zMin, c.z - r.bounds.extents.z);
-                yMin = Mathf.Min(yMin, bottom);
+                var b = r.bounds;
+                for (int i = 0; i < 8; i++)
+                {
+                    var c = car.InverseTransformPoint(b.center + Vector3.Scale(b.extents,
+                        new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2 - 1)));
+                    zMin = Mathf.Min(zMin, c.z);
+                    yMin = Mathf.Min(yMin, c.y);
+                }
             }
             // With no usable renderer, the plate falls back to the car's pivot.
             return yMin == float.MaxValue ? Vector3.zero
                  : new Vector3(0f, yMin, zMin);
+        }
+
+        private void OnDisable()
+        {
+            // LateUpdate shows the view again once the plate is enabled.
+            if (view) view.gameObject.SetActive(false);
         }
 
         private void OnDestroy()
