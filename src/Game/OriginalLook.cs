@@ -125,7 +125,7 @@ namespace DriftCity.Game
         {
             ApplyGlobals();
             var w = Current;
-            var l = UnityEngine.Object.FindAnyObjectByType<Light>();
+            var l = Array.Find(UnityEngine.Object.FindObjectsByType<Light>(FindObjectsSortMode.None), x => x.type == LightType.Directional);
             if (!l || l.type != LightType.Directional)
             {
                 l = new GameObject("Sun").AddComponent<Light>();
