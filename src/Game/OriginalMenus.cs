@@ -31,6 +31,7 @@ namespace DriftCity.Game
         public static int ClassicTabShown { get; private set; } = -1;
         static DriftCity.UI.NuiView classic, classicAdv, classicGame;
         static string classicAtOpen, classicAdvAtOpen;
+        static RemakeValues classicAdvRemakeAtOpen;
         /// <summary>
         /// Starts on tab 1, audio.
         /// </summary>
@@ -560,6 +561,7 @@ namespace DriftCity.Game
             if (classicAdv) return;
             // Its own snapshot, so cancelling the sub-dialog undoes only what changed in it.
             classicAdvAtOpen = GameOptions.Snapshot();
+            classicAdvRemakeAtOpen = ReadRemake();
             // Opened as part of the screen when the settings dialog is open, otherwise on its own
             // through the UI manager.
             classicAdv = classic ? Open(ClassicVideoAdvDialog) : Ui.Open(ClassicVideoAdvDialog);
@@ -640,6 +642,7 @@ namespace DriftCity.Game
             if (revert && classicAdvAtOpen != null)
             {
                 GameOptions.Restore(classicAdvAtOpen);
+                WriteRemake(classicAdvRemakeAtOpen);
                 GameOptions.ApplyGraphics();
             }
             if (classicAdv)

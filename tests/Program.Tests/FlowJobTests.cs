@@ -177,6 +177,13 @@ namespace Program.Tests
             GameOptions.Load();
             Assert.True(GameOptions.SoundEnable);
             Assert.Equal(0, GameOptions.MainUIType);
+
+            // The detail dialog's cancel also puts back the texture switch, which the options don't store.
+            TextureLibrary.UseEnhanced = false;
+            Play("key Escape", "click ID_QUIT_OPTION", "click ID_OPTION_TABBTN_VIDEO", "click ID_OPTION_BTN_VIDEOADV", "click ID_VIDEOADV_SLIDE_CAR");
+            Assert.True(TextureLibrary.UseEnhanced);
+            Play("click ID_VIDEOADV_CANCEL");
+            Assert.False(TextureLibrary.UseEnhanced);
         }
 
         [Fact]
