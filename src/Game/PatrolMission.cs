@@ -283,6 +283,7 @@ namespace DriftCity.Game
             // Begin could have replaced Row, Visited and Elapsed.
             var r = Row;
             int posts = Visited;
+            int total = Posts.Count;
             float seconds = Elapsed;
             running = false;
             Cleanup();
@@ -301,8 +302,8 @@ namespace DriftCity.Game
             Progress.Reward("patrol", data, () =>
             {
                 // The long cast keeps the product from overflowing int. Example: PostExp 50, 4
-                // posts, MaxPosts 4, CompleteExp 200 gives 50*4+200 = 400.
-                long exp = (long)r.PostExp * posts + (posts >= r.MaxPosts ? r.CompleteExp : 0);
+                // posts of a complete patrol, CompleteExp 200 gives 50*4+200 = 400.
+                long exp = (long)r.PostExp * posts + (complete ? r.CompleteExp : 0);
                 long mito = (long)r.PostMito * posts;   // 경유지 보상 + 완료 보상
                 int before = p.Level;
                 p.AddExp(exp);
@@ -313,7 +314,7 @@ namespace DriftCity.Game
                 // A quiet finish still applies the reward but shows no popup.
                 if (quiet || !res.Ok) return;
                 if (r.IsParty) { ShowPartyResult(posts, res.Exp, seconds); return; }
-                UiPopup.Message(string.Format("{0}\n{1}\nEXP +{2}", r.Title, MissionText.Get("10461", posts, r.MaxPosts), res.Exp)
+                UiPopup.Message(string.Format("{0}\n{1}\nEXP +{2}", r.Title, MissionText.Get("10461", posts, total), res.Exp)
                     + (res.Mito > 0 ? string.Format("   Mito +{0}", res.Mito) : "")
                     + (res.LevelUps > 0 ? string.Format("\nLevel up! You are now level {0}.", PlayerProfile.Current.Level) : ""), null);
             });
