@@ -39,6 +39,8 @@ namespace DriftCity.Game
             if (!v) return;
             // Drops boxes whose view has been destroyed, and any earlier box for this same view,
             // so attaching again replaces rather than doubles.
+            foreach (var old in boxes)
+                if (old.View == v && old.Log) UnityEngine.Object.Destroy(old.Log.gameObject);
             boxes.RemoveAll(b => !b.View || b.View == v);
 
             var box = new Box { View = v };
