@@ -65,20 +65,24 @@ namespace DriftCity.Game
             var files = DriftCityData.Files;
             GameObject visual = null;
             // A HUV model first, then the traffic model.
-            var huv = GameTables.Huvs.Concat(GameTables.BossHuvs).FirstOrDefault(h => h.UniqueId == uid);
-            var body = huv != null ? HuvTarget.BodyNif(huv) : null;
-            if (body != null)
+            try
             {
-                var tireFile = $"vehicle\\huv\\{System.IO.Path.GetFileNameWithoutExtension(huv.FileName)}_tire.nif";
-                // When the model has no tire file of its own, a shared tire model is used.
-                if (files == null || !files.Exists(tireFile)) tireFile = "vehicle\\huv\\huv01_a_tire.nif";
-                visual = CarFactory.BuildVisual(body, tireFile, transform.position, transform.rotation, out _, out _, 0.32f);
+                var huv = GameTables.Huvs.Concat(GameTables.BossHuvs).FirstOrDefault(h => h.UniqueId == uid);
+                var body = huv != null ? HuvTarget.BodyNif(huv) : null;
+                if (body != null)
+                {
+                    var tireFile = $"vehicle\\huv\\{System.IO.Path.GetFileNameWithoutExtension(huv.FileName)}_tire.nif";
+                    // When the model has no tire file of its own, a shared tire model is used.
+                    if (files == null || !files.Exists(tireFile)) tireFile = "vehicle\\huv\\huv01_a_tire.nif";
+                    visual = CarFactory.BuildVisual(body, tireFile, transform.position, transform.rotation, out _, out _, 0.32f);
+                }
+                else
+                {
+                    var model = TrafficModel(uid);
+                    if (model != null) visual = new NifSceneBuilder { LogErrors = false }.Load(model, transform);
+                }
             }
-            else
-            {
-                var model = TrafficModel(uid);
-                if (model != null) visual = new NifSceneBuilder { LogErrors = false }.Load(model, transform);
-            }
+            catch (Exception e) { Debug.LogWarning($"trail car {uid}: {e.Message}"); }
             if (!visual)
             {
                 visual = GameObject.CreatePrimitive(PrimitiveType.Cube);
@@ -123,8 +127,8 @@ namespace DriftCity.Game
             var dir = DriftCityData.ToUnity(tangent);
             dir.y = 0;
             // Down to the ground.
-            if (Physics.Raycast(p + Vector3.up * 30, Vector3.down, out var hit, 80, ~0, QueryTriggerInteraction.Ignore)
-                && hit.collider.transform.root != transform) p = hit.point;
+            foreach (var hit in Physics.RaycastAll(p + Vector3.up * 30, Vector3.down, 80, ~0, QueryTriggerInteraction.Ignore).OrderBy(h => h.distance))
+                if (hit.collider.transform.root != transform) { p = hit.point; break; }
             transform.position = p;
             // A zero or vertical tangent keeps the previous heading.
             if (dir.sqrMagnitude > 1e-4f) transform.rotation = Quaternion.LookRotation(dir.normalized, Vector3.up);
