@@ -104,7 +104,7 @@ namespace DriftCity.Game
             // mesh, where surface 2 or 3 counts as off road.
             if (Areas != null)
             {
-                wrongWay = true;
+                wrongWay = false;
                 offRoad = false;
                 float height;
                 switch (Areas.Query(x, z, y, dir.x, dir.y, out height))
