@@ -524,11 +524,13 @@ namespace DriftCity.Game
             // The trailed HUV is detached so ClearStep does not destroy it, then handed to the
             // next step, where Trailing picks it up through PreviousStep.
             if (trailed) { target = null; } // ClearStep would destroy it
+            bool won = chaseWon, lost = chaseLost;
             ClearStep();
             if (trailed) { target = trailed; }
             // Set after ClearStep, which resets it. A chase on the last step waits for nothing,
             // since the quest is already finished.
             waitingChase = chase && !finished;
+            if (chase) { chaseWon = won; chaseLost = lost; }
             stepStarted = true; // keeps Update from restarting the step while the report is out
             AudioLibrary.PlaySfx("sfx/SID_QUEST_SUCCESS");
             Report(q, finished ? q.Steps.Count : next, finished, () =>
