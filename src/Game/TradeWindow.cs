@@ -390,6 +390,13 @@ namespace DriftCity.Game
             if (MiniJson.I(m, "id") != tradeId && MiniJson.S(m, "reason") != "declined")
                 return;
 
+            // A decline for another request only reports it and leaves an open trade alone.
+            if (MiniJson.I(m, "id") != tradeId && IsOpen)
+            {
+                ChatBox.System((MiniJson.S(m, "by") ?? "The other driver") + " declined the trade.");
+                return;
+            }
+
             var reason = MiniJson.S(m, "reason");
             LastResult = reason;
             switch (reason)
