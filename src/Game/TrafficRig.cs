@@ -235,6 +235,8 @@ namespace DriftCity.Game
                 var w = FindChild(nif, wheels, i.ToString("00"));
                 front.Add(w == null ? null : (Vector3?)DriftCityData.ToUnity(w.Translation));
             }
+            // A group with no placed wheel nodes counts as a failed read.
+            if (!front.Exists(p => p.HasValue && p.Value != Vector3.zero)) { front.Clear(); return false; }
 
             NiNode wheels1 = null;
             foreach (var r in nif.RootObjects()) if ((wheels1 = FindNode(nif, r, "wheels1")) != null) break;
