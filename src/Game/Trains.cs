@@ -92,6 +92,9 @@ namespace DriftCity.Game
             try
             {
                 carTemplate = new NifSceneBuilder { LogErrors = false }.Load(mrt, shell.transform);
+                // Renderers only report bounds while active, so the shell is briefly activated to
+                // measure them.
+                shell.SetActive(true);
                 var rs = carTemplate.GetComponentsInChildren<Renderer>();
                 if (rs.Length > 0)
                 {
@@ -105,6 +108,7 @@ namespace DriftCity.Game
                 }
             }
             catch (Exception e) { Debug.LogWarning("train model: " + e.Message); }
+            shell.SetActive(false);
 
             // The fleet is fixed when built: 3 trains per line, 6 cars each. For example, 4 lines
             // give 12 trains and 72 bodies, and none are added or removed later.
