@@ -351,6 +351,7 @@ namespace DriftCity.Game
             {
                 // The clamp keeps waveAlerts[Wave - 1] in range.
                 Wave = Mathf.Clamp(ServerWave, 1, 5);
+                int serverWave = ServerWave;
                 var boss = ServerPhase == "boss";
                 // SpawnWave clears the previous HUVs and resets waveKilled first.
                 SpawnWave(UndercityData.Wave(Layout.CityIndex, Wave), boss);
@@ -368,7 +369,7 @@ namespace DriftCity.Game
                 if (pendingTimeCut > 0f) { pendingTimeCut = 0f; StartCoroutine(AlertLater("UC_HUVTimeReduce", 2.5f)); }
                 warned60 = warned15 = critical11 = false;
                 // Ends when the server moves to another wave number or leaves the wave phases.
-                while (InWave && ServerWave == Wave && !leaving)
+                while (InWave && ServerWave == serverWave && !leaving)
                 {
                     Clock = Mathf.Max(0f, Clock - Time.deltaTime);
                     KeepHuvsNear();
