@@ -73,6 +73,7 @@ namespace DriftCity
             // Set before any Build call, because Animator and every OwnedAssets.Track call attach
             // to it.
             buildRoot = root;
+            animator = null;
             if (parent) root.transform.SetParent(parent, false);
             foreach (var r in nif.RootObjects())
                 Build(r, root.transform, new Dictionary<Type, NiProperty>());
@@ -524,12 +525,13 @@ namespace DriftCity
             bool tested = alpha != null && alpha.Test;
             float cutoff = tested ? Mathf.Max(alpha.Threshold / 255f, 0.01f) : 0f;
 
-            string key = $"game|{title}|{mat?.Name}|{baseTex?.GetInstanceID()}|{materialColor}|{reflection}|{cull}|{blended}|{cutoff}|{CarLit}|{mat?.Alpha}";
+            string key = $"game|{title}|{mat?.Name}|{baseTex?.GetInstanceID()}|{materialColor}|{reflection}|{cull}|{blended}|{cutoff}|{CarLit}|{mat?.Alpha}" +
+                         $"|{(blended ? MapBlend(alpha.SrcBlend) : 1)}|{(blended ? MapBlend(alpha.DstBlend) : 0)}";
             // The transparent flag is not stored with the cached material, so a hit derives it
             // again from the title and the blend flag.
             if (materialCache.TryGetValue(key, out var cached) && cached)
             {
-                transparent = blended || title == "ActionSpecularBand";
+                transparent = (blended && title == "ActionGameTree") || title == "ActionSpecularBand";
                 return cached;
             }
 
@@ -595,8 +597,9 @@ namespace DriftCity
             var td = TexFor(sd);
 
             // Keyed by texture name rather than instance ID, together with each slot's UV set and
-            // tiling.
-            string key = $"blend|{t1?.name}|{t2?.name}|{td?.name}|{s1?.UVSet}|{s2?.UVSet}|{sd?.UVSet}|{s1?.Tiling.X},{s1?.Tiling.Y}|{s2?.Tiling.X},{s2?.Tiling.Y}|{sd?.Tiling.X},{sd?.Tiling.Y}";
+            // tiling and offset.
+            string key = $"blend|{t1?.name}|{t2?.name}|{td?.name}|{s1?.UVSet}|{s2?.UVSet}|{sd?.UVSet}|{s1?.Tiling.X},{s1?.Tiling.Y}|{s2?.Tiling.X},{s2?.Tiling.Y}|{sd?.Tiling.X},{sd?.Tiling.Y}" +
+                         $"|{s1?.Offset.X},{s1?.Offset.Y}|{s2?.Offset.X},{s2?.Offset.Y}|{sd?.Offset.X},{sd?.Offset.Y}";
             if (materialCache.TryGetValue(key, out var cached) && cached) return cached;
 
             if (!blenderShader) blenderShader = Shader.Find("DriftCity/VCAlphaTextureBlender");
