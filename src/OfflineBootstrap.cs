@@ -205,6 +205,7 @@ namespace DriftCity
             if (!withPhysics)
             {
                 // A visual-only build returns null and adds no rigidbody, colliders or DriftCar.
+                root.transform.SetParent(World.transform, true);
                 return null;
             }
 
@@ -218,6 +219,8 @@ namespace DriftCity
             Renderer[] renderers = body.GetComponentsInChildren<Renderer>();
             if (renderers.Length > 0)
             {
+                // Measured with the root unrotated so the bounds follow the car's own axes.
+                root.transform.rotation = Quaternion.identity;
                 Bounds bounds = renderers[0].bounds;
                 foreach (Renderer r in renderers)
                 {
@@ -226,6 +229,7 @@ namespace DriftCity
 
                 BoxCollider box = root.AddComponent<BoxCollider>();
                 Vector3 localCenter = root.transform.InverseTransformPoint(bounds.center);
+                root.transform.rotation = rotation;
                 box.center = localCenter + Vector3.up * 0.15f;
                 // The box is raised 0.15 m and made 0.4 m shorter (at least 0.3 m), so the wheel
                 // colliders rather than the box carry the body. Example: bounds of 1.8 x 1.4 x 4.2
