@@ -176,7 +176,7 @@ namespace DriftCity.Game
                     aspect = (float)Camera.targetTexture.width / Camera.targetTexture.height;
                 if (aspect > 4f / 3f)
                 {
-                    float wide = ((aspect * 0.75f) - 1f) * 0.5f;
+                    float wide = (1f - (4f / 3f) / aspect) * 0.5f;
                     Camera.rect = new Rect(wide, 0f, 1f - 2f * wide, 1f);
                 }
                 else Camera.rect = new Rect(0f, 0f, 1f, 1f);
