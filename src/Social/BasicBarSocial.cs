@@ -250,8 +250,8 @@ namespace DriftCity.Social
             switch (tab)
             {
                 // Fill at once with the cached list, then again when Load reports back.
-                case 0: Friends.Load(() => Fill(Friends.List.Select(FromFriend))); Fill(Friends.List.Select(FromFriend)); break;
-                case 3: Friends.Load(() => Fill(Friends.Blocked.Select(FromFriend))); Fill(Friends.Blocked.Select(FromFriend)); break;
+                case 0: Friends.Load(() => { if (list && tab == 0) Fill(Friends.List.Select(FromFriend)); }); Fill(Friends.List.Select(FromFriend)); break;
+                case 3: Friends.Load(() => { if (list && tab == 3) Fill(Friends.Blocked.Select(FromFriend)); }); Fill(Friends.Blocked.Select(FromFriend)); break;
                 case 1:
                 {
                     var c = Teams.Mine;
