@@ -242,6 +242,7 @@ namespace DriftCity.Social
         {
             if (!list) return;
             List<Note> shown = Shown;
+            page = Mathf.Clamp(page, 0, Math.Max(1, (shown.Count + Rows - 1) / Rows) - 1);
             // Counts are zero-padded to three digits, e.g. (003/012).
             list.SetText("ID_NOTE_MSGBOX", $"({Inbox.Count(n => n.Status == "N"):000}/{Inbox.Count:000})");
             list.SetText("ID_NOTE_SAVE_MSGBOX", $"({Saved.Count:000}/{SavedMax:000})");

@@ -111,6 +111,15 @@ namespace Program.Tests
 
             Assert.Equal("The saved note box is full.", Answer());
             Assert.Equal((2, 9), (Mail.Inbox.Count, Mail.Saved.Count));
+
+            // Deleting the only note of the last page shows the page before it, now the last.
+            for (int i = 0; i < 9; i++) store.Notes.Add(new SocialStore.Note { Id = 30 + i, Sender = "Rio", SentAt = now - day });
+            Mail.Load();
+            Click(Mail.ListView, "ID_NOTE_MSGBOX");
+            Click(Mail.ListView, "ID_NOTE_PAGE01");
+            Click(Mail.ListView, "ID_NOTE_CB00ST");
+            Click(Mail.ListView, "ID_NOTE_DELETE");
+            Assert.Equal(10, Mail.SendersShown.Count);
         }
 
         [Fact]
