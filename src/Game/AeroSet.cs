@@ -216,7 +216,7 @@ public sealed class ArcadeLook : MonoBehaviour
     /// returns and the camera clears to the fog colour.
     public static void ApplyEnvironment()
     {
-        var sun = UnityEngine.Object.FindAnyObjectByType<Light>();
+        var sun = Array.Find(UnityEngine.Object.FindObjectsByType<Light>(FindObjectsSortMode.None), x => x.type == LightType.Directional);
         var camera = Camera.main;
         if (!Enabled)
         {
