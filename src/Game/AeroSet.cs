@@ -205,7 +205,7 @@ public sealed class ArcadeLook : MonoBehaviour
     /// Global toon shader settings.
     public static void ApplyGlobals()
     {
-        Shader.SetGlobalFloat("_DCToon", 0f);
+        Shader.SetGlobalFloat("_DCToon", Enabled ? 1f : 0f);
         Shader.SetGlobalFloat("_DCToonShade", 0.64f);
         Shader.SetGlobalFloat("_DCToonRim", 0.65f);
         Shader.SetGlobalColor("_DCToonShadeTint", new Color(0.74f, 0.8f, 1f));
@@ -216,7 +216,7 @@ public sealed class ArcadeLook : MonoBehaviour
     /// returns and the camera clears to the fog colour.
     public static void ApplyEnvironment()
     {
-        var sun = UnityEngine.Object.FindAnyObjectByType<Light>();
+        var sun = Array.Find(UnityEngine.Object.FindObjectsByType<Light>(FindObjectsSortMode.None), x => x.type == LightType.Directional);
         var camera = Camera.main;
         if (!Enabled)
         {
