@@ -952,7 +952,7 @@ namespace DriftCity.Game
                     var name = NuiView.NewRect("car", slot.transform);
                     name.sizeDelta = new Vector2(42, 42);
                     RawImage raw = name.gameObject.AddComponent<RawImage>();
-                    raw.texture = OriginalMenus.CarImage(1880000, c, out Rect uv);
+                    raw.texture = OriginalMenus.CarImage(OriginalMenus.CarKeys, c, out Rect uv);
                     raw.uvRect = uv;
                     raw.raycastTarget = false;
                     // The image is drawn only when a texture came back. Without one, a name

@@ -336,7 +336,7 @@ namespace DriftCity.Game
                     // Rows are reused across refreshes. The previous car picture is removed first
                     // so images don't stack up.
                     OriginalMenus.Remove(r.Icon, "item");
-                    Texture2D tex = OriginalMenus.CarImage(1880000, l.Goods.CarInfo, out Rect uv);
+                    Texture2D tex = OriginalMenus.CarImage(OriginalMenus.CarKeys, l.Goods.CarInfo, out Rect uv);
                     RectTransform pic = NuiView.NewRect("item", r.Icon);
                     pic.sizeDelta = new Vector2(26f, 26f);
                     RawImage im = pic.gameObject.AddComponent<UnityEngine.UI.RawImage>();

@@ -184,7 +184,7 @@ namespace DriftCity.Game {
                         tile.anchoredPosition = new Vector2(8, -4);
                         tile.sizeDelta = new Vector2(64, 64);
                         var img = tile.gameObject.AddComponent<RawImage>();
-                        img.texture = OriginalMenus.CarImage(1880000, l.Goods.CarInfo, out var uv);
+                        img.texture = OriginalMenus.CarImage(OriginalMenus.CarKeys, l.Goods.CarInfo, out var uv);
                         img.uvRect = uv;
                         // The image stays hidden when no car texture was found.
                         img.enabled = img.texture;

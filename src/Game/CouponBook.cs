@@ -207,7 +207,7 @@ namespace DriftCity.Game
             OriginalMenus.Plate(View, "ID_COUPONBOOK_CARNAME", CarName(r), car);
             var g = View.Control("ID_COUPONBOOK_CARGRADE");
             // Grades below 1 are shown as V1.
-            var tex = OriginalMenus.CmnImage(2710000, "V" + Mathf.Max(1, r.Grade), out var rect);
+            var tex = OriginalMenus.CmnImage(OriginalMenus.GradeM, "V" + Mathf.Max(1, r.Grade), out var rect);
             var ri = g != null ? g.GetComponentInChildren<RawImage>(true) : null;
             if (tex && ri) { ri.texture = tex; ri.uvRect = rect; ri.enabled = true; }
             else View.SetText("ID_COUPONBOOK_CARGRADE", "V" + Mathf.Max(1, r.Grade));

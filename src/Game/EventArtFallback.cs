@@ -33,9 +33,9 @@ namespace DriftCity.Game
             // Dialogs not listed here get the neutral default. Every tint has alpha 0.94.
             switch (dialog)
             {
-                case 4670000: case 4680000: return new Color(0.16f, 0.12f, 0.07f, 0.94f);
-                case 4660000: case 4690000: case 4700000: return new Color(0.22f, 0.10f, 0.16f, 0.94f);
-                case 4440000:   return new Color(0.06f, 0.16f, 0.10f, 0.94f);
+                case HarvestScreens.AutumnDialog: case HarvestScreens.ThanksDialog: return new Color(0.16f, 0.12f, 0.07f, 0.94f);
+                case HarvestScreens.ValenDialog: case HarvestScreens.ExpDialog: case HarvestScreens.GiftDialog: return new Color(0.22f, 0.10f, 0.16f, 0.94f);
+                case XmasTree.Dialog: return new Color(0.06f, 0.16f, 0.10f, 0.94f);
                 default: return new Color(0.10f, 0.11f, 0.14f, 0.94f);
             }
         }

@@ -825,7 +825,7 @@ namespace DriftCity.Game
                 case Page.Licence:
                     // Licence has no ndlg counterpart, so the classic page is opened and moved
                     // into the frame.
-                    pageA = OriginalMenus.Open(3080000);
+                    pageA = OriginalMenus.Open(LicencePages.LicencePage);
                     ShiftForNdlg(pageA);
                     LicenceInfo.SetupPage(pageA);
                     break;

@@ -146,10 +146,10 @@ namespace DriftCity.Game
         {
             UiManager ui = UiManager.Instance;
             if (!ui) return null;
-            NuiView old = ui.Find(860000);
+            NuiView old = ui.Find(InstantMissions.CallId);
             // An alert already open is closed first, so only one is ever shown.
             if (old) ui.Close(old);
-            NuiView view = ui.Open(860000);
+            NuiView view = ui.Open(InstantMissions.CallId);
             if (!view) return null;
             // The upper bound is exclusive, so one of the four notify variants 1–4 is shown.
             int mine = UnityEngine.Random.Range(1, 5);

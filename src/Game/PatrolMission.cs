@@ -120,7 +120,7 @@ namespace DriftCity.Game
                 || InstantMissions.Instance && InstantMissions.Instance.Current != null
                 || StepQuests.Running(PlayerProfile.Current) != null) return;
             var mgr = UiManager.Instance;
-            if (!mgr || mgr.Find(860000) || mgr.Find(4400000)) return;
+            if (!mgr || mgr.Find(InstantMissions.CallId) || mgr.Find(4400000)) return;
             Vector3 pos = car.transform.position;
             foreach (var r in RowsFor(City, PlayerProfile.Current?.Level ?? 1))
             {

@@ -371,7 +371,7 @@ namespace DriftCity.Social
             {
                 return;
             }
-            NuiView box = ui.Open(3230000);
+            NuiView box = ui.Open(MsgBox.Dialog);
             if (!box)
             {
                 return;

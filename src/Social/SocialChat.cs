@@ -180,7 +180,7 @@ namespace DriftCity.Social
         void NoteNotice()
         {
             var ui = UiManager.Instance;
-            var bar = ui ? ui.Find(3010000) : null;
+            var bar = ui ? ui.Find(Hud.AdvBar) : null;
             // Forgetting a closed bar makes a reopened bar get its buttons wired again.
             if (!bar) { hookedBar = null; return; }
             if (hookedBar != bar)
