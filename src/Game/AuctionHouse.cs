@@ -75,7 +75,7 @@ namespace DriftCity.Game
             Ui.On("ID_AUCTION_CHK_VEHICLE", _ => SetVehicles(true));
             Ui.On("ID_AUCTION_USEABLEITEM", _ => Search(0));
             // The category button cycles through the item sections, or for
-            // vehicles through All plus ten bands.
+            // vehicles through All plus nine bands, the car grades V1 to V9.
             Ui.On("ID_AUCTION_CATEGORY", _ =>
             { query.Category = (query.Category + 1) % CategoryCount; ShowCategory(); Search(0); });
             // Every column header sorts by its key; a second click on the
