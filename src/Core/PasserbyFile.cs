@@ -268,7 +268,7 @@ namespace DriftCity.Core
         };
 
         // Spawn every pedestrian up front, parented to its route.
-        // density 0 = 1500, 1 = 700, otherwise 400 units between agents.
+        // density 0 = 1500, 1 = 700, otherwise 400 metres between agents.
         public List<Agent> CreateAgents(int density = 0)
         {
             int counter = 0;

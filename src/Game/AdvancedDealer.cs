@@ -20,7 +20,7 @@ namespace DriftCity.Game
         // 0:new 1:popular 2:duffy 3:all, 4..12: the nine grades.
         public const int FilterNew = 0, FilterPopular = 1, FilterDuffy = 2, FilterAll = 3;
 
-        /// <summary>Cars behind the showroom strip.</summary>
+        /// <summary>True while the dealer screen is open.</summary>
         public static bool IsOpen => bg;
 
         public static Tab CurrentTab => tab;

@@ -171,8 +171,8 @@ namespace DriftCity.Game
                 if (!fs.Exists(rel)) continue;
                 var tab = fs.Read(rel);
                 var sRoot = new GameObject(label).transform; sRoot.SetParent(Root.transform, false);
-                // Only the non-colliding set (road markings) is raised, by 2cm. That keeps it just
-                // under the 3cm ground shadows.
+                // Only a non-colliding set is raised, by 2cm: the road markings, and the rails when
+                // Colliders is off. That keeps it just under the 3cm ground shadows.
                 if (!collide) sRoot.localPosition = new Vector3(0, 0.02f, 0);
                 var sb = new NifSceneBuilder { AddColliders = collide, LogErrors = false };
                 var secs = CityFormats.CellStream(tab, 512);

@@ -27,7 +27,7 @@ namespace DriftCity.Game
         public List<string> CouponClaimed = new List<string>();
         public List<string> CouponSeen = new List<string>();
 
-        // yyyymmdd of the day mark
+        // yyyy-MM-dd (EventNet.Today) of the day mark
         public string Day = "";
         public int DayHuvBase = -1, DayRaceBase = -1;
         public int SeenHuv = -1, SeenRaces = -1;

@@ -249,8 +249,8 @@ namespace DriftCity.Game {
             if (!thanks) return;
             var total = Harvest.ReceiptTotal;
             var online = OnlineSession.Active;
-            // Online totals are divided by 1000 and offline ones by 10000 before comparing with
-            // Steps. Integer division truncates here.
+            // The Steps thresholds are divided by 1000 online and by 10000 offline before the total
+            // is compared with them. Integer division truncates here.
             var div = online ? 1000 : 10000;
             var step = Harvest.Step(total, div);
             var pct = 1f;

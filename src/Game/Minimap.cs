@@ -24,7 +24,7 @@
     GameFlow         flow;
     MinimapDisc      disc;
     RectTransform    blips, arrow;
-    RectTransform    huvBlip;                   //chase helicopter blip
+    RectTransform    huvBlip;                   //chase HUV blip
     readonly List<RectTransform> others = new List<RectTransform>();  //remote players / party members
     readonly List<RectTransform> missionBlips = new List<RectTransform>();  //active mission objectives, refreshed each frame
     string           lotImage;                  //image of the drawn map - re-read when the lot changes
@@ -109,7 +109,7 @@
       disc.MaskTexture = maskCtl ? UiAssets.Texture( maskCtl.Data.I("I1_1") ) : null;
       disc.enabled = Map != null && disc.MapTexture;                            //no map -> nothing pretends to be the minimap
 
-      //--- the player's arrow and the helicopter blip ------
+      //--- the player's arrow and the HUV blip ------
       blips = NuiView.NewRect("Minimap Icons", host);
       // The blip layer shares the disc centre, so a blip's anchoredPosition is its pixel offset
       // from the player.
@@ -208,12 +208,12 @@
       // facing +X (theta = pi/2) turns it -90 degrees.
       arrow.localEulerAngles = new Vector3( 0, 0, -(theta - rot) * Mathf.Rad2Deg );
 
-      //--- chase helicopter beacon ------
+      //--- chase HUV beacon ------
       ChaseMission cm = ChaseMission.Active;
       GameObject beacon = cm ? GameObject.Find("HUV Beacon") : null;
       if(beacon)
       {
-        // The whole-scene search for the helicopter car runs once per chase. If none is found, the
+        // The whole-scene search for the HUV car runs once per chase. If none is found, the
         // blip is drawn without a heading.
         if(huvFor != cm) { huvFor = cm; huvCar = FindHuv(); }
         Place( huvBlip, beacon.transform.position, huvCar ? Bearing( huvCar.transform ) : (float?) null, ppos, rot );

@@ -258,7 +258,7 @@ namespace DriftCity.Game
             ui.On("ID_PVP_CREATEROOM_SELECTPRACTICE", _ => { crTeam = false; crPractice = true; crNoGate = false; RefreshCreate(); });
             ui.On("ID_PVP_CREATEROOM_CHK8", _ => { crMax = 8; RefreshCreate(); });
             // Arena 0 rooms are capped at 8, so the 16 choice is ignored there. This matches the
-            // default at 672 and the generated rooms.
+            // default set in OpenCreate and the generated rooms.
             ui.On("ID_PVP_CREATEROOM_CHK16", _ => { if (arena != 0) { crMax = 16; } RefreshCreate(); });
             ui.On("ID_PVP_CREATEROOM_ALLOWOBSERVE", _ => { crObserve = !crObserve; RefreshCreate(); });
             ui.On("ID_PVP_CREATEROOM_NOGATE", _ => { if (!crPractice) { crNoGate = !crNoGate; } RefreshCreate(); });
@@ -881,7 +881,7 @@ namespace DriftCity.Game
         public static void Create(PvpRoom room)
         {
             var session = Session;
-            // Track choice honors the room's map flags, and the first match is used at 810.
+            // Track choice honors the room's map flags, and the first match is used.
             var tracks = Pvp.MapList(session ? session.City : "cras", room.MapFlags, room.Arena);
             if (tracks.Count == 0)
             {

@@ -78,7 +78,7 @@ namespace DriftCity.Game
             if (nearest != null) Open(nearest);
         }
 
-        // A Factions post is a Rookie station.
+        // A post marked ROO in the city icon tables is a Roo station.
         public static bool IsRooStation(CityMapInfo.Icon station)
         {
             return station != null && Factions.IsRooPost(station.Id);

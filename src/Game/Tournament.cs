@@ -420,7 +420,7 @@ namespace DriftCity.Game
                     rows.Add(("Preliminaries - Time Attack", map, $"({left.Count,2}/16)", true));
                     break;
                 case Stage.QuarterFinals:
-                    // Two quarter-finals of four heats; the player is in the first of them.
+                    // Two quarter-final heats of four drivers; the player is in the first of them.
                     rows.Add(("Quarter-finals 1", map, "( 4/ 4)", true));
                     // Only the first quarter-final row is the player's; the second is shown but
                     // never playable.

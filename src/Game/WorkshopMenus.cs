@@ -820,8 +820,8 @@ namespace DriftCity.Game
                 string item1 = item; int cost1 = cost;
                 BuySlot(v, ++slot, item, Crafting.Name(item), 1, () => BuyCounter(item1, cost1), $"{Crafting.Name(item)}: {cost:N0} Mito (you have {P.Count(item)}).");
             }
-            // slot holds the last number used, so slot++ starts at the first free one. With 3
-            // counter supplies, slots 16-25 are cleared.
+            // slot holds the last number used, so slot++ starts at the first free one. With 7
+            // counter supplies, slots 20-25 are cleared.
             for (slot++; slot <= BuySlots; slot++)
             {
                 NuiControlView c = v.Control($"ID_PARTSSHOP_BUY_SLOT{slot}");

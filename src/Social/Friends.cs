@@ -138,7 +138,7 @@ namespace DriftCity.Social
                 // iterations, so capturing i would hand every button the final value, Rows.
                 int slot = i;
                 // page is a page index, so this picks a page in the current block of ten: page 13,
-                // slot 3 gives page 13 - 13 / 10 * 10 + 3.
+                // slot 3 gives page 13 / 10 * 10 + 3 = 13.
                 ui.On($"ID_MYFRIEND_MANAGER_PAGE{slot:00}", _ => Page(page / Rows * Rows + slot));
                 ui.On($"ID_MYFRIEND_MANAGER_BTN{slot:00}", _ => Select(page * Rows + slot));
             }

@@ -81,8 +81,8 @@ namespace DriftCity.UI
             frame.effectColor = new Color(Accent.r, Accent.g, Accent.b, 0.6f);
             frame.effectDistance = new Vector2(2, -2);
 
-            // The title stops 80 px short of the right edge to leave room for the close button at
-            // width - 50.
+            // The title is 80 px narrower than the window, ending 62 px short of the right edge, to
+            // leave room for the close button at width - 50.
             Place(MakeText(rt, title, 22, FontStyle.Bold, Accent, TextAnchor.MiddleLeft).rectTransform,
                 18, 10, width - 80, 34);
 

@@ -43,7 +43,7 @@ namespace DriftCity.Core.Nif {
             return g;
         }
         /// <summary>
-        /// Values are skipped, so the returned group holds only zeros.
+        /// Reads past a key group; its values are skipped.
         /// </summary>
         public static void SkipGroup(NifReader r, int valueBytes) => Read(r, valueBytes, rr => { rr.Skip(valueBytes); return 0; });
     }

@@ -6,7 +6,8 @@ namespace DriftCity.Core.Nif {
     // Gamebryo writes strings as u32 length + bytes, with no terminator.
     public sealed class NifReader {
         /// <summary>
-        /// Reads and writes are not bounds-checked here; every public reader calls Need first.
+        /// Reads are not bounds-checked here; every public reader but Line, which stops at the
+        /// end itself, calls Need first.
         /// </summary>
         readonly byte[] d;
         public int Pos;
