@@ -10,7 +10,7 @@ using UnityEngine.UI;
 namespace DriftCity.Social
 {
     /// <summary>
-    /// HUG_16 — 파티. 캡처의 8개 HUD(5899~5917: 하단 파티바, 왼쪽 멤버 패널, 초대/요청/수락/경고).
+    /// 파티. 캡처의 8개 HUD(5899~5917: 하단 파티바, 왼쪽 멤버 패널, 초대/요청/수락/경고).
     /// 파티장은 방을 주관한다(나가는 사람도, 받는 사람도 서버 푸시) — 예전 단독 멤버 목록을 대체한다.
     /// 초과 경로 캡처로 닿은 ui_data.ini 화면들(HUD 파일 저마다 ui_data.ini에 잡혀 있다):
     ///   5899 파티바 · 5901 목록 · 5905 초대 생성 · 5906 초대 받음 · 5915 재요청 보냄 · 5916 요청 받음 · 5917 중복.
@@ -395,15 +395,15 @@ namespace DriftCity.Social
             }
             if (!was && InParty) ChatBox.System(SocialNet.T("10825", "You've joined a party."));
             // The combo total drops to 0 when there is no party.
-            ComboTotal = party != null ? MiniJson.I(party, "combo") : 0;   // 콤보 합산 — HUG_17
+            ComboTotal = party != null ? MiniJson.I(party, "combo") : 0;   // 콤보 합산
             UpdateBonus();
             Refresh();
         }
 
-        /// <summary>캡처의 파티바 콤보 열에 쓰던 서버 합산(HUG_17).</summary>
+        /// <summary>캡처의 파티바 콤보 열에 쓰던 서버 합산.</summary>
         public static int ComboTotal { get; private set; }
 
-        /// <summary>HUG_18 — 파티 보너스. 레벨 80까지는 멤버마다 HUV 경험치 5%, 초과는 Mito 5%.</summary>
+        /// <summary>파티 보너스. 레벨 80까지는 멤버마다 HUV 경험치 5%, 초과는 Mito 5%.</summary>
         public const int PartyBonusLevel = 80;
         public const int PartyBonusStep = 5;
         public static int BonusExp { get; private set; }
@@ -472,7 +472,7 @@ namespace DriftCity.Social
         static float comboFind, comboSend;
         static int comboSent;
 
-        /// <summary>HUG_08: 파티 중 내 콤보는 파티에도 보낸다.</summary>
+        /// <summary>파티 중 내 콤보는 파티에도 보낸다.</summary>
         static void TickCombo()
         {
             if (!InParty || !SocialNet.Online) return;
@@ -544,7 +544,7 @@ namespace DriftCity.Social
                 bar.SetText("ID_PARTY_MEMBERCOUNT", Members.Count.ToString());
                 // The patrol post sum wins over the combo total. When offline with no patrol, the
                 // column is hidden.
-                bool showCombo = PatrolShown || SocialNet.Online; // HUG_17 — 순찰판 포스트 또는 서버 합산 콤보
+                bool showCombo = PatrolShown || SocialNet.Online; // 순찰판 포스트 또는 서버 합산 콤보
                 bar.SetVisible("ID_PARTY_COMBOCOUNT", showCombo);
                 if (showCombo) bar.SetText("ID_PARTY_COMBOCOUNT", PatrolShown ? "Post " + Members.Sum(x => x.Posts) : ComboTotal.ToString());
             }
@@ -575,7 +575,7 @@ namespace DriftCity.Social
                 list.SetVisible("ID_PARTYLIST_P" + n, full);
                 // The kick button shows only to the leader, and never on the row for yourself.
                 list.SetVisible("ID_PARTYLIST_MEMBERBAN" + n, full && IAmLeader && !mb.Me);
-                // 캡처에 라벨 없이 뜨던 칸들 — 꺼낸다(HUG_07).
+                // 캡처에 라벨 없이 뜨던 칸들 — 꺼낸다.
                 foreach (string vanish in new[] { "ID_PARTYLIST_MEMBERPOS" + n, "ID_PARTYLIST_MEMBERCOMBO" + n, "ID_PARTYLIST_OFFLINE" + n })
                     list.SetVisible(vanish, false);
                 // D2 gives two digits, so row 1 becomes ID_PARTYLIST_POST01.
