@@ -140,11 +140,11 @@ namespace DriftCity.Game
         static long Total
         {
             // Summed as long so a large basket cannot overflow an int total.
-            get { return Chosen.Sum(p => mileage ? (long)p.MileagePrice : p.Price); }
+            get { return Chosen.Sum(p => mileage ? p.MileagePrice : p.Price); }
         }
         static long Held
         {
-            get { return mileage ? P.Mileage : (long)P.Mito; }
+            get { return mileage ? P.Mileage : P.Mito; }
         }
 
         // Checked is bought; unchecked is wished for and stays. All of them checked

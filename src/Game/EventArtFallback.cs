@@ -25,7 +25,7 @@ namespace DriftCity.Game
 
         /// <summary>Which controls of a dialog got a stand-in.</summary>
         public static IReadOnlyList<string> Replaced(int dialog)
-            => replaced.TryGetValue(dialog, out var r) ? r : (IReadOnlyList<string>)new List<string>();
+            => replaced.TryGetValue(dialog, out var r) ? r : new List<string>();
 
         /// <summary>The stand-in colour for a dialog.</summary>
         public static Color Tint(int dialog)

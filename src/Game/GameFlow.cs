@@ -1045,13 +1045,13 @@ namespace DriftCity.Game
                     foreach (TrafficLane lane in network.Lanes)
                         for (int i = 0; i + 1 < lane.Points.Length; i++)
                         {
-                            Vector3 p = (Vector3)DriftCityData.ToUnity(lane.Points[i]);
+                            Vector3 p = DriftCityData.ToUnity(lane.Points[i]);
                             float d = (new Vector2(p.x, p.z) - new Vector2(CityBounds.center.x, CityBounds.center.z)).sqrMagnitude;
                             if (d < best)
                             {
                                 best = d;
                                 spawn = p;
-                                Vector3 dir = (Vector3)DriftCityData.ToUnity(lane.Points[i + 1]) - p;
+                                Vector3 dir = DriftCityData.ToUnity(lane.Points[i + 1]) - p;
                                 dir.y = 0;
                                 // A step shorter than 0.1 units gives no usable direction, so the
                                 // rotation from an earlier point is kept.

@@ -75,7 +75,7 @@ public static class Harvest
         string box = ice ? IceBox : NormalBox;
         // The catalog price is used when present, otherwise 500 for a normal box or 1000 for an
         // ice box. The floor of 1 keeps a box from ever being free.
-        int price = (int?)EventItems.Row(box)?.Price ?? (ice ? 1000 : 500);
+        int price = EventItems.Row(box)?.Price ?? (ice ? 1000 : 500);
         long cost = Math.Max(1, price);
         if (p.Mito < cost) return EventReply.Fail(EventUi.T("10293", "You do not have enough Mito for this transaction."));
         p.Mito -= cost;

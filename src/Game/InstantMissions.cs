@@ -266,7 +266,7 @@ namespace DriftCity.Game
             // the difference after AddExp.
             Progress.Reward("instant", data, () =>
             {
-                long exp = MitaDrink.Apply((long)r.ExpFor(level));
+                long exp = MitaDrink.Apply(r.ExpFor(level));
                 long mito = r.MitoFor(level);
                 int before = p.Level;
                 p.AddExp(exp);

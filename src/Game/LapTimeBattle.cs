@@ -525,7 +525,7 @@ namespace DriftCity.Game
             // The server's best is taken as given for every driver, including yourself.
             r.Best = (float)MiniJson.N(m, "best");
             if (nm == Me) OnMyLap((float)MiniJson.N(m, "time"),
-                ((long)MiniJson.I(m, "exp"), (long)MiniJson.I(m, "mito")));
+                (MiniJson.I(m, "exp"), MiniJson.I(m, "mito")));
             else myRank = RankOf(Me);
         }
 

@@ -139,7 +139,7 @@ namespace DriftCity.Game
                 {
                     var b = KeyBindings.PadButtonPressedThisFrame();
                     // Zero means no pad button went down this frame.
-                    if (b > 0) Bind((int)b);
+                    if (b > 0) Bind(b);
                     return;
                 }
                 var k = KeyBindings.KeyPressedThisFrame();
@@ -1474,7 +1474,7 @@ namespace DriftCity.Game
             var c = v.Control(id);
             if (!c) return;
             var label = c.transform.Find("e1") as RectTransform;
-            Caption(label ? (Transform)label : c.transform, "value", text, c.Data.I("FN1"),
+            Caption(label ? label : c.transform, "value", text, c.Data.I("FN1"),
                 NuiControlView.ParseColor(c.Data.I("FC1_1"), Color.white), TextAnchor.MiddleLeft);
             // The combo's own background stops catching clicks, so they reach the value strip and
             // the button layer.

@@ -231,7 +231,7 @@ namespace DriftCity.Game
                 // Hitting a rock holds the boost gauge down for InkSeconds and slows the car.
                 if (inkLeft < 1f) { inkLeft = PvpMissionBattle.InkSeconds; savedBoost = car ? car.BoostGauge : -1f; }
                 if (body) body.linearVelocity *= 0.6f;
-                o.Down = true; var f = car ? (Vector3)car.transform.forward : Vector3.forward; f.y = 0f;
+                o.Down = true; var f = car ? car.transform.forward : Vector3.forward; f.y = 0f;
                 // This tips the rock over toward the car's flat heading.
                 o.Go.transform.rotation = Quaternion.FromToRotation(Vector3.up, f.sqrMagnitude > .01f ? f.normalized : Vector3.forward) * o.Go.transform.rotation;
                 o.Go.transform.position -= Vector3.up * .4f;

@@ -423,7 +423,7 @@ namespace DriftCity.Game
                 {
                     Name = c.R.Name, Car = c.Car.transform, Progress = prog, Team = c.R.Team,
                     Done = done, Place = done ? c.R.Place : 0,
-                    Fraction = done ? 1f : Mathf.Clamp01((c.Laps * n + c.Sname) / (float)(Mathf.Max(1f, n * Track.Laps)))
+                    Fraction = done ? 1f : Mathf.Clamp01((c.Laps * n + c.Sname) / Mathf.Max(1f, n * Track.Laps))
                 };
             }).OrderByDescending(d => d.Progress).ToList();
         }

@@ -98,7 +98,7 @@ namespace DriftCity.Game
             }
 
             Transform root = transform;
-            skin = CarFactory.BuildVisual(duel, (OwnedCar)null, root.position, root.rotation,
+            skin = CarFactory.BuildVisual(duel, null, root.position, root.rotation,
                                           out Transform[] _, out Transform[] tires);
             skin.name = "Real Match Skin";
             // The local transform is reset after parenting, so the skin sits exactly on the root

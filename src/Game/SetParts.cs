@@ -191,9 +191,9 @@ namespace DriftCity.Game
             // Parts are capped at 60, counting both fitted and unfitted parts.
             if (p.PerfParts.Count >= 60) return new Progress.Result { Error = ItemCatalog.Text("10269", "Inventory is full.", new object[0]) };
             p.Give(id, -1);
-            // An Until of 0 means the part never expires. The long cast keeps the hours-to-ms
+            // An Until of 0 means the part never expires. The long literal keeps the hours-to-ms
             // product from overflowing int: 24 h is 86,400,000 ms.
-            var fresh = new PerfPart { Uid = p.NextPartUid++, Type = r.Type, Grade = r.Grade, Item = r.Id, Until = r.PeriodHours > 0 ? ItemUse.Now + (long)r.PeriodHours * 3600000L : 0 };
+            var fresh = new PerfPart { Uid = p.NextPartUid++, Type = r.Type, Grade = r.Grade, Item = r.Id, Until = r.PeriodHours > 0 ? ItemUse.Now + r.PeriodHours * 3600000L : 0 };
             p.PerfParts.Add(fresh);
             foreach (var c in p.Cars) for (int t = 0; t < c.PerfSlots.Length; t++) if (c.PerfSlots[t] == fresh.Uid) c.PerfSlots[t] = -1;
             // The part that held this slot before stays in PerfParts and is only unslotted.
@@ -217,7 +217,7 @@ namespace DriftCity.Game
                 part.Item = to.Id;
                 // The new period starts from now, not from the old Until. A counterpart with no
                 // period gets 30 days, which is 720 h or 2,592,000,000 ms.
-                part.Until = ItemUse.Now + (to.PeriodHours > 0 ? to.PeriodHours : (long)days * 24) * 3600000L;
+                part.Until = ItemUse.Now + (to.PeriodHours > 0 ? to.PeriodHours : days * 24) * 3600000L;
             }
             return new Progress.Result { Ok = true };
         }

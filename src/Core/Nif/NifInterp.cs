@@ -128,7 +128,7 @@ namespace DriftCity.Core.Nif {
         static float Value(short[] cp, uint handle, int i, int dim, int k, float offset, float halfRange) {
             // Component k of point i is at handle + i × dim + k; e.g. handle 6, i 2, dim 3, k 1
             // gives 13.
-            long idx = (long)handle + (long)i * dim + k;
+            long idx = handle + (long)i * dim + k;
             // An index out of range yields offset, the value of a zero control point.
             if (idx < 0 || idx >= cp.Length) return offset;
             // Maps -32767..32767 onto offset ± halfRange; e.g. 16384 with halfRange 2 and offset 1

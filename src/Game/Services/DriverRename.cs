@@ -45,7 +45,7 @@ namespace DriftCity.Game.Services
         public static bool HasKit => P != null && P.Count(Kit) > 0;
         /// <summary>Days left until the next change, &lt;=0 means changeable.</summary>
         public static int LockedDays => P == null ? 0
-            : (int)Math.Ceiling(Math.Max(0, P.NameChangedAt + (long)LockDays * 86400000L - Now) / 86400000.0);
+            : (int)Math.Ceiling(Math.Max(0, P.NameChangedAt + LockDays * 86400000L - Now) / 86400000.0);
 
         /// <summary>
         /// Opens the dialog after the kit and cooldown checks.
