@@ -471,8 +471,7 @@ namespace DriftCity.Game
             bg.SetVisible("ID_AUTOSHOPADVBG_MARK", e2 != null);
             bg.SetVisible("ID_AUTOSHOPADVBG_MARKNAME", e2 != null);
             bg.SetVisible("ID_AUTOSHOPADVBG_LEVEL", e2 != null);
-            bool list = e2 != null;
-            bg.SetVisible("ID_AUTOSHOPADVBG_VBTN", list);
+            bg.SetVisible("ID_AUTOSHOPADVBG_VBTN", e2 != null);
             bg.SetVisible("ID_AUTOSHOPADVBG_RBTN", false);
         }
 

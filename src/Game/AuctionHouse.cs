@@ -85,9 +85,8 @@ namespace DriftCity.Game
               ("PRICE", "price"), ("ITEMCOUNT", "count"), ("USER", "user"),
               ("CREDIT", "credit") })
             {
-                string sort = key;
                 Ui.On("ID_AUCTION_SORT_" + control, _ =>
-                { query.Desc = query.Sort == sort && !query.Desc; query.Sort = sort; Search(query.Page); });
+                { query.Desc = query.Sort == key && !query.Desc; query.Sort = key; Search(query.Page); });
             }
             view.SetVisible("ID_AUCTION_SORT_NO", false);
             // Level bounds take numbers only, at most three digits.

@@ -191,9 +191,8 @@ namespace DriftCity.Game
         {
             // Out-of-range slots are pinned to 0–3, the four entries of Paints.
             slot = Mathf.Clamp(slot, 0, 3);
-            var row = v != null && VehicleColors.TryGet(VehicleColors.Table.Paint, v.DefaultColors[slot], out var c)
+            return v != null && VehicleColors.TryGet(VehicleColors.Table.Paint, v.DefaultColors[slot], out var c)
                 ? c : Paints[slot];
-            return row;
         }
 
         /// <summary>Builds an undressed car with one of the factory paints.</summary>

@@ -145,8 +145,7 @@ namespace DriftCity.Game
             bRoot.SetParent(Root.transform, false);
             for (int i = 0; i < blocks.Count; i++)
             {
-                var data = CityFormats.Slice(blockObj, blocks[i]);
-                builder.LoadBytes(data, $"{City}\\obj\\block_{i}.nif", bRoot);
+                builder.LoadBytes(CityFormats.Slice(blockObj, blocks[i]), $"{City}\\obj\\block_{i}.nif", bRoot);
                 Blocks++;
                 // Buildings fill 0.35 to 0.70.
                 if (BudgetSpent()) { progress?.Invoke(0.35f + 0.35f * i / blocks.Count, "buildings"); yield return null; }

@@ -200,7 +200,7 @@ namespace DriftCity.Game
             ui.On("ID_GACHA_SHOP_TAB", _ => SetMode((mode + 1) % Modes));
             foreach (var (buy, m) in new[] { ("ID_GACHA_SHOP_CARCOIN", 0), ("ID_GACHA_SHOP_CARMITO", 1),
                          ("ID_GACHA_SHOP_PARTSCOIN", 2), ("ID_GACHA_SHOP_PARTSMITO", 3) })
-                { int mm = m; ui.On(buy, _ => { SetMode(mm); Buy(); }); }
+                ui.On(buy, _ => { SetMode(m); Buy(); });
             ui.On("ID_GACHA_SHOP_GACHAINVENNEW", _ => GachaInven.Toggle());
 
             SetMode(1);

@@ -35,8 +35,7 @@ namespace DriftCity.Game
             if (e.Kind == BagKind.Part) return e.Part?.Until ?? 0;
             if (e.Kind == BagKind.Stack)
             {
-                StackItem s = P.Items.Find(x => x.Id == e.Id);
-                return s?.Until ?? 0;
+                return P.Items.Find(x => x.Id == e.Id)?.Until ?? 0;
             }
             return 0;
         }

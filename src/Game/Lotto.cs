@@ -95,7 +95,7 @@ namespace DriftCity.Game
         {
             // Because the goals ascend, the last threshold reached wins. Offline with 20 cards,
             // both 5 and 15 are passed, giving 10.
-            get { var g = Gauge(); var (cards, goals) = g; int pct = 0; for (int i = 0; i < 3; i++) if (cards >= goals[i]) pct = GoalExpPct[i]; return pct; }
+            get { var (cards, goals) = Gauge(); int pct = 0; for (int i = 0; i < 3; i++) if (cards >= goals[i]) pct = GoalExpPct[i]; return pct; }
         }
 
         public static void Open(string cardId, System.Action<bool> done)
@@ -132,7 +132,7 @@ namespace DriftCity.Game
         static void ShowGauge()
         {
             if (!view) return;
-            var g = Gauge(); var (cards, goals) = g;
+            var (cards, goals) = Gauge();
             // Online with 80 cards: one goal is cleared, prev is 50 and next is 150, so frac is
             // (80-50)/100 = 0.3. At 500 or more, frac is 1.
             int cleared = goals.Count(G => cards >= G);

@@ -418,13 +418,12 @@ namespace DriftCity.Game
             // At most 80 paints are listed.
             foreach (var p in ShopData.Paints.Take(80))
             {
-                var pi = p;
                 bool current = owned.PaintItem == p.UniqueId;
                 rows.Add(new ListWindow.Row(p.Name + (current ? "   (current)" : ""), $"{p.Price:N0} Mito",
                     current ? null : "Buy", () =>
                     {
-                        if (P.Mito < pi.Price) { UiPopup.Message(string.Format("You need {0:N0} more Mito.", pi.Price - P.Mito)); return; }
-                        Progress.Paint(P.CurrentCar, pi.UniqueId, pi.Price, r =>
+                        if (P.Mito < p.Price) { UiPopup.Message(string.Format("You need {0:N0} more Mito.", p.Price - P.Mito)); return; }
+                        Progress.Paint(P.CurrentCar, p.UniqueId, p.Price, r =>
                         {
                             if (!r.Ok) return;
                             GameFlow.Instance?.RepaintCar();

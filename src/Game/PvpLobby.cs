@@ -956,8 +956,7 @@ namespace DriftCity.Game
             };
             // The creator becomes host and is marked ready. Offline joiners made by DoJoin are not
             // marked ready.
-            var meMember = room.Add(me);
-            room.HostId = meMember.Id;
+            room.HostId = room.Add(me).Id;
             // Three computer drivers are added when AI is allowed, or when the room has a wager or
             // is a real match.
             if (Pvp.AiAllowed(room) || room.Wager > 0 || room.RealMatch)

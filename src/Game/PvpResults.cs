@@ -279,8 +279,7 @@ public static class PvpResults {
     static void Digits(NuiView v, string prefix, int n) {
         // Three digit slots cap the score at 999. For 472 the digits are 4, 7 and 2.
         n = Mathf.Clamp(n, 0, 999);
-        foreach (var d in new[] { ("3RD", n / 100), ("2ND", n / 10 % 10), ("1ST", n % 10) }) {
-            var (pos, digit) = d;
+        foreach (var (pos, digit) in new[] { ("3RD", n / 100), ("2ND", n / 10 % 10), ("1ST", n % 10) }) {
             var dst = v.Control(prefix + pos);
             var src = Pvp.ById(v, 1630009 + digit);
             var di = dst != null ? dst.GetComponentInChildren<RawImage>(true) : null;

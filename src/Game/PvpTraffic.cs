@@ -277,8 +277,7 @@ namespace DriftCity.Game
             float duration = p.Duration;
             // Negative times clamp to 0, and the modulo loops the car along its path.
             float d = (slot.Offset + slot.Speed * Mathf.Max(0, t)) % duration;
-            Vector3 q = DriftCityData.ToUnity(p.Sample(d, out var w));
-            pos = q;
+            pos = DriftCityData.ToUnity(p.Sample(d, out var w));
             fwd = DriftCityData.ToUnity(w);
 
             // 25 m comes to 0.9 key units. Inside that margin the car reports hidden, so its jump

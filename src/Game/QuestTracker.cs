@@ -129,9 +129,8 @@ namespace DriftCity.Game
                 // Completed and active quests are hidden; locked ones are listed but inactive.
                 if (P.CompletedQuests.Contains(q.Id) || P.ActiveQuests.Any(a => a.QuestId == q.Id)) continue;
                 bool open = CanAccept(q);
-                var qq = q;
                 rows.Add(new ListWindow.Row(q.Title, "Lv " + q.ReqLevel + "   " + q.GoalText + "   reward EXP " + q.RewardExp.ToString("N0") + ", Mito " + q.RewardMito.ToString("N0"),
-                    "Accept", () => { ListWindow.CloseOpen(); ShowScript(qq.StartScript, qq.Title, true, () => Accept(qq)); }, enabled: open));
+                    "Accept", () => { ListWindow.CloseOpen(); ShowScript(q.StartScript, q.Title, true, () => Accept(q)); }, enabled: open));
                 // Active rows count toward this cap too.
                 if (rows.Count > 40) break;
             }

@@ -170,8 +170,7 @@ namespace DriftCity.Game
             if (p == null || car?.PerfSlots == null) return r;
             foreach (var uid in car.PerfSlots)
             {
-                int u = uid;
-                var part = p.PerfParts.Find(x => x.Uid == u);
+                var part = p.PerfParts.Find(x => x.Uid == uid);
                 var row = Of(part);
                 // Only parts whose row is flagged Expired qualify; a part that has merely run past
                 // its Until time on a live row is not listed here.

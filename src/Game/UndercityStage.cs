@@ -1384,8 +1384,7 @@ namespace DriftCity.Game
             int level = me?.Level ?? 1;
             // These are preview values for the sheet. The callback below recomputes the grant from
             // the driver's level.
-            var (uexp, umito) = UndercityData.Reward(level, Score, Cleared, UndercityData.FeeFor(City));
-            long exp = uexp, mito = umito;
+            var (exp, mito) = UndercityData.Reward(level, Score, Cleared, UndercityData.FeeFor(City));
             // Negative mito takes money, but never below a balance of 0.
             if (me != null && me.Mito + mito < 0) mito = -me.Mito; // the 0 floor
             int attempts = Mathf.Clamp(Attempt, 1, 3);

@@ -205,10 +205,9 @@ namespace DriftCity.Game
                     l.IdName, l.Name, null, 0, mine || ready ? 1f : (l.Obtainable ? 0.45f : 0.25f));
                 OriginalMenus.Caption(tile, "state", on ? "ON" : ready ? "CLAIM" : "", "Calibri 11 700",
                     on ? new Color(0.5f, 1, 0.5f) : new Color(1, 0.85f, 0.3f), TextAnchor.LowerCenter, false);
-                Licence click = l;
-                OriginalMenus.Clickable(cell, () => ShowLicence(click), () =>
-                    licView.SetText("ID_DIALOG_NLICENSE_EXPLAINTEXT", $"{click.Name}: {Clean(click.Info)}"));
-                LicenceInfo.AttachTooltip(cell, click);
+                OriginalMenus.Clickable(cell, () => ShowLicence(l), () =>
+                    licView.SetText("ID_DIALOG_NLICENSE_EXPLAINTEXT", $"{l.Name}: {Clean(l.Info)}"));
+                LicenceInfo.AttachTooltip(cell, l);
             }
             // An open detail popup is redrawn so it shows the state after a claim or mount.
             if (licDetail && licShown != null)
@@ -588,8 +587,7 @@ namespace DriftCity.Game
                 int onCar = P.Cars.FindIndex(c => c.PerfSlots != null && c.PerfSlots.Contains(part.Uid));
                 OriginalMenus.Caption(tile, "where", onCar < 0 ? "" : onCar == P.CurrentCar ? "ON" : "ON *", "Calibri 11 700",
                     new Color(0.5f, 1, 0.5f), TextAnchor.LowerLeft, false);
-                PerfPart click = part;
-                OriginalMenus.Clickable(tile, () => PickPart(click), () => Say(PartText(click)));
+                OriginalMenus.Clickable(tile, () => PickPart(part), () => Say(PartText(part)));
             }
             // The box is refreshed even when the tab view failed to open; only the tab panel is
             // skipped.
@@ -714,10 +712,9 @@ namespace DriftCity.Game
                 OriginalMenus.Remove(slot.transform, "item");
                 return;
             }
-            PerfPart p = part;
             // There is no click action, only the hover text.
             OriginalMenus.Clickable(OriginalMenus.ItemTile(slot.transform, new Vector2(10, 10), new Vector2(64, 64),
-                PartIcon(part), PerfRules.Name(part)), null, () => Say(PartText(p)));
+                PartIcon(part), PerfRules.Name(part)), null, () => Say(PartText(part)));
         }
 
         /// <summary>Frame around the box slot the current tab works on.</summary>
@@ -817,8 +814,7 @@ namespace DriftCity.Game
             }
             foreach ((string item, int cost) in PerfRules.Counter)
             {
-                string item1 = item; int cost1 = cost;
-                BuySlot(v, ++slot, item, Crafting.Name(item), 1, () => BuyCounter(item1, cost1), $"{Crafting.Name(item)}: {cost:N0} Mito (you have {P.Count(item)}).");
+                BuySlot(v, ++slot, item, Crafting.Name(item), 1, () => BuyCounter(item, cost), $"{Crafting.Name(item)}: {cost:N0} Mito (you have {P.Count(item)}).");
             }
             // slot holds the last number used, so slot++ starts at the first free one. With 7
             // counter supplies, slots 20-25 are cleared.
@@ -1203,8 +1199,7 @@ namespace DriftCity.Game
                     // above the player's level at 0.2.
                     OriginalMenus.ItemTile(cell, new Vector2(6, 6), new Vector2(48, 48), rc.Result, Crafting.Name(rc.Result), null,
                         0, !known ? (level >= rc.ReqLevel ? 0.45f : 0.2f) : 1);
-                    Recipe r1 = rc;
-                    OriginalMenus.Clickable(cell, () => ShowRecipe(r1), () => makeList.SetText("ID_MAKELIST_TXT_BOTTOM_TEXT", RecipeLine(r1)));
+                    OriginalMenus.Clickable(cell, () => ShowRecipe(rc), () => makeList.SetText("ID_MAKELIST_TXT_BOTTOM_TEXT", RecipeLine(rc)));
                 }
             }
             if (makeDetail && makeShown != null)

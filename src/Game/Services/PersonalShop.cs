@@ -94,19 +94,18 @@ namespace DriftCity.Game.Services
                 {
                     int days = p.Days;
                     long price = p.Price;
-                    var part2 = part;
                     string cap = days == 0 ? ItemCatalog.Text("10288", "Unlimited") : ItemCatalog.Text("10280", "%d D", days);
                     rows.Add(new ListWindow.Row(name + "  (" + cap + ")",
                         string.Format("{0:N0} Mito", price), "Buy",
                         () =>
                         {
-                            if (part2 == null || me == null) return;
-                            ShopPeriods.Buy(me.CurrentCar, part2, days, r =>
+                            if (part == null || me == null) return;
+                            ShopPeriods.Buy(me.CurrentCar, part, days, r =>
                             {
                                 // On failure the list stays open so another period can be chosen.
                                 if (!r.Ok) return;
                                 ListWindow.CloseOpen();
-                                UiPopup.Message(part2.Name + ": bought for your car.");
+                                UiPopup.Message(part.Name + ": bought for your car.");
                             });
                         }, me != null && me.Mito >= price));
                 }

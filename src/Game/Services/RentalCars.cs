@@ -170,9 +170,8 @@ namespace DriftCity.Game.Services
             foreach (var (tab, _, titleKey) in Tabs)
             {
                 var n = Catalog.Count(x => x.Tab == tab);
-                var action = tab;
                 rows.Add(new ListWindow.Row(titleKey, $"{n} cars", n > 0 ? "Open" : null,
-                    () => ShowTab(action), n > 0));
+                    () => ShowTab(tab), n > 0));
             }
             ListWindow.Show("Rent-a-Car", rows, $"Mito {P?.Mito ?? 0:N0}   Rentals are new cars: renting again gives you another car.", null);
         }
@@ -187,11 +186,10 @@ namespace DriftCity.Game.Services
             {
                 foreach (var (days, mito) in r.Periods)
                 {
-                    var row = r;
                     // A mileage lease counts the miles, not the days.
                     var leaseIs = r.Mileage ? $"until the Mittron runs out (max {days} days, no refuelling)" : $"{days} days";
                     rows.Add(new ListWindow.Row($"{r.Name}  ({days} D)", $"{leaseIs}  -  {mito:N0} Mito", "Rent",
-                        () => Confirm(row, days, mito), (P?.Mito ?? 0) >= mito));
+                        () => Confirm(r, days, mito), (P?.Mito ?? 0) >= mito));
                 }
             }
             ListWindow.Show(Tabs.First(t => t.Tab == tab).TitleKey, rows, $"Mito {P?.Mito ?? 0:N0}", null);
