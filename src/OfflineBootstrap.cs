@@ -192,11 +192,11 @@ namespace DriftCity
                     Bounds tb = tr[0].bounds;
                     foreach (Renderer t in tr) { tb.Encapsulate(t.bounds); }
                     // Example: with extents.y 0.08 and TireRadius 0.32, the scale factor is 4.
-                    float tireRadius = Mathf.Max(tb.extents.y, tb.extents.z);
+                    float meshRadius = Mathf.Max(tb.extents.y, tb.extents.z);
                     // Tiny or empty bounds are left unscaled rather than given a huge factor.
-                    if (tireRadius > 0.01f)
+                    if (meshRadius > 0.01f)
                     {
-                        tire.transform.localScale = Vector3.one * (TireRadius / tireRadius);
+                        tire.transform.localScale = Vector3.one * (TireRadius / meshRadius);
                     }
                 }
                 visuals[i] = tire.transform;

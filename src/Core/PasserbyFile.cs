@@ -302,13 +302,13 @@ namespace DriftCity.Core
                 if (!IsCrossing(r)) continue;
                 float len = r.Segments[0].End * MetresPerUnit;
                 // True when half the first segment exceeds 20 m, i.e. End > 1.44 units.
-                bool fewRoutes = len * 0.5f > 20f;
+                bool longCrossing = len * 0.5f > 20f;
                 // Otherwise parity picks. An even count adds this agent, which makes the count
                 // odd, so the half-way agent below is added too. An odd count adds only the
                 // half-way agent.
-                if (fewRoutes || (gen.list.Count & 1) == 0)
+                if (longCrossing || (gen.list.Count & 1) == 0)
                     { AddAgent(new Agent { Route = ri, Segment = 0, Offset = r.Segments[0].Start, Id = cid, Crossing = true }, ref gen); counter++; }
-                if (fewRoutes || (gen.list.Count & 1) == 1)
+                if (longCrossing || (gen.list.Count & 1) == 1)
                 {
                     int seg = 0; float acc = 0f;
                     // Stops at the segment where accumulated metres pass half of len. If none
@@ -368,13 +368,13 @@ namespace DriftCity.Core
             float walkSpeed = t.Speed[2] * 0.036f;   // Speed[2]
             // Speed[1] is 0, so standing adds no movement. Example: Id 0 (20 s walk, 5 s stand)
             // gives cycleSpeed = 0.0522 × 20/25 ≈ 0.0418.
-            float runSpeed  = t.Speed[1] * 0.036f;   // Speed[1]
+            float standSpeed = t.Speed[1] * 0.036f;   // Speed[1]
             float walkTime, standTime, cycleSpeed;
             if (!a.Crossing)
             {
                 int i = a.Id % 13;
                 walkTime = WalkTimes[i]; standTime = StandTimes[i];
-                cycleSpeed = (walkSpeed * walkTime + runSpeed * standTime) / (walkTime + standTime);
+                cycleSpeed = (walkSpeed * walkTime + standSpeed * standTime) / (walkTime + standTime);
             }
             else
             {
@@ -382,7 +382,7 @@ namespace DriftCity.Core
                 walkTime = route.End / walkSpeed * 0.5f;
                 // Both ends of one crossing share an Id, so they wait the same time.
                 standTime = CrossWait[a.Id % 13];
-                cycleSpeed = (walkSpeed * walkTime + runSpeed * standTime) / (walkTime + standTime);
+                cycleSpeed = (walkSpeed * walkTime + standSpeed * standTime) / (walkTime + standTime);
             }
             float cycle = time % (walkTime + standTime);
             // floor is the start time of the current walk+stand cycle.

@@ -203,8 +203,8 @@ namespace DriftCity.Core
                 // road continues with a neighbouring segment.
                 if (u < 0f || u > 1f)
                 {
-                    bool overshoot = u > 1f ? s + 2 < r.Points.Length : s > 0;
-                    if (!overshoot) continue;
+                    bool hasNeighbour = u > 1f ? s + 2 < r.Points.Length : s > 0;
+                    if (!hasNeighbour) continue;
                     u = u > 1f ? 1f : 0f;
                 }
                 float px = pa.X + dx * u, py = pa.Y + dy * u;

@@ -48,11 +48,11 @@ namespace DriftCity.Core
                 {
                     var t = tokens[i];
                     if (t.Length < 3) continue;
-                    int.TryParse(t[0], out int dir);
-                    int.TryParse(t[1], out int cat);
-                    float.TryParse(t[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float path);
+                    int.TryParse(t[0], out int type);
+                    int.TryParse(t[1], out int pathIndex);
+                    float.TryParse(t[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float time);
                     // Columns go in order to Type, Path and Time. Any that fail to parse become 0.
-                    list.Add(new PathSignal { Type = dir, Path = cat, Time = path });
+                    list.Add(new PathSignal { Type = type, Path = pathIndex, Time = time });
                 }
                 lists.Add(list);
             }

@@ -218,12 +218,12 @@ namespace DriftCity.Net
         void ShowMode()
         {
             if (!view) return;
-            var selected = "ID_CHAT_ADV_FIX_";
+            var fixPrefix = "ID_CHAT_ADV_FIX_";
             foreach (var (m, inbox) in Modes)
             {
                 // Exactly one closed button is visible, the one for the current mode, and all
                 // dropdown entries show together while it is open.
-                view.SetVisible(selected + inbox, m == mode);
+                view.SetVisible(fixPrefix + inbox, m == mode);
                 view.SetVisible("ID_CHAT_ADV_DROPDOWN_" + inbox, dropdown);
             }
         }

@@ -18,7 +18,7 @@ namespace DriftCity.Net
     {
         public const int Protocol = 1;
         public const float RequestTimeout = 15f;
-        const int MaxQueuedRequests = 2000;   // early/unsolicited messages are buffered for their handlers
+        const int MaxQueuedSends = 2000;   // outgoing messages queued before the connection is dropped
         const int MaxMessageBytes = 16 * 1024 * 1024;  // a client-side memory cap
 
         public bool Connected
@@ -275,7 +275,7 @@ namespace DriftCity.Net
             var s = MiniJson.Write(body);
             // Only the newest state is kept, but Signal is still released so the sender wakes.
             if (type == "state") Interlocked.Exchange(ref c.LatestState, s);   // never let stale state pile up
-            else { c.Outbox.Enqueue(s); if (c.Outbox.Count > MaxQueuedRequests && c.CloseReason == null) c.CloseReason = "send queue overflow"; }
+            else { c.Outbox.Enqueue(s); if (c.Outbox.Count > MaxQueuedSends && c.CloseReason == null) c.CloseReason = "send queue overflow"; }
             c.Signal.Release();
         }
 

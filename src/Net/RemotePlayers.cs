@@ -99,12 +99,12 @@ namespace DriftCity.Net
             //   Despawned until a state with valid values arrives; otherwise the avatar
             // would sit at the build position (y=-5000).
             var st = MiniJson.O(info, "state");
-            if (st != null && TryVec(MiniJson.L(st, "p"), out var p) && TryNum(st, "r", out var r0))
+            if (st != null && TryVec(MiniJson.L(st, "p"), out var p) && TryNum(st, "r", out var yaw))
             {
                 // A missing or invalid velocity or speed leaves zero.
                 TryVec(MiniJson.L(st, "v"), out var velocity);
                 TryNum(st, "s", out var speed);
-                rc.Push(p, r0, ClampVel(velocity), speed, MiniJson.B(st, "b"), this.InterpolationDelay, snap: true);
+                rc.Push(p, yaw, ClampVel(velocity), speed, MiniJson.B(st, "b"), this.InterpolationDelay, snap: true);
             }
             else { go.SetActive(false); }
         }

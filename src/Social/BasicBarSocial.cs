@@ -282,8 +282,8 @@ namespace DriftCity.Social
                         // single player: fold the AI drivers into the online tab
                         Fill(SocialStore.AiDrivers.Select(n =>
                         {
-                            var (cid, city, tid, lv, _) = SocialStore.AiInfo(n);
-                            return new Row { Name = n, Grade = lv, Location = string.Format("{0} {1}", SocialUi.CityName(city), tid), Online = true };
+                            var (_, city, channel, rank, _) = SocialStore.AiInfo(n);
+                            return new Row { Name = n, Grade = rank, Location = string.Format("{0} {1}", SocialUi.CityName(city), channel), Online = true };
                         }));
                     break;
             }

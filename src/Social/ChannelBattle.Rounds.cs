@@ -249,7 +249,7 @@ namespace DriftCity.Social
             var target = roster[row - 1];
             if (target.Me) { UiPopup.Message(SocialNet.T("10571", "You cannot kick yourself.")); return; }
             UiPopup.Show(SocialNet.T("10240", "Do you want to kick\n%s?", target.Name).Replace("\\n", "\n"),
-                _ => { if (_ == "ID_POPUP_YES") SocialNet.Request("race.kick", new Dictionary<string, object> { ["id"] = target.Id }, null); },
+                id => { if (id == "ID_POPUP_YES") SocialNet.Request("race.kick", new Dictionary<string, object> { ["id"] = target.Id }, null); },
                 "ID_POPUP_YES", "ID_POPUP_NO");
         }
 
@@ -258,7 +258,7 @@ namespace DriftCity.Social
             UiPopup.Show((Defending
                 ? SocialNet.T("10327", "If there are no waiting members, you will lose Channel ownership.\nAre you sure you want to leave?")
                 : SocialNet.T("10326", "If the number of waiting Crew members is under 3, the Crew will be dropped from the wait list.\nAre you sure you want to leave?")).Replace("\\n", "\n"),
-                _ => { if (_ == "ID_POPUP_YES") LeaveLobby(); }, "ID_POPUP_YES", "ID_POPUP_NO");
+                id => { if (id == "ID_POPUP_YES") LeaveLobby(); }, "ID_POPUP_YES", "ID_POPUP_NO");
         }
 
         public static void LeaveLobby()
@@ -481,13 +481,13 @@ namespace DriftCity.Social
                 // The loss dialog describes only the first part.
                 var p = parts[0];
                 int t = Mathf.Clamp(MiniJson.I(p, "type"), 0, 3);
-                string[] met3 = { "10352", "10356", "10354", "10358" }, msg2 = { "10353", "10357", "10355", "10359" };
+                string[] desc1Keys = { "10352", "10356", "10354", "10358" }, desc2Keys = { "10353", "10357", "10355", "10359" };
                 string[] stat = { "%sSpeed Part", "%sAcceleration Part", "%sDurability Part", "%sBooster Part" };
                 string[] upt = { "Speed + %u", "Acceleration + %u", "Durability + %u", "Booster + %u" };
                 itemMiss.SetText("ID_TC_BATTLEITEMMISS_NAME", PartName(p));
-                itemMiss.SetText("ID_TC_BATTLEITEMMISS_DESC1", SocialNet.T(met3[t], stat[t], Grades[Mathf.Clamp(MiniJson.I(p, "grade"), 0, 3)] + " "));
+                itemMiss.SetText("ID_TC_BATTLEITEMMISS_DESC1", SocialNet.T(desc1Keys[t], stat[t], Grades[Mathf.Clamp(MiniJson.I(p, "grade"), 0, 3)] + " "));
                 // The bonus is (grade + 1) × 5 + enhance: grade 2 with enhance 3 shows 18.
-                itemMiss.SetText("ID_TC_BATTLEITEMMISS_DESC2", SocialNet.T(msg2[t], upt[t], (MiniJson.I(p, "grade") + 1) * 5 + MiniJson.I(p, "enhance")));
+                itemMiss.SetText("ID_TC_BATTLEITEMMISS_DESC2", SocialNet.T(desc2Keys[t], upt[t], (MiniJson.I(p, "grade") + 1) * 5 + MiniJson.I(p, "enhance")));
                 itemMiss.SetText("ID_TC_BATTLEITEMMISS_DESC3", "");
                 itemMiss.SetText("ID_TC_BATTLEITEMMISS_DESC4", "");
             }
@@ -708,7 +708,7 @@ namespace DriftCity.Social
             int price = MiniJson.I(row, "price");
             UiPopup.Show(price > 0 ? SocialNet.T("11256", "You need %d Mito to see the selected replay. Do you want to proceed?", price)
                 : SocialNet.T("11260", "Do you want to watch the selected replay?"),
-                _ => { if (_ == "ID_POPUP_YES") WatchReplay(MiniJson.I(row, "id")); }, "ID_POPUP_YES", "ID_POPUP_NO");
+                id => { if (id == "ID_POPUP_YES") WatchReplay(MiniJson.I(row, "id")); }, "ID_POPUP_YES", "ID_POPUP_NO");
         }
 
         /// <summary>The replay last loaded, for the Replay Listener controls to drive.</summary>

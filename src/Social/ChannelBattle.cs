@@ -415,7 +415,7 @@ namespace DriftCity.Social
             {
                 // Replace turns a literal backslash-n from the text table into a real line break.
                 UiPopup.Show(SocialNet.T("10553", "Challenging for Major Channel.\nIf you fail, one of your equipped parts will be lost.\nDo you wish to continue?").Replace("\\n", "\n"),
-                    _ => { if (_ == "ID_POPUP_YES") Enter(i); }, "ID_POPUP_YES", "ID_POPUP_NO");
+                    id => { if (id == "ID_POPUP_YES") Enter(i); }, "ID_POPUP_YES", "ID_POPUP_NO");
                 return;
             }
             Enter(i);

@@ -394,12 +394,12 @@ namespace DriftCity.Social
                 }
             });
             ui.On("ID_MSGBOX_TYPE1_CANCEL", v => ui.Close(v));
-            NuiControlView the = box.Control("ID_MSGBOX_TYPE1_TEXT");
+            NuiControlView textField = box.Control("ID_MSGBOX_TYPE1_TEXT");
             // Focus goes to the text field so the player can type at once.
-            if (the && the.Input)
+            if (textField && textField.Input)
             {
-                the.Input.Select();
-                the.Input.ActivateInputField();
+                textField.Input.Select();
+                textField.Input.ActivateInputField();
             }
         }
 

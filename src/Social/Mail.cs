@@ -68,20 +68,20 @@ namespace DriftCity.Social
 
         private static void Hook()
         {
-            UiManager bm = UiManager.Instance;
+            UiManager ui = UiManager.Instance;
             // Handlers are registered once per UiManager instance, and again only when a new one
             // appears, so they never stack on the same manager.
-            if (!bm || hooked == bm) return;
-            hooked = bm;
+            if (!ui || hooked == ui) return;
+            hooked = ui;
 
-            bm.On("ID_NOTE_MSGBOX", _ => { SavedTab = false; page = 0; checkedIds.Clear(); CloseRead(); Fill(); });
-            bm.On("ID_NOTE_SAVE_MSGBOX", _ => { SavedTab = true; page = 0; checkedIds.Clear(); CloseRead(); Fill(); });
-            bm.On("ID_NOTE_DELETE", _ => DeleteChecked());
-            bm.On("ID_NOTE_SAVE", _ => SaveChecked());
-            bm.On("ID_NOTE_SEND", _ => Compose(""));
-            bm.On("ID_NOTE_LEFT", _ => Page(page - Rows));
-            bm.On("ID_NOTE_RIGHT", _ => Page(page + Rows));
-            bm.On("ID_NOTE_CB_ALL", v =>
+            ui.On("ID_NOTE_MSGBOX", _ => { SavedTab = false; page = 0; checkedIds.Clear(); CloseRead(); Fill(); });
+            ui.On("ID_NOTE_SAVE_MSGBOX", _ => { SavedTab = true; page = 0; checkedIds.Clear(); CloseRead(); Fill(); });
+            ui.On("ID_NOTE_DELETE", _ => DeleteChecked());
+            ui.On("ID_NOTE_SAVE", _ => SaveChecked());
+            ui.On("ID_NOTE_SEND", _ => Compose(""));
+            ui.On("ID_NOTE_LEFT", _ => Page(page - Rows));
+            ui.On("ID_NOTE_RIGHT", _ => Page(page + Rows));
+            ui.On("ID_NOTE_CB_ALL", v =>
             {
                 bool all = v.Control("ID_NOTE_CB_ALL").Checked;
                 // Select-all affects only the notes on the current page.
@@ -97,9 +97,9 @@ namespace DriftCity.Social
                 int row = i;
                 // Page buttons pick a page within the current block of ten; LEFT and RIGHT move a
                 // whole block, so from page 23 LEFT goes to page 13, clamped at 0.
-                bm.On($"ID_NOTE_PAGE{i:00}", _ => Page(page / Rows * Rows + row));
-                bm.On($"ID_NOTE_BTN{i:00}", _ => Open(page * Rows + row));
-                bm.On($"ID_NOTE_CB{i:00}ST", v =>
+                ui.On($"ID_NOTE_PAGE{i:00}", _ => Page(page / Rows * Rows + row));
+                ui.On($"ID_NOTE_BTN{i:00}", _ => Open(page * Rows + row));
+                ui.On($"ID_NOTE_CB{i:00}ST", v =>
                 {
                     int idx = page * Rows + row;
                     // A checkbox on an empty row changes nothing.
@@ -108,12 +108,12 @@ namespace DriftCity.Social
                 });
             }
 
-            bm.On("ID_NOTE_MSGREAD_REPLY", _ =>
+            ui.On("ID_NOTE_MSGREAD_REPLY", _ =>
             {
                 if (Reading != null && Reading.Type == 0) Compose(Reading.Sender);
                 else if (Reading != null) UiPopup.Message("You cannot reply to a system note.", null);
             });
-            bm.On("ID_NOTE_MSGREAD_DELETE", _ =>
+            ui.On("ID_NOTE_MSGREAD_DELETE", _ =>
             {
                 // Captured so the confirmation deletes the note that was open when asked, even if
                 // another one is opened before the answer.
@@ -125,8 +125,8 @@ namespace DriftCity.Social
                 else Delete(new[] { n.Id });
             });
 
-            bm.On("ID_MYFRIEND_MSGSEND_BTN_SEND", _ => SendFromDialog());
-            bm.On("ID_MYFRIEND_MSGSEND_BTN_CLOSE", _ => SocialUi.Close(ref send));
+            ui.On("ID_MYFRIEND_MSGSEND_BTN_SEND", _ => SendFromDialog());
+            ui.On("ID_MYFRIEND_MSGSEND_BTN_CLOSE", _ => SocialUi.Close(ref send));
         }
 
         public static void Show()

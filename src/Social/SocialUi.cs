@@ -122,7 +122,7 @@ namespace DriftCity.Social
             if (d == null || d.Length < 54 || d[0] != 'B' || d[1] != 'M') return null;
             // These are the BMP header fields: pixel-data offset (10), width (18), height (22) and
             // bits per pixel (28).
-            int px = BitConverter.ToInt32(d, 10), w = BitConverter.ToInt32(d, 18),
+            int dataOffset = BitConverter.ToInt32(d, 10), w = BitConverter.ToInt32(d, 18),
                 h = BitConverter.ToInt32(d, 22), bpp = BitConverter.ToInt16(d, 28);
             if ((bpp != 24 && bpp != 32) || w <= 0 || w > 256 || Math.Abs(h) > 256) return null;
             bool up = h > 0; h = Math.Abs(h);
@@ -130,12 +130,12 @@ namespace DriftCity.Social
             // 32.
             int bytesPp = bpp / 8, stride = (w * bytesPp + 3) & ~3;
             var t = new Texture2D(w, h, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp };
-            var px2 = new Color32[w * h];
+            var pixels = new Color32[w * h];
             for (int y = 0; y < h; y++)
             {
                 // Unity textures also start at the bottom row, so bottom-up files map straight
                 // across and top-down files are flipped.
-                int row = px + (up ? y : h - 1 - y) * stride;
+                int row = dataOffset + (up ? y : h - 1 - y) * stride;
                 for (int x = 0; x < w; x++)
                 {
                     int o = row + x * bytesPp;
@@ -143,10 +143,10 @@ namespace DriftCity.Social
                     if (o + 2 >= d.Length) break;
                     // Pixels are stored blue, green, red. Alpha is always opaque, so a 32-bit
                     // alpha byte is not used.
-                    px2[y * w + x] = new Color32(d[o + 2], d[o + 1], d[o], 255);
+                    pixels[y * w + x] = new Color32(d[o + 2], d[o + 1], d[o], 255);
                 }
             }
-            t.SetPixels32(px2);
+            t.SetPixels32(pixels);
             t.Apply();
             return t;
         }

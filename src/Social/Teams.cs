@@ -331,8 +331,8 @@ namespace DriftCity.Social
             page.SetText("ID_MY_TEAM_LEATHER_RANK", c != null && c.LadderRank > 0 ? c.LadderRank.ToString() : "--");
             // Only cells 00..23 have a marker. A channel whose cell is -1 or 24 or more shows
             // nothing.
-            for (int city = 0; city < 24; city++)
-                page.SetVisible($"ID_MY_TEAM_OWNCHANNEL{city:00}", c != null && c.Channels.Any(ch => ChannelCell(ch) == city));
+            for (int cell = 0; cell < 24; cell++)
+                page.SetVisible($"ID_MY_TEAM_OWNCHANNEL{cell:00}", c != null && c.Channels.Any(ch => ChannelCell(ch) == cell));
             // Only the Crew Master can open the manage tab.
             page.SetEnabled("ID_MY_TEAM_TAB_MEMBERMANAGE", IAmMaster);
             page.Control("ID_MY_TEAM_TAB_MEMBER").Selected = !manage;
@@ -373,14 +373,14 @@ namespace DriftCity.Social
             }
             // This is the first page of the current group of ten. cardPage 13 gives 10, and the
             // tabs read "011" onward.
-            int groups = cardPage / Marks * Marks;
+            int groupStart = cardPage / Marks * Marks;
             for (int i = 0; i < Marks; i++)
             {
                 var tab = page.Control($"ID_MY_TEAM_PAGE{i:00}");
                 if (!tab) continue;
                 // Tabs past the last page are hidden.
-                bool on = groups + i < pages; tab.gameObject.SetActive(on);
-                if (on) { tab.SetText((groups + i + 1).ToString("000")); tab.Selected = groups + i == cardPage; }
+                bool on = groupStart + i < pages; tab.gameObject.SetActive(on);
+                if (on) { tab.SetText((groupStart + i + 1).ToString("000")); tab.Selected = groupStart + i == cardPage; }
             }
         }
 

@@ -56,8 +56,8 @@ namespace DriftCity.UI
 
             // Every confirm button answers yes; cancel answers no.
             foreach (var id in ConfirmIds)
-                ui.On(id, _ => Answer(_, true));
-            ui.On("ID_MSGBOX_TYPE1_CANCEL", _ => Answer(_, false));
+                ui.On(id, v => Answer(v, true));
+            ui.On("ID_MSGBOX_TYPE1_CANCEL", v => Answer(v, false));
 
             view.SetText("ID_MSGBOX_TYPE1_INFO", info ?? "");
 

@@ -527,10 +527,10 @@ namespace DriftCity.Core.Nif
             // A non-zero byte means the texture is external.
             External = r.U8() != 0;
             FileName = r.Str();
-            int unk = r.Ref();
+            int pixelDataRef = r.Ref();
             // The ref after the file name counts as pixel data only for internal textures.
             // External ones get -1.
-            PixelData = External ? -1 : unk;
+            PixelData = External ? -1 : pixelDataRef;
             r.U32(); r.U32(); r.U32();
             r.U8(); r.Bool();
         }
