@@ -526,10 +526,10 @@ namespace DriftCity.Game
                 return;
             }
             // The grade's name, else the model's.
-            string trimmed = ShopData.Grade(e.Info, e.Owned?.Grade ?? 0)?.UiName;
+            string carName = ShopData.Grade(e.Info, e.Owned?.Grade ?? 0)?.UiName;
             // A grade name of "0" counts as missing, just like an empty one.
-            if (string.IsNullOrEmpty(trimmed) || trimmed == "0") trimmed = e.Info.UiName;
-            detail.SetText("ID_AUTOSHOPADVDETAIL_CARNAME", trimmed);
+            if (string.IsNullOrEmpty(carName) || carName == "0") carName = e.Info.UiName;
+            detail.SetText("ID_AUTOSHOPADVDETAIL_CARNAME", carName);
 
             var (es, ea, ec, eb) = ShopData.Stats(e.Info, e.Owned);
             // Empty stats fall back to the table's own.
@@ -948,16 +948,16 @@ namespace DriftCity.Game
                 OriginalMenus.Remove(slot.transform, "car");
                 if (c != null)
                 {
-                    var name = NuiView.NewRect("car", slot.transform);
-                    name.sizeDelta = new Vector2(42, 42);
-                    RawImage raw = name.gameObject.AddComponent<RawImage>();
+                    var pic = NuiView.NewRect("car", slot.transform);
+                    pic.sizeDelta = new Vector2(42, 42);
+                    RawImage raw = pic.gameObject.AddComponent<RawImage>();
                     raw.texture = OriginalMenus.CarImage(OriginalMenus.CarKeys, c, out Rect uv);
                     raw.uvRect = uv;
                     raw.raycastTarget = false;
                     // The image is drawn only when a texture came back. Without one, a name
                     // caption takes its place.
                     raw.enabled = raw.texture;
-                    if (!raw.texture) OriginalMenus.Caption(name, "name", c.UiName, "Calibri 9 700", Color.white, TextAnchor.MiddleCenter);
+                    if (!raw.texture) OriginalMenus.Caption(pic, "name", c.UiName, "Calibri 9 700", Color.white, TextAnchor.MiddleCenter);
                 }
             }
             wish.SetEnabled("ID_AUTOSHOPADV_WISHLIST_BTN_UP", wishScroll > 0);

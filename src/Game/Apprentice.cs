@@ -50,8 +50,8 @@ namespace DriftCity.Game
             if (scripts == null)
             {
                 scripts = new List<string>();
-                foreach (var row2 in MissionTables.Read("apprentice_client.tdf"))
-                    scripts.Add(MissionTables.Str(row2, 0));
+                foreach (var line in MissionTables.Read("apprentice_client.tdf"))
+                    scripts.Add(MissionTables.Str(line, 0));
             }
             // An out-of-range row gives an empty line rather than throwing.
             return row >= 0 && row < scripts.Count ? scripts[row] : "";

@@ -610,13 +610,13 @@ namespace DriftCity.Game
                 bool live = Step <= 7 && phase != Phase.Done;
                 // Before GATE 1 the hint is SHIFT with RIGHT, and before GATE 2 it is SHIFT with
                 // LEFT. Between GATE 2 and GATE 3 it is CTRL with UP.
-                bool left1 = live && g < 2, right2 = live && g == 2;
-                keyView.SetVisible("ID_APPRENTICE_KEY_SHIFT", left1);
-                keyView.SetVisible("ID_APPRENTICE_KEY_CTRL", right2);
-                keyView.SetVisible("ID_APPRENTICE_KEY_PLUS", left1 || right2);
+                bool shiftHint = live && g < 2, ctrlHint = live && g == 2;
+                keyView.SetVisible("ID_APPRENTICE_KEY_SHIFT", shiftHint);
+                keyView.SetVisible("ID_APPRENTICE_KEY_CTRL", ctrlHint);
+                keyView.SetVisible("ID_APPRENTICE_KEY_PLUS", shiftHint || ctrlHint);
                 keyView.SetVisible("ID_APPRENTICE_KEY_RIGHT", live && g == 0);
                 keyView.SetVisible("ID_APPRENTICE_KEY_LEFT", live && g == 1);
-                keyView.SetVisible("ID_APPRENTICE_KEY_UP", right2);
+                keyView.SetVisible("ID_APPRENTICE_KEY_UP", ctrlHint);
             }
         }
 

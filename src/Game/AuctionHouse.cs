@@ -171,15 +171,15 @@ namespace DriftCity.Game
             if (useable && useable.Checked && (query.LevelTo == 0 || query.LevelTo > P.Level))
                 query.LevelTo = P.Level;
             query.Seller = view.GetInput("ID_AUCTION_USER_SEARCHTEXT");
-            AuctionMarket.List(query, page2 =>
+            AuctionMarket.List(query, result =>
             {
                 // The reply can arrive after the screen has closed. It is dropped then, because
                 // the rows are gone.
                 if (!view) return;
-                shown = page2.Rows; pages = page2.Count; total = page2.Total;
+                shown = result.Rows; pages = result.Count; total = result.Total;
                 // The index returned by the server replaces the requested page. Page buttons and
                 // the prev/next bounds then follow what was actually loaded.
-                query.Page = page2.Index;
+                query.Page = result.Index;
                 // Selection is kept by row index, not by listing, so after a reload the highlight
                 // can sit on a different listing. It is clamped to the last row, and an empty page
                 // leaves nothing selected (-1).
@@ -472,11 +472,11 @@ namespace DriftCity.Game
             view.SetText("ID_AUCTIONKEYINFO_RIDESTATE", string.Format("{0:N0} mito", price));
             view.SetText("ID_AUCTIONKEYINFO_REQLEVEL", MissionText.Get("10486", l.Level));
             view.SetText("ID_AUCTIONKEYINFO_ABLETOREGISTER", MissionText.Get("10585"));
-            var (s, bst, acc, bac) = ShopData.Stats(m, c);
+            var (speed, accel, crash, boost) = ShopData.Stats(m, c);
             view.SetText("ID_AUCTIONKEYINFO_SPECINFO",
-                MissionText.Get("10800") + $" {s}  " + MissionText.Get("10802") + $" {bst}");
+                MissionText.Get("10800") + $" {speed}  " + MissionText.Get("10802") + $" {accel}");
             view.SetText("ID_AUCTIONKEYINFO_SLOTINFO",
-                MissionText.Get("10801") + $" {acc}  " + MissionText.Get("10803") + $" {bac}");
+                MissionText.Get("10801") + $" {crash}  " + MissionText.Get("10803") + $" {boost}");
             view.SetText("ID_AUCTIONKEYINFO_TOTALKM", g != null ? $"Class {g.GradeType}{g.GradeLvl}" : "");
             view.SetText("ID_AUCTIONKEYINFO_PRICE", l.Seller ?? "");
             // Tint the colour swatch with the car's body colour.

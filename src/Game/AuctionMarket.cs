@@ -106,13 +106,13 @@ namespace DriftCity.Game
 
             var store = Offline.Load();
             store.Simulate();
-            var rows2 = store.Listings.Where(l => l.Status == "open" && (l.Goods?.IsCar ?? false) == q.Vehicles);
-            if (q.Category > 0) rows2 = rows2.Where(l => l.Category == q.Category);
-            if (q.LevelFrom > 0) rows2 = rows2.Where(l => l.Level >= q.LevelFrom);
-            if (q.LevelTo > 0) rows2 = rows2.Where(l => l.Level <= q.LevelTo);
+            var open = store.Listings.Where(l => l.Status == "open" && (l.Goods?.IsCar ?? false) == q.Vehicles);
+            if (q.Category > 0) open = open.Where(l => l.Category == q.Category);
+            if (q.LevelFrom > 0) open = open.Where(l => l.Level >= q.LevelFrom);
+            if (q.LevelTo > 0) open = open.Where(l => l.Level <= q.LevelTo);
             // matches the seller or the item name, trimmed and ignoring case.
             if (!string.IsNullOrWhiteSpace(q.Seller))
-                rows2 = rows2.Where(l => l.Seller.IndexOf(q.Seller.Trim(), StringComparison.OrdinalIgnoreCase) >= 0 || l.Name.IndexOf(q.Seller.Trim(), StringComparison.OrdinalIgnoreCase) >= 0);
+                open = open.Where(l => l.Seller.IndexOf(q.Seller.Trim(), StringComparison.OrdinalIgnoreCase) >= 0 || l.Name.IndexOf(q.Seller.Trim(), StringComparison.OrdinalIgnoreCase) >= 0);
             var credits = store.Credits();
             // every row's Credit is filled here, so the credit sort has something to compare.
             foreach (var l in store.Listings) l.Credit = credits.TryGetValue(l.Seller, out int cr) ? cr : 0;
@@ -121,7 +121,7 @@ namespace DriftCity.Game
             var key = q.Sort switch { "no" => (Func<AuctionListing, IComparable>)(l => l.Id), "level" => l => l.Level, "name" => l => l.Name, "price" => l => l.Price, "count" => l => l.Count, "user" => l => l.Seller, "credit" => l => l.Credit, _ => l => (IComparable)(-l.Id) };
             // ties are always broken newest first, so the same query gives the same page order
             // every time.
-            var sorted = (q.Desc ? rows2.OrderByDescending(key) : rows2.OrderBy(key)).ThenByDescending(l => l.Id).ToList();
+            var sorted = (q.Desc ? open.OrderByDescending(key) : open.OrderBy(key)).ThenByDescending(l => l.Id).ToList();
             // rounds up, and there is always at least one page. Example: 27 rows give (27 + 12) /
             // 13 = 3 pages, and 0 rows give 1.
             int pages = Math.Max(1, (sorted.Count + PageRows - 1) / PageRows);

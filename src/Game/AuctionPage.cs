@@ -46,13 +46,13 @@ namespace DriftCity.Game {
                 // A per-iteration copy, zero-based, is needed because a for-loop variable is
                 // shared by all closures; without it every row's buttons and well would read index
                 // 5 after the loop ends.
-                int received = row - 1;
+                int index = row - 1;
                 foreach (string part in new[] { "D", "C", "E" })
-                    Ui.On("ID_INVEN_EXCHANGE_SLOT_" + row + "_" + part, _ => RowButton(received));
+                    Ui.On("ID_INVEN_EXCHANGE_SLOT_" + row + "_" + part, _ => RowButton(index));
                 var well = page.Control("ID_INVEN_EXCHANGE_SLOT_" + row);
                 if (!well) continue;
                 var slot = ItemSlot.On((RectTransform)well.transform);
-                slot.Entry = () => At(received)?.Goods?.Entry();   // same icon/count/tooltip as other slots
+                slot.Entry = () => At(index)?.Goods?.Entry();   // same icon/count/tooltip as other slots
                 slot.Accept = e => e != null && ItemUse.Tradeable(e);
                 // Dropping on a row well starts a new registration (car -1), whatever that row
                 // shows.

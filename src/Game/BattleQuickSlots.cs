@@ -376,9 +376,9 @@ namespace DriftCity.Game
                         setupB.SetVisible("ID_NDLGINVEN_BATTLE_QSLOT_" + d, false);
                 // The plain setup view hides every control whose id contains COVER.
                 if (setupA && !setupB)
-                    foreach (var m2 in setupA.Controls)
-                        if (m2.Data.IdName != null && m2.Data.IdName.Contains("COVER"))
-                            m2.gameObject.SetActive(false);
+                    foreach (var control in setupA.Controls)
+                        if (control.Data.IdName != null && control.Data.IdName.Contains("COVER"))
+                            control.gameObject.SetActive(false);
                 for (int i = 0; i < Slots; i++)
                 {
                     int slot = i;

@@ -79,9 +79,9 @@ namespace DriftCity.Game {
             var list = new List<string>();
             var last = AudioLibrary.LastGameMusic;
             // If several rows name the same file, only the first row is kept.
-            var ordered = Songs.GroupBy(h => h.File, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+            var byFile = Songs.GroupBy(h => h.File, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
             var doneFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            if (!string.IsNullOrEmpty(last) && ordered.TryGetValue(Path.GetFileName(last), out var cur))
+            if (!string.IsNullOrEmpty(last) && byFile.TryGetValue(Path.GetFileName(last), out var cur))
                 while (cur != null && doneFiles.Add(cur.File)) {
                     list.Add("bgm/" + cur.File);
                     cur = cur.TurnOver > 0 ? Songs.FirstOrDefault(x => x.No == cur.TurnOver) : null;

@@ -375,11 +375,11 @@ namespace DriftCity.Game
             // v.x / XZ is the sine of the sideslip, and Asin turns it back into the angle in
             // radians. Example: v = (3, 4) gives 0.6 and about 0.64 rad. The push is then (-1, 0,
             // 0.64) normalised, about (-0.84, 0, 0.54) in car space.
-            float yaw = Mathf.Clamp(v.x / XZ, -1f, 1f);
-            float pitch = Mathf.Asin(yaw);
-            if (pitch == 0f)
+            float sinSlip = Mathf.Clamp(v.x / XZ, -1f, 1f);
+            float slip = Mathf.Asin(sinSlip);
+            if (slip == 0f)
                 return Vector3.zero;
-            return transform.rotation * new Vector3(yaw < 0 ? 1f : -1f, 0f, pitch).normalized;
+            return transform.rotation * new Vector3(sinSlip < 0 ? 1f : -1f, 0f, slip).normalized;
         }
 
         void EmitSmoke(Vector3 pos, Vector3 push)

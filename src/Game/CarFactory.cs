@@ -268,7 +268,7 @@ namespace DriftCity.Game
             // turned around.
             var plate = PartsCatalog.Effective(v, owned, PartSlot.Plate);
             if (plate != null && plate.Nif != null && fs.Exists(plate.Nif))
-                foreach (var (name, pitch) in new[] { ("num_front", 0f), ("num_back", 180f) })
+                foreach (var (name, yaw) in new[] { ("num_front", 0f), ("num_back", 180f) })
                 {
                     var mount = FindNode(root, name);
                     if (!mount) continue;
@@ -276,7 +276,7 @@ namespace DriftCity.Game
                     m.SetParent(mount, false);
                     // The rotation is set from the root, not the mount, so the mount's own
                     // rotation does not tilt the plate.
-                    m.rotation = root.transform.rotation * Quaternion.Euler(0, pitch, 0);
+                    m.rotation = root.transform.rotation * Quaternion.Euler(0, yaw, 0);
                     new NifSceneBuilder().Load(plate.Nif, m);
                 }
 
@@ -312,27 +312,27 @@ namespace DriftCity.Game
             catch (System.Exception ex)
             { Debug.LogWarning($@"{simpleNif}: {ex.Message}"); return null; }
             simple.name = "Simple Model";
-            // `detailed` holds the simple model's renderers and later the tires. Together they
+            // `farRends` holds the simple model's renderers and later the tires. Together they
             // form the second, far level.
-            var detailed = new List<Renderer>(simple.GetComponentsInChildren<Renderer>(true));
-            foreach (var r in detailed) r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            var simpleRends = new List<Renderer>();
-            // `simpleRends` holds every other renderer, tires included, for the first level. So
+            var farRends = new List<Renderer>(simple.GetComponentsInChildren<Renderer>(true));
+            foreach (var r in farRends) r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            var nearRends = new List<Renderer>();
+            // `nearRends` holds every other renderer, tires included, for the first level. So
             // the tires are drawn at both levels.
             foreach (var r in car.GetComponentsInChildren<Renderer>(true))
-                if (!r.transform.IsChildOf(simple.transform)) simpleRends.Add(r);
+                if (!r.transform.IsChildOf(simple.transform)) nearRends.Add(r);
             if (tires != null)
                 foreach (var t in tires)
-                    if (t) detailed.AddRange(t.GetComponentsInChildren<Renderer>(true));
+                    if (t) farRends.AddRange(t.GetComponentsInChildren<Renderer>(true));
             // A level with no renderers would be useless, so the loaded model is dropped.
-            if (detailed.Count == 0 || simpleRends.Count == 0)
+            if (farRends.Count == 0 || nearRends.Count == 0)
             { Object.Destroy(simple); return null; }
             var group = car.AddComponent<LODGroup>();
             // The first level shows down to 1.72% of screen height, the second down to 0.34%, and
             // below that the car is culled.
             group.SetLODs(new[] {
-                new LOD(SimpleLodHeight, simpleRends.ToArray()),
-                new LOD(CullHeight, detailed.ToArray()) });
+                new LOD(SimpleLodHeight, nearRends.ToArray()),
+                new LOD(CullHeight, farRends.ToArray()) });
             group.RecalculateBounds();
             return simple;
         }

@@ -32,16 +32,16 @@ namespace DriftCity.Game
             if (!files.Exists(@"decal\decal.nxt")) return;
             // The car id and variant carry over from the last row with a first cell. Rows before
             // any such row are skipped because both start at -1.
-            int con = -1, dvar = -1;
+            int carId = -1, variant = -1;
             foreach (var line in Text(files.Read(@"decal\decal.nxt")).Split('\n'))
             {
                 var cells = line.TrimEnd('\r').Split('\t');
                 // Short rows are skipped without resetting the carried car id and variant.
                 if (cells.Length < 12) continue;
-                if (cells[0].Length > 0) { int.TryParse(cells[0], out con); int.TryParse(cells[1], out dvar); }
+                if (cells[0].Length > 0) { int.TryParse(cells[0], out carId); int.TryParse(cells[1], out variant); }
                 // A decal must name a sticker listed in sticker.nxt, which is why that file is
                 // read first.
-                if (con < 0 || dvar < 0 || !int.TryParse(cells[6], out int s) || !stickerTextures.TryGetValue(s, out var tex)) continue;
+                if (carId < 0 || variant < 0 || !int.TryParse(cells[6], out int s) || !stickerTextures.TryGetValue(s, out var tex)) continue;
                 var flip = cells[7].Split(':'); var scale = cells[8].Split(':'); var at = cells[10].Split(':'); var rgb = cells[11].Split(':');
                 int.TryParse(cells[5], out int part);
                 var layer = new DecalLayer
@@ -50,7 +50,7 @@ namespace DriftCity.Game
                     ScaleX = F(scale, 0), ScaleY = F(scale, 1), Rotation = F(new[] { cells[9] }, 0), X = F(at, 0), Y = F(at, 1),
                     Color = rgb.Length >= 3 ? new Color(F(rgb, 0) / 255f, F(rgb, 1) / 255f, F(rgb, 2) / 255f) : Color.white
                 };
-                if (!decals.TryGetValue((con, dvar), out var list)) decals[(con, dvar)] = list = new List<DecalLayer>();
+                if (!decals.TryGetValue((carId, variant), out var list)) decals[(carId, variant)] = list = new List<DecalLayer>();
                 list.Add(layer);
             }
         }

@@ -376,9 +376,9 @@ namespace DriftCity.Game
             {
                 // The server keeps the score: hits are collected and sent as
                 // one total per unit.
-                float sent;
-                pendingDamage.TryGetValue(t.Unit, out sent);
-                pendingDamage[t.Unit] = sent + damage;
+                float unsent;
+                pendingDamage.TryGetValue(t.Unit, out unsent);
+                pendingDamage[t.Unit] = unsent + damage;
                 return;
             }
             t.Health -= damage;
@@ -477,12 +477,12 @@ namespace DriftCity.Game
             truckFinished = true;
             finishIn = -1f;
             if (lil != null && lil.Car) lil.Car.ClosePose = true;
-            HuvTarget light = pack.FirstOrDefault();
-            if (light == null || light.Stopped) return;
-            light.Health = 0f;
+            HuvTarget lead = pack.FirstOrDefault();
+            if (lead == null || lead.Stopped) return;
+            lead.Health = 0f;
             // The lead is stopped through Stop, so the pack rules decide whether this ends the
             // chase.
-            Stop(light);
+            Stop(lead);
         }
 
         private void Update()
@@ -729,14 +729,14 @@ namespace DriftCity.Game
                 {
                     // At level 10 a normal HUV gives 300 + 600 = 900 exp before MitaDrink and 2500
                     // + 4000 = 6500 Mito; a boss gives 2100 exp and 16000 Mito.
-                    long grimers = MitaDrink.Apply((isBoss ? 1500 : 300) + 60L * p.Level);
-                    long mita = (isBoss ? 12000 : 2500) + 400L * p.Level;
+                    long exp = MitaDrink.Apply((isBoss ? 1500 : 300) + 60L * p.Level);
+                    long mito = (isBoss ? 12000 : 2500) + 400L * p.Level;
                     int before = p.Level;
-                    p.AddExp(grimers);
-                    p.Mito += mita;
+                    p.AddExp(exp);
+                    p.Mito += mito;
                     p.HuvCaught++;
                     if (isBoss) p.BossesCaught++;
-                    return new Progress.Result { Ok = true, Exp = grimers, Mito = mita, LevelUps = p.Level - before };
+                    return new Progress.Result { Ok = true, Exp = exp, Mito = mito, LevelUps = p.Level - before };
                 }, r =>
                 {
                     if (!r.Ok) { DriftCity.UI.UiPopup.Message("HUV " + info?.UiName + " stopped! (no reward: " + r.Error + ")", null); return; }

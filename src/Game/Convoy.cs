@@ -132,7 +132,7 @@ namespace DriftCity.Game
                     Debug.LogWarning($"Create Convoy Fail: {id}");
                     continue;
                 }
-                var gun = HuvTarget.BodyNif(info) ?? $@"vehicle\huv\{info.FileName}";
+                var model = HuvTarget.BodyNif(info) ?? $@"vehicle\huv\{info.FileName}";
                 // Added after the table lookup, so an unknown id leaves no gap. A failed spawn
                 // below does leave one.
                 behindLeader += SpawnSpacing;
@@ -151,7 +151,7 @@ namespace DriftCity.Game
                     lane = prev;
                     along += traffic.Network.Lanes[lane].Length;
                 }
-                var car = traffic.SpawnModel(gun, lane, Mathf.Max(0, along), CruiseFor(id));
+                var car = traffic.SpawnModel(model, lane, Mathf.Max(0, along), CruiseFor(id));
                 if (!car)
                 {
                     Debug.LogWarning($"Create Convoy Fail: {id}");

@@ -45,10 +45,10 @@ namespace DriftCity.Game
                 {
                     // Rows need at least 11 fields, and column 9 supplies the category; rows where
                     // it or the index do not parse are dropped.
-                    if (f.Length < 11 || !int.TryParse(f[9].Trim(), out int grade) || !int.TryParse(f[1].Trim(), out int idx)) continue;
+                    if (f.Length < 11 || !int.TryParse(f[9].Trim(), out int category) || !int.TryParse(f[1].Trim(), out int idx)) continue;
                     var r = new CouponRow
                     {
-                        Category = grade, Index = idx, Display = f[2].Trim() == "1",
+                        Category = category, Index = idx, Display = f[2].Trim() == "1",
                         Count = Int(f[3]), Minutes = Int(f[4]), CarName = f[5].Trim(), CarId = Int(f[6]), CouponItem = f[7].Trim(), Grade = Int(f[8]),
                     };
                     // Int gives -1 for blank or bad fields, so a row is dropped only when both

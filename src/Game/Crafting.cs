@@ -137,7 +137,7 @@ namespace DriftCity.Game
         }
 
         /// <summary>Exp at which the current level starts, and exp at which it ends.</summary>
-        public static (long into, long width) LevelSpan(long exp)
+        public static (long floor, long ceiling) LevelSpan(long exp)
         {
             LoadLevels();
             // Assumes ascending thresholds. With {100, 300}: 50 gives (0, 100), 150 gives (100,

@@ -437,7 +437,7 @@ namespace DriftCity.Game
         /// times.</summary>
         static void ShowJob(NuiView v, string p, DeliveryJob j)
         {
-            string[] warns = { "GOLD", "SILVER", "BRONZE" };
+            string[] medals = { "GOLD", "SILVER", "BRONZE" };
             for (int m = 0; m < 3; m++)
             {
                 // The third field is ms % 1000 * 3 / 50, so it runs 0 to 59, not hundredths. For
@@ -445,7 +445,7 @@ namespace DriftCity.Game
                 // index 0, 1, 2 is gold, silver, bronze, matching the table columns.
                 int ms = Mathf.RoundToInt(j.Time[m] * 1000f);
                 int s = ms / 1000;
-                v.SetText(p + "REWARDTEXT_MEDAL_" + warns[m],
+                v.SetText(p + "REWARDTEXT_MEDAL_" + medals[m],
                     MissionText.Printf("%d:%02d:%02d %dExp %dMito",
                         s / 60, s % 60, ms % 1000 * 3 / 50, j.Exp[m], j.Mito[m]));
             }

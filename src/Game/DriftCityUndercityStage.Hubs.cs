@@ -241,19 +241,19 @@ namespace DriftCity.Game
             // The UFO bonus restarts with each attempt.
             UfoBonus = 0;
 
-            var network = session ? session.Traffic : null;
+            var traffic = session ? session.Traffic : null;
             // Without a lane network no UFOs are placed.
-            if (network != null ? network.Network == null || network.Network.Lanes.Count == 0 : true) return;
+            if (traffic != null ? traffic.Network == null || traffic.Network.Lanes.Count == 0 : true) return;
             int ufos = 0;
             // At most 16 UFOs, one per stride of about a sixteenth of the lanes.
-            for (int i = 0; i < network.Network.Lanes.Count && ufos < 16; i += Mathf.Max(1, network.Network.Lanes.Count / 16))
+            for (int i = 0; i < traffic.Network.Lanes.Count && ufos < 16; i += Mathf.Max(1, traffic.Network.Lanes.Count / 16))
             {
-                var lane = network.Network.Lanes[i];
+                var lane = traffic.Network.Lanes[i];
                 // Lanes shorter than 80 m are skipped.
                 if (lane.Length < 80f) continue;
-                if (!network.Sample(i, lane.Length * 0.3f, out var mid, out _)) continue;
+                if (!traffic.Sample(i, lane.Length * 0.3f, out var mid, out _)) continue;
                 // Each UFO patrols 60 m along its lane, starting at the 30% point.
-                if (!network.Sample(i, lane.Length * 0.3f + 60f, out var end, out _)) continue;
+                if (!traffic.Sample(i, lane.Length * 0.3f + 60f, out var end, out _)) continue;
                 // UFO indexes start at 200.
                 var ufo = MakeHub(HubKind.Ufo, 200 + ufos++, mid, Quaternion.identity);
                 ufo.PatrolA = ufo.transform.position; ufo.PatrolB = Ground(end, 0f) + Vector3.up * 6f;

@@ -63,18 +63,18 @@ namespace DriftCity.Game
         {
             string file = info.FileName ?? "";
             if (file.EndsWith(".kfm", StringComparison.OrdinalIgnoreCase)) file = System.IO.Path.ChangeExtension(file, ".nif");
-            var byPage = "vehicle\\huv\\" + file;
+            var bodyNif = "vehicle\\huv\\" + file;
             // Without the model the HUV is not made.
-            if (!DriftCityData.Files.Exists(byPage)) return null;
-            var byFile = "vehicle\\huv\\" + System.IO.Path.GetFileNameWithoutExtension(file) + "_tire.nif";
+            if (!DriftCityData.Files.Exists(bodyNif)) return null;
+            var tireNif = "vehicle\\huv\\" + System.IO.Path.GetFileNameWithoutExtension(file) + "_tire.nif";
             // A missing tire model falls back to the shared one.
-            if (!DriftCityData.Files.Exists(byFile)) byFile = "vehicle\\huv\\huv01_a_tire.nif";
+            if (!DriftCityData.Files.Exists(tireNif)) tireNif = "vehicle\\huv\\huv01_a_tire.nif";
             GameObject car;
             try
             {
-                car = CarFactory.BuildVisual(byPage, byFile, new Vector3(0f, -2000f, 0f), Quaternion.identity, out _, out _, 0.32f);
+                car = CarFactory.BuildVisual(bodyNif, tireNif, new Vector3(0f, -2000f, 0f), Quaternion.identity, out _, out _, 0.32f);
             }
-            catch (Exception e) { Debug.LogWarning("Undercity HUV " + byPage + ": " + e.Message); return null; }
+            catch (Exception e) { Debug.LogWarning("Undercity HUV " + bodyNif + ": " + e.Message); return null; }
             // Kept inactive while TrySpawn uses it. It is destroyed afterwards in every case.
             car.SetActive(false);
             bool ok = traffic.TrySpawn(out var huv, car, 80f, 260f);

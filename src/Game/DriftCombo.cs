@@ -444,12 +444,12 @@ namespace DriftCity.Game
             var c = box ? box.center : Vector3.zero;
             var size = box ? box.size : new Vector3(2f, 1.6f, 4.6f);
             // The longer of x and z is taken as the car's length.
-            bool length = size.z >= size.x;
+            bool zIsLength = size.z >= size.x;
             float halfLength = Mathf.Max(size.x, size.z) * 0.5f;
             float halfWidth = Mathf.Min(size.x, size.z) * 0.5f;
             var d = local - c;
-            float along = length ? d.z : d.x;
-            float across = length ? d.x : d.z;
+            float along = zIsLength ? d.z : d.x;
+            float across = zIsLength ? d.x : d.z;
             float edgeA = along > 0 ? halfLength : -halfLength;
             float edgeC = across > 0 ? halfWidth : -halfWidth;
             // clamp the in-line coordinate to the box edge; use the corner only when the
@@ -545,12 +545,12 @@ namespace DriftCity.Game
         void UpdateWrongWay(TrafficSystem traffic, Vector3 pos, float kmh, float dt)
         {
             // The car's own road state is used when it has roads. Otherwise the lane grid is used.
-            bool onLane = road && road.HasRoads
+            bool wrongWay = road && road.HasRoads
                 ? road.WrongWay
                 : traffic && traffic.Network != null && Lanes.WrongWay(traffic.Network, pos, car.transform.forward);
-            if (!onLane)
+            if (!wrongWay)
             {
-                // Off-lane time drains four times as fast as it builds.
+                // Wrong-way time drains four times as fast as it builds.
                 reverseTime = Mathf.Max(0f, reverseTime - dt * 4f);
                 return;
             }

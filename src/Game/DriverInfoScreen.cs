@@ -233,15 +233,15 @@ namespace DriftCity.Game
         }
 
         // ── the shared grid ──────────────────────────────────────────────────────
-        static void FillCommon(NuiView v, string P_, Card c)
+        static void FillCommon(NuiView v, string prefix, Card c)
         {
-            v.SetText(P_ + "NAME", c.Name);
+            v.SetText(prefix + "NAME", c.Name);
             var inCrew = !string.IsNullOrEmpty(c.Crew);
             // A crew that is hidden clears the name.
-            v.SetVisible(P_ + "RACINGTEAM", inCrew);
-            v.SetText(P_ + "RACINGTEAM", c.Crew);
+            v.SetVisible(prefix + "RACINGTEAM", inCrew);
+            v.SetText(prefix + "RACINGTEAM", c.Crew);
             // The crew name is coloured by its grade.
-            var crewCtl = v.Control(P_ + "RACINGTEAM");
+            var crewCtl = v.Control(prefix + "RACINGTEAM");
             var crewText = crewCtl ? crewCtl.GetComponentInChildren<Text>(true) : null;
             // S, A and B get their own colours; any other grade, including the default "C", is
             // white.
@@ -251,28 +251,28 @@ namespace DriftCity.Game
                 c.CrewGrade == "B" ? new Color32(0x00, 0x99, 0xFF, 0xFF) :
                                      new Color32(0xFF, 0xFF, 0xFF, 0xFF);
             // Mark 0 is passed when there is no crew, whatever CrewMark holds.
-            SocialUi.ShowMark(v, P_ + "TEAMMARK", inCrew ? c.CrewMark : 0);
+            SocialUi.ShowMark(v, prefix + "TEAMMARK", inCrew ? c.CrewMark : 0);
 
-            Portrait(v, P_ + "IMG_POS", c.Avatar);
-            v.SetText(P_ + "LEVEL", MissionText.Printf("%3u", c.Level));
-            v.SetText(P_ + "EXP", c.Exp.ToString("N0"));
-            v.SetText(P_ + "BATTLERECORD_1ST", MissionText.Get("10159", c.Races, c.Wins));
-            v.SetText(P_ + "BATTLERECORD_2ND", MissionText.Get("10160", c.TeamRaces, c.TeamWins));
-            v.SetText(P_ + "QUICKSERVICE_REC", MissionText.Get("10161", c.Deliveries));
-            v.SetText(P_ + "TOTALKM", MissionText.Get("10729", (long)c.Km));
-            v.SetText(P_ + "LADDERRECORD", c.Ladder ?? "-");
+            Portrait(v, prefix + "IMG_POS", c.Avatar);
+            v.SetText(prefix + "LEVEL", MissionText.Printf("%3u", c.Level));
+            v.SetText(prefix + "EXP", c.Exp.ToString("N0"));
+            v.SetText(prefix + "BATTLERECORD_1ST", MissionText.Get("10159", c.Races, c.Wins));
+            v.SetText(prefix + "BATTLERECORD_2ND", MissionText.Get("10160", c.TeamRaces, c.TeamWins));
+            v.SetText(prefix + "QUICKSERVICE_REC", MissionText.Get("10161", c.Deliveries));
+            v.SetText(prefix + "TOTALKM", MissionText.Get("10729", (long)c.Km));
+            v.SetText(prefix + "LADDERRECORD", c.Ladder ?? "-");
             // The ladder row falls back to the "-" cover until the server supplies a class and rank.
-            v.SetVisible(P_ + "LADDERRECORD_COVER", c.Ladder == null);
-            v.SetVisible(P_ + "LICENSE", c.Licence >= 0);                        // left blank if the player has no licence
-            v.SetVisible(P_ + "TEAMROO", c.Roo);
+            v.SetVisible(prefix + "LADDERRECORD_COVER", c.Ladder == null);
+            v.SetVisible(prefix + "LICENSE", c.Licence >= 0);                        // left blank if the player has no licence
+            v.SetVisible(prefix + "TEAMROO", c.Roo);
 
             var car = c.Vehicle >= 0 ? GameTables.Car(c.Vehicle) : null;
-            v.SetVisible(P_ + "CARNAME_POS", car != null);
-            v.SetVisible(P_ + "CARGRADE_POS", car != null);
+            v.SetVisible(prefix + "CARNAME_POS", car != null);
+            v.SetVisible(prefix + "CARGRADE_POS", car != null);
             if (car == null) return;
             var g = ShopData.Grade(car, c.Grade);
-            OriginalMenus.Plate(v, P_ + "CARNAME_POS", g?.UiName ?? car.UiName, car);
-            OriginalMenus.Emblem(v, P_ + "CARGRADE_POS", g);
+            OriginalMenus.Plate(v, prefix + "CARNAME_POS", g?.UiName ?? car.UiName, car);
+            OriginalMenus.Emblem(v, prefix + "CARGRADE_POS", g);
         }
 
         static void Portrait(NuiView v, string id, int avatar)

@@ -134,13 +134,13 @@ namespace DriftCity.Game
         {
             // Five captions from consecutive text ids, 4 s each, at 20, 24 and 28 s, so phase 1
             // lasts 32 s.
-            int picture = roo ? 10670 : 10675;
+            int firstText = roo ? 10670 : 10675;
             List<Line> lines = new List<Line>();
-            lines.Add(new Line { Start = 20, Duration = 4, Y = 590, Font = 2, Text = MissionText.Get((picture).ToString()) });
-            lines.Add(new Line { Start = 20, Duration = 4, Y = 655, Font = 2, Text = MissionText.Get((picture + 1).ToString()) });
-            lines.Add(new Line { Start = 24, Duration = 4, Y = 590, Font = 2, Text = MissionText.Get((picture + 2).ToString()) });
-            lines.Add(new Line { Start = 24, Duration = 4, Y = 655, Font = 2, Text = MissionText.Get((picture + 3).ToString()) });
-            lines.Add(new Line { Start = 28, Duration = 4, Y = 590, Font = 2, Text = MissionText.Get((picture + 4).ToString()) });
+            lines.Add(new Line { Start = 20, Duration = 4, Y = 590, Font = 2, Text = MissionText.Get((firstText).ToString()) });
+            lines.Add(new Line { Start = 20, Duration = 4, Y = 655, Font = 2, Text = MissionText.Get((firstText + 1).ToString()) });
+            lines.Add(new Line { Start = 24, Duration = 4, Y = 590, Font = 2, Text = MissionText.Get((firstText + 2).ToString()) });
+            lines.Add(new Line { Start = 24, Duration = 4, Y = 655, Font = 2, Text = MissionText.Get((firstText + 3).ToString()) });
+            lines.Add(new Line { Start = 28, Duration = 4, Y = 590, Font = 2, Text = MissionText.Get((firstText + 4).ToString()) });
             return lines;
         }
 

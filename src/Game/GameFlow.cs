@@ -152,8 +152,8 @@ namespace DriftCity.Game
             if (!car || profile?.Car == null) return;
             // Stats come back as top speed then acceleration, while ApplyStats takes acceleration
             // first.
-            var (top, accel, boost, crash) = ShopData.Stats(GameTables.Car(profile.Car.VehicleIndex), profile.Car);
-            car.ApplyStats(accel, top, boost, crash);
+            var (top, accel, crash, boost) = ShopData.Stats(GameTables.Car(profile.Car.VehicleIndex), profile.Car);
+            car.ApplyStats(accel, top, crash, boost);
         }
         public void RepaintCar()
         {
@@ -455,19 +455,19 @@ namespace DriftCity.Game
             NuiView view = ui.Open(4140000);
             view.SetText("ID_SELECT_CHARACTER_VERSION", "DRIFT CITY REMASTERED");
             RefreshCharacterSelect(view);
-            for (int bitmap = 1; bitmap <= 3; bitmap++)
+            for (int n = 1; n <= 3; n++)
             {
                 // The loop counter is copied so each button's handler keeps its own slot, instead
                 // of all handlers seeing the counter's final value.
-                int slot = bitmap - 1, sid = bitmap;
-                ui.On($"ID_SELECT_CHARACTER{bitmap}_COVER", clicked => { selectedSlot = slot; RefreshCharacterSelect(clicked); });
-                ui.On($"ID_SELECT_CHARACTER{bitmap}_CREATE_LICENSE", _ => { selectedSlot = slot; CreateCharacterInSlot(); });
-                ui.On($"ID_SELECT_CHARACTER{bitmap}_CREATE_LICENSE_IMG", _ => { selectedSlot = slot; CreateCharacterInSlot(); });
-                ui.On($"ID_SELECT_CHARACTER{bitmap}_DEL_BTN", clicked => DeleteCharacter(clicked, slot));
-                ui.On($"ID_SELECT_CHARACTER{bitmap}_DEL_CANCEL", clicked => CancelDeletion(clicked, slot));
-                if (view.Control($"ID_SELECT_CHARACTER{bitmap}_COVER") is { } cover)
+                int slot = n - 1, sid = n;
+                ui.On($"ID_SELECT_CHARACTER{n}_COVER", clicked => { selectedSlot = slot; RefreshCharacterSelect(clicked); });
+                ui.On($"ID_SELECT_CHARACTER{n}_CREATE_LICENSE", _ => { selectedSlot = slot; CreateCharacterInSlot(); });
+                ui.On($"ID_SELECT_CHARACTER{n}_CREATE_LICENSE_IMG", _ => { selectedSlot = slot; CreateCharacterInSlot(); });
+                ui.On($"ID_SELECT_CHARACTER{n}_DEL_BTN", clicked => DeleteCharacter(clicked, slot));
+                ui.On($"ID_SELECT_CHARACTER{n}_DEL_CANCEL", clicked => CancelDeletion(clicked, slot));
+                if (view.Control($"ID_SELECT_CHARACTER{n}_COVER") is { } cover)
                     cover.Hovered += on => { for (int a = 1; a <= 3; a++) view.SetVisible($"ID_SELECT_CHARACTER{sid}_ONMOUSE{a}", on && view.Control($"ID_SELECT_CHARACTER{sid}_COVER").isActiveAndEnabled); };
-                if (view.Control($"ID_SELECT_CHARACTER{bitmap}_DEL_BTN") is { } delBtn)
+                if (view.Control($"ID_SELECT_CHARACTER{n}_DEL_BTN") is { } delBtn)
                     delBtn.Hovered += on => view.SetVisible($"ID_SELECT_CHARACTER{sid}_DEL_TOOLTIP", on);
             }
             ui.On("ID_CREATE_CHARACTER_ENTER", _ =>
@@ -525,14 +525,14 @@ namespace DriftCity.Game
             v.SetVisible("ID_CREATE_CHARACTER_ENTER", empty);
             v.SetVisible("ID_SELECT_CHARACTER_ENTER", !empty);
             v.SetVisible("ID_SELECT_CHARACTER_RECENT", false);
-            for (int bitmap = 1; bitmap <= 3; bitmap++)
+            for (int slot = 1; slot <= 3; slot++)
             {
-                PlayerProfile s = empty ? null : slots[bitmap - 1];
+                PlayerProfile s = empty ? null : slots[slot - 1];
                 // A slot is drawn large only when it is the selected one. Every other filled slot
                 // gets the small plate.
-                bool active = !empty && bitmap - 1 == selectedSlot;
+                bool active = !empty && slot - 1 == selectedSlot;
                 bool filled = s != null;
-                string prefix = "ID_SELECT_CHARACTER" + bitmap;
+                string prefix = "ID_SELECT_CHARACTER" + slot;
                 // strip the cover: the plate (large when active, small otherwise) and whatever belongs to the state
                 foreach (string suffix in new[] { "_OMDCOVER_SMALL", "_NAME_SMALL", "_LEVEL_SMALL", "_TEAMNAME_SMALL", "_DATE_SMALL" })
                     v.SetVisible(prefix + suffix, !empty && !active && filled);
@@ -546,13 +546,13 @@ namespace DriftCity.Game
                 v.SetVisible(prefix + "_TEAMMARK", false);
                 foreach (string suffix in new[] { "_DEL_MARK", "_DEL_COVER", "_DEL_CANCEL", "_TIME", "_DEL_TOOLTIP" })
                     v.SetVisible(prefix + suffix, false);
-                if (filled && !online && CharacterDeletion.Marked(bitmap - 1))
+                if (filled && !online && CharacterDeletion.Marked(slot - 1))
                 {
                     foreach (string suffix in new[] { "_DEL_MARK", "_DEL_COVER", "_DEL_CANCEL", "_TIME" })
                         v.SetVisible(prefix + suffix, active);
                     v.SetVisible(prefix + "_DEL_MARK_SMALL", !active);
                     v.SetVisible(prefix + "_DEL_BTN", false);
-                    v.SetText(prefix + "_TIME", CharacterDeletion.TimeText(CharacterDeletion.Remaining(bitmap - 1)));
+                    v.SetText(prefix + "_TIME", CharacterDeletion.TimeText(CharacterDeletion.Remaining(slot - 1)));
                 }
                 v.SetVisible(prefix + "_CREATE_LICENSE", !empty && !filled);
                 v.SetVisible(prefix + "_CREATE_LICENSE_IMG", !empty && !filled);
@@ -564,8 +564,8 @@ namespace DriftCity.Game
                     // The avatar is a number from 1 to 8, and exactly one of the eight pictures
                     // matches it.
                     bool chosen = filled && a == s.Avatar;
-                    v.SetVisible($"ID_SELECT_CHARACTER_CHARIMG{bitmap}_{a:00}", active && chosen);
-                    v.SetVisible($"ID_SELECT_CHARACTER_CHARIMG{bitmap}_SMALL_{a:00}", !empty && !active && chosen);
+                    v.SetVisible($"ID_SELECT_CHARACTER_CHARIMG{slot}_{a:00}", active && chosen);
+                    v.SetVisible($"ID_SELECT_CHARACTER_CHARIMG{slot}_SMALL_{a:00}", !empty && !active && chosen);
                 }
                 if (filled)
                 {

@@ -575,21 +575,21 @@ namespace DriftCity.Game
 
         /// <summary>차량 하나에 차량 그림자 옵션을 반영한다(OptionsHost가 새 차량에도 건다). 끌 때는 렌더러에
         /// OptionShadowTag를 붙여 두고, 켤 때는 그 태그가 붙은 렌더러만 되돌린다.</summary>
-        internal static void CarShadows(GameObject car, bool real)
+        internal static void CarShadows(GameObject car, bool on)
         {
             // This includes inactive child renderers.
             foreach (var r in car.GetComponentsInChildren<Renderer>(true))
             {
                 // The tag marks only renderers this option turned off, so renderers that never
                 // cast shadows stay off when shadows come back on.
-                bool noRaytrace = r.GetComponent<OptionShadowTag>();
-                if (real && noRaytrace)
+                bool tagged = r.GetComponent<OptionShadowTag>();
+                if (on && tagged)
                 {
                     r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
                     // Destroy takes effect at the end of the frame, not immediately.
                     UnityEngine.Object.Destroy(r.GetComponent<OptionShadowTag>());
                 }
-                else if (!real && !noRaytrace && r.shadowCastingMode != UnityEngine.Rendering.ShadowCastingMode.Off)
+                else if (!on && !tagged && r.shadowCastingMode != UnityEngine.Rendering.ShadowCastingMode.Off)
                 {
                     r.gameObject.AddComponent<OptionShadowTag>();
                     r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;

@@ -11,8 +11,8 @@ namespace DriftCity.Game
     /// race run is live; and the thrown-HUV "Find the X" beat while a chase mission runs.</summary>
     public sealed class GuideTextDriver : MonoBehaviour
     {
-        const int VariantSimpleBoss = 920000;
-        const int VariantAdvBoss = 930000;
+        const int SimpleDialog = 920000;
+        const int AdvDialog = 930000;
 
         static GuideTextDriver instance;
         NuiView view;
@@ -110,8 +110,8 @@ namespace DriftCity.Game
             }
 
             // A Simple<->Adv switch reopens the screen in the other layout.
-            bool good = GameOptions.MainUIType != 0;
-            if (view && good != adv)
+            bool wantAdv = GameOptions.MainUIType != 0;
+            if (view && wantAdv != adv)
             {
                 UiManager.Instance.Close(view);
                 view = null;
@@ -119,8 +119,8 @@ namespace DriftCity.Game
 
             if (!view)
             {
-                adv = good;
-                view = UiManager.Instance.Open(adv ? VariantAdvBoss : VariantSimpleBoss);
+                adv = wantAdv;
+                view = UiManager.Instance.Open(adv ? AdvDialog : SimpleDialog);
                 if (!view) return;
                 // The screen is interaction-transparent.
                 foreach (var g in view.GetComponentsInChildren<UnityEngine.UI.Graphic>(true))
@@ -163,8 +163,8 @@ namespace DriftCity.Game
             {
                 // Once the map-loading prompt is over, the city's name comes up.
                 named = true;
-                var name = GuideText.CityKind(city);
-                if (name != null) GuideText.Flash(name.Value, 3f);
+                var cityKind = GuideText.CityKind(city);
+                if (cityKind != null) GuideText.Flash(cityKind.Value, 3f);
             }
 
             if (p != null)

@@ -137,8 +137,8 @@ public static class Harvest
         if (!EventNet.Take(p, Receipt, 1)) return EventReply.Fail(EventUi.T("11912", "Need more receipt item."));
         // The step comes from the lifetime delivered-receipt counter, not from the receipts
         // currently held. One receipt is taken before the draw.
-        int cost = Step(EventNet.State(p).HarvestReceipts);
-        var rows = EventItems.Pools.Rows($"receipt_reward_step_{cost:00}").Where(x => x.Probability > 0).ToList();
+        int step = Step(EventNet.State(p).HarvestReceipts);
+        var rows = EventItems.Pools.Rows($"receipt_reward_step_{step:00}").Where(x => x.Probability > 0).ToList();
         var r = new EventReply { Ok = true };
         if (rows.Count == 0) return r;
         // This is a weighted pick over the positive-probability rows. With weights 10, 30 and 60
@@ -162,7 +162,7 @@ public static class Harvest
     #region Basket
     public static void CraftBasket(string recipe, Action<bool> done) => HarvestScreens.OpenRecipe(recipe, done);
 
-    public static readonly Dictionary<string, (int Brown, int White, int Ivory)> BasketNeeds = new()
+    public static readonly Dictionary<string, (int Black, int White, int Pink)> BasketNeeds = new()
         { { "g_choco_recipe", (10, 0, 0) }, { "h_choco_recipe", (3, 7, 0) }, { "s_choco_recipe", (3, 3, 4) } };
 
     public static EventReply BasketOffline(PlayerProfile p, string recipe, System.Random rng)
@@ -171,11 +171,11 @@ public static class Harvest
         // Twinkling wrapping is used ahead of careful wrapping when both are held.
         string wrap = p.Count("twinkling_wrapping") > 0 ? "twinkling_wrapping" : p.Count("careful_wrapping") > 0 ? "careful_wrapping" : null;
         if (wrap == null) return EventReply.Fail($"You need {EventItems.Name("careful_wrapping")}.");
-        if (p.Count("black_chocolete") < need.Brown || p.Count("white_chocolete") < need.White || p.Count("pink_chocolete") < need.Ivory)
+        if (p.Count("black_chocolete") < need.Black || p.Count("white_chocolete") < need.White || p.Count("pink_chocolete") < need.Pink)
             return EventReply.Fail("Not enough eggs.");
-        p.Give(wrap, -1); p.Give("black_chocolete", -need.Brown);
+        p.Give(wrap, -1); p.Give("black_chocolete", -need.Black);
         if (need.White > 0) p.Give("white_chocolete", -need.White);
-        if (need.Ivory > 0) p.Give("pink_chocolete", -need.Ivory);
+        if (need.Pink > 0) p.Give("pink_chocolete", -need.Pink);
         // The pool name uses the recipe's first letter, for example "g_choco_recipe" with
         // twinkling wrapping gives "rw_g_recipe_twinkling".
         string pool = "rw_" + recipe[0] + "_recipe_" + (wrap == "twinkling_wrapping" ? "twinkling" : "careful");

@@ -423,13 +423,12 @@ namespace DriftCity.Game {
             var (b, w, pk) = Harvest.BasketNeeds[recipe];
             bool twink = P.Count("twinkling_wrapping") > 0;
             bool careful = P.Count("careful_wrapping") > 0;
-            // Twinkling wrapping is used when owned, otherwise careful. needC is shown against the
-            // twinkling count and needT against the careful count, so the one used needs 1 and the
-            // other 0. With neither owned, both need 1 and stay red.
-            int needC = twink ? 1 : (careful ? 0 : 1);
-            int needT = twink ? 0 : 1;
-            SetCount(valen, "ID_VALEN_WRAP2_COUNT", P.Count("twinkling_wrapping"), needC);
-            SetCount(valen, "ID_VALEN_WRAP1_COUNT", P.Count("careful_wrapping"), needT);
+            // Twinkling wrapping is used when owned, otherwise careful, so the one used needs 1
+            // and the other 0. With neither owned, both need 1 and stay red.
+            int needTwinkling = twink ? 1 : (careful ? 0 : 1);
+            int needCareful = twink ? 0 : 1;
+            SetCount(valen, "ID_VALEN_WRAP2_COUNT", P.Count("twinkling_wrapping"), needTwinkling);
+            SetCount(valen, "ID_VALEN_WRAP1_COUNT", P.Count("careful_wrapping"), needCareful);
             SetCount(valen, "ID_VALEN_BLACK_COUNT", P.Count("black_chocolete"), b);
             SetCount(valen, "ID_VALEN_WHITE_COUNT", P.Count("white_chocolete"), w);
             SetCount(valen, "ID_VALEN_PINK_COUNT", P.Count("pink_chocolete"), pk);

@@ -186,12 +186,12 @@ namespace DriftCity.Game
                 for (int i = 0; i < Buttons.Length; i++)
                 {
                     // A long title keeps only the part before " / ".
-                    var children = indexTitles[i];
+                    var title = indexTitles[i];
                     // A title of more than 26 characters that contains " / " keeps only the text
                     // before it.
-                    if (children.Length > 26 && children.Contains(" / "))
-                        children = children.Substring(0, children.IndexOf(" / ", StringComparison.Ordinal));
-                    view.SetText("ID_HELPADV_" + Buttons[i], "   " + children);
+                    if (title.Length > 26 && title.Contains(" / "))
+                        title = title.Substring(0, title.IndexOf(" / ", StringComparison.Ordinal));
+                    view.SetText("ID_HELPADV_" + Buttons[i], "   " + title);
                 }
             }
             // Layout runs before Show, because Show may expand a category and lay out again.

@@ -41,11 +41,11 @@ namespace DriftCity.Game
             this.prefix = prefix;
             var files = DriftCityData.Files;
 
-            var parent0 = new GameObject("Passerby kit " + prefix);
-            parent0.transform.SetParent(parent, false);
+            var holderObject = new GameObject("Passerby kit " + prefix);
+            holderObject.transform.SetParent(parent, false);
             // The holder is made inactive before any scene is built under it.
-            parent0.SetActive(false);
-            holder = parent0.transform;
+            holderObject.SetActive(false);
+            holder = holderObject.transform;
             for (int p = 0; p < 3; p++)
             {
                 string file = $@"vehicle\npc\{prefix}_parts{p:00}.nif";
@@ -195,22 +195,22 @@ namespace DriftCity.Game
             var host = new GameObject("Pedestrian " + prefix);
             host.transform.SetParent(parent, false);
 
-            Transform src0 = null;
+            Transform templateBip01 = null;
             // The template must contain a node named Bip01.
             foreach (var t in skeletonTemplate.GetComponentsInChildren<Transform>(true))
-                if (t.name == "Bip01") { src0 = t; break; }
+                if (t.name == "Bip01") { templateBip01 = t; break; }
 
-            var rootT = UnityEngine.Object.Instantiate(src0.gameObject, host.transform).transform;
+            var rootT = UnityEngine.Object.Instantiate(templateBip01.gameObject, host.transform).transform;
             // Instantiate appends "(Clone)"; the clips look the bone up by name.
             rootT.name = "Bip01";
 
             // This is Bip01's pose relative to the template root. Setting it as the copy's local
             // pose under the host keeps the same offset.
-            var toClone = skeletonTemplate.transform.worldToLocalMatrix * src0.localToWorldMatrix;
+            var toClone = skeletonTemplate.transform.worldToLocalMatrix * templateBip01.localToWorldMatrix;
             rootT.localPosition = toClone.GetColumn(3);
             rootT.localRotation = toClone.rotation;
             // Lossy scale folds any scale from the template's ancestors into the copy's root.
-            rootT.localScale = src0.lossyScale;
+            rootT.localScale = templateBip01.lossyScale;
             // the geometry the copy brings along is not wanted
             foreach (var r in rootT.GetComponentsInChildren<Renderer>(true))
                 UnityEngine.Object.Destroy(r.gameObject);
@@ -344,12 +344,12 @@ namespace DriftCity.Game
                     }
                     Set(bone, tr, hasT, q, hasR, accum);
                 }
-                else if (interp is NiTransformInterpolator tr1)
+                else if (interp is NiTransformInterpolator transformInterp)
                 {
                     // The interpolator's own pose is the default; keys in its
                     // data replace it.
-                    var tr = tr1.Translation;
-                    var q = tr1.Rotation;
+                    var tr = transformInterp.Translation;
+                    var q = transformInterp.Rotation;
                     bool hasT = Valid(tr.X);
                     bool hasR = Valid(q.W);
                     if (streams != null)

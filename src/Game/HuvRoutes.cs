@@ -73,16 +73,16 @@ namespace DriftCity.Game
             if (d == null || d.Length < 24) return routes;
 
             // Wrapper chunk: a 5 followed by a size reaching to the end of the file, within the first 128 bytes.
-            int chip = -1;
+            int payload = -1;
             // Scans only offsets 8 to 127, and i + 8 keeps both ints in range. The size counts the
             // 8-byte header: in a 1000-byte file a wrapper at 16 holds 984, and its payload starts
             // at 24.
             for (int i = 8; i + 8 <= d.Length && i < 128; i++)
                 if (BitConverter.ToInt32(d, i) == 5 && BitConverter.ToInt32(d, i + 4) == d.Length - i)
-                { chip = i + 8; break; }
-            if (chip < 0) return routes;
+                { payload = i + 8; break; }
+            if (payload < 0) return routes;
 
-            int o = chip;
+            int o = payload;
             while (o + 8 <= d.Length)
             {
                 uint id = BitConverter.ToUInt32(d, o);

@@ -219,10 +219,10 @@ namespace DriftCity.Game
             if (!Car) return;
             // The beacon shows for local cars, and for remote cars only once they have received
             // state.
-            bool ride = !Car.Remote || Car.HasRemoteState;
+            bool shown = !Car.Remote || Car.HasRemoteState;
             if (Beacon)
             {
-                if (Beacon.activeSelf != ride) Beacon.SetActive(ride);
+                if (Beacon.activeSelf != shown) Beacon.SetActive(shown);
                 Beacon.transform.position = Car.transform.position + Vector3.up * 40f;
             }
             // Remote or stopped cars skip pivot tracking and turbo rolls.

@@ -316,9 +316,9 @@ namespace DriftCity.Game
                 Range(o);
                 foreach (int pr in o.Properties)
                 {
-                    var may = nif.Get<NiProperty>(pr);
-                    if (may != null) Range(may);
-                    if (may is NiTexturingProperty tp) tex = tp;
+                    var prop = nif.Get<NiProperty>(pr);
+                    if (prop != null) Range(prop);
+                    if (prop is NiTexturingProperty tp) tex = tp;
                 }
                 if (o is NiGeometry geom)
                 {

@@ -162,9 +162,9 @@ namespace DriftCity.Game
                             entry.Icon, entry.Name, null, 0, ItemPeriods.IsExpired(entry) ? 0.5f : 1f)
                                 .GetComponentsInChildren<Graphic>(true)) g.raycastTarget = false;
                 }
-                bool bad = entry != null && entry.Part.Enhance > 0;
-                pageA.SetVisible($"ID_NDLGINVEN_UPGRADE{slot}", bad);
-                if (bad)
+                bool enhanced = entry != null && entry.Part.Enhance > 0;
+                pageA.SetVisible($"ID_NDLGINVEN_UPGRADE{slot}", enhanced);
+                if (enhanced)
                 {
                     pageA.SetText($"ID_NDLGINVEN_UPGRADE{slot}", $"+{entry.Part.Enhance}");
                     pageA.Control($"ID_NDLGINVEN_UPGRADE{slot}")?.transform.SetAsLastSibling();
@@ -222,15 +222,15 @@ namespace DriftCity.Game
         static void FillAttr(OwnedCar owned)
         {
             if (!pageC) return;
-            var (baseV, car, adjust) = OriginalMenus.Breakdown(owned);
+            var (carV, partsV, userV) = OriginalMenus.Breakdown(owned);
             string[] stat = { "SPEED", "ACCEL", "DAMAGE", "BOOST" };
             var total = new int[4];
             for (int i = 0; i < 4; i++)
             {
-                total[i] = baseV[i] + car[i] + adjust[i];
+                total[i] = carV[i] + partsV[i] + userV[i];
                 pageC.SetText("ID_NDLGINVEN_ATTR_" + stat[i] + "_POINT", total[i].ToString());
-                pageC.SetText("ID_NDLGINVEN_ATTR_" + stat[i] + "_POINT_CAR", (baseV[i] + car[i]).ToString());
-                pageC.SetText("ID_NDLGINVEN_ATTR_" + stat[i] + "_POINT_PARTS", adjust[i].ToString());
+                pageC.SetText("ID_NDLGINVEN_ATTR_" + stat[i] + "_POINT_CAR", (carV[i] + partsV[i]).ToString());
+                pageC.SetText("ID_NDLGINVEN_ATTR_" + stat[i] + "_POINT_PARTS", userV[i].ToString());
                 // A car does not have an in-game level until XP exists.
                 pageC.SetText("ID_NDLGINVEN_ATTR_" + stat[i] + "_POINT_LEVEL", "0");
             }
@@ -247,15 +247,15 @@ namespace DriftCity.Game
             float boost = Level(5000, total[3]);
             pageC.SetText("ID_NDLGINVEN_ATTR_BOOSTTIME", boost > 0 ? boost.ToString("00.00") : "-");
 
-            var (_, setParts, sets) = SetParts.CarSet(P, owned);
+            var (_, complete, parts) = SetParts.CarSet(P, owned);
             var assist = CarAssists.For(P, owned);
             float speedBonus = assist.SpeedKmh * DriftCar.ServiceSpeedFactor;
             // The speed is taken from the set's bonus text only when the assist gives no speed.
             // The pattern accepts forms such as "+12 km/h" or "+ 12.5kmh", and the number is
             // parsed with the invariant culture.
-            if (setParts && sets.Count > 0)
+            if (complete && parts.Count > 0)
             {
-                var speed = System.Text.RegularExpressions.Regex.Match(SetParts.Of(sets[0]).Bonus ?? "",
+                var speed = System.Text.RegularExpressions.Regex.Match(SetParts.Of(parts[0]).Bonus ?? "",
                     @"\+\s*(\d+(\.\d+)?)\s*km/?h", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 if (speed.Success && float.TryParse(speed.Groups[1].Value,
                     System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture,
@@ -263,7 +263,7 @@ namespace DriftCity.Game
             }
             pageC.SetText("ID_NDLGINVEN_ATTR_ASSIST_SPEED",
                 $"+ {speedBonus.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)}");
-            string assistAccel = setParts ? SetParts.Of(sets[0]).SetName
+            string assistAccel = complete ? SetParts.Of(parts[0]).SetName
                 : assist.Rows.Count > 0 ? assist.Rows[0].Name : "None";
             pageC.SetText("ID_NDLGINVEN_ATTR_ASSIST_ACCEL", assistAccel);
             // HuvDamage is shown as a whole percent. For example, 0.15 shows "+ 15".
@@ -359,10 +359,10 @@ namespace DriftCity.Game
             {
                 var corners = new Vector3[4];
                 near.GetWorldCorners(corners);
-                var tl = canvas.InverseTransformPoint(corners[0]);
+                var bottomLeft = canvas.InverseTransformPoint(corners[0]);
                 // GetWorldCorners puts the bottom-left corner first, so the tip's top edge sits 4
                 // units below the control's bottom edge.
-                PlaceAt(tipBox, new Vector2(tl.x, tl.y - 4));
+                PlaceAt(tipBox, new Vector2(bottomLeft.x, bottomLeft.y - 4));
             }
             tipBox.transform.SetAsLastSibling();
         }
@@ -417,9 +417,9 @@ namespace DriftCity.Game
                 // Just below the slot.
                 var corners = new Vector3[4];
                 near.GetWorldCorners(corners);
-                var tl = canvas.InverseTransformPoint(corners[0]);
+                var bottomLeft = canvas.InverseTransformPoint(corners[0]);
                 // corners[0] is the bottom-left corner, so the box hangs 6 units under the slot.
-                PlaceAt(setBox, new Vector2(tl.x, tl.y - 6));
+                PlaceAt(setBox, new Vector2(bottomLeft.x, bottomLeft.y - 6));
             }
             setBox.transform.SetAsLastSibling();
         }
@@ -527,8 +527,8 @@ namespace DriftCity.Game
                 ((RectTransform)slot.transform).GetWorldCorners(corners);
                 // corners[1] is the slot's top-left corner. The box's top aligns with the slot and
                 // its left edge sits 160 units further left.
-                var right = canvas.InverseTransformPoint(corners[1]);
-                PlaceAt(restoreBox, new Vector2(right.x - 160, right.y));
+                var topLeft = canvas.InverseTransformPoint(corners[1]);
+                PlaceAt(restoreBox, new Vector2(topLeft.x - 160, topLeft.y));
             }
             restoreBox.transform.SetAsLastSibling();
             UiPopup.BringToFront();
@@ -537,7 +537,7 @@ namespace DriftCity.Game
         static void RefreshRestore()
         {
             if (!restoreBox) return;
-            bool b3 = restoreLube == "i_d_set_ch01";
+            bool alphaLube = restoreLube == "i_d_set_ch01";
             string itemName = ItemCatalog.Name(new BagEntry { Kind = BagKind.Stack, Id = restoreLube });
             restoreBox.SetText("ID_INVEN_SETACTIVATE_NAME", itemName);
             restoreBox.SetText("ID_INVEN_SETACTIVATE_COUNT", $"Owned: {P.Count(restoreLube)}");
@@ -548,8 +548,8 @@ namespace DriftCity.Game
             // lube id.
             restoreBox.SetVisible("ID_INVEN_SETACTIVATE_POSITEM1ST", false);
             restoreBox.SetVisible("ID_INVEN_SETACTIVATE_POSITEM2ND", false);
-            restoreBox.SetVisible("ID_INVEN_SETACTIVATE_POSITEM3RD", b3);
-            restoreBox.SetVisible("ID_INVEN_SETACTIVATE_POSITEM4TH", !b3);
+            restoreBox.SetVisible("ID_INVEN_SETACTIVATE_POSITEM3RD", alphaLube);
+            restoreBox.SetVisible("ID_INVEN_SETACTIVATE_POSITEM4TH", !alphaLube);
             restoreBox.SetEnabled("ID_INVEN_SETACTIVATE_USE", P.Count(restoreLube) > 0);
         }
 
@@ -910,9 +910,9 @@ namespace DriftCity.Game
                 ShowEntry(slot, entry, entry != null && entry.Key == selected);
 
                 // The upgrade badge rides above the icon.
-                bool max = entry != null && entry.Kind == BagKind.Part && entry.Part.Enhance > 0;
-                bag.SetVisible($"ID_MYINVEN_UPGRADE{i + 1:00}", max);
-                if (max)
+                bool enhanced = entry != null && entry.Kind == BagKind.Part && entry.Part.Enhance > 0;
+                bag.SetVisible($"ID_MYINVEN_UPGRADE{i + 1:00}", enhanced);
+                if (enhanced)
                 {
                     bag.SetText($"ID_MYINVEN_UPGRADE{i + 1:00}", $"+{entry.Part.Enhance}");
                     bag.Control($"ID_MYINVEN_UPGRADE{i + 1:00}")?.transform.SetAsLastSibling();
@@ -1171,11 +1171,11 @@ namespace DriftCity.Game
             // Simple view = four totals plus their sum; the detail view is the full stat grid.
             if (simplePoints)
             {
-                var (baseV, carV, adjust) = OriginalMenus.Breakdown(car);
+                var (carV, partsV, userV) = OriginalMenus.Breakdown(car);
                 int all = 0;
                 for (int c = 0; c < 4; c++)
                 {
-                    int sum = baseV[c] + carV[c] + adjust[c];
+                    int sum = carV[c] + partsV[c] + userV[c];
                     pageC.SetText("ID_INVEN_POINTSIMPLE_" + StatKeys[c] + "_TOTAL", sum.ToString());
                     all += sum;
                 }
@@ -1364,9 +1364,9 @@ namespace DriftCity.Game
                     foreach (var g in OriginalMenus.ItemTile(area.transform, new Vector2(10, 10), new Vector2(64, 64),
                         entry.Icon, entry.Name, null, entry.Kind == BagKind.Stack ? entry.Count : 0).GetComponentsInChildren<Graphic>(true))
                         g.raycastTarget = false;
-                bool max = entry != null && entry.Kind == BagKind.Part && entry.Part.Enhance > 0;
-                pageA.SetVisible(lvl, max);
-                if (max)
+                bool enhanced = entry != null && entry.Kind == BagKind.Part && entry.Part.Enhance > 0;
+                pageA.SetVisible(lvl, enhanced);
+                if (enhanced)
                 {
                     pageA.SetText(lvl, $"+{entry.Part.Enhance}");
                     pageA.Control(lvl)?.transform.SetAsLastSibling();
@@ -1376,9 +1376,9 @@ namespace DriftCity.Game
             pageA.SetText("ID_INVEN_UPGRADE_MITO", string.Format("{0:N0}", fee));
             if (part != null)
             {
-                // Despite its name, this is the part one level up, capped at 12, and it is used
-                // only to render the after-upgrade stats. For example, a +4 part previews as +5.
-                var before = new PerfPart { Uid = part.Part.Uid, Type = part.Part.Type, Grade = part.Part.Grade,
+                // The part one level up, capped at 12, used only to render the after-upgrade
+                // stats. For example, a +4 part previews as +5.
+                var next = new PerfPart { Uid = part.Part.Uid, Type = part.Part.Type, Grade = part.Part.Grade,
                     Enhance = Mathf.Min(12, part.Part.Enhance + 1) };
                 pageA.SetText("ID_INVEN_UPGRADE_ORIGINAL", ItemCatalog.PartName(part.Part) + "\n" +
                     ItemCatalog.PartStat(part.Part));
@@ -1386,7 +1386,7 @@ namespace DriftCity.Game
                 // rolls.
                 string op = enhancer != null ? $"\n{PerfRules.EnhanceChance(part.Part.Enhance, enhancer.Id)}% chance" : "";
                 pageA.SetText("ID_INVEN_UPGRADE_UPGRADE", part.Part.Enhance >= 12 ? "Already at the top level."
-                    : ItemCatalog.PartName(before) + "\n" + ItemCatalog.PartStat(before) + op);
+                    : ItemCatalog.PartName(next) + "\n" + ItemCatalog.PartStat(next) + op);
             }
             else
             {

@@ -336,7 +336,7 @@ namespace DriftCity.Game
                     // If any one kind of the drink is still running, the whole drink is refused.
                     // "3ddrink" is turned down even while only the drop buff is active.
                     if (group.Any(k => active.Any(b => b.Id == k))) return new Progress.Result { Error = ItemCatalog.Text("11059", "Having too much Special Drink will cause serious health problem. Please wait until the effect wears off.",Array.Empty<object>()) };
-                    foreach (var kKind in group) active.Add(new ItemBuff { Id = kKind, Until = Now + DrinkMs });
+                    foreach (var kind in group) active.Add(new ItemBuff { Id = kind, Until = Now + DrinkMs });
                     effect = "drink";
                 }
                 else if (ChequeValue(id) > 0)
@@ -372,12 +372,12 @@ namespace DriftCity.Game
             // Unity's bool conversion treats destroyed objects as absent.
             DriftCar car = gf ? gf.PlayerCar : null;
             // The item's display name for the chat line.
-            string who = ItemCatalog.Name(new BagEntry { Kind = BagKind.Stack, Id = id });
+            string itemName = ItemCatalog.Name(new BagEntry { Kind = BagKind.Stack, Id = id });
             switch (effect)
             {
                 case "repair":
-                    { CarEffects damage = car ? car.GetComponentInChildren<CarEffects>() : null;
-                    if (damage) damage.Damage01 = 0f;
+                    { CarEffects effects = car ? car.GetComponentInChildren<CarEffects>() : null;
+                    if (effects) effects.Damage01 = 0f;
                     GameEffects.RepairGirl(car, id == "i_d_repair02"); break; }
                 case "fuel":     MittronFuel.Add(MittronFuel.ItemLitres(id)); AudioLibrary.PlaySfx("sfx/SID_CHARGINGSTATION_FINISH", 1f); break;
                 case "boost":    if (car) car.BoostGauge = 1f; AudioLibrary.PlaySfx("sfx/SID_TURBO_USE", 1f); break;
@@ -385,7 +385,7 @@ namespace DriftCity.Game
             }
             // The Mito figure is worked out again from the id rather than taken from the operation
             // result.
-            ChatBox.System("Used " + who + "." + (effect == "mito" ? $" Mito +{ChequeValue(id):N0}"
+            ChatBox.System("Used " + itemName + "." + (effect == "mito" ? $" Mito +{ChequeValue(id):N0}"
                 : effect == "drink" ? " (" + Describe(id) + ")" : ""));
             if (gf) gf.RefreshHud();
         }

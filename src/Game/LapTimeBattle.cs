@@ -781,11 +781,11 @@ namespace DriftCity.Game
                 w.SetVisible("ID_LAPTIMEPLAY_RANKTEN" + i, rank>=10&&rank/10%10==i);
             }
             // 11th..13th take "th".
-            int suffix=rank%100;int english=suffix>=11&&suffix<=13?0:rank%10;
-            w.SetVisible("ID_LAPTIMEPLAY_RANK_ST",rank>0&&english==1);
-            w.SetVisible("ID_LAPTIMEPLAY_RANK_ND",rank>0&&english==2);
-            w.SetVisible("ID_LAPTIMEPLAY_RANK_RD",rank>0&&english==3);
-            w.SetVisible("ID_LAPTIMEPLAY_RANK_TH",rank>0&&(english==0||english>3));
+            int lastTwo=rank%100;int suffixDigit=lastTwo>=11&&lastTwo<=13?0:rank%10;
+            w.SetVisible("ID_LAPTIMEPLAY_RANK_ST",rank>0&&suffixDigit==1);
+            w.SetVisible("ID_LAPTIMEPLAY_RANK_ND",rank>0&&suffixDigit==2);
+            w.SetVisible("ID_LAPTIMEPLAY_RANK_RD",rank>0&&suffixDigit==3);
+            w.SetVisible("ID_LAPTIMEPLAY_RANK_TH",rank>0&&(suffixDigit==0||suffixDigit>3));
             // Sound on a rank change.
             if(rank!=lastRank&&rank>0&&GameEffects.Sounds)AudioLibrary.PlaySfx("sfx/SID_PVP_ROBBY_TEAM");
             lastRank=rank;

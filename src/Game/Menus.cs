@@ -535,28 +535,28 @@ namespace DriftCity.Game
             Services.WorldMapPages.Hook(v, dlg.stem, target, WorldMapPage);
             // A map for another city gets no player marker.
             if (target != gf.City) return;
-            var labels = v.Control("ID_VIEWMAP_" + dlg.stem + "_DUMMY")
+            var region = v.Control("ID_VIEWMAP_" + dlg.stem + "_DUMMY")
                          ?? v.Control("ID_VIEWMAP_" + dlg.stem + "_MAPREGION")
                          ?? v.Control("ID_VIEWMAP_" + dlg.stem + "_BASE");
             var mapInfo = CityMapInfo.ForCity(gf.City);
-            if (labels && mapInfo != null)
+            if (region && mapInfo != null)
             {
-                labels.gameObject.SetActive(true);
+                region.gameObject.SetActive(true);
                 // A _DUMMY region carries placeholder art, which is hidden so only the marker
                 // shows on the map.
-                if (labels.Data.IdName.EndsWith("_DUMMY"))
-                    foreach (var ri in labels.GetComponentsInChildren<RawImage>(true)) ri.enabled = false;
-                var marker = NuiView.NewRect("Player", labels.transform);
+                if (region.Data.IdName.EndsWith("_DUMMY"))
+                    foreach (var ri in region.GetComponentsInChildren<RawImage>(true)) ri.enabled = false;
+                var marker = NuiView.NewRect("Player", region.transform);
                 marker.sizeDelta = new Vector2(12, 12);
                 marker.gameObject.AddComponent<Image>().color = new Color(1, 0.2f, 0.1f);
                 var m = marker.gameObject.AddComponent<MapMarker>();
-                m.Region = (RectTransform)labels.transform;
+                m.Region = (RectTransform)region.transform;
                 m.Map = mapInfo;
-                var pick = labels.gameObject.AddComponent<MapPick>();
+                var pick = region.gameObject.AddComponent<MapPick>();
                 // Unity UI only delivers pointer clicks to objects with a raycast-target Graphic,
                 // so a fully transparent Image is added when none exists.
-                if (!labels.GetComponent<Graphic>())
-                    labels.gameObject.AddComponent<Image>().color = new Color(0, 0, 0, 0);
+                if (!region.GetComponent<Graphic>())
+                    region.gameObject.AddComponent<Image>().color = new Color(0, 0, 0, 0);
                 pick.Map = mapInfo;
             }
         }

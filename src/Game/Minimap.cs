@@ -240,19 +240,19 @@
       for(int i = shown; i < others.Count; i++) if(others[i]) others[i].gameObject.SetActive( false );
 
       //--- active mission objectives ---
-      int miss = 0;
+      int missionsShown = 0;
       foreach(MissionMarkers.Marker m in MissionMarkers.All())
       {
-        if(miss >= missionBlips.Count) missionBlips.Add( null );
+        if(missionsShown >= missionBlips.Count) missionBlips.Add( null );
         // MakeBlip names the blip after the icon id, so a name mismatch means this slot now shows
         // a different marker kind.
-        if(!missionBlips[miss] || missionBlips[miss].name != m.Icon)
-        { if(missionBlips[miss]) Destroy( missionBlips[miss].gameObject );      //the icon's kind changed
-          missionBlips[miss] = MakeBlip( m.Icon, m.Icon, new Color( 1f, 0.8f, 0.1f ) ); }
-        missionBlips[miss].gameObject.SetActive( true );
-        Place( missionBlips[miss++], m.Position, null, ppos, rot );
+        if(!missionBlips[missionsShown] || missionBlips[missionsShown].name != m.Icon)
+        { if(missionBlips[missionsShown]) Destroy( missionBlips[missionsShown].gameObject );      //the icon's kind changed
+          missionBlips[missionsShown] = MakeBlip( m.Icon, m.Icon, new Color( 1f, 0.8f, 0.1f ) ); }
+        missionBlips[missionsShown].gameObject.SetActive( true );
+        Place( missionBlips[missionsShown++], m.Position, null, ppos, rot );
       }
-      for(int i = miss; i < missionBlips.Count; i++) if(missionBlips[i]) missionBlips[i].gameObject.SetActive( false );
+      for(int i = missionsShown; i < missionBlips.Count; i++) if(missionBlips[i]) missionBlips[i].gameObject.SetActive( false );
     }
 
     static HashSet<string> PartyNames( OnlineSession s )

@@ -60,18 +60,18 @@
       vh.Clear();
       Rect rect = rectTransform.rect;
       float rr = rect.width/2f;  Vector2 c = rect.center;
-      Color32 white = color;
+      Color32 tint = color;
       for(int i = 0; i < 50; i++)
       {
         // 0.12566371 is 2*pi/50, so the 50 vertices step once around the rim.
-        float ca = i*0.12566371f, sa = Mathf.Sin(ca), cb = Mathf.Cos(ca);
-        float p = Mathf.Sin(ca+theta), q = Mathf.Cos(ca+theta);
+        float angle = i*0.12566371f, sin = Mathf.Sin(angle), cos = Mathf.Cos(angle);
+        float p = Mathf.Sin(angle+theta), q = Mathf.Cos(angle+theta);
         // The rim position turns by theta while uv0 does not, which is what rotates the map under
         // a fixed disc.
         Vector3 pos = new Vector3( c.x + p*rr, c.y - q*rr, 0 );
-        Vector4 uv0 = new Vector4( centre.x + sa*radius, centre.y + cb*radius*vScale, 0, 0 );   //map UV around the player
-        Vector4 uv1 = new Vector4( (sa*.5f+.5f)*.9159664f, (cb*.5f+.5f)*.9159664f, 0, 0 );      //mask UV
-        vh.AddVert( pos, white, uv0, uv1, Vector3.back, new Vector4(1, 0, 0, -1) );
+        Vector4 uv0 = new Vector4( centre.x + sin*radius, centre.y + cos*radius*vScale, 0, 0 );   //map UV around the player
+        Vector4 uv1 = new Vector4( (sin*.5f+.5f)*.9159664f, (cos*.5f+.5f)*.9159664f, 0, 0 );      //mask UV
+        vh.AddVert( pos, tint, uv0, uv1, Vector3.back, new Vector4(1, 0, 0, -1) );
       }
       // The fan is pivoted on rim vertex 0 and has no centre vertex, which works because the
       // outline is convex.

@@ -184,8 +184,8 @@ namespace DriftCity.Game
             if (!v) return;
             // Milliseconds capped at 99:59.999. For example, 83.4567 s is 83456 ms, giving 1 min,
             // 23 s and 456 ms.
-            int cs = Mathf.Clamp(Mathf.FloorToInt(seconds * 1000f), 0, 5999999);
-            int min = cs / 60000, sec = cs / 1000 % 60, ms = cs % 1000;
+            int totalMs = Mathf.Clamp(Mathf.FloorToInt(seconds * 1000f), 0, 5999999);
+            int min = totalMs / 60000, sec = totalMs / 1000 % 60, ms = totalMs % 1000;
             // Least significant first: 83.456 s gives {6,5,4,3,2,1,0}.
             int[] digits = { ms % 10, ms / 10 % 10, ms / 100, sec % 10, sec / 10, min % 10, min / 10 };
             for (int i = 0; i < 7; i++)

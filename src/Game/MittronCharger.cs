@@ -28,7 +28,7 @@ namespace DriftCity.Game
         /// </summary>
         static readonly Dictionary<RawImage, (float, Rect)> bars = new Dictionary<RawImage, (float, Rect)>();
 
-        static string P_;
+        static string prefix;
         static long litres;
         static Action onClosed;
         static UiManager hooked;
@@ -51,22 +51,22 @@ namespace DriftCity.Game
             Close();
             // Control names depend on the layout, so this prefix must be set before Hook and
             // before any SetText.
-            P_ = GateLayout ? "ID_CHARGER4GATE_" : "ID_CHARGER_";
+            prefix = GateLayout ? "ID_CHARGER4GATE_" : "ID_CHARGER_";
             View = ui.Open(GateLayout ? GateDialog : Dialog);
             if (!View) return null;
             onClosed = closed;
             litres = 0;
             bars.Clear();
             Hook(ui);
-            View.SetVisible(P_ + "OWNTEAMMARK", false);
-            View.SetText(P_ + "OWNTEAM", MissionText.Get("10169"));
-            StationOwners.Fill(View, P_);
-            View.SetText(P_ + "MITRONPRICE", $"1L / {MittronFuel.PricePerLitre} Mito");
+            View.SetVisible(prefix + "OWNTEAMMARK", false);
+            View.SetText(prefix + "OWNTEAM", MissionText.Get("10169"));
+            StationOwners.Fill(View, prefix);
+            View.SetText(prefix + "MITRONPRICE", $"1L / {MittronFuel.PricePerLitre} Mito");
             if (GateLayout)
             {
                 // Nothing is on sale at the gate.
-                View.SetText(P_ + "SALEPERCENT", "0%");
-                View.SetVisible(P_ + "SALEINFO", false);
+                View.SetText(prefix + "SALEPERCENT", "0%");
+                View.SetVisible(prefix + "SALEINFO", false);
             }
             AudioLibrary.PlaySfx("sfx/SID_CHARGINGSTATION_PREGAGE", AudioLibrary.UiVolume);
             Refresh();
@@ -88,20 +88,20 @@ namespace DriftCity.Game
         {
             // Handlers are registered once per UiManager and prefix. Switching layouts registers
             // the other set.
-            if (hooked == ui && hookedPrefix == P_) return;
+            if (hooked == ui && hookedPrefix == prefix) return;
             hooked = ui;
-            hookedPrefix = P_;
-            ui.On(P_ + "20L", _ => Step(20));
-            ui.On(P_ + "50L", _ => Step(50));
-            ui.On(P_ + "100L", _ => Step(100));
-            ui.On(P_ + "200L", _ => Step(200));
+            hookedPrefix = prefix;
+            ui.On(prefix + "20L", _ => Step(20));
+            ui.On(prefix + "50L", _ => Step(50));
+            ui.On(prefix + "100L", _ => Step(100));
+            ui.On(prefix + "200L", _ => Step(200));
             // Takes whole litres only, so 62.4 L of room gives 62.
-            ui.On(P_ + "FULL", _ => { litres = (long)Mathf.Floor(MittronFuel.Room); Refresh(); });
-            ui.On(P_ + "PLUS", _ => Step(1));
-            ui.On(P_ + "MINUS", _ => Step(-1));
-            ui.On(P_ + "CHRAGE", _ => Buy());
-            ui.On(P_ + "ESC", _ => Close());
-            ui.On(P_ + "CLOSE", _ => Close());
+            ui.On(prefix + "FULL", _ => { litres = (long)Mathf.Floor(MittronFuel.Room); Refresh(); });
+            ui.On(prefix + "PLUS", _ => Step(1));
+            ui.On(prefix + "MINUS", _ => Step(-1));
+            ui.On(prefix + "CHRAGE", _ => Buy());
+            ui.On(prefix + "ESC", _ => Close());
+            ui.On(prefix + "CLOSE", _ => Close());
         }
 
         public static void Step(long n) { litres += n; Refresh(); }
@@ -123,15 +123,15 @@ namespace DriftCity.Game
             float had = MittronFuel.Litres;
             // GAUGE shows the level after the purchase and GAUGE_DISABLE the level now. A zero
             // capacity shows both as empty.
-            Bar(View.Control(P_ + "GAUGE"), cap > 0 ? (had + litres) / cap : 0f);
-            Bar(View.Control(P_ + "GAUGE_DISABLE"), cap > 0 ? had / cap : 0f);
-            View.SetText(P_ + "GAUGETEXT", $"{(int)had}L (+{litres}L) / {(int)cap}L");
-            View.SetText(P_ + "LITER", litres.ToString());
+            Bar(View.Control(prefix + "GAUGE"), cap > 0 ? (had + litres) / cap : 0f);
+            Bar(View.Control(prefix + "GAUGE_DISABLE"), cap > 0 ? had / cap : 0f);
+            View.SetText(prefix + "GAUGETEXT", $"{(int)had}L (+{litres}L) / {(int)cap}L");
+            View.SetText(prefix + "LITER", litres.ToString());
             // The gate layout groups digits and also shows the sale price.
-            View.SetText(P_ + "SELL_PRICE", Price(litres).ToString(GateLayout ? "N0" : "0"));
-            if (GateLayout) View.SetText(P_ + "SALE_PRICE", Price(litres).ToString("N0"));
-            View.SetText(P_ + "OWN_MITO", GateLayout ? (P?.Mito ?? 0).ToString("N0") : (P?.Mito ?? 0).ToString());
-            View.SetEnabled(P_ + "CHRAGE", litres > 0);
+            View.SetText(prefix + "SELL_PRICE", Price(litres).ToString(GateLayout ? "N0" : "0"));
+            if (GateLayout) View.SetText(prefix + "SALE_PRICE", Price(litres).ToString("N0"));
+            View.SetText(prefix + "OWN_MITO", GateLayout ? (P?.Mito ?? 0).ToString("N0") : (P?.Mito ?? 0).ToString());
+            View.SetEnabled(prefix + "CHRAGE", litres > 0);
         }
 
         /// <summary>A fill-bar is a RawImage whose width and UV width follow
@@ -158,8 +158,8 @@ namespace DriftCity.Game
             long want = litres;
             if (want <= 0) { done?.Invoke(false); return; }
             // it buys what the Mito covers; a shortfall still fills what it can
-            long room = P.Mito / MittronFuel.PricePerLitre;
-            long buy = Math.Min(want, room);
+            long affordable = P.Mito / MittronFuel.PricePerLitre;
+            long buy = Math.Min(want, affordable);
             if (buy <= 0) { UiPopup.Message(MissionText.Get("10947", 0)); done?.Invoke(false); return; }
             long cost = Price(buy);
             AudioLibrary.PlaySfx("sfx/SID_CHARGINGSTATION_GAGE", AudioLibrary.UiVolume);

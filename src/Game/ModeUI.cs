@@ -14,7 +14,7 @@ namespace DriftCity.Game {
 /// </summary>
 public sealed class NuiListBox {
     private readonly UI.NuiControlView box;
-    private readonly List<(RectTransform row, Image bg, Text a, Text b)> rows = new();
+    private readonly List<(RectTransform row, Image bg, Text name, Text value)> rows = new();
     private readonly Color text, selectedText, highlight;
     private int selected = -1;
     private float lastClick;
@@ -45,9 +45,9 @@ public sealed class NuiListBox {
             // EventTriggers on the whole row: a click anywhere highlights it, and the Text /
             // Outline children have no raycast target, so they cannot swallow events.
             var trigger = row.gameObject.AddComponent<EventTrigger>();
-            var down = new EventTrigger.Entry { eventID = EventTriggerType.PointerClick };
-            down.callback.AddListener(_ => Click(index));
-            trigger.triggers.Add(down);
+            var click = new EventTrigger.Entry { eventID = EventTriggerType.PointerClick };
+            click.callback.AddListener(_ => Click(index));
+            trigger.triggers.Add(click);
             // The name takes the left 62% of the row and the value the rest minus an 8px margin.
             // With width 200, the name is 124 wide at x 8 and the value is 68 wide at x 124.
             var name = Label(row, data.I("FN2"), TextAnchor.MiddleLeft, new Vector2(8, 0), new Vector2(width * .62f, height));
@@ -80,7 +80,7 @@ public sealed class NuiListBox {
         for (int i = 0; i < rows.Count; i++) {
             bool has = i < Count;
             rows[i].row.gameObject.SetActive(has);
-            if (has) { rows[i].a.text = items[i].label; rows[i].b.text = items[i].value; }
+            if (has) { rows[i].name.text = items[i].label; rows[i].value.text = items[i].value; }
         }
         // The clamp keeps the highlight on a visible row, so 5 items with select 9 highlight row
         // 4. notify is false so refilling the list never raises Selected.
@@ -92,8 +92,8 @@ public sealed class NuiListBox {
         for (int r = 0; r < rows.Count; r++) {
             bool on = r == selected;
             rows[r].bg.color = on ? highlight : new Color(0, 0, 0, .001f);
-            rows[r].a.color = rows[r].b.color = on ? selectedText : text;
-            rows[r].a.fontStyle = on ? FontStyle.Bold : FontStyle.Normal;
+            rows[r].name.color = rows[r].value.color = on ? selectedText : text;
+            rows[r].name.fontStyle = on ? FontStyle.Bold : FontStyle.Normal;
             // No black outline on the highlighted row.
             foreach (var o in rows[r].row.GetComponentsInChildren<Outline>()) o.enabled = !on;
         }

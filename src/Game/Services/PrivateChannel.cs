@@ -39,16 +39,16 @@ namespace DriftCity.Game.Services
             if (line.Length == 0) return false;
             // The first four commands end with a space because a name or text follows; the member
             // and leave commands are trimmed because they are matched as the whole line.
-            string c1 = Cmd("11160", "/cjoin ");   // CMD_INVITECHAT  join
-            string c2 = Cmd("11161", "/csay ");    // CMD_SAYCHAT     say
-            string c3 = Cmd("11162", "/ckick ");   // CMD_KICKCHAT    kick
-            string c4 = Cmd("11163", "/cauth ");   // CMD_AUTHORCHAT  hand over admin
-            string c5 = Cmd("11164", "/cwho").Trim();   // CMD_CHATMEMBER member list
-            string c6 = Cmd("11165", "/cleave").Trim(); // CMD_LEAVECHAT  leave
+            string joinCmd = Cmd("11160", "/cjoin ");         // CMD_INVITECHAT  join
+            string sayCmd = Cmd("11161", "/csay ");           // CMD_SAYCHAT     say
+            string kickCmd = Cmd("11162", "/ckick ");         // CMD_KICKCHAT    kick
+            string authCmd = Cmd("11163", "/cauth ");         // CMD_AUTHORCHAT  hand over admin
+            string whoCmd = Cmd("11164", "/cwho").Trim();     // CMD_CHATMEMBER member list
+            string leaveCmd = Cmd("11165", "/cleave").Trim(); // CMD_LEAVECHAT  leave
             // Needs text after the command, so a command with no argument is not treated as one.
             bool Starts(string cmd) => line.Length > cmd.Length && line.StartsWith(cmd, StringComparison.OrdinalIgnoreCase);
             bool Is(string cmd) => string.Equals(line, cmd, StringComparison.OrdinalIgnoreCase);
-            bool isCmd = Starts(c1) || Starts(c2) || Starts(c3) || Starts(c4) || Is(c5) || Is(c6);
+            bool isCmd = Starts(joinCmd) || Starts(sayCmd) || Starts(kickCmd) || Starts(authCmd) || Is(whoCmd) || Is(leaveCmd);
             // "-channel text" goes to a named channel, for example "-team hi" sends "hi" to
             // "team".
             bool channelOnly = line[0] == '-';
@@ -63,10 +63,10 @@ namespace DriftCity.Game.Services
                 return true;
             }
             // `/cjoin name`: only when not in a channel yet.
-            if (Starts(c1))
+            if (Starts(joinCmd))
             {
                 if (Current.Length > 0) { Sys("11175"); return true; }
-                Send("pchan.join", new Dictionary<string, object> { ["name"] = line.Substring(c1.Length).Trim() }, r =>
+                Send("pchan.join", new Dictionary<string, object> { ["name"] = line.Substring(joinCmd.Length).Trim() }, r =>
                 {
                     if (MiniJson.B(r, "ok"))
                     {
@@ -88,19 +88,19 @@ namespace DriftCity.Game.Services
             // Joining and "-" messages are handled above because they don't need a current
             // channel; everything below does.
             if (Current.Length == 0) { Sys("11168"); return true; }   // not in a channel
-            if (Starts(c2)) return Say(line.Substring(c2.Length), null);
+            if (Starts(sayCmd)) return Say(line.Substring(sayCmd.Length), null);
             if (privateWord) return Say(line, null);
-            if (Starts(c3) || Starts(c4))
+            if (Starts(kickCmd) || Starts(authCmd))
             {
-                bool kick = Starts(c3);
-                string name = line.Substring((kick ? c3 : c4).Length).Trim();
+                bool kick = Starts(kickCmd);
+                string name = line.Substring((kick ? kickCmd : authCmd).Length).Trim();
                 // An empty name or the player's own name is ignored without a message.
                 if (name.Length == 0 || string.Equals(name, Me, StringComparison.OrdinalIgnoreCase)) return true;
                 Send(kick ? "pchan.kick" : "pchan.auth", new Dictionary<string, object> { ["name"] = name }, null);
                 return true;
             }
             // Member list, `/cwho`.
-            if (Is(c5))
+            if (Is(whoCmd))
             {
                 Send("pchan.who", null, r =>
                 {

@@ -258,8 +258,8 @@ namespace DriftCity.Game.Services
             if (p?.Cars == null) return;
             // The returning flag blocks a second return of the same dry car while a server reply
             // is still pending.
-            if (p.Car is { RentKind: 2 } mineral && MittronFuel.Empty && !returning && !GameFlow.MissionActive)
-                ReturnDry(p, mineral);
+            if (p.Car is { RentKind: 2 } dryCar && MittronFuel.Empty && !returning && !GameFlow.MissionActive)
+                ReturnDry(p, dryCar);
             // The fuel check above runs every tick, online too. Expiry by date runs here only
             // offline, and at most every 5 seconds even though Tick is called every second.
             if (ServicesNet.Online || Time.unscaledTime < nextLocal) return; // the server does this itself
