@@ -315,8 +315,8 @@ namespace DriftCity.Game {
             float life = s.Life + s.LifeVar * (Rng.value - .5f);
             // Particles with a lifetime of 0.01 or less, or with a non-positive size, are skipped.
             if (life <= .01f) return;
-            float mesh = (s.Radius + s.RadiusVar * (Rng.value - .5f)) * s.Scale;
-            if (mesh <= 0f) return;
+            float radius = (s.Radius + s.RadiusVar * (Rng.value - .5f)) * s.Scale;
+            if (radius <= 0f) return;
             float decl = s.Decl + s.DeclVar * Sym(), plan = s.Planar + s.PlanarVar * Sym();
             float sd = Mathf.Sin(decl);
             var dir3 = new Vector3(Mathf.Cos(plan) * sd, Mathf.Sin(plan) * sd, Mathf.Cos(decl)); /* Z-up */
@@ -347,7 +347,7 @@ namespace DriftCity.Game {
             float zrot = (s.RotSpeed + s.RotSpeedVar * Sym()) * Mathf.Rad2Deg;
             if (s.RotRandomSign && Rng.value < .5f) zrot = -zrot;
             var ep = new ParticleSystem.EmitParams {
-                position = pos, velocity = vel, startSize = 2f * mesh, startLifetime = life,
+                position = pos, velocity = vel, startSize = 2f * radius, startLifetime = life,
                 startColor = s.InitialColor,
                 rotation = (s.RotAngle + s.RotAngleVar * Sym()) * Mathf.Rad2Deg, angularVelocity = zrot,
             };
@@ -380,19 +380,19 @@ namespace DriftCity.Game {
             // A user version of 3 or higher adds a u32 and three byte-length-prefixed strings,
             // which are skipped.
             if (rd.UserVersion >= 3) { rd.U32(); for (int i = 0; i < 3; i++) rd.Skip(rd.U8()); }
-            int types = rd.U16();
-            var types_ = new string[types];
-            for (int i = 0; i < types; i++) types_[i] = rd.Str();
+            int typeCount = rd.U16();
+            var typeNames = new string[typeCount];
+            for (int i = 0; i < typeCount; i++) typeNames[i] = rd.Str();
             var refs = rd.U16s((int)blockCount);
             rd.Skip((int)rd.U32() * 4);
             var blocks = new NiObject[blockCount];
             var offsets = new int[blockCount];
             for (int i = 0; i < blockCount; i++) {
                 // The top bit of each type reference is masked off before indexing the type names.
-                string typeName = types_[refs[i] & 32767];
+                string typeName = typeNames[refs[i] & 32767];
                 var blk = NifTypes.Create(typeName);
                 // Parsing stops at the first unknown type or failed read. Later blocks stay null,
-                // and Api returns null for them.
+                // and Block returns null for them.
                 if (blk == null) break;
                 blk.Index = i;
                 blk.TypeName = typeName;
@@ -415,7 +415,7 @@ namespace DriftCity.Game {
 
         static SystemDef ReadSystem(byte[] data, NiObject[] blocks, int[] offsets, Dictionary<int, int> parent, NiParticleSystem psys) {
             // Returns null for an out-of-range index or a block of another type.
-            T Api<T>(int i) where T : NiObject { return i >= 0 && i < blocks.Length ? blocks[i] as T : null; }
+            T Block<T>(int i) where T : NiObject { return i >= 0 && i < blocks.Length ? blocks[i] as T : null; }
             // Each block is re-read from its stored start offset with a fresh reader. The typed
             // NiObject is used only for type checks and parsed fields.
             NifReader Mod(int i) { return new NifReader(data) { Pos = offsets[i] }; }
@@ -427,7 +427,7 @@ namespace DriftCity.Game {
             bool hasEmitter = false;
             int spawnIdx = -1;
             foreach (int m in psys.Modifiers) {
-                var mod = Api<NiPSysModifier>(m);
+                var mod = Block<NiPSysModifier>(m);
                 if (mod == null) continue;
                 var rd = Mod(m);
                 SkipModifierBase(rd);
@@ -462,14 +462,14 @@ namespace DriftCity.Game {
                     s.Gravity += (gr * DriftCityData.ToUnity(axis)).normalized * strength * s.Scale;
                 } else if (mod is NiPSysColorModifier) {
                     int colData = rd.Ref();
-                    if (Api<NiColorData>(colData) != null) s.Colors = ReadColorKeys(Mod(colData));
+                    if (Block<NiColorData>(colData) != null) s.Colors = ReadColorKeys(Mod(colData));
                 }
             }
             // A system without a supported emitter is dropped.
             if (!hasEmitter) return null;
 
             // Spawning stays enabled only when the referenced block really is a spawn modifier.
-            if (s.SpawnOnDeath && Api<NiPSysSpawnModifier>(spawnIdx) is NiPSysSpawnModifier) {
+            if (s.SpawnOnDeath && Block<NiPSysSpawnModifier>(spawnIdx) is NiPSysSpawnModifier) {
                 var rd = Mod(spawnIdx);
                 SkipModifierBase(rd);
                 rd.U16(); /* num_spawn_generations */
@@ -482,9 +482,9 @@ namespace DriftCity.Game {
                 // Bits 1–2 of the flags select the cycle: 0 loops, 1 reverses, and any other value
                 // clamps, as CtlrTime expects.
                 s.CtlrStart = c.StartTime; s.CtlrStop = c.StopTime; s.CtlrCycle = (c.Flags >> 1) & 3;
-                var interp = Api<NiFloatInterpolator>(c.Interpolator);
+                var interp = Block<NiFloatInterpolator>(c.Interpolator);
                 s.BirthRate = interp != null ? interp.Value : 0;
-                if (interp != null && Api<NiFloatData>(interp.Data) != null) {
+                if (interp != null && Block<NiFloatData>(interp.Data) != null) {
                     var dr = Mod(interp.Data);
                     // If the float data has at least one key, that key's value replaces the
                     // interpolator's constant. The reads skip the key type and the key time, then
@@ -497,8 +497,8 @@ namespace DriftCity.Game {
                 // interpolator that switches emission on and off.
                 cr.Ref(); cr.U16(); cr.F32(); cr.F32(); cr.F32(); cr.F32();
                 cr.Ref(); cr.Ref(); cr.Str();
-                var boolInterp = Api<NiBoolInterpolator>(cr.Ref());
-                if (boolInterp != null && Api<NiBoolData>(boolInterp.Data) != null)
+                var boolInterp = Block<NiBoolInterpolator>(cr.Ref());
+                if (boolInterp != null && Block<NiBoolData>(boolInterp.Data) != null)
                     ReadBoolKeys(Mod(boolInterp.Data), out s.EmitKeyTimes, out s.EmitKeyOn);
                 // Only the first emitter controller that targets this system is used.
                 break;
@@ -515,26 +515,26 @@ namespace DriftCity.Game {
             for (int ci = chain.Count - 1; ci >= 0; ci--) { /* root first */
                 if (!(blocks[chain[ci]] is NiAVObject node)) continue;
                 foreach (int p in node.Properties) {
-                    var tp = Api<NiTexturingProperty>(p); if (tp != null) tex = tp;
-                    var ap = Api<NiAlphaProperty>(p); if (ap != null) alphaProp = ap;
+                    var tp = Block<NiTexturingProperty>(p); if (tp != null) tex = tp;
+                    var ap = Block<NiAlphaProperty>(p); if (ap != null) alphaProp = ap;
                 }
             }
             // Additive is set only when blending is on and the destination blend value is 0.
             s.Additive = alphaProp != null && alphaProp.Blend && alphaProp.DstBlend == 0;
             if (tex != null) {
-                s.Texture = Api<NiSourceTexture>(tex.Base != null ? tex.Base.Source : -1)?.FileName;
+                s.Texture = Block<NiSourceTexture>(tex.Base != null ? tex.Base.Source : -1)?.FileName;
                 s.Glow = tex.Glow != null;
                 // Follows the controller chain through Next for at most 16 steps and uses the
                 // first flip controller on texture slot 0.
                 for (int c = tex.Controller, guard = 0; c >= 0 && guard++ < 16;) {
-                    var ctlr = Api<NiTimeController>(c); if (ctlr == null) break;
+                    var ctlr = Block<NiTimeController>(c); if (ctlr == null) break;
                     if (ctlr is NiFlipController f && f.TextureSlot == 0 && f.Sources.Length > 0) {
                         s.FlipFrames = new string[f.Sources.Length];
                         for (int k = 0; k < f.Sources.Length; k++)
-                            s.FlipFrames[k] = Api<NiSourceTexture>(f.Sources[k])?.FileName ?? s.Texture;
+                            s.FlipFrames[k] = Block<NiSourceTexture>(f.Sources[k])?.FileName ?? s.Texture;
                         s.FlipStart = f.StartTime; s.FlipStop = f.StopTime; s.FlipCycle = (f.Flags >> 1) & 3;
-                        var fi = Api<NiFloatInterpolator>(f.Interpolator);
-                        if (fi != null && Api<NiFloatData>(fi.Data) != null)
+                        var fi = Block<NiFloatInterpolator>(f.Interpolator);
+                        if (fi != null && Block<NiFloatData>(fi.Data) != null)
                             ReadFloatKeys(Mod(fi.Data), out s.FlipTimes, out s.FlipIndex);
                         else if (fi != null) { s.FlipTimes = new float[] { 0 }; s.FlipIndex = new[] { (int)fi.Value }; }
                         break;

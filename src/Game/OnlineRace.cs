@@ -672,11 +672,11 @@ namespace DriftCity.Game
             // Finishers are ranked by time and the k-th scores n - k, where n counts all standings
             // rows. With 4 rows, finishers score 4, 3, 2, 1; team 0 scores for a, any other team
             // for b.
-            var flat = standings.OfType<Dictionary<string, object>>()
+            var finishers = standings.OfType<Dictionary<string, object>>()
                 .Where(o => MiniJson.B(o, "finished")).OrderBy(o => (float)MiniJson.N(o, "time")).ToList();
             int n = standings.Count;
-            for (int k = 0; k < flat.Count; k++)
-                if (MiniJson.I(flat[k], "team") == 0) a += n - k; else b += n - k;
+            for (int k = 0; k < finishers.Count; k++)
+                if (MiniJson.I(finishers[k], "team") == 0) a += n - k; else b += n - k;
             return (a, b);
         }
 

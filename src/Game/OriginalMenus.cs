@@ -311,9 +311,9 @@ namespace DriftCity.Game
             Hide(classic, "ID_OPTION_LIST_RESOLUTION", "ID_OPTION_LIST_SPEAKER");
             for (int i = 0; i < ClassicTabs.Length; i++)
             {
-                int tab2 = i;
-                // tab2 gives each handler its own tab index.
-                Ui.On("ID_OPTION_TABBTN_" + ClassicTabs[i], _ => ClassicTab(tab2));
+                int tabIndex = i;
+                // A copy per loop pass, so each handler keeps its own tab index.
+                Ui.On("ID_OPTION_TABBTN_" + ClassicTabs[i], _ => ClassicTab(tabIndex));
             }
             Ui.On("ID_OPTION_APPLY", _ => ApplyOptions());
             Ui.On("ID_OPTION_CANCEL", _ => CancelClassic());
@@ -746,8 +746,8 @@ namespace DriftCity.Game
             foreach (var g in OptionTabs) optBase.SetVisible("ID_OPTIONBASE_TABKEY_" + g, false);
             for (int i = 0; i < OptionTabs.Length; i++)
             {
-                int tab2 = i;
-                Ui.On("ID_OPTIONBASE_TAB_" + OptionTabs[i], _ => OptionTab(tab2));
+                int tabIndex = i;
+                Ui.On("ID_OPTIONBASE_TAB_" + OptionTabs[i], _ => OptionTab(tabIndex));
             }
             Ui.On("ID_OPTIONBASE_APPLY", _ => ApplyOptions());
             Ui.On("ID_OPTIONBASE_CLOSE", _ => CancelOptions());
@@ -2134,13 +2134,13 @@ namespace DriftCity.Game
         /// before and after, and the price.</summary>
         static void RefreshTuning(OwnedCar owned, VehicleInfo info, List<CarGrade> grades)
         {
-            var closed = ShopData.Grade(info, owned.Grade);
+            var currentGrade = ShopData.Grade(info, owned.Grade);
             var next = owned.Grade + 1 < grades.Count ? grades[owned.Grade + 1] : null;
             // The same price rule as UpgradeGarageCar, so the shown price matches the one asked
             // for.
             int cost = next != null ? Mathf.Max(grades[owned.Grade].UpgradeMito, 500) : 0;
             Plate(gTunePanel, "ID_GARAGE_TUNNING_PANEL_NORMAL_CARIMG", CarName(owned), GameTables.Car(owned.VehicleIndex));
-            Emblem(gTunePanel, "ID_GARAGE_TUNNING_PANEL_NORMAL_CARGRADE", closed);
+            Emblem(gTunePanel, "ID_GARAGE_TUNNING_PANEL_NORMAL_CARGRADE", currentGrade);
             Plate(gTunePanel, "ID_GARAGE_TUNNING_PANEL_TUNNING_CARIMG", next?.UiName ?? "Fully tuned",
                 GameTables.Car(owned.VehicleIndex));
             Emblem(gTunePanel, "ID_GARAGE_TUNNING_PANEL_TUNNING_CARGRADE", next);
@@ -2149,8 +2149,8 @@ namespace DriftCity.Game
             int[] before = { cur.Item1, cur.Item2, cur.Item3, cur.Item4 };
             // The after-values are the current stats, parts included, plus the grade table's
             // difference. With speed 120 and grades of 100 and 110 speed, after shows 130.
-            int[] delta = next != null && closed != null
-                ? new[] { next.Speed - closed.Speed, next.Accel - closed.Accel, next.Crash - closed.Crash, next.Boost - closed.Boost }
+            int[] delta = next != null && currentGrade != null
+                ? new[] { next.Speed - currentGrade.Speed, next.Accel - currentGrade.Accel, next.Crash - currentGrade.Crash, next.Boost - currentGrade.Boost }
                 : new[] { 0, 0, 0, 0 };
             int sum0 = 0, sum1 = 0;
             for (int i = 0; i < 4; i++)

@@ -660,24 +660,24 @@ namespace DriftCity.Game
                     var m = f.sharedMesh;
                     if (!m) continue;
                     // A parentless mesh gets an empty name, which matches no zone.
-                    string who = parentNames ? f.transform.parent ? f.transform.parent.name : ""
+                    string zoneName = parentNames ? f.transform.parent ? f.transform.parent.name : ""
                                              : f.name;
                     // Positions are baked into world space here, so the source objects can be
                     // destroyed afterwards.
-                    var local = f.transform.localToWorldMatrix;
+                    var toWorld = f.transform.localToWorldMatrix;
                     var verts = m.vertices;
                     var t = m.triangles;
                     for (int i = 0; i + 2 < t.Length; i += 3)
                     {
-                        var p0 = local.MultiplyPoint3x4(verts[t[i]]);
-                        var p1 = local.MultiplyPoint3x4(verts[t[i + 1]]);
-                        var p2 = local.MultiplyPoint3x4(verts[t[i + 2]]);
+                        var p0 = toWorld.MultiplyPoint3x4(verts[t[i]]);
+                        var p1 = toWorld.MultiplyPoint3x4(verts[t[i + 1]]);
+                        var p2 = toWorld.MultiplyPoint3x4(verts[t[i + 2]]);
                         // Degenerate and steep triangles are no floor area.
                         var n = Vector3.Cross(p1 - p0, p2 - p0);
                         // An |normal.y| below 0.1 means the triangle is steeper than about 84
                         // degrees from horizontal.
                         if (n.sqrMagnitude < 1e-8f || Mathf.Abs(n.normalized.y) < 0.1f) continue;
-                        z.a.Add(p0); z.b.Add(p1); z.c.Add(p2); z.names.Add(who);
+                        z.a.Add(p0); z.b.Add(p1); z.c.Add(p2); z.names.Add(zoneName);
                         float minX = Mathf.Min(p0.x, Mathf.Min(p1.x, p2.x));
                         float maxX = Mathf.Max(p0.x, Mathf.Max(p1.x, p2.x));
                         float minZ = Mathf.Min(p0.z, Mathf.Min(p1.z, p2.z));

@@ -65,15 +65,15 @@ namespace DriftCity.Game
                 foreach (var r in t.Rows)
                 {
                     string cat = t.Get(r, "Category", "").Trim();
-                    int slot = Array.FindIndex(Categories, c => string.Equals(c.Category, cat, StringComparison.OrdinalIgnoreCase));
+                    int category = Array.FindIndex(Categories, c => string.Equals(c.Category, cat, StringComparison.OrdinalIgnoreCase));
                     int id = t.GetInt(r, "UniqueId", -1);
                     // Rows of other categories are items, paints or cars; the first row of an id
                     // wins, as in ItemCatalog.
-                    if (slot < 0 || id < 0 || byId.ContainsKey(id)) continue;
+                    if (category < 0 || id < 0 || byId.ContainsKey(id)) continue;
                     string item = t.Get(r, "ItemName", "").Trim();
                     var p = new PartItem
                     {
-                        Id = id, Item = item, Slot = Categories[slot].Slot,
+                        Id = id, Item = item, Slot = Categories[category].Slot,
                         Name = t.Get(r, "MarketName", "").Trim(), Desc = t.Get(r, "Desc (Tooltip)", ""),
                         Price = Mathf.Max(t.GetInt(r, "Mito Price"), t.GetInt(r, "Mito Price0D")),
                         Speed = t.GetInt(r, "Speed"), Accel = t.GetInt(r, "Accel"),

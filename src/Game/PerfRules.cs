@@ -83,9 +83,9 @@ namespace DriftCity.Game
             var bonus = SetParts.Bonus(p, car);
             for (int i = 0; i < 4; i++)
                 sums[i] += bonus[i];
-            var roots = CarParts.Points(p, car);
+            var points = CarParts.Points(p, car);
             for (int i = 0; i < 4; i++)
-                sums[i] += roots[i];
+                sums[i] += points[i];
             return sums;
         }
     }

@@ -464,39 +464,38 @@ namespace DriftCity.Game
             // Captured after the offline award, so only levels gained from the bonus are added to
             // LevelUps.
             int before = P.Level;
-            // lic is the exp bonus percent and lotto the Mito bonus percent. Both accumulate
-            // across the checks below.
-            int lic = 0, lotto = 0;
+            // The exp and Mito bonus percents. Both accumulate across the checks below.
+            int expPct = 0, mitoPct = 0;
             if (kind == "chase")
             {
-                lic = lotto = Licences.Bonus(P, "ME_ChasingExpMito", "ME_AllExpMito");
+                expPct = mitoPct = Licences.Bonus(P, "ME_ChasingExpMito", "ME_AllExpMito");
             }
             if (kind == "quest")
             {
-                lic = lotto = Licences.Bonus(P, "ME_AllExpMito");
+                expPct = mitoPct = Licences.Bonus(P, "ME_AllExpMito");
             }
             if (kind == "race")
             {
-                string place = data != null && data.TryGetValue("city", out var c) ? c as string : null;
-                int p = data != null && data.TryGetValue("place", out var pl) ? System.Convert.ToInt32(pl) : 0;
-                P.RacePoints += RacePoints(p);
-                if (place == "cras") P.RacesCras++;
-                else if (place == "moonpalace") P.RacesMoon++;
-                else if (place == "koinonia") P.RacesKoi++;
-                else if (place == "oros") P.RacesOros++;
-                lic = Licences.Bonus(P, Licences.TrackEffect(place), "ME_AllExpMito");
-                lotto = Licences.Bonus(P, "ME_BattlePersonalMito", "ME_AllExpMito");
+                string city = data != null && data.TryGetValue("city", out var c) ? c as string : null;
+                int place = data != null && data.TryGetValue("place", out var pl) ? System.Convert.ToInt32(pl) : 0;
+                P.RacePoints += RacePoints(place);
+                if (city == "cras") P.RacesCras++;
+                else if (city == "moonpalace") P.RacesMoon++;
+                else if (city == "koinonia") P.RacesKoi++;
+                else if (city == "oros") P.RacesOros++;
+                expPct = Licences.Bonus(P, Licences.TrackEffect(city), "ME_AllExpMito");
+                mitoPct = Licences.Bonus(P, "ME_BattlePersonalMito", "ME_AllExpMito");
             }
-            lic += Game.ItemUse.ExpBonus(P, kind);
-            lotto += Game.ItemUse.MitoBonus(P, kind);
-            if (kind == "chase" || kind == "race") { lic += SeasonEvents.XmasBonusPct; lotto += SeasonEvents.XmasBonusPct; }
-            if (kind == "race") lic += Lotto.BattleExpBonusPct;
+            expPct += Game.ItemUse.ExpBonus(P, kind);
+            mitoPct += Game.ItemUse.MitoBonus(P, kind);
+            if (kind == "chase" || kind == "race") { expPct += SeasonEvents.XmasBonusPct; mitoPct += SeasonEvents.XmasBonusPct; }
+            if (kind == "race") expPct += Lotto.BattleExpBonusPct;
             var t = Multipliers.For(kind);
-            lic += t.Exp; lotto += t.Mito;
+            expPct += t.Exp; mitoPct += t.Mito;
             // Integer percent, truncated. For example, 500 exp at 30% gives 150, and 3 exp at 30%
             // gives 0. A negative total gives no bonus because of the checks below.
-            long bonusExp = r.Exp * lic / 100;
-            long bonusMito = r.Mito * lotto / 100;
+            long bonusExp = r.Exp * expPct / 100;
+            long bonusMito = r.Mito * mitoPct / 100;
             // Goes through AddExp, so the bonus can itself cause level-ups.
             if (bonusExp > 0) { P.AddExp(bonusExp); r.Exp += bonusExp; }
             if (bonusMito > 0) { P.Mito += bonusMito; r.Mito += bonusMito; }

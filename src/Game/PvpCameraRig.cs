@@ -172,13 +172,13 @@ namespace DriftCity.Game
                 a.enabled = false;
                 channels.AddRange(a.Channels);
             }
-            var t0 = channels.OfType<NifAnimator.TransformChannel>().Where(c => c.Target).ToList();
+            var transformChannels = channels.OfType<NifAnimator.TransformChannel>().Where(c => c.Target).ToList();
             // The node is chosen in this order: an animated target named Cam*, then any node named
             // Cam*, then the first animated target.
-            startNode = t0.Select(c => c.Target).FirstOrDefault(x => x.name.StartsWith("Cam", StringComparison.OrdinalIgnoreCase))
+            startNode = transformChannels.Select(c => c.Target).FirstOrDefault(x => x.name.StartsWith("Cam", StringComparison.OrdinalIgnoreCase))
                         ?? startNif.GetComponentsInChildren<Transform>(true)
                                    .FirstOrDefault(x => x.name.StartsWith("Cam", StringComparison.OrdinalIgnoreCase))
-                        ?? t0.Select(c => c.Target).FirstOrDefault();
+                        ?? transformChannels.Select(c => c.Target).FirstOrDefault();
             // The pan lasts until the latest channel stops. Paths of 0.1 s or less are rejected.
             startLength = channels.Count > 0 ? channels.Max(c => c.Stop) : 0;
             // Failing before Take leaves Main Camera and ChaseCamera untouched.

@@ -57,10 +57,10 @@ namespace DriftCity.Game
                 // The log is inset from the scrim box: a 200 by 60 box gives a 188 by 52 log.
                 t.sizeDelta = new Vector2(s.x - 12, s.y - 8);
                 var txt = t.gameObject.AddComponent<UnityEngine.UI.Text>();
-                int size; FontStyle bold;
-                txt.font = UiAssets.Font(log.Data.I("FN1") ?? "Calibri 12 700", out size, out bold);
+                int size; FontStyle style;
+                txt.font = UiAssets.Font(log.Data.I("FN1") ?? "Calibri 12 700", out size, out style);
                 txt.fontSize = size;
-                txt.fontStyle = bold;
+                txt.fontStyle = style;
                 txt.alignment = TextAnchor.LowerLeft;
                 txt.horizontalOverflow = HorizontalWrapMode.Wrap;
                 txt.verticalOverflow = VerticalWrapMode.Truncate;

@@ -115,7 +115,7 @@ namespace DriftCity.Game
         {
             if (t.Gates.Count < 2 || !t.Start.Valid) return false;
             // The track's own line is left out, since it is being rebuilt.
-            var city = cityTracks.Where(x => x != t && x.Line.Count > 0)
+            var cityPoints = cityTracks.Where(x => x != t && x.Line.Count > 0)
                                  .SelectMany(x => x.Line).ToList();
 
             var pts = new List<Vector3> { t.Start.Centre };
@@ -142,7 +142,7 @@ namespace DriftCity.Game
             {
                 var p = t.Line[i];
                 float y = 0; float best = float.MaxValue;
-                foreach (var c in city)
+                foreach (var c in cityPoints)
                 {
                     // Nearest by ground distance only, so height plays no part in the match.
                     float d = (c.x - p.x) * (c.x - p.x) + (c.z - p.z) * (c.z - p.z);

@@ -105,22 +105,22 @@ namespace DriftCity.Game
                 // Slots 1-8 have a separate ghost (ON) and real (OFF) control. Slots 9-16 have one
                 // control for either kind. Text reads like "Name(45%)".
                 bool has = i < rows.Count;
-                var real = i < 8 ? rank.Control("ID_PVP_RANK_ID_ON" + (i + 1)) : rank.Control("ID_PVP_RANK_ID_CHKSPEC" + (i + 1));
-                var real2 = i < 8 ? rank.Control("ID_PVP_RANK_ID_OFF" + (i + 1)) : null;
+                var onCtl = i < 8 ? rank.Control("ID_PVP_RANK_ID_ON" + (i + 1)) : rank.Control("ID_PVP_RANK_ID_CHKSPEC" + (i + 1));
+                var offCtl = i < 8 ? rank.Control("ID_PVP_RANK_ID_OFF" + (i + 1)) : null;
                 // Icon ids count from 00, so slot one uses MYICON00.
                 var icon = rank.Control($"ID_PVP_RANK_MYICON{i:00}");
                 bool ghost = has && rows[i].Ghost;
                 string text = has ? $"{rows[i].Name}({Mathf.Clamp(rows[i].Percent, 0, 100)}%)" : "";
-                if (real2)
+                if (offCtl)
                 {
-                    Pvp.Show(real, ghost); Pvp.Show(real2, has && !ghost);
-                    if (ghost) real.SetText(text);
-                    else if (has) real2.SetText(text);
+                    Pvp.Show(onCtl, ghost); Pvp.Show(offCtl, has && !ghost);
+                    if (ghost) onCtl.SetText(text);
+                    else if (has) offCtl.SetText(text);
                 }
                 else
                 {
-                    Pvp.Show(real, has);
-                    if (has) real.SetText(text);
+                    Pvp.Show(onCtl, has);
+                    if (has) onCtl.SetText(text);
                 }
                 Pvp.Show(icon, ghost);
             }
@@ -191,10 +191,10 @@ namespace DriftCity.Game
         {
             if (!v) return;
             // Capped at 599999 ms, 9:59.999, because only one minute digit is shown. E.g. 83.456 s
-            // gives min 1, sec 23, cs 456.
+            // gives min 1, sec 23, ms 456.
             int ms = Mathf.Clamp(Mathf.FloorToInt(Mathf.Max(0, seconds) * 1000), 0, 599999);
-            int min = ms / 60000, sec = ms / 1000 % 60, cs = ms % 1000;
-            var parts = new[] { ("_MIN2ND", min), ("_SEC1ST", sec / 10), ("_SEC2ND", sec % 10), ("_MS1ST", cs / 100), ("_MS2ND", cs / 10 % 10), ("_MS3TH", cs % 10) };
+            int min = ms / 60000, sec = ms / 1000 % 60, msPart = ms % 1000;
+            var parts = new[] { ("_MIN2ND", min), ("_SEC1ST", sec / 10), ("_SEC2ND", sec % 10), ("_MS1ST", msPart / 100), ("_MS2ND", msPart / 10 % 10), ("_MS3TH", msPart % 10) };
             foreach (var (suffix, n) in parts)
             {
                 var target = Image(v, prefix + suffix);

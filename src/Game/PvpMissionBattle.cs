@@ -29,7 +29,7 @@ namespace DriftCity.Game
         public static MissionBattleRun Run => run;
 
         public static string LastText { get; private set; }
-        public static (int wins, int losses, int stars, int rcr) FixedStats => Pvp.RealMatchStats();
+        public static (int accel, int speed, int crash, int boost) FixedStats => Pvp.RealMatchStats();
 
         // Chat command "/missionbattle <on> [class]"; online it is confirmed through race.gm first.
         public static bool ChatCommand(string line)

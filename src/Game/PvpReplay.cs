@@ -299,7 +299,7 @@ namespace DriftCity.Game
 
         public IEnumerable<Transform> CarTransforms => cars.Where(c => c.Car).Select(c => c.Car.transform);
 
-        readonly List<(ReplayCar R, GameObject Car, int Laps, int Sname, bool Cross)> cars =
+        readonly List<(ReplayCar R, GameObject Car, int Laps, int LineIndex, bool Cross)> cars =
             new List<(ReplayCar, GameObject, int, int, bool)>();
         Action done;
         PvpRoom room;
@@ -377,7 +377,7 @@ namespace DriftCity.Game
             int n = Track.Line.Count;
             for (int i = 0; i < cars.Count; i++)
             {
-                (ReplayCar R, GameObject Car, int Laps, int Sname, bool Cross) c = cars[i];
+                (ReplayCar R, GameObject Car, int Laps, int LineIndex, bool Cross) c = cars[i];
                 if (!c.Car) continue;
                 Vector3 p; Quaternion q;
                 if (c.R.Frames > 0) c.R.Sample(t, out p, out q);
@@ -398,13 +398,13 @@ namespace DriftCity.Game
                 }
                 c.Car.transform.SetPositionAndRotation(p, q);
                 // Lap count: derived from consecutive poses along the racing line.
-                int prog = RaceMission.NearestOnLine(Track.Line, p, c.Sname);
+                int prog = RaceMission.NearestOnLine(Track.Line, p, c.LineIndex);
                 // A lap only counts after the car has passed the middle of the line (40–60% of its
                 // points) and then wraps from above 80% to below 20%. With 100 points, going 85 →
                 // 10 while armed adds a lap. Wrapping backwards removes one and re-arms.
                 if (prog > n * 0.4f && prog < n * 0.6f) c.Cross = true;
-                if (c.Sname > n * 0.8f && prog < n * 0.2f && c.Cross) { c.Cross = false; c.Laps++; }
-                else if (c.Sname < n * 0.2f && prog > n * 0.8f && c.Laps > 0) { c.Laps--; c.Cross = true; }
+                if (c.LineIndex > n * 0.8f && prog < n * 0.2f && c.Cross) { c.Cross = false; c.Laps++; }
+                else if (c.LineIndex < n * 0.2f && prog > n * 0.8f && c.Laps > 0) { c.Laps--; c.Cross = true; }
                 // The tuple is a copy, so the updated lap, index and flag must be written back.
                 cars[i] = (c.R, c.Car, c.Laps, prog, c.Cross);
             }
@@ -418,12 +418,12 @@ namespace DriftCity.Game
                 bool done = c.R.Place > 0 && c.R.Time > 0f && Clock >= c.R.Time;
                 // Finished cars rank above anyone still racing, and a smaller finish time ranks
                 // higher.
-                float prog = done ? 1e6f - c.R.Time : (c.Laps * n + c.Sname);
+                float prog = done ? 1e6f - c.R.Time : (c.Laps * n + c.LineIndex);
                 return new PvpSpectate.Driver
                 {
                     Name = c.R.Name, Car = c.Car.transform, Progress = prog, Team = c.R.Team,
                     Done = done, Place = done ? c.R.Place : 0,
-                    Fraction = done ? 1f : Mathf.Clamp01((c.Laps * n + c.Sname) / Mathf.Max(1f, n * Track.Laps))
+                    Fraction = done ? 1f : Mathf.Clamp01((c.Laps * n + c.LineIndex) / Mathf.Max(1f, n * Track.Laps))
                 };
             }).OrderByDescending(d => d.Progress).ToList();
         }

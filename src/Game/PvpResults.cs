@@ -319,16 +319,16 @@ public static class PvpResults {
         for (int i = 0; i < 16; i++) {
             var e = i < 8 ? (i < A.Count ? A[i] : null) : (i - 8 < B.Count ? B[i - 8] : null);
             bool has = e != null;
-            bool me2 = has && e.Me;
-            Pvp.Show(Pvp.ById(v, 1550018 + i), me2);
-            Pvp.Show(Pvp.ById(v, 1550034 + i), me2);
+            bool isMe = has && e.Me;
+            Pvp.Show(Pvp.ById(v, 1550018 + i), isMe);
+            Pvp.Show(Pvp.ById(v, 1550034 + i), isMe);
             Text(v, 1550056 + i, has, has ? e.Name : "");
             Text(v, 1550072 + i, has, has ? string.Format("Lv {0}", e.Level) : "");
-            Pvp.Show(Pvp.ById(v, 1550088 + i), me2 && e.LevelUp);
-            Text(v, 1550104 + i, me2, me2 ? e.Exp.ToString("N0") : "");
-            Pvp.Show(Pvp.ById(v, 1550125 + i), me2);
-            Pvp.Show(Pvp.ById(v, 1550141 + i), me2);
-            Text(v, 1550157 + i, me2, me2 ? e.Mito.ToString("N0") : "");
+            Pvp.Show(Pvp.ById(v, 1550088 + i), isMe && e.LevelUp);
+            Text(v, 1550104 + i, isMe, isMe ? e.Exp.ToString("N0") : "");
+            Pvp.Show(Pvp.ById(v, 1550125 + i), isMe);
+            Pvp.Show(Pvp.ById(v, 1550141 + i), isMe);
+            Text(v, 1550157 + i, isMe, isMe ? e.Mito.ToString("N0") : "");
         }
     }
 

@@ -260,10 +260,10 @@ namespace DriftCity.Game
                 };
                 findList.Activated += _ => ToggleFindList();
             }
-            var edit2 = find.Control("ID_PVP_FINDFRIEND_EDITBOX");
+            var editBox = find.Control("ID_PVP_FINDFRIEND_EDITBOX");
             // Typed names are capped at 16 characters.
-            if (edit2 && edit2.Input)
-                edit2.Input.characterLimit = 16;
+            if (editBox && editBox.Input)
+                editBox.Input.characterLimit = 16;
             FindTab(false);
         }
 

@@ -121,10 +121,10 @@ namespace DriftCity.Game
             view.SetVisible("ID_PVP_WAIT16_OBSERVE", !room.Spectating && asPlayer && !me.Ready && room.Spectate && room.Waiting);
 
             // No free seat: there is nothing to join.
-            bool livery = room.Players >= room.Max || room.OpenSlot(-1) < 0;
+            bool full = room.Players >= room.Max || room.OpenSlot(-1) < 0;
             // The join button shows whenever a seat is free, but only works while the room is
             // still waiting.
-            view.SetVisible("ID_PVP_WAIT16_JOINGAME", room.Spectating && !livery && !room.Practice);
+            view.SetVisible("ID_PVP_WAIT16_JOINGAME", room.Spectating && !full && !room.Practice);
             view.SetEnabled("ID_PVP_WAIT16_JOINGAME", room.Spectating && room.Waiting && !room.Practice);
             view.SetEnabled("ID_PVP_WAIT16_INVITE", !room.Spectating && !room.Practice && PvpSocial.InviteReady);
             if (room.Spectating)
@@ -144,7 +144,7 @@ namespace DriftCity.Game
                 if (popup)
                 {
                     string line = room.Practice ? Pvp.Text("10858")
-                        : livery ? Pvp.Text("10870") : Pvp.Text("10235");
+                        : full ? Pvp.Text("10870") : Pvp.Text("10235");
                     // If the text lookup comes back blank or as the bare id, a fixed English line
                     // is shown instead.
                     if (string.IsNullOrWhiteSpace(line) || line == "10235")
@@ -451,8 +451,8 @@ namespace DriftCity.Game
             viewing.SetVisible("ID_PVP_VIEWING_ROOMTYPE_TEAM", room != null && room.Team);
             viewing.SetText("ID_PVP_VIEWING_VIEWERCOUNT", room != null ? room.Observers.ToString() : "");
             // The team scoreboard: only for a team battle.
-            foreach (string idx in new[] { "ID_PVP_VIEWING_TP_BG", "ID_PVP_VIEWING_TP_ATEAMPOINT", "ID_PVP_VIEWING_TP_BTEAMPOINT", "ID_PVP_VIEWING_TP_AMARK", "ID_PVP_VIEWING_TP_BMARK" })
-                viewing.SetVisible(idx, room != null && room.Team);
+            foreach (string id in new[] { "ID_PVP_VIEWING_TP_BG", "ID_PVP_VIEWING_TP_ATEAMPOINT", "ID_PVP_VIEWING_TP_BTEAMPOINT", "ID_PVP_VIEWING_TP_AMARK", "ID_PVP_VIEWING_TP_BMARK" })
+                viewing.SetVisible(id, room != null && room.Team);
             viewing.SetVisible("ID_PVP_VIEWING_COVER", false);
 
             // The game's own HUD dialogs are switched off for the viewer and put back

@@ -38,7 +38,7 @@ namespace DriftCity.Game
         static Dictionary<string, object> pendingServerRoom;
         static float readyDebounce;
         static readonly List<(GameObject, float)> shownEmoticons = new List<(GameObject, float)>();
-        static float kickCount = -1f;
+        static float kickSince = -1f;
         static readonly string[] CityTabs = { "CITY_1ST", "CITY_2ND", "CITY_3RD", "CITY_4TH", "CITY_5TH" };
         static readonly string[] Cities = { "moonpalace", "koinonia", "cras", "oros", "taipei" };
         static float aiStartAt = -1f;
@@ -891,12 +891,12 @@ namespace DriftCity.Game
         {
             if (!room.Online || !room.IAmHost || !room.CanStart || !room.Waiting)
             {
-                kickCount = -1f; kickWarned = 0; return;
+                kickSince = -1f; kickWarned = 0; return;
             }
             // The clock starts the first frame that all four conditions hold. Any of them failing
             // resets it, so the countdown restarts from zero next time.
-            if (kickCount < 0) { kickCount = Time.time; kickWarned = 10; }
-            int elapsed = Mathf.FloorToInt(Time.time - kickCount);
+            if (kickSince < 0) { kickSince = Time.time; kickWarned = 10; }
+            int elapsed = Mathf.FloorToInt(Time.time - kickSince);
             // The warning window opens one second after a 10-second grace: seconds 11 to 15 each
             // warn once, showing 16 - elapsed, so 5, 4, 3, 2, 1. If frames skip from 10 to 13,
             // only 13 warns.

@@ -401,10 +401,10 @@ namespace DriftCity.Game
             var faction = Factions.Of(p);
             if (q.OmdOnly && faction != Factions.Omd) return MissionText.Get("10199");
             if (q.RooOnly && faction != Factions.Roo) return MissionText.Get("10199");
-            var chosen = ChosenBranch(p); var mine = Branch(q);
+            var chosen = ChosenBranch(p); var questBranch = Branch(q);
             // Only a conflict between two known branches refuses the quest. Quests outside either
             // branch stay open to everyone.
-            if (chosen >= 0 && mine >= 0 && mine != chosen) return MissionText.Get("10199");
+            if (chosen >= 0 && questBranch >= 0 && questBranch != chosen) return MissionText.Get("10199");
             return null;
         }
 

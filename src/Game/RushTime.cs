@@ -520,11 +520,11 @@ namespace DriftCity.Game
         void Win(string by, bool player)
         {
             LuckyDriver = by;
-            Transform boss = this.boss != null && this.boss.Car
-                ? this.boss.Car.transform : null;
-            GameEffects.ChaseEnded(true, boss);
-            this.boss?.Remove(true);
-            this.boss = null;
+            Transform bossAt = boss != null && boss.Car
+                ? boss.Car.transform : null;
+            GameEffects.ChaseEnded(true, bossAt);
+            boss?.Remove(true);
+            boss = null;
             CloseInfo();
             float secs = elapsed;
             // The level is read before the reward adds experience, so both amounts use the level
@@ -586,10 +586,10 @@ namespace DriftCity.Game
 
         void Fail()
         {
-            Transform boss = this.boss != null && this.boss.Car
-                ? this.boss.Car.transform : null;
+            Transform bossAt = boss != null && boss.Car
+                ? boss.Car.transform : null;
             // The chase-ended effect plays only for a player who had joined.
-            if (joined) GameEffects.ChaseEnded(false, boss);
+            if (joined) GameEffects.ChaseEnded(false, bossAt);
             Cleanup();
             phase = Phase.Idle;
             timer = Interval;
@@ -892,22 +892,22 @@ namespace DriftCity.Game
                 netId = 0;
                 return;
             }
-            Transform boss = this.boss != null && this.boss.Car
-                ? this.boss.Car.transform : null;
+            Transform bossAt = boss != null && boss.Car
+                ? boss.Car.transform : null;
             if (MiniJson.O(m, "driver") != null)
                 OnlineSession.ApplyDriver(MiniJson.O(m, "driver"));
             if (!MiniJson.B(m, "success"))
             {
-                if (joined) GameEffects.ChaseEnded(false, boss);
+                if (joined) GameEffects.ChaseEnded(false, bossAt);
                 Cleanup();
                 phase = Phase.Idle;
                 netId = 0;
                 return;
             }
             LuckyDriver = MiniJson.S(m, "lucky");
-            GameEffects.ChaseEnded(true, boss);
-            this.boss?.Remove(true);
-            this.boss = null;
+            GameEffects.ChaseEnded(true, bossAt);
+            boss?.Remove(true);
+            boss = null;
             CloseInfo();
             ShowResult(LuckyDriver, (long)MiniJson.N(m, "prize", 5000));
             phase = Phase.Result;

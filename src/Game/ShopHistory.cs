@@ -117,23 +117,22 @@ namespace DriftCity.Game
                 {
                     // A missing list becomes empty, and entries that are not JSON objects are
                     // dropped.
-                    bought = (MiniJson.L(h, "bought") ?? new List<object>()).OfType<Dictionary<string, object>>().Select(Row1).ToList();
-                    sent = (MiniJson.L(h, "sent") ?? new List<object>()).OfType<Dictionary<string, object>>().Select(Row1).ToList();
+                    bought = (MiniJson.L(h, "bought") ?? new List<object>()).OfType<Dictionary<string, object>>().Select(RowFromJson).ToList();
+                    sent = (MiniJson.L(h, "sent") ?? new List<object>()).OfType<Dictionary<string, object>>().Select(RowFromJson).ToList();
                     // Requested only after shop.history answers, so Fill and done run once, with
                     // all three lists in place.
                     SocialNet.Request("gift.list", null, g =>
                     {
-                        // This local P hides the static profile property P inside this callback.
                         // Sender is copied into Other because the SENDER column prints Other.
                         // Pending rows carry no price.
-                        Row P(Dictionary<string, object> o) => new Row
+                        Row PendingRow(Dictionary<string, object> o) => new Row
                         {
                             Item = MiniJson.S(o, "itemName"), Sender = MiniJson.S(o, "sender"),
                             Other = MiniJson.S(o, "sender"), At = (long)MiniJson.N(o, "sentAt"),
                             Content = MiniJson.S(o, "content"), NoteId = MiniJson.I(o, "id"), Pending = true
                         };
-                        var waiting = (MiniJson.L(g, "pending") ?? new List<object>()).OfType<Dictionary<string, object>>().Select(P).ToList();
-                        var got = (MiniJson.L(g, "received") ?? new List<object>()).OfType<Dictionary<string, object>>().Select(Row1).ToList();
+                        var waiting = (MiniJson.L(g, "pending") ?? new List<object>()).OfType<Dictionary<string, object>>().Select(PendingRow).ToList();
+                        var got = (MiniJson.L(g, "received") ?? new List<object>()).OfType<Dictionary<string, object>>().Select(RowFromJson).ToList();
                         // Pending gifts go first so the rows that need a GET button sit at the
                         // top.
                         received = waiting.Concat(got).ToList();
@@ -159,7 +158,7 @@ namespace DriftCity.Game
         /// <summary>
         /// Currency falls back to mito. The PRICE column treats anything but "mileage" as Mito.
         /// </summary>
-        internal static Row Row1(Dictionary<string, object> o) => new Row
+        internal static Row RowFromJson(Dictionary<string, object> o) => new Row
         {
             Item = MiniJson.S(o, "item"), Price = (long)MiniJson.N(o, "price"),
             Currency = MiniJson.S(o, "currency", "mito"), Other = MiniJson.S(o, "other"),

@@ -99,7 +99,7 @@ namespace DriftCity.Game
             instantOn = !roo && ServerSwitches.Instant;
             // The board's button: time attack at a Factions post, the job board
             // elsewhere, each in its event form when that switch is on.
-            var Pair = roo ? (eventPair ? "ID_ENTRANCE_RQHOUSE_EVENTTIMEATTACK" : "ID_ENTRANCE_RQHOUSE_TIMEATTACK")
+            var boardButton = roo ? (eventPair ? "ID_ENTRANCE_RQHOUSE_EVENTTIMEATTACK" : "ID_ENTRANCE_RQHOUSE_TIMEATTACK")
                 : (eventPair ? "ID_ENTRANCE_RQHOUSE_EVENTARBEIT" : "ID_ENTRANCE_RQHOUSE_ARBEIT");
             // The title, charger and garage buttons always show, and TEAMROO shows only at a
             // Factions post. The rest depend on the beginner state.
@@ -108,7 +108,7 @@ namespace DriftCity.Game
                 var name = c.Data.IdName;
                 bool shown = name == "ID_ENTRANCE_RQHOUSE_TITLE" || name == "ID_ENTRANCE_RQHOUSE_MITRON" || name == "ID_ENTRANCE_RQHOUSE_PARKINGLOT"
                     || (roo && name == "ID_ENTRANCE_RQHOUSE_TEAMROO")
-                    || (!beginner && (name == "ID_ENTRANCE_RQHOUSE_CHASING" || name == Pair || (instantOn && name == "ID_ENTRANCE_RQHOUSE_INSTANT") || name == (roo ? "ID_ENTRANCE_RQHOUSE_SECRETMISSION" : "ID_ENTRANCE_RQHOUSE_QUEST")))
+                    || (!beginner && (name == "ID_ENTRANCE_RQHOUSE_CHASING" || name == boardButton || (instantOn && name == "ID_ENTRANCE_RQHOUSE_INSTANT") || name == (roo ? "ID_ENTRANCE_RQHOUSE_SECRETMISSION" : "ID_ENTRANCE_RQHOUSE_QUEST")))
                     || (beginner && (name == "ID_ENTRANCE_RQHOUSE_BEGINNERQUEST" || name == "ID_ENTRANCE_RQHOUSE_ING_BEGINNERQUES"));
                 c.gameObject.SetActive(shown);
             }
@@ -223,11 +223,11 @@ namespace DriftCity.Game
             view.SetVisible("ID_ENTRANCE_RQHOUSE_QUESTNEW2", storyOffered && !DeliveryService.Active && !blink);
             // A running delivery has its own badge, and keeps the board's button enabled.
             view.SetVisible("ID_ENTRANCE_RQHOUSE_ING_QUICKSVC", DeliveryService.Active);
-            string Pair = roo ? (eventPair ? "ID_ENTRANCE_RQHOUSE_EVENTTIMEATTACK" : "ID_ENTRANCE_RQHOUSE_TIMEATTACK")
+            string boardButton = roo ? (eventPair ? "ID_ENTRANCE_RQHOUSE_EVENTTIMEATTACK" : "ID_ENTRANCE_RQHOUSE_TIMEATTACK")
                 : (eventPair ? "ID_ENTRANCE_RQHOUSE_EVENTARBEIT" : "ID_ENTRANCE_RQHOUSE_ARBEIT");
             // The board's button needs the Arbeit unlock and no running step quest; a running
             // delivery overrides both.
-            view.SetEnabled(Pair, (!hasTask || DeliveryService.Active) && (QuestUnlocks.Of(p).Arbeit || DeliveryService.Active));
+            view.SetEnabled(boardButton, (!hasTask || DeliveryService.Active) && (QuestUnlocks.Of(p).Arbeit || DeliveryService.Active));
             // Outside "oros" every station counts as the player's own. In "oros" it counts only
             // when being a post matches the player's membership.
             bool own = Session == null || Session.City != "oros" || roo == Factions.IsRoo;
@@ -235,11 +235,11 @@ namespace DriftCity.Game
                 && DeliveryService.JobsAt(station.Id, p.Level).Count > 0;
             // In the Valentine, harvest and Halloween seasons the board's badge is
             // the event one.
-            bool drift = SeasonEvents.Is(EventSeason.Valentine) || SeasonEvents.Is(EventSeason.Harvest) || SeasonEvents.Is(EventSeason.Halloween);
-            view.SetVisible("ID_ENTRANCE_RQHOUSE_QSNEW1", jobs && !drift && blink);
-            view.SetVisible("ID_ENTRANCE_RQHOUSE_QSNEW2", jobs && !drift && !blink);
-            view.SetVisible("ID_ENTRANCE_RQHOUSE_QSEVENT1", jobs && drift && blink);
-            view.SetVisible("ID_ENTRANCE_RQHOUSE_QSEVENT2", jobs && drift && !blink);
+            bool eventSeason = SeasonEvents.Is(EventSeason.Valentine) || SeasonEvents.Is(EventSeason.Harvest) || SeasonEvents.Is(EventSeason.Halloween);
+            view.SetVisible("ID_ENTRANCE_RQHOUSE_QSNEW1", jobs && !eventSeason && blink);
+            view.SetVisible("ID_ENTRANCE_RQHOUSE_QSNEW2", jobs && !eventSeason && !blink);
+            view.SetVisible("ID_ENTRANCE_RQHOUSE_QSEVENT1", jobs && eventSeason && blink);
+            view.SetVisible("ID_ENTRANCE_RQHOUSE_QSEVENT2", jobs && eventSeason && !blink);
         }
 
         // The keys 1 to 5 press the shown control whose J field holds that digit.

@@ -367,8 +367,8 @@ namespace DriftCity.Game
                     int max = StepQuests.StepFollowMax(st, Tries);
                     // Too close counts as well as too far. A follow maximum of 0 means only the
                     // minimum applies.
-                    bool far = gap < st.FollowMin || (max > 0 && gap > max);
-                    followBad = far ? followBad + dt : 0f;
+                    bool outOfRange = gap < st.FollowMin || (max > 0 && gap > max);
+                    followBad = outOfRange ? followBad + dt : 0f;
                     if (followBad > GraceSeconds) { Fail(q); return; }
                 }
                 if (sensor)
@@ -707,9 +707,9 @@ namespace DriftCity.Game
                 // The giver must also be within 40 m in height.
                 if (Mathf.Abs(at.y - post.Position.y) > 40f) { continue; } // not a giver on another floor
                 if (declinedPost == post.Id && Time.time < declinedUntil) { continue; }
-                string post2 = post.Id;
+                string postId = post.Id;
                 // Closing the offer without accepting keeps this giver quiet for 60 s.
-                Offer(StepQuests.AvailableAt(post2, P), 0, () => { declinedPost = post2; declinedUntil = Time.time + 60f; });
+                Offer(StepQuests.AvailableAt(postId, P), 0, () => { declinedPost = postId; declinedUntil = Time.time + 60f; });
                 return;
             }
         }

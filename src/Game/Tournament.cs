@@ -517,7 +517,7 @@ namespace DriftCity.Game
             // A lap counts only for a placed entry. The player's own uses the result's best lap
             // when positive; anyone else gets total time over laps, e.g. 180 s over 3 laps is 60
             // s. Anything else returns 0, which hands the driver to Simulated.
-            float Ch(Entrant e) => byName.TryGetValue(e.Member.Name, out var x) && x.Place > 0
+            float LapOf(Entrant e) => byName.TryGetValue(e.Member.Name, out var x) && x.Place > 0
                 ? (r.BestLap > 0 && x.Me ? r.BestLap : x.Time / Mathf.Max(1, track.Laps)) : 0f;
             int Place(Entrant e) => Tournament.Place(r, e);
 
@@ -526,7 +526,7 @@ namespace DriftCity.Game
                 case Stage.Preliminaries:
                     foreach (var e in field)
                     {
-                        float lap = heat.Contains(e) ? Ch(e) : 0f;
+                        float lap = heat.Contains(e) ? LapOf(e) : 0f;
                         e.BestLap = lap > 0 ? lap : Simulated(e);
                     }
                     // The shortest lap ranks first; places nine to sixteen are knocked out.
@@ -605,8 +605,8 @@ namespace DriftCity.Game
             // Lap time is track length over a skill-scaled speed with ±5% noise. For example,
             // skill 0.9 gives 27, and 3000 / 27 is about 111.1. The floor of 5 keeps a zero skill
             // from dividing by zero.
-            float kph = 30f * e.Member.Skill * Random.Range(0.95f, 1.05f);
-            return (track != null ? track.Length : 3000f) / Mathf.Max(5f, kph);
+            float speed = 30f * e.Member.Skill * Random.Range(0.95f, 1.05f);
+            return (track != null ? track.Length : 3000f) / Mathf.Max(5f, speed);
         }
 
         static void Next(Stage s)

@@ -54,13 +54,13 @@ namespace DriftCity.Game
             {
                 // A cap of 0 or less keeps the inspector value.
                 if (cap > 0) MaxCars = cap;
-                foreach (var (model, leads) in set)
+                foreach (var (model, weight) in set)
                 {
                     var t = Template(model);
-                    // Each model is added `leads` times, which weights the random pick. A model
-                    // with leads 3 is three times as likely as one with leads 1. A model that
+                    // Each model is added `weight` times, which weights the random pick. A model
+                    // with weight 3 is three times as likely as one with weight 1. A model that
                     // fails to build adds nothing.
-                    if (t) for (int i = 0; i < leads; i++) templates.Add(t);
+                    if (t) for (int i = 0; i < weight; i++) templates.Add(t);
                 }
             }
             else

@@ -170,8 +170,8 @@ namespace DriftCity.Game
             {
                 TrainSchedule line = Lines[tr.Line];
                 tr.Position = line.Position(tr.Index, t, out tr.Speed, out tr.Stopped);
-                Vector3 hit = DriftCityData.ToUnity(line.Path.Sample(tr.Position, out var _));
-                float d = cam ? Vector3.Distance(cam.position, hit) : 0f;
+                Vector3 at = DriftCityData.ToUnity(line.Path.Sample(tr.Position, out var _));
+                float d = cam ? Vector3.Distance(cam.position, at) : 0f;
                 // Out of range the train isn't drawn at all, not just faded out.
                 bool show = 8f * 18f + d <= thisRange;
                 // On becoming visible the train is teleported first, so interpolation doesn't

@@ -148,11 +148,11 @@ namespace DriftCity.Game
                 }
 
             // A road's own two end nodes, one record per road in road order.
-            var clane = R(RoadNodesTag, ref a);
+            var nodeRecords = R(RoadNodesTag, ref a);
             // Node records are matched to roads by position, not by road index.
-            for (int k = 0; k < clane.Count && k < m.Roads.Count; k++)
+            for (int k = 0; k < nodeRecords.Count && k < m.Roads.Count; k++)
             {
-                var (at, len) = clane[k];
+                var (at, len) = nodeRecords[k];
                 if (len < 24) continue;
                 // A name reference shifts the node ids by one.
                 bool name = I(a.d, at, 1) == 1;

@@ -691,8 +691,8 @@ namespace DriftCity.Game
                     // so it counts the hit and, on a kill, more than the remaining health.
                     // Example: health 30 and server 18 give 12. The small floor keeps a no-loss
                     // hit from killing.
-                    float painted = killed ? huv.Health + 1f : Mathf.Max(0.0001f, huv.Health - hp);
-                    Damage(huv, painted, who);
+                    float damage = killed ? huv.Health + 1f : Mathf.Max(0.0001f, huv.Health - hp);
+                    Damage(huv, damage, who);
                     // Ends on exactly the server's value.
                     if (!killed && huv.Alive) huv.Health = hp;
                 }
@@ -1008,13 +1008,13 @@ namespace DriftCity.Game
                 if (!partners.Any(p => p.Name == PartnerNames[i])) partners.Add(new Partner { Name = PartnerNames[i], Level = Mathf.Max(1, level + i - 1) });
         }
 
-        private void ResetPartners() { foreach (var p in partners) p.Next = Partner0Delay(); }
+        private void ResetPartners() { foreach (var p in partners) p.Next = PartnerDelay(); }
 
         /// <summary>
         /// A random delay before a bot's next action: 7–11 s in the hub phase, 14–20 s at the main
         /// hub, 4–7 s otherwise.
         /// </summary>
-        private float Partner0Delay()
+        private float PartnerDelay()
         {
             if (Phase == State.Hubs) return UnityEngine.Random.Range(7f, 11f);
             if (Phase == State.MainHub) return UnityEngine.Random.Range(14f, 20f);
@@ -1031,14 +1031,14 @@ namespace DriftCity.Game
                 var p = partners[i];
                 p.Next -= dt;
                 if (p.Next > 0f) continue;
-                p.Next = Partner0Delay();
+                p.Next = PartnerDelay();
                 if (Phase == State.Hubs)
                 {
-                    var mine = car ? car.transform.position : Vector3.zero;
+                    var driverPos = car ? car.transform.position : Vector3.zero;
                     // Bots take towers far from the driver. The jitter of up to 250000 (500 m
                     // squared) keeps the order loose.
                     var target = hubs.Where(h => h && h.Alive && (h.Kind == HubKind.Tower || h.Kind == HubKind.RedTower))
-                                     .OrderByDescending(h => (h.transform.position - mine).sqrMagnitude + UnityEngine.Random.Range(0f, 250000f))
+                                     .OrderByDescending(h => (h.transform.position - driverPos).sqrMagnitude + UnityEngine.Random.Range(0f, 250000f))
                                      .FirstOrDefault();
                     if (target) Destroyed(target, i + 1);
                 }

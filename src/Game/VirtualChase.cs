@@ -368,10 +368,9 @@ namespace DriftCity.Game
                 // car it shows 0.
                 var d = target && player ? Mathf.Clamp(Mathf.RoundToInt(
                     Vector3.Distance(target.position, player.transform.position)), 0, 99999) : 0;
-                // This local shadows the red score within this block. At 500 or more the distance
-                // switches to the red digit set.
-                var red = d >= 500;
-                var prefix = red ? "ID_VIRTUALCHASING_RED_CRASH_" : "ID_VIRTUALCHASING_WHITE_CRASH_";
+                // At 500 or more the distance switches to the red digit set.
+                var far = d >= 500;
+                var prefix = far ? "ID_VIRTUALCHASING_RED_CRASH_" : "ID_VIRTUALCHASING_WHITE_CRASH_";
                 var digits = new[] { d / 10000 % 10, d / 1000 % 10, d / 100 % 10, d / 10 % 10, d % 10 };
                 var lead = true;
                 for (var c = 0; c < 5; c++)
@@ -380,12 +379,12 @@ namespace DriftCity.Game
                     // gives 0,0,7,4,2 and hides the first two positions.
                     if (digits[c] != 0 || c == 4) lead = false;
                     ChaseScreens.CopyArt(hud, $"ID_VIRTUALCHASING_WHITE_NUMPOS{c}", prefix + digits[c],
-                        !red && !lead);
+                        !far && !lead);
                     ChaseScreens.CopyArt(hud, $"ID_VIRTUALCHASING_RED_NUMPOS{c}", prefix + digits[c],
-                        red && !lead);
+                        far && !lead);
                 }
-                hud.SetVisible("ID_VIRTUALCHASING_LENGTH0", !red);
-                hud.SetVisible("ID_VIRTUALCHASING_LENGTH1", red);
+                hud.SetVisible("ID_VIRTUALCHASING_LENGTH0", !far);
+                hud.SetVisible("ID_VIRTUALCHASING_LENGTH1", far);
                 hud.SetVisible("ID_VIRTUALCHASING_NEXT_HUV0", !IAmHuv);
                 hud.SetVisible("ID_VIRTUALCHASING_MY_HUV0", IAmHuv);
             }
@@ -687,10 +686,10 @@ namespace DriftCity.Game
             var player = GameFlow.Instance ? GameFlow.Instance.PlayerCar
                 : (CitySession.Current ? CitySession.Current.Car : null);
             var target = TargetTransform();
-            var mine = Team == "white" ? redCar : whiteCar;
+            var targetCar = Team == "white" ? redCar : whiteCar;
             // With no AI target car, coming within 5.5 units of the target player scores, limited
             // by the crash cooldown.
-            if (mine == null && player && target
+            if (targetCar == null && player && target
                 && Vector3.Distance(player.transform.position, target.position) < 5.5f)
                 Crash();
 

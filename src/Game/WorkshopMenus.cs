@@ -638,28 +638,28 @@ namespace DriftCity.Game
                         PerfPart other = Mate(sel);
                         PartSlotTile(v, "ID_PARTSSHOP_COMBI_PARTS1ST", "ID_PARTSSHOP_COMBI_UPGRADE1ST", sel);
                         PartSlotTile(v, "ID_PARTSSHOP_COMBI_PARTS2ND", "ID_PARTSSHOP_COMBI_UPGRADE2ND", other);
-                        NuiControlView view = v.Control("ID_PARTSSHOP_COMBI_PARTS3RD");
-                        if (view)        // the seed part - click toggles the PLUS version
+                        NuiControlView seedSlot = v.Control("ID_PARTSSHOP_COMBI_PARTS3RD");
+                        if (seedSlot)        // the seed part - click toggles the PLUS version
                         {
-                            OriginalMenus.Clickable(OriginalMenus.ItemTile(view.transform, new Vector2(10, 10), new Vector2(64, 64),
+                            OriginalMenus.Clickable(OriginalMenus.ItemTile(seedSlot.transform, new Vector2(10, 10), new Vector2(64, 64),
                                 seed, Crafting.Name(seed), null, P.Count(seed), P.Count(seed) > 0 ? 1 : 0.45f),
                                 () => { seedPlus = !seedPlus; Say(TabHint()); RefreshShop(); },
                                 () => Say($"{Crafting.Name(seed)}: you have {P.Count(seed)}. Click to switch seed parts."));
                         }
                         v.SetVisible("ID_PARTSSHOP_COMBI_UPGRADE3RD", false);
-                        NuiControlView patch = v.Control("ID_PARTSSHOP_COMBI_PARTS4TH");
-                        if (patch)   // the next-grade part a combine makes
+                        NuiControlView resultSlot = v.Control("ID_PARTSSHOP_COMBI_PARTS4TH");
+                        if (resultSlot)   // the next-grade part a combine makes
                         {
                             if (sel != null && sel.Grade < 3)
                             {
                                 // A preview part of the next grade with no uid; it is not added to
                                 // the box.
                                 PerfPart g = new PerfPart { Type = sel.Type, Grade = sel.Grade + 1 };
-                                OriginalMenus.ItemTile(patch.transform, new Vector2(10, 10), new Vector2(64, 64), PartIcon(g), PerfRules.Name(g), null, 0, other != null ? 1 : 0.45f);
+                                OriginalMenus.ItemTile(resultSlot.transform, new Vector2(10, 10), new Vector2(64, 64), PartIcon(g), PerfRules.Name(g), null, 0, other != null ? 1 : 0.45f);
                             }
                             else
                             {
-                                OriginalMenus.Remove(patch.transform, "item");
+                                OriginalMenus.Remove(resultSlot.transform, "item");
                             }
                         }
                         v.SetText("ID_PARTSSHOP_COMBI_MITO", "0");
