@@ -216,7 +216,7 @@ public sealed class ArcadeLook : MonoBehaviour
     /// returns and the camera clears to the fog colour.
     public static void ApplyEnvironment()
     {
-        var sun = Array.Find(UnityEngine.Object.FindObjectsByType<Light>(FindObjectsSortMode.None), x => x.type == LightType.Directional);
+        var sun = OriginalLook.Sun();
         var camera = Camera.main;
         if (!Enabled)
         {
@@ -240,9 +240,9 @@ public sealed class ArcadeLook : MonoBehaviour
             RenderSettings.skybox = sky;
             // The sky shader receives the direction towards the sun, which is the light's forward
             // vector negated.
-            if (sun && sun.type == LightType.Directional) sky.SetVector("_SunDir", -sun.transform.forward);
+            if (sun) sky.SetVector("_SunDir", -sun.transform.forward);
         }
-        if (sun && sun.type == LightType.Directional)
+        if (sun)
         {
             sun.color = new Color(1f, 0.96f, 0.88f); sun.intensity = 0.95f; sun.shadowStrength = 0.75f;
         }

@@ -113,9 +113,7 @@ namespace DriftCity.Game
         /// </summary>
         public void Collect(GameObject root)
         {
-            foreach (var old in cells.Values)
-                if (!old.On)
-                    foreach (var r in old.Renderers) if (r) r.forceRenderingOff = false;
+            ShowHidden();
             cells.Clear();
             RendererCount = 0;
             foreach (var r in root.GetComponentsInChildren<Renderer>(false))
@@ -344,7 +342,10 @@ namespace DriftCity.Game
         /// Turn hidden renderers back on; forceRenderingOff stays on a renderer after this
         /// component is gone.
         /// </summary>
-        private void OnDestroy()
+        private void OnDestroy() => ShowHidden();
+
+        /// <summary>Turns the renderers of hidden cells back on, before the cells are dropped.</summary>
+        private void ShowHidden()
         {
             foreach (var c in cells.Values)
                 if (!c.On)

@@ -120,13 +120,17 @@ namespace DriftCity.Game
             var z = new Vector3(Mathf.Cos(d) * Mathf.Cos(a), -Mathf.Sin(d) * Mathf.Cos(a), -Mathf.Sin(a));
             return new Vector3(z.x, z.z, z.y).normalized; // DX -> Unity.
         }
+        /// <summary>The scene's directional light, passing over point and spot lights such as
+        /// headlights; null when there is none.</summary>
+        public static Light Sun() =>
+            Array.Find(UnityEngine.Object.FindObjectsByType<Light>(FindObjectsSortMode.None), x => x.type == LightType.Directional);
         /// <summary>Main light and fog; vehicle shader uniforms via ApplyGlobals.</summary>
         public static void Apply()
         {
             ApplyGlobals();
             var w = Current;
-            var l = Array.Find(UnityEngine.Object.FindObjectsByType<Light>(FindObjectsSortMode.None), x => x.type == LightType.Directional);
-            if (!l || l.type != LightType.Directional)
+            var l = Sun();
+            if (!l)
             {
                 l = new GameObject("Sun").AddComponent<Light>();
                 l.type = LightType.Directional;

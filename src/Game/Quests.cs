@@ -54,7 +54,7 @@ namespace DriftCity.Game
             var t = go.AddComponent<QuestTrailCar>();
             t.Path = paths[pathId];
             try { t.BuildVisual(vehicleUid); }
-            catch (Exception e) { Debug.LogWarning($"trail car {vehicleUid}: {e.Message}"); /* falls back to the box below */ }
+            catch (Exception e) { Debug.LogWarning($"trail car {vehicleUid}: {e.Message}"); /* what was built so far stays */ }
             // Placing the car at once puts it at the route start before its first Update.
             t.Place();
             return t;

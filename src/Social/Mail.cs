@@ -242,7 +242,8 @@ namespace DriftCity.Social
         {
             if (!list) return;
             List<Note> shown = Shown;
-            page = Mathf.Clamp(page, 0, Math.Max(1, (shown.Count + Rows - 1) / Rows) - 1);
+            int pages = Math.Max(1, (shown.Count + Rows - 1) / Rows);
+            page = Mathf.Clamp(page, 0, pages - 1);
             // Counts are zero-padded to three digits, e.g. (003/012).
             list.SetText("ID_NOTE_MSGBOX", $"({Inbox.Count(n => n.Status == "N"):000}/{Inbox.Count:000})");
             list.SetText("ID_NOTE_SAVE_MSGBOX", $"({Saved.Count:000}/{SavedMax:000})");
@@ -286,7 +287,6 @@ namespace DriftCity.Social
             // First page of the block of ten shown on the page buttons: page 23 gives 20, so the
             // buttons read 021 to 030, and only those below the page count are shown.
             int firstPage = page / Rows * Rows;
-            int pages = Math.Max(1, (shown.Count + Rows - 1) / Rows);
             for (int i = 0; i < Rows; i++)
             {
                 NuiControlView p = list.Control($"ID_NOTE_PAGE{i:00}");
