@@ -30,6 +30,7 @@ namespace DriftCity.Game
         int lap, index;
         bool half;
         bool running, done, finishedSent;
+        int finishPlace;                 // Place() as it stood at the local finish, 0 before it
         bool countdownFx, countdownStarted;
         float endAt = -1f;
         bool spectator;
@@ -575,8 +576,10 @@ namespace DriftCity.Game
             // finished = true.
             if (lap >= track.Laps)
             {
+                // The place is taken before the finish flag, with which Place would put the local
+                // driver ahead of every rival.
+                int place = finishPlace = Place();
                 finishedSent = true;
-                int place = Place();
                 var prof = PlayerProfile.Current;
                 // Compared with the profile's best here, but the profile itself is only updated
                 // when results arrive.
@@ -729,9 +732,12 @@ namespace DriftCity.Game
         int Place()
         {
             if (standings == null) return 1;
+            // After the local finish the place it was taken in stands: a rival finishing later
+            // doesn't outrank it, and one that finished earlier still does.
+            if (finishPlace > 0) return finishPlace;
             // A finished rival counts as 1.5, above any unfinished progress, which is at most 1.
-            // Once finishedSent is set the local value is 2, so no rival outranks it after the
-            // local finish.
+            // Once finishedSent is set (the automation's finish) the local value is 2, so no rival
+            // outranks it.
             float mine = finishedSent ? 2f : MyProgress();
             int place = 1;
             foreach (var o in standings.OfType<Dictionary<string, object>>())

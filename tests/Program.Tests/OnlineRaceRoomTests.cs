@@ -1,6 +1,8 @@
+using System.Linq;
 using System.Text.Json.Nodes;
 using DriftCity.Game;
 using DriftCity.UI;
+using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -41,6 +43,43 @@ namespace Program.Tests
             Play("click ID_POPUP_OK", "type ID_PVP_FINDFRIEND_EDITBOX Bob", "click ID_PVP_FINDFRIEND_FIND");
             Until(() => PvpSocial.InfoView, "Bob's card");
             Assert.Contains("ID_PVP_USERINFO_LOCATION  \"Channel 1 - moonpalace: Night Run\"", ConsoleDevice.ScreenText());
+        }
+
+        [Fact]
+        public void AliceOverTheLineAfterBobIsShownSecondNotTheWin()
+        {
+            using var bob = RaceLobbyWithBob();
+            using var carol = Peer.Driver(port, "carol", "Carol");
+            carol.Request("enter", new JsonObject { ["city"] = "moonpalace" });
+            bob.Request("race.host", new JsonObject
+            {
+                ["track"] = new JsonObject { ["key"] = "moonpalace/mp_palace", ["name"] = "Palace Loop", ["laps"] = 2 },
+                ["room"] = new JsonObject { ["title"] = "Night Run", ["noGate"] = true, ["arena"] = PvpLobby.Arena },
+            });
+            // Carol races too and stays out on the road, so Alice's finish doesn't end the race.
+            carol.Request("race.join", new JsonObject { ["id"] = (int)bob.Got("race.room")["room"]["id"] });
+            carol.Request("race.ready", new JsonObject { ["ready"] = true });
+            Until(() => PvpLobby.Rooms.Count == 1, "Bob's room in the list");
+            Play("click ID_PVP_RMLOBBY_TITLE_A");
+            Until(() => PvpWaitRoom.IsOpen && PvpWaitRoom.Room.Players == 3, "Alice in the room");
+            Play("click ID_PVP_WAIT16_READY");
+            bob.Next(m => (string)m["t"] == "race.room" && m["room"]["racers"].AsArray().Any(r => (string)r["name"] == "Alice" && (bool)r["ready"]), "Alice ready");
+            bob.Request("race.startRace", new JsonObject());
+            Until(() => OnlineRace.Active && !OnlineRace.Active.Spectator, "Alice on the grid");
+            Play("wait 720");
+
+            // Bob is over the line first; then Alice goes round twice, by half way and the last stretch.
+            bob.Request("race.progress", new JsonObject { ["lap"] = 2, ["idx"] = 0, ["n"] = 64, ["finished"] = true });
+            Until(() => ConsoleDevice.ScreenText().Contains("ID_PVP_RANK_MY2ND_2  \"2\""), "Bob's finish in Alice's standings");
+            var line = RaceMission.TracksFor("moonpalace").First(t => t.Track == "mp_palace").Line;
+            foreach (int i in new[] { 32, 58, 2, 32, 58, 2 })
+            {
+                MoveTo(flow.PlayerCar, line[i] + Vector3.up * 0.8f);
+                Play("wait 2");
+            }
+            string screen = Play("wait 2", "screen");
+            Assert.Contains("text  \"FINISH!\"", screen);
+            Assert.Contains("ID_PVP_RANK_MY2ND_2  \"2\"", screen);
         }
 
         /// <summary>Alice past the rookie stage in the race lobby, Bob beside her in the channel.</summary>
